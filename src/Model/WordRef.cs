@@ -74,3 +74,54 @@ public class TagBackupEntry
     [System.Xml.Serialization.XmlElement]
     public string Tag { get; set; }
 }
+
+public enum WordRefValidity
+{
+    Valid,
+    Invalid,
+    TBD
+}
+
+/// <summary>
+/// Names a word by chapter and word index in that chapter. An invalid reference names no word; a
+/// "to be determined" one names a word not yet known, e.g. the next page of a chapter not yet paginated.
+/// </summary>
+public class WordRef
+{
+    public int c;
+    public int w;
+    private WordRefValidity validity;
+
+    public WordRef(int c, int w)
+    {
+        this.c = c;
+        this.w = w;
+        validity = WordRefValidity.Valid;
+    }
+
+    public WordRef(WordRef that)
+    {
+        c = that.c;
+        w = that.w;
+        validity = that.validity;
+    }
+
+    public WordRef(WordRefValidity v)
+    {
+        c = -1;
+        w = -1;
+        validity = v;
+    }
+
+    public bool isInvalid => validity == WordRefValidity.Invalid;
+    public bool isTBD => validity == WordRefValidity.TBD;
+
+    public override bool Equals(object? obj)
+    {
+        return obj is WordRef that && that.c == c && that.w == w && that.validity == validity;
+    }
+
+    public override int GetHashCode() => HashCode.Combine(c, w, validity);
+
+    public override string ToString() => isInvalid ? "invalid" : isTBD ? "tbd" : $"{c}:{w}";
+}

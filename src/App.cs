@@ -1,0 +1,107 @@
+using System.Security.Cryptography;
+using System.Text;
+using Freda_Maui.Model;
+using Freda_Maui.Services;
+
+using Freda_Maui.View;
+using Freda_Maui.View.Pages;
+using Freda_Maui.ViewModel;
+
+namespace Freda_Maui;
+
+public partial class App : Application
+{
+	private static readonly object _LogLock = new();
+
+	/// <summary>
+	/// True between OnSleep and OnResume; the reader draws nothing while it is set.
+	/// </summary>
+	public static bool ApplicationSuspended { get; set; }
+
+	public static string MyDeviceId { get; private set; } = "00000000";
+
+	public static string AppDataFolder => FileSystem.AppDataDirectory;
+	public static string TempFolder => MakeFolder(Path.Combine(FileSystem.CacheDirectory, "temp"));
+	public static string ThumbnailsFolder => MakeFolder(Path.Combine(AppDataFolder, "thumbnails"));
+	// OpenBookCommand moves any book file whose path does not contain "bookcache" into this folder.
+	public static string CachedBookFilesFolder => MakeFolder(Path.Combine(AppDataFolder, "bookcache"));
+
+	public App()
+	{
+		LogMessage("INFO: App: starting");
+		MyDeviceId = ExtendedDeviceInfo.DeviceId();
+		LogMessage($"INFO: App: data folder {AppDataFolder}, device {MyDeviceId}");
+		FredaView.Instance = new FredaView();
+		LogMessage("INFO: App: view created");
+	}
+
+	protected override Window CreateWindow(IActivationState? activationState)
+	{
+		var shell = new AppShell();
+		LogMessage("INFO: App: shell created with the start page");
+		MainViewModel.CreateAndInitialise();
+		return new Window(shell);
+	}
+
+	protected override void OnSleep()
+	{
+		base.OnSleep();
+		ApplicationSuspended = true;
+		LogMessage("INFO: App.OnSleep: suspended");
+	}
+
+	protected override void OnResume()
+	{
+		base.OnResume();
+		ApplicationSuspended = false;
+		LogMessage("INFO: App.OnResume: resumed");
+	}
+
+	public static void LogMessage(string msg)
+	{
+		lock (_LogLock)
+		{
+			Console.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + msg);
+		}
+	}
+
+	public static void LogMessage(string msg, Exception ex)
+	{
+		LogMessage(msg + " " + ex?.GetType().Name + ": " + ex?.Message);
+	}
+
+	/// <summary>
+	/// A folder of its own for each book's extracted files; the book id may be a URI, so the folder is
+	/// named from a hash of it.
+	/// </summary>
+	public static string BookTempFolder(string bookId)
+	{
+		string name = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(bookId ?? ""))).Substring(0, 16);
+		return MakeFolder(Path.Combine(FileSystem.CacheDirectory, "books", name));
+	}
+
+	private static string MakeFolder(string path)
+	{
+		Directory.CreateDirectory(path);
+		return path;
+	}
+
+	/// <summary>Keeps the screen on whatever the user's setting, e.g. during a backup.</summary>
+	public static void SetScreenAlwaysOn()
+	{
+		DeviceDisplay.Current.KeepScreenOn = true;
+	}
+
+	/// <summary>Puts the screen back under the user's keep-screen-on setting.</summary>
+	public static void ApplyKeepScreenOnSetting()
+	{
+		DeviceDisplay.Current.KeepScreenOn = MainViewModel.Instance?.GetSettingValue("dontsleep") is bool b && b;
+	}
+
+	/// <summary>True when the app came from the store, which then handles the purchase; false when sideloaded.</summary>
+	public static Task<bool> InstalledFromStoreAsync()
+	{
+		string? installer = Android.App.Application.Context.PackageManager.GetInstallerPackageName(MainActivity.Instance.PackageName);
+		return Task.FromResult(installer == "com.android.vending");
+	}
+}

@@ -1,0 +1,45 @@
+using System.Collections.Concurrent;
+using Freda_Maui.Model;
+using Freda_Maui.View.Pages;
+
+namespace Freda_Maui;
+
+/// <summary>
+/// The app's shell: the start page as its root and a route for each other page.
+/// </summary>
+public class AppShell : Shell
+{
+	public static AppShell? Static { get; private set; }
+
+	private static readonly ConcurrentQueue<Action> _OnceInitialisedActions = new();
+	private static bool _Initialised;
+
+	public AppShell()
+	{
+		Static = this;
+		FlyoutBehavior = FlyoutBehavior.Disabled;
+		Items.Add(new ShellContent { Route = "start", Content = new StartPage() });
+	}
+
+	/// <summary>Runs the action once the shell and the view model are initialised: now, or then.</summary>
+	public static void OnceInitialised(Action action)
+	{
+		if (_Initialised)
+		{
+			DispatcherHelper.CheckBeginInvokeOnUI(action);
+		}
+		else
+		{
+			_OnceInitialisedActions.Enqueue(action);
+		}
+	}
+
+	internal static void Initialised()
+	{
+		_Initialised = true;
+		while (_OnceInitialisedActions.TryDequeue(out Action? action))
+		{
+			DispatcherHelper.CheckBeginInvokeOnUI(action);
+		}
+	}
+}

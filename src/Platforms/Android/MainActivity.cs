@@ -1,0 +1,22 @@
+namespace Freda_Maui
+{
+    /// <summary>
+    /// The app's Android entry activity. The services reach the running activity through
+    /// <see cref="Instance"/> (window flags, orientation, package name, text-to-speech context). On this
+    /// host there is no Android: the device-host program constructs it, over the stand-in
+    /// Android.App.Activity of stubs/Android.
+    /// </summary>
+    public class MainActivity : Android.App.Activity
+    {
+        /// <summary>The activity most recently created; null until one is.</summary>
+        public static MainActivity Instance { get; private set; } = null!;
+
+        public MainActivity()
+        {
+            Instance = this;
+        }
+
+        /// <summary>The application's package name.</summary>
+        public override string PackageName => "freda_maui";
+    }
+}

@@ -1,0 +1,71 @@
+// Stand-in for CommunityToolkit.Maui and CommunityToolkit.Maui.Markup (no registry here serves them):
+// only the Markup extension methods the app calls, MediaElement, and the namespaces it only imports.
+using Microsoft.Maui.Controls;
+
+namespace CommunityToolkit.Maui.Markup
+{
+	public static class ElementExtensions
+	{
+		public static T Assign<T>(this T bindable, out T variable) where T : BindableObject
+		{
+			variable = bindable;
+			return bindable;
+		}
+
+		public static T Invoke<T>(this T bindable, Action<T> action) where T : BindableObject
+		{
+			action?.Invoke(bindable);
+			return bindable;
+		}
+
+		public static T Row<T>(this T bindable, int row) where T : BindableObject
+		{
+			Grid.SetRow(bindable, row);
+			return bindable;
+		}
+
+		public static T Column<T>(this T bindable, int column) where T : BindableObject
+		{
+			Grid.SetColumn(bindable, column);
+			return bindable;
+		}
+
+		public static T Column<T>(this T bindable, int column, int columnSpan) where T : BindableObject
+		{
+			Grid.SetColumn(bindable, column);
+			Grid.SetColumnSpan(bindable, columnSpan);
+			return bindable;
+		}
+
+		public static T Margin<T>(this T view, double horizontal, double vertical) where T : Microsoft.Maui.Controls.View
+		{
+			view.Margin = new Thickness(horizontal, vertical);
+			return view;
+		}
+
+		public static T Bind<T>(this T bindable, BindableProperty targetProperty, string path, BindingMode mode) where T : BindableObject
+		{
+			bindable.SetBinding(targetProperty, new Binding(path, mode));
+			return bindable;
+		}
+	}
+}
+
+namespace CommunityToolkit.Maui.Views
+{
+	/// <summary>Media player view: keeps the state a real player would be in; there is no sound device here.</summary>
+	public class MediaElement : Microsoft.Maui.Controls.View
+	{
+		public string State { get; private set; } = "Stopped";
+		public void Play() => State = "Playing";
+		public void Pause() => State = "Paused";
+		public void Stop() => State = "Stopped";
+	}
+}
+
+namespace CommunityToolkit.Maui.Core { }
+namespace CommunityToolkit.Maui.Core.Extensions { }
+namespace CommunityToolkit.Maui.Core.Primitives { }
+namespace CommunityToolkit.Maui.Alerts { }
+namespace CommunityToolkit.Maui.Storage { }
+namespace CommunityToolkit.Maui.Extensions { }

@@ -1,0 +1,26 @@
+using Freda_Maui.View;
+using Freda_Maui.View.Pages;
+using Freda_Maui.ViewModel;
+
+namespace Freda_Maui.Tests;
+
+public class StartTests
+{
+	[Fact]
+	public void AppStartsOnTheStartPageWithItsPanoramaAndTheLockedBanner()
+	{
+		var app = TestApp.App;
+		TestApp.OnUI(() =>
+		{
+			var shell = Assert.IsType<AppShell>(app.Windows[0].Page);
+			var start = Assert.IsType<StartPage>(shell.CurrentPage);
+			Assert.Same(MainViewModel.Instance, start.BindingContext);
+			Assert.Contains(start.contentPanorama.Children, c => c is BookListContentView);
+			Assert.True(MainViewModel.Instance.PremiumFeaturesLocked);
+			var banner = (Grid)start.FindByName("gdPremiumFeaturesLocked");
+			Assert.True(banner.IsVisible);
+			Assert.Equal(FredaView.Instance.BannerHeight, banner.HeightRequest);
+			Assert.True(start.Width > 0);
+		});
+	}
+}
