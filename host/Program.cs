@@ -28,6 +28,9 @@ while ((line = Console.ReadLine()) != null)
 	Thread.Sleep(200);
 	DeviceHost.Dispatcher.Drain();
 }
+// Background work (such as the throttled save of the library) is given time to finish.
+Thread.Sleep(1000);
+DeviceHost.Dispatcher.Drain();
 Console.WriteLine("host: end of input");
 return 0;
 

@@ -19,6 +19,8 @@ public class AppShell : Shell
 		Static = this;
 		FlyoutBehavior = FlyoutBehavior.Disabled;
 		Items.Add(new ShellContent { Route = "start", Content = new StartPage() });
+		Routing.RegisterRoute("booklist", typeof(BookListPage));
+		Routing.RegisterRoute("bookdetail", typeof(BookDetailPage));
 	}
 
 	/// <summary>Runs the action once the shell and the view model are initialised: now, or then.</summary>

@@ -56,6 +56,11 @@ public static class FredaPageNavigation
 		GoTo("reader");
 	}
 
+	public static void GoToBookDetailPage(string bookId)
+	{
+		GoTo("bookdetail?bookid=" + Uri.EscapeDataString(bookId));
+	}
+
 	public static void GoFromSourcesListPageToSourceNavigatorPage(string sourceName)
 	{
 		GoTo("sourcenavigator?source=" + Uri.EscapeDataString(sourceName));

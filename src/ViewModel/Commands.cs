@@ -221,10 +221,10 @@ namespace Freda_Maui.ViewModel
             // Settings are written straight away on the calling thread; only the library item
             // update is deferred to the UI thread, and it is skipped if the book is not in the
             // library list.
-            StorageHelper.StoreSetting("CurrentBookId", bookId);
-            StorageHelper.StoreSetting("CurrentBookChapter", chapterNumber.ToString());
-            StorageHelper.StoreSetting("CurrentBookWord", wordNumber.ToString());
-            StorageHelper.StoreSetting("CurrentBookTicks", lastOpenedTicks.ToString());
+            StorageHelper.StoreSetting("CurrentBookId", bookId, true);
+            StorageHelper.StoreSetting("CurrentBookChapter", chapterNumber.ToString(), true);
+            StorageHelper.StoreSetting("CurrentBookWord", wordNumber.ToString(), true);
+            StorageHelper.StoreSetting("CurrentBookTicks", lastOpenedTicks.ToString(), true);
 
             DispatcherHelper.CheckBeginInvokeOnUI(() =>
             {

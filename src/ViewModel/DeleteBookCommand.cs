@@ -38,9 +38,9 @@ namespace Freda_Maui.ViewModel
                 {
                     try
                         {
-                        // The open book is closed before its files can be deleted, even if the id
-                        // then turns out to be unknown.
-                        FredaModel.CloseBook();
+                        // The open book is closed before its files can be deleted, when it is the
+                        // book being deleted.
+                        if (BookLoader.currentBookId == bookId) FredaModel.CloseBook();
                         BookViewModel bvm = vm.LibraryList.FirstOrDefault(b => b.BookId == bookId);
                         if (bvm == null)
                         {

@@ -1,6 +1,8 @@
+using System.Collections.ObjectModel;
 using Freda_Maui.Common;
 using Freda_Maui.Model;
 using Freda_Maui.View;
+using static Freda_Maui.ViewModel.FredaCommand;
 
 namespace Freda_Maui.ViewModel;
 
@@ -20,11 +22,74 @@ public partial class MainViewModel : BindableBase
 	private bool _PremiumFeaturesLocked = true;
 	public bool PremiumFeaturesLocked { get => _PremiumFeaturesLocked; set => SetProperty(ref _PremiumFeaturesLocked, value); }
 
-	private static readonly Color DefaultUITheme = Color.FromRgb(0x1E, 0x5A, 0xA0);
+	public Bookmarks Bookmarks { get; }
+	public Highlights Highlights { get; }
+
+	public event EventHandler<BookmarkEventArgs>? BookmarksChanged;
+	public event EventHandler<HighlightEventArgs>? HighlightsChanged;
+
+	// COMMANDS **************************************************
+
+	public TouchBookCommand TouchBookCommand { get; }
+	public TouchBookCommand Sync_TouchBookCommand { get; }
+	public EditBookCommand EditBookCommand { get; }
+	public EditBookCommand Sync_EditBookCommand { get; }
+	public AddTagsCommand AddTagsCommand { get; }
+	public AddTagsCommand Sync_AddTagsCommand { get; }
+	public RemoveTagsCommand RemoveTagsCommand { get; }
+	public RemoveTagsCommand Sync_RemoveTagsCommand { get; }
+	public DeleteBookCommand DeleteBookCommand { get; }
+	public DeleteBookCommand Sync_DeleteBookCommand { get; }
+	public LibraryItemsCommand LibraryItemsCommand { get; }
+	public ApplySettingCommand ApplySettingCommand { get; }
+	public ApplySettingCommand Sync_ApplySettingCommand { get; }
+	public SavePresetCommand SavePresetCommand { get; }
+	public SavePresetCommand Sync_SavePresetCommand { get; }
+	public DeletePresetCommand DeletePresetCommand { get; }
+	public DeletePresetCommand Sync_DeletePresetCommand { get; }
+	public SetPresetOrderCommand SetPresetOrderCommand { get; }
+	public SetPresetOrderCommand Sync_SetPresetOrderCommand { get; }
+	public SetHighlightCommand SetHighlightCommand { get; }
+	public SetHighlightCommand Sync_SetHighlightCommand { get; }
+	public ClearHighlightCommand ClearHighlightCommand { get; }
+	public ClearHighlightCommand Sync_ClearHighlightCommand { get; }
+	public FindTextCommand FindTextCommand { get; }
+	public ReaderPageChangePositionCommand ReaderPageChangePositionCommand { get; }
+
+	public MainViewModel()
+	{
+		Bookmarks = new Bookmarks(this);
+		Highlights = new Highlights(this);
+		TouchBookCommand = new TouchBookCommand(this, CommandSource.UserAction);
+		Sync_TouchBookCommand = new TouchBookCommand(this, CommandSource.Sync);
+		EditBookCommand = new EditBookCommand(this, CommandSource.UserAction);
+		Sync_EditBookCommand = new EditBookCommand(this, CommandSource.Sync);
+		AddTagsCommand = new AddTagsCommand(this, CommandSource.UserAction);
+		Sync_AddTagsCommand = new AddTagsCommand(this, CommandSource.Sync);
+		RemoveTagsCommand = new RemoveTagsCommand(this, CommandSource.UserAction);
+		Sync_RemoveTagsCommand = new RemoveTagsCommand(this, CommandSource.Sync);
+		DeleteBookCommand = new DeleteBookCommand(this, CommandSource.UserAction);
+		Sync_DeleteBookCommand = new DeleteBookCommand(this, CommandSource.Sync);
+		LibraryItemsCommand = new LibraryItemsCommand(this, CommandSource.UserAction);
+		ApplySettingCommand = new ApplySettingCommand(this, CommandSource.UserAction);
+		Sync_ApplySettingCommand = new ApplySettingCommand(this, CommandSource.Sync);
+		SavePresetCommand = new SavePresetCommand(this, CommandSource.UserAction);
+		Sync_SavePresetCommand = new SavePresetCommand(this, CommandSource.Sync);
+		DeletePresetCommand = new DeletePresetCommand(this, CommandSource.UserAction);
+		Sync_DeletePresetCommand = new DeletePresetCommand(this, CommandSource.Sync);
+		SetPresetOrderCommand = new SetPresetOrderCommand(this, CommandSource.UserAction);
+		Sync_SetPresetOrderCommand = new SetPresetOrderCommand(this, CommandSource.Sync);
+		SetHighlightCommand = new SetHighlightCommand(this, CommandSource.UserAction);
+		Sync_SetHighlightCommand = new SetHighlightCommand(this, CommandSource.Sync);
+		ClearHighlightCommand = new ClearHighlightCommand(this, CommandSource.UserAction);
+		Sync_ClearHighlightCommand = new ClearHighlightCommand(this, CommandSource.Sync);
+		FindTextCommand = new FindTextCommand(this, CommandSource.UserAction);
+		ReaderPageChangePositionCommand = new ReaderPageChangePositionCommand(this);
+	}
 
 	public static Color GetFredaUITheme()
 	{
-		return Instance?.GetSettingValue("uitheme") as Color ?? DefaultUITheme;
+		return Instance?.GetSettingValue("uitheme") as Color ?? (Color)Setting.Catalogue["uitheme"].defaultValue;
 	}
 
 	public static bool GetFredaUIThemeIsDark()
@@ -41,11 +106,15 @@ public partial class MainViewModel : BindableBase
 		Instance = new MainViewModel();
 		DispatcherHelper.RunOnNewThread(() =>
 		{
-			Instance.Initialise();
+			App.LogMessage("INFO: MainViewModel: loading settings, library and presets");
+			Instance.LoadSettings();
+			var library = Instance.LoadLibraryAndTags();
+			Instance.LoadPresetDescriptions();
 			DispatcherHelper.CheckBeginInvokeOnUI(() =>
 			{
+				Instance.SetLibrary(library);
 				Instance.isInitialised = true;
-				App.LogMessage("INFO: MainViewModel: initialised");
+				App.LogMessage($"INFO: MainViewModel: initialised with {Instance.LibraryList.Count} book(s)");
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
 				FredaView.ViewAndModelInitialised();
 				AppShell.Initialised();
@@ -53,13 +122,66 @@ public partial class MainViewModel : BindableBase
 		});
 	}
 
-	private void Initialise()
+	// JOURNAL ***************************************************
+
+	private static readonly object _JournalLock = new();
+
+	public static string JournalFileName => Path.Combine(App.AppDataFolder, "journal.jnl");
+
+	/// <summary>Appends the entry to this device's journal file.</summary>
+	public void AddToJournal(FredaJournalEntry entry)
 	{
-		App.LogMessage("INFO: MainViewModel: loading settings, library, sources and presets");
+		try
+		{
+			lock (_JournalLock)
+			{
+				using var f = new FileStream(JournalFileName, FileMode.Append, FileAccess.Write);
+				using var w = new BinaryWriter(f);
+				entry.Write(w);
+			}
+		}
+		catch (Exception ex)
+		{
+			App.LogMessage("ERROR: MainViewModel.AddToJournal: can't write the journal", ex);
+		}
 	}
 
-	public object? GetSettingValue(string name)
+	/// <summary>The entries of this device's journal, oldest first.</summary>
+	public static List<FredaJournalEntry> ReadJournal()
 	{
-		return null;
+		var entries = new List<FredaJournalEntry>();
+		lock (_JournalLock)
+		{
+			if (!File.Exists(JournalFileName)) return entries;
+			using var f = File.OpenRead(JournalFileName);
+			using var r = new BinaryReader(f);
+			while (f.Position < f.Length)
+			{
+				entries.Add(FredaJournalEntry.Read(r));
+			}
+		}
+		return entries;
+	}
+
+	// BOOKMARKS AND HIGHLIGHTS **********************************
+
+	public void SaveBookmarksToDB(string bookId, Bookmarks bookmarks, int chapter)
+	{
+		BookmarksStore.SaveBookmarkRows(bookId, chapter, bookmarks.SaveToBookmarkRows(bookId, chapter));
+	}
+
+	public void SaveHighlightsToDB(string bookId, Highlights highlights, int chapter)
+	{
+		BookmarksStore.SaveHighlightRows(bookId, chapter, highlights.SaveToHighlightRows(bookId, chapter));
+	}
+
+	public void FireEventsForBookmarksChanged()
+	{
+		BookmarksChanged?.Invoke(this, new BookmarkEventArgs());
+	}
+
+	public void FireEventsForHighlightsChanged()
+	{
+		HighlightsChanged?.Invoke(this, new HighlightEventArgs());
 	}
 }

@@ -63,9 +63,10 @@ namespace CommunityToolkit.Maui.Views
 	}
 }
 
-namespace CommunityToolkit.Maui.Core { }
-namespace CommunityToolkit.Maui.Core.Extensions { }
-namespace CommunityToolkit.Maui.Core.Primitives { }
-namespace CommunityToolkit.Maui.Alerts { }
-namespace CommunityToolkit.Maui.Storage { }
-namespace CommunityToolkit.Maui.Extensions { }
+// The namespaces the app only imports (a namespace needs a type to be seen from another assembly).
+namespace CommunityToolkit.Maui.Core { internal class NamespaceMarker { } }
+namespace CommunityToolkit.Maui.Core.Extensions { internal class NamespaceMarker { } }
+namespace CommunityToolkit.Maui.Core.Primitives { internal class NamespaceMarker { } }
+namespace CommunityToolkit.Maui.Alerts { internal class NamespaceMarker { } }
+namespace CommunityToolkit.Maui.Storage { internal class NamespaceMarker { } }
+namespace CommunityToolkit.Maui.Extensions { internal class NamespaceMarker { } }

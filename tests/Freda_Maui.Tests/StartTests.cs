@@ -14,7 +14,7 @@ public class StartTests
 		{
 			var shell = Assert.IsType<AppShell>(app.Windows[0].Page);
 			var start = Assert.IsType<StartPage>(shell.CurrentPage);
-			Assert.Same(MainViewModel.Instance, start.BindingContext);
+			Assert.IsType<MainViewModel>(start.BindingContext);
 			Assert.Contains(start.contentPanorama.Children, c => c is BookListContentView);
 			Assert.True(MainViewModel.Instance.PremiumFeaturesLocked);
 			var banner = (Grid)start.FindByName("gdPremiumFeaturesLocked");

@@ -1,4 +1,5 @@
 using Freda_Maui;
+using Freda_Maui.Model;
 using Freda_Maui.Stubs.Host;
 using Freda_Maui.ViewModel;
 
@@ -35,6 +36,27 @@ public static class TestApp
 	}
 
 	public static void OnUI(Action a) => OnUI(() => { a(); return 0; });
+
+	/// <summary>
+	/// Starts the view model anew from what is stored, as a restart of the app would, after adding
+	/// the books given (title, author, tags) to the stored library.
+	/// </summary>
+	public static MainViewModel Restart(params (string id, string title, string author, string[] tags)[] books)
+	{
+		_ = App;
+		var rows = FredaStore.Load<FredaLibraryRow>("library");
+		var tags = FredaStore.Load<TagRow>("tags");
+		foreach (var b in books)
+		{
+			rows.Add(new FredaLibraryRow { BookId = b.id, BookTitle = b.title, Author = b.author, FileExt = ".epub" });
+			tags.AddRange(b.tags.Select(t => new TagRow(b.id, t)));
+		}
+		FredaStore.Save("library", rows);
+		FredaStore.Save("tags", tags);
+		OnUI(() => MainViewModel.CreateAndInitialise());
+		WaitFor(() => MainViewModel.Instance.isInitialised);
+		return MainViewModel.Instance;
+	}
 
 	public static void WaitFor(Func<bool> condition, int seconds = 30)
 	{

@@ -10,8 +10,8 @@ namespace Freda_Maui.View.Pages;
 public partial class BookDetailPage : ContentPage,IQueryAttributable
 {
     /// <summary>
-    /// A missing bookid falls back to the current book rather than failing. The id arrives
-    /// URI-escaped and is unescaped before loading. Errors are logged, not rethrown.
+    /// A missing bookid falls back to the current book rather than failing. The shell has already
+    /// unescaped the id. Errors are logged, not rethrown.
     /// </summary>
     public void ApplyQueryAttributes(IDictionary<string, object> shellUriQuery)
     {
@@ -26,7 +26,7 @@ public partial class BookDetailPage : ContentPage,IQueryAttributable
             }
             else
             {
-                string bookId = System.Uri.UnescapeDataString(shellUriQuery["bookid"] as string);
+                string bookId = shellUriQuery["bookid"] as string;
                 cvBookDetail.LoadBook(bookId);
             }
         }
@@ -78,7 +78,7 @@ public partial class BookDetailPage : ContentPage,IQueryAttributable
         Loaded += (o, e) =>
         {
             // the book detail page, if loaded, should have some book in view always
-            if (cvBookDetail.NoBookLoaded())
+            if (cvBookDetail.NoBookLoaded() && MainViewModel.Instance.CurrentBook != null)
             {
                 cvBookDetail.LoadBook(MainViewModel.Instance.CurrentBook.BookId);
             }

@@ -1,0 +1,73 @@
+// Not yet joined: placeholders for members whose own files do not compile yet (the reader page, the book
+// model, downloads, the licence popups), so that the parts that call them can join the build. Each goes
+// when its own file joins; none of them does the work it stands for.
+using Freda_Maui.ViewModel;
+
+namespace Freda_Maui.View
+{
+	public partial class FredaView
+	{
+		// FredaView.cs
+		internal static void ShowLicenceManagementPopup(object? showAt = null)
+		{
+			App.LogMessage("INFO: FredaView.ShowLicenceManagementPopup: the licence popups are not joined yet");
+		}
+
+		// The downloads issue
+		public static void ShowMultipleDownloadPopup(IEnumerable<LibraryListItem> items, string title, object? showAt)
+		{
+			App.LogMessage("INFO: FredaView.ShowMultipleDownloadPopup: downloads are not joined yet");
+		}
+	}
+}
+
+namespace Freda_Maui.View.Pages
+{
+	// BookReaderPage*.cs
+	public partial class BookReaderPage : ContentPage
+	{
+		public static BookReaderPage? Static;
+
+		public void ObeyCommandText(string commandText, object? popupAt)
+		{
+		}
+	}
+}
+
+namespace Freda_Maui.Model
+{
+	// BookLoader (the book-opening issue)
+	public static class BookLoader
+	{
+		public static string currentBookId = "";
+		public static BookViewModel? currentBook;
+
+		public static void StartSearch(string text)
+		{
+		}
+	}
+
+	// FredaBook*.cs
+	public partial class FredaBook
+	{
+		public static void DeleteBookFiles(BookViewModel bvm)
+		{
+		}
+	}
+
+	// FredaModel (the book-opening issue)
+	public static partial class FredaModel
+	{
+		public static FredaBook? Book;
+
+		public static void CloseBook()
+		{
+		}
+	}
+
+	// DownloadManager.cs
+	public class DownloadTask
+	{
+		public enum State { Unknown, Queued, Started, Aborted, Failed, Succeeded }
+	}
+}
