@@ -426,7 +426,7 @@ namespace Freda_Maui.Model
                                                 // ("color", "red") and ("font-weight", "bold").
                                                 string attribName = kv.Split(':')[0].Trim();
                                                 string attribValue = kv.Split(':')[1].Trim();
-                                                tagAttribs.SetFromAttributeValue(attribName, attribValue);
+                                                tagAttribs.SetFromAttributeValue(attribName, Expression.Parse(attribValue).Terms.FirstOrDefault()?.Value ?? attribValue, Expression.Parse(attribValue).Terms.FirstOrDefault()?.Unit);
                                                 if (currentElement != null) {
                                                     currentElement.attributes.Add(new EpubAttribute(attribName, attribValue, 1000, "inline"));
                                                 }
@@ -437,7 +437,7 @@ namespace Freda_Maui.Model
                                         if ((styleAttrib.Contains(":"))) {
                                             string attribName = styleAttrib.Split(':')[0].Trim();
                                             string attribValue = styleAttrib.Split(':')[1].Trim();
-                                            tagAttribs.SetFromAttributeValue(attribName, attribValue);
+                                            tagAttribs.SetFromAttributeValue(attribName, Expression.Parse(attribValue).Terms.FirstOrDefault()?.Value ?? attribValue, Expression.Parse(attribValue).Terms.FirstOrDefault()?.Unit);
                                             if (currentElement != null) {
                                                 currentElement.attributes.Add(new EpubAttribute(attribName, attribValue, 1000, "inline"));
                                             }
@@ -781,13 +781,13 @@ namespace Freda_Maui.Model
                                                 try {
                                                     // Values with units such as "100px" or "50%" fail to
                                                     // convert and leave the dimension unknown.
-                                                    width = System.Convert.ToDouble(chunk.sValues[x]);
+                                                    width = System.Convert.ToDouble(chunk.sValues[x], System.Globalization.CultureInfo.InvariantCulture);
                                                 } catch (System.Exception) {
                                                     width = -1;
                                                 }
                                             } else if (chunk.sParams[x].Equals("height")) {
                                                 try {
-                                                    height = System.Convert.ToDouble(chunk.sValues[x]);
+                                                    height = System.Convert.ToDouble(chunk.sValues[x], System.Globalization.CultureInfo.InvariantCulture);
                                                 } catch (System.Exception) {
                                                     height = -1;
                                                 }
@@ -807,9 +807,7 @@ namespace Freda_Maui.Model
                                             imageFile = ExtractMediaFileForHref(System.Uri.UnescapeDataString(chunk.sValues[i]), App.BookTempFolder(book.BookId), chapters[chapterNumber].chapterName, _opfFolderName, bookIsEpubArchive ? localFile : null);
                                         }
 
-                                        // An empty or null imageFile would fail at ToLower here
-                                        // before the emptiness check below is reached.
-                                        if (System.IO.Path.GetExtension(imageFile.ToLower()) == ".svg") {
+                                        if (System.IO.Path.GetExtension(imageFile?.ToLower()) == ".svg") {
                                             //  if this is an SVG, we need to convert to JPEG during load
 
                                             //  EARLY EXIT POINT: if we're interrupted, abandon the load process immediately
@@ -872,7 +870,7 @@ namespace Freda_Maui.Model
                                             // Example: "images/fig.jpg" sized 300 by 200 becomes
                                             // "images/fig.jpg*300*200", which is why this runs
                                             // after the tree element took the plain path.
-                                            imageWord.s = imageWord.s + "*" + width.ToString() + "*" + height.ToString();
+                                            imageWord.s = imageWord.s + "*" + width.ToString(System.Globalization.CultureInfo.InvariantCulture) + "*" + height.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                         }
 
                                         // Queued labels point at the index the image word is about
@@ -929,7 +927,7 @@ namespace Freda_Maui.Model
                                             imageFile = ExtractMediaFileForHref(System.Uri.UnescapeDataString(chunk.sValues[i]), App.BookTempFolder(book.BookId), chapters[chapterNumber].chapterName, _opfFolderName, bookIsEpubArchive ? localFile : null);
                                         }
 
-                                        if (System.IO.Path.GetExtension(imageFile.ToLower()) == ".svg") {
+                                        if (System.IO.Path.GetExtension(imageFile?.ToLower()) == ".svg") {
                                             //  if this is an SVG, we need to convert to JPEG during load
 
                                             //  EARLY EXIT POINT: if we're interrupted, abandon the load process immediately
@@ -1025,7 +1023,7 @@ namespace Freda_Maui.Model
                                             imageFile = ExtractMediaFileForHref(System.Uri.UnescapeDataString(chunk.sValues[i]), App.BookTempFolder(book.BookId), chapters[chapterNumber].chapterName, _opfFolderName, bookIsEpubArchive ? localFile : null);
                                         }
 
-                                        if (System.IO.Path.GetExtension(imageFile.ToLower()) == ".svg") {
+                                        if (System.IO.Path.GetExtension(imageFile?.ToLower()) == ".svg") {
                                             //  if this is an SVG, we need to convert to JPEG during load
 
                                             //  EARLY EXIT POINT: if we're interrupted, abandon the load process immediately
@@ -1156,6 +1154,7 @@ namespace Freda_Maui.Model
                                             _ = EpubElement.Create("*direction-rtl", elementStack.Last(), WordRow.Direction.RTL);
                                     }
                                 } else if (rtlStyle.otherwiseValue == Setting.RTL.RTL) {
+                                    currentDir = WordRow.Direction.RTL;
                                     //  emit direction change word
                                     WordRow wordTmp = new WordRow();
                                     wordTmp.isImage = true;
@@ -1348,12 +1347,12 @@ namespace Freda_Maui.Model
                                     for (int i = 0; i < chunk.iParams; i++) {
                                         if (chunk.sParams[i].Equals("width")) {
                                             try {
-                                                width = System.Convert.ToDouble(chunk.sValues[i]);
+                                                width = System.Convert.ToDouble(chunk.sValues[i], System.Globalization.CultureInfo.InvariantCulture);
                                             } catch (System.Exception) {
                                             }
                                         } else if (chunk.sParams[i].Equals("height")) {
                                             try {
-                                                height = System.Convert.ToDouble(chunk.sValues[i]);
+                                                height = System.Convert.ToDouble(chunk.sValues[i], System.Globalization.CultureInfo.InvariantCulture);
                                             } catch (System.Exception) {
                                             }
                                         } else if (chunk.sParams[i].ToLowerInvariant().Equals("viewbox")) {
@@ -1364,8 +1363,8 @@ namespace Freda_Maui.Model
                                                 // values separated by single spaces.
                                                 var parts = chunk.sValues[i].Trim().Split(' ');
                                                 if (parts.Count() == 4) {
-                                                    width = System.Convert.ToDouble(parts[2]);
-                                                    height = System.Convert.ToDouble(parts[3]);
+                                                    width = System.Convert.ToDouble(parts[2], System.Globalization.CultureInfo.InvariantCulture);
+                                                    height = System.Convert.ToDouble(parts[3], System.Globalization.CultureInfo.InvariantCulture);
                                                 }
                                             } catch (Exception) {
                                             }
@@ -1382,7 +1381,7 @@ namespace Freda_Maui.Model
 
                                     // A new root SVG tag is built with a viewBox starting at 0 0
                                     // and the chosen size, in place of the original tag.
-                                    svgText = $"<svg xmlns = \"http://www.w3.org/2000/svg\" viewBox = \"0 0 {width} {height}\" width = \"{width}\" height = \"{height}\" xmlns:xlink = \"http://www.w3.org/1999/xlink\" >\n";
+                                    svgText = FormattableString.Invariant($"<svg xmlns = \"http://www.w3.org/2000/svg\" viewBox = \"0 0 {width} {height}\" width = \"{width}\" height = \"{height}\" xmlns:xlink = \"http://www.w3.org/1999/xlink\" >\n");
                                     svgWords = new List<WordRow>();
                                 }
 
@@ -1600,7 +1599,7 @@ namespace Freda_Maui.Model
                                 mathText += chunk.oHTML;
                             }
                             if (sectionLabel != null) {
-                                sectionLabel += chunk.oHTML;
+                                sectionLabel += DecodeHtmlEntities(chunk.oHTML);
                             }
                             if (styleText != null) {
                                 styleText += chunk.oHTML;

@@ -8,7 +8,6 @@ using Freda_Maui.ViewModel;
 using System.Runtime.CompilerServices;
 using Freda_Maui;
 using static Freda_Maui.Model.Setting;
-using CommunityToolkit.Maui.Core.Extensions;
 using SkiaSharp.HarfBuzz;
 
 
@@ -133,7 +132,7 @@ namespace Freda_Maui.Model
                                         var bmWordColourNum = new List<int>();
                                         foreach (var bm in MainViewModel.Instance!.Bookmarks!.Items)
                                         {
-                                            if (bm.Chapter == wr.c)
+                                            if (bm.Chapter == wr.c && bm.Word >= 0 && bm.Word + Math.Max(1, bm.bookmarkLength) <= chapters[wr.c].renderResult.pageNumberForWord.Length)
                                             {
                                                 if (chapters[wr.c].renderResult.pageNumberForWord[bm.Word] == pageNo)
                                                     bmWord.Add(bm.Word);
@@ -156,7 +155,7 @@ namespace Freda_Maui.Model
                                         var ltColourNum = new List<int>();
                                         foreach (var lt in MainViewModel.Instance!.Highlights!.Items)
                                         {
-                                            if (lt.wr.c == wr.c)
+                                            if (lt.wr.c == wr.c && lt.wr.w >= 0 && lt.wr.w + lt.highlightLength <= chapters[wr.c].renderResult.pageNumberForWord.Length)
                                             {
                                                 for (int i = 0; i < lt.highlightLength; i++)
                                                 {

@@ -885,7 +885,7 @@ namespace Freda_Maui.Model
                         // Numeric weights use the usual CSS scale, so 700 or more counts as bold,
                         // for example 600 is false and 700 is true. Values that do not parse, such
                         // as "bolder", are treated as not bold.
-                        var v = Convert.ToDouble(value);
+                        var v = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
                         if (v >= 700)
                         {
                             isBold = true;
@@ -932,7 +932,7 @@ namespace Freda_Maui.Model
                 {
                     try
                     {
-                        var v = Convert.ToDouble(value);
+                        var v = Convert.ToDouble(value, System.Globalization.CultureInfo.InvariantCulture);
                         if (v >= 150)
                         {
                             isLarge = true;

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Freda_Maui.ViewModel;
+
+namespace Freda_Maui.Model
+{
+    /// <summary>
+    /// Opens a book: reads its container into FredaModel.Book, then loads every chapter into words, labels,
+    /// sections and an element tree, from the word cache when it was made under the same settings.
+    /// </summary>
+    public static class BookLoader
+    {
+        public static string? currentBookId;
+        public static BookViewModel? currentBook;
+        /// <summary>Why the last OpenBook failed, or null when it succeeded.</summary>
+        public static string? lastOpenFailure;
+
+        static string _wordsKey = "";
+        static readonly object _OpenLock = new object();
+
+        /// <summary>Runs on a worker thread. The chapter at startAt is loaded first, then the others in order.</summary>
+        public static void OpenBook(BookViewModel bvm, WordRef startAt, bool userAction)
+        {
+            lock (_OpenLock)
+            {
+                lastOpenFailure = null;
+                FredaBook book;
+                try
+                {
+                    string file = FredaModel.GetLocalBookFileForBook(bvm);
+                    if (string.IsNullOrEmpty(file) || !FredaModel.FileExists(file))
+                        throw new System.IO.FileNotFoundException("book file not found: " + file);
+                    FredaModel.CloseBook();
+                    _wordsKey = MakeWordsKey();
+                    book = new FredaBook(bvm.BookId, file);
+                    if (string.IsNullOrEmpty(bvm.Language) && book.language != "") bvm.Language = book.language;
+                }
+                catch (Exception ex)
+                {
+                    lastOpenFailure = ex.GetType().Name + ": " + ex.Message;
+                    App.LogMessage("ERROR: BookLoader.OpenBook: book " + bvm?.BookId + " cannot be opened: ", ex);
+                    return;
+                }
+                FredaModel.Book = book;
+                currentBookId = bvm.BookId;
+                currentBook = bvm;
+                App.LogMessage("INFO: BookLoader.OpenBook: " + bvm.BookId + " has " + book.chapters.Count + " chapters");
+                int first = startAt != null && startAt.c >= 0 && startAt.c < book.chapters.Count ? startAt.c : 0;
+                foreach (int ch in new[] { first }.Concat(Enumerable.Range(0, book.chapters.Count).Where(c => c != first)))
+                {
+                    if (FredaModel.Book != book) return;
+                    LoadChapter(book, bvm, ch);
+                }
+            }
+        }
+
+        static void LoadChapter(FredaBook book, BookViewModel bvm, int ch)
+        {
+            lock (book.chapterLocks[ch])
+            {
+                var rr = book.chapters[ch].renderResult;
+                try
+                {
+                    var words = WordCache.GetCacheFile(bvm.BookId, ch);
+                    if (words.NumWordRows() > 0 && rr.LoadParseResults(_wordsKey, words))
+                    {
+                        book.chapters[ch].tableOfSections = FredaBook.LoadTableOfSections(bvm.BookId, _wordsKey, ch);
+                        rr.renderProgress = RenderResult.RenderProgress.Loaded;
+                        App.LogMessage("DEBUG: BookLoader: chapter " + ch + " read from the word cache");
+                        return;
+                    }
+                    rr.renderProgress = book.LoadChapter(ch, bvm) ? RenderResult.RenderProgress.Loaded : RenderResult.RenderProgress.LoadFailed;
+                }
+                catch (SettingsStaleException)
+                {
+                    App.LogMessage("INFO: BookLoader: chapter " + ch + " load abandoned after a settings change");
+                    rr.renderProgress = RenderResult.RenderProgress.NotLoaded;
+                }
+                catch (Exception ex)
+                {
+                    App.LogMessage("ERROR: BookLoader: chapter " + ch + " failed to load: ", ex);
+                    rr.renderProgress = RenderResult.RenderProgress.LoadFailed;
+                }
+            }
+        }
+
+        /// <summary>The value of a setting; the book's own preset is taken by the view model when it applies it.</summary>
+        public static object GetSettingValue(string name, bool bookStyle)
+        {
+            object v = MainViewModel.Instance?.GetSettingValue(name);
+            if (v != null) return v;
+            return name switch
+            {
+                "logogrammode" => new BookStyleOr<bool>(true, false),
+                "hyphenationrules" => "EN",
+                "textdirection" => new BookStyleOr<Setting.RTL>(true, Setting.RTL.LTR),
+                "encoding" => new BookStyleOr<Encoding>(true, Encoding.UTF8),
+                _ => null
+            };
+        }
+
+        /// <summary>The settings that change how words are made, as a key safe in file names.</summary>
+        static string MakeWordsKey()
+        {
+            string s = string.Join("|", new[] { "logogrammode", "textdirection", "encoding" }.Select(n => GetSettingValue(n, true) switch
+            {
+                BookStyleOr<bool> b => b.useBookValue + ":" + b.otherwiseValue,
+                BookStyleOr<Setting.RTL> r => r.useBookValue + ":" + r.otherwiseValue,
+                BookStyleOr<Encoding> e => e.useBookValue + ":" + e.otherwiseValue?.WebName,
+                var o => o?.ToString()
+            })) + "|" + GetSettingValue("hyphenationrules", true);
+            return "K" + ((uint)FredaModel.GetHashCodeForString(s)).ToString("X8");
+        }
+
+        public static string WORDS_KEY(string bookId, int ch) => _wordsKey == "" ? (_wordsKey = MakeWordsKey()) : _wordsKey;
+
+        /// <summary>True when the words being made for the chapter no longer fit the settings, or the book was closed.</summary>
+        public static bool SettingsChangeInvalidatesChapterLoad(int ch) => FredaModel.Book == null || MakeWordsKey() != _wordsKey;
+
+        public static bool ChapterNeedsPaginating(string bookId, int ch)
+        {
+            var b = FredaModel.Book;
+            if (b == null || b.loadedBookId != bookId || ch < 0 || ch >= b.chapters.Count) return false;
+            return b.chapters[ch].renderResult?.renderProgress == RenderResult.RenderProgress.Loaded;
+        }
+
+        /// <summary>Finds the words (or runs of words) that match the text, case-insensitively, in every loaded chapter.</summary>
+        public static void StartSearch(string text)
+        {
+            var b = FredaModel.Book;
+            if (b == null) return;
+            string[] target = (text ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(t => t.ToLowerInvariant()).ToArray();
+            var found = new List<WordRef>();
+            for (int ch = 0; target.Length > 0 && ch < b.chapters.Count; ch++)
+            {
+                var f = WordCache.GetCacheFile(b.loadedBookId, ch);
+                var words = Enumerable.Range(0, f.NumWordRows()).Select(i => f.GetWordRow(i)).Where(w => !w.isImage).ToList();
+                for (int i = 0; i + target.Length <= words.Count; i++)
+                    if (Enumerable.Range(0, target.Length).All(k => words[i + k].s.ToLowerInvariant().Contains(target[k])))
+                        found.AddRange(Enumerable.Range(0, target.Length).Select(k => new WordRef(ch, words[i + k].indexInList)));
+            }
+            lock (b.foundText)
+            {
+                b.foundText.Clear();
+                b.foundText.AddRange(found);
+            }
+        }
+    }
+}

@@ -1,0 +1,142 @@
+using System.IO.Compression;
+using System.Text;
+using Freda_Maui.Model;
+using Freda_Maui.ViewModel;
+using SkiaSharp;
+
+namespace Freda_Maui.Tests;
+
+/// <summary>Opens a book of each kind through BookLoader.OpenBook and checks what the chapters were made into.</summary>
+public class OpenBookTests
+{
+	static FredaBook Open(string name, byte[] data)
+	{
+		_ = TestApp.App;
+		string path = Path.Combine(App.CachedBookFilesFolder, name);
+		File.WriteAllBytes(path, data);
+		BookLoader.OpenBook(new BookViewModel { BookId = "test:" + name, LocalFileName = path }, new WordRef(0, 0), true);
+		return FredaModel.Book;
+	}
+
+	static List<WordRow> Words(FredaBook b, int ch)
+	{
+		var f = WordCache.GetCacheFile(b.loadedBookId, ch);
+		return Enumerable.Range(0, f.NumWordRows()).Select(f.GetWordRow).ToList();
+	}
+
+	static string Text(FredaBook b, int ch) => string.Concat(Words(b, ch).Where(w => !w.isImage).Select((w, i) => (i > 0 && !w.noSpaceBefore ? " " : "") + w.s));
+
+	static byte[] Png()
+	{
+		using var bmp = new SKBitmap(4, 4);
+		bmp.Erase(SKColors.Red);
+		return bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+	}
+
+	static byte[] Zip(params (string name, object content)[] entries)
+	{
+		var ms = new MemoryStream();
+		using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
+			foreach (var (n, c) in entries)
+				using (var s = z.CreateEntry(n).Open())
+					s.Write(c as byte[] ?? Encoding.UTF8.GetBytes((string)c));
+		return ms.ToArray();
+	}
+
+	const string Xhtml = "<?xml version=\"1.0\" encoding=\"utf-8\"?><html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>{0}</title><link rel=\"stylesheet\" type=\"text/css\" href=\"style.css\"/></head><body>{1}</body></html>";
+
+	[Fact]
+	public void EpubGivesWordsLabelsSectionsTocAndMetadataAndIsReadFromTheCacheWhenReopened()
+	{
+		byte[] epub = Zip(("mimetype", "application/epub+zip"),
+			("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"OEBPS/content.opf\"/></rootfiles></container>"),
+			("OEBPS/content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><metadata><dc:title>Test Book</dc:title><dc:creator>Ann Author</dc:creator><dc:language>fr</dc:language></metadata>" +
+				"<manifest><item id=\"c1\" href=\"ch1.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"c2\" href=\"ch2.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest>" +
+				"<spine toc=\"ncx\"><itemref idref=\"c1\"/><itemref idref=\"c2\"/></spine></package>"),
+			("OEBPS/toc.ncx", "<ncx><navMap><navPoint id=\"n1\" playOrder=\"1\"><navLabel><text>One</text></navLabel><content src=\"ch1.xhtml\"/></navPoint><navPoint id=\"n2\" playOrder=\"2\"><navLabel><text>Two</text></navLabel><content src=\"ch2.xhtml#s2\"/></navPoint></navMap></ncx>"),
+			("OEBPS/style.css", ".big { font-weight: bold } p.note { font-style: italic } h1 + p { margin-top: 2em }"),
+			("OEBPS/img.png", Png()),
+			("OEBPS/ch1.xhtml", string.Format(Xhtml, "One", "<h1>Chapter One</h1><p class=\"big\">Hello <a href=\"ch2.xhtml#s2\">there</a> &amp; more.</p><section><h2>Part A</h2><p class=\"note\" id=\"n\">Quiet words</p></section><p><img src=\"img.png\" alt=\"red\"/></p>")),
+			("OEBPS/ch2.xhtml", string.Format(Xhtml, "Two", "<p>Before</p><p id=\"s2\">Second chapter text</p>")));
+		var b = Open("book.epub", epub);
+		Assert.Equal(("Test Book", "Ann Author", "fr"), (b.title, b.author, b.language));
+		Assert.Equal(new[] { "One", "Two" }, b.toc.entries.Select(e => e.text));
+		Assert.Equal("OEBPS/ch2.xhtml#s2", b.toc.entries[1].href);
+		Assert.All(b.chapters, c => Assert.Equal(RenderResult.RenderProgress.Loaded, c.renderResult.renderProgress));
+		var w = Words(b, 0);
+		Assert.Equal("Chapter One Hello there & more. Part A Quiet words", Text(b, 0));
+		Assert.True(w.First(x => x.s == "Hello").bold);
+		Assert.True(w.First(x => x.s == "Quiet").italic);
+		Assert.Equal("OEBPS/ch2.xhtml#s2", w.First(x => x.s == "there").a);
+		var img = w.Single(x => x.isImage && x.s != "parabreak");
+		Assert.True(File.Exists(img.s) && img.a == "red");
+		Assert.Equal("One", b.chapters[0].tableOfSections.chapterLabel);
+		Assert.Equal("Part A", b.chapters[0].tableOfSections.sections.Single().label);
+		Assert.Equal(Words(b, 1).FindIndex(x => x.s == "Second"), WordCache.GetCacheFile(b.loadedBookId, 1).GetLabelRowForId("s2").word);
+		string indexFile = Directory.GetFiles(App.BookTempFolder(b.loadedBookId), "WdCh5_*_0_I.dat").Single();
+		var written = File.GetLastWriteTimeUtc(indexFile);
+		Thread.Sleep(50);
+		FredaModel.CloseBook();
+		var again = Open("book.epub", epub);
+		Assert.Equal(written, File.GetLastWriteTimeUtc(indexFile));
+		Assert.Equal("Chapter One Hello there & more. Part A Quiet words", Text(again, 0));
+		Assert.NotNull(again.chapters[0].renderResult.loadedRootEpubElement);
+		Assert.Equal("Part A", again.chapters[0].tableOfSections.sections.Single().label);
+	}
+
+	[Fact]
+	public void HtmlIsOneChapterWithItsTitleAndLabels()
+	{
+		var b = Open("page.html", Encoding.UTF8.GetBytes("<html><head><title>Page &amp; Title</title></head><body><p id=\"top\">Plain <i>html</i> text</p></body></html>"));
+		Assert.Single(b.chapters);
+		Assert.Equal("Plain html text", Text(b, 0));
+		Assert.True(Words(b, 0)[1].italic);
+		Assert.Equal("Page & Title", b.chapters[0].tableOfSections.chapterLabel);
+		Assert.Equal(0, WordCache.GetCacheFile(b.loadedBookId, 0).GetLabelRowForId("top").word);
+	}
+
+	[Fact]
+	public void TxtParagraphsBecomeParagraphs()
+	{
+		var b = Open("notes.txt", Encoding.UTF8.GetBytes("First para\nstill first.\n\nSecond <para>."));
+		Assert.Equal("First para still first. Second <para>.", Text(b, 0));
+		Assert.True(Words(b, 0).First(w => w.s == "Second").startOfPara);
+	}
+
+	[Fact]
+	public void Fb2GivesMetadataStylesImagesAndToc()
+	{
+		string fb2 = "<?xml version=\"1.0\" encoding=\"utf-8\"?><FictionBook xmlns=\"http://www.gribuser.ru/xml/fictionbook/2.0\" xmlns:l=\"http://www.w3.org/1999/xlink\"><description><title-info><author><first-name>Lev</first-name><last-name>Tolstoy</last-name></author><book-title>War</book-title><lang>ru</lang></title-info></description>" +
+			"<body><section><title><p>Part One</p></title><p>Well, <emphasis>Prince</emphasis>.</p><image l:href=\"#pic\"/></section><section><title><p>Part Two</p></title><p>Peace.</p></section></body>" +
+			"<binary id=\"pic\" content-type=\"image/png\">" + Convert.ToBase64String(Png()) + "</binary></FictionBook>";
+		var b = Open("war.fb2", Encoding.UTF8.GetBytes(fb2));
+		Assert.Equal(("War", "Lev Tolstoy", "ru"), (b.title, b.author, b.language));
+		Assert.Equal(new[] { "Part One", "Part Two" }, b.toc.entries.Select(e => e.text));
+		Assert.Equal("Part One Well, Prince.", Text(b, 0));
+		Assert.True(Words(b, 0).First(w => w.s.StartsWith("Prince")).italic);
+		Assert.Contains(Words(b, 0), w => w.isImage && File.Exists(w.s));
+		Assert.Equal("Part One", b.chapters[0].tableOfSections.chapterLabel);
+	}
+
+	[Fact]
+	public void PdfPagesBecomeImageChapters()
+	{
+		string content = "0 0 1 rg 10 10 50 50 re f";
+		string pdf = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R 5 0 R]/Count 2>>endobj\n" +
+			"3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 100]/Contents 4 0 R>>endobj\n5 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 100]/Contents 4 0 R>>endobj\n" +
+			$"4 0 obj<</Length {content.Length}>>stream\n{content}\nendstream endobj\ntrailer<</Root 1 0 R/Size 6>>\n%%EOF\n";
+		var b = Open("doc.pdf", Encoding.ASCII.GetBytes(pdf));
+		Assert.Equal(2, b.chapters.Count);
+		var page = Words(b, 1).Single(w => w.isImage);
+		using var bmp = SKBitmap.Decode(page.s);
+		Assert.Equal((200, 100), (bmp.Width, bmp.Height));
+		Assert.Equal(SKColors.Blue, bmp.GetPixel(30, 70));
+	}
+
+	[Fact]
+	public void DamagedEpubIsReportedNotThrown()
+	{
+		Assert.Null(Open("broken.epub", Zip(("mimetype", "application/epub+zip"), ("META-INF/container.xml", "<container><rootfiles>"))));
+		Assert.Contains("Xml", BookLoader.lastOpenFailure);
+	}
+}
