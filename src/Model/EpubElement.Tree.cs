@@ -195,6 +195,7 @@ namespace Freda_Maui.Model
                 if (c.name == "li")
                 {
                     string style = c.GetAttributeStringByName("list-style-type");
+                    if (style == "") style = GetAttributeStringByName("list-style-type");
                     if (style == "") style = name == "ol" ? "decimal" : "disc";
                     n++;
                     string marker = style switch { "none" => null, "decimal" => n + ". ", "circle" => "◦ ", "square" => "▪ ", "lower-alpha" or "lower-latin" => (char)('a' + (n - 1) % 26) + ". ", "upper-alpha" or "upper-latin" => (char)('A' + (n - 1) % 26) + ". ", _ => "• " };

@@ -57,7 +57,7 @@ public class OpenBookTests
 			("OEBPS/style.css", ".big { font-weight: bold } p.note { font-style: italic } h1 + p { margin-top: 2em }"),
 			("OEBPS/img.png", Png()),
 			("OEBPS/ch1.xhtml", string.Format(Xhtml, "One", "<h1>Chapter One</h1><p class=\"big\">Hello <a href=\"ch2.xhtml#s2\">there</a> &amp; more.</p><section><h2>Part A</h2><p class=\"note\" id=\"n\">Quiet words</p></section><p><img src=\"img.png\" alt=\"red\"/></p>")),
-			("OEBPS/ch2.xhtml", string.Format(Xhtml, "Two", "<p>Before</p><p id=\"s2\">Second chapter text</p>")));
+			("OEBPS/ch2.xhtml", string.Format(Xhtml, "Two", "<p>Before<img src=\"missing.png\"/></p><p id=\"s2\">Second chapter text</p>")));
 		var b = Open("book.epub", epub);
 		Assert.Equal(("Test Book", "Ann Author", "fr"), (b.title, b.author, b.language));
 		Assert.Equal(new[] { "One", "Two" }, b.toc.entries.Select(e => e.text));
@@ -71,7 +71,11 @@ public class OpenBookTests
 		var img = w.Single(x => x.isImage && x.s != "parabreak");
 		Assert.True(File.Exists(img.s) && img.a == "red");
 		Assert.Equal("One", b.chapters[0].tableOfSections.chapterLabel);
+		IEnumerable<EpubElement> All(EpubElement e) => e.children.SelectMany(All).Prepend(e);
+		var big = All(b.chapters[0].renderResult.loadedRootEpubElement).Single(e => e.className == "big");
+		Assert.Equal(("2em", "bold"), (big.GetAttributeStringByName("margin-top"), big.GetAttributeStringByName("font-weight")));
 		Assert.Equal("Part A", b.chapters[0].tableOfSections.sections.Single().label);
+		Assert.Contains("Image cannot be rendered.", Text(b, 1));
 		Assert.Equal(Words(b, 1).FindIndex(x => x.s == "Second"), WordCache.GetCacheFile(b.loadedBookId, 1).GetLabelRowForId("s2").word);
 		string indexFile = Directory.GetFiles(App.BookTempFolder(b.loadedBookId), "WdCh5_*_0_I.dat").Single();
 		var written = File.GetLastWriteTimeUtc(indexFile);
