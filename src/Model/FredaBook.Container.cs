@@ -240,6 +240,8 @@ namespace Freda_Maui.Model
         {
             try
             {
+                if (FileTypeForPath(path) == FileTypeForHref.Pdf)
+                    return;     // a PDF has no metadata read here, and opening it would draw every page
                 var fb = new FredaBook(bvm.BookId, path);
                 var pairs = new List<object>();
                 if (fb.title != "") pairs.AddRange(new object[] { "BookTitle", fb.title });
