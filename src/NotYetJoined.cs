@@ -36,35 +36,6 @@ namespace Freda_Maui.View.Pages
 
 namespace Freda_Maui.Model
 {
-	// BookLoader (the book-opening issue)
-	public static class BookLoader
-	{
-		public static string currentBookId = "";
-		public static BookViewModel? currentBook;
-
-		public static void StartSearch(string text)
-		{
-		}
-	}
-
-	// FredaBook*.cs
-	public partial class FredaBook
-	{
-		public static void DeleteBookFiles(BookViewModel bvm)
-		{
-		}
-	}
-
-	// FredaModel (the book-opening issue)
-	public static partial class FredaModel
-	{
-		public static FredaBook? Book;
-
-		public static void CloseBook()
-		{
-		}
-	}
-
 	// DownloadManager.cs
 	public class DownloadTask
 	{

@@ -11,6 +11,8 @@ public class Setting
 {
 	public enum RTL { LTR, RTL }
 
+	public enum PageNumberStyle { None, Page, Percent, ChapterAndPage, ChapterAndPageFromTotal }
+
 	public string name;
 	public object value;
 
@@ -64,7 +66,7 @@ public class Setting
 		["lowmemorymode"] = (typeof(bool), false),
 		["openimagegesture"] = (typeof(string), "Hold"),
 		["pagechangemotion"] = (typeof(string), "Slide"),
-		["pagenumberstyle"] = (typeof(string), "ChapterAndPage"),
+		["pagenumberstyle"] = (typeof(PageNumberStyle), PageNumberStyle.ChapterAndPage),
 		["pagepaddingbetweencolumns"] = (typeof(int), 24),
 		["pagepaddingbottom"] = (typeof(int), 16),
 		["pagepaddingleft"] = (typeof(int), 16),
