@@ -1,6 +1,7 @@
 // Not yet joined: placeholders for members whose own files do not compile yet (the reader page, the book
 // model, downloads, the licence popups), so that the parts that call them can join the build. Each goes
 // when its own file joins; none of them does the work it stands for.
+using Freda_Maui.View;
 using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.View
@@ -31,6 +32,28 @@ namespace Freda_Maui.View.Pages
 		public void ObeyCommandText(string commandText, object? popupAt)
 		{
 		}
+
+		public void SwitchToBook(string bookId, Freda_Maui.Model.WordRef wr)
+		{
+		}
+
+		public static void SetBookIdAndPosition(string bookId, Freda_Maui.Model.WordRef wr)
+		{
+		}
+	}
+}
+
+namespace Freda_Maui.ViewModel
+{
+	// The downloads and sources issues: DownloadBookCommand.cs, WebsiteBookSource
+	public partial class MainViewModel
+	{
+		public FredaUiCommand DownloadAndOpenBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadAndOpenBookCommand: downloads are not joined yet"));
+	}
+
+	public static class WebsiteBookSource
+	{
+		public static string BookIdForUri(Uri uri) => uri.ToString();
 	}
 }
 

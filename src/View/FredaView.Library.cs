@@ -91,4 +91,17 @@ public partial class FredaView
 			ShowPopup(pop, showAt, null, null);
 		});
 	}
+
+	/// <summary>Tells the user that the book could not be downloaded and opened.</summary>
+	public static void ShowBookFailedToDownloadAndOpenPopup(string title)
+	{
+		DispatcherHelper.CheckBeginInvokeOnUI(() =>
+		{
+			FredaPopupBox pop = null;
+			var message = new Label { Text = string.Format(GetLocalizedString("PopupMessage_OpenFailed"), title), TextColor = Instance.UiForegroundBrush };
+			var close = NewPopupButton("close", () => pop.Dismiss());
+			pop = NewPopup(title, new VerticalStackLayout { WidthRequest = Instance.LayoutUnit * 6, Spacing = Instance.LayoutMargin, Children = { message, close } });
+			ShowPopup(pop, null, null, null);
+		});
+	}
 }

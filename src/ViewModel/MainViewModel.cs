@@ -55,6 +55,9 @@ public partial class MainViewModel : BindableBase
 	public ClearHighlightCommand Sync_ClearHighlightCommand { get; }
 	public FindTextCommand FindTextCommand { get; }
 	public ReaderPageChangePositionCommand ReaderPageChangePositionCommand { get; }
+	public OpenBookCommand OpenBookCommand { get; }
+	public OpenBookCommand Sync_OpenBookCommand { get; }
+	public CloseBookCommand CloseBookCommand { get; }
 
 	public MainViewModel()
 	{
@@ -85,6 +88,9 @@ public partial class MainViewModel : BindableBase
 		Sync_ClearHighlightCommand = new ClearHighlightCommand(this, CommandSource.Sync);
 		FindTextCommand = new FindTextCommand(this, CommandSource.UserAction);
 		ReaderPageChangePositionCommand = new ReaderPageChangePositionCommand(this);
+		OpenBookCommand = new OpenBookCommand(this, CommandSource.UserAction);
+		Sync_OpenBookCommand = new OpenBookCommand(this, CommandSource.Sync);
+		CloseBookCommand = new CloseBookCommand(this, CommandSource.UserAction);
 	}
 
 	public static Color GetFredaUITheme()

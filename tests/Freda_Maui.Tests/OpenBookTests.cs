@@ -6,17 +6,26 @@ using SkiaSharp;
 
 namespace Freda_Maui.Tests;
 
-/// <summary>Opens a book of each kind through BookLoader.OpenBook and checks what the chapters were made into.</summary>
+/// <summary>Opens a book of each kind through OpenBookCommand and checks what the chapters were made into.</summary>
 public class OpenBookTests
 {
 	static FredaBook Open(string name, byte[] data)
 	{
-		_ = TestApp.App;
-		string path = Path.Combine(App.CachedBookFilesFolder, name);
+		var vm = TestApp.VM;
+		string id = "test:" + name, path = Path.Combine(App.CachedBookFilesFolder, name);
 		File.WriteAllBytes(path, data);
-		BookLoader.OpenBook(new BookViewModel { BookId = "test:" + name, LocalFileName = path }, new WordRef(0, 0), true);
+		TestApp.OnUI(() =>
+		{
+			if (!vm.LibraryList.Any(b => b.BookId == id))
+				vm.AddBook(new BookViewModel { BookId = id, BookTitle = name }, new List<object> { "LocalFileName", path, "FileExt", Path.GetExtension(name) }, false);
+		});
+		int opened = Opened(id);
+		TestApp.OnUI(() => vm.OpenBookCommand.Execute(id));
+		TestApp.WaitFor(() => Opened(id) > opened);
 		return FredaModel.Book;
 	}
+
+	static int Opened(string id) => MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == id);
 
 	static List<WordRow> Words(FredaBook b, int ch)
 	{
