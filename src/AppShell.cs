@@ -1,5 +1,4 @@
-using System.Collections.Concurrent;
-using Freda_Maui.Model;
+using Freda_Maui.View;
 using Freda_Maui.View.Pages;
 
 namespace Freda_Maui;
@@ -10,9 +9,6 @@ namespace Freda_Maui;
 public class AppShell : Shell
 {
 	public static AppShell? Static { get; private set; }
-
-	private static readonly ConcurrentQueue<Action> _OnceInitialisedActions = new();
-	private static bool _Initialised;
 
 	public AppShell()
 	{
@@ -26,22 +22,6 @@ public class AppShell : Shell
 	/// <summary>Runs the action once the shell and the view model are initialised: now, or then.</summary>
 	public static void OnceInitialised(Action action)
 	{
-		if (_Initialised)
-		{
-			DispatcherHelper.CheckBeginInvokeOnUI(action);
-		}
-		else
-		{
-			_OnceInitialisedActions.Enqueue(action);
-		}
-	}
-
-	internal static void Initialised()
-	{
-		_Initialised = true;
-		while (_OnceInitialisedActions.TryDequeue(out Action? action))
-		{
-			DispatcherHelper.CheckBeginInvokeOnUI(action);
-		}
+		FredaView.OnceViewAndModelInitialised(action);
 	}
 }

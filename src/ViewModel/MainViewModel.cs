@@ -123,7 +123,6 @@ public partial class MainViewModel : BindableBase
 				App.LogMessage($"INFO: MainViewModel: initialised with {Instance.LibraryList.Count} book(s)");
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
 				FredaView.ViewAndModelInitialised();
-				AppShell.Initialised();
 			});
 		});
 	}
