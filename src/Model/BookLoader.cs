@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Freda_Maui.View;
 using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.Model
@@ -44,6 +45,11 @@ namespace Freda_Maui.Model
                     return;
                 }
                 FredaModel.Book = book;
+                if (MainViewModel.Instance is { } vm && vm != _SettingsWatched)
+                {
+                    vm.SettingsChanged += (s, e) => RequestPagination();
+                    _SettingsWatched = vm;
+                }
                 currentBookId = bvm.BookId;
                 currentBook = bvm;
                 App.LogMessage("INFO: BookLoader.OpenBook: " + bvm.BookId + " has " + book.chapters.Count + " chapters");
@@ -52,6 +58,7 @@ namespace Freda_Maui.Model
                 {
                     if (FredaModel.Book != book) return;
                     LoadChapter(book, bvm, ch);
+                    RequestPagination();
                 }
             }
         }
@@ -119,11 +126,98 @@ namespace Freda_Maui.Model
         /// <summary>True when the words being made for the chapter no longer fit the settings, or the book was closed.</summary>
         public static bool SettingsChangeInvalidatesChapterLoad(int ch) => FredaModel.Book == null || MakeWordsKey() != _wordsKey;
 
+        /// <summary>True while the chapter has no pages for the current settings and screen; starts the paginator then.</summary>
         public static bool ChapterNeedsPaginating(string bookId, int ch)
         {
             var b = FredaModel.Book;
             if (b == null || b.loadedBookId != bookId || ch < 0 || ch >= b.chapters.Count) return false;
-            return b.chapters[ch].renderResult?.renderProgress == RenderResult.RenderProgress.Loaded;
+            bool needed = NeedsPaginating(b, ch, CurrentLayoutParameters().Key);
+            if (needed) RequestPagination();
+            return needed;
+        }
+
+        static bool NeedsPaginating(FredaBook b, int ch, string key)
+        {
+            var rr = b.chapters[ch].renderResult;
+            return rr != null && (rr.renderProgress == RenderResult.RenderProgress.Loaded || rr.renderProgress == RenderResult.RenderProgress.Paginating ||
+                (rr.renderProgress is RenderResult.RenderProgress.Paginated or RenderResult.RenderProgress.PaginateFailed && rr.paginationKey != key));
+        }
+
+        static MainViewModel? _SettingsWatched;
+        static int _ScreenWidth, _ScreenHeight;
+        static bool _Paginating, _PaginateAgain;
+        static readonly object _PaginateLock = new object();
+
+        /// <summary>The reader's canvas in surface pixels; the book is paginated anew for a new size.</summary>
+        public static void SetScreenSize(int widthSkiaPixels, int heightSkiaPixels)
+        {
+            if (widthSkiaPixels == _ScreenWidth && heightSkiaPixels == _ScreenHeight) return;
+            (_ScreenWidth, _ScreenHeight) = (widthSkiaPixels, heightSkiaPixels);
+            RequestPagination();
+        }
+
+        /// <summary>The page (the canvas, else the display) and the text settings that pagination follows.</summary>
+        public static LayoutParameters CurrentLayoutParameters()
+        {
+            float md = FredaView.Instance?.MainDisplayDensity is float d && d > 0 ? d : 1;
+            var di = DeviceDisplay.Current.MainDisplayInfo;
+            float w = (_ScreenWidth > 0 ? _ScreenWidth : (float)di.Width) / md, h = (_ScreenHeight > 0 ? _ScreenHeight : (float)di.Height) / md;
+            T S<T>(string name, T otherwise) => GetSettingValue(name, true) is T v ? v : otherwise;
+            var lp = new LayoutParameters { width = w, height = h };
+            (lp.padTop, lp.padBottom, lp.padLeft, lp.padRight, lp.padBetween) = (S("pagepaddingtop", 16), S("pagepaddingbottom", 16), S("pagepaddingleft", 16), S("pagepaddingright", 16), S("pagepaddingbetweencolumns", 24));
+            lp.columns = Math.Max(1, S(h >= w ? "textcolumnsportrait" : "textcolumnslandscape", 1));
+            (lp.fontName, lp.alignment, lp.indentFirstLine, lp.lineBreakAfterPara) = (S("fontname", lp.fontName), S("alignment", lp.alignment), S("indentfirstline", lp.indentFirstLine), S("linebreakafterpara", lp.lineBreakAfterPara));
+            (lp.fontSize, lp.lineSpacing, lp.wordSpacing) = (S("fontsize", 18), S("linespacing", 120) / 100f, S("wordspacing", 100) / 100f);
+            (lp.hyphenate, lp.forceBold) = (S("hyphenate", true), S("forceboldtext", false));
+            lp.simplification = S("cssrenderingmode", "Full") == "Full" ? LayoutSimplification.DontSimplify : LayoutSimplification.Simplified;
+            lp.footer = S("pagenumberstyle", Setting.PageNumberStyle.ChapterAndPage) != Setting.PageNumberStyle.None ? 2 * lp.fontSize : 0;
+            return lp;
+        }
+
+        /// <summary>Paginates, on a worker thread, the open book's chapters that need it; a request while it runs makes it run again.</summary>
+        public static void RequestPagination()
+        {
+            lock (_PaginateLock)
+            {
+                if (_Paginating) { _PaginateAgain = true; return; }
+                _Paginating = true;
+            }
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                do
+                {
+                    lock (_PaginateLock) _PaginateAgain = false;
+                    PaginateChapters();
+                }
+                while (Again());
+            });
+        }
+
+        static bool Again()
+        {
+            lock (_PaginateLock) return _PaginateAgain || (_Paginating = false);
+        }
+
+        /// <summary>One chapter at a time, under its lock, from the reader's chapter on.</summary>
+        static void PaginateChapters()
+        {
+            var b = FredaModel.Book;
+            if (b == null) return;
+            var lp = CurrentLayoutParameters();
+            int n = b.chapters.Count, first = currentBook?.CurrentPositionChapter is int c && c >= 0 && c < n ? c : 0;
+            foreach (int ch in Enumerable.Range(0, n).Select(i => (i + first) % n))
+            {
+                if (FredaModel.Book != b || _PaginateAgain) return;
+                if (!NeedsPaginating(b, ch, lp.Key)) continue;
+                lock (b.chapterLocks[ch])
+                {
+                    var rr = b.chapters[ch].renderResult;
+                    if (!NeedsPaginating(b, ch, lp.Key)) continue;
+                    rr.renderProgress = RenderResult.RenderProgress.Paginating;
+                    if (!b.PaginateChapter(ch, lp))
+                        (rr.renderProgress, rr.paginationKey) = (RenderResult.RenderProgress.PaginateFailed, lp.Key);
+                }
+            }
         }
 
         /// <summary>Finds the words (or runs of words) that match the text, case-insensitively, in every loaded chapter.</summary>

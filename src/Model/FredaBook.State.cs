@@ -438,6 +438,8 @@ namespace Freda_Maui.Model
                 lock (_HyphenationLock)
                 {
                     var l = HyphenationRules.BreakAtHyphenationPoints(word, string.IsNullOrEmpty(hyphenationRule) ? "EN" : hyphenationRule.Substring(0, Math.Min(2, hyphenationRule.Length)).ToUpperInvariant());
+                    // no break leaves fewer than two letters on the next line
+                    while (l != null && l.Count > 1 && l[^1].Count(char.IsLetter) < 2) { l[^2] += l[^1]; l.RemoveAt(l.Count - 1); }
                     if (l != null && l.Count > 0 && string.Concat(l) == word) return l;
                 }
             }

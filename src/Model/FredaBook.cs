@@ -509,9 +509,8 @@ namespace Freda_Maui.Model
 
                     if (float.IsNaN(_TxtFontSize))
                     {
-                        // This default size is stored already multiplied by density, and the paint
-                        // multiplies by density again.
-                        _TxtFontSize = 20 * FredaView.Instance.MainDisplayDensity;
+                        // The default size is in layout units; the paint multiplies by density.
+                        _TxtFontSize = 20;
                         _TxtPaint = null;
                     }
                 }
@@ -579,8 +578,7 @@ namespace Freda_Maui.Model
 
                 var paint = _TxtPaint;
 
-                if (!useBookColours && !string.IsNullOrEmpty(word.xRef))
-                    paint.Color = hrefColour;
+                paint.Color = !useBookColours && !string.IsNullOrEmpty(word.xRef) ? hrefColour : _TxtColor;
 
                 // This turns the line baseline into an offset from the text rectangle's top, so
                 // the drawing y below is text y1 plus this value, placed on the frame's line.

@@ -29,14 +29,14 @@ namespace Freda_Maui.Model
         /// <returns></returns>
         public static List<string> BreakAtHyphenationPoints(string s, string languageCode)
         {
+            // Load keeps rules under "EN" for no code and under the first two letters of a longer one.
+            languageCode = string.IsNullOrEmpty(languageCode) ? "EN" : languageCode.Substring(0, Math.Min(2, languageCode.Length));
             // Rules for each language are loaded lazily on first use and cached in the static
             // dictionary.
             if (!HyphenationRules.HyphenationDictionaries.ContainsKey(languageCode))
             {
                 HyphenationRules.Load(languageCode);
             }
-            // Load may shorten the code to two letters, so a longer code stored under its prefix
-            // is not found here and this lookup throws.
             return HyphenationRules.HyphenationDictionaries[languageCode].BreakAtHyphenationPoints(s);
         }
 

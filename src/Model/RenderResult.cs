@@ -235,10 +235,19 @@ namespace Freda_Maui.Model
                 var fs = new SKFontStyle(weight == "bold" ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal, SKFontStyleWidth.Normal, style == "italic" ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
                 string embedded = string.IsNullOrEmpty(bookId) ? null : Directory.EnumerateFiles(App.BookTempFolder(bookId)).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(name, StringComparison.OrdinalIgnoreCase) && (f.EndsWith(".ttf") || f.EndsWith(".otf")));
                 tf = embedded != null ? SKTypeface.FromFile(embedded) : null;
-                tf ??= name == "normal" ? null : SKTypeface.FromFamilyName(name, fs);
-                tf ??= SKTypeface.FromFamilyName(null, fs) ?? SKTypeface.Default;
+                tf ??= name == "normal" ? null : SKFontManager.Default.MatchFamily(name, fs);
+                tf ??= FallbackFamilies(name).Select(f => SKFontManager.Default.MatchFamily(f, fs)).FirstOrDefault(t => t != null) ?? SKTypeface.FromFamilyName(null, fs) ?? SKTypeface.Default;
                 return _Cache[key] = tf;
             }
+        }
+
+        /// <summary>Installed families to try when the named one is missing: serif, monospace or sans, by the name.</summary>
+        static string[] FallbackFamilies(string name)
+        {
+            string n = (name ?? "").ToLowerInvariant();
+            if (n.Contains("mono") || n.Contains("courier") || n.Contains("code")) return new[] { "Noto Sans Mono", "DejaVu Sans Mono", "Liberation Mono" };
+            if (n == "normal" || (n.Contains("serif") && !n.Contains("sans")) || n.Contains("times") || n.Contains("georgia")) return new[] { "Noto Serif", "DejaVu Serif", "Liberation Serif" };
+            return new[] { "Noto Sans", "DejaVu Sans", "Liberation Sans" };
         }
 
         public static FontLineMetrics GetFontMetricsForFontName(string name, string? weight, string? style, string bookId)
