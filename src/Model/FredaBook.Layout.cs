@@ -197,6 +197,16 @@ namespace Freda_Maui.Model
             return p;
         }
 
+        /// <summary>As DrawWord falls back: the system's typeface for the text's first character.</summary>
+        SKPaint? FallbackPaint(LayoutRun r, string text, float size, EpubFontSettings fs)
+        {
+            var tf = SKFontManager.Default.MatchCharacter(char.ConvertToUtf32(text, 0));
+            if (tf == null) return null;
+            string key = "*" + tf.FamilyName + "|" + size;
+            if (!r.paints.TryGetValue(key, out var p)) r.paints[key] = p = new SKPaint { TextSize = size, Typeface = tf };
+            return p.ContainsGlyphs(text) ? p : null;
+        }
+
         // BLOCKS AND INLINE CONTENT *********************************
 
         void Node(LayoutRun r, EpubElement e, LStyle ps)
@@ -332,6 +342,8 @@ namespace Freda_Maui.Model
             float size = fs.small ? st.size * 0.8f : st.size;
             var paint = Paint(r, st.font, size, fs);
             var p = new Piece { text = text ?? "", word = word, st = st, fs = fs, spaceBefore = spaceBefore && !r.glueNext && !st.pre };
+            if (p.text.Length > 0 && !paint.ContainsGlyphs(p.text))
+                paint = Paint(r, "Noto Sans", size, fs) is { } ns && ns.ContainsGlyphs(p.text) ? ns : FallbackPaint(r, p.text, size, fs) ?? paint;
             p.w = paint.MeasureText(fs.allCaps ? p.text.ToUpperInvariant() : p.text);
             p.asc = -paint.FontMetrics.Ascent;
             p.desc = paint.FontMetrics.Descent;
@@ -406,7 +418,7 @@ namespace Freda_Maui.Model
             float baseline = (lineH - asc - desc) / 2 + asc;
             float indent = r.indentPending, avail = r.w - indent;
             r.indentPending = 0;
-            bool rtl = r.block.dir == WordRow.Direction.RTL;
+            bool rtl = (ps.FirstOrDefault(p => p.image == null)?.st ?? r.block).dir == WordRow.Direction.RTL;
             string align = lp.alignment.useBookValue && r.block.align != "" ? r.block.align : lp.alignment.otherwiseValue.ToLowerInvariant();
             int gaps = ps.Skip(1).Count(p => p.spaceBefore);
             float extra = 0, offset = 0;
@@ -430,17 +442,17 @@ namespace Freda_Maui.Model
                 {
                     var details = Tuple.Create(p.st.font, p.st.size, p.fs);
                     float fx2 = rtl ? x1 + w : x1 + w + gapAfter, fx1 = rtl ? x1 - gapAfter : x1;
-                    var item = new WordletRenderItem { wordNumber = p.word, textToRender = p.text, fontDetails = details, xRef = p.href, direction = r.block.dir, lineBaselineOffset = baseline,
+                    var item = new WordletRenderItem { wordNumber = p.word, textToRender = p.text, fontDetails = details, xRef = p.href, direction = rtl ? WordRow.Direction.RTL : WordRow.Direction.LTR, lineBaselineOffset = baseline,
                         rctRealText = new RealRect { x1 = x1, y1 = r.y + baseline - p.asc, x2 = x1 + p.w, y2 = r.y + baseline + p.desc },
                         rctRealFrame = new RealRect { x1 = fx1, y1 = r.y, x2 = fx2, y2 = r.y + lineH } };
                     line.words.Add(item);
                     if (hyphen && i == ps.Count - 1)
-                        line.words.Add(new WordletRenderItem { wordNumber = p.word, textToRender = "-", fontDetails = details, xRef = p.href, direction = r.block.dir, lineBaselineOffset = baseline,
+                        line.words.Add(new WordletRenderItem { wordNumber = p.word, textToRender = "-", fontDetails = details, xRef = p.href, direction = rtl ? WordRow.Direction.RTL : WordRow.Direction.LTR, lineBaselineOffset = baseline,
                             rctRealText = new RealRect { x1 = x1 + p.w, y1 = item.rctRealText.y1, x2 = x1 + w, y2 = item.rctRealText.y2 }, rctRealFrame = new RealRect { x1 = x1 + p.w, y1 = r.y, x2 = x1 + w, y2 = r.y + lineH } });
                 }
                 cursor += w + gapAfter;
             }
-            if (line.words.Count > 0 && extra == 0 && !rtl) line.words[^1].appendedSnakeLength = Math.Max(0, avail + indent - cursor);
+            if (line.words.Count > 0 && extra == 0 && offset == 0 && !rtl) line.words[^1].appendedSnakeLength = Math.Max(0, avail + indent - cursor);
             r.y += lineH;
             r.lines.Add(line);
         }

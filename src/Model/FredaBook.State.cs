@@ -135,13 +135,14 @@ namespace Freda_Maui.Model
         /// <summary>A wavy line through the gap at the end of a line, in the middle of its height.</summary>
         private void RenderSnakeSkiaSharp(SKSurface ds, float x, float y, float length, float height, SKColor fg, SKColor bg)
         {
+            // DrawWord passes surface pixels, so only the stroke width is scaled by density here.
             float md = FredaView.Instance.MainDisplayDensity;
             if (length <= 0) return;
             using var path = new SKPath();
-            float mid = (y + height / 2) * md, amp = height / 8 * md, step = height / 4 * md;
-            path.MoveTo(x * md, mid);
-            for (float cx = x * md, s = 1; cx < (x + length) * md; cx += step, s = -s)
-                path.QuadTo(cx + step / 2, mid + s * amp, Math.Min(cx + step, (x + length) * md), mid);
+            float mid = y + height / 2, amp = height / 8, step = height / 4;
+            path.MoveTo(x, mid);
+            for (float cx = x, s = 1; cx < x + length; cx += step, s = -s)
+                path.QuadTo(cx + step / 2, mid + s * amp, Math.Min(cx + step, x + length), mid);
             using var p = new SKPaint { IsStroke = true, StrokeWidth = md, IsAntialias = true, Color = new SKColor((byte)((fg.Red + bg.Red) / 2), (byte)((fg.Green + bg.Green) / 2), (byte)((fg.Blue + bg.Blue) / 2)) };
             ds.Canvas.DrawPath(path, p);
         }
