@@ -61,6 +61,8 @@ public class LayoutTests
 		var words = b.chapters[0].renderResult.pageRenderItems[0].columns.Single().words;
 		Assert.All(words.Skip(2), w => Assert.Equal(("Noto Serif", 18f), (w.fontDetails.Item1, w.fontDetails.Item2)));
 		Assert.Equal("Noto Serif", Model.FontManager.GetTypefaceForFontName("Noto Serif", null, null, id).FamilyName);
+		Assert.Contains(words, w => w.textToRender == "-");
+		Assert.Equal(new[] { "under", "stand", "ing" }, HyphenationRules.BreakAtHyphenationPoints("understanding", "en-US"));
 		int hlWord = words.First(w => w.textToRender == "reader").wordNumber;
 		TestApp.OnUI(() => vm.SetHighlightCommand.Execute(new Highlight(new WordRef(0, hlWord), 1, 2, vm.NumWordsinChapter(id, 0), "", 6)));
 		using var surface = SKSurface.Create(new SKImageInfo(W, H));
