@@ -45,7 +45,7 @@ namespace Freda_Maui.Model
                 return foundText.Where(f => f.c == from.c && f.w >= from.w && f.w <= to.w).ToList();
         }
 
-        // DRAWING HELPERS (the paginator that fills the render items is issue 5) *****
+        // DRAWING HELPERS (the render items come from the layout in FredaBook.Layout.cs) *****
 
         SKColor ItemColour(FColour c, bool useBookColours, SKColor fg, SKColor bg)
         {
