@@ -55,6 +55,7 @@ public partial class App : Application
 		base.OnResume();
 		ApplicationSuspended = false;
 		LogMessage("INFO: App.OnResume: resumed");
+		BookReaderPage.OnAppResuming();
 	}
 
 	public static void LogMessage(string msg)

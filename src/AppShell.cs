@@ -21,6 +21,7 @@ public class AppShell : Shell
 		Items.Add(new ShellContent { Route = "start", Content = new StartPage() });
 		Routing.RegisterRoute("booklist", typeof(BookListPage));
 		Routing.RegisterRoute("bookdetail", typeof(BookDetailPage));
+		Routing.RegisterRoute("reader", typeof(BookReaderPage));
 	}
 
 	/// <summary>Runs the action once the shell and the view model are initialised: now, or then.</summary>

@@ -1,5 +1,5 @@
-// Not yet joined: placeholders for members whose own files do not compile yet (the reader page, the book
-// model, downloads, the licence popups), so that the parts that call them can join the build. Each goes
+// Not yet joined: placeholders for members whose own files do not compile yet (the book model, downloads,
+// the licence popups), so that the parts that call them can join the build. Each goes
 // when its own file joins; none of them does the work it stands for.
 using Freda_Maui.View;
 using Freda_Maui.ViewModel;
@@ -18,27 +18,6 @@ namespace Freda_Maui.View
 		public static void ShowMultipleDownloadPopup(IEnumerable<LibraryListItem> items, string title, object? showAt)
 		{
 			App.LogMessage("INFO: FredaView.ShowMultipleDownloadPopup: downloads are not joined yet");
-		}
-	}
-}
-
-namespace Freda_Maui.View.Pages
-{
-	// BookReaderPage*.cs
-	public partial class BookReaderPage : ContentPage
-	{
-		public static BookReaderPage? Static;
-
-		public void ObeyCommandText(string commandText, object? popupAt)
-		{
-		}
-
-		public void SwitchToBook(string bookId, Freda_Maui.Model.WordRef wr)
-		{
-		}
-
-		public static void SetBookIdAndPosition(string bookId, Freda_Maui.Model.WordRef wr)
-		{
 		}
 	}
 }

@@ -1,9 +1,72 @@
 namespace Freda_Maui.View;
 
+public class FredaKeyDownEventArgs : EventArgs
+{
+	public int keyCode;
+	public bool shiftIsPressed, ctrlIsPressed;
+}
+
+public class FredaMouseWheelEventArgs : EventArgs
+{
+	public double delta;
+}
+
+/// <summary>Where a tap, hold or pointer event happened, in layout units of the grid.</summary>
+public class FredaPointEventArgs : EventArgs
+{
+	public Point position;
+}
+
 /// <summary>
-/// A grid that carries the item its actions are for.
+/// A grid that carries the item its actions are for, and raises taps (primary action), holds and
+/// secondary clicks (secondary action), pans, keys and mouse wheel moves. MAUI gives it taps and
+/// pans; keys and the wheel come from the platform, which calls RaiseKeyDown and RaiseMouseWheel.
 /// </summary>
 public class FredaGrid : Grid
 {
 	public object? ActionParameter { get; set; }
+
+	public bool KeyDownEventsAreHandled { get; set; }
+
+	public event EventHandler<FredaPointEventArgs>? PointerDown, PointerUp, PrimaryAction, SecondaryAction;
+	public event EventHandler<FredaPanningEventArgs>? PanStarted, Panning, PanCompleted, PanCancelled;
+	public event EventHandler<FredaKeyDownEventArgs>? KeyDown;
+	public event EventHandler<FredaMouseWheelEventArgs>? MouseWheelMoved;
+
+	public FredaGrid()
+	{
+		var tap = new TapGestureRecognizer();
+		tap.Tapped += (o, e) => RaiseTap(e.GetPosition(this) ?? new Point(Width / 2, Height / 2));
+		var secondary = new TapGestureRecognizer { Buttons = ButtonsMask.Secondary };
+		secondary.Tapped += (o, e) => RaiseSecondaryAction(e.GetPosition(this) ?? new Point(Width / 2, Height / 2));
+		var pan = new PanGestureRecognizer();
+		pan.PanUpdated += (o, e) =>
+		{
+			var args = new FredaPanningEventArgs(e.TotalX, e.TotalY);
+			(e.StatusType switch { GestureStatus.Started => PanStarted, GestureStatus.Running => Panning, GestureStatus.Completed => PanCompleted, _ => PanCancelled })?.Invoke(this, args);
+		};
+		GestureRecognizers.Add(tap);
+		GestureRecognizers.Add(secondary);
+		GestureRecognizers.Add(pan);
+	}
+
+	/// <summary>A tap at the point: pointer down, pointer up, then the primary action.</summary>
+	public void RaiseTap(Point p)
+	{
+		PointerDown?.Invoke(this, new FredaPointEventArgs { position = p });
+		PointerUp?.Invoke(this, new FredaPointEventArgs { position = p });
+		PrimaryAction?.Invoke(this, new FredaPointEventArgs { position = p });
+	}
+
+	/// <summary>A hold or secondary click at the point.</summary>
+	public void RaiseSecondaryAction(Point p) => SecondaryAction?.Invoke(this, new FredaPointEventArgs { position = p });
+
+	/// <summary>A key pressed on the platform's keyboard (key codes as Windows virtual keys: 32 space, 27 escape, 37-40 arrows).</summary>
+	public void RaiseKeyDown(int keyCode, bool shift = false, bool ctrl = false)
+	{
+		KeyDown?.Invoke(this, new FredaKeyDownEventArgs { keyCode = keyCode, shiftIsPressed = shift, ctrlIsPressed = ctrl });
+	}
+
+	/// <summary>The mouse wheel moved; a positive delta is a move up.</summary>
+	public void RaiseMouseWheel(double delta) => MouseWheelMoved?.Invoke(this, new FredaMouseWheelEventArgs { delta = delta });
 }

@@ -103,6 +103,8 @@ public static class DeviceHost
                 window = (Window)((IApplication)app).CreateWindow(null);
                 ((IWindow)window).Created();
                 ((IWindow)window).Activated();
+                // As a device's shell renderer does, each navigation lays out and shows the new page.
+                if (window.Page is Shell shell) shell.Navigated += (o, e) => Show(window);
             }
             ((IWindow)window).FrameChanged(new Rect(0, 0, width, height));
             if (window.Page is { } root)
@@ -141,6 +143,20 @@ public static class DeviceHost
         var view = (IView)page;
         view.Measure(width, height);
         view.Arrange(new Rect(0, 0, width, height));
+        ArrangeChildren(page, width, height);
+    }
+
+    // On a device the platform views lay out their children; here each cross-platform layout is run by hand.
+    static void ArrangeChildren(object view, double width, double height)
+    {
+        if (view is ICrossPlatformLayout layout)
+        {
+            layout.CrossPlatformMeasure(width, height);
+            layout.CrossPlatformArrange(new Rect(0, 0, width, height));
+        }
+        foreach (var child in (view as IVisualTreeElement)?.GetVisualChildren() ?? [])
+            if (child is IView v && v.Frame.Width > 0 && v.Frame.Height > 0)
+                ArrangeChildren(v, v.Frame.Width, v.Frame.Height);
     }
 
     static Page? TopPage(Window window) =>

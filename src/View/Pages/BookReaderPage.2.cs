@@ -256,7 +256,7 @@ public partial class BookReaderPage : ContentPage
                 return;
 
             // Key code 32 is space and 27 is escape. Escape is checked even while a popup is open,
-            // because its only job is to dismiss the topmost popup.
+            // because its only job is to dismiss the topmost popup, through its Dismissed path.
             if (e.keyCode == 32 && FredaView.GetTopPopup(null) == null)
             {
                 string command;
@@ -277,7 +277,9 @@ public partial class BookReaderPage : ContentPage
             else if (e.keyCode == 27)
             {
                 Microsoft.Maui.Controls.View? topPopup = FredaView.GetTopPopup(null);
-                if (topPopup != null)
+                if (topPopup is FredaPopupBox popupBox)
+                    popupBox.Dismiss();
+                else if (topPopup != null)
                     FredaView.ClearPopup(topPopup);
             }
             else if (FredaView.GetTopPopup(null) == null && KeyMappings.ContainsKey(e.keyCode))

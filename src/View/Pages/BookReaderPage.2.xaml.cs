@@ -16,14 +16,6 @@ namespace Freda_Maui.View.Pages;
 
 public partial class BookReaderPage
 {
-    /// <summary>
-    /// These statics carry the latest request across timer ticks; they are shared by all page
-    /// instances.
-    /// </summary>
-    private static System.DateTime? _ThrottledReinitialiseLastCalled = null;
-    private static bool _ThrottledReinitialiseBlankScreen = false;
-    private static WordRef? _ThrottledReinitialiseWordRef = null;
-
     private async void ThrottledReinitialiseTimerHandler(object sender, EventArgs e)
     {
         try

@@ -24,7 +24,8 @@ public partial class BookReaderPage
         Spin,
         Scroll,
         Slide,
-        Turn
+        Turn,
+        Push
     }
 
     private enum ForcePageMovement

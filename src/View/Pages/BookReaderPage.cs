@@ -206,11 +206,11 @@ public partial class BookReaderPage : ContentPage
         {
             List<Tuple<string, WordRef>> pageList = MainViewModel.Instance.GetOriginalPageList();
             int currPageIndex = 0;
-            // This picks the last printed page whose start word index is at or before the current
-            // word. It compares w only, not chapter. The index stays 0 when no entry qualifies.
+            // This picks the last printed page whose start word is at or before the current word,
+            // chapter first. The index stays 0 when no entry qualifies.
             for (int i = 0; i < pageList.Count; i++)
             {
-                if (CurrentRenderPosition.w >= pageList[i].Item2.w)
+                if (CurrentRenderPosition.c > pageList[i].Item2.c || (CurrentRenderPosition.c == pageList[i].Item2.c && CurrentRenderPosition.w >= pageList[i].Item2.w))
                 {
                     currPageIndex = i;
                 }
@@ -268,7 +268,7 @@ public partial class BookReaderPage : ContentPage
                 .Row(currRow));
             grid.Children.Add(new FredaImageButton().SetButtonGlyph("previous", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
             {
-                if (showPrevPageButton)
+                if (showPrevPageButton && currPageIndex > 0)
                 {
                     b.Clicked += delegate (object o, EventArgs e)
                     {
@@ -286,7 +286,7 @@ public partial class BookReaderPage : ContentPage
                 .Row(currRow));
             grid.Children.Add(new FredaImageButton().SetButtonGlyph("next", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
             {
-                if (showNextPageButton)
+                if (showNextPageButton && currPageIndex + 1 < pageList.Count)
                 {
                     b.Clicked += delegate (object o, EventArgs e)
                     {
@@ -362,12 +362,12 @@ public partial class BookReaderPage : ContentPage
         // The section row appears only when the current chapter has at least one section.
         if (chapterDataAvailable)
         {
-            int currSectionIndex = 0;
+            int currSectionIndex = -1;
             for (int j = 0; j < ccs.sections.Count; j++)
             {
-                // The comparison is strict. When the position is exactly on a section start, the
-                // index stays on the section before it, or 0.
-                if (CurrentRenderPosition.w > ccs.sections[j].sectionStart.w)
+                // The last section starting at or before the position; -1 when it is before the
+                // first section.
+                if (CurrentRenderPosition.w >= ccs.sections[j].sectionStart.w)
                 {
                     currSectionIndex = j;
                 }
@@ -403,13 +403,13 @@ public partial class BookReaderPage : ContentPage
                 b.PrimaryAction += delegate (object sender, EventArgs e)
                 {
                     pop.Dismiss();
-                    ShowGoToOriginalPagePopup(sender);
+                    ShowGoToSectionPopup(sender);
                 };
             }).Column(0)
                 .Row(currRow));
             grid.Children.Add(new FredaImageButton().SetButtonGlyph("previous", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
             {
-                if (showPrevSectionButton)
+                if (showPrevSectionButton && currSectionIndex > 0)
                 {
                     b.Clicked += delegate (object o, EventArgs e)
                     {
@@ -425,7 +425,7 @@ public partial class BookReaderPage : ContentPage
                 .Row(currRow));
             grid.Children.Add(new FredaImageButton().SetButtonGlyph("next", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
             {
-                if (showNextSectionButton)
+                if (showNextSectionButton && currSectionIndex + 1 < ccs.sections.Count)
                 {
                     b.Clicked += delegate (object o, EventArgs e)
                     {

@@ -1020,8 +1020,8 @@ public partial class BookReaderPage : ContentPage
 						// Rotation with flip: https://stackoverflow.com/questions/34692277/rotate-and-flip-image-in-existing-canvas-using-matrix-transform
 						// Note of warning: in this we do the operations in reverse order to how they appear
 						var mRotate = SKMatrix.CreateScale(-1, 1);;
-						mRotate.PostConcat(SKMatrix.CreateTranslation(2 * (D - x2), 0));
-						mRotate.PostConcat(SKMatrix.CreateRotation((float)2 * theta, D - x2, L));
+						mRotate = mRotate.PostConcat(SKMatrix.CreateTranslation(2 * (D - x2), 0));
+						mRotate = mRotate.PostConcat(SKMatrix.CreateRotation((float)2 * theta, D - x2, L));
 
 						canvas.SetMatrix(mRotate);
 

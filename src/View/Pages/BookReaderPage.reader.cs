@@ -1,0 +1,546 @@
+using Freda_Maui.Model;
+using Freda_Maui.ViewModel;
+using SkiaSharp;
+using SkiaSharp.Views.Maui.Controls;
+using static Freda_Maui.Model.Setting;
+
+namespace Freda_Maui.View.Pages;
+
+/// <summary>
+/// The reader page's construction, its state, the frame loop and the page movements: what the other
+/// pieces call and no piece defines.
+/// </summary>
+public partial class BookReaderPage
+{
+	public static BookReaderPage? Static;
+
+	AbsoluteLayout lyPage;
+	FredaGrid gdCanvasAnimatedControl;
+	ActivityIndicator acBackgroundProcessingIsOngoing;
+	/// <summary>The canvas the pages are painted on; its last frame is what the screen shows.</summary>
+	public SKCanvasView canvasView;
+	Grid magnifier;
+	IDispatcherTimer frameTimer;
+	Ribbon navigationRibbon;
+	Label navigationLabel;
+
+	public AbsoluteLayout baseLayout => lyPage;
+	public FredaGrid canvasGrid => gdCanvasAnimatedControl;
+
+	public static string BookId { get => _BookId; set => _BookId = value; }
+	public static WordRef CurrentRenderPosition { get => _CurrentRenderPosition; set => _CurrentRenderPosition = value; }
+	public static WordDetails? SelectedWordStart { get => _SelectedWordStart; set => _SelectedWordStart = value; }
+	public static WordDetails? SelectedWordEnd { get => _SelectedWordEnd; set => _SelectedWordEnd = value; }
+	public static int NumPagesInBook = -1, PageNumberCurrent = -1, PageNumberNext = -1;
+	static int NumWordsInChapter;
+
+	// Render settings (FetchRenderSettings)
+	static Color FgColour = Colors.Black, BgColour = Colors.White, HrefColour = Colors.Blue, MidColour = Colors.Gray, HighlightColour = Colors.Yellow, ShadowColour = Colors.Gray.WithAlpha(0.3f);
+	static bool BookStyleOverridesColours, DisplayBackgroundImages, Lowmemorymode, RecolourMonochromeImages, UseSnakes, Hyphenate, ForceBoldText, SpaceKeyChangesPage = true;
+	static string FredaFontName = "";
+	static float Pagepaddingbottom;
+	static int FredaFontSize = 18;
+	static PageNumberStyle PageNumberStyle;
+	static int NumColumns = 1;
+
+	// Paint and animation state. The animation runs _D from 0 to 1 (forward) or 1 to 0 (back) by
+	// _Ddot a frame; R, XX and YY are _D as an angle, a width and a height.
+	static DisplacementType CurrentDisplacement = DisplacementType.Slide;
+	static float R, XX, YY;
+	static double Ddot => _Ddot;
+	static bool InCvaDraw, InCvaUpdate, reinitialising, reinitialiseOnNextUpdate;
+	static bool? _canPageBackward, _canPageForward;
+
+	public AutoReadController? AutoReader { get; set; }
+
+	public BookReaderPage()
+	{
+		Static = this;
+		BindingContext = MainViewModel.Instance;
+		InitializeComponent();
+		var names = new Microsoft.Maui.Controls.Internals.NameScope();
+		Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, names);
+		((Microsoft.Maui.Controls.Internals.INameScope)names).RegisterName("lyPage", lyPage);
+
+		canvasView = new SKCanvasView();
+		canvasView.PaintSurface += SkiaCanvasView_PaintSurface;
+		gdCanvasAnimatedControl.Children.Add(canvasView);
+
+		var magnifierCanvas = new SKCanvasView();
+		magnifierCanvas.PaintSurface += MagnifierCanvasView_PaintSurface;
+		magnifier = new Grid { IsVisible = false, WidthRequest = 5 * FredaView.Instance.LayoutUnit, HeightRequest = 3 * FredaView.Instance.LayoutUnit, Children = { magnifierCanvas } };
+		lyPage.Children.Add(magnifier);
+
+		navigationLabel = new Label { HorizontalOptions = LayoutOptions.Start, VerticalOptions = LayoutOptions.Center, Margin = new Thickness(8, 0) };
+		navigationLabel.SetBinding(Label.TextColorProperty, new Binding("ViewInstance.BookForegroundBrush"));
+		navigationRibbon = new Ribbon(RibbonType.NAVIGATION, navigationLabel);
+		foreach (var f in new[] { "previous", "goto", "contents", "next", "close" })
+		{
+			var b = new FredaImageButton().SetButtonGlyph(f, "ViewInstance.BookForegroundBrush", FredaView.Instance.IconSize);
+			b.BackgroundColor = Colors.Transparent;
+			b.Clicked += (o, e) => { if (f == "close") navigationRibbon.cmd.Execute("close"); else ObeyCommandText(f == "previous" ? "pagebackward" : f == "next" ? "pageforward" : f, o); };
+			navigationRibbon.menuLayout.Children.Add(b);
+		}
+		lyPage.Children.Add(navigationRibbon.layout);
+
+		frameTimer = Dispatcher.CreateTimer();
+		frameTimer.Interval = TimeSpan.FromMilliseconds(1000 / FRAMESPERSECOND);
+		frameTimer.Tick += FrameTimer_Tick;
+
+		Loaded += (o, e) =>
+		{
+			FredaView.Instance.FredaOnPageLoaded(this);
+			lyPage.Opacity = 1;
+			SetRibbonLayoutForSavedState(false);
+			ThrottledReinitialise(true);
+			SetPauseState(false, true);
+		};
+		Unloaded += (o, e) => { FredaView.Instance.FredaOnPageUnloaded(this); SetPauseState(true, true); };
+		Appearing += (o, e) => { FredaView.Instance.FredaOnPageAppearing(this); SetPauseState(false, true); };
+		NavigatedTo += (o, e) => FredaView.Instance.FredaOnPageNavigatedTo(this);
+		SizeChanged += (o, e) => FetchScreenSizeSettingsFromSkiaSharpView();
+	}
+
+	// BOOK AND POSITION *****************************************
+
+	public static void SetBookIdAndPosition(string bookId, WordRef wr)
+	{
+		BookId = bookId;
+		CurrentRenderPosition = new WordRef(wr);
+		SkipToWordRefOnNextUpdate = null;
+		BackStack.Clear();
+		firstTimeRendered = true;
+		reinitialiseOnNextUpdate = true;
+		_canPageBackward = _canPageForward = null;
+	}
+
+	public void SwitchToBook(string bookId, WordRef wr)
+	{
+		SetBookIdAndPosition(bookId, wr);
+		ClearSelection();
+		ThrottledReinitialise(true, wr);
+		SetPauseState(false, true);
+	}
+
+	WordRef CurrentPage() => CurrentRenderPosition;
+
+	WordRef NextPage() => MainViewModel.Instance.NextPage(BookId, CurrentRenderPosition);
+
+	bool NextPageExists() => CanPageForward();
+
+	bool CanPageForward()
+	{
+		if (_canPageForward == null)
+		{
+			WordRef wr = MainViewModel.Instance.NextPage(BookId, CurrentRenderPosition);
+			_canPageForward = !wr.isInvalid && !wr.isTBD;
+		}
+		return _canPageForward.Value;
+	}
+
+	bool CanPageBackward()
+	{
+		if (_canPageBackward == null)
+		{
+			WordRef wr = MainViewModel.Instance.PreviousPage(BookId, CurrentRenderPosition);
+			_canPageBackward = !wr.isInvalid && !wr.isTBD;
+		}
+		return _canPageBackward.Value;
+	}
+
+	/// <summary>Shows the word's page on the next frame; the position before it goes onto the back stack when asked.</summary>
+	void GoTo(WordRef wr, bool pushOntoBackStack, bool clearSelection)
+	{
+		if (wr == null || wr.isInvalid || wr.isTBD) return;
+		if (pushOntoBackStack) BackStack.Add(new WordRef(CurrentRenderPosition));
+		if (clearSelection) ClearSelection();
+		SkipToWordRefOnNextUpdate = new WordRef(wr);
+		SetPauseState(false, true);
+	}
+
+	/// <summary>Goes to the first word on page n (page numbers as PageNumberForWord gives them).</summary>
+	void GoToPageNumber(int n)
+	{
+		var vm = MainViewModel.Instance;
+		int chapters = vm.NumChaptersInBook(), c = 0;
+		while (c + 1 < chapters && vm.PageNumberForWord(BookId, new WordRef(c + 1, 0)) <= n) c++;
+		int lo = 0, hi = Math.Max(0, vm.NumWordsinChapter(BookId, c) - 1);
+		while (lo < hi)
+		{
+			int mid = (lo + hi) / 2;
+			if (vm.PageNumberForWord(BookId, new WordRef(c, mid)) >= n) hi = mid; else lo = mid + 1;
+		}
+		GoTo(new WordRef(c, lo), true, true);
+	}
+
+	/// <summary>Goes to where the contents entry points: its chapter file and the label after '#'.</summary>
+	void GoToTocEntry(TocEntry entry)
+	{
+		var book = FredaModel.Book;
+		if (book == null || string.IsNullOrEmpty(entry.href)) return;
+		string[] parts = entry.href.Split('#', 2);
+		int c = book.chapters.FindIndex(ch => ch.chapterName == parts[0] || ch.chapterName.EndsWith("/" + parts[0]));
+		if (c < 0) return;
+		int w = parts.Length > 1 ? WordCache.GetCacheFile(BookId, c).GetLabelRowForId(parts[1])?.word ?? 0 : 0;
+		GoTo(new WordRef(c, w), true, true);
+	}
+
+	static IEnumerable<TocEntry> TocEntries(TableOfContents? toc) => toc?.entries.SelectMany(e => TocEntries(e.subEntries).Prepend(e)) ?? Enumerable.Empty<TocEntry>();
+
+	// COMMANDS **************************************************
+
+	/// <summary>
+	/// Carries out a reader command (ReaderCommand, keys, taps, menus). Go-to commands take an optional
+	/// number, 1 for the first: "gotopage 12", "gotochapter 2", "gotosection 1", "contents 3"; without it
+	/// they show their popup.
+	/// </summary>
+	public void ObeyCommandText(string commandText, object? popupAt)
+	{
+		string[] parts = commandText.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+		string cmd = parts.Length > 0 ? parts[0].ToLowerInvariant() : "";
+		int? n = parts.Length > 1 && int.TryParse(parts[1], out int v) ? v : null;
+		switch (cmd)
+		{
+			case "pageforward": case "nextpage": ObeyPageMovementCommand(MovementForSetting(true)); break;
+			case "pagebackward": case "previouspage": ObeyPageMovementCommand(MovementForSetting(false)); break;
+			case "goto": ShowGoToPopup(popupAt); break;
+			case "gotopage": if (n != null) GoToPageNumber(n.Value); else ShowGoToPagePopup(popupAt); break;
+			case "gotochapter": if (n != null) GoTo(new WordRef(Math.Clamp(n.Value - 1, 0, Math.Max(0, MainViewModel.Instance.NumChaptersInBook() - 1)), 0), true, true); else ShowGoToChapterPopup(popupAt); break;
+			case "gotosection":
+				var sections = MainViewModel.Instance.GetChapterSections(CurrentRenderPosition.c)?.sections;
+				if (n != null) { if (sections != null && n > 0 && n <= sections.Count) GoTo(sections[n.Value - 1].sectionStart, true, true); }
+				else ShowGoToSectionPopup(popupAt);
+				break;
+			case "contents": case "toc":
+				var entries = TocEntries(FredaModel.Book?.toc).ToList();
+				if (n != null) { if (n > 0 && n <= entries.Count) GoToTocEntry(entries[n.Value - 1]); }
+				else ShowTableOfContentsPopup(popupAt);
+				break;
+			case "back": if (BackStack.Count > 0) { var wr = BackStack[^1]; BackStack.RemoveAt(BackStack.Count - 1); GoTo(wr, false, true); } break;
+			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
+			case "menu": OpenAllFloatingRibbons(false); break;
+			case "bookmark": case "addbookmark": SetBookmarkOnCurrentPage(false, popupAt is Point p ? p : new Point()); break;
+			default: App.LogMessage("INFO: BookReaderPage.ObeyCommandText: '" + commandText + "' is not joined yet"); break;
+		}
+	}
+
+	/// <summary>The movement of the "pagechangemotion" setting, forward or back.</summary>
+	ForcePageMovement MovementForSetting(bool forward)
+	{
+		return (MainViewModel.Instance.GetSettingValue("pagechangemotion") as string) switch
+		{
+			"Pan" => forward ? ForcePageMovement.PanToNext : ForcePageMovement.PanToPrev,
+			"Spin" => forward ? ForcePageMovement.SpinToNext : ForcePageMovement.SpinToPrev,
+			"Scroll" => forward ? ForcePageMovement.ScrollToNext : ForcePageMovement.ScrollToPrev,
+			"Slide" => forward ? ForcePageMovement.SlideToNext : ForcePageMovement.SlideToPrev,
+			"PageTurn" => forward ? ForcePageMovement.TurnToNext : ForcePageMovement.TurnToPrev,
+			_ => forward ? ForcePageMovement.JumpToNext : ForcePageMovement.JumpToPrev,
+		};
+	}
+
+	/// <summary>
+	/// Starts a page movement: a jump changes page on the next frame; the others run an animation of
+	/// their kind over a third of a second, forward from the current page or back onto the page before.
+	/// </summary>
+	void ObeyPageMovementCommand(ForcePageMovement m)
+	{
+		if (_Ddot != 0 || PageForwardOnNextUpdate || PageBackwardOnNextUpdate) return;
+		if (m == ForcePageMovement.StepDown || m == ForcePageMovement.StepRight) m = MovementForSetting(true);
+		if (m == ForcePageMovement.StepUp || m == ForcePageMovement.StepLeft) m = MovementForSetting(false);
+		bool forward = m.ToString().EndsWith("Next");
+		if (m == ForcePageMovement.None || (forward ? !CanPageForward() : !CanPageBackward())) return;
+		CurrentDisplacement = m.ToString().Substring(0, m.ToString().IndexOf("To")) switch
+		{
+			"Spin" => DisplacementType.Spin, "Pan" => DisplacementType.Push, "Scroll" => DisplacementType.Scroll, "Turn" => DisplacementType.Turn, _ => DisplacementType.Slide,
+		};
+		_Dstep = 1.0 / Math.Max(1, FRAMESPERSECOND / 3);
+		if (m == ForcePageMovement.JumpToNext) PageForwardOnNextUpdate = true;
+		else if (m == ForcePageMovement.JumpToPrev) PageBackwardOnNextUpdate = true;
+		else if (forward) { _D = 0; _Ddot = _Dstep; AnimationIsActive = true; }
+		else { PageBackwardOnNextUpdate = true; _D = 1; _Ddot = -_Dstep; AnimationIsActive = true; }
+		SetDisplacement();
+		SetPauseState(false, true);
+	}
+
+	void SetDisplacement()
+	{
+		R = (float)(90 * _D);
+		XX = (float)(SkiaSharpScreenWidth * _D);
+		YY = (float)(SkiaSharpScreenHeight * _D);
+	}
+
+	// FRAME LOOP ************************************************
+
+	/// <summary>Runs while the page is animating or not yet drawn: advances the animation and paints.</summary>
+	void FrameTimer_Tick(object? sender, EventArgs e)
+	{
+		if (_Ddot != 0)
+		{
+			_D += _Ddot;
+			if (_Ddot > 0 && _D >= 1)
+			{
+				// The forward move ends with the next page in place: it becomes the current page.
+				_D = 0; _Ddot = 0; AnimationIsActive = false;
+				PageForwardOnNextUpdate = true;
+			}
+			else if (_Ddot < 0 && _D <= 0)
+			{
+				_D = 0; _Ddot = 0; AnimationIsActive = false;
+			}
+			SetDisplacement();
+		}
+		canvasView.InvalidateSurface();
+	}
+
+	/// <summary>Stops the frame loop (paused) or runs it; a pause waits while a move is pending unless forced.</summary>
+	void SetPauseState(bool paused, bool force = false)
+	{
+		if (paused && !force && (_Ddot != 0 || PageForwardOnNextUpdate || PageBackwardOnNextUpdate || SkipToWordRefOnNextUpdate != null || reinitialiseOnNextUpdate)) return;
+		_HaltAnimationLoop = paused;
+		if (paused) frameTimer.Stop(); else frameTimer.Start();
+	}
+
+	// SETTINGS **************************************************
+
+	void FetchRenderSettings(ref bool fontsCssHasChanged)
+	{
+		var vm = MainViewModel.Instance;
+		FgColour = vm.GetSettingValue("fgcolor") as Color ?? Colors.Black;
+		BgColour = vm.GetSettingValue("bgcolor") as Color ?? Colors.White;
+		HrefColour = vm.GetSettingValue("hrefcolor") as Color ?? Colors.Blue;
+		MidColour = new Color((FgColour.Red + BgColour.Red) / 2, (FgColour.Green + BgColour.Green) / 2, (FgColour.Blue + BgColour.Blue) / 2);
+		ShadowColour = MidColour.WithAlpha(0.3f);
+		HighlightColour = FredaView.ColourForColourNumber(6);
+		BookStyleOverridesColours = vm.GetSettingValue("bookstyleoverridescolours") is true;
+		DisplayBackgroundImages = vm.GetSettingValue("displaybackgroundimages") is true;
+		Lowmemorymode = vm.GetSettingValue("lowmemorymode") is true;
+		RecolourMonochromeImages = vm.GetSettingValue("recolourmonochromeimages") is true;
+		UseSnakes = vm.GetSettingValue("usesnakes") is true;
+		Hyphenate = vm.GetSettingValue("hyphenate") is true;
+		ForceBoldText = vm.GetSettingValue("forceboldtext") is true;
+		string font = vm.GetSettingValue("fontname") is BookStyleOr<string> f && !f.useBookValue ? f.otherwiseValue : "";
+		int size = vm.GetSettingValue("fontsize") is int s ? s : 18;
+		fontsCssHasChanged = font != FredaFontName || size != FredaFontSize;
+		FredaFontName = font;
+		FredaFontSize = size;
+		Pagepaddingbottom = (vm.GetSettingValue("pagepaddingbottom") is int pb ? pb : 16) * FredaView.Instance.MainDisplayDensity;
+		PageNumberStyle = vm.GetSettingValue("pagenumberstyle") is PageNumberStyle pns ? pns : PageNumberStyle.ChapterAndPage;
+		NumColumns = vm.GetSettingValue(SkiaSharpScreenWidth > SkiaSharpScreenHeight ? "textcolumnslandscape" : "textcolumnsportrait") is int nc ? nc : 1;
+		FredaView.Instance.BookForegroundBrush = FgColour;
+		FredaView.Instance.BookBackgroundBrush = BgColour;
+		FredaView.Instance.BookMidBrush = MidColour;
+	}
+
+	/// <summary>
+	/// The key settings: the built-in keys (page up/down and the arrows turn pages, G goes to, T shows
+	/// the contents), then "keysettings" as "code:command,shiftcommand,ctrlcommand;..." over them.
+	/// </summary>
+	void FetchControlSettings()
+	{
+		var vm = MainViewModel.Instance;
+		SpaceKeyChangesPage = vm.GetSettingValue("spacekeychangespage") is true;
+		_AccessibleMenu = vm.GetSettingValue("accessiblemenu") is true;
+		KeyMappings = new Dictionary<int, Tuple<string, string, string>>
+		{
+			[33] = new("pagebackward", "", ""), [34] = new("pageforward", "", ""), [37] = new("pagebackward", "", ""), [38] = new("pagebackward", "", ""),
+			[39] = new("pageforward", "", ""), [40] = new("pageforward", "", ""), [71] = new("goto", "", ""), [84] = new("contents", "", ""),
+		};
+		foreach (string mapping in (vm.GetSettingValue("keysettings") as string ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+		{
+			string[] kv = mapping.Split(':', 2);
+			string[] cmds = (kv.Length > 1 ? kv[1] : "").Split(',');
+			if (int.TryParse(kv[0], out int code)) KeyMappings[code] = new(cmds[0], cmds.Length > 1 ? cmds[1] : "", cmds.Length > 2 ? cmds[2] : "");
+		}
+	}
+
+	/// <summary>Takes the render size from the canvas (layout units times the display density); a change re-lays the book out.</summary>
+	void FetchScreenSizeSettingsFromSkiaSharpView()
+	{
+		if (canvasView.Width <= 0 || canvasView.Height <= 0) return;
+		XamlScreenWidth = (int)canvasView.Width;
+		XamlScreenHeight = (int)canvasView.Height;
+		int w = (int)Math.Round(canvasView.Width * FredaView.Instance.MainDisplayDensity), h = (int)Math.Round(canvasView.Height * FredaView.Instance.MainDisplayDensity);
+		if (Math.Abs(w - SkiaSharpScreenWidth) > 2 || Math.Abs(h - SkiaSharpScreenHeight) > 2 || reinitialiseOnNextUpdate)
+		{
+			SkiaSharpScreenWidth = w;
+			SkiaSharpScreenHeight = h;
+			ClearSelection();
+			ThrottledReinitialise(true);
+		}
+	}
+
+	/// <summary>Takes the display density from the device; a change re-lays the book out.</summary>
+	void ThrottledSetDisplayDensity()
+	{
+		if (_SettingDisplayDensity) return;
+		_SettingDisplayDensity = true;
+		float density = (float)DeviceDisplay.Current.MainDisplayInfo.Density;
+		if (density > 0 && density != FredaView.Instance.MainDisplayDensity)
+		{
+			FredaView.Instance.MainDisplayDensity = density;
+			ThrottledReinitialise(true);
+		}
+		_SettingDisplayDensity = false;
+	}
+
+	/// <summary>Reinitialises a quarter of a second after the last of a run of calls (resizing sends many).</summary>
+	void ThrottledReinitialise(bool blankScreen, WordRef? wr = null)
+	{
+		_ThrottledReinitialiseBlankScreen |= blankScreen;
+		if (wr != null) _ThrottledReinitialiseWordRef = wr;
+		_ThrottledReinitialiseTimer?.Dispose();
+		_ThrottledReinitialiseTimer = new Timer(_ => ThrottledReinitialiseTimerHandler(this, EventArgs.Empty), null, 250, Timeout.Infinite);
+	}
+
+	// SELECTION *************************************************
+
+	void ClearSelection()
+	{
+		SelectedWordStart = null;
+		SelectedWordEnd = null;
+		SelectionHandlesAndAffordancesNeedsDrawing = true;
+		if (SelectionHandleStart != null) SelectionHandleStart.IsVisible = false;
+		if (SelectionHandleEnd != null) SelectionHandleEnd.IsVisible = false;
+		magnifier.IsVisible = false;
+	}
+
+	/// <summary>Reading aloud or automatic reading would stop here; neither is joined yet, so there is nothing to interrupt.</summary>
+	bool InterruptReading() => false;
+
+	static bool InSelection(WordRef wr) => SelectedWordStart?.wr != null && SelectedWordEnd?.endWordRef != null
+		&& (wr.c > SelectedWordStart.wr.c || (wr.c == SelectedWordStart.wr.c && wr.w >= SelectedWordStart.wr.w))
+		&& (wr.c < SelectedWordEnd.endWordRef.c || (wr.c == SelectedWordEnd.endWordRef.c && wr.w <= SelectedWordEnd.endWordRef.w));
+
+	/// <summary>Shades the selected words of the page; gives the top left of the first and the bottom right of the last (render pixels).</summary>
+	Tuple<Point?, Point?> DrawSelectionOverlay(SKCanvas canvas, List<WordDetails> images, List<SKRect> locations, List<WordRef> references, SKColor colour)
+	{
+		Point? first = null, last = null;
+		using var paint = new SKPaint { Color = colour };
+		for (int i = 0; i < Math.Min(locations.Count, references.Count); i++)
+		{
+			if (!InSelection(references[i])) continue;
+			canvas.DrawRect(locations[i], paint);
+			first ??= new Point(locations[i].Left, locations[i].Top);
+			last = new Point(locations[i].Right, locations[i].Bottom);
+		}
+		return new Tuple<Point?, Point?>(first, last);
+	}
+
+	void SetSelectionHandlePositionsAndVisibility(Tuple<Point?, Point?>? current, Tuple<Point?, Point?>? next)
+	{
+		SelectionHandlesAndAffordancesNeedsDrawing = false;
+	}
+
+	void RefreshSelectionHandlesAndAffordances(bool force) => SelectionHandlesAndAffordancesNeedsDrawing = true;
+
+	bool XamlToSkiaCoordinates(Point xaml, out Point skia, out RenderTarget rt)
+	{
+		float d = FredaView.Instance.MainDisplayDensity;
+		skia = new Point(xaml.X * d, xaml.Y * d);
+		bool inside = skia.X >= 0 && skia.Y >= 0 && skia.X < SkiaSharpScreenWidth && skia.Y < SkiaSharpScreenHeight;
+		rt = inside ? RenderTarget.CurrentPage : RenderTarget.Unavailable;
+		return inside;
+	}
+
+	void EnsureWordCachesLoaded(WordRef wr)
+	{
+		if (FredaModel.Book != null && wr.c >= 0 && wr.c < FredaModel.Book.chapters.Count) WordCache.GetCacheFile(BookId, wr.c);
+	}
+
+	// RIBBONS ***************************************************
+
+	void RefreshInfoRibbon()
+	{
+		navigationLabel.Text = NumPagesInBook > 0 ? $"{PageNumberCurrent} / {NumPagesInBook}" : $"{CurrentRenderPosition.c + 1} / {MainViewModel.Instance.NumChaptersInBook()}";
+	}
+
+	void RefreshNavigationRibbon(bool force, WordRef? position)
+	{
+		var buttons = navigationRibbon.menuLayout.Children;
+		((VisualElement)buttons[0]).IsEnabled = CanPageBackward();
+		((VisualElement)buttons[3]).IsEnabled = CanPageForward();
+	}
+
+	public void SetRibbonLayoutForSavedState(bool animate)
+	{
+		string state = navigationRibbon.GetSavedState();
+		navigationRibbon.layout.IsVisible = state != "closed";
+		navigationRibbon.menuLayout.IsVisible = state == "open";
+		RepositionRibbon(navigationRibbon, navigationRibbon.GetSavedPosition(), "bottom");
+	}
+
+	public void RepositionRibbon(Ribbon ribbon, string where, string edge)
+	{
+		ribbon.SavePosition(where);
+		AbsoluteLayout.SetLayoutBounds(ribbon.layout, new Rect(0, edge == "top" ? 0 : 1, 1, FredaView.Instance.LayoutUnit));
+		AbsoluteLayout.SetLayoutFlags(ribbon.layout, Microsoft.Maui.Layouts.AbsoluteLayoutFlags.XProportional | Microsoft.Maui.Layouts.AbsoluteLayoutFlags.YProportional | Microsoft.Maui.Layouts.AbsoluteLayoutFlags.WidthProportional);
+	}
+
+	void OpenAllFloatingRibbons(bool animate)
+	{
+		navigationRibbon.SaveState("open");
+		RefreshInfoRibbon();
+		RefreshNavigationRibbon(false, null);
+		SetRibbonLayoutForSavedState(animate);
+	}
+
+	void CloseAllFloatingRibbons(bool animate)
+	{
+		// The tools item keeps its ribbons open when the menu closes.
+		if (ActionsMenu == null) return;
+	}
+
+	// INPUT *****************************************************
+
+	void gdCanvasAnimatedControl_PointerDown(object? sender, FredaPointEventArgs e) { }
+
+	void gdCanvasAnimatedControl_PointerUp(object? sender, FredaPointEventArgs e) { }
+
+	void gdCanvasAnimatedControl_PanStarted(object? sender, FredaPanningEventArgs e) { }
+
+	void gdCanvasAnimatedControl_Panning(object? sender, FredaPanningEventArgs e) { }
+
+	void gdCanvasAnimatedControl_PanCancelled(object? sender, FredaPanningEventArgs e) { }
+
+	/// <summary>A horizontal swipe of a fifth of the width turns the page (right to left goes forward).</summary>
+	void gdCanvasAnimatedControl_PanCompleted(object? sender, FredaPanningEventArgs e)
+	{
+		if ((MainViewModel.Instance.GetSettingValue("swipeaction") as string) != "ChangePage" || Math.Abs(e.deltaX) < Width / 5) return;
+		ObeyCommandText(e.deltaX < 0 ? "pageforward" : "pagebackward", null);
+	}
+
+	/// <summary>
+	/// A tap closes the text actions menu when it is open, else does the action set for where it
+	/// falls: the page is three by three, corners, the centres of the edges and the middle.
+	/// </summary>
+	void gdCanvasAnimatedControl_PrimaryAction(object? sender, FredaPointEventArgs e)
+	{
+		if (ActionsMenu != null) { ActionsMenu.Dismiss(); return; }
+		int col = Math.Clamp((int)(3 * e.position.X / Math.Max(1, gdCanvasAnimatedControl.Width)), 0, 2);
+		int row = Math.Clamp((int)(3 * e.position.Y / Math.Max(1, gdCanvasAnimatedControl.Height)), 0, 2);
+		string[,] zones = { { "tapcornertopleftaction", "tapcentretopaction", "tapcornertoprightaction" }, { "tapcentreleftaction", "tapmiddleaction", "tapcentrerightaction" }, { "tapcornerbottomleftaction", "tapcentrebottomaction", "tapcornerbottomrightaction" } };
+		string action = MainViewModel.Instance.GetSettingValue(zones[row, col]) as string ?? "";
+		ObeyCommandText(action == "Settings" ? "menu" : action, e.position);
+	}
+
+	void gdCanvasAnimatedControl_SecondaryAction(object? sender, FredaPointEventArgs e) => ShowTextActionsMenu(e.position, true);
+
+	void lyPage_ChildRemoved(object? sender, ElementEventArgs e)
+	{
+		if (ActionsMenu != null && e.Element == ActionsMenu.layout) ActionsMenu = null;
+	}
+
+	// BOOKMARKS AND HIGHLIGHTS (a later issue) ******************
+
+	void ShowHighlightPopup(Highlight h, Point p) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
+	void SetHighlightOnCurrentLocation(bool showPopup) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
+	void SetBookmarkOnCurrentSelection(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
+	void SetBookmarkOnCurrentPage(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
+	void ShowBookmarkPopup(Bookmark b, bool isNew, Point p, object? other) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
+	void ShowReadingModePopup(Point p) => App.LogMessage("INFO: BookReaderPage: reading modes are not joined yet");
+}
+
+/// <summary>The object the reader's render lock is taken on.</summary>
+public class BookLock
+{
+}
