@@ -14,7 +14,7 @@ public partial class MainViewModel
 	public WordRef NextPage(string bookId, WordRef wr) => wr.c + 1 < NumChaptersInBook() ? new WordRef(wr.c + 1, 0) : new WordRef(WordRefValidity.Invalid);
 	public WordRef PreviousPage(string bookId, WordRef wr) => wr.w > 0 ? new WordRef(wr.c, 0) : wr.c > 0 ? new WordRef(wr.c - 1, 0) : new WordRef(WordRefValidity.Invalid);
 	public WordDetails GetWordDetails(WordRef wr, string bookId) => null;
-	public TableOfSections GetChapterSections(int chapter) => null;
+	public TableOfSections GetChapterSections(int chapter) => FredaModel.Book?.chapters.ElementAtOrDefault(chapter)?.tableOfSections;
 	public List<Tuple<string, WordRef>> GetOriginalPageList() => new();
 	public static bool ActualPageListAvailable() => false;
 	public bool BookIsOpen(string bookId) => FredaModel.Book != null && FredaModel.Book.loadedBookId == bookId;

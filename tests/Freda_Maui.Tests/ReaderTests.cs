@@ -38,10 +38,17 @@ public class ReaderTests
 			if (atStart) vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(Id, 0, 0));
 		});
 		TestApp.WaitFor(() => true);
-		BookReaderPage.Static = null;
+		int opened = Opened();
 		TestApp.OnUI(() => vm.OpenBookCommand.Execute(Id));
-		TestApp.WaitFor(() => BookReaderPage.Static?.canvasView.LastFrame != null && FredaModel.Book?.loadedBookId == Id);
+		TestApp.WaitFor(() => Opened() > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
+		Thread.Sleep(300);
 		return BookReaderPage.Static;
+	}
+
+	static int Opened()
+	{
+		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == Id); }
+		catch (Exception) { return -1; } // read while being written
 	}
 
 	static WordRef Pos => BookReaderPage.CurrentRenderPosition;
@@ -61,5 +68,83 @@ public class ReaderTests
 		Assert.Equal(Id, BookReaderPage.BookId);
 		Assert.True(page.canvasView.Width > 0);
 		Expect(0, 0);
+	}
+
+	static void OnPage(Action<BookReaderPage> a) => TestApp.OnUI(() => a(BookReaderPage.Static));
+
+	[Fact]
+	public void KeyWheelAndTapTurnPagesAndTheLastPageStays()
+	{
+		var vm = TestApp.VM;
+		var page = Open();
+		OnPage(p => p.canvasGrid.RaiseKeyDown(39));
+		Expect(1, 0);
+		Assert.Equal(vm.NextPage(Id, new WordRef(0, 0)), Pos);
+		OnPage(p => p.canvasGrid.RaiseMouseWheel(1));
+		Expect(0, 0);
+		OnPage(p => p.canvasGrid.RaiseTap(new Point(p.canvasGrid.Width * 5 / 6, p.canvasGrid.Height / 2)));
+		Expect(1, 0);
+		OnPage(p => p.canvasGrid.RaiseKeyDown(32));
+		Expect(2, 0);
+		OnPage(p => p.canvasGrid.RaiseKeyDown(34));
+		Thread.Sleep(500);
+		Expect(2, 0);
+	}
+
+	static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
+
+	static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);
+
+	/// <summary>Taps the n-th list or row button of the popup on top.</summary>
+	static void Press(int n) => TestApp.OnUI(() =>
+	{
+		var b = All(Top()).OfType<Freda_Maui.View.FredaTextButton>().ElementAt(n);
+		((IButtonController)b).SendPressed();
+		((IButtonController)b).SendReleased();
+	});
+
+	[Fact]
+	public void GoToPageChapterSectionAndContentsEntry()
+	{
+		var vm = TestApp.VM;
+		Open();
+		OnPage(p => p.ObeyCommandText("goto", null));
+		Press(0);
+		TestApp.OnUI(() => { var e = All(Top()).OfType<Entry>().Single(); e.Text = "3"; e.SendCompleted(); });
+		TestApp.WaitFor(() => vm.PageNumberForWord(Id, Pos) == 3, 5);
+		Assert.True(Pos.w == 0 || vm.PageNumberForWord(Id, new WordRef(Pos.c, Pos.w - 1)) < 3);
+		OnPage(p => p.ObeyCommandText("goto", null));
+		Press(1);
+		Press(1);
+		Expect(1, 0);
+		OnPage(p => p.ObeyCommandText("goto", null));
+		Press(2);
+		Press(0);
+		var section = vm.GetChapterSections(1).sections[0].sectionStart;
+		Expect(section.c, section.w);
+		OnPage(p => p.ObeyCommandText("contents", null));
+		Press(1);
+		Expect(2, WordCache.GetCacheFile(Id, 2).GetLabelRowForId("x").word);
+		OnPage(p => p.ObeyCommandText("back", null));
+		Expect(section.c, section.w);
+	}
+
+	[Fact]
+	public void PositionSurvivesSleepAndRestart()
+	{
+		var page = Open();
+		OnPage(p => p.ObeyCommandText("gotochapter 2", null));
+		Expect(1, 0);
+		TestApp.WaitFor(() => StorageHelper.GetSettingInteger("CurrentBookChapter", -1) == 1);
+		var window = TestApp.App.Windows[0];
+		var before = page.canvasView.LastFrame;
+		TestApp.OnUI(() => ((IWindow)window).Stopped());
+		Assert.True(App.ApplicationSuspended);
+		TestApp.OnUI(() => ((IWindow)window).Resumed());
+		TestApp.WaitFor(() => !App.ApplicationSuspended && page.canvasView.LastFrame != before);
+		Thread.Sleep(1000);
+		TestApp.Restart();
+		Open(atStart: false);
+		Expect(1, 0);
 	}
 }

@@ -10,6 +10,8 @@ public class StartTests
 	public void AppStartsOnTheStartPageWithItsPanoramaAndTheLockedBanner()
 	{
 		var app = TestApp.App;
+		// Other tests may have opened a book in the reader: back to the start page first.
+		TestApp.OnUI(() => Shell.Current.Navigation.PopToRootAsync());
 		TestApp.OnUI(() =>
 		{
 			var shell = Assert.IsType<AppShell>(app.Windows[0].Page);
