@@ -3,6 +3,7 @@ using System.Text;
 using Freda_Maui.Model;
 using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
+using SkiaSharp;
 
 namespace Freda_Maui.Tests;
 
@@ -146,5 +147,60 @@ public class ReaderTests
 		TestApp.Restart();
 		Open(atStart: false);
 		Expect(1, 0);
+	}
+
+	/// <summary>Until pagination lands: each chapter is one page filled with a colour of its own.</summary>
+	static void PaintChaptersAsPages(params SKColor[] colours)
+	{
+		var book = FredaModel.Book;
+		for (int c = 0; c < book.chapters.Count; c++)
+		{
+			var rr = book.chapters[c].renderResult;
+			var fill = new FillRenderItem { fillColour = new FColour("", colours[c].Red, colours[c].Green, colours[c].Blue), rctRealFill = new RealRect { x2 = 2000, y2 = 4000 } };
+			rr.pageNumberForWord = new int[Math.Max(1, WordCache.GetNumWordsWritten(Id, c))];
+			rr.pageRenderItems = new[] { new PageItems { columns = new[] { new ColumnRenderItems { fills = { fill } } } } };
+			rr.renderProgress = RenderResult.RenderProgress.Paginated;
+		}
+	}
+
+	/// <summary>The share of sampled pixels of the frame that are near the colour (a spin washes it a little).</summary>
+	static double Share(SKImage frame, SKColor colour)
+	{
+		using var bmp = SKBitmap.FromImage(frame);
+		int all = 0, hits = 0;
+		for (int y = 0; y < bmp.Height; y += 20)
+			for (int x = 0; x < bmp.Width; x += 20, all++)
+				if (bmp.GetPixel(x, y) is var p && Math.Abs(p.Red - colour.Red) < 130 && Math.Abs(p.Green - colour.Green) < 130 && Math.Abs(p.Blue - colour.Blue) < 130) hits++;
+		return (double)hits / all;
+	}
+
+	/// <summary>The share of the colour in what the page shows (read on the UI thread, where frames are made and dropped).</summary>
+	static double Shown(BookReaderPage page, SKColor colour) => Freda_Maui.Stubs.Host.DeviceHost.Dispatcher.Invoke(() => page.canvasView.LastFrame is { } f ? Share(f, colour) : 0);
+
+	[Theory]
+	[InlineData("Slide")]
+	[InlineData("Pan")]
+	[InlineData("Spin")]
+	[InlineData("Scroll")]
+	[InlineData("PageTurn")]
+	public void EachPageChangeMotionDrawsFramesBetweenThePages(string motion)
+	{
+		var vm = TestApp.VM;
+		var page = Open();
+		TestApp.OnUI(() => vm.ApplySettingCommand.Execute(new Tuple<string, object>("pagechangemotion", motion)));
+		TestApp.WaitFor(() => (string)vm.GetSettingValue("pagechangemotion") == motion);
+		TestApp.OnUI(() => PaintChaptersAsPages(SKColors.Red, SKColors.Lime, SKColors.Blue));
+		OnPage(p => p.ObeyCommandText("gotochapter 1", null));
+		TestApp.WaitFor(() => Shown(page, SKColors.Red) > 0.9);
+		var shares = new List<double>();
+		EventHandler painted = (o, e) => shares.Add(Share(page.canvasView.LastFrame, SKColors.Red));
+		OnPage(p => { p.canvasView.FramePainted += painted; p.ObeyCommandText("pageforward", null); });
+		Expect(1, 0);
+		TestApp.WaitFor(() => Shown(page, SKColors.Lime) > 0.9);
+		OnPage(p => p.canvasView.FramePainted -= painted);
+		Assert.Contains(shares, s => s > 0.05 && s < 0.9);
+		OnPage(p => p.ObeyCommandText("pagebackward", null));
+		Expect(0, 0);
+		TestApp.WaitFor(() => Shown(page, SKColors.Red) > 0.9);
 	}
 }
