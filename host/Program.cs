@@ -1,9 +1,11 @@
 // The example host: does the phone's part and no more. Installs the device host stand-in, starts the app
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
-// button bound to that command would. Ends at end of input.
+// button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
+// "frame" writes the reader's frame. After each line a new reader frame is written to <data>/frames. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
 using Freda_Maui.Stubs.Host;
+using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 using Microsoft.Maui.Controls;
 
@@ -14,6 +16,9 @@ for (int i = 0; i < args.Length - 1; i++)
 }
 
 var app = StartApp(dataFolder);
+string framesFolder = Directory.CreateDirectory(Path.Combine(dataFolder, "frames")).FullName;
+int frameNumber = 0;
+object? lastFrameWritten = null;
 
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -23,16 +28,40 @@ while ((line = Console.ReadLine()) != null)
 	string name = line.Split(' ', 2)[0];
 	string? argument = line.Length > name.Length ? line.Substring(name.Length + 1).Trim() : null;
 	Console.WriteLine("> " + line);
-	DeviceHost.Dispatcher.Invoke(() => Execute(name, argument));
+	DeviceHost.Dispatcher.Invoke(() =>
+	{
+		var grid = BookReaderPage.Static?.canvasGrid;
+		string[] a = (argument ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
+		if (name == "key" && grid != null) grid.RaiseKeyDown(int.Parse(a[0]));
+		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
+		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
+		else if (name == "frame") lastFrameWritten = null;
+		else Execute(name, argument);
+	});
 	DeviceHost.Dispatcher.Drain();
-	Thread.Sleep(200);
+	Thread.Sleep(500);
 	DeviceHost.Dispatcher.Drain();
+	WriteFrame();
 }
 // Background work (such as the throttled save of the library) is given time to finish.
 Thread.Sleep(1000);
 DeviceHost.Dispatcher.Drain();
 Console.WriteLine("host: end of input");
 return 0;
+
+// Writes the reader's last frame as the next frames/frame-NNNN.png when it is new.
+void WriteFrame()
+{
+	DeviceHost.Dispatcher.Invoke(() =>
+	{
+		var canvas = BookReaderPage.Static?.canvasView;
+		if (canvas?.LastFrame == null || canvas.LastFrame == lastFrameWritten) return;
+		string path = Path.Combine(framesFolder, $"frame-{++frameNumber:D4}.png");
+		canvas.WriteLastFrameAsPng(path);
+		lastFrameWritten = canvas.LastFrame;
+		Console.WriteLine($"host: wrote {path} (reader at {BookReaderPage.CurrentRenderPosition})");
+	});
+}
 
 static Application StartApp(string dataFolder)
 {
