@@ -128,14 +128,21 @@ public class ReaderTests
 		Expect(2, WordCache.GetCacheFile(Id, 2).GetLabelRowForId("x").word);
 		OnPage(p => p.ObeyCommandText("back", null));
 		Expect(section.c, section.w);
+		bool dismissed = false;
+		OnPage(p => p.ObeyCommandText("goto", null));
+		TestApp.OnUI(() => ((Freda_Maui.View.FredaPopupBox)Top()).Dismissed += (o, e) => dismissed = true);
+		OnPage(p => p.canvasGrid.RaiseKeyDown(27));
+		Assert.True(dismissed && Top() == null);
 	}
 
 	[Fact]
 	public void PositionSurvivesSleepAndRestart()
 	{
 		var page = Open();
+		TestApp.OnUI(() => PaintChaptersAsPages(SKColors.Red, SKColors.Lime, SKColors.Blue));
 		OnPage(p => p.ObeyCommandText("gotochapter 2", null));
 		Expect(1, 0);
+		TestApp.WaitFor(() => Shown(page, SKColors.Lime) > 0.9);
 		TestApp.WaitFor(() => StorageHelper.GetSettingInteger("CurrentBookChapter", -1) == 1);
 		var window = TestApp.App.Windows[0];
 		var before = page.canvasView.LastFrame;

@@ -380,8 +380,9 @@ public partial class BookReaderPage : ContentPage
                         SelectionHandlesAndAffordancesNeedsDrawing = true;
 
                         // Mark the next draw callback as a first frame so that it
-                        // repaints both pages.
+                        // repaints both pages, and run the frame loop to draw it.
                         firstTimeRendered = true;
+                        Static.SetPauseState(false, true);
                     }
                 }
                 catch (Exception ex)

@@ -484,10 +484,12 @@ public partial class BookReaderPage
 		SetRibbonLayoutForSavedState(animate);
 	}
 
+	/// <summary>Closes the ribbons that float over the page (those the tools item of the text actions menu opened).</summary>
 	void CloseAllFloatingRibbons(bool animate)
 	{
-		// The tools item keeps its ribbons open when the menu closes.
-		if (ActionsMenu == null) return;
+		if (navigationRibbon.GetSavedPosition() != "floating") return;
+		navigationRibbon.SaveState("closed");
+		SetRibbonLayoutForSavedState(animate);
 	}
 
 	// INPUT *****************************************************
