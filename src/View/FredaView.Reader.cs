@@ -1,4 +1,5 @@
 using Freda_Maui.Model;
+using System.Windows.Input;
 
 namespace Freda_Maui.View;
 
@@ -49,4 +50,42 @@ public partial class FredaView
 		App.LogMessage("INFO: FredaView.ShowWriteHtmlToFilePopup: written to " + path);
 		ShowScrollableContentPopup(null, new Label { Text = path, TextColor = Instance.UiForegroundBrush }, title);
 	}
+}
+
+public partial class FredaView
+{
+	/// <summary>Clears the popup given as the parameter (an Entry's return key closes its popup).</summary>
+	public ICommand DimissPopupOnReturnPressedCommand { get; } = new Command(o => { if (o is Microsoft.Maui.Controls.View v) ClearPopup(v); });
+
+	public ImageSource MediaPlay => new FontImageSource { Glyph = "\u25B6", Color = UiForegroundBrush, Size = IconSize };
+	public ImageSource MediaPause => new FontImageSource { Glyph = "\u23F8", Color = UiForegroundBrush, Size = IconSize };
+	public ImageSource MediaStop => new FontImageSource { Glyph = "\u23F9", Color = UiForegroundBrush, Size = IconSize };
+
+	/// <summary>Saves a copy of the book's media file into the app's data folder ("title.ext") and says where.</summary>
+	public static void ShowSaveMediaFilePopup(string path, string title)
+	{
+		string target = Path.Combine(App.AppDataFolder, title + Path.GetExtension(path));
+		File.Copy(path, target, true);
+		App.LogMessage("INFO: FredaView.ShowSaveMediaFilePopup: saved to " + target);
+		ShowScrollableContentPopup(null, new Label { Text = target, TextColor = Instance.UiForegroundBrush }, title);
+	}
+}
+
+/// <summary>The two buttons at the foot of a popup (e.g. cancel and OK), left and right.</summary>
+public class FredaDualChoicePopupButtons : Grid
+{
+	public Button LeftButton { get; } = new Button();
+	public Button RightButton { get; } = new Button { IsVisible = false };
+
+	public FredaDualChoicePopupButtons()
+	{
+		ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) };
+		this.Add(LeftButton, 0, 0);
+		this.Add(RightButton, 1, 0);
+	}
+}
+
+static class DualChoicePopupButtonExtensions
+{
+	public static Button SetDefaultsForDualChoicePopup(this Button b, ContentPage? pg = null) => b.SetDefaultsForPage(pg, 2);
 }

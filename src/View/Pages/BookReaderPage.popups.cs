@@ -121,7 +121,7 @@ public partial class BookReaderPage
         
         // Each action dismisses the popup before acting, so the share or save UI is not stacked
         // over it.
-        v.Children.Add(new FredaMenuButton { Text = FredaView.GetLocalizedString("menutext_sharemedia") }.SetDefaultsForPage(this).Invoke(btn => { btn.Clicked += (o) =>
+        v.Children.Add(new FredaMenuButton { Text = FredaView.GetLocalizedString("menutext_sharemedia") }.SetDefaultsForPage(this).Invoke(btn => { btn.Clicked += (o, e) =>
         {
             pop.Dismiss();
 
@@ -135,7 +135,7 @@ public partial class BookReaderPage
             });
         }; }));
         
-        v.Children.Add(new FredaMenuButton { Text = FredaView.GetLocalizedString("menutext_savemediaas") }.SetDefaultsForPage(this).Invoke(btn => { btn.Clicked += (o) =>
+        v.Children.Add(new FredaMenuButton { Text = FredaView.GetLocalizedString("menutext_savemediaas") }.SetDefaultsForPage(this).Invoke(btn => { btn.Clicked += (o, e) =>
         {
             pop.Dismiss();
 
@@ -197,7 +197,6 @@ public partial class BookReaderPage
         };
 
         v.Children.Add(b);
-        pop.Content = v;
-        pop.Show();
+        FredaView.ShowPopup(pop.WithContent(v), null);
     }
 }

@@ -540,6 +540,9 @@ public partial class BookReaderPage
 	void SetBookmarkOnCurrentPage(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
 	void ShowBookmarkPopup(Bookmark b, bool isNew, Point p, object? other) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
 	void ShowReadingModePopup(Point p) => App.LogMessage("INFO: BookReaderPage: reading modes are not joined yet");
+
+	/// <summary>The site of the dictionary setting, e.g. "www.dictionary.com".</summary>
+	string GetDictionaryLabel() => Uri.TryCreate((MainViewModel.Instance.GetSettingValue("dictionarysettings") as string ?? "").Replace("{0}", "word"), UriKind.Absolute, out Uri? u) ? u.Host : "";
 }
 
 /// <summary>The object the reader's render lock is taken on.</summary>
