@@ -30,16 +30,17 @@ public partial class BookReaderPage
                 {
                     try
                     {
-                        await Static.ReinitialiseAsync(_ThrottledReinitialiseBlankScreen, _ThrottledReinitialiseWordRef);
+                        // The stored arguments are taken and reset before the run, so that a
+                        // reinitialisation the run itself asks for keeps its own arguments.
+                        bool blankScreen = _ThrottledReinitialiseBlankScreen;
+                        WordRef? wordRef = _ThrottledReinitialiseWordRef;
+                        _ThrottledReinitialiseBlankScreen = false;
+                        _ThrottledReinitialiseWordRef = null;
+                        await Static.ReinitialiseAsync(blankScreen, wordRef);
 
                         // The stamp is set again after completion, so the throttle interval counts
                         // from the end of the work.
                         _ThrottledReinitialiseLastCalled = DateTime.Now;
-                        
-                        // The stored arguments are reset only after a successful run; if it throws
-                        // they stay for the next tick.
-                        _ThrottledReinitialiseBlankScreen = false;
-                        _ThrottledReinitialiseWordRef = null;
                     }
                     catch (Exception ex)
                     {

@@ -377,7 +377,8 @@ public partial class BookReaderPage : ContentPage
             bool showPrevSectionButton;
             // Both section arrows are decided by rendered page numbers. The previous arrow is
             // enabled only if the first section starts on an earlier page, and the next arrow only
-            // if the last section starts on a later page.
+            // if the last section starts on a later page; each also needs a section on its side
+            // of the current one (checked where the handler is attached).
             if (MainViewModel.Instance.PageNumberForWord(BookId, sectionStart_First) < pageNumber)
             {
                 showPrevSectionButton = true;

@@ -353,17 +353,21 @@ public partial class BookReaderPage
 		}
 	}
 
-	/// <summary>Takes the render size from the canvas (layout units times the display density); a change re-lays the book out.</summary>
+	/// <summary>
+	/// Takes the render size from the canvas (layout units times the display density). A change of
+	/// either size (the paint handler may already have taken the new render size) re-lays the book out.
+	/// </summary>
 	void FetchScreenSizeSettingsFromSkiaSharpView()
 	{
 		if (canvasView.Width <= 0 || canvasView.Height <= 0) return;
+		int w = (int)Math.Round(canvasView.Width * FredaView.Instance.MainDisplayDensity), h = (int)Math.Round(canvasView.Height * FredaView.Instance.MainDisplayDensity);
+		bool changed = (int)canvasView.Width != XamlScreenWidth || (int)canvasView.Height != XamlScreenHeight || Math.Abs(w - SkiaSharpScreenWidth) > 2 || Math.Abs(h - SkiaSharpScreenHeight) > 2;
 		XamlScreenWidth = (int)canvasView.Width;
 		XamlScreenHeight = (int)canvasView.Height;
-		int w = (int)Math.Round(canvasView.Width * FredaView.Instance.MainDisplayDensity), h = (int)Math.Round(canvasView.Height * FredaView.Instance.MainDisplayDensity);
-		if (Math.Abs(w - SkiaSharpScreenWidth) > 2 || Math.Abs(h - SkiaSharpScreenHeight) > 2 || reinitialiseOnNextUpdate)
+		SkiaSharpScreenWidth = w;
+		SkiaSharpScreenHeight = h;
+		if (changed)
 		{
-			SkiaSharpScreenWidth = w;
-			SkiaSharpScreenHeight = h;
 			ClearSelection();
 			ThrottledReinitialise(true);
 		}
