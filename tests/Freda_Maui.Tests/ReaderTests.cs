@@ -1,0 +1,213 @@
+using System.IO.Compression;
+using System.Text;
+using Freda_Maui.Model;
+using Freda_Maui.View.Pages;
+using Freda_Maui.ViewModel;
+using SkiaSharp;
+
+namespace Freda_Maui.Tests;
+
+/// <summary>The reader page as OpenBookCommand shows it: turning pages, going to places, coming back.</summary>
+public class ReaderTests
+{
+	const string Id = "test:reader.epub";
+
+	static byte[] Epub()
+	{
+		string Ch(string body) => "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + body + "</body></html>";
+		var ms = new MemoryStream();
+		using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
+			foreach (var (n, c) in new[] {
+				("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
+				("content.opf", "<package><metadata/><manifest><item id=\"a\" href=\"a.xhtml\"/><item id=\"b\" href=\"b.xhtml\"/><item id=\"c\" href=\"c.xhtml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest><spine toc=\"ncx\"><itemref idref=\"a\"/><itemref idref=\"b\"/><itemref idref=\"c\"/></spine></package>"),
+				("toc.ncx", "<ncx><navMap><navPoint><navLabel><text>A</text></navLabel><content src=\"a.xhtml\"/></navPoint><navPoint><navLabel><text>C</text></navLabel><content src=\"c.xhtml#x\"/></navPoint></navMap></ncx>"),
+				("a.xhtml", Ch("<p>One two</p>")), ("b.xhtml", Ch("<p>Three <b>four</b></p><section><h2>S</h2><p>five six</p></section>")), ("c.xhtml", Ch("<p>seven</p><p id=\"x\">eight nine</p>")) })
+				using (var s = z.CreateEntry(n).Open()) s.Write(Encoding.UTF8.GetBytes(c));
+		return ms.ToArray();
+	}
+
+	/// <summary>Opens the book at its start (or where it was left) and waits for the reader to paint.</summary>
+	internal static BookReaderPage Open(bool atStart = true)
+	{
+		var vm = TestApp.VM;
+		string path = Path.Combine(App.CachedBookFilesFolder, "reader.epub");
+		File.WriteAllBytes(path, Epub());
+		TestApp.OnUI(() =>
+		{
+			if (!vm.LibraryList.Any(b => b.BookId == Id))
+				vm.AddBook(new BookViewModel { BookId = Id, BookTitle = "Reader" }, new List<object> { "LocalFileName", path, "FileExt", ".epub" }, false);
+			if (atStart) vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(Id, 0, 0));
+		});
+		TestApp.WaitFor(() => true);
+		int opened = Opened();
+		TestApp.OnUI(() => vm.OpenBookCommand.Execute(Id));
+		TestApp.WaitFor(() => Opened() > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
+		Thread.Sleep(300);
+		return BookReaderPage.Static;
+	}
+
+	static int Opened()
+	{
+		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == Id); }
+		catch (Exception) { return -1; } // read while being written
+	}
+
+	static WordRef Pos => BookReaderPage.CurrentRenderPosition;
+
+	/// <summary>Waits until the position is the one given (or stays put for a second when it does not change).</summary>
+	static void Expect(int c, int w)
+	{
+		try { TestApp.WaitFor(() => Pos.c == c && Pos.w == w, 5); } catch (TimeoutException) { }
+		Assert.Equal($"{c}:{w}", Pos.ToString());
+	}
+
+	[Fact]
+	public void OpenBookShowsTheReaderPaintingAtThePosition()
+	{
+		var page = Open();
+		Assert.Same(page, Shell.Current.CurrentPage);
+		Assert.Equal(Id, BookReaderPage.BookId);
+		Assert.True(page.canvasView.Width > 0);
+		Expect(0, 0);
+	}
+
+	static void OnPage(Action<BookReaderPage> a) => TestApp.OnUI(() => a(BookReaderPage.Static));
+
+	[Fact]
+	public void KeyWheelAndTapTurnPagesAndTheLastPageStays()
+	{
+		var vm = TestApp.VM;
+		var page = Open();
+		OnPage(p => p.canvasGrid.RaiseKeyDown(39));
+		Expect(1, 0);
+		Assert.Equal(vm.NextPage(Id, new WordRef(0, 0)), Pos);
+		OnPage(p => p.canvasGrid.RaiseMouseWheel(1));
+		Expect(0, 0);
+		OnPage(p => p.canvasGrid.RaiseTap(new Point(p.canvasGrid.Width * 5 / 6, p.canvasGrid.Height / 2)));
+		Expect(1, 0);
+		OnPage(p => p.canvasGrid.RaiseKeyDown(32));
+		Expect(2, 0);
+		OnPage(p => p.canvasGrid.RaiseKeyDown(34));
+		Thread.Sleep(500);
+		Expect(2, 0);
+	}
+
+	static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
+
+	static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);
+
+	/// <summary>Taps the n-th list or row button of the popup on top.</summary>
+	static void Press(int n) => TestApp.OnUI(() =>
+	{
+		var b = All(Top()).OfType<Freda_Maui.View.FredaTextButton>().ElementAt(n);
+		((IButtonController)b).SendPressed();
+		((IButtonController)b).SendReleased();
+	});
+
+	[Fact]
+	public void GoToPageChapterSectionAndContentsEntry()
+	{
+		var vm = TestApp.VM;
+		Open();
+		OnPage(p => p.ObeyCommandText("goto", null));
+		Press(0);
+		TestApp.OnUI(() => { var e = All(Top()).OfType<Entry>().Single(); e.Text = "3"; e.SendCompleted(); });
+		TestApp.WaitFor(() => vm.PageNumberForWord(Id, Pos) == 3, 5);
+		Assert.True(Pos.w == 0 || vm.PageNumberForWord(Id, new WordRef(Pos.c, Pos.w - 1)) < 3);
+		OnPage(p => p.ObeyCommandText("goto", null));
+		Press(1);
+		Press(1);
+		Expect(1, 0);
+		OnPage(p => p.ObeyCommandText("goto", null));
+		Press(2);
+		Press(0);
+		var section = vm.GetChapterSections(1).sections[0].sectionStart;
+		Expect(section.c, section.w);
+		OnPage(p => p.ObeyCommandText("contents", null));
+		Press(1);
+		Expect(2, WordCache.GetCacheFile(Id, 2).GetLabelRowForId("x").word);
+		OnPage(p => p.ObeyCommandText("back", null));
+		Expect(section.c, section.w);
+		bool dismissed = false;
+		OnPage(p => p.ObeyCommandText("goto", null));
+		TestApp.OnUI(() => ((Freda_Maui.View.FredaPopupBox)Top()).Dismissed += (o, e) => dismissed = true);
+		OnPage(p => p.canvasGrid.RaiseKeyDown(27));
+		Assert.True(dismissed && Top() == null);
+	}
+
+	[Fact]
+	public void PositionSurvivesSleepAndRestart()
+	{
+		var page = Open();
+		TestApp.OnUI(() => PaintChaptersAsPages(SKColors.Red, SKColors.Lime, SKColors.Blue));
+		OnPage(p => p.ObeyCommandText("gotochapter 2", null));
+		Expect(1, 0);
+		TestApp.WaitFor(() => Shown(page, SKColors.Lime) > 0.9);
+		TestApp.WaitFor(() => StorageHelper.GetSettingInteger("CurrentBookChapter", -1) == 1);
+		var window = TestApp.App.Windows[0];
+		var before = page.canvasView.LastFrame;
+		TestApp.OnUI(() => ((IWindow)window).Stopped());
+		Assert.True(App.ApplicationSuspended);
+		TestApp.OnUI(() => ((IWindow)window).Resumed());
+		TestApp.WaitFor(() => !App.ApplicationSuspended && page.canvasView.LastFrame != before);
+		Thread.Sleep(1000);
+		TestApp.Restart();
+		Open(atStart: false);
+		Expect(1, 0);
+	}
+
+	/// <summary>Until pagination lands: each chapter is one page filled with a colour of its own.</summary>
+	static void PaintChaptersAsPages(params SKColor[] colours)
+	{
+		var book = FredaModel.Book;
+		for (int c = 0; c < book.chapters.Count; c++)
+		{
+			var rr = book.chapters[c].renderResult;
+			var fill = new FillRenderItem { fillColour = new FColour("", colours[c].Red, colours[c].Green, colours[c].Blue), rctRealFill = new RealRect { x2 = 2000, y2 = 4000 } };
+			rr.pageNumberForWord = new int[Math.Max(1, WordCache.GetNumWordsWritten(Id, c))];
+			rr.pageRenderItems = new[] { new PageItems { columns = new[] { new ColumnRenderItems { fills = { fill } } } } };
+			rr.renderProgress = RenderResult.RenderProgress.Paginated;
+		}
+	}
+
+	/// <summary>The share of sampled pixels of the frame that are near the colour (a spin washes it a little).</summary>
+	static double Share(SKImage frame, SKColor colour)
+	{
+		using var bmp = SKBitmap.FromImage(frame);
+		int all = 0, hits = 0;
+		for (int y = 0; y < bmp.Height; y += 20)
+			for (int x = 0; x < bmp.Width; x += 20, all++)
+				if (bmp.GetPixel(x, y) is var p && Math.Abs(p.Red - colour.Red) < 130 && Math.Abs(p.Green - colour.Green) < 130 && Math.Abs(p.Blue - colour.Blue) < 130) hits++;
+		return (double)hits / all;
+	}
+
+	/// <summary>The share of the colour in what the page shows (read on the UI thread, where frames are made and dropped).</summary>
+	static double Shown(BookReaderPage page, SKColor colour) => Freda_Maui.Stubs.Host.DeviceHost.Dispatcher.Invoke(() => page.canvasView.LastFrame is { } f ? Share(f, colour) : 0);
+
+	[Theory]
+	[InlineData("Slide")]
+	[InlineData("Pan")]
+	[InlineData("Spin")]
+	[InlineData("Scroll")]
+	[InlineData("PageTurn")]
+	public void EachPageChangeMotionDrawsFramesBetweenThePages(string motion)
+	{
+		var vm = TestApp.VM;
+		var page = Open();
+		TestApp.OnUI(() => vm.ApplySettingCommand.Execute(new Tuple<string, object>("pagechangemotion", motion)));
+		TestApp.WaitFor(() => (string)vm.GetSettingValue("pagechangemotion") == motion);
+		TestApp.OnUI(() => PaintChaptersAsPages(SKColors.Red, SKColors.Lime, SKColors.Blue));
+		OnPage(p => p.ObeyCommandText("gotochapter 1", null));
+		TestApp.WaitFor(() => Shown(page, SKColors.Red) > 0.9);
+		var shares = new List<double>();
+		EventHandler painted = (o, e) => shares.Add(Share(page.canvasView.LastFrame, SKColors.Red));
+		OnPage(p => { p.canvasView.FramePainted += painted; p.ObeyCommandText("pageforward", null); });
+		Expect(1, 0);
+		TestApp.WaitFor(() => Shown(page, SKColors.Lime) > 0.9);
+		OnPage(p => p.canvasView.FramePainted -= painted);
+		Assert.Contains(shares, s => s > 0.05 && s < 0.9);
+		OnPage(p => p.ObeyCommandText("pagebackward", null));
+		Expect(0, 0);
+		TestApp.WaitFor(() => Shown(page, SKColors.Red) > 0.9);
+	}
+}
