@@ -139,10 +139,9 @@ public class ReaderTests
 	public void PositionSurvivesSleepAndRestart()
 	{
 		var page = Open();
-		TestApp.OnUI(() => PaintChaptersAsPages(SKColors.Red, SKColors.Lime, SKColors.Blue));
 		OnPage(p => p.ObeyCommandText("gotochapter 2", null));
 		Expect(1, 0);
-		TestApp.WaitFor(() => Shown(page, SKColors.Lime) > 0.9);
+		Settled(page);
 		TestApp.WaitFor(() => StorageHelper.GetSettingInteger("CurrentBookChapter", -1) == 1);
 		var window = TestApp.App.Windows[0];
 		var before = page.canvasView.LastFrame;
@@ -157,32 +156,33 @@ public class ReaderTests
 	}
 
 	/// <summary>Until pagination lands: each chapter is one page filled with a colour of its own.</summary>
-	static void PaintChaptersAsPages(params SKColor[] colours)
-	{
-		var book = FredaModel.Book;
-		for (int c = 0; c < book.chapters.Count; c++)
-		{
-			var rr = book.chapters[c].renderResult;
-			var fill = new FillRenderItem { fillColour = new FColour("", colours[c].Red, colours[c].Green, colours[c].Blue), rctRealFill = new RealRect { x2 = 2000, y2 = 4000 } };
-			rr.pageNumberForWord = new int[Math.Max(1, WordCache.GetNumWordsWritten(Id, c))];
-			rr.pageRenderItems = new[] { new PageItems { columns = new[] { new ColumnRenderItems { fills = { fill } } } } };
-			rr.renderProgress = RenderResult.RenderProgress.Paginated;
-		}
-	}
-
-	/// <summary>The share of sampled pixels of the frame that are near the colour (a spin washes it a little).</summary>
-	static double Share(SKImage frame, SKColor colour)
+	/// <summary>The sampled pixels of the frame.</summary>
+	static SKColor[] Sample(SKImage frame)
 	{
 		using var bmp = SKBitmap.FromImage(frame);
-		int all = 0, hits = 0;
-		for (int y = 0; y < bmp.Height; y += 20)
-			for (int x = 0; x < bmp.Width; x += 20, all++)
-				if (bmp.GetPixel(x, y) is var p && Math.Abs(p.Red - colour.Red) < 130 && Math.Abs(p.Green - colour.Green) < 130 && Math.Abs(p.Blue - colour.Blue) < 130) hits++;
-		return (double)hits / all;
+		var pixels = new List<SKColor>();
+		for (int y = 0; y < bmp.Height; y += 16)
+			for (int x = 0; x < bmp.Width; x += 16)
+				pixels.Add(bmp.GetPixel(x, y));
+		return pixels.ToArray();
 	}
 
-	/// <summary>The share of the colour in what the page shows (read on the UI thread, where frames are made and dropped).</summary>
-	static double Shown(BookReaderPage page, SKColor colour) => Freda_Maui.Stubs.Host.DeviceHost.Dispatcher.Invoke(() => page.canvasView.LastFrame is { } f ? Share(f, colour) : 0);
+	/// <summary>The share of sampled pixels that differ between two frames.</summary>
+	static double Difference(SKColor[] a, SKColor[] b) => (double)a.Zip(b).Count(p => p.First != p.Second) / a.Length;
+
+	/// <summary>The frame the page shows once it has stopped changing (read on the UI thread, where frames are made).</summary>
+	static SKColor[] Settled(BookReaderPage page)
+	{
+		SKColor[] last = null, now = null;
+		TestApp.WaitFor(() =>
+		{
+			last = now;
+			Thread.Sleep(200);
+			now = Freda_Maui.Stubs.Host.DeviceHost.Dispatcher.Invoke(() => Sample(page.canvasView.LastFrame));
+			return last != null && Difference(last, now) == 0;
+		});
+		return now;
+	}
 
 	[Theory]
 	[InlineData("Slide")]
@@ -196,18 +196,17 @@ public class ReaderTests
 		var page = Open();
 		TestApp.OnUI(() => vm.ApplySettingCommand.Execute(new Tuple<string, object>("pagechangemotion", motion)));
 		TestApp.WaitFor(() => (string)vm.GetSettingValue("pagechangemotion") == motion);
-		TestApp.OnUI(() => PaintChaptersAsPages(SKColors.Red, SKColors.Lime, SKColors.Blue));
-		OnPage(p => p.ObeyCommandText("gotochapter 1", null));
-		TestApp.WaitFor(() => Shown(page, SKColors.Red) > 0.9);
-		var shares = new List<double>();
-		EventHandler painted = (o, e) => shares.Add(Share(page.canvasView.LastFrame, SKColors.Red));
+		TestApp.WaitFor(() => Enumerable.Range(0, 3).All(c => !BookLoader.ChapterNeedsPaginating(Id, c)));
+		var before = Settled(page);
+		var frames = new List<SKColor[]>();
+		EventHandler painted = (o, e) => frames.Add(Sample(page.canvasView.LastFrame));
 		OnPage(p => { p.canvasView.FramePainted += painted; p.ObeyCommandText("pageforward", null); });
 		Expect(1, 0);
-		TestApp.WaitFor(() => Shown(page, SKColors.Lime) > 0.9);
+		var after = Settled(page);
 		OnPage(p => p.canvasView.FramePainted -= painted);
-		Assert.Contains(shares, s => s > 0.05 && s < 0.9);
+		Assert.True(Difference(before, after) > 0.001);
+		Assert.Contains(frames, f => Difference(f, before) > 0.001 && Difference(f, after) > 0.001);
 		OnPage(p => p.ObeyCommandText("pagebackward", null));
 		Expect(0, 0);
-		TestApp.WaitFor(() => Shown(page, SKColors.Red) > 0.9);
 	}
 }
