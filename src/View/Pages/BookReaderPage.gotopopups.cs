@@ -9,7 +9,7 @@ public partial class BookReaderPage
 	/// <summary>A page number to type; Enter goes to that page.</summary>
 	void ShowGoToPagePopup(object? showAt)
 	{
-		var pop = new FredaPopupBox(true, FredaView.GetMenuText("gotopage"), null, FgColour, BgColour, FgColour);
+		var pop = new FredaPopupBox(true, FredaView.GetLocalizedString("BookReaderPage_GoToPagePopupText"), null, FgColour, BgColour, FgColour);
 		int pages = MainViewModel.Instance.NumPagesInBook(BookId);
 		var entry = new Entry { Keyboard = Keyboard.Numeric, Placeholder = pages > 0 ? "1 - " + pages : "", Text = MainViewModel.Instance.PageNumberForWord(BookId, CurrentRenderPosition).ToString() }.SetDefaultsForPage(this, 3);
 		entry.Completed += (o, e) =>
@@ -38,19 +38,19 @@ public partial class BookReaderPage
 
 	void ShowGoToOriginalPagePopup(object? showAt)
 	{
-		ShowChoicesPopup(showAt, FredaView.GetMenuText("gotooriginalpage"), MainViewModel.Instance.GetOriginalPageList().Select(p => (p.Item1, p.Item2)));
+		ShowChoicesPopup(showAt, FredaView.GetLocalizedString("BookReaderPage_GoToOriginalPagePopupText"), MainViewModel.Instance.GetOriginalPageList().Select(p => (p.Item1, p.Item2)));
 	}
 
 	void ShowGoToChapterPopup(object? showAt)
 	{
 		var chapters = FredaModel.Book?.chapters ?? new List<Chapter>();
-		ShowChoicesPopup(showAt, FredaView.GetMenuText("gotochapter"), chapters.Select((ch, i) => (string.IsNullOrEmpty(ch.tableOfSections?.chapterLabel) ? (i + 1).ToString() : ch.tableOfSections.chapterLabel, new WordRef(i, 0))));
+		ShowChoicesPopup(showAt, FredaView.GetLocalizedString("BookReaderPage_GoToChapterPopupText"), chapters.Select((ch, i) => (string.IsNullOrEmpty(ch.tableOfSections?.chapterLabel) ? (i + 1).ToString() : ch.tableOfSections.chapterLabel, new WordRef(i, 0))));
 	}
 
 	void ShowGoToSectionPopup(object? showAt)
 	{
 		var sections = MainViewModel.Instance.GetChapterSections(CurrentRenderPosition.c)?.sections ?? new List<Section>();
-		ShowChoicesPopup(showAt, FredaView.GetMenuText("gotosection"), sections.Select((s, i) => (new string(' ', s.depth) + (string.IsNullOrEmpty(s.label) ? (i + 1).ToString() : s.label), s.sectionStart)));
+		ShowChoicesPopup(showAt, FredaView.GetLocalizedString("BookReaderPage_GoToSectionPopupText"), sections.Select((s, i) => (new string(' ', s.depth) + (string.IsNullOrEmpty(s.label) ? (i + 1).ToString() : s.label), s.sectionStart)));
 	}
 
 	void ShowTableOfContentsPopup(object? showAt)
