@@ -1,6 +1,7 @@
-// Not yet joined: placeholders for members whose own files do not compile yet (the book model, downloads,
-// the licence popups), so that the parts that call them can join the build. Each goes
-// when its own file joins; none of them does the work it stands for.
+// Not yet joined: placeholders for members that joined code calls and whose own code comes with a later
+// issue (the licence popups, downloads and sources, bookmarks and highlights). Each goes when its own
+// code joins; none of them does the work it stands for.
+using Freda_Maui.Model;
 using Freda_Maui.View;
 using Freda_Maui.ViewModel;
 
@@ -19,6 +20,20 @@ namespace Freda_Maui.View
 		{
 			App.LogMessage("INFO: FredaView.ShowMultipleDownloadPopup: downloads are not joined yet");
 		}
+	}
+}
+
+namespace Freda_Maui.View.Pages
+{
+	// The bookmarks, highlights and reading-modes issues
+	public partial class BookReaderPage
+	{
+		void ShowHighlightPopup(Highlight h, Point p) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
+		void SetHighlightOnCurrentLocation(bool showPopup) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
+		void SetBookmarkOnCurrentSelection(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
+		void SetBookmarkOnCurrentPage(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
+		void ShowBookmarkPopup(Bookmark b, bool isNew, Point p, object? other) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
+		void ShowReadingModePopup(Point p) => App.LogMessage("INFO: BookReaderPage: reading modes are not joined yet");
 	}
 }
 

@@ -536,15 +536,6 @@ public partial class BookReaderPage
 		if (ActionsMenu != null && e.Element == ActionsMenu.layout) ActionsMenu = null;
 	}
 
-	// BOOKMARKS AND HIGHLIGHTS (a later issue) ******************
-
-	void ShowHighlightPopup(Highlight h, Point p) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
-	void SetHighlightOnCurrentLocation(bool showPopup) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
-	void SetBookmarkOnCurrentSelection(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
-	void SetBookmarkOnCurrentPage(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
-	void ShowBookmarkPopup(Bookmark b, bool isNew, Point p, object? other) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
-	void ShowReadingModePopup(Point p) => App.LogMessage("INFO: BookReaderPage: reading modes are not joined yet");
-
 	/// <summary>The site of the dictionary setting, e.g. "www.dictionary.com".</summary>
 	string GetDictionaryLabel() => Uri.TryCreate((MainViewModel.Instance.GetSettingValue("dictionarysettings") as string ?? "").Replace("{0}", "word"), UriKind.Absolute, out Uri? u) ? u.Host : "";
 }
