@@ -19,6 +19,8 @@ namespace Freda_Maui.Model
     public partial class FredaBook
     {
         public string title = "", author = "", language = "";
+        // The cover image: a part of the EPUB, or a file extracted from the FB2; "" for none.
+        string _cover = "";
         public TableOfContents toc = new TableOfContents();
         public FileTypeForHref fileType;
         string _localFile;
@@ -82,6 +84,9 @@ namespace Freda_Maui.Model
             language = opf.Descendants(Dc + "language").FirstOrDefault()?.Value.Trim() ?? "";
             var items = opf.Descendants().Where(e => e.Name.LocalName == "item").ToList();
             string Href(XElement i) => JoinPaths(_opfFolderName, Uri.UnescapeDataString(i.Attribute("href")?.Value ?? ""), '/');
+            string coverId = opf.Descendants().FirstOrDefault(e => e.Name.LocalName == "meta" && e.Attribute("name")?.Value == "cover")?.Attribute("content")?.Value;
+            var cover = items.FirstOrDefault(i => (i.Attribute("properties")?.Value ?? "").Split(' ').Contains("cover-image")) ?? items.FirstOrDefault(i => coverId != null && i.Attribute("id")?.Value == coverId);
+            if (cover != null) _cover = Href(cover);
             var spine = opf.Descendants().First(e => e.Name.LocalName == "spine");
             foreach (var itemref in spine.Elements().Where(e => e.Name.LocalName == "itemref"))
             {
@@ -179,6 +184,8 @@ namespace Freda_Maui.Model
             string temp = App.BookTempFolder(_loadedBookId);
             foreach (var b in doc.Root.Elements().Where(e => e.Name.LocalName == "binary"))
                 File.WriteAllBytes(Path.Combine(temp, "binary_" + MakeFileName(b.Attribute("id")?.Value ?? "")), Convert.FromBase64String(b.Value.Trim()));
+            string coverId = Child(Child(info, "coverpage"), "image")?.Attributes().FirstOrDefault(x => x.Name.LocalName == "href")?.Value.TrimStart('#');
+            if (coverId != null) _cover = Path.Combine(temp, "binary_" + MakeFileName(coverId));
             foreach (var body in doc.Root.Elements().Where(e => e.Name.LocalName == "body"))
             {
                 var parts = body.Elements().Where(e => e.Name.LocalName == "section").ToList();
@@ -235,7 +242,17 @@ namespace Freda_Maui.Model
 
         // STATIC BOOK-FILE HELPERS **********************************
 
-        /// <summary>Reads title, author and language from the book file and applies them to the book.</summary>
+        /// <summary>Copies the cover image into the thumbnails folder; its path, or "" when the book has none.</summary>
+        string ExtractCover()
+        {
+            byte[] data = _cover == "" ? null : fileType == FileTypeForHref.Epub ? ReadBookPart(_cover, _localFile) : File.Exists(_cover) ? File.ReadAllBytes(_cover) : null;
+            if (data == null) return "";
+            string path = Path.Combine(App.ThumbnailsFolder, ((uint)FredaModel.GetHashCodeForString(_loadedBookId)).ToString("X8") + (Path.GetExtension(_cover) is { Length: > 0 } ext ? ext : ".img"));
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        /// <summary>Reads title, author, language and cover from the book file and applies them to the book.</summary>
         public static void ReadBookAttributesFromBookFile(BookViewModel bvm, string path, bool syncToOtherDevices)
         {
             try
@@ -247,6 +264,8 @@ namespace Freda_Maui.Model
                 if (fb.title != "") pairs.AddRange(new object[] { "BookTitle", fb.title });
                 if (fb.author != "") pairs.AddRange(new object[] { "Author", fb.author });
                 if (fb.language != "") pairs.AddRange(new object[] { "Language", fb.language });
+                string cover = fb.ExtractCover();
+                if (cover != "") pairs.AddRange(new object[] { "CoverImageString", cover });
                 if (pairs.Count > 0) MainViewModel.Instance.ApplyBookAttributeAssignments(bvm, pairs, syncToOtherDevices);
             }
             catch (Exception ex)

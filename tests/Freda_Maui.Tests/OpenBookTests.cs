@@ -59,8 +59,8 @@ public class OpenBookTests
 	{
 		byte[] epub = Zip(("mimetype", "application/epub+zip"),
 			("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"OEBPS/content.opf\"/></rootfiles></container>"),
-			("OEBPS/content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><metadata><dc:title>Test Book</dc:title><dc:creator>Ann Author</dc:creator><dc:language>fr</dc:language></metadata>" +
-				"<manifest><item id=\"c1\" href=\"ch1.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"c2\" href=\"ch2.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest>" +
+			("OEBPS/content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><metadata><dc:title>Test Book</dc:title><dc:creator>Ann Author</dc:creator><dc:language>fr</dc:language><meta name=\"cover\" content=\"im\"/></metadata>" +
+				"<manifest><item id=\"im\" href=\"img.png\" media-type=\"image/png\"/><item id=\"c1\" href=\"ch1.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"c2\" href=\"ch2.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest>" +
 				"<spine toc=\"ncx\"><itemref idref=\"c1\"/><itemref idref=\"c2\"/></spine></package>"),
 			("OEBPS/toc.ncx", "<ncx><navMap><navPoint id=\"n1\" playOrder=\"1\"><navLabel><text>One</text></navLabel><content src=\"ch1.xhtml\"/></navPoint><navPoint id=\"n2\" playOrder=\"2\"><navLabel><text>Two</text></navLabel><content src=\"ch2.xhtml#s2\"/></navPoint></navMap></ncx>"),
 			("OEBPS/style.css", ".big { font-weight: bold } p.note { font-style: italic } h1 + p { margin-top: 2em }"),
@@ -69,6 +69,10 @@ public class OpenBookTests
 			("OEBPS/ch2.xhtml", string.Format(Xhtml, "Two", "<p>Before<img src=\"missing.png\"/></p><p id=\"s2\">Second chapter text</p>")));
 		var b = Open("book.epub", epub);
 		Assert.Equal(("Test Book", "Ann Author", "fr"), (b.title, b.author, b.language));
+		var bvm = TestApp.VM.LibraryList.Single(x => x.BookId == "test:book.epub");
+		TestApp.OnUI(() => FredaBook.ReadBookAttributesFromBookFile(bvm, bvm.LocalFileName, false));
+		Assert.Equal(("Test Book", "Ann Author", "fr"), (bvm.BookTitle, bvm.Author, bvm.Language));
+		Assert.Equal(Png(), File.ReadAllBytes(bvm.CoverImageString));
 		Assert.Equal(new[] { "One", "Two" }, b.toc.entries.Select(e => e.text));
 		Assert.Equal("OEBPS/ch2.xhtml#s2", b.toc.entries[1].href);
 		Assert.All(b.chapters, c => Assert.Contains(c.renderResult.renderProgress, new[] { RenderResult.RenderProgress.Loaded, RenderResult.RenderProgress.Paginating, RenderResult.RenderProgress.Paginated }));
