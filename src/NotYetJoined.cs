@@ -14,12 +14,6 @@ namespace Freda_Maui.View
 		{
 			App.LogMessage("INFO: FredaView.ShowLicenceManagementPopup: the licence popups are not joined yet");
 		}
-
-		// The downloads issue
-		public static void ShowMultipleDownloadPopup(IEnumerable<LibraryListItem> items, string title, object? showAt)
-		{
-			App.LogMessage("INFO: FredaView.ShowMultipleDownloadPopup: downloads are not joined yet");
-		}
 	}
 }
 
@@ -42,6 +36,7 @@ namespace Freda_Maui.ViewModel
 	// The downloads and sources issues: DownloadBookCommand.cs, WebsiteBookSource
 	public partial class MainViewModel
 	{
+		public FredaUiCommand DownloadBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadBookCommand: downloads are not joined yet"));
 		public FredaUiCommand DownloadAndOpenBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadAndOpenBookCommand: downloads are not joined yet"));
 	}
 

@@ -92,6 +92,30 @@ public partial class FredaView
 		});
 	}
 
+	/// <summary>Asks whether to download the books that are not downloaded yet, and downloads each through the download command.</summary>
+	public static void ShowMultipleDownloadPopup(IEnumerable<LibraryListItem> items, string title, object? showAt)
+	{
+		DispatcherHelper.CheckBeginInvokeOnUI(() =>
+		{
+			var books = items.OfType<BookViewModel>().Where(b => !b.IsDownloaded).ToList();
+			FredaPopupBox pop = null;
+			var ok = NewPopupButton("download", () =>
+			{
+				foreach (var bvm in books) MainViewModel.Instance.DownloadBookCommand.Execute(bvm.BookId);
+				pop.Dismiss();
+			});
+			var cancel = NewPopupButton("cancel", () => pop.Dismiss());
+			var list = new Label { Text = string.Join("\n", books.Select(b => b.BookTitle)), TextColor = Instance.UiForegroundBrush };
+			pop = NewPopup(string.IsNullOrEmpty(title) ? GetMenuText("downloadselected") : title, new VerticalStackLayout
+			{
+				WidthRequest = Instance.LayoutUnit * 6,
+				Spacing = Instance.LayoutMargin,
+				Children = { list, new HorizontalStackLayout { Spacing = Instance.LayoutMargin, Children = { ok, cancel } } },
+			});
+			ShowPopup(pop, showAt, null, null);
+		});
+	}
+
 	/// <summary>Tells the user that the book could not be downloaded and opened.</summary>
 	public static void ShowBookFailedToDownloadAndOpenPopup(string title)
 	{

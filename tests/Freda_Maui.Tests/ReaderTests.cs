@@ -26,8 +26,8 @@ public class ReaderTests
 		return ms.ToArray();
 	}
 
-	/// <summary>Opens the book at its start (or where it was left) and waits for the reader to paint.</summary>
-	internal static BookReaderPage Open(bool atStart = true)
+	/// <summary>Opens the book at its start and waits for the reader to paint.</summary>
+	internal static BookReaderPage Open()
 	{
 		var vm = TestApp.VM;
 		string path = Path.Combine(App.CachedBookFilesFolder, "reader.epub");
@@ -36,7 +36,7 @@ public class ReaderTests
 		{
 			if (!vm.LibraryList.Any(b => b.BookId == Id))
 				vm.AddBook(new BookViewModel { BookId = Id, BookTitle = "Reader" }, new List<object> { "LocalFileName", path, "FileExt", ".epub" }, false);
-			if (atStart) vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(Id, 0, 0));
+			vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(Id, 0, 0));
 		});
 		TestApp.WaitFor(() => true);
 		int opened = Opened();
@@ -150,8 +150,11 @@ public class ReaderTests
 		TestApp.OnUI(() => ((IWindow)window).Resumed());
 		TestApp.WaitFor(() => !App.ApplicationSuspended && page.canvasView.LastFrame != before);
 		Thread.Sleep(1000);
+		int opened = Opened();
 		TestApp.Restart();
-		Open(atStart: false);
+		TestApp.WaitFor(() => Opened() > opened);
+		var reopened = MainViewModel.ReadJournal().Last(e => e.actionType == FredaJournalEntry.ActionType.OpenBook);
+		Assert.Equal(new[] { Id, "1", "0" }, new[] { reopened.args[0], reopened.args[5], reopened.args[6] });
 		Expect(1, 0);
 	}
 
