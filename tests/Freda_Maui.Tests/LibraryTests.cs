@@ -117,4 +117,33 @@ public class LibraryTests
 		TestApp.OnUI(() => empty.ApplyQueryAttributes(new Dictionary<string, object>()));
 		Assert.True(((BookDetailContentView)empty.FindByName("cvBookDetail")).NoBookLoaded());
 	}
+
+	private static List<T> InTopPopup<T>() where T : Element =>
+		((IElementController)FredaView.GetTopPopup(null)).LogicalChildren.SelectMany(Below).Prepend(FredaView.GetTopPopup(null)).OfType<T>().ToList();
+
+	private static IEnumerable<Element> Below(Element e) => ((IElementController)e).LogicalChildren.SelectMany(Below).Prepend(e);
+
+	private static void Click(string text) => ((IButtonController)InTopPopup<Button>().Single(b => b.Text == text)).SendClicked();
+
+	[Fact]
+	public void EditPopupAndDeleteSelectedPopupGoThroughTheCommands()
+	{
+		var vm = TestApp.Restart(("pop-1", "Popup book", "Ann", new[] { "a" }));
+		TestApp.OnUI(() => vm.EditBookCommand.Execute("pop-1"));
+		TestApp.OnUI(() =>
+		{
+			var entries = InTopPopup<Entry>();
+			entries[0].Text = "Edited";
+			entries[2].Text = "b, c";
+			Click("Save");
+		});
+		Assert.Equal("Edited", Book(vm, "pop-1").BookTitle);
+		Assert.Equal(new[] { "b", "c" }, Book(vm, "pop-1").Tags);
+		Assert.Null(FredaView.GetTopPopup(null));
+
+		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute(new Tuple<string, object>("selectplus", Book(vm, "pop-1"))));
+		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute("deleteselected"));
+		TestApp.OnUI(() => Click("Delete"));
+		Assert.Null(Book(vm, "pop-1"));
+	}
 }
