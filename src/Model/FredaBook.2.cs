@@ -2172,11 +2172,12 @@ namespace Freda_Maui.Model
                 // Words are cleared before rethrowing, so an abandoned load never leaves a partial
                 // chapter in the cache.
                 WordCache.EmptyWordsAndLabels(book.BookId, chapterNumber);
-                throw;
+                // throw e resets the stack trace to this line.
+                throw e;
             } catch (System.Exception e) {
                 App.LogMessage("ERROR: Unexpected exception loading chapter data from EPUB data: " + bookUri + ": ", e);
                 WordCache.EmptyWordsAndLabels(book.BookId, chapterNumber);
-                throw;
+                throw e;
             }
             finally {
                 // The shared parser is reset on every exit, so the next load starts from a clean
