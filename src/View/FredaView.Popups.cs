@@ -50,7 +50,8 @@ public partial class FredaView
 		DispatcherHelper.CheckBeginInvokeOnUI(() =>
 		{
 			var page = GetCurrentPage();
-			if (page?.FindByName("lyPage") is not AbsoluteLayout layout)
+			// Every page's content is its AbsoluteLayout (lyPage), which popups are put on.
+			if (page?.Content is not AbsoluteLayout layout)
 			{
 				App.LogMessage("ERROR: FredaView.ShowPopup: the current page has no layout for popups");
 				return;

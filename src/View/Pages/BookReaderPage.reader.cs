@@ -58,9 +58,6 @@ public partial class BookReaderPage
 		Static = this;
 		BindingContext = MainViewModel.Instance;
 		InitializeComponent();
-		var names = new Microsoft.Maui.Controls.Internals.NameScope();
-		Microsoft.Maui.Controls.Internals.NameScope.SetNameScope(this, names);
-		((Microsoft.Maui.Controls.Internals.INameScope)names).RegisterName("lyPage", lyPage);
 
 		canvasView = new SKCanvasView();
 		canvasView.PaintSurface += SkiaCanvasView_PaintSurface;
