@@ -12,17 +12,28 @@ public partial class FredaView
 		return string.IsNullOrEmpty(text) ? function : text;
 	}
 
-	private static FredaPopupBox NewPopup(string caption, Microsoft.Maui.Controls.View content)
-	{
-		var pop = new FredaPopupBox(true, caption, null, Instance.UiForegroundBrush, Instance.UiSolidBackgroundBrush, Instance.UiForegroundBrush);
-		return pop.WithContent(content);
-	}
-
 	private static Button NewPopupButton(string function, Action action)
 	{
 		var b = new Button { Text = GetMenuText(function), TextColor = Instance.UiForegroundBrush, BackgroundColor = Instance.UiSolidBackgroundBrush, BorderColor = Instance.UiForegroundBrush, BorderWidth = 1 };
 		b.Clicked += (o, e) => action();
 		return b;
+	}
+
+	/// <summary>Shows a popup of the views above a row of buttons; each button does its action, then closes the popup.</summary>
+	private static void ShowButtonsPopup(string caption, object? showAt, IEnumerable<Microsoft.Maui.Controls.View> views, params (string function, Action action)[] buttons)
+	{
+		FredaPopupBox pop = new(true, caption, null, Instance.UiForegroundBrush, Instance.UiSolidBackgroundBrush, Instance.UiForegroundBrush);
+		var row = new HorizontalStackLayout { Spacing = Instance.LayoutMargin };
+		foreach (var (function, action) in buttons)
+		{
+			row.Children.Add(NewPopupButton(function, () => { action(); pop.Dismiss(); }));
+		}
+		var body = new VerticalStackLayout { WidthRequest = Instance.LayoutUnit * 6, Spacing = Instance.LayoutMargin };
+		foreach (var v in views.Append(row))
+		{
+			body.Children.Add(v);
+		}
+		ShowPopup(pop.WithContent(body), showAt, null, null);
 	}
 
 	/// <summary>
@@ -36,20 +47,8 @@ public partial class FredaView
 			var title = new Entry { Text = bvm.BookTitle, Placeholder = GetMenuText("title"), TextColor = Instance.UiForegroundBrush };
 			var author = new Entry { Text = bvm.Author, Placeholder = GetMenuText("author"), TextColor = Instance.UiForegroundBrush };
 			var tags = new Entry { Text = bvm.TagsAsString, Placeholder = GetMenuText("tag"), TextColor = Instance.UiForegroundBrush };
-			FredaPopupBox pop = null;
-			var ok = NewPopupButton("save", () =>
-			{
-				EditBook(bvm, title.Text, author.Text, tags.Text);
-				pop.Dismiss();
-			});
-			var cancel = NewPopupButton("cancel", () => pop.Dismiss());
-			pop = NewPopup(GetMenuText("edit"), new VerticalStackLayout
-			{
-				WidthRequest = Instance.LayoutUnit * 6,
-				Spacing = Instance.LayoutMargin,
-				Children = { title, author, tags, new HorizontalStackLayout { Spacing = Instance.LayoutMargin, Children = { ok, cancel } } },
-			});
-			ShowPopup(pop, showAt, null, null);
+			ShowButtonsPopup(GetMenuText("edit"), showAt, new[] { title, author, tags },
+				("save", () => EditBook(bvm, title.Text, author.Text, tags.Text)), ("cancel", () => { }));
 		});
 	}
 
@@ -74,21 +73,9 @@ public partial class FredaView
 		DispatcherHelper.CheckBeginInvokeOnUI(() =>
 		{
 			var books = items.OfType<BookViewModel>().ToList();
-			FredaPopupBox pop = null;
-			var ok = NewPopupButton("delete", () =>
-			{
-				foreach (var bvm in books) MainViewModel.Instance.DeleteBookCommand.Execute(bvm.BookId);
-				pop.Dismiss();
-			});
-			var cancel = NewPopupButton("cancel", () => pop.Dismiss());
 			var message = new Label { Text = string.Format(GetLocalizedString("FredaLibrary_DeleteMultipleMessage"), books.Count), TextColor = Instance.UiForegroundBrush };
-			pop = NewPopup(GetMenuText("delete"), new VerticalStackLayout
-			{
-				WidthRequest = Instance.LayoutUnit * 6,
-				Spacing = Instance.LayoutMargin,
-				Children = { message, new HorizontalStackLayout { Spacing = Instance.LayoutMargin, Children = { ok, cancel } } },
-			});
-			ShowPopup(pop, showAt, null, null);
+			ShowButtonsPopup(GetMenuText("delete"), showAt, new[] { message },
+				("delete", () => { foreach (var bvm in books) MainViewModel.Instance.DeleteBookCommand.Execute(bvm.BookId); }), ("cancel", () => { }));
 		});
 	}
 
@@ -98,21 +85,9 @@ public partial class FredaView
 		DispatcherHelper.CheckBeginInvokeOnUI(() =>
 		{
 			var books = items.OfType<BookViewModel>().Where(b => !b.IsDownloaded).ToList();
-			FredaPopupBox pop = null;
-			var ok = NewPopupButton("download", () =>
-			{
-				foreach (var bvm in books) MainViewModel.Instance.DownloadBookCommand.Execute(bvm.BookId);
-				pop.Dismiss();
-			});
-			var cancel = NewPopupButton("cancel", () => pop.Dismiss());
 			var list = new Label { Text = string.Join("\n", books.Select(b => b.BookTitle)), TextColor = Instance.UiForegroundBrush };
-			pop = NewPopup(string.IsNullOrEmpty(title) ? GetMenuText("downloadselected") : title, new VerticalStackLayout
-			{
-				WidthRequest = Instance.LayoutUnit * 6,
-				Spacing = Instance.LayoutMargin,
-				Children = { list, new HorizontalStackLayout { Spacing = Instance.LayoutMargin, Children = { ok, cancel } } },
-			});
-			ShowPopup(pop, showAt, null, null);
+			ShowButtonsPopup(string.IsNullOrEmpty(title) ? GetMenuText("downloadselected") : title, showAt, new[] { list },
+				("download", () => { foreach (var bvm in books) MainViewModel.Instance.DownloadBookCommand.Execute(bvm.BookId); }), ("cancel", () => { }));
 		});
 	}
 
@@ -121,11 +96,8 @@ public partial class FredaView
 	{
 		DispatcherHelper.CheckBeginInvokeOnUI(() =>
 		{
-			FredaPopupBox pop = null;
 			var message = new Label { Text = string.Format(GetLocalizedString("PopupMessage_OpenFailed"), title), TextColor = Instance.UiForegroundBrush };
-			var close = NewPopupButton("close", () => pop.Dismiss());
-			pop = NewPopup(title, new VerticalStackLayout { WidthRequest = Instance.LayoutUnit * 6, Spacing = Instance.LayoutMargin, Children = { message, close } });
-			ShowPopup(pop, null, null, null);
+			ShowButtonsPopup(title, null, new[] { message }, ("close", () => { }));
 		});
 	}
 }
