@@ -23,12 +23,18 @@ public partial class BookReaderPage
 	/// <summary>A list of choices, one button each, in a scrolling popup; a choice closes it and goes.</summary>
 	FredaPopupBox ShowChoicesPopup(object? showAt, string title, IEnumerable<(string text, WordRef wr)> choices)
 	{
+		return ShowChoicesPopup(showAt, title, choices.Select(c => (c.text, (Action)(() => GoTo(c.wr, true, true)))));
+	}
+
+	/// <summary>A list of choices, one button each, in a scrolling popup; a choice closes it and does its action.</summary>
+	FredaPopupBox ShowChoicesPopup(object? showAt, string title, IEnumerable<(string text, Action go)> choices)
+	{
 		FredaPopupBox pop = null;
 		var list = new VerticalStackLayout { WidthRequest = 6 * FredaView.Instance.LayoutUnit };
-		foreach (var (text, wr) in choices)
+		foreach (var (text, go) in choices)
 		{
 			var b = new FredaTextButton { Text = text }.SetDefaultsForPage(this, 6);
-			b.PrimaryAction += (o, e) => { pop.Dismiss(); GoTo(wr, true, true); };
+			b.PrimaryAction += (o, e) => { pop.Dismiss(); go(); };
 			list.Children.Add(b);
 		}
 		list.HeightRequest = Math.Max(1, list.Children.Count) * FredaView.Instance.LayoutUnit;
@@ -55,15 +61,6 @@ public partial class BookReaderPage
 
 	void ShowTableOfContentsPopup(object? showAt)
 	{
-		FredaPopupBox pop = null;
-		var list = new VerticalStackLayout { WidthRequest = 6 * FredaView.Instance.LayoutUnit };
-		foreach (var entry in TocEntries(FredaModel.Book?.toc))
-		{
-			var b = new FredaTextButton { Text = entry.ListViewLabel }.SetDefaultsForPage(this, 6);
-			b.PrimaryAction += (o, e) => { pop.Dismiss(); GoToTocEntry(entry); };
-			list.Children.Add(b);
-		}
-		list.HeightRequest = Math.Max(1, list.Children.Count) * FredaView.Instance.LayoutUnit;
-		pop = FredaView.ShowScrollableContentPopup(showAt, list, FredaView.GetMenuText("contents"));
+		ShowChoicesPopup(showAt, FredaView.GetMenuText("contents"), TocEntries(FredaModel.Book?.toc).Select(entry => (entry.ListViewLabel, (Action)(() => GoToTocEntry(entry)))));
 	}
 }
