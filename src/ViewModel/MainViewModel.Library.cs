@@ -167,7 +167,6 @@ public partial class MainViewModel
 		{
 			AddToJournal(new FredaJournalEntry(FredaJournalEntry.ActionType.AssignBookAttributes, true, journalled));
 		}
-		DelayedSaveLibraryAndTags();
 	}
 
 	/// <summary>Adds the tags the book lacks and removes those it has, keeping the tag index in step.</summary>
@@ -198,7 +197,6 @@ public partial class MainViewModel
 			if (reallyRemoved.Count > 0)
 				AddToJournal(new FredaJournalEntry(FredaJournalEntry.ActionType.RemoveBookTags, true, new[] { bvm.BookId, bvm.BookTitle, bvm.Author }.Concat(reallyRemoved).ToList()));
 		}
-		DelayedSaveLibraryAndTags();
 	}
 
 	private void AddToTagIndex(BookViewModel bvm, IEnumerable<string> tags)
