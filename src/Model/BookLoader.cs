@@ -96,28 +96,13 @@ namespace Freda_Maui.Model
         /// <summary>The value of a setting; the book's own preset is taken by the view model when it applies it.</summary>
         public static object GetSettingValue(string name, bool bookStyle)
         {
-            object v = MainViewModel.Instance?.GetSettingValue(name);
-            if (v != null) return v;
-            return name switch
-            {
-                "logogrammode" => new BookStyleOr<bool>(true, false),
-                "hyphenationrules" => "EN",
-                "textdirection" => new BookStyleOr<Setting.RTL>(true, Setting.RTL.LTR),
-                "encoding" => new BookStyleOr<Encoding>(true, Encoding.UTF8),
-                _ => null
-            };
+            return MainViewModel.Instance?.GetSettingValue(name) ?? (Setting.Catalogue.TryGetValue(name, out var setting) ? setting.defaultValue : null);
         }
 
         /// <summary>The settings that change how words are made, as a key safe in file names.</summary>
         static string MakeWordsKey()
         {
-            string s = string.Join("|", new[] { "logogrammode", "textdirection", "encoding" }.Select(n => GetSettingValue(n, true) switch
-            {
-                BookStyleOr<bool> b => b.useBookValue + ":" + b.otherwiseValue,
-                BookStyleOr<Setting.RTL> r => r.useBookValue + ":" + r.otherwiseValue,
-                BookStyleOr<Encoding> e => e.useBookValue + ":" + e.otherwiseValue?.WebName,
-                var o => o?.ToString()
-            })) + "|" + GetSettingValue("hyphenationrules", true);
+            string s = string.Join("|", new[] { "logogrammode", "textdirection", "encoding", "hyphenationrules" }.Select(n => Setting.SettingValueToKey(GetSettingValue(n, true), n)));
             return "K" + ((uint)FredaModel.GetHashCodeForString(s)).ToString("X8");
         }
 
