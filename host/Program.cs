@@ -1,7 +1,7 @@
 // The example host: does the phone's part and no more. Installs the device host stand-in, starts the app
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
-// button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
-// "frame" writes the reader's frame. After each line a new reader frame is written to <data>/frames. Ends at end of input.
+// button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>" and "hold <x> <y>" are input
+// on the reader, "press <button>" and "type <text>" on the popup on top, "frame" writes the reader's frame. After each line a new reader frame is written to <data>/frames. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
 using Freda_Maui.Stubs.Host;
@@ -32,9 +32,12 @@ while ((line = Console.ReadLine()) != null)
 	{
 		var grid = BookReaderPage.Static?.canvasGrid;
 		string[] a = (argument ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
-		if (name == "key" && grid != null) grid.RaiseKeyDown(int.Parse(a[0]));
+		if (name == "key" && grid != null) grid.RaiseKeyDown(int.Parse(a[0]), a.Contains("shift"), a.Contains("ctrl"));
 		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
+		else if (name == "hold" && grid != null) grid.RaiseSecondaryAction(new Point(double.Parse(a[0]), double.Parse(a[1])));
+		else if (name == "press") Press(argument ?? "");
+		else if (name == "type") Type(argument ?? "");
 		else if (name == "frame") lastFrameWritten = null;
 		else Execute(name, argument);
 	});
@@ -76,6 +79,42 @@ static Application StartApp(string dataFolder)
 	}
 	DeviceHost.Dispatcher.Drain();
 	return app;
+}
+
+// The buttons of the popup on top, else of the page shown (e.g. the reader's text actions menu).
+static IEnumerable<Button> Buttons()
+{
+	static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
+	Element? top = (Element?)Freda_Maui.View.FredaView.GetTopPopup(null) ?? Shell.Current?.CurrentPage;
+	return top == null ? [] : All(top).OfType<Button>();
+}
+
+// A tap on the button whose text or function is the name, or (a number) on the colour of that number.
+static void Press(string name)
+{
+	var button = Buttons().FirstOrDefault(b => b.IsEnabled && (string.Equals(b.Text, name, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == name));
+	if (button == null)
+	{
+		Console.WriteLine($"host: no button {name}");
+		return;
+	}
+	((IButtonController)button).SendPressed();
+	((IButtonController)button).SendReleased();
+	((IButtonController)button).SendClicked();
+}
+
+// Text typed into the first entry of the popup on top, then Enter.
+static void Type(string text)
+{
+	var top = Freda_Maui.View.FredaView.GetTopPopup(null);
+	var entry = top == null ? null : ((IVisualTreeElement)top).GetVisualTreeDescendants().OfType<Entry>().FirstOrDefault();
+	if (entry == null)
+	{
+		Console.WriteLine("host: no entry to type into");
+		return;
+	}
+	entry.Text = text;
+	entry.SendCompleted();
 }
 
 // A command of that name on MainViewModel.Instance, else on its CurrentBook.

@@ -1,5 +1,5 @@
 // Not yet joined: placeholders for members that joined code calls and whose own code comes with a later
-// issue (the licence popups, downloads and sources, bookmarks and highlights). Each goes when its own
+// issue (the licence popups, downloads and sources, reading modes). Each goes when its own
 // code joins; none of them does the work it stands for.
 using Freda_Maui.Model;
 using Freda_Maui.View;
@@ -19,14 +19,9 @@ namespace Freda_Maui.View
 
 namespace Freda_Maui.View.Pages
 {
-	// The bookmarks, highlights and reading-modes issues
+	// The reading-modes issue
 	public partial class BookReaderPage
 	{
-		void ShowHighlightPopup(Highlight h, Point p) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
-		void SetHighlightOnCurrentLocation(bool showPopup) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
-		void SetBookmarkOnCurrentSelection(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
-		void SetBookmarkOnCurrentPage(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
-		void ShowBookmarkPopup(Bookmark b, bool isNew, Point p, object? other) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
 		void ShowReadingModePopup(Point p) => App.LogMessage("INFO: BookReaderPage: reading modes are not joined yet");
 	}
 }

@@ -52,6 +52,14 @@ namespace Freda_Maui.Model
                 }
                 currentBookId = bvm.BookId;
                 currentBook = bvm;
+                // The open book's bookmarks and highlights come from the store
+                DispatcherHelper.CheckBeginInvokeOnUI(() =>
+                {
+                    MainViewModel.Instance.Bookmarks.ClearAllBookmarks();
+                    MainViewModel.Instance.Bookmarks.LoadFromBookmarkRows(BookmarksStore.GetBookmarkRows(bvm.BookId));
+                    MainViewModel.Instance.Highlights.ClearAllHighlights();
+                    MainViewModel.Instance.Highlights.LoadFromHighlightRows(BookmarksStore.GetHighlightRows(bvm.BookId));
+                });
                 App.LogMessage("INFO: BookLoader.OpenBook: " + bvm.BookId + " has " + book.chapters.Count + " chapters");
                 int first = startAt != null && startAt.c >= 0 && startAt.c < book.chapters.Count ? startAt.c : 0;
                 foreach (int ch in new[] { first }.Concat(Enumerable.Range(0, book.chapters.Count).Where(c => c != first)))
@@ -212,19 +220,32 @@ namespace Freda_Maui.Model
             if (b == null) return;
             string[] target = (text ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(t => t.ToLowerInvariant()).ToArray();
             var found = new List<WordRef>();
+            var hits = new List<FoundTextEventArgs>();
             for (int ch = 0; target.Length > 0 && ch < b.chapters.Count; ch++)
             {
                 var f = WordCache.GetCacheFile(b.loadedBookId, ch);
                 var words = Enumerable.Range(0, f.NumWordRows()).Select(i => f.GetWordRow(i)).Where(w => !w.isImage).ToList();
                 for (int i = 0; i + target.Length <= words.Count; i++)
                     if (Enumerable.Range(0, target.Length).All(k => words[i + k].s.ToLowerInvariant().Contains(target[k])))
+                    {
                         found.AddRange(Enumerable.Range(0, target.Length).Select(k => new WordRef(ch, words[i + k].indexInList)));
+                        // The hit in its context: up to five words each side
+                        string before = string.Join(" ", words.Skip(Math.Max(0, i - 5)).Take(Math.Min(i, 5)).Select(w => w.s)), hit = string.Join(" ", words.Skip(i).Take(target.Length).Select(w => w.s));
+                        int start = before.Length + (before.Length > 0 ? 1 : 0);
+                        hits.Add(new FoundTextEventArgs(new WordRef(ch, words[i].indexInList), (before + " " + hit + " " + string.Join(" ", words.Skip(i + target.Length).Take(5).Select(w => w.s))).Trim(), start, start + hit.Length));
+                    }
             }
             lock (b.foundText)
             {
                 b.foundText.Clear();
                 b.foundText.AddRange(found);
             }
+            foreach (var hit in hits) FoundText?.Invoke(null, hit);
+            FindTextCompleted?.Invoke(null, new FindTextCompletedEventArgs(false));
         }
+
+        /// <summary>Each hit of a search, in book order, then the search's end.</summary>
+        public static event EventHandler<FoundTextEventArgs>? FoundText;
+        public static event EventHandler<FindTextCompletedEventArgs>? FindTextCompleted;
     }
 }

@@ -20,7 +20,7 @@ public partial class FredaView
 	}
 
 	/// <summary>Shows a popup of the views above a row of buttons; each button does its action, then closes the popup.</summary>
-	private static void ShowButtonsPopup(string caption, object? showAt, IEnumerable<Microsoft.Maui.Controls.View> views, params (string function, Action action)[] buttons)
+	internal static FredaPopupBox ShowButtonsPopup(string caption, object? showAt, IEnumerable<Microsoft.Maui.Controls.View> views, params (string function, Action action)[] buttons)
 	{
 		FredaPopupBox pop = new(true, caption, null, Instance.UiForegroundBrush, Instance.UiSolidBackgroundBrush, Instance.UiForegroundBrush);
 		var row = new HorizontalStackLayout { Spacing = Instance.LayoutMargin };
@@ -34,6 +34,7 @@ public partial class FredaView
 			body.Children.Add(v);
 		}
 		ShowPopup(pop.WithContent(body), showAt, null, null);
+		return pop;
 	}
 
 	/// <summary>

@@ -14,6 +14,14 @@ public partial class FredaView
 		["close"] = "\uf36a", ["minimise"] = "\uf4ea", ["maximise"] = "\uf4da", ["hamburger"] = "\uf4a2", ["goto"] = "\uf3e8", ["contents"] = "\uf4a2",
 	};
 
+	private int _DefaultHighlightColourNumber = 6, _DefaultBookmarkColourNumber = 4;
+
+	/// <summary>The colour of a new highlight: the one last chosen.</summary>
+	public int DefaultHighlightColourNumber { get => _DefaultHighlightColourNumber; set => SetProperty(ref _DefaultHighlightColourNumber, value); }
+
+	/// <summary>The colour of a new bookmark: the one last chosen.</summary>
+	public int DefaultBookmarkColourNumber { get => _DefaultBookmarkColourNumber; set => SetProperty(ref _DefaultBookmarkColourNumber, value); }
+
 	public static string GetMenuGlyph(string function) => function != null && _MenuGlyphs.TryGetValue(function, out var g) ? g : "";
 
 	/// <summary>The highlight and bookmark colour of the number (0..7, bits red 4, green 2, blue 1).</summary>

@@ -219,6 +219,10 @@ public partial class MainViewModel
 	static string Text(List<WordRow> words, int from, int to) =>
 		string.Concat(Enumerable.Range(Math.Max(0, from), Math.Max(0, Math.Min(to, words.Count) - Math.Max(0, from))).Select(i => words[i]).Where(w => !w.isImage).Select((w, k) => (k > 0 && !w.noSpaceBefore ? " " : "") + w.s));
 
+	/// <summary>The text of the words from one word to another, across chapters.</summary>
+	public string GetText(string bookId, WordRef from, WordRef to) => OpenBook(bookId) == null ? "" :
+		string.Join(" ", Enumerable.Range(from.c, Math.Max(0, to.c - from.c + 1)).Select(c => Text(Words(bookId, c), c == from.c ? from.w : 0, c == to.c ? to.w + 1 : int.MaxValue)).Where(t => t != ""));
+
 	/// <summary>Sets the bookmark's left and right context: up to eight words each side of it.</summary>
 	public void FillInBookmarkContextStrings(Bookmark b)
 	{

@@ -54,6 +54,8 @@ public partial class MainViewModel : BindableBase
 	public ClearHighlightCommand ClearHighlightCommand { get; }
 	public ClearHighlightCommand Sync_ClearHighlightCommand { get; }
 	public FindTextCommand FindTextCommand { get; }
+	public SetBookmarkCommand SetBookmarkCommand { get; }
+	public ClearBookmarkCommand ClearBookmarkCommand { get; }
 	public ReaderPageChangePositionCommand ReaderPageChangePositionCommand { get; }
 	public OpenBookCommand OpenBookCommand { get; }
 	public OpenBookCommand Sync_OpenBookCommand { get; }
@@ -87,6 +89,8 @@ public partial class MainViewModel : BindableBase
 		ClearHighlightCommand = new ClearHighlightCommand(this, CommandSource.UserAction);
 		Sync_ClearHighlightCommand = new ClearHighlightCommand(this, CommandSource.Sync);
 		FindTextCommand = new FindTextCommand(this, CommandSource.UserAction);
+		SetBookmarkCommand = new SetBookmarkCommand(this, CommandSource.UserAction);
+		ClearBookmarkCommand = new ClearBookmarkCommand(this, CommandSource.UserAction);
 		ReaderPageChangePositionCommand = new ReaderPageChangePositionCommand(this);
 		OpenBookCommand = new OpenBookCommand(this, CommandSource.UserAction);
 		Sync_OpenBookCommand = new OpenBookCommand(this, CommandSource.Sync);

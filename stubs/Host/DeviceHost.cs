@@ -59,6 +59,7 @@ public static class DeviceHost
             TryInstall(typeof(Share), "SetDefault", new HostShare());
             TryInstall(typeof(Browser), "SetDefault", browser);
             TryInstall(typeof(Launcher), "SetDefault", browser);
+            TryInstall(typeof(Clipboard), "SetDefault", new HostClipboard());
             TryInstall(typeof(Connectivity), "SetCurrent", new HostConnectivity());
             TryInstall(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
             TryInstall(typeof(DeviceDisplay), "SetCurrent", new HostDeviceDisplay());

@@ -1,5 +1,5 @@
 // Stand-in for the phone's device host: the MAUI Essentials platform services an Android phone gives
-// (Preferences, FileSystem, Share, Browser, Launcher, Connectivity, DeviceInfo, DeviceDisplay, FilePicker,
+// (Preferences, FileSystem, Share, Browser, Launcher, Clipboard, Connectivity, DeviceInfo, DeviceDisplay, FilePicker,
 // WebAuthenticator), backed by folders under the host's data folder. Installed by DeviceHost.Install.
 using System.Globalization;
 using System.Text.Json;
@@ -159,6 +159,26 @@ sealed class HostBrowser : IBrowser, ILauncher
     public Task<bool> OpenAsync(Uri uri) => Opened("Launcher", uri.ToString());
     public Task<bool> OpenAsync(OpenFileRequest request) => Opened("Launcher", request.File?.FullPath ?? "");
     public Task<bool> TryOpenAsync(Uri uri) => Opened("Launcher", uri.ToString());
+}
+
+/// <summary>Clipboard: the text last put on it, which the host's log shows.</summary>
+sealed class HostClipboard : IClipboard
+{
+    string? _text;
+
+    public bool HasText => !string.IsNullOrEmpty(_text);
+
+    public event EventHandler<EventArgs>? ClipboardContentChanged;
+
+    public Task SetTextAsync(string? text)
+    {
+        _text = text;
+        DeviceHost.Log($"[Clipboard] {text}");
+        ClipboardContentChanged?.Invoke(this, EventArgs.Empty);
+        return Task.CompletedTask;
+    }
+
+    public Task<string?> GetTextAsync() => Task.FromResult(_text);
 }
 
 sealed class HostConnectivity : IConnectivity

@@ -18,9 +18,8 @@ public partial class BookReaderPage : ContentPage
         if (!noValidSelection)
         {
             WordRef wrCurr = new WordRef(SelectedWordStart.wr);
-            // This steps only the word index w from the start word to the end word, leaving the
-            // chapter of the start reference unchanged.
-            while (wrCurr.w <= SelectedWordEnd.endWordRef.w)
+            // This steps from the start word to the end word, into the next chapter where the selection goes on.
+            while (wrCurr != null && !wrCurr.isTBD && (wrCurr.c < SelectedWordEnd.endWordRef.c || (wrCurr.c == SelectedWordEnd.endWordRef.c && wrCurr.w <= SelectedWordEnd.endWordRef.w)))
             {
                 WordDetails wd = MainViewModel.Instance.GetWordDetails(wrCurr, BookId);
                 // The first highlighted word in the range wins, and later highlights in the same
@@ -35,7 +34,7 @@ public partial class BookReaderPage : ContentPage
                 {
                     existingBookmark = MainViewModel.Instance.GetBookmarkCopy(wd.wr);
                 }
-                wrCurr.w++;
+                wrCurr = MainViewModel.Instance.GetNextWord(BookId, wrCurr);
             }
         }
         // A null action is passed when there is nothing to act on. Copy does the same when there

@@ -199,4 +199,162 @@ public partial class BookReaderPage
         v.Children.Add(b);
         FredaView.ShowPopup(pop.WithContent(v), null);
     }
+
+    // ==========================================================================================================================================================================
+    // Bookmarks and highlights
+
+    /// <summary>A bookmark on the selected words (on the page's first word when nothing valid is selected); a note first shows its popup.</summary>
+    void SetBookmarkOnCurrentSelection(bool isNote, Point p)
+    {
+        if (SelectedWordStart?.wr == null || SelectedWordEnd?.endWordRef == null || SelectedWordStart.wr.isInvalid || SelectedWordEnd.endWordRef.isInvalid)
+            SetBookmarkOnCurrentPage(isNote, p);
+        else
+            SetBookmarkOn(SelectedWordStart.wr, SelectedWordEnd.endWordRef, isNote, p);
+    }
+
+    /// <summary>A bookmark on the first word of the page; a note first shows its popup.</summary>
+    void SetBookmarkOnCurrentPage(bool isNote, Point p)
+    {
+        var wd = MainViewModel.Instance.GetDetailsForNextBookmarkableWord(CurrentRenderPosition, BookId);
+        if (wd.endWordRef != null) SetBookmarkOn(wd.wr, wd.endWordRef, isNote, p);
+    }
+
+    void SetBookmarkOn(WordRef from, WordRef to, bool isNote, Point p)
+    {
+        var vm = MainViewModel.Instance;
+        string text = vm.GetText(BookId, from, to);
+        int wordsInChapter = vm.NumWordsinChapter(BookId, from.c);
+        var b = new Bookmark(from, text, "", (to.c == from.c ? to.w + 1 : wordsInChapter) - from.w, FredaView.Instance.DefaultBookmarkColourNumber, wordsInChapter, "", text.Length);
+        ClearSelection();
+        if (isNote) ShowBookmarkPopup(b, true, p, null);
+        else vm.SetBookmarkCommand.Execute(b);
+    }
+
+    /// <summary>The bookmark's words, its note (annotation) and colour: save sets them (adding a new bookmark), delete clears the bookmark.</summary>
+    void ShowBookmarkPopup(Bookmark b, bool isNew, Point p, object? other)
+    {
+        var vm = MainViewModel.Instance;
+        int colour = b.ColourNumber;
+        FredaPopupBox pop = null;
+        var entry = new Entry { Text = b.AnnotationText, Placeholder = FredaView.GetLocalizedString("BookReaderPage_AnnotationPlaceholderText") }.SetDefaultsForPage(this, 6);
+        var colours = FredaColourChooser.CreateColourControl(colour, 6 * FredaView.Instance.LayoutUnit, FredaView.Instance.LayoutUnit / 2, (i, l) => colour = i);
+        Action save = () =>
+        {
+            b.AnnotationText = entry.Text ?? "";
+            b.ColourNumber = FredaView.Instance.DefaultBookmarkColourNumber = colour;
+            vm.SetBookmarkCommand.Execute(b);
+        };
+        entry.Completed += (o, e) => { save(); pop.Dismiss(); };
+        var views = new Microsoft.Maui.Controls.View[] { new Label { Text = b.WordText, TextColor = FredaView.Instance.UiForegroundBrush }, entry, colours };
+        pop = isNew ? FredaView.ShowButtonsPopup(FredaView.GetMenuText("note"), p, views, ("save", save), ("cancel", () => { }))
+            : FredaView.ShowButtonsPopup(FredaView.GetMenuText("bookmark"), p, views, ("save", save), ("delete", () => vm.ClearBookmarkCommand.Execute(b.wr)), ("cancel", () => { }));
+    }
+
+    /// <summary>The book's bookmarks, in order: each goes to its place.</summary>
+    void ShowBookmarksPopup(object? showAt)
+    {
+        ShowChoicesPopup(showAt, FredaView.GetMenuText("bookmarks"), MainViewModel.Instance.Bookmarks.Items.Select(b => ((string.IsNullOrEmpty(b.AnnotationText) ? "" : b.AnnotationText + ": ") + b.WordText, b.wr)).ToList());
+    }
+
+    /// <summary>Highlights the selected words in the last colour chosen; on words already highlighted it shows that highlight's popup.</summary>
+    void SetHighlightOnCurrentLocation(bool showPopup)
+    {
+        var vm = MainViewModel.Instance;
+        if (SelectedWordStart?.wr == null || SelectedWordEnd?.endWordRef == null) return;
+        WordRef from = SelectedWordStart.wr, to = SelectedWordEnd.endWordRef;
+        ClearSelection();
+        if (vm.GetHighlightCopy(from) is { } existing)
+        {
+            ShowHighlightPopup(existing, new Point(Width / 4, Height / 4));
+            return;
+        }
+        string text = vm.GetText(BookId, from, to);
+        int wordsInChapter = vm.NumWordsinChapter(BookId, from.c);
+        var h = new Highlight(from, (to.c == from.c ? to.w + 1 : wordsInChapter) - from.w, FredaView.Instance.DefaultHighlightColourNumber, wordsInChapter, "", text.Length);
+        vm.SetHighlightCommand.Execute(h);
+        if (showPopup) ShowHighlightPopup(h, new Point(Width / 4, Height / 4));
+    }
+
+    /// <summary>A highlight's colours, a choice recolouring it; delete clears it.</summary>
+    void ShowHighlightPopup(Highlight h, Point p)
+    {
+        var vm = MainViewModel.Instance;
+        FredaPopupBox pop = null;
+        var colours = FredaColourChooser.CreateColourControl(h.ColourNumber, 6 * FredaView.Instance.LayoutUnit, FredaView.Instance.LayoutUnit / 2, (i, l) =>
+        {
+            FredaView.Instance.DefaultHighlightColourNumber = i;
+            vm.SetHighlightCommand.Execute(new Highlight(h.wr, h.highlightLength, i, h.numWordsInChapter, h.cfiReference, h.lengthInChars));
+            pop.Dismiss();
+        });
+        pop = FredaView.ShowButtonsPopup(FredaView.GetMenuText("highlight"), p, new Microsoft.Maui.Controls.View[] { colours }, ("delete", () => vm.ClearHighlightCommand.Execute(h.wr)), ("close", () => { }));
+    }
+
+    /// <summary>The book's highlights as HTML, saved to a file or shared.</summary>
+    void ShowHighlightsPopup(object? showAt)
+    {
+        FredaView.ShowButtonsPopup(FredaView.GetMenuText("highlights"), showAt, Array.Empty<Microsoft.Maui.Controls.View>(), ("save", SaveHighlightsFunc), ("share", ShareHighlightsFunc), ("cancel", () => { }));
+    }
+
+    // ==========================================================================================================================================================================
+    // Search, copy and look-up
+
+    static string LastSearchText = "";
+    static List<WordRef> FoundHits = new List<WordRef>();
+    static int FoundHitIndex = -1;
+
+    string SelectedText() => SelectedWordStart?.wr == null || SelectedWordEnd?.endWordRef == null ? "" : MainViewModel.Instance.GetText(BookId, SelectedWordStart.wr, SelectedWordEnd.endWordRef);
+
+    /// <summary>
+    /// The text to find (the selected words to start with): Enter or find searches the book, the arrows
+    /// go to the hit before or after; the dictionary button looks the text up, and held it chooses the dictionary.
+    /// </summary>
+    void ShowSearchPopup(object? showAt)
+    {
+        string selected = SelectedText();
+        FredaPopupBox pop = null;
+        var entry = new Entry { Text = selected != "" ? selected : LastSearchText, Placeholder = FredaView.GetLocalizedString("BookReaderPage_FindTextPlaceholderText") }.SetDefaultsForPage(this, 6);
+        entry.Completed += (o, e) => { pop.Dismiss(); Find(entry.Text); };
+        var dictionary = new FredaTextButton { Text = GetDictionaryLabel() }.SetDefaultsForPage(this, 6);
+        dictionary.PrimaryAction += (o, e) => { pop.Dismiss(); LookUp("dictionarysettings", entry.Text); };
+        dictionary.SecondaryAction += (o, e) => ShowDictionaryPopup(dictionary, pop);
+        pop = FredaView.ShowButtonsPopup(FredaView.GetMenuText("search"), showAt, new Microsoft.Maui.Controls.View[] { entry, dictionary }, ("find", () => Find(entry.Text)), ("previous", () => StepHit(-1)), ("next", () => StepHit(1)));
+    }
+
+    /// <summary>Searches the book for the text; an empty text clears the words found.</summary>
+    void Find(string? text)
+    {
+        LastSearchText = text?.Trim() ?? "";
+        FoundHits.Clear();
+        FoundHitIndex = -1;
+        MainViewModel.Instance.FindTextCommand.Execute(LastSearchText);
+    }
+
+    /// <summary>Selects the next (or, back, the previous) word found, the first one from the page when none was shown yet.</summary>
+    void StepHit(int step)
+    {
+        if (FoundHits.Count == 0) return;
+        if (FoundHitIndex < 0)
+            FoundHitIndex = Math.Max(0, FoundHits.FindIndex(h => h.c > CurrentRenderPosition.c || (h.c == CurrentRenderPosition.c && h.w >= CurrentRenderPosition.w)));
+        else
+            FoundHitIndex = (FoundHitIndex + step + FoundHits.Count) % FoundHits.Count;
+        var wd = WordAt(FoundHits[FoundHitIndex]);
+        SelectWords(wd, wd, wd.wr);
+    }
+
+    /// <summary>Puts the selected words on the clipboard.</summary>
+    void CopySelection()
+    {
+        string text = SelectedText();
+        if (text == "") return;
+        Clipboard.Default.SetTextAsync(text);
+        App.LogMessage("INFO: BookReaderPage.CopySelection: " + text.Length + " characters copied");
+    }
+
+    /// <summary>Opens the address of the setting's template with the text (or the selected words) in place of {0}.</summary>
+    void LookUp(string setting, string? text)
+    {
+        text = string.IsNullOrWhiteSpace(text) ? SelectedText() : text.Trim();
+        if (text == "" || MainViewModel.Instance.GetSettingValue(setting) is not string template || !template.Contains("{0}")) return;
+        Browser.Default.OpenAsync(new Uri(template.Replace("{0}", Uri.EscapeDataString(text))), BrowserLaunchMode.SystemPreferred);
+    }
 }

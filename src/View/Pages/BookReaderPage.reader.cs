@@ -109,6 +109,27 @@ public partial class BookReaderPage
 		firstTimeRendered = true;
 		reinitialiseOnNextUpdate = true;
 		_canPageBackward = _canPageForward = null;
+		// The pages are drawn again when the bookmarks or highlights of the view model change
+		if (MainViewModel.Instance is { } vm && vm != _MarksWatched)
+		{
+			if (_MarksWatched == null)
+			{
+				BookLoader.FoundText += (o, e) => FoundHits.Add(e.wr);
+				BookLoader.FindTextCompleted += (o, e) => { RedrawPages(); Static?.StepHit(1); };
+			}
+			_MarksWatched = vm;
+			vm.BookmarksChanged += (o, e) => RedrawPages();
+			vm.HighlightsChanged += (o, e) => RedrawPages();
+		}
+	}
+
+	static MainViewModel? _MarksWatched;
+
+	/// <summary>Renders the pages shown again (their bookmarks, highlights and found words).</summary>
+	static void RedrawPages()
+	{
+		reinitialiseOnNextUpdate = true;
+		Static?.SetPauseState(false, true);
 	}
 
 	public void SwitchToBook(string bookId, WordRef wr)
@@ -216,7 +237,31 @@ public partial class BookReaderPage
 			case "back": if (BackStack.Count > 0) { var wr = BackStack[^1]; BackStack.RemoveAt(BackStack.Count - 1); GoTo(wr, false, true); } break;
 			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
 			case "menu": OpenAllFloatingRibbons(false); break;
-			case "bookmark": case "addbookmark": SetBookmarkOnCurrentPage(false, popupAt is Point p ? p : new Point()); break;
+			case "bookmark": case "addbookmark": case "note":
+				Point at = popupAt is Point p ? p : new Point();
+				if (SelectedWordStart?.wr != null && MainViewModel.Instance.GetBookmarkCopy(SelectedWordStart.wr) is { } existing) ShowBookmarkPopup(existing, false, at, null);
+				else if (SelectedWordStart != null && SelectedWordEnd != null) SetBookmarkOnCurrentSelection(cmd == "note", at);
+				else SetBookmarkOnCurrentPage(cmd == "note", at);
+				break;
+			case "highlight": SetHighlightOnCurrentLocation(false); break;
+			case "highlights": ShowHighlightsPopup(popupAt); break;
+			case "bookmarks": ShowBookmarksPopup(popupAt); break;
+			case "search": case "find": ShowSearchPopup(popupAt); break;
+			case "findagain": if (FoundHits.Count == 0 && LastSearchText != "") Find(LastSearchText); else StepHit(1); break;
+			case "copy": CopySelection(); break;
+			case "dictionary": LookUp("dictionarysettings", null); break;
+			case "translate": LookUp("translatesettings", null); break;
+			case "chapterforward": case "chapterbackward":
+				int chapter = CurrentRenderPosition.c + (cmd == "chapterforward" ? 1 : -1);
+				if (chapter >= 0 && chapter < MainViewModel.Instance.NumChaptersInBook()) GoTo(new WordRef(chapter, 0), true, true);
+				break;
+			case "stepforward": ObeyPageMovementCommand(ForcePageMovement.StepDown); break;
+			case "stepbackward": ObeyPageMovementCommand(ForcePageMovement.StepUp); break;
+			case "nextword": case "previousword": case "selectnextword": case "selectpreviousword":
+			case "nextparagraph": case "previousparagraph": case "selectnextparagraph": case "selectpreviousparagraph":
+			case "nextsection": case "previoussection": case "selectnextsection": case "selectprevioussection":
+				MoveSelection(cmd.StartsWith("select"), cmd.Replace("select", ""));
+				break;
 			default: App.LogMessage("INFO: BookReaderPage.ObeyCommandText: '" + commandText + "' is not joined yet"); break;
 		}
 	}
@@ -405,6 +450,90 @@ public partial class BookReaderPage
 		magnifier.IsVisible = false;
 	}
 
+	/// <summary>Shows the words selected from start to end's last word, and the page of the word shown when it is not on the page.</summary>
+	void SelectWords(WordDetails? start, WordDetails? end, WordRef? shown = null)
+	{
+		if (end != null) end.endWordRef ??= end.wr;
+		if (start?.wr == null || end?.endWordRef == null || start.wr.isInvalid || start.wr.isTBD || end.endWordRef.isInvalid || end.endWordRef.isTBD) return;
+		SelectedWordStart = start;
+		SelectedWordEnd = end;
+		SelectionHandlesAndAffordancesNeedsDrawing = true;
+		shown ??= end.endWordRef;
+		if (!CurrentPageWordReferences.Any(r => r.Equals(shown))) GoTo(shown, false, false);
+		SetPauseState(false, true);
+	}
+
+	/// <summary>The whole word that the word (or wordlet) is part of.</summary>
+	WordDetails WordAt(WordRef wr)
+	{
+		var f = WordCache.GetCacheFile(BookId, wr.c);
+		int w = wr.w;
+		while (w > 0 && w < f.NumWordRows() && f.GetWordRow(w) is { isImage: false, noSpaceBefore: true } && !f.GetWordRow(w - 1).isImage) w--;
+		return MainViewModel.Instance.GetDetailsForNextBookmarkableWord(new WordRef(wr.c, w), BookId);
+	}
+
+	/// <summary>The word before the word, in this chapter or one before; null at the start of the book.</summary>
+	WordDetails? PreviousWord(WordRef wr)
+	{
+		for (int c = wr.c, w = wr.w - 1; c >= 0; c--, w = MainViewModel.Instance.NumWordsinChapter(BookId, c) - 1)
+			for (; w >= 0; w--)
+				if (WordAt(new WordRef(c, w)) is { } wd && wd.wr.c == c && wd.wr.w <= w && !wd.wr.isInvalid && !wd.wr.isTBD) return wd;
+		return null;
+	}
+
+	/// <summary>
+	/// Moves the selection (or widens it, when extend) by a word, paragraph or section, forward
+	/// ("next...") or back; without a selection the first word of the page is selected.
+	/// </summary>
+	void MoveSelection(bool extend, string move)
+	{
+		var vm = MainViewModel.Instance;
+		if (SelectedWordStart?.wr == null || SelectedWordEnd?.endWordRef == null)
+		{
+			var first = vm.GetDetailsForNextBookmarkableWord(CurrentRenderPosition, BookId);
+			SelectWords(first, first);
+			return;
+		}
+		bool forward = move.StartsWith("next");
+		WordDetails from = null, to = null;
+		WordRef edge = forward ? SelectedWordEnd.endWordRef : SelectedWordStart.wr;
+		if (move.EndsWith("word"))
+		{
+			from = to = forward ? (vm.GetNextWord(BookId, edge) is { } n ? vm.GetDetailsForNextBookmarkableWord(n, BookId) : null) : PreviousWord(edge);
+		}
+		else if (move.EndsWith("paragraph"))
+		{
+			if (!(forward ? vm.GetNextParagraph(BookId, edge, ref from, ref to) : vm.GetPreviousParagraph(BookId, edge, ref from, ref to))) return;
+		}
+		else
+		{
+			// The section after (or before) the edge, up to the word before the next section or the chapter's end
+			var starts = vm.GetChapterSections(edge.c)?.sections?.Select(x => x.sectionStart).Where(x => x.c == edge.c).OrderBy(x => x.w).ToList() ?? new List<WordRef>();
+			int i = forward ? starts.FindIndex(x => x.w > edge.w) : starts.FindLastIndex(x => x.w < edge.w);
+			if (i < 0) return;
+			from = vm.GetDetailsForNextBookmarkableWord(starts[i], BookId);
+			to = vm.GetWordDetails(new WordRef(edge.c, (i + 1 < starts.Count ? starts[i + 1].w : vm.NumWordsinChapter(BookId, edge.c)) - 1), BookId);
+		}
+		if (from == null || to == null) return;
+		if (extend) SelectWords(forward ? SelectedWordStart : from, forward ? to : SelectedWordEnd, forward ? (to.endWordRef ?? to.wr) : from.wr);
+		else SelectWords(from, to, from.wr);
+	}
+
+	/// <summary>The word nearest the point of the page (layout units), or null when no word is near.</summary>
+	WordRef? WordRefAtPoint(Point p)
+	{
+		if (!XamlToSkiaCoordinates(p, out Point s, out _)) return null;
+		int best = -1;
+		double bestDistance = FredaFontSize * FredaView.Instance.MainDisplayDensity;
+		for (int i = 0; i < Math.Min(CurrentPageWordLocations.Count, CurrentPageWordReferences.Count); i++)
+		{
+			var r = CurrentPageWordLocations[i];
+			double d = Math.Max(0, Math.Max(r.Left - s.X, s.X - r.Right)) + Math.Max(0, Math.Max(r.Top - s.Y, s.Y - r.Bottom));
+			if (d < bestDistance) (best, bestDistance) = (i, d);
+		}
+		return best >= 0 ? CurrentPageWordReferences[best] : null;
+	}
+
 	/// <summary>Reading aloud or automatic reading would stop here; neither is joined yet, so there is nothing to interrupt.</summary>
 	bool InterruptReading() => false;
 
@@ -526,7 +655,16 @@ public partial class BookReaderPage
 		ObeyCommandText(action == "Settings" ? "menu" : action, e.position);
 	}
 
-	void gdCanvasAnimatedControl_SecondaryAction(object? sender, FredaPointEventArgs e) => ShowTextActionsMenu(e.position, true);
+	/// <summary>A hold (or secondary click) on a word outside the selection selects it; the text actions menu opens.</summary>
+	void gdCanvasAnimatedControl_SecondaryAction(object? sender, FredaPointEventArgs e)
+	{
+		if (WordRefAtPoint(e.position) is { } wr && !InSelection(wr))
+		{
+			var wd = WordAt(wr);
+			SelectWords(wd, wd);
+		}
+		ShowTextActionsMenu(e.position, true);
+	}
 
 	void lyPage_ChildRemoved(object? sender, ElementEventArgs e)
 	{

@@ -1,0 +1,184 @@
+using Freda_Maui.Model;
+using Freda_Maui.Stubs.Host;
+using Freda_Maui.View.Pages;
+using Freda_Maui.ViewModel;
+using SkiaSharp;
+
+namespace Freda_Maui.Tests;
+
+/// <summary>Selection, bookmarks, highlights, search, copy, export and look-up on the reader page (the book of ReaderTests).</summary>
+public class MarksTests
+{
+	const string Id = "test:reader.epub";
+
+	static MainViewModel VM => TestApp.VM;
+
+	static void Do(string command) => TestApp.OnUI(() => BookReaderPage.Static.ObeyCommandText(command, null));
+
+	static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
+
+	/// <summary>Taps the button of that text or function on the popup on top, else on the reader (its text actions menu).</summary>
+	static void Press(string name) => TestApp.OnUI(() =>
+	{
+		Element top = (Element)Freda_Maui.View.FredaView.GetTopPopup(null) ?? BookReaderPage.Static;
+		var b = All(top).OfType<Button>().First(b => string.Equals(b.Text, name, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == name);
+		((IButtonController)b).SendPressed();
+		((IButtonController)b).SendReleased();
+		((IButtonController)b).SendClicked();
+	});
+
+	static void Type(string text) => TestApp.OnUI(() =>
+	{
+		var e = All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Entry>().First();
+		e.Text = text;
+		e.SendCompleted();
+	});
+
+	static string Selected => BookReaderPage.SelectedWordStart == null ? "" : VM.GetText(Id, BookReaderPage.SelectedWordStart.wr, BookReaderPage.SelectedWordEnd.endWordRef);
+
+	/// <summary>Opens the book at its start, with nothing selected.</summary>
+	static BookReaderPage OpenAtStart()
+	{
+		var page = ReaderTests.Open();
+		Do("gotochapter 1");
+		TestApp.WaitFor(() => BookReaderPage.CurrentRenderPosition.c == 0 && BookReaderPage.CurrentRenderPosition.w == 0 && !BookLoader.ChapterNeedsPaginating(Id, 0));
+		Thread.Sleep(300);
+		return page;
+	}
+
+	/// <summary>Opens the book at its start with the first word selected.</summary>
+	static BookReaderPage OpenAndSelectFirstWord()
+	{
+		var page = OpenAtStart();
+		Do("selectnextword");
+		return page;
+	}
+
+	static FredaJournalEntry LastJournalEntry() => MainViewModel.ReadJournal().Last();
+
+	static SKColor[] Frame(BookReaderPage page)
+	{
+		Thread.Sleep(600);
+		return DeviceHost.Dispatcher.Invoke(() =>
+		{
+			using var bmp = SKBitmap.FromImage(page.canvasView.LastFrame);
+			return bmp.Pixels.Where((c, i) => i % 7 == 0).ToArray();
+		});
+	}
+
+	[Fact]
+	public void HoldSelectsAWordAndKeysWidenAndMoveTheSelection()
+	{
+		var page = OpenAndSelectFirstWord();
+		Do("nextword");
+		Assert.Equal("two", Selected);
+		TestApp.OnUI(() => page.canvasGrid.RaiseSecondaryAction(new Point(20, 18)));
+		Assert.Equal("One", Selected);
+		TestApp.OnUI(() => page.canvasGrid.RaiseKeyDown(32, shift: true));
+		Assert.Equal("One two", Selected);
+		Press("copy");
+		Assert.Equal("One two", Clipboard.Default.GetTextAsync().Result);
+		Do("nextparagraph");
+		Assert.Equal("Three four", Selected);
+		Assert.Equal(1, BookReaderPage.SelectedWordStart.wr.c);
+		Do("previousword");
+		Assert.Equal("two", Selected);
+	}
+
+	[Fact]
+	public void ABookmarkWithANoteIsAddedEditedAndClearedAndSurvivesARestart()
+	{
+		var page = OpenAtStart();
+		var plain = Frame(page);
+		Do("selectnextword");
+		TestApp.OnUI(() => page.ShowTextActionsMenu(new Point(10, 10), true));
+		Press("note");
+		Type("first note");
+		Assert.Equal("first note", VM.Bookmarks.Items.Single().AnnotationText);
+		Assert.Equal(FredaJournalEntry.ActionType.AddBookmark, LastJournalEntry().actionType);
+		Assert.NotEqual(plain, Frame(page));
+		TestApp.Restart();
+		page = OpenAndSelectFirstWord();
+		Assert.Equal("One", VM.Bookmarks.Items.Single().WordText);
+		TestApp.OnUI(() => page.ShowTextActionsMenu(new Point(10, 10), true));
+		Press("bookmark");
+		Type("second note");
+		Assert.Equal("second note", BookmarksStore.GetBookmarkRows(Id).Single().Annotation);
+		Assert.Equal(FredaJournalEntry.ActionType.EditBookmark, LastJournalEntry().actionType);
+		Do("bookmark");
+		Press("Delete");
+		Assert.Empty(VM.Bookmarks.Items);
+		Assert.Empty(BookmarksStore.GetBookmarkRows(Id));
+		Assert.Equal(FredaJournalEntry.ActionType.DeleteBookmark, LastJournalEntry().actionType);
+	}
+
+	[Fact]
+	public void AHighlightIsSetRecolouredExportedAndCleared()
+	{
+		var page = OpenAtStart();
+		var plain = Frame(page);
+		Do("selectnextword");
+		Do("selectnextword");
+		Do("highlight");
+		Assert.Equal(2, VM.Highlights.Items.Single().highlightLength);
+		Assert.Equal(FredaJournalEntry.ActionType.AddHighlight, LastJournalEntry().actionType);
+		var yellow = Frame(page);
+		Assert.NotEqual(plain, yellow);
+		Do("selectnextword");
+		Do("highlight");
+		Press("2");
+		Assert.Equal(2, VM.Highlights.Items.Single().ColourNumber);
+		Assert.Equal(FredaJournalEntry.ActionType.EditHighlight, LastJournalEntry().actionType);
+		Assert.NotEqual(yellow, Frame(page));
+		Do("highlights");
+		Press("share");
+		Assert.Contains("One two</span>", File.ReadAllText(Directory.GetFiles(Path.Combine(DeviceHost.DataFolder, "outbox")).OrderBy(File.GetLastWriteTimeUtc).Last()));
+		Do("highlights");
+		Press("Save");
+		Assert.Contains("One two</span>", File.ReadAllText(Path.Combine(App.AppDataFolder, "Freda Highlights.html")));
+		Do("selectnextword");
+		Do("highlight");
+		Press("Delete");
+		Assert.Empty(BookmarksStore.GetHighlightRows(Id));
+		Assert.Equal(FredaJournalEntry.ActionType.DeleteHighlight, LastJournalEntry().actionType);
+		Assert.Equal(plain, Frame(page));
+	}
+
+	[Fact]
+	public void SearchDrawsItsHitsAndStepsBetweenThemAndAnEmptySearchClearsThem()
+	{
+		var page = OpenAndSelectFirstWord();
+		Do("search");
+		Type("f");
+		TestApp.WaitFor(() => Selected == "four");
+		Do("findagain");
+		TestApp.WaitFor(() => Selected == "five");
+		var found = Frame(page);
+		Do("findagain");
+		TestApp.WaitFor(() => Selected == "four");
+		Do("search");
+		Press("previous");
+		TestApp.WaitFor(() => Selected == "five");
+		Do("search");
+		Type("");
+		Assert.NotEqual(found, Frame(page));
+		Do("findagain");
+		Assert.Equal("five", Selected);
+	}
+
+	[Fact]
+	public void TheDictionaryOpensTheChosenSiteWithTheSelectedWord()
+	{
+		var page = OpenAndSelectFirstWord();
+		Do("search");
+		var lookup = TestApp.OnUI(() => All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Freda_Maui.View.FredaTextButton>().First());
+		TestApp.OnUI(() => ((IButtonController)lookup).SendPressed());
+		TestApp.WaitFor(() => Freda_Maui.View.FredaView.GetTopPopup(null) is VerticalStackLayout);
+		Press("Dictionary.com");
+		TestApp.WaitFor(() => (string)VM.GetSettingValue("dictionarysettings") == "https://www.dictionary.com/browse/{0}" && lookup.Text == "www.dictionary.com");
+		TestApp.OnUI(() => page.canvasGrid.RaiseKeyDown(27));
+		Do("selectnextword");
+		Do("dictionary");
+		Assert.Contains("https://www.dictionary.com/browse/One two", DeviceHost.OpenedAddresses);
+	}
+}
