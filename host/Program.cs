@@ -1,7 +1,9 @@
 // The example host: does the phone's part and no more. Installs the device host stand-in, starts the app
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
 // button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
-// "frame" writes the reader's frame. After each line a new reader frame is written to <data>/frames. Ends at end of input.
+// "Speed <n>" sets the running reading mode's speed,
+// "frame" writes the reader's frame. After each line a new reader frame is written to <data>/frames (and the speed
+// reader's word is printed). Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
 using Freda_Maui.Stubs.Host;
@@ -61,6 +63,12 @@ void WriteFrame()
 		lastFrameWritten = canvas.LastFrame;
 		Console.WriteLine($"host: wrote {path} (reader at {BookReaderPage.CurrentRenderPosition})");
 	});
+	// The speed reader's word box, as the screen shows it.
+	DeviceHost.Dispatcher.Invoke(() =>
+	{
+		var word = (BookReaderPage.Static as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Label>().FirstOrDefault(l => l.Parent is Border);
+		if (BookReaderPage.Static?.AutoReader != null && word != null) Console.WriteLine($"host: speed read word '{word.Text.Trim()}'");
+	});
 }
 
 static Application StartApp(string dataFolder)
@@ -78,11 +86,12 @@ static Application StartApp(string dataFolder)
 	return app;
 }
 
-// A command of that name on MainViewModel.Instance, else on its CurrentBook.
+// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on the reader's running
+// reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;
-	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm) })
+	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm), BookReaderPage.Static?.AutoReader })
 	{
 		if (target?.GetType().GetProperty(name)?.GetValue(target) is ICommand command)
 		{
@@ -94,6 +103,11 @@ static void Execute(string name, string? argument)
 			{
 				Console.WriteLine($"host: {name} can't execute now");
 			}
+			return;
+		}
+		if (target?.GetType().GetProperty(name) is { PropertyType.Name: "Double", CanWrite: true } property && double.TryParse(argument, System.Globalization.CultureInfo.InvariantCulture, out double value))
+		{
+			property.SetValue(target, value);
 			return;
 		}
 	}

@@ -19,7 +19,7 @@ namespace Freda_Maui.View
 
 namespace Freda_Maui.View.Pages
 {
-	// The bookmarks, highlights and reading-modes issues
+	// The bookmarks and highlights issues
 	public partial class BookReaderPage
 	{
 		void ShowHighlightPopup(Highlight h, Point p) => App.LogMessage("INFO: BookReaderPage: highlights are not joined yet");
@@ -27,7 +27,6 @@ namespace Freda_Maui.View.Pages
 		void SetBookmarkOnCurrentSelection(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
 		void SetBookmarkOnCurrentPage(bool isNote, Point p) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
 		void ShowBookmarkPopup(Bookmark b, bool isNew, Point p, object? other) => App.LogMessage("INFO: BookReaderPage: bookmarks are not joined yet");
-		void ShowReadingModePopup(Point p) => App.LogMessage("INFO: BookReaderPage: reading modes are not joined yet");
 	}
 }
 

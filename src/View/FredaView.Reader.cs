@@ -12,6 +12,7 @@ public partial class FredaView
 		["book"] = "\uf1c2", ["document"] = "\uf378", ["folder"] = "\uf418", ["highlight"] = "\uf429", ["bookmark"] = "\uf1d4",
 		["note"] = "\uf5bb", ["search"] = "\uf690", ["copy"] = "\uf32c", ["read"] = "\uf1c5", ["tools"] = "\uf6aa",
 		["close"] = "\uf36a", ["minimise"] = "\uf4ea", ["maximise"] = "\uf4da", ["hamburger"] = "\uf4a2", ["goto"] = "\uf3e8", ["contents"] = "\uf4a2",
+		["play"] = "\uf610", ["pause"] = "\uf5f4", ["skipforward"] = "\uf6e6", ["skipbackward"] = "\uf6e2", ["stop"] = "\uf75e",
 	};
 
 	public static string GetMenuGlyph(string function) => function != null && _MenuGlyphs.TryGetValue(function, out var g) ? g : "";

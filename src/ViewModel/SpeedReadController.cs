@@ -168,7 +168,9 @@ namespace Freda_Maui.ViewModel
 
             this.StopCommand = new FredaUiCommand((o) =>
             {
-                if (dtSpeedRead == null)
+                // A cleared word box marks the mode as stopped already; paused or never played it
+                // still stops.
+                if (lbWordText == null)
                 {
                     return;
                 }

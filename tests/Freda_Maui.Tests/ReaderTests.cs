@@ -55,7 +55,7 @@ public class ReaderTests
 	static WordRef Pos => BookReaderPage.CurrentRenderPosition;
 
 	/// <summary>Waits until the position is the one given (or stays put for a second when it does not change).</summary>
-	static void Expect(int c, int w)
+	internal static void Expect(int c, int w)
 	{
 		try { TestApp.WaitFor(() => Pos.c == c && Pos.w == w, 5); } catch (TimeoutException) { }
 		Assert.Equal($"{c}:{w}", Pos.ToString());
@@ -97,7 +97,7 @@ public class ReaderTests
 	static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);
 
 	/// <summary>Taps the n-th list or row button of the popup on top.</summary>
-	static void Press(int n) => TestApp.OnUI(() =>
+	internal static void Press(int n) => TestApp.OnUI(() =>
 	{
 		var b = All(Top()).OfType<Freda_Maui.View.FredaTextButton>().ElementAt(n);
 		((IButtonController)b).SendPressed();
@@ -160,7 +160,7 @@ public class ReaderTests
 
 	/// <summary>Until pagination lands: each chapter is one page filled with a colour of its own.</summary>
 	/// <summary>The sampled pixels of the frame.</summary>
-	static SKColor[] Sample(SKImage frame)
+	internal static SKColor[] Sample(SKImage frame)
 	{
 		using var bmp = SKBitmap.FromImage(frame);
 		var pixels = new List<SKColor>();
@@ -171,10 +171,10 @@ public class ReaderTests
 	}
 
 	/// <summary>The share of sampled pixels that differ between two frames.</summary>
-	static double Difference(SKColor[] a, SKColor[] b) => (double)a.Zip(b).Count(p => p.First != p.Second) / a.Length;
+	internal static double Difference(SKColor[] a, SKColor[] b) => (double)a.Zip(b).Count(p => p.First != p.Second) / a.Length;
 
 	/// <summary>The frame the page shows once it has stopped changing (read on the UI thread, where frames are made).</summary>
-	static SKColor[] Settled(BookReaderPage page)
+	internal static SKColor[] Settled(BookReaderPage page)
 	{
 		SKColor[] last = null, now = null;
 		TestApp.WaitFor(() =>

@@ -51,7 +51,21 @@ public partial class BookReaderPage
 	static bool InCvaDraw, InCvaUpdate, reinitialising, reinitialiseOnNextUpdate;
 	static bool? _canPageBackward, _canPageForward;
 
-	public AutoReadController? AutoReader { get; set; }
+	AutoReadController? _AutoReader;
+
+	/// <summary>The reading mode running in the autoread ribbon; when it ends, a page it left scrolled part way goes back to its top.</summary>
+	public AutoReadController? AutoReader
+	{
+		get => _AutoReader;
+		set
+		{
+			_AutoReader = value;
+			if (value != null || _Ddot != 0) return;
+			_D = 0;
+			SetDisplacement();
+			SetPauseState(false, true);
+		}
+	}
 
 	public BookReaderPage()
 	{
@@ -216,6 +230,11 @@ public partial class BookReaderPage
 			case "back": if (BackStack.Count > 0) { var wr = BackStack[^1]; BackStack.RemoveAt(BackStack.Count - 1); GoTo(wr, false, true); } break;
 			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
 			case "menu": OpenAllFloatingRibbons(false); break;
+			case "read":
+				string mode = MainViewModel.Instance.GetSettingValue("readingmode") as string ?? "";
+				if (ReadingModes.Contains(mode)) StartReadingMode(mode); else ShowReadingModePopup(popupAt is Point rp ? rp : new Point());
+				break;
+			case "readaloud": case "autoscroll": case "speedread": StartReadingMode(cmd); break;
 			case "bookmark": case "addbookmark": SetBookmarkOnCurrentPage(false, popupAt is Point p ? p : new Point()); break;
 			default: App.LogMessage("INFO: BookReaderPage.ObeyCommandText: '" + commandText + "' is not joined yet"); break;
 		}
@@ -246,6 +265,7 @@ public partial class BookReaderPage
 		if (m == ForcePageMovement.StepUp || m == ForcePageMovement.StepLeft) m = MovementForSetting(false);
 		bool forward = m.ToString().EndsWith("Next");
 		if (m == ForcePageMovement.None || (forward ? !CanPageForward() : !CanPageBackward())) return;
+		_D = 0;
 		CurrentDisplacement = m.ToString().Substring(0, m.ToString().IndexOf("To")) switch
 		{
 			"Spin" => DisplacementType.Spin, "Pan" => DisplacementType.Push, "Scroll" => DisplacementType.Scroll, "Turn" => DisplacementType.Turn, _ => DisplacementType.Slide,
@@ -277,7 +297,9 @@ public partial class BookReaderPage
 			if (_Ddot > 0 && _D >= 1)
 			{
 				// The forward move ends with the next page in place: it becomes the current page.
-				_D = 0; _Ddot = 0; AnimationIsActive = false;
+				// Auto-scroll goes on over that page, while there is a page after it.
+				_D = 0; AnimationIsActive = AutoScrollSpeed > 0 && CurrentDisplacement == DisplacementType.Scroll && NextPage() is { isInvalid: false, isTBD: false } wr && MainViewModel.Instance.NextPage(BookId, wr) is { isInvalid: false, isTBD: false };
+				if (!AnimationIsActive) _Ddot = 0;
 				PageForwardOnNextUpdate = true;
 			}
 			else if (_Ddot < 0 && _D <= 0)
@@ -405,9 +427,6 @@ public partial class BookReaderPage
 		magnifier.IsVisible = false;
 	}
 
-	/// <summary>Reading aloud or automatic reading would stop here; neither is joined yet, so there is nothing to interrupt.</summary>
-	bool InterruptReading() => false;
-
 	static bool InSelection(WordRef wr) => SelectedWordStart?.wr != null && SelectedWordEnd?.endWordRef != null
 		&& (wr.c > SelectedWordStart.wr.c || (wr.c == SelectedWordStart.wr.c && wr.w >= SelectedWordStart.wr.w))
 		&& (wr.c < SelectedWordEnd.endWordRef.c || (wr.c == SelectedWordEnd.endWordRef.c && wr.w <= SelectedWordEnd.endWordRef.w));
@@ -468,12 +487,17 @@ public partial class BookReaderPage
 		navigationRibbon.layout.IsVisible = state != "closed";
 		navigationRibbon.menuLayout.IsVisible = state == "open";
 		RepositionRibbon(navigationRibbon, navigationRibbon.GetSavedPosition(), "bottom");
+		if (autoReadRibbon == null) return;
+		state = autoReadRibbon.GetSavedState();
+		autoReadRibbon.layout.IsVisible = AutoReader != null && state != "closed";
+		autoReadRibbon.menuLayout.IsVisible = state == "open";
+		RepositionRibbon(autoReadRibbon, "floating", "top");
 	}
 
 	public void RepositionRibbon(Ribbon ribbon, string where, string edge)
 	{
 		ribbon.SavePosition(where);
-		AbsoluteLayout.SetLayoutBounds(ribbon.layout, new Rect(0, edge == "top" ? 0 : 1, 1, FredaView.Instance.LayoutUnit));
+		AbsoluteLayout.SetLayoutBounds(ribbon.layout, new Rect(0, edge == "top" ? 0 : 1, 1, ribbon.layout.HeightRequest));
 		AbsoluteLayout.SetLayoutFlags(ribbon.layout, Microsoft.Maui.Layouts.AbsoluteLayoutFlags.XProportional | Microsoft.Maui.Layouts.AbsoluteLayoutFlags.YProportional | Microsoft.Maui.Layouts.AbsoluteLayoutFlags.WidthProportional);
 	}
 
