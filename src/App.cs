@@ -99,6 +99,34 @@ public partial class App : Application
 		DeviceDisplay.Current.KeepScreenOn = MainViewModel.Instance?.GetSettingValue("dontsleep") is bool b && b;
 	}
 
+	/// <summary>
+	/// Makes the device settings among the names take effect on the activity: chosenorientation,
+	/// fullscreenmode and dontsleep; other names are passed over. Runs on the UI thread.
+	/// </summary>
+	public static void ApplyDeviceSettings(IEnumerable<string> names)
+	{
+		foreach (string name in names)
+		{
+			switch (name)
+			{
+				case "chosenorientation":
+					ExtendedDeviceInfo.RequestOrientation((MainViewModel.Instance?.GetSettingValue(name) as string) switch
+					{
+						"Landscape" => ExtendedDeviceInfo.DeviceInfoOrientation.Landscape,
+						"Portrait" => ExtendedDeviceInfo.DeviceInfoOrientation.Portrait,
+						_ => ExtendedDeviceInfo.DeviceInfoOrientation.User,
+					});
+					break;
+				case "fullscreenmode":
+					ExtendedDeviceInfo.SetImmersiveMode(MainViewModel.Instance?.GetSettingValue(name) is true);
+					break;
+				case "dontsleep":
+					ApplyKeepScreenOnSetting();
+					break;
+			}
+		}
+	}
+
 	/// <summary>True when the app came from the store, which then handles the purchase; false when sideloaded.</summary>
 	public static Task<bool> InstalledFromStoreAsync()
 	{

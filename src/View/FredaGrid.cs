@@ -61,10 +61,13 @@ public class FredaGrid : Grid
 	/// <summary>A hold or secondary click at the point.</summary>
 	public void RaiseSecondaryAction(Point p) => SecondaryAction?.Invoke(this, new FredaPointEventArgs { position = p });
 
-	/// <summary>A key pressed on the platform's keyboard (key codes as Windows virtual keys: 32 space, 27 escape, 37-40 arrows).</summary>
+	/// <summary>
+	/// A key pressed on the platform's keyboard (key codes as Windows virtual keys: 32 space, 27 escape,
+	/// 37-40 arrows); a modifier counts as pressed when the platform says so or the keyboard service does.
+	/// </summary>
 	public void RaiseKeyDown(int keyCode, bool shift = false, bool ctrl = false)
 	{
-		KeyDown?.Invoke(this, new FredaKeyDownEventArgs { keyCode = keyCode, shiftIsPressed = shift, ctrlIsPressed = ctrl });
+		KeyDown?.Invoke(this, new FredaKeyDownEventArgs { keyCode = keyCode, shiftIsPressed = shift || Services.Keyboard.ShiftIsPressed(), ctrlIsPressed = ctrl || Services.Keyboard.ControlIsPressed() });
 	}
 
 	/// <summary>The mouse wheel moved; a positive delta is a move up.</summary>

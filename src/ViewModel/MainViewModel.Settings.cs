@@ -101,6 +101,7 @@ public partial class MainViewModel
 			{
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
 			}
+			App.ApplyDeviceSettings(changes.Select(c => c.Item1));
 			SettingsChanged?.Invoke(this, new SettingsChangedEventArgs(changes));
 		});
 	}

@@ -122,6 +122,7 @@ public partial class MainViewModel : BindableBase
 				Instance.isInitialised = true;
 				App.LogMessage($"INFO: MainViewModel: initialised with {Instance.LibraryList.Count} book(s)");
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
+				App.ApplyDeviceSettings(new[] { "chosenorientation", "fullscreenmode", "dontsleep" });
 				FredaView.ViewAndModelInitialised();
 				// The book that was open when the app last stopped opens again at its position.
 				string lastBookId = StorageHelper.GetSetting("CurrentBookId", "");

@@ -149,7 +149,7 @@ namespace Android.Content.PM
 namespace Android.App
 {
     /// <summary>
-    /// An activity: owns one <see cref="Android.Views.Window"/> and remembers the orientation it asked for.
+    /// An activity: owns one <see cref="Android.Views.Window"/> and remembers (and logs) the orientation it asked for.
     /// On this host the device-host program constructs the app's activity.
     /// </summary>
     public class Activity : Android.Content.Context
@@ -164,8 +164,17 @@ namespace Android.App
 
         public virtual Android.Views.Window Window { get; }
 
-        public virtual Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; } =
-            Android.Content.PM.ScreenOrientation.Unspecified;
+        private Android.Content.PM.ScreenOrientation requestedOrientation = Android.Content.PM.ScreenOrientation.Unspecified;
+
+        public virtual Android.Content.PM.ScreenOrientation RequestedOrientation
+        {
+            get => requestedOrientation;
+            set
+            {
+                requestedOrientation = value;
+                Freda_Maui.Stubs.Host.DeviceHost.Log($"[Activity] orientation {value}");
+            }
+        }
     }
 
     /// <summary>The application object; <see cref="Context"/> is the one application context.</summary>

@@ -1,12 +1,13 @@
 // Stand-in for the Android binding types Android.Views and Android.Widget: there is no Android window or
 // view here. Instead: a Window remembers its flags (Attributes.Flags), which system bars its insets
-// controller hid or showed (DecorView.RootWindowInsets.IsVisible), and the decor view's system UI flags;
+// controller hid or showed (DecorView.RootWindowInsets.IsVisible, logged), and the decor view's system UI flags;
 // views and text views remember the colours set on them. Nothing is drawn. Called members only.
 namespace Android.Views
 {
     [Flags]
     public enum WindowManagerFlags
     {
+        KeepScreenOn = 0x00000080,
         LayoutInScreen = 0x00000100,
         Fullscreen = 0x00000400,
         ForceNotFullscreen = 0x00000800,
@@ -60,9 +61,17 @@ namespace Android.Views
 
         internal WindowInsetsController(WindowInsets insets) => this.insets = insets;
 
-        public void Hide(int types) => insets.VisibleTypes &= ~types;
+        public void Hide(int types)
+        {
+            insets.VisibleTypes &= ~types;
+            Freda_Maui.Stubs.Host.DeviceHost.Log($"[Window] system bars hidden ({types})");
+        }
 
-        public void Show(int types) => insets.VisibleTypes |= types;
+        public void Show(int types)
+        {
+            insets.VisibleTypes |= types;
+            Freda_Maui.Stubs.Host.DeviceHost.Log($"[Window] system bars shown ({types})");
+        }
     }
 
     /// <summary>The activity's window: flags, insets controller and decor view, all remembered.</summary>

@@ -180,9 +180,19 @@ sealed class HostDeviceInfo : IDeviceInfo
     public DeviceType DeviceType => DeviceType.Virtual;
 }
 
+/// <summary>DeviceDisplay: keeping the screen on sets or clears the KeepScreenOn flag of the activity's window, as on Android.</summary>
 sealed class HostDeviceDisplay : IDeviceDisplay
 {
-    public bool KeepScreenOn { get; set; }
+    public bool KeepScreenOn
+    {
+        get => Android.App.Activity.Current?.Window.Attributes.Flags.HasFlag(Android.Views.WindowManagerFlags.KeepScreenOn) == true;
+        set
+        {
+            if (value) Android.App.Activity.Current?.Window.AddFlags(Android.Views.WindowManagerFlags.KeepScreenOn);
+            else Android.App.Activity.Current?.Window.ClearFlags(Android.Views.WindowManagerFlags.KeepScreenOn);
+            DeviceHost.Log($"[Window] keep screen on {value}");
+        }
+    }
     public DisplayInfo MainDisplayInfo { get; } = new(1080, 2340, 2.75, DisplayOrientation.Portrait, DisplayRotation.Rotation0, 60);
     public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
 }

@@ -216,6 +216,7 @@ public partial class BookReaderPage
 			case "back": if (BackStack.Count > 0) { var wr = BackStack[^1]; BackStack.RemoveAt(BackStack.Count - 1); GoTo(wr, false, true); } break;
 			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
 			case "menu": OpenAllFloatingRibbons(false); break;
+			case "togglefullscreen": Services.ExtendedDeviceInfo.SetImmersiveMode(!Services.ExtendedDeviceInfo.InImmersiveMode()); break;
 			case "bookmark": case "addbookmark": SetBookmarkOnCurrentPage(false, popupAt is Point p ? p : new Point()); break;
 			default: App.LogMessage("INFO: BookReaderPage.ObeyCommandText: '" + commandText + "' is not joined yet"); break;
 		}
