@@ -33,16 +33,44 @@ namespace Freda_Maui.View.Pages
 
 namespace Freda_Maui.ViewModel
 {
-	// The downloads and sources issues: DownloadBookCommand.cs, WebsiteBookSource
+	// The downloads issue: DownloadBookCommand.cs
 	public partial class MainViewModel
 	{
 		public FredaUiCommand DownloadBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadBookCommand: downloads are not joined yet"));
 		public FredaUiCommand DownloadAndOpenBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadAndOpenBookCommand: downloads are not joined yet"));
 	}
 
-	public static class WebsiteBookSource
+}
+
+namespace Freda_Maui.Model
+{
+	public partial class WebsiteBookSource
 	{
 		public static string BookIdForUri(Uri uri) => uri.ToString();
+	}
+
+	// SynologyBookSource.cs (the cloud sources issue): what the sources list keeps of a Synology source
+	public partial class SynologyBookSource : BookSource
+	{
+		public const string SourceTypeName = "Synology";
+		private string _host, _currentEntryPath;
+		private int _port;
+		private bool _isHttps;
+		private long _lastDownloadTicks;
+
+		public SynologyBookSource(string name, bool isHidden, string host, int port, bool isHttps, string currentEntryPath, long lastDownloadTicks) : base(name, isHidden)
+		{
+			(_host, _port, _isHttps, _currentEntryPath, _lastDownloadTicks) = (host, port, isHttps, currentEntryPath, lastDownloadTicks);
+		}
+
+		public override string CreateStringFromSource() => Line(_host, _port, _isHttps, _currentEntryPath, _lastDownloadTicks);
+		public override string GetSourceTypeName() => SourceTypeName;
+		public string GetHost() => _host;
+		public int GetPort() => _port;
+		public bool GetIsHttps() => _isHttps;
+		public void SetHost(string h) => _host = h;
+		public void SetPort(int p) => _port = p;
+		public void SetIsHttps(bool i) => _isHttps = i;
 	}
 }
 

@@ -91,6 +91,7 @@ public partial class MainViewModel : BindableBase
 		OpenBookCommand = new OpenBookCommand(this, CommandSource.UserAction);
 		Sync_OpenBookCommand = new OpenBookCommand(this, CommandSource.Sync);
 		CloseBookCommand = new CloseBookCommand(this, CommandSource.UserAction);
+		CreateSourceCommands();
 	}
 
 	public static Color GetFredaUITheme()
@@ -112,13 +113,15 @@ public partial class MainViewModel : BindableBase
 		Instance = new MainViewModel();
 		DispatcherHelper.RunOnNewThread(() =>
 		{
-			App.LogMessage("INFO: MainViewModel: loading settings, library and presets");
+			App.LogMessage("INFO: MainViewModel: loading settings, library, sources and presets");
 			Instance.LoadSettings();
 			var library = Instance.LoadLibraryAndTags();
+			var sources = Instance.LoadSources();
 			Instance.LoadPresetDescriptions();
 			DispatcherHelper.CheckBeginInvokeOnUI(() =>
 			{
 				Instance.SetLibrary(library);
+				Instance.SetSources(sources);
 				Instance.isInitialised = true;
 				App.LogMessage($"INFO: MainViewModel: initialised with {Instance.LibraryList.Count} book(s)");
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());

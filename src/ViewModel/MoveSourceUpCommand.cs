@@ -124,7 +124,7 @@ namespace Freda_Maui.ViewModel
                             }
                             // The entry is flagged as user-made only when the command came from a
                             // user action.
-                            MainViewModel.Instance.AddToJournal(new FredaJournalEntry(FredaJournalEntry.ActionType.MoveSourceUp, commandSource == CommandSource.UserAction, sourceNamesAfterMoveSourceUp, default));
+                            MainViewModel.Instance.AddToJournal(new FredaJournalEntry(FredaJournalEntry.ActionType.MoveSourceUp, commandSource == CommandSource.UserAction, sourceNamesAfterMoveSourceUp));
                         }
                     }
                     else
