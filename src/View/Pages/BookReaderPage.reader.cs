@@ -235,6 +235,7 @@ public partial class BookReaderPage
 				if (ReadingModes.Contains(mode)) StartReadingMode(mode); else ShowReadingModePopup(popupAt is Point rp ? rp : new Point());
 				break;
 			case "readaloud": case "autoscroll": case "speedread": StartReadingMode(cmd); break;
+			case "togglefullscreen": Services.ExtendedDeviceInfo.SetImmersiveMode(!Services.ExtendedDeviceInfo.InImmersiveMode()); break;
 			case "bookmark": case "addbookmark": SetBookmarkOnCurrentPage(false, popupAt is Point p ? p : new Point()); break;
 			default: App.LogMessage("INFO: BookReaderPage.ObeyCommandText: '" + commandText + "' is not joined yet"); break;
 		}
