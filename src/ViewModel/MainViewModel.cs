@@ -95,6 +95,7 @@ public partial class MainViewModel : BindableBase
 		OpenBookCommand = new OpenBookCommand(this, CommandSource.UserAction);
 		Sync_OpenBookCommand = new OpenBookCommand(this, CommandSource.Sync);
 		CloseBookCommand = new CloseBookCommand(this, CommandSource.UserAction);
+		CreateSourceCommands();
 	}
 
 	public static Color GetFredaUITheme()
@@ -116,16 +117,19 @@ public partial class MainViewModel : BindableBase
 		Instance = new MainViewModel();
 		DispatcherHelper.RunOnNewThread(() =>
 		{
-			App.LogMessage("INFO: MainViewModel: loading settings, library and presets");
+			App.LogMessage("INFO: MainViewModel: loading settings, library, sources and presets");
 			Instance.LoadSettings();
 			var library = Instance.LoadLibraryAndTags();
+			var sources = Instance.LoadSources();
 			Instance.LoadPresetDescriptions();
 			DispatcherHelper.CheckBeginInvokeOnUI(() =>
 			{
 				Instance.SetLibrary(library);
+				Instance.SetSources(sources);
 				Instance.isInitialised = true;
 				App.LogMessage($"INFO: MainViewModel: initialised with {Instance.LibraryList.Count} book(s)");
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
+				App.ApplyDeviceSettings(new[] { "chosenorientation", "fullscreenmode", "dontsleep" });
 				FredaView.ViewAndModelInitialised();
 				// The book that was open when the app last stopped opens again at its position.
 				string lastBookId = StorageHelper.GetSetting("CurrentBookId", "");
