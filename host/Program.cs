@@ -36,6 +36,8 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "frame") lastFrameWritten = null;
+		else if (name == "pick") DeviceHost.FileToPick = argument;
+		else if (name == "fill" || name == "press") InputOnPopup(name, argument ?? "");
 		else Execute(name, argument);
 	});
 	DeviceHost.Dispatcher.Drain();
@@ -78,11 +80,22 @@ static Application StartApp(string dataFolder)
 	return app;
 }
 
-// A command of that name on MainViewModel.Instance, else on its CurrentBook.
+// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text.
+static void InputOnPopup(string name, string argument)
+{
+	var popup = Freda_Maui.View.FredaView.GetTopPopup(null) as IVisualTreeElement;
+	var views = popup?.GetVisualTreeDescendants() ?? [];
+	string[] a = argument.Split(' ', 2);
+	if (name == "fill" && int.TryParse(a[0], out int n) && views.OfType<Entry>().ElementAtOrDefault(n) is { } entry) entry.Text = a.Length > 1 ? a[1] : "";
+	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase)) is Microsoft.Maui.IButton button) button.Clicked();
+	else Console.WriteLine($"host: no popup input for {name} {argument}");
+}
+
+// A command of that name on MainViewModel.Instance, else on its CurrentBook or its CurrentSource.
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;
-	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm) })
+	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm), vm?.GetType().GetProperty("CurrentSource")?.GetValue(vm) })
 	{
 		if (target?.GetType().GetProperty(name)?.GetValue(target) is ICommand command)
 		{

@@ -18,6 +18,8 @@ public class AppShell : Shell
 		Routing.RegisterRoute("booklist", typeof(BookListPage));
 		Routing.RegisterRoute("bookdetail", typeof(BookDetailPage));
 		Routing.RegisterRoute("reader", typeof(BookReaderPage));
+		Routing.RegisterRoute("sourcelist", typeof(SourceListPage));
+		Routing.RegisterRoute("sourcenavigator", typeof(SourceNavigatorPage));
 	}
 
 	/// <summary>Runs the action once the shell and the view model are initialised: now, or then.</summary>

@@ -76,6 +76,9 @@ public abstract class BookSource
 
 	public virtual List<SourceCatalogEntry> GetItems() => new List<SourceCatalogEntry>();
 
+	/// <summary>For each book entry: its book id, then its attribute pairs (DownloadBookCommand's list form).</summary>
+	public virtual List<List<object>> BookIdsAndAttributesForEntries(IEnumerable<SourceCatalogEntry> entries) => new List<List<object>>();
+
 	public virtual string GetSubtitleLabel() => "";
 
 	public virtual bool CanNavigateUp => false;

@@ -42,6 +42,9 @@ public class StorageCardBookSource : BookSource
 
 	public override List<SourceCatalogEntry> GetItems() => _entries;
 	public override string GetSubtitleLabel() => _current;
+
+	public override List<List<object>> BookIdsAndAttributesForEntries(IEnumerable<SourceCatalogEntry> entries) =>
+		StorageCardDirEntry.BookIdsAndAttributesForEntries(entries.Where(e => !e.IsFolderEntry), _name);
 	public override bool CanNavigateUp => !IsBusy && _current != _home && GetDotDotPath(_current, 0) != "";
 	public override bool SupportsMultiSelect => true;
 	public override bool CanNavigateBack => !IsBusy && _backStack.Count > 0;
@@ -75,7 +78,7 @@ public class StorageCardBookSource : BookSource
 			DispatcherHelper.CheckBeginInvokeOnUI(() => onFailure(_errorState));
 			return;
 		}
-		if (navigateTarget as string == "back") _backStack.RemoveAt(_backStack.Count - 1);
+		if (navigateTarget as string == "back") { if (_backStack.Count > 0) _backStack.RemoveAt(_backStack.Count - 1); }
 		else if (target != _current) _backStack.Add(_current);
 		_current = target;
 		bool byDate = SortByDate;

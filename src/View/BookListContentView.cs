@@ -67,7 +67,7 @@ public class BookListContentView : ContentView, IFredaContentView
 		protected override DataTemplate OnSelectTemplate(object item, BindableObject container) => ((LibraryListItem)item).IsGroupHeader ? header : book;
 	}
 
-	private class SelectedColourConverter : IValueConverter
+	internal class SelectedColourConverter : IValueConverter
 	{
 		public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
 			value is true ? FredaView.Instance.UiMidBrush : Colors.Transparent;

@@ -23,6 +23,7 @@ public static class FredaPageNavigation
 	private static readonly PageDetails[] StartPagePanels =
 	{
 		new PageDetails(typeof(BookListContentView)),
+		new PageDetails(typeof(SourceListContentView)),
 	};
 
 	private static Shell? AppShellInstance => Shell.Current ?? AppShell.Static;

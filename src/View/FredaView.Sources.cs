@@ -57,7 +57,7 @@ public partial class FredaView
 				{
 					changes.AddRange(new object[] { d, e.Text ?? "" });
 				}
-				if (isNew || changes.Count > 1) MainViewModel.Instance.EditSourceCommand.Execute(changes);
+				if (changes.Count > 1) MainViewModel.Instance.EditSourceCommand.Execute(changes);
 			}), ("cancel", () =>
 			{
 				if (deleteOnCancel) MainViewModel.Instance.DeleteSourceCommand.Execute(svm.SourceName);

@@ -73,6 +73,7 @@ public class SourceViewModel : BindableBase
 	private void NavigationEnded()
 	{
 		SourceModel.IsBusy = false;
+		App.LogMessage($"INFO: SourceViewModel: {SourceName} shows '{CurrentEntryLabel}' {StatusMessage}: {string.Join(", ", Items.Select(e => e.Title))}");
 		OnPropertyChanged(null);
 		Navigated?.Invoke(this, EventArgs.Empty);
 	}

@@ -60,12 +60,13 @@ public partial class SourceNavigatorPage : ContentPage, IQueryAttributable
         try
         {
             var paramName = "source";
-            // A missing 'source' key throws KeyNotFoundException and a null value throws in
-            // UnescapeDataString; both end in the catch below and leave CurrentSource unchanged.
-            var sourceName = Uri.UnescapeDataString((shellUriQuery[paramName] as string)!);
+            // A missing 'source' key throws KeyNotFoundException; it ends in the catch below and
+            // leaves CurrentSource unchanged.
+            var sourceName = (shellUriQuery[paramName] as string)!;
 
             // https://github.com/dotnet/maui/issues/10699
-            // The calling code passes the source name escaped in the 'source' query parameter.
+            // The calling code passes the source name escaped in the 'source' query parameter,
+            // which the shell has already unescaped.
             var vm = MainViewModel.Instance.GetSourceViewModel(sourceName);
             // An unknown source name is logged, and the previous CurrentSource stays selected.
             if (vm != null)

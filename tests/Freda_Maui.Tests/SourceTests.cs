@@ -1,0 +1,199 @@
+using Freda_Maui.Model;
+using Freda_Maui.Stubs.Host;
+using Freda_Maui.View;
+using Freda_Maui.View.Pages;
+using Freda_Maui.ViewModel;
+using static Freda_Maui.Model.FredaJournalEntry;
+
+namespace Freda_Maui.Tests;
+
+public class SourceTests
+{
+	private static List<string> Names(IEnumerable<SourceViewModel> sources) => sources.Select(s => s.SourceName).ToList();
+
+	private static List<List<string>> Journal(ActionType type) => MainViewModel.ReadJournal().Where(e => e.actionType == type).Select(e => e.args).ToList();
+
+	/// <summary>Starts again from the stored sources once the list in the view model has been saved.</summary>
+	private static MainViewModel RestartWhenSaved(MainViewModel vm)
+	{
+		var details = vm.SourcesList.Select(s => s.Details).ToList();
+		TestApp.WaitFor(() => FredaStore.Load<string>("sources").SequenceEqual(details));
+		return TestApp.Restart();
+	}
+
+	/// <summary>A first run's sources and the source given, added by its type.</summary>
+	private static MainViewModel FirstRunWith(string type, out string name)
+	{
+		_ = TestApp.App;
+		File.Delete(FredaStore.FileName("sources"));
+		var vm = TestApp.Restart();
+		TestApp.OnUI(() => vm.AddSourceCommand.Execute(type));
+		name = vm.SourcesList.Last().SourceName;
+		return vm;
+	}
+
+	private static IReadOnlyList<IVisualTreeElement> PopupViews() => ((IVisualTreeElement)FredaView.GetTopPopup(null)!).GetVisualTreeDescendants();
+
+	private static void Press(string text) => TestApp.OnUI(() => ((IButton)PopupViews().OfType<Button>().First(b => b.Text == FredaView.GetMenuText(text))).Clicked());
+
+	[Fact]
+	public void AFirstRunListsTheDefaultSourcesWithAFolderSource()
+	{
+		var vm = FirstRunWith("Folder", out _);
+		TestApp.OnUI(() => vm.DeleteSourceCommand.Execute(vm.SourcesList.Last().SourceName));
+		Assert.Equal(new[] { "Device", "OneDrive", "Dropbox", "Google Drive" }, Names(vm.SourcesFilteredList));
+		Assert.True(vm.SourcesList[0].IsFolderBookSource);
+		Assert.Same(vm.SourcesList[0], vm.CurrentSource);
+	}
+
+	[Fact]
+	public void EachTypeIsAddedThroughTheTypePopupJournalledAndSurvivesRestart()
+	{
+		var vm = FirstRunWith("Folder", out _);
+		foreach (string type in FredaView.NewSourceTypes)
+		{
+			TestApp.OnUI(() => vm.AddSourceCommand.Execute(new Point(1, 1)));
+			Press(type);
+			Press("save");
+		}
+		var added = vm.SourcesList.Skip(5).ToList();
+		Assert.Equal(new[] { "Folder", "OneDrive", "DropBox", "GoogleDrive", "OpdsCatalog", "Calibre", "Synology", "Website" }, added.Select(s => s.SourceTypeName));
+		Assert.Equal(new[] { "Folder 2", "OneDrive 2", "Dropbox 2", "Google Drive 2", "OPDS catalog", "Calibre", "Synology", "Website" }, Names(added));
+		Assert.Equal(new[] { "Website", "Website", "website|Website|False|", "12" }, Journal(ActionType.AddSource).Last());
+		Assert.Equal(Names(vm.SourcesList), Names(RestartWhenSaved(vm).SourcesFilteredList));
+		Assert.Equal(added.Select(s => s.SourceTypeName), TestApp.VM.SourcesList.Skip(5).Select(s => s.SourceTypeName));
+	}
+
+	[Fact]
+	public void TheDetailsPopupRenamesAndSetsDetailsJournalledAndKeptOverRestart()
+	{
+		var vm = FirstRunWith("Synology", out _);
+		TestApp.OnUI(() => vm.AddSourceCommand.Execute(new Tuple<string, object>("OpdsCatalog", new Point(1, 1))));
+		var entries = PopupViews().OfType<Entry>().ToList();
+		TestApp.OnUI(() => { entries[0].Text = "My feeds"; entries[1].Text = "http://127.0.0.1:8080/opds"; entries[2].Text = "ann"; });
+		Press("save");
+		var svm = vm.GetSourceViewModel("My feeds");
+		Assert.Equal("opdscatalog|My feeds|False|http://127.0.0.1:8080/opds", svm.Details);
+		Assert.Equal(new[] { "OPDS catalog" }, Journal(ActionType.DeleteSource).Last());
+		Assert.Equal(new[] { "My feeds", "OpdsCatalog", svm.Details, "5" }, Journal(ActionType.AddSource).Last());
+		string user = "", pwd = "";
+		FredaModel.LoadHttpUserNameAndPasswordForSource("My feeds", ref user, ref pwd);
+		Assert.Equal("ann", user);
+
+		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { "Synology", "host", "nas.local", "port", "5001", "https", true }));
+		Assert.Equal("synology|Synology|False|nas.local|5001|True||0", vm.GetSourceViewModel("Synology").Details);
+		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { "Synology", "SourceName", "My feeds" }));
+		Assert.NotNull(vm.GetSourceViewModel("Synology"));
+		Assert.Equal(svm.Details, RestartWhenSaved(vm).GetSourceViewModel("My feeds").Details);
+	}
+
+	[Fact]
+	public void HiddenSourcesLeaveTheListUntilIncludedOrUnhiddenAndStayHiddenOverRestart()
+	{
+		var vm = FirstRunWith("Website", out string name);
+		Assert.False(vm.UnhideSourceCommand.CanExecute(name));
+		TestApp.OnUI(() => vm.HideSourceCommand.Execute(name));
+		Assert.DoesNotContain(name, Names(vm.SourcesFilteredList));
+		Assert.Equal("True", Journal(ActionType.AddSource).Last()[2].Split('|')[2]);
+		TestApp.OnUI(() => vm.SourcesListIncludesHidden = true);
+		Assert.Contains(name, Names(vm.SourcesFilteredList));
+		vm = RestartWhenSaved(vm);
+		Assert.DoesNotContain(name, Names(vm.SourcesFilteredList));
+		TestApp.OnUI(() => vm.UnhideSourceCommand.Execute(name));
+		Assert.Contains(name, Names(vm.SourcesFilteredList));
+	}
+
+	[Fact]
+	public void MovesSwapNeighboursJournalTheNewOrderAndSurviveRestart()
+	{
+		var vm = FirstRunWith("Calibre", out _);
+		Assert.False(vm.MoveSourceUpCommand.CanExecute("Device"));
+		TestApp.OnUI(() => vm.MoveSourceUpCommand.Execute("Dropbox"));
+		TestApp.OnUI(() => vm.MoveSourceDownCommand.Execute("Device"));
+		var order = new[] { "Dropbox", "Device", "OneDrive", "Google Drive", "Calibre" };
+		Assert.Equal(order, Names(vm.SourcesFilteredList));
+		Assert.Equal(new[] { 0, 1, 2, 3, 4 }, vm.SourcesList.Select(s => s.SourceIndex));
+		Assert.Equal(new[] { "Dropbox", "Device", "Dropbox", "OneDrive", "Google Drive", "Calibre" }, Journal(ActionType.MoveSourceUp).Last());
+		Assert.Equal(order, Journal(ActionType.MoveSourceDown).Last().TakeLast(5));
+		Assert.Equal(order, Names(RestartWhenSaved(vm).SourcesList));
+	}
+
+	[Fact]
+	public void DeletingJournalsAndSurvivesRestartButTheLastFolderSourceStays()
+	{
+		var vm = FirstRunWith("Folder", out string second);
+		TestApp.OnUI(() => vm.DeleteSourceCommand.Execute("Device"));
+		Assert.Equal(new[] { "Device" }, Journal(ActionType.DeleteSource).Last());
+		Assert.Equal("OneDrive", vm.CurrentSource.SourceName);
+		Assert.False(vm.DeleteSourceCommand.CanExecute(second));
+		TestApp.OnUI(() => vm.DeleteSourceCommand.Execute(second));
+		Assert.Equal(new[] { "OneDrive", "Dropbox", "Google Drive", second }, Names(vm.SourcesFilteredList));
+		Assert.Equal(new[] { 0, 1, 2, 3 }, vm.SourcesList.Select(s => s.SourceIndex));
+		Assert.Equal(new[] { "OneDrive", "Dropbox", "Google Drive", second }, Names(RestartWhenSaved(vm).SourcesList));
+	}
+
+	[Fact]
+	public void AFolderSourceListsItsBookFilesAndHandsThePickedFileOn()
+	{
+		string folder = Directory.CreateTempSubdirectory("freda-folder").FullName;
+		foreach (string f in new[] { "b.epub", "a.txt", "cover.jpg" }) File.WriteAllText(Path.Combine(folder, f), "x");
+		var vm = FirstRunWith("Folder", out string name);
+		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "folder", folder }));
+		TestApp.OnUI(() => vm.OpenSourceCommand.Execute(name));
+		var texts = PopupViews().OfType<Button>().Select(b => b.Text).ToList();
+		Assert.Equal(new[] { "a.txt", "b.epub" }, texts.Take(2));
+		Assert.DoesNotContain("cover.jpg", texts);
+		var log = new List<string>();
+		var hostLog = DeviceHost.Log;
+		DeviceHost.Log = log.Add;
+		DeviceHost.FileToPick = Path.Combine(folder, "b.epub");
+		try
+		{
+			Press("open");
+			TestApp.WaitFor(() => log.Any(l => l.Contains("[FilePicker] pick -> " + DeviceHost.FileToPick)));
+		}
+		finally
+		{
+			DeviceHost.Log = hostLog;
+			DeviceHost.FileToPick = null;
+		}
+		Assert.Null(FredaView.GetTopPopup(null));
+	}
+
+	[Fact]
+	public void GoogleDriveAndWebsitesOpenInTheBrowser()
+	{
+		var vm = FirstRunWith("Website", out string name);
+		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "website", "https://books.example/" }));
+		TestApp.OnUI(() => vm.OpenSourceCommand.Execute(name));
+		TestApp.OnUI(() => vm.OpenSourceCommand.Execute("Google Drive"));
+		lock (DeviceHost.OpenedAddresses)
+		{
+			Assert.Equal(new[] { "https://books.example/", "https://drive.google.com/" }, DeviceHost.OpenedAddresses.TakeLast(2));
+		}
+	}
+
+	[Fact]
+	public void TheNavigatorBrowsesAStorageCardsFoldersAndGoesUpAndBack()
+	{
+		string card = Directory.CreateTempSubdirectory("freda-card").FullName;
+		Directory.CreateDirectory(Path.Combine(card, "Sub"));
+		File.WriteAllText(Path.Combine(card, "a.epub"), "x");
+		File.WriteAllText(Path.Combine(card, "Sub", "b.fb2"), "x");
+		var vm = FirstRunWith("Folder", out _);
+		TestApp.OnUI(() => MainViewModel.AddSourceFromSyncRecord("Card", "StorageCard", "storagecard|Card|False|" + card, 1));
+		Assert.Equal("Card", vm.SourcesList[1].SourceName);
+		var page = new SourceNavigatorPage();
+		TestApp.OnUI(() => page.ApplyQueryAttributes(new Dictionary<string, object> { ["source"] = "Card" }));
+		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy);
+		Assert.Equal(new[] { "Sub", "a" }, vm.CurrentSource.Items.Select(e => e.Title));
+		Assert.False(vm.CurrentSource.CanNavigateUp);
+		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(vm.CurrentSource.Items[0]));
+		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.CurrentEntryLabel == "Sub");
+		Assert.Equal(new[] { "b" }, vm.CurrentSource.Items.Select(e => e.Title));
+		Assert.True(vm.CurrentSource.CanNavigateUp && vm.CurrentSource.CanNavigateBack);
+		TestApp.OnUI(() => vm.CurrentSource.NavigateCommand.Execute("back"));
+		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.CurrentEntryLabel == Path.GetFileName(card));
+		Assert.False(vm.CurrentSource.CanNavigateBack);
+	}
+}
