@@ -43,7 +43,8 @@ public class SourceViewModel : BindableBase
 
 	public ICommand NavigateCommand { get; }
 
-	public List<SourceCatalogEntry> Items => SourceModel.GetItems();
+	/// <summary>A new list each time, so that a view bound to it sees a source that refills its own list.</summary>
+	public List<SourceCatalogEntry> Items => SourceModel.GetItems().ToList();
 	public string CurrentEntryLabel => SourceModel.CurrentEntryLabel;
 	public string StatusMessage => SourceModel.StatusMessage;
 	public bool IsBusy => SourceModel.IsBusy;

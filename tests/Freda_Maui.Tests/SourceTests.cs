@@ -119,6 +119,23 @@ public class SourceTests
 	}
 
 	[Fact]
+	public void SyncRecordsReplaceASourceInPlaceAndSetTheWholeOrderWithoutJournalling()
+	{
+		var vm = FirstRunWith("Website", out string name);
+		int entries = MainViewModel.ReadJournal().Count;
+		TestApp.OnUI(() => vm.Sync_AddSourceCommand.Execute(new Tuple<string, string, string, double>(name, "Website", $"website|{name}|False|https://x.example/", 1)));
+		Assert.Equal(new[] { "Device", name, "OneDrive", "Dropbox", "Google Drive" }, Names(vm.SourcesList));
+		Assert.Equal("https://x.example/", ((WebsiteBookSource)vm.SourcesList[1].SourceModel).GetHomeUrl());
+		Assert.False(Assert.Single(MainViewModel.ReadJournal().Skip(entries)).syncToOtherDevices);
+		var order = new List<string> { "Google Drive", "Dropbox", "OneDrive", name, "Device" };
+		Assert.False(vm.Sync_SetSourceOrderCommand.CanExecute(order.Skip(1).ToList()));
+		TestApp.OnUI(() => vm.Sync_SetSourceOrderCommand.Execute(order));
+		Assert.Equal(order, Names(vm.SourcesFilteredList));
+		Assert.Equal(new[] { 0, 1, 2, 3, 4 }, vm.SourcesList.Select(s => s.SourceIndex));
+		Assert.Equal(entries + 1, MainViewModel.ReadJournal().Count);
+	}
+
+	[Fact]
 	public void DeletingJournalsAndSurvivesRestartButTheLastFolderSourceStays()
 	{
 		var vm = FirstRunWith("Folder", out string second);
@@ -191,6 +208,8 @@ public class SourceTests
 		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(vm.CurrentSource.Items[0]));
 		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.CurrentEntryLabel == "Sub");
 		Assert.Equal(new[] { "b" }, vm.CurrentSource.Items.Select(e => e.Title));
+		var shown = ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<CollectionView>().Single().ItemsSource;
+		Assert.Equal(new[] { "b" }, shown.Cast<SourceCatalogEntry>().Select(e => e.Title));
 		Assert.True(vm.CurrentSource.CanNavigateUp && vm.CurrentSource.CanNavigateBack);
 		TestApp.OnUI(() => vm.CurrentSource.NavigateCommand.Execute("back"));
 		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.CurrentEntryLabel == Path.GetFileName(card));
