@@ -53,13 +53,27 @@ namespace CommunityToolkit.Maui.Markup
 
 namespace CommunityToolkit.Maui.Views
 {
-	/// <summary>Media player view: keeps the state a real player would be in; there is no sound device here.</summary>
+	/// <summary>Media player view: keeps (and logs) the state a real player would be in; there is no sound device here.</summary>
 	public class MediaElement : Microsoft.Maui.Controls.View
 	{
+		public MediaSource? Source { get; set; }
 		public string State { get; private set; } = "Stopped";
-		public void Play() => State = "Playing";
-		public void Pause() => State = "Paused";
-		public void Stop() => State = "Stopped";
+		public void Play() => SetState("Playing");
+		public void Pause() => SetState("Paused");
+		public void Stop() => SetState("Stopped");
+
+		void SetState(string state)
+		{
+			State = state;
+			Freda_Maui.Stubs.Host.DeviceHost.Log($"[MediaElement] {state} {Source?.Path}");
+		}
+	}
+
+	/// <summary>What a media element plays: a file.</summary>
+	public class MediaSource
+	{
+		public string Path { get; private init; } = "";
+		public static MediaSource FromFile(string path) => new MediaSource { Path = path };
 	}
 }
 

@@ -1,6 +1,7 @@
 using Android.Content.PM;
 using Android.Views;
-using Freda_Maui.View.Pages;
+using Freda_Maui.Stubs.Host;
+using Freda_Maui.View;
 
 namespace Freda_Maui.Tests;
 
@@ -54,5 +55,43 @@ public class DeviceTests
 		}
 		Assert.Equal(ScreenOrientation.User, MainActivity.Instance.RequestedOrientation);
 		Assert.True(BarsShown);
+	}
+
+	[Fact]
+	public void TappingAnAudioItemOpensTheViewerThatPlaysSharesAndSavesIt()
+	{
+		byte[] sound = System.Text.Encoding.UTF8.GetBytes("not really a song");
+		byte[] epub = OpenBookTests.Zip(("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
+			("content.opf", "<package><metadata/><manifest><item id=\"a\" href=\"a.xhtml\"/></manifest><spine><itemref idref=\"a\"/></spine></package>"),
+			("a.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body><p><audio controls=\"controls\"><source src=\"bird.mp3\"/>Listen to the bird</audio></p></body></html>"),
+			("bird.mp3", sound));
+		var page = ReaderTests.Open("test:media.epub", epub);
+		var log = new List<string>();
+		var hostLog = DeviceHost.Log;
+		DeviceHost.Log = line => { lock (log) log.Add(line); hostLog(line); };
+		try
+		{
+			// The first word of the page, "Listen", sits at its top left, inside the padding of 16.
+			TestApp.WaitFor(() => { TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28))); return ReaderTests.Top() != null; }, 10);
+			var imageButtons = ReaderTests.All(ReaderTests.Top()).OfType<ImageButton>().ToList();
+			foreach (var b in imageButtons) TestApp.OnUI(() => ((IButtonController)b).SendClicked());
+			string[] played;
+			lock (log) played = log.Where(l => l.StartsWith("[MediaElement]")).ToArray();
+			Assert.Equal(new[] { "Playing", "Paused", "Stopped" }, played.Select(l => l.Split(' ')[1]));
+			string media = played[0].Split(' ', 3)[2];
+			Assert.Equal(sound, File.ReadAllBytes(media));
+			TestApp.OnUI(() => ((IButtonController)ReaderTests.All(ReaderTests.Top()).OfType<FredaMenuButton>().First()).SendClicked());
+			string shared = Path.Combine(DeviceHost.DataFolder, "outbox", Path.GetFileName(media));
+			TestApp.WaitFor(() => File.Exists(shared));
+			Assert.Equal(sound, File.ReadAllBytes(shared));
+			TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28)));
+			TestApp.OnUI(() => ((IButtonController)ReaderTests.All(ReaderTests.Top()).OfType<FredaMenuButton>().ElementAt(1)).SendClicked());
+			Assert.Equal(sound, File.ReadAllBytes(Path.Combine(App.AppDataFolder, "Freda Book Media.mp3")));
+		}
+		finally
+		{
+			DeviceHost.Log = hostLog;
+			TestApp.OnUI(() => { while (ReaderTests.Top() is { } top) FredaView.ClearPopup(top); });
+		}
 	}
 }

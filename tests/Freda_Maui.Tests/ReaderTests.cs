@@ -26,29 +26,29 @@ public class ReaderTests
 		return ms.ToArray();
 	}
 
-	/// <summary>Opens the book at its start and waits for the reader to paint.</summary>
-	internal static BookReaderPage Open()
+	/// <summary>Opens the book (this one, or the EPUB given as "test:name") at its start and waits for the reader to paint.</summary>
+	internal static BookReaderPage Open(string id = Id, byte[] epub = null)
 	{
 		var vm = TestApp.VM;
-		string path = Path.Combine(App.CachedBookFilesFolder, "reader.epub");
-		File.WriteAllBytes(path, Epub());
+		string path = Path.Combine(App.CachedBookFilesFolder, id.Substring(5));
+		File.WriteAllBytes(path, epub ?? Epub());
 		TestApp.OnUI(() =>
 		{
-			if (!vm.LibraryList.Any(b => b.BookId == Id))
-				vm.AddBook(new BookViewModel { BookId = Id, BookTitle = "Reader" }, new List<object> { "LocalFileName", path, "FileExt", ".epub" }, false);
-			vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(Id, 0, 0));
+			if (!vm.LibraryList.Any(b => b.BookId == id))
+				vm.AddBook(new BookViewModel { BookId = id, BookTitle = "Reader" }, new List<object> { "LocalFileName", path, "FileExt", ".epub" }, false);
+			vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(id, 0, 0));
 		});
 		TestApp.WaitFor(() => true);
-		int opened = Opened();
-		TestApp.OnUI(() => vm.OpenBookCommand.Execute(Id));
-		TestApp.WaitFor(() => Opened() > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
+		int opened = Opened(id);
+		TestApp.OnUI(() => vm.OpenBookCommand.Execute(id));
+		TestApp.WaitFor(() => Opened(id) > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
 		Thread.Sleep(300);
 		return BookReaderPage.Static;
 	}
 
-	static int Opened()
+	static int Opened(string id = Id)
 	{
-		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == Id); }
+		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == id); }
 		catch (Exception) { return -1; } // read while being written
 	}
 
@@ -92,9 +92,9 @@ public class ReaderTests
 		Expect(2, 0);
 	}
 
-	static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
+	internal static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
 
-	static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);
+	internal static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);
 
 	/// <summary>Taps the n-th list or row button of the popup on top.</summary>
 	static void Press(int n) => TestApp.OnUI(() =>

@@ -107,6 +107,30 @@ public partial class BookReaderPage
         }
     }
 
+    /// <summary>
+    /// Opens the media viewer when the point is on a word of an audio or video item of the book, with the
+    /// file the loader recorded on the item or on a source inside it; false when the point is on none.
+    /// </summary>
+    bool ShowMediaViewerForPoint(Point p)
+    {
+        if (!XamlToSkiaCoordinates(p, out Point skia, out _)) return false;
+        int i = CurrentPageWordLocations.FindIndex(r => r.Contains((float)skia.X, (float)skia.Y));
+        if (i < 0 || i >= CurrentPageWordReferences.Count) return false;
+        WordRef wr = CurrentPageWordReferences[i];
+        var chapters = FredaModel.Book?.chapters;
+        EpubElement e = chapters != null && wr.c < chapters.Count ? ElementOfWord(chapters[wr.c].renderResult?.loadedRootEpubElement, wr.w) : null;
+        while (e != null && e.name != "audio" && e.name != "video") e = e.parent;
+        string path = e == null ? null : MediaPath(e);
+        if (path == null || !File.Exists(path)) return false;
+        using (var stream = File.OpenRead(path))
+            ShowMediaViewer(new MediaElement { Source = MediaSource.FromFile(path) }, stream, path);
+        return true;
+    }
+
+    static EpubElement ElementOfWord(EpubElement e, int w) => e == null ? null : e is EpubTextRunElement t && t.contentWords.Any(r => r.indexInList == w) ? e : e.children.Select(c => ElementOfWord(c, w)).FirstOrDefault(f => f != null);
+
+    static string MediaPath(EpubElement e) => e.GetAttributeStringByName("*media-path") is { Length: > 0 } path ? path : e.children.Select(MediaPath).FirstOrDefault(f => f != null);
+
     // ==========================================================================================================================================================================
     // Note: this is not asynchronous
 

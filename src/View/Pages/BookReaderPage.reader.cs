@@ -514,12 +514,14 @@ public partial class BookReaderPage
 	}
 
 	/// <summary>
-	/// A tap closes the text actions menu when it is open, else does the action set for where it
-	/// falls: the page is three by three, corners, the centres of the edges and the middle.
+	/// A tap closes the text actions menu when it is open, opens the media viewer on an audio or video
+	/// item, else does the action set for where it falls: the page is three by three, corners, the
+	/// centres of the edges and the middle.
 	/// </summary>
 	void gdCanvasAnimatedControl_PrimaryAction(object? sender, FredaPointEventArgs e)
 	{
 		if (ActionsMenu != null) { ActionsMenu.Dismiss(); return; }
+		if (ShowMediaViewerForPoint(e.position)) return;
 		int col = Math.Clamp((int)(3 * e.position.X / Math.Max(1, gdCanvasAnimatedControl.Width)), 0, 2);
 		int row = Math.Clamp((int)(3 * e.position.Y / Math.Max(1, gdCanvasAnimatedControl.Height)), 0, 2);
 		string[,] zones = { { "tapcornertopleftaction", "tapcentretopaction", "tapcornertoprightaction" }, { "tapcentreleftaction", "tapmiddleaction", "tapcentrerightaction" }, { "tapcornerbottomleftaction", "tapcentrebottomaction", "tapcornerbottomrightaction" } };
