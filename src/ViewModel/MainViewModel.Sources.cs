@@ -120,15 +120,9 @@ public partial class MainViewModel
 
 	// THE SHOWN LIST ********************************************
 
-	public void UpdateFilteredSourceViewRowDeleted(string sourceName, int oldIndex)
-	{
-		SourcesFilteredList.Remove(SourcesFilteredList.FirstOrDefault(s => s.SourceName == sourceName)!);
-	}
+	public void UpdateFilteredSourceViewRowDeleted(string sourceName, int oldIndex) => UpdateFilteredSourceViewRowsMoved();
 
-	public void UpdateFilteredSourceViewRowMoved(SourceViewModel svm, int from, int to)
-	{
-		UpdateFilteredSourceViewRowsMoved();
-	}
+	public void UpdateFilteredSourceViewRowMoved(SourceViewModel svm, int from, int to) => UpdateFilteredSourceViewRowsMoved();
 
 	/// <summary>Rebuilds the shown list from the sources list.</summary>
 	public void UpdateFilteredSourceViewRowsMoved()

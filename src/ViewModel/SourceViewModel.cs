@@ -68,15 +68,11 @@ public class SourceViewModel : BindableBase
 		});
 	}
 
-	/// <summary>Raised on the UI thread when a navigation has ended, well or not.</summary>
-	public event EventHandler? Navigated;
-
 	private void NavigationEnded()
 	{
 		SourceModel.IsBusy = false;
 		App.LogMessage($"INFO: SourceViewModel: {SourceName} shows '{CurrentEntryLabel}' {StatusMessage}: {string.Join(", ", Items.Select(e => e.Title))}");
 		OnPropertyChanged(null);
-		Navigated?.Invoke(this, EventArgs.Empty);
 	}
 
 	/// <summary>Tells the views that the source's name, details or hidden state changed.</summary>
