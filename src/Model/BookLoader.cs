@@ -15,18 +15,15 @@ namespace Freda_Maui.Model
     {
         public static string? currentBookId;
         public static BookViewModel? currentBook;
-        /// <summary>Why the last OpenBook failed, or null when it succeeded.</summary>
-        public static string? lastOpenFailure;
 
         static string _wordsKey = "";
         static readonly object _OpenLock = new object();
 
-        /// <summary>Runs on a worker thread. The chapter at startAt is loaded first, then the others in order.</summary>
-        public static void OpenBook(BookViewModel bvm, WordRef startAt, bool userAction)
+        /// <summary>Runs on a worker thread. The chapter at startAt is loaded first, then the others in order. False when the book cannot be opened.</summary>
+        public static bool OpenBook(BookViewModel bvm, WordRef startAt, bool userAction)
         {
             lock (_OpenLock)
             {
-                lastOpenFailure = null;
                 FredaBook book;
                 try
                 {
@@ -40,9 +37,8 @@ namespace Freda_Maui.Model
                 }
                 catch (Exception ex)
                 {
-                    lastOpenFailure = ex.GetType().Name + ": " + ex.Message;
                     App.LogMessage("ERROR: BookLoader.OpenBook: book " + bvm?.BookId + " cannot be opened: ", ex);
-                    return;
+                    return false;
                 }
                 FredaModel.Book = book;
                 if (MainViewModel.Instance is { } vm && vm != _SettingsWatched)
@@ -56,10 +52,11 @@ namespace Freda_Maui.Model
                 int first = startAt != null && startAt.c >= 0 && startAt.c < book.chapters.Count ? startAt.c : 0;
                 foreach (int ch in new[] { first }.Concat(Enumerable.Range(0, book.chapters.Count).Where(c => c != first)))
                 {
-                    if (FredaModel.Book != book) return;
+                    if (FredaModel.Book != book) return true;
                     LoadChapter(book, bvm, ch);
                     RequestPagination();
                 }
+                return true;
             }
         }
 

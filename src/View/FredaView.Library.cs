@@ -94,6 +94,7 @@ public partial class FredaView
 	/// <summary>Tells the user that the book could not be downloaded and opened.</summary>
 	public static void ShowBookFailedToDownloadAndOpenPopup(string title)
 	{
+		App.LogMessage("INFO: FredaView.ShowBookFailedToDownloadAndOpenPopup: " + title);
 		DispatcherHelper.CheckBeginInvokeOnUI(() =>
 		{
 			var message = new Label { Text = string.Format(GetLocalizedString("PopupMessage_OpenFailed"), title), TextColor = Instance.UiForegroundBrush };

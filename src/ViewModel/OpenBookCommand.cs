@@ -132,7 +132,11 @@ public class OpenBookCommand : FredaCommand
 						});
 						// CurrentBook is set via the UI queue while the book loads on this thread,
 						// so the two are not ordered.
-						BookLoader.OpenBook(bvm, wr, commandSource == CommandSource.UserAction);
+						if (!BookLoader.OpenBook(bvm, wr, commandSource == CommandSource.UserAction))
+						{
+							FredaView.ShowBookFailedToDownloadAndOpenPopup(bvm.BookTitle);
+							return;
+						}
 
 						this.vm.AddToJournal(new FredaJournalEntry(
 							FredaJournalEntry.ActionType.OpenBook,

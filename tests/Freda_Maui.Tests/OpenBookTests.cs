@@ -9,7 +9,7 @@ namespace Freda_Maui.Tests;
 /// <summary>Opens a book of each kind through OpenBookCommand and checks what the chapters were made into.</summary>
 public class OpenBookTests
 {
-	internal static FredaBook Open(string name, byte[] data)
+	internal static FredaBook Open(string name, byte[] data, Func<bool>? until = null)
 	{
 		var vm = TestApp.VM;
 		string id = "test:" + name, path = Path.Combine(App.CachedBookFilesFolder, name);
@@ -21,7 +21,7 @@ public class OpenBookTests
 		});
 		int opened = Opened(id);
 		TestApp.OnUI(() => vm.OpenBookCommand.Execute(id));
-		TestApp.WaitFor(() => Opened(id) > opened);
+		TestApp.WaitFor(until ?? (() => Opened(id) > opened));
 		return FredaModel.Book;
 	}
 
@@ -153,9 +153,12 @@ public class OpenBookTests
 	}
 
 	[Fact]
-	public void DamagedEpubIsReportedNotThrown()
+	public void DamagedEpubShowsTheFailurePopup()
 	{
-		Assert.Null(Open("broken.epub", Zip(("mimetype", "application/epub+zip"), ("META-INF/container.xml", "<container><rootfiles>"))));
-		Assert.Contains("Xml", BookLoader.lastOpenFailure);
+		Freda_Maui.View.FredaPopupBox? Popup() => TestApp.OnUI(() => Freda_Maui.View.FredaView.GetTopPopup(null) as Freda_Maui.View.FredaPopupBox);
+		Assert.Null(Open("broken.epub", Zip(("mimetype", "application/epub+zip"), ("META-INF/container.xml", "<container><rootfiles>")), () => Popup() != null));
+		var popup = Popup()!;
+		Assert.Contains(TestApp.OnUI(() => ReaderTests.All(popup).OfType<Label>().ToList()), l => l.Text == "The book broken.epub could not be opened.");
+		TestApp.OnUI(() => popup.Dismiss());
 	}
 }

@@ -467,8 +467,8 @@ public partial class BookReaderPage : ContentPage
 			// Erase the background
 			canvas.Clear(bgColourSK);
 
-			// While reinitialising, only a blank page is painted and no render is attempted.
-			if (reinitialising)
+			// While reinitialising, or while the book is not the one loaded, only a blank page is painted and no render is attempted.
+			if (reinitialising || FredaModel.Book?.loadedBookId != BookId)
 			{
 				if (BookStyleOverridesColours)
 				{
