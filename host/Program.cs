@@ -1,10 +1,13 @@
 // The example host: does the phone's part and no more. Installs the device host stand-in, starts the app
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
 // button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
-// "frame" writes the reader's frame. After each line a new reader frame is written to <data>/frames. Ends at end of input.
+// "frame" writes the reader's frame, "press <text>" taps a button, "type <text>" and "tick" fill the top popup's
+// entry and check box. After each line a new reader frame is written to <data>/frames and a new popup's texts
+// are printed. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
 using Freda_Maui.Stubs.Host;
+using Freda_Maui.View;
 using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 using Microsoft.Maui.Controls;
@@ -19,6 +22,7 @@ var app = StartApp(dataFolder);
 string framesFolder = Directory.CreateDirectory(Path.Combine(dataFolder, "frames")).FullName;
 int frameNumber = 0;
 object? lastFrameWritten = null;
+object? lastPopupPrinted = null;
 
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -36,12 +40,15 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "frame") lastFrameWritten = null;
+		else if (name == "press") Press(argument ?? "");
+		else if (name == "type" || name == "tick") TypeOrTick(name == "tick", argument ?? "");
 		else Execute(name, argument);
 	});
 	DeviceHost.Dispatcher.Drain();
 	Thread.Sleep(500);
 	DeviceHost.Dispatcher.Drain();
 	WriteFrame();
+	PrintPopup();
 }
 // Background work (such as the throttled save of the library) is given time to finish.
 Thread.Sleep(1000);
@@ -62,6 +69,43 @@ void WriteFrame()
 		Console.WriteLine($"host: wrote {path} (reader at {BookReaderPage.CurrentRenderPosition})");
 	});
 }
+
+// Prints the texts of the popup on top when it is new: labels, [buttons] and <entries>.
+void PrintPopup()
+{
+	DeviceHost.Dispatcher.Invoke(() =>
+	{
+		var popup = FredaView.GetTopPopup(null);
+		if (popup == lastPopupPrinted) return;
+		lastPopupPrinted = popup;
+		if (popup == null) return;
+		var texts = Below(popup).Select(e => e switch { Label l => l.Text, Button b => "[" + b.Text + "]", Entry en => "<" + en.Text + ">", _ => null });
+		Console.WriteLine("host: popup: " + string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t))));
+	});
+}
+
+// Taps the button with that text in the popup on top, else on the page; or the first button inside the
+// element of that name on the page (e.g. "press gdPremiumFeaturesLocked", the start page's banner).
+static void Press(string text)
+{
+	var page = FredaView.GetCurrentPage();
+	var button = new Element?[] { FredaView.GetTopPopup(null), page }.SelectMany(Below).OfType<Button>().FirstOrDefault(b => b.Text == text)
+		?? Below(page?.FindByName(text) as Element).OfType<IButtonController>().FirstOrDefault();
+	if (button == null) Console.WriteLine($"host: no button {text}");
+	else button.SendClicked();
+}
+
+// Types the text into the top popup's first entry, or ticks (or unticks) its first check box.
+static void TypeOrTick(bool tick, string text)
+{
+	var below = Below(FredaView.GetTopPopup(null)).ToList();
+	if (tick && below.OfType<CheckBox>().FirstOrDefault() is CheckBox box) box.IsChecked = !box.IsChecked;
+	else if (!tick && below.OfType<Entry>().FirstOrDefault() is Entry entry) entry.Text = text;
+	else Console.WriteLine($"host: nothing to {(tick ? "tick" : "type into")}");
+}
+
+static IEnumerable<Element> Below(Element? e) =>
+	e == null ? [] : ((IElementController)e).LogicalChildren.SelectMany(Below).Prepend(e);
 
 static Application StartApp(string dataFolder)
 {

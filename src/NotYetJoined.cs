@@ -1,21 +1,9 @@
 // Not yet joined: placeholders for members that joined code calls and whose own code comes with a later
-// issue (the licence popups, downloads and sources, bookmarks and highlights). Each goes when its own
+// issue (downloads and sources, bookmarks and highlights). Each goes when its own
 // code joins; none of them does the work it stands for.
 using Freda_Maui.Model;
 using Freda_Maui.View;
 using Freda_Maui.ViewModel;
-
-namespace Freda_Maui.View
-{
-	public partial class FredaView
-	{
-		// FredaView.cs
-		internal static void ShowLicenceManagementPopup(object? showAt = null)
-		{
-			App.LogMessage("INFO: FredaView.ShowLicenceManagementPopup: the licence popups are not joined yet");
-		}
-	}
-}
 
 namespace Freda_Maui.View.Pages
 {

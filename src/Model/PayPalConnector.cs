@@ -286,8 +286,8 @@ namespace Freda_Maui.Model
         // PayPal REST API OAuth 2.0 token endpoint URL for Live - the real thing
         private static string ClientID = "YOUR_PAYPAL_CLIENT_ID";
         private static string ClientSecret = "YOUR_PAYPAL_CLIENT_SECRET";
-        private static string TokenEndpoint = "https://api-m.paypal.com/v1/oauth2/token";
-        private static string OrderEndpoint = "https://api-m.paypal.com/v2/checkout/orders";
+        private static string TokenEndpoint => StorageHelper.GetSetting("paypal_base_url", "https://api-m.paypal.com") + "/v1/oauth2/token";
+        private static string OrderEndpoint => StorageHelper.GetSetting("paypal_base_url", "https://api-m.paypal.com") + "/v2/checkout/orders";
 
         private static bool _ConnectionIsBusy = false;
     }

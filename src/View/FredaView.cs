@@ -18,9 +18,9 @@ public partial class FredaView : Freda_Maui.Common.BindableBase
                 string userName = LicenceManager.UserName;
                 FredaPopupBox pop;
 
-                pop = new FredaPopupBox(showContent: true,
-                        borderText: GetLocalizedString("menutext_licence", showHints: false),
-                        width: null, Instance.UiForegroundBrush,
+                pop = new FredaPopupBox(true,
+                        GetLocalizedString("menutext_licence", showHints: false),
+                        null, Instance.UiForegroundBrush,
                         Instance.UiSolidBackgroundBrush, Instance.UiForegroundBrush);
 
                 ScrollView scrollView = new()
@@ -157,7 +157,7 @@ public partial class FredaView : Freda_Maui.Common.BindableBase
                     VerticalOptions = LayoutOptions.Start,
                     VerticalTextAlignment = TextAlignment.Center,
                     HeightRequest = Instance.LayoutUnit
-                }.SetDefaultsForPage(null, fontScaleIndex: 3)
+                }.SetDefaultsForPage(null, 3)
                 .Assign(out var lblResult));
 
                 // The content is set after every child has been added, and the popup gets the

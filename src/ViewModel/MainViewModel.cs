@@ -123,6 +123,7 @@ public partial class MainViewModel : BindableBase
 				App.LogMessage($"INFO: MainViewModel: initialised with {Instance.LibraryList.Count} book(s)");
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
 				FredaView.ViewAndModelInitialised();
+				LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
 				// The book that was open when the app last stopped opens again at its position.
 				string lastBookId = StorageHelper.GetSetting("CurrentBookId", "");
 				if (Instance.LibraryList.Any(b => b.BookId == lastBookId))

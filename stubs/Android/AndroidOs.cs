@@ -134,7 +134,10 @@ namespace Android.Content.PM
     {
         internal static readonly PackageManager Shared = new PackageManager();
 
-        public string? GetInstallerPackageName(string packageName) => null;
+        /// <summary>The store that installed the app: none, unless a test's own call names one.</summary>
+        public static string? InstallerPackageName { get; set; }
+
+        public string? GetInstallerPackageName(string packageName) => InstallerPackageName;
     }
 
     public enum ScreenOrientation

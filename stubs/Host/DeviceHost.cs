@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Authentication;
+using Freda_Maui.Stubs.Servers;
 
 namespace Freda_Maui.Stubs.Host;
 
@@ -47,6 +48,7 @@ public static class DeviceHost
             if (Dispatcher is not null)
             {
                 Log($"[DeviceHost] data folder now {DataFolder}");
+                PointAtLocalServers();
                 return;
             }
 
@@ -65,7 +67,20 @@ public static class DeviceHost
             TryInstall(typeof(FilePicker), "SetDefault", new HostFilePicker());
             TryInstall(typeof(WebAuthenticator), "SetDefault", new HostWebAuthenticator());
             Log($"[DeviceHost] data folder {DataFolder}; installed: {string.Join(", ", s_installed)}");
+            PointAtLocalServers();
         }
+    }
+
+    /// <summary>The licence server and PayPal stand-ins (stubs/Servers), started on free ports of this machine.</summary>
+    public static LicenceServerStandIn LicenceServer { get; } = new();
+    public static PayPalServerStandIn PayPalServer { get; } = new();
+
+    /// <summary>Points the app's server settings at the stand-ins, so that no run reaches an outside address.</summary>
+    static void PointAtLocalServers()
+    {
+        Preferences.Default.Set("LicenceServerUrl", LicenceServer.BaseUrl);
+        Preferences.Default.Set("paypal_base_url", PayPalServer.BaseUrl);
+        Log($"[DeviceHost] licence server {LicenceServer.BaseUrl}, PayPal {PayPalServer.BaseUrl}");
     }
 
     static void TryInstall(Type facade, string hook, object implementation)

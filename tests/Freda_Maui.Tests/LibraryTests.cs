@@ -118,12 +118,12 @@ public class LibraryTests
 		Assert.True(((BookDetailContentView)empty.FindByName("cvBookDetail")).NoBookLoaded());
 	}
 
-	private static List<T> InTopPopup<T>() where T : Element =>
+	internal static List<T> InTopPopup<T>() where T : Element =>
 		((IElementController)FredaView.GetTopPopup(null)).LogicalChildren.SelectMany(Below).Prepend(FredaView.GetTopPopup(null)).OfType<T>().ToList();
 
-	private static IEnumerable<Element> Below(Element e) => ((IElementController)e).LogicalChildren.SelectMany(Below).Prepend(e);
+	internal static IEnumerable<Element> Below(Element e) => ((IElementController)e).LogicalChildren.SelectMany(Below).Prepend(e);
 
-	private static void Click(string text) => ((IButtonController)InTopPopup<Button>().Single(b => b.Text == text)).SendClicked();
+	internal static void Click(string text) => ((IButtonController)InTopPopup<Button>().Single(b => b.Text == text)).SendClicked();
 
 	[Fact]
 	public void EditPopupAndDeleteSelectedPopupGoThroughTheCommands()

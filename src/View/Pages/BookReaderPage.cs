@@ -42,8 +42,9 @@ public partial class BookReaderPage : ContentPage
         // is no valid selection.
         List<FredaMenuItem> menuItemList = new List<FredaMenuItem>
 		{
-			new("highlight", false, noValidSelection ? (existingHighlight == null ? null : (object o) => { ShowHighlightPopup(existingHighlight, ptPage); }) : (object o) => { SetHighlightOnCurrentLocation(false); }, null, false, new Binding("ViewInstance.DefaultHighlightColourNumber", BindingMode.Default, new ColourNumberConverter())),
+			new("highlight", false, noValidSelection ? (existingHighlight == null ? null : (object o) => { ShowHighlightPopup(existingHighlight, ptPage); }) : (object o) => { if (!PremiumFeatureIsLocked("highlight")) SetHighlightOnCurrentLocation(false); }, null, false, new Binding("ViewInstance.DefaultHighlightColourNumber", BindingMode.Default, new ColourNumberConverter())),
 			new("bookmark", false, (existingBookmark == null) ? (object o) => {
+                if (PremiumFeatureIsLocked("bookmark")) return;
                 // This tests only that both ends are non-null, not the validity rules of
                 // noValidSelection. So a selection that failed those rules still goes to the
                 // selection path.
@@ -54,6 +55,7 @@ public partial class BookReaderPage : ContentPage
                 }
             } : (object o) => { ShowBookmarkPopup(existingBookmark, false, ptPage, null); }, null, false, new Binding("ViewInstance.DefaultBookmarkColourNumber", BindingMode.Default, new ColourNumberConverter())),
 			new("note", false, (existingBookmark == null) ? (object o) => {
+                if (PremiumFeatureIsLocked("note")) return;
                 if (SelectedWordStart != null && SelectedWordEnd != null) {
                     SetBookmarkOnCurrentSelection(true, ptPage);
                 } else {
@@ -73,7 +75,7 @@ public partial class BookReaderPage : ContentPage
 				// The read item is the only one with a second action, which opens the reading-mode
 				// popup at the same point.
 				MainViewModel.Instance.LibraryList.FirstOrDefault((BookViewModel b) => b.BookId == BookId)?.ReaderCommand.Execute(new Tuple<string, Point>("read", ptPage));
-			}, (object o) => { ShowReadingModePopup(ptPage); })
+			}, (object o) => { if (!PremiumFeatureIsLocked("read")) ShowReadingModePopup(ptPage); })
 		};
         // The tools button is appended last, so it always sits at the end of the horizontal row.
         if (includeControlsButton)

@@ -196,6 +196,7 @@ public partial class BookReaderPage
 		string[] parts = commandText.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
 		string cmd = parts.Length > 0 ? parts[0].ToLowerInvariant() : "";
 		int? n = parts.Length > 1 && int.TryParse(parts[1], out int v) ? v : null;
+		if (PremiumFeatureIsLocked(cmd)) return;
 		switch (cmd)
 		{
 			case "pageforward": case "nextpage": ObeyPageMovementCommand(MovementForSetting(true)); break;

@@ -1,0 +1,143 @@
+using Freda_Maui.Model;
+using Freda_Maui.Stubs.Host;
+using Freda_Maui.View;
+using Freda_Maui.View.Pages;
+using Freda_Maui.ViewModel;
+using static Freda_Maui.Tests.LibraryTests;
+
+namespace Freda_Maui.Tests;
+
+/// <summary>
+/// The licence: premium features stay locked at start and through every popup path, because the licence
+/// server stand-in refuses and the store and PayPal stand-ins answer unpaid.
+/// </summary>
+public class LicenceTests
+{
+	static string Text(string key) => FredaView.GetLocalizedString(key);
+
+	static void WaitForPopupWith(string text) =>
+		TestApp.WaitFor(() => TestApp.OnUI(() => FredaView.GetTopPopup(null) != null && InTopPopup<Label>().Any(l => l.Text?.Contains(text) == true)));
+
+	static void CloseAllPopups() => TestApp.OnUI(() => { while (FredaView.GetTopPopup(null) is FredaPopupBox p) p.Dismiss(); });
+
+	/// <summary>Taps the start page's banner button, which opens the licence management popup.</summary>
+	static void OpenManagementPopup()
+	{
+		_ = TestApp.App;
+		TestApp.OnUI(() => Shell.Current.Navigation.PopToRootAsync());
+		CloseAllPopups();
+		TestApp.OnUI(() => ((IButtonController)Below((Element)StartPage.Static.FindByName("gdPremiumFeaturesLocked")).OfType<ImageButton>().Single()).SendClicked());
+		WaitForPopupWith(Text("PremiumFeature_NoSharedLicenceFound"));
+	}
+
+	/// <summary>Fills the address and consent of the top popup, then taps its button.</summary>
+	static void SignInAndTap(string button, bool consent)
+	{
+		TestApp.OnUI(() =>
+		{
+			InTopPopup<Entry>().Single().Text = "reader@mail.example";
+			InTopPopup<CheckBox>().Single().IsChecked = consent;
+			Click(button);
+		});
+	}
+
+	[Fact]
+	public void StartStaysLockedEvenWithAPaidPurchaseStateStored()
+	{
+		_ = TestApp.App;
+		StorageHelper.StoreObfuscatedSetting("PremiumFeaturesPurchaseState", (long)LicenceManager.LocalPurchaseState.Paid);
+		var vm = TestApp.Restart();
+		// The start-up check asks the store, which has no purchase: the stored payment counts as reversed.
+		TestApp.WaitFor(() => LicenceManager.GetLocalPurchaseState() == LicenceManager.LocalPurchaseState.PaymentReversed
+			&& LicenceManager.GetNetworkLicenceState() == LicenceManager.NetworkLicenceState.NotGranted);
+		Assert.True(vm.PremiumFeaturesLocked);
+		TestApp.OnUI(() => LicenceManager.AbandonPremiumFeaturesPurchaseAsync());
+		WaitForPopupWith(Text("PremiumFeature_ConfirmPurged"));
+		Assert.Equal(LicenceManager.LocalPurchaseState.NotPurchased, LicenceManager.GetLocalPurchaseState());
+		Assert.True(vm.PremiumFeaturesLocked);
+		CloseAllPopups();
+	}
+
+	[Fact]
+	public void BannerOpensTheManagementPopupAndCheckIsRefused()
+	{
+		OpenManagementPopup();
+		var buttons = TestApp.OnUI(() => InTopPopup<Button>().Select(b => b.Text).ToList());
+		Assert.Contains(Text("menutext_buy"), buttons);
+		Assert.Contains(Text("menutext_check"), buttons);
+		Assert.Contains(Text("menutext_sharing"), buttons);
+		Assert.DoesNotContain(Text("menutext_abandon"), buttons);
+		TestApp.OnUI(() => Click(Text("menutext_check")));
+		WaitForPopupWith("refused");
+		Assert.True(TestApp.VM.PremiumFeaturesLocked);
+		CloseAllPopups();
+	}
+
+	[Fact]
+	public void BuyWhenSideloadedMakesAnUnpaidPayPalOrderAndUnlocksNothing()
+	{
+		int orders = DeviceHost.PayPalServer.Orders.Count;
+		OpenManagementPopup();
+		TestApp.OnUI(() => Click(Text("menutext_buy")));
+		WaitForPopupWith(Text("PremiumFeature_PurchaseSideloadedRequestSignIn"));
+		SignInAndTap(Text("menutext_buy"), consent: true);
+		WaitForPopupWith(Text("PremiumFeature_ConfirmPurchaseSideloaded"));
+		Assert.Equal(orders + 1, DeviceHost.PayPalServer.Orders.Count);
+		lock (DeviceHost.OpenedAddresses) Assert.Contains(DeviceHost.OpenedAddresses, a => a.StartsWith(DeviceHost.PayPalServer.BaseUrl + "/checkoutnow"));
+		Assert.True(TestApp.VM.PremiumFeaturesLocked);
+		CloseAllPopups();
+	}
+
+	[Fact]
+	public void BuyWhenInstalledFromTheStoreGoesToTheStoreWhichAnswersUnpaid()
+	{
+		int orders = DeviceHost.PayPalServer.Orders.Count;
+		Android.Content.PM.PackageManager.InstallerPackageName = "com.android.vending";
+		try
+		{
+			OpenManagementPopup();
+			TestApp.OnUI(() => Click(Text("menutext_buy")));
+			WaitForPopupWith(Text("PremiumFeature_NotLicencedLocally"));
+		}
+		finally
+		{
+			Android.Content.PM.PackageManager.InstallerPackageName = null;
+		}
+		Assert.Equal(orders, DeviceHost.PayPalServer.Orders.Count);
+		Assert.True(TestApp.VM.PremiumFeaturesLocked);
+		CloseAllPopups();
+	}
+
+	[Fact]
+	public void SharingNeedsConsentThenTheLicenceServerRefuses()
+	{
+		OpenManagementPopup();
+		TestApp.OnUI(() => Click(Text("menutext_sharing")));
+		WaitForPopupWith(Text("PremiumFeature_NotLicencedLocally"));
+		SignInAndTap(Text("menutext_sharing"), consent: false);
+		WaitForPopupWith(Text("PremiumFeature_RequestConsent"));
+		Assert.Equal("reader@mail.example", LicenceManager.UserName);
+
+		OpenManagementPopup();
+		TestApp.OnUI(() => Click(Text("menutext_sharing")));
+		WaitForPopupWith(Text("PremiumFeature_NotLicencedLocally"));
+		SignInAndTap(Text("menutext_sharing"), consent: true);
+		WaitForPopupWith("refused");
+		Assert.True(LicenceManager.LicenceSharingConsented);
+		Assert.True(TestApp.VM.PremiumFeaturesLocked);
+		CloseAllPopups();
+	}
+
+	[Fact]
+	public void APremiumReaderCommandShowsTheNagWhichLeadsToTheLicencePopup()
+	{
+		var page = ReaderTests.Open();
+		CloseAllPopups();
+		TestApp.OnUI(() => page.ObeyCommandText("search", null));
+		WaitForPopupWith(Text("PremiumFeature_SearchMessage"));
+		TestApp.OnUI(() => Click(Text("menutext_licence")));
+		WaitForPopupWith(Text("PremiumFeature_NoSharedLicenceFound"));
+		CloseAllPopups();
+		TestApp.OnUI(() => Shell.Current.Navigation.PopToRootAsync());
+	}
+}
