@@ -19,6 +19,8 @@ public class ReadingModeTests
 	[Fact]
 	public void AutoScrollMovesThePageOntoTheNextAndStopsAtThePageTop()
 	{
+		// Reading modes are premium features.
+		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var page = Open();
 		var top = Settled(page);
 		var ar = Start(page, "autoscroll");
@@ -48,6 +50,8 @@ public class ReadingModeTests
 	[Fact]
 	public void SpeedReadShowsEachWordTurningPagesPausesSkipsAndStops()
 	{
+		// Reading modes are premium features.
+		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var vm = TestApp.VM;
 		var page = Open();
 		TestApp.OnUI(() => vm.ApplySettingCommand.Execute(new Tuple<string, object>("readingmode", "Tap")));

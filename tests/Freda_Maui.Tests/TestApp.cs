@@ -1,6 +1,7 @@
 using Freda_Maui;
 using Freda_Maui.Model;
 using Freda_Maui.Stubs.Host;
+using Freda_Maui.Stubs.Store;
 using Freda_Maui.ViewModel;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -56,6 +57,30 @@ public static class TestApp
 		OnUI(() => MainViewModel.CreateAndInitialise());
 		WaitFor(() => MainViewModel.Instance.isInitialised);
 		return MainViewModel.Instance;
+	}
+
+	/// <summary>
+	/// Unlocks premium features the one way a test may: its own call has the store stand-in answer paid,
+	/// and the licence check runs. Disposing it has the store answer unpaid again, on a device that never
+	/// bought, and locks them.
+	/// </summary>
+	public static IDisposable PremiumFeaturesUnlocked()
+	{
+		StoreBilling.Answer = StorePurchaseState.Purchased;
+		LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
+		WaitFor(() => !VM.PremiumFeaturesLocked);
+		return new Relock();
+	}
+
+	private sealed class Relock : IDisposable
+	{
+		public void Dispose()
+		{
+			StoreBilling.Answer = StorePurchaseState.None;
+			StorageHelper.StoreObfuscatedSetting("PremiumFeaturesPurchaseState", (long)LicenceManager.LocalPurchaseState.NotPurchased);
+			LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
+			WaitFor(() => VM.PremiumFeaturesLocked);
+		}
 	}
 
 	public static void WaitFor(Func<bool> condition, int seconds = 30)

@@ -8,7 +8,8 @@ public partial class BookReaderPage
 	private static readonly Dictionary<string, string> _PremiumFeatureMessageKeys = new()
 	{
 		["bookmark"] = "PremiumFeature_BookmarkMessage", ["addbookmark"] = "PremiumFeature_BookmarkMessage", ["note"] = "PremiumFeature_BookmarkMessage",
-		["highlight"] = "PremiumFeature_HighlightMessage", ["search"] = "PremiumFeature_SearchMessage", ["read"] = "PremiumFeature_AutoReadMessage",
+		["highlight"] = "PremiumFeature_HighlightMessage", ["search"] = "PremiumFeature_SearchMessage",
+		["read"] = "PremiumFeature_AutoReadMessage", ["readaloud"] = "PremiumFeature_AutoReadMessage", ["autoscroll"] = "PremiumFeature_AutoReadMessage", ["speedread"] = "PremiumFeature_AutoReadMessage",
 	};
 
 	/// <summary>
