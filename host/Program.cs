@@ -2,8 +2,8 @@
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
 // button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
-// changes a setting as the settings page would, "press <text>" taps a button, "type <text>" and "tick" fill the
-// top popup's entry and check box. After each line a new reader frame is written to <data>/frames (and the speed
+// changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
+// is the file the picker returns next. After each line a new reader frame is written to <data>/frames (and the speed
 // reader's word is printed), and a new popup's texts are printed. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
@@ -42,8 +42,8 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "frame") lastFrameWritten = null;
 		else if (name == "setting" && a.Length > 1) MainViewModel.Instance.ApplySettingCommand.Execute(Tuple.Create(a[0], (object)string.Join(' ', a.Skip(1))));
-		else if (name == "press") Press(argument ?? "");
-		else if (name == "type" || name == "tick") TypeOrTick(name == "tick", argument ?? "");
+		else if (name == "pick") DeviceHost.FileToPick = argument;
+		else if (name == "fill" || name == "press" || name == "tick") InputOnPopup(name, argument ?? "");
 		else Execute(name, argument);
 	});
 	DeviceHost.Dispatcher.Drain();
@@ -87,33 +87,10 @@ void PrintPopup()
 		if (popup == lastPopupPrinted) return;
 		lastPopupPrinted = popup;
 		if (popup == null) return;
-		var texts = Below(popup).Select(e => e switch { Label l => l.Text, Button b => "[" + b.Text + "]", Entry en => "<" + en.Text + ">", _ => null });
+		var texts = ((IVisualTreeElement)popup).GetVisualTreeDescendants().Select(e => e switch { Label l => l.Text, Button b => "[" + b.Text + "]", Entry en => "<" + en.Text + ">", _ => null });
 		Console.WriteLine("host: popup: " + string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t))));
 	});
 }
-
-// Taps the button with that text in the popup on top, else on the page; or the first button inside the
-// element of that name on the page (e.g. "press gdPremiumFeaturesLocked", the start page's banner).
-static void Press(string text)
-{
-	var page = FredaView.GetCurrentPage();
-	var button = new Element?[] { FredaView.GetTopPopup(null), page }.SelectMany(Below).OfType<Button>().FirstOrDefault(b => b.Text == text)
-		?? Below(page?.FindByName(text) as Element).OfType<IButtonController>().FirstOrDefault();
-	if (button == null) Console.WriteLine($"host: no button {text}");
-	else button.SendClicked();
-}
-
-// Types the text into the top popup's first entry, or ticks (or unticks) its first check box.
-static void TypeOrTick(bool tick, string text)
-{
-	var below = Below(FredaView.GetTopPopup(null)).ToList();
-	if (tick && below.OfType<CheckBox>().FirstOrDefault() is CheckBox box) box.IsChecked = !box.IsChecked;
-	else if (!tick && below.OfType<Entry>().FirstOrDefault() is Entry entry) entry.Text = text;
-	else Console.WriteLine($"host: nothing to {(tick ? "tick" : "type into")}");
-}
-
-static IEnumerable<Element> Below(Element? e) =>
-	e == null ? [] : ((IElementController)e).LogicalChildren.SelectMany(Below).Prepend(e);
 
 static Application StartApp(string dataFolder)
 {
@@ -130,12 +107,27 @@ static Application StartApp(string dataFolder)
 	return app;
 }
 
-// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on the reader's running
-// reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
+// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text,
+// or, when it has none, the first button inside the page's element of that name (the start page's licence banner
+// gdPremiumFeaturesLocked); "tick" ticks (or unticks) its check box.
+static void InputOnPopup(string name, string argument)
+{
+	var popup = Freda_Maui.View.FredaView.GetTopPopup(null) as IVisualTreeElement;
+	var views = popup?.GetVisualTreeDescendants() ?? [];
+	string[] a = argument.Split(' ', 2);
+	if (name == "fill" && int.TryParse(a[0], out int n) && views.OfType<Entry>().ElementAtOrDefault(n) is { } entry) entry.Text = a.Length > 1 ? a[1] : "";
+	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase)) is Microsoft.Maui.IButton button) button.Clicked();
+	else if (name == "press" && (FredaView.GetCurrentPage()?.FindByName(argument) as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Microsoft.Maui.IButton>().FirstOrDefault() is { } named) named.Clicked();
+	else if (name == "tick" && views.OfType<CheckBox>().FirstOrDefault() is { } box) box.IsChecked = !box.IsChecked;
+	else Console.WriteLine($"host: no popup input for {name} {argument}");
+}
+
+// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the
+// reader's running reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;
-	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm), BookReaderPage.Static?.AutoReader })
+	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm), vm?.GetType().GetProperty("CurrentSource")?.GetValue(vm), BookReaderPage.Static?.AutoReader })
 	{
 		if (target?.GetType().GetProperty(name)?.GetValue(target) is ICommand command)
 		{
