@@ -1,13 +1,14 @@
 // The example host: does the phone's part and no more. Installs the device host stand-in, starts the app
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
-// button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>" and "hold <x> <y>" are input
-// on the reader, "press <button>" and "type <text>" on the popup on top, "Speed <n>" sets the running reading
-// mode's speed, "frame" writes the reader's frame, "setting <name> <value>" changes a setting as the settings page
-// would. After each line a new reader frame is written to <data>/frames (and the speed reader's word is printed).
-// Ends at end of input.
+// button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>" and "hold <x> <y>" are input on the reader,
+// "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
+// changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
+// is the file the picker returns next. After each line a new reader frame is written to <data>/frames (and the speed
+// reader's word is printed), and a new popup's texts are printed. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
 using Freda_Maui.Stubs.Host;
+using Freda_Maui.View;
 using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 using Microsoft.Maui.Controls;
@@ -22,6 +23,7 @@ var app = StartApp(dataFolder);
 string framesFolder = Directory.CreateDirectory(Path.Combine(dataFolder, "frames")).FullName;
 int frameNumber = 0;
 object? lastFrameWritten = null;
+object? lastPopupPrinted = null;
 
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -39,16 +41,17 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "hold" && grid != null) grid.RaiseSecondaryAction(new Point(double.Parse(a[0]), double.Parse(a[1])));
-		else if (name == "press") Press(argument ?? "");
-		else if (name == "type") Type(argument ?? "");
 		else if (name == "frame") lastFrameWritten = null;
 		else if (name == "setting" && a.Length > 1) MainViewModel.Instance.ApplySettingCommand.Execute(Tuple.Create(a[0], (object)string.Join(' ', a.Skip(1))));
+		else if (name == "pick") DeviceHost.FileToPick = argument;
+		else if (name == "fill" || name == "press" || name == "tick") InputOnPopup(name, argument ?? "");
 		else Execute(name, argument);
 	});
 	DeviceHost.Dispatcher.Drain();
 	Thread.Sleep(500);
 	DeviceHost.Dispatcher.Drain();
 	WriteFrame();
+	PrintPopup();
 }
 // Background work (such as the throttled save of the library) is given time to finish.
 Thread.Sleep(1000);
@@ -76,6 +79,20 @@ void WriteFrame()
 	});
 }
 
+// Prints the texts of the popup on top when it is new: labels, [buttons] and <entries>.
+void PrintPopup()
+{
+	DeviceHost.Dispatcher.Invoke(() =>
+	{
+		var popup = FredaView.GetTopPopup(null);
+		if (popup == lastPopupPrinted) return;
+		lastPopupPrinted = popup;
+		if (popup == null) return;
+		var texts = ((IVisualTreeElement)popup).GetVisualTreeDescendants().Select(e => e switch { Label l => l.Text, Button b => "[" + b.Text + "]", Entry en => "<" + en.Text + ">", _ => null });
+		Console.WriteLine("host: popup: " + string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t))));
+	});
+}
+
 static Application StartApp(string dataFolder)
 {
 	Directory.CreateDirectory(dataFolder);
@@ -91,48 +108,38 @@ static Application StartApp(string dataFolder)
 	return app;
 }
 
-// The buttons of the popup on top, else of the page shown (e.g. the reader's text actions menu).
-static IEnumerable<Button> Buttons()
+// A tap on the button: pressed, released and clicked.
+static void Tap(IButtonController button)
 {
-	static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
-	Element? top = (Element?)Freda_Maui.View.FredaView.GetTopPopup(null) ?? Shell.Current?.CurrentPage;
-	return top == null ? [] : All(top).OfType<Button>();
+	button.SendPressed();
+	button.SendReleased();
+	button.SendClicked();
 }
 
-// A tap on the button whose text or function is the name, or (a number) on the colour of that number.
-static void Press(string name)
+// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text
+// (or function, or colour number), or, when it has none, the first button inside the page's element of that name (the start
+// page's licence banner gdPremiumFeaturesLocked), or with no popup the page's menu item of that function (the reader's text
+// actions menu); "tick" ticks (or unticks) its check box.
+
+static void InputOnPopup(string name, string argument)
 {
-	var button = Buttons().FirstOrDefault(b => b.IsEnabled && (string.Equals(b.Text, name, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == name));
-	if (button == null)
-	{
-		Console.WriteLine($"host: no button {name}");
-		return;
-	}
-	((IButtonController)button).SendPressed();
-	((IButtonController)button).SendReleased();
-	((IButtonController)button).SendClicked();
+	var popup = Freda_Maui.View.FredaView.GetTopPopup(null) as IVisualTreeElement;
+	var views = popup?.GetVisualTreeDescendants() ?? [];
+	string[] a = argument.Split(' ', 2);
+	if (name == "fill" && int.TryParse(a[0], out int n) && views.OfType<Entry>().ElementAtOrDefault(n) is { } entry) entry.Text = a.Length > 1 ? a[1] : "";
+	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == argument) is { } button) Tap(button);
+	else if (name == "press" && (FredaView.GetCurrentPage()?.FindByName(argument) as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Microsoft.Maui.IButton>().FirstOrDefault() is { } named) named.Clicked();
+	else if (name == "press" && popup == null && (FredaView.GetCurrentPage() as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.CommandParameter as string == argument) is { } item) Tap(item);
+	else if (name == "tick" && views.OfType<CheckBox>().FirstOrDefault() is { } box) box.IsChecked = !box.IsChecked;
+	else Console.WriteLine($"host: no popup input for {name} {argument}");
 }
 
-// Text typed into the first entry of the popup on top, then Enter.
-static void Type(string text)
-{
-	var top = Freda_Maui.View.FredaView.GetTopPopup(null);
-	var entry = top == null ? null : ((IVisualTreeElement)top).GetVisualTreeDescendants().OfType<Entry>().FirstOrDefault();
-	if (entry == null)
-	{
-		Console.WriteLine("host: no entry to type into");
-		return;
-	}
-	entry.Text = text;
-	entry.SendCompleted();
-}
-
-// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on the reader's running
-// reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
+// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the
+// reader's running reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;
-	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm), BookReaderPage.Static?.AutoReader })
+	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm), vm?.GetType().GetProperty("CurrentSource")?.GetValue(vm), BookReaderPage.Static?.AutoReader })
 	{
 		if (target?.GetType().GetProperty(name)?.GetValue(target) is ICommand command)
 		{

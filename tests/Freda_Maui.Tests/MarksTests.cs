@@ -88,6 +88,7 @@ public class MarksTests
 	[Fact]
 	public void ABookmarkWithANoteIsAddedEditedAndClearedAndSurvivesARestart()
 	{
+		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var page = OpenAtStart();
 		var plain = Frame(page);
 		Do("selectnextword");
@@ -115,6 +116,7 @@ public class MarksTests
 	[Fact]
 	public void AHighlightIsSetRecolouredExportedAndCleared()
 	{
+		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var page = OpenAtStart();
 		var plain = Frame(page);
 		Do("selectnextword");
@@ -147,6 +149,7 @@ public class MarksTests
 	[Fact]
 	public void SearchDrawsItsHitsAndStepsBetweenThemAndAnEmptySearchClearsThem()
 	{
+		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var page = OpenAndSelectFirstWord();
 		Do("search");
 		Type("f");
@@ -169,6 +172,7 @@ public class MarksTests
 	[Fact]
 	public void TheDictionaryOpensTheChosenSiteWithTheSelectedWord()
 	{
+		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var page = OpenAndSelectFirstWord();
 		Do("search");
 		var lookup = TestApp.OnUI(() => All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Freda_Maui.View.FredaTextButton>().First());
