@@ -250,6 +250,7 @@ namespace Freda_Maui.Services
                     if (utteranceId == CurrentUtteranceId)
                     {
                         CurrentUtteranceId = "";
+                        OnFinished = null;
                         if (onFinished != null)
                         {
                             Action<SpeechCompletionStatus> toInvoke = onFinished;
@@ -276,6 +277,7 @@ namespace Freda_Maui.Services
                     if (utteranceId == CurrentUtteranceId)
                     {
                         CurrentUtteranceId = "";
+                        OnFinished = null;
                         if (onFinished != null)
                         {
                             Action<SpeechCompletionStatus> toInvoke = onFinished;

@@ -378,8 +378,8 @@ namespace Android.Speech.Tts
                     var clock = Stopwatch.StartNew();
                     lock (gate)
                     {
-                        while (!u.Interrupted && !shutDown && clock.Elapsed < perWord)
-                            Monitor.Wait(gate, perWord - clock.Elapsed);
+                        for (TimeSpan left = perWord; !u.Interrupted && !shutDown && left > TimeSpan.Zero; left = perWord - clock.Elapsed)
+                            Monitor.Wait(gate, left);
                         interrupted = u.Interrupted || shutDown;
                     }
                     if (interrupted)

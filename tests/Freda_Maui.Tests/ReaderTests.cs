@@ -12,26 +12,30 @@ public class ReaderTests
 {
 	const string Id = "test:reader.epub";
 
-	static byte[] Epub()
+	static byte[] Epub() => Epub(Ch("<p>One two</p>"), Ch("<p>Three <b>four</b></p><section><h2>S</h2><p>five six</p></section>"), Ch("<p>seven</p><p id=\"x\">eight nine</p>"));
+
+	internal static string Ch(string body) => "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + body + "</body></html>";
+
+	/// <summary>An EPUB of three chapters a.xhtml, b.xhtml and c.xhtml, with a contents entry for a and for c#x.</summary>
+	internal static byte[] Epub(string a, string b, string c)
 	{
-		string Ch(string body) => "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + body + "</body></html>";
 		var ms = new MemoryStream();
 		using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
-			foreach (var (n, c) in new[] {
+			foreach (var (n, text) in new[] {
 				("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
 				("content.opf", "<package><metadata/><manifest><item id=\"a\" href=\"a.xhtml\"/><item id=\"b\" href=\"b.xhtml\"/><item id=\"c\" href=\"c.xhtml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest><spine toc=\"ncx\"><itemref idref=\"a\"/><itemref idref=\"b\"/><itemref idref=\"c\"/></spine></package>"),
 				("toc.ncx", "<ncx><navMap><navPoint><navLabel><text>A</text></navLabel><content src=\"a.xhtml\"/></navPoint><navPoint><navLabel><text>C</text></navLabel><content src=\"c.xhtml#x\"/></navPoint></navMap></ncx>"),
-				("a.xhtml", Ch("<p>One two</p>")), ("b.xhtml", Ch("<p>Three <b>four</b></p><section><h2>S</h2><p>five six</p></section>")), ("c.xhtml", Ch("<p>seven</p><p id=\"x\">eight nine</p>")) })
-				using (var s = z.CreateEntry(n).Open()) s.Write(Encoding.UTF8.GetBytes(c));
+				("a.xhtml", a), ("b.xhtml", b), ("c.xhtml", c) })
+				using (var s = z.CreateEntry(n).Open()) s.Write(Encoding.UTF8.GetBytes(text));
 		return ms.ToArray();
 	}
 
 	/// <summary>Opens the book at its start and waits for the reader to paint.</summary>
-	internal static BookReaderPage Open()
+	internal static BookReaderPage Open(string Id = Id, byte[] epub = null)
 	{
 		var vm = TestApp.VM;
-		string path = Path.Combine(App.CachedBookFilesFolder, "reader.epub");
-		File.WriteAllBytes(path, Epub());
+		string path = Path.Combine(App.CachedBookFilesFolder, Id.Substring(5));
+		File.WriteAllBytes(path, epub ?? Epub());
 		TestApp.OnUI(() =>
 		{
 			if (!vm.LibraryList.Any(b => b.BookId == Id))
@@ -39,14 +43,14 @@ public class ReaderTests
 			vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(Id, 0, 0));
 		});
 		TestApp.WaitFor(() => true);
-		int opened = Opened();
+		int opened = Opened(Id);
 		TestApp.OnUI(() => vm.OpenBookCommand.Execute(Id));
-		TestApp.WaitFor(() => Opened() > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
+		TestApp.WaitFor(() => Opened(Id) > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
 		Thread.Sleep(300);
 		return BookReaderPage.Static;
 	}
 
-	static int Opened()
+	static int Opened(string Id = Id)
 	{
 		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == Id); }
 		catch (Exception) { return -1; } // read while being written

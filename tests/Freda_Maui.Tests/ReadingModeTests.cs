@@ -79,4 +79,27 @@ public class ReadingModeTests
 		Do(() => ar.StopCommand);
 		Assert.Null(page.AutoReader);
 	}
+
+	[Fact]
+	public void ReadAloudStartsAtTheSelectedWordTurnsThePageAsSpeechPassesItsEndAndStops()
+	{
+		const string id = "test:aloud.epub";
+		var vm = TestApp.VM;
+		var page = Open(id, Epub(Ch("<p>" + string.Join(" ", Enumerable.Range(0, 600).Select(i => "word" + i)) + "</p>"), Ch("<p>end</p>"), Ch("<p>end</p>")));
+		TestApp.WaitFor(() => !BookLoader.ChapterNeedsPaginating(id, 0));
+		var next = vm.NextPage(id, new WordRef(0, 0));
+		Assert.Equal(0, next.c);
+		TestApp.OnUI(() => BookReaderPage.SelectedWordStart = BookReaderPage.SelectedWordEnd = vm.GetDetailsForNextBookmarkableWord(new WordRef(0, next.w - 3), id));
+		var ar = Start(page, "readaloud");
+		TestApp.OnUI(() => { ar.Speed = 300; ar.PlayCommand.Execute(null); });
+		TestApp.WaitFor(() => BookReaderPage.CurrentRenderPosition.w == next.w, 5);
+		Do(() => ar.StopCommand);
+		Assert.Null(page.AutoReader);
+		Assert.Equal("closed", StorageHelper.GetSetting("Ribbon_AUTOREAD_State", ""));
+		Assert.Equal("300", StorageHelper.GetSetting("ReadAloudRate", ""));
+		TestApp.OnUI(() => BookReaderPage.SelectedWordStart = BookReaderPage.SelectedWordEnd = null);
+		ar = Start(page, "readaloud");
+		Assert.Equal(300, ar.Speed);
+		Do(() => ar.StopCommand);
+	}
 }

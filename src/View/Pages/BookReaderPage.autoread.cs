@@ -47,9 +47,8 @@ public partial class BookReaderPage
 		{
 			"autoscroll" => new AutoScrollController(autoReadRibbon, bvm, this),
 			"speedread" => new SpeedReadController(autoReadRibbon, bvm, this),
-			_ => null,
+			_ => new ReadAloudController(autoReadRibbon, bvm, this),
 		};
-		if (AutoReader == null) App.LogMessage("INFO: BookReaderPage.StartReadingMode: " + mode + " is not joined yet");
 		SetRibbonLayoutForSavedState(false);
 	}
 

@@ -27,7 +27,7 @@ public partial class BookReaderPage
 	}
 
 	/// <summary>A list of choices, one button each, in a scrolling popup; a choice closes it and does its action.</summary>
-	FredaPopupBox ShowChoicesPopup(object? showAt, string title, IEnumerable<(string text, Action go)> choices)
+	internal FredaPopupBox ShowChoicesPopup(object? showAt, string title, IEnumerable<(string text, Action go)> choices)
 	{
 		FredaPopupBox pop = null;
 		var list = new VerticalStackLayout { WidthRequest = 6 * FredaView.Instance.LayoutUnit };
