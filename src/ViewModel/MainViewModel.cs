@@ -127,6 +127,7 @@ public partial class MainViewModel : BindableBase
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
 				App.ApplyDeviceSettings(new[] { "chosenorientation", "fullscreenmode", "dontsleep" });
 				FredaView.ViewAndModelInitialised();
+				LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
 				// The book that was open when the app last stopped opens again at its position.
 				string lastBookId = StorageHelper.GetSetting("CurrentBookId", "");
 				if (Instance.LibraryList.Any(b => b.BookId == lastBookId))
