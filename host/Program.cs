@@ -1,7 +1,8 @@
 // The example host: does the phone's part and no more. Installs the device host stand-in, starts the app
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
 // button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
-// "frame" writes the reader's frame. After each line a new reader frame is written to <data>/frames. Ends at end of input.
+// "frame" writes the reader's frame, "ui <id> [value]" taps or sets a control of the page shown, "back" is the
+// device's back button. After each line a new reader frame is written to <data>/frames. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
 using Freda_Maui.Stubs.Host;
@@ -36,6 +37,8 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "frame") lastFrameWritten = null;
+		else if (name == "ui") Console.WriteLine("host: " + Touch.Use(Freda_Maui.View.FredaView.GetCurrentPage(), a.ElementAtOrDefault(0) ?? "", argument != null && argument.Contains(' ') ? argument.Substring(argument.IndexOf(' ') + 1) : null));
+		else if (name == "back") Shell.Current.SendBackButtonPressed();
 		else Execute(name, argument);
 	});
 	DeviceHost.Dispatcher.Drain();

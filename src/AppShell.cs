@@ -18,6 +18,7 @@ public class AppShell : Shell
 		Routing.RegisterRoute("booklist", typeof(BookListPage));
 		Routing.RegisterRoute("bookdetail", typeof(BookDetailPage));
 		Routing.RegisterRoute("reader", typeof(BookReaderPage));
+		Routing.RegisterRoute("settings", typeof(SettingsPage));
 	}
 
 	/// <summary>Runs the action once the shell and the view model are initialised: now, or then.</summary>

@@ -47,7 +47,7 @@ namespace Freda_Maui.Model
                 FredaModel.Book = book;
                 if (MainViewModel.Instance is { } vm && vm != _SettingsWatched)
                 {
-                    vm.SettingsChanged += (s, e) => RequestPagination();
+                    vm.SettingsChanged += (s, e) => OnSettingsChanged();
                     _SettingsWatched = vm;
                 }
                 currentBookId = bvm.BookId;
@@ -61,6 +61,23 @@ namespace Freda_Maui.Model
                     RequestPagination();
                 }
             }
+        }
+
+        /// <summary>The open book is paginated anew, or opened again at its position when its words no longer fit the settings.</summary>
+        static void OnSettingsChanged()
+        {
+            var bvm = currentBook;
+            if (FredaModel.Book == null || bvm == null || !SettingsChangeInvalidatesChapterLoad(0)) { RequestPagination(); return; }
+            App.LogMessage("INFO: BookLoader: the settings change how words are made; opening " + bvm.BookId + " again");
+            DispatcherHelper.RunOnNewThread(() =>
+            {
+                // Under the open lock, so a book opened meanwhile is not replaced by this one.
+                lock (_OpenLock)
+                {
+                    if (currentBook == bvm && FredaModel.Book != null && SettingsChangeInvalidatesChapterLoad(0))
+                        OpenBook(bvm, new WordRef(bvm.CurrentPositionChapter, bvm.CurrentPositionWord), false);
+                }
+            });
         }
 
         static void LoadChapter(FredaBook book, BookViewModel bvm, int ch)

@@ -23,6 +23,7 @@ public static class FredaPageNavigation
 	private static readonly PageDetails[] StartPagePanels =
 	{
 		new PageDetails(typeof(BookListContentView)),
+		new PageDetails(typeof(SettingsContentView)),
 	};
 
 	private static Shell? AppShellInstance => Shell.Current ?? AppShell.Static;
@@ -54,6 +55,12 @@ public static class FredaPageNavigation
 	public static void GoToBookReaderPage()
 	{
 		GoTo("reader");
+	}
+
+	/// <summary>The settings page at the section of that key (its menu function, e.g. "textappearance").</summary>
+	public static void GoToSettingsPage(string section)
+	{
+		GoTo("settings?section=" + Uri.EscapeDataString(section));
 	}
 
 	public static void GoToBookDetailPage(string bookId)

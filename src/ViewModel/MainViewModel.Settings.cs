@@ -97,9 +97,10 @@ public partial class MainViewModel
 		}
 		DispatcherHelper.CheckBeginInvokeOnUI(() =>
 		{
-			if (changes.Any(c => c.Item1.StartsWith("uitheme")))
+			if (changes.Any(c => c.Item1.StartsWith("uitheme") || c.Item1 == "uibackground"))
 			{
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
+				Freda_Maui.View.Pages.StartPage.Static?.SetBackgroundImage();
 			}
 			SettingsChanged?.Invoke(this, new SettingsChangedEventArgs(changes));
 		});

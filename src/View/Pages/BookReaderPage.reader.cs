@@ -96,6 +96,8 @@ public partial class BookReaderPage
 		Appearing += (o, e) => { FredaView.Instance.FredaOnPageAppearing(this); SetPauseState(false, true); };
 		NavigatedTo += (o, e) => FredaView.Instance.FredaOnPageNavigatedTo(this);
 		SizeChanged += (o, e) => FetchScreenSizeSettingsFromSkiaSharpView();
+		// A changed setting is drawn anew by the page shown.
+		MainViewModel.Instance.SettingsChanged += (o, e) => { if (Static == this) ClearSelectionAndReinitialise(); };
 	}
 
 	// BOOK AND POSITION *****************************************
@@ -189,7 +191,7 @@ public partial class BookReaderPage
 	/// <summary>
 	/// Carries out a reader command (ReaderCommand, keys, taps, menus). Go-to commands take an optional
 	/// number, 1 for the first: "gotopage 12", "gotochapter 2", "gotosection 1", "contents 3"; without it
-	/// they show their popup.
+	/// they show their popup. "settings [section]" goes to the settings page at that section.
 	/// </summary>
 	public void ObeyCommandText(string commandText, object? popupAt)
 	{
@@ -216,6 +218,7 @@ public partial class BookReaderPage
 			case "back": if (BackStack.Count > 0) { var wr = BackStack[^1]; BackStack.RemoveAt(BackStack.Count - 1); GoTo(wr, false, true); } break;
 			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
 			case "menu": OpenAllFloatingRibbons(false); break;
+			case "settings": FredaPageNavigation.GoToSettingsPage(parts.Length > 1 ? parts[1].Trim() : "textappearance"); break;
 			case "bookmark": case "addbookmark": SetBookmarkOnCurrentPage(false, popupAt is Point p ? p : new Point()); break;
 			default: App.LogMessage("INFO: BookReaderPage.ObeyCommandText: '" + commandText + "' is not joined yet"); break;
 		}
