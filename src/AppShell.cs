@@ -19,6 +19,8 @@ public class AppShell : Shell
 		Routing.RegisterRoute("bookdetail", typeof(BookDetailPage));
 		Routing.RegisterRoute("reader", typeof(BookReaderPage));
 		Routing.RegisterRoute("settings", typeof(SettingsPage));
+		Routing.RegisterRoute("sourcelist", typeof(SourceListPage));
+		Routing.RegisterRoute("sourcenavigator", typeof(SourceNavigatorPage));
 	}
 
 	/// <summary>Runs the action once the shell and the view model are initialised: now, or then.</summary>

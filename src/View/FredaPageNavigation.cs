@@ -24,6 +24,7 @@ public static class FredaPageNavigation
 	{
 		new PageDetails(typeof(BookListContentView)),
 		new PageDetails(typeof(SettingsContentView)),
+		new PageDetails(typeof(SourceListContentView)),
 	};
 
 	private static Shell? AppShellInstance => Shell.Current ?? AppShell.Static;

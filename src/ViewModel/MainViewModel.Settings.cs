@@ -102,6 +102,7 @@ public partial class MainViewModel
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
 				Freda_Maui.View.Pages.StartPage.Static?.SetBackgroundImage();
 			}
+			App.ApplyDeviceSettings(changes.Select(c => c.Item1));
 			SettingsChanged?.Invoke(this, new SettingsChangedEventArgs(changes));
 		});
 	}
