@@ -33,24 +33,19 @@ namespace Freda_Maui.View.Pages
 
 namespace Freda_Maui.ViewModel
 {
-	// The downloads and sources issues: DownloadBookCommand.cs, WebsiteBookSource
-	public partial class MainViewModel
+	// The sources issue: SourceViewModel.cs
+	public class SourceViewModel
 	{
-		public FredaUiCommand DownloadBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadBookCommand: downloads are not joined yet"));
-		public FredaUiCommand DownloadAndOpenBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadAndOpenBookCommand: downloads are not joined yet"));
-	}
-
-	public static class WebsiteBookSource
-	{
-		public static string BookIdForUri(Uri uri) => uri.ToString();
+		public string SourceName => "";
 	}
 }
 
 namespace Freda_Maui.Model
 {
-	// DownloadManager.cs
-	public class DownloadTask
+	// The sources issue: FolderBookSource.cs
+	public static class FolderBookSource
 	{
-		public enum State { Unknown, Queued, Started, Aborted, Failed, Succeeded }
+		public static string BookIdForFileResult(string fullPath) => fullPath;
+		public static List<object> GetBookAttributesForFileResult(FileResult fr, string sourceName) => new List<object>();
 	}
 }

@@ -30,12 +30,12 @@ namespace Freda_Maui.Model
 
 		public bool IsCompleted
 		{
-			get { return IsCompleted; }
+			get { return true; }
 		}
 
 		public WaitHandle AsyncWaitHandle
 		{
-			get { return AsyncWaitHandle; }
+			get { return new ManualResetEvent(true); }
 		}
 
 		public object AsyncState
@@ -45,7 +45,7 @@ namespace Freda_Maui.Model
 
 		public bool CompletedSynchronously
 		{
-			get { return CompletedSynchronously; }
+			get { return false; }
 		}
 	}
 }

@@ -288,6 +288,8 @@ namespace Freda_Maui.Model
 
 							paramsDictionary.TryGetValue("qop", out _qop);
 							_qop ??= "";
+							// of the protections offered, "auth" is the one this client answers
+							if (_qop.Split(',').Any(q => q.Trim() == "auth")) _qop = "auth";
 
 							paramsDictionary.TryGetValue("domain", out _domain);
 							_domain ??= "";
@@ -298,6 +300,7 @@ namespace Freda_Maui.Model
 
 							HttpWebRequest secondRequest = (HttpWebRequest)WebRequest.Create(request.RequestUri);
 							secondRequest.AllowReadStreamBuffering = false;   // set so that we can get downloa progress
+							secondRequest.CookieContainer = request.CookieContainer;
 							secondRequest.Headers[HttpRequestHeader.Authorization] = GetAuthorizationHeader(request.RequestUri);
 
 							// initiate another request against the digest authentication client
@@ -326,7 +329,7 @@ namespace Freda_Maui.Model
 		/// <returns>String path/query</returns>
 		private static string GetLocalPathAndQuery(Uri uri)
 		{
-			return uri.LocalPath + uri.Query;
+			return uri.PathAndQuery;
 		}
 
 		/// <summary>

@@ -144,7 +144,7 @@ namespace Freda_Maui.Model
         /// Perform a (blocking) download on a background thread
         /// does notifications to the book in UI thread
         /// </summary>
-        private static void PerformImmediateDownload(DownloadTask task)
+        internal static void PerformImmediateDownload(DownloadTask task)
         {
             // The download blocks, so it must never run on the UI thread. It re-enters itself on a
             // new thread, and from that thread this check is false, so the recursion stops after
@@ -184,9 +184,9 @@ namespace Freda_Maui.Model
                                     if (cb_localFileName == null || cb_localFileName == "")
                                     {
                                         // get local file failed
-                                        if (task.retriesRemaining <= 1)
+                                        if (task.retriesRemaining <= 1 || task.downloadState == DownloadTask.State.Aborted)
                                         {
-                                            // Budget spent: this is reported once, after the last
+                                            // Budget spent, or aborted: this is reported once, after the last
                                             // attempt.
                                             ReportFailure(task);
                                         }

@@ -20,7 +20,7 @@ public partial class FredaView
 	}
 
 	/// <summary>Shows a popup of the views above a row of buttons; each button does its action, then closes the popup.</summary>
-	private static void ShowButtonsPopup(string caption, object? showAt, IEnumerable<Microsoft.Maui.Controls.View> views, params (string function, Action action)[] buttons)
+	private static FredaPopupBox ShowButtonsPopup(string caption, object? showAt, IEnumerable<Microsoft.Maui.Controls.View> views, params (string function, Action action)[] buttons)
 	{
 		FredaPopupBox pop = new(true, caption, null, Instance.UiForegroundBrush, Instance.UiSolidBackgroundBrush, Instance.UiForegroundBrush);
 		var row = new HorizontalStackLayout { Spacing = Instance.LayoutMargin };
@@ -34,6 +34,7 @@ public partial class FredaView
 			body.Children.Add(v);
 		}
 		ShowPopup(pop.WithContent(body), showAt, null, null);
+		return pop;
 	}
 
 	/// <summary>
@@ -98,6 +99,25 @@ public partial class FredaView
 		{
 			var message = new Label { Text = string.Format(GetLocalizedString("PopupMessage_OpenFailed"), title), TextColor = Instance.UiForegroundBrush };
 			ShowButtonsPopup(title, null, new[] { message }, ("close", () => { }));
+		});
+	}
+
+	/// <summary>Tells the user that the book is being downloaded; the message goes when the download ends.</summary>
+	public static void ShowBookDownloadStartedMessage(string bookId)
+	{
+		DispatcherHelper.CheckBeginInvokeOnUI(() =>
+		{
+			var bvm = MainViewModel.Instance.LibraryList.FirstOrDefault(b => b.BookId == bookId);
+			if (bvm == null) return;
+			var message = new Label { Text = GetLocalizedString("FredaLibrary_DownloadProgressStarted"), TextColor = Instance.UiForegroundBrush };
+			var pop = ShowButtonsPopup(bvm.BookTitle, null, new[] { message }, ("close", () => { }));
+			EventHandler<FredaDownloadEventArgs>? ended = null;
+			ended = (o, e) =>
+			{
+				bvm.DownloadTerminated -= ended;
+				pop.Dismiss();
+			};
+			bvm.DownloadTerminated += ended;
 		});
 	}
 }

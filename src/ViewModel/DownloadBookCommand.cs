@@ -99,11 +99,11 @@ public class DownloadBookCommand : FredaCommand
 							this.AddEventHandlersToBook(bvm);  // the event handlers are removed again when the download terminates
 							if (this.openAfterDownloading)
 							{
-								DownloadManager.DownloadBook(bvm, fileToDownload, openAfterDownloading: true);
+								DownloadManager.DownloadBook(bvm, fileToDownload, doItImmediately: true);
 							}
 							else
 							{
-								DownloadManager.DownloadBook(bvm, fileToDownload, openAfterDownloading: false);
+								DownloadManager.DownloadBook(bvm, fileToDownload, doItImmediately: false);
 							}
 						});
 					});

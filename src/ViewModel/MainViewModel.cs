@@ -58,6 +58,8 @@ public partial class MainViewModel : BindableBase
 	public OpenBookCommand OpenBookCommand { get; }
 	public OpenBookCommand Sync_OpenBookCommand { get; }
 	public CloseBookCommand CloseBookCommand { get; }
+	public DownloadBookCommand DownloadBookCommand { get; }
+	public DownloadBookCommand DownloadAndOpenBookCommand { get; }
 
 	public MainViewModel()
 	{
@@ -91,6 +93,8 @@ public partial class MainViewModel : BindableBase
 		OpenBookCommand = new OpenBookCommand(this, CommandSource.UserAction);
 		Sync_OpenBookCommand = new OpenBookCommand(this, CommandSource.Sync);
 		CloseBookCommand = new CloseBookCommand(this, CommandSource.UserAction);
+		DownloadBookCommand = new DownloadBookCommand(this, CommandSource.UserAction, false);
+		DownloadAndOpenBookCommand = new DownloadBookCommand(this, CommandSource.UserAction, true);
 	}
 
 	public static Color GetFredaUITheme()
