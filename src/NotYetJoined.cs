@@ -31,21 +31,29 @@ namespace Freda_Maui.View.Pages
 	}
 }
 
-namespace Freda_Maui.ViewModel
-{
-	// The sources issue: SourceViewModel.cs
-	public class SourceViewModel
-	{
-		public string SourceName => "";
-	}
-}
-
 namespace Freda_Maui.Model
 {
-	// The sources issue: FolderBookSource.cs
-	public static class FolderBookSource
+	// SynologyBookSource.cs (the cloud sources issue): what the sources list keeps of a Synology source
+	public partial class SynologyBookSource : BookSource
 	{
-		public static string BookIdForFileResult(string fullPath) => fullPath;
-		public static List<object> GetBookAttributesForFileResult(FileResult fr, string sourceName) => new List<object>();
+		public const string SourceTypeName = "Synology";
+		private string _host, _currentEntryPath;
+		private int _port;
+		private bool _isHttps;
+		private long _lastDownloadTicks;
+
+		public SynologyBookSource(string name, bool isHidden, string host, int port, bool isHttps, string currentEntryPath, long lastDownloadTicks) : base(name, isHidden)
+		{
+			(_host, _port, _isHttps, _currentEntryPath, _lastDownloadTicks) = (host, port, isHttps, currentEntryPath, lastDownloadTicks);
+		}
+
+		public override string CreateStringFromSource() => Line(_host, _port, _isHttps, _currentEntryPath, _lastDownloadTicks);
+		public override string GetSourceTypeName() => SourceTypeName;
+		public string GetHost() => _host;
+		public int GetPort() => _port;
+		public bool GetIsHttps() => _isHttps;
+		public void SetHost(string h) => _host = h;
+		public void SetPort(int p) => _port = p;
+		public void SetIsHttps(bool i) => _isHttps = i;
 	}
 }
