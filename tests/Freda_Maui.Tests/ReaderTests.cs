@@ -26,36 +26,36 @@ public class ReaderTests
 		return ms.ToArray();
 	}
 
-	/// <summary>Opens the book at its start and waits for the reader to paint.</summary>
-	internal static BookReaderPage Open()
+	/// <summary>Opens the book (this one, or the EPUB given as "test:name") at its start and waits for the reader to paint.</summary>
+	internal static BookReaderPage Open(string id = Id, byte[] epub = null)
 	{
 		var vm = TestApp.VM;
-		string path = Path.Combine(App.CachedBookFilesFolder, "reader.epub");
-		File.WriteAllBytes(path, Epub());
+		string path = Path.Combine(App.CachedBookFilesFolder, id.Substring(5));
+		File.WriteAllBytes(path, epub ?? Epub());
 		TestApp.OnUI(() =>
 		{
-			if (!vm.LibraryList.Any(b => b.BookId == Id))
-				vm.AddBook(new BookViewModel { BookId = Id, BookTitle = "Reader" }, new List<object> { "LocalFileName", path, "FileExt", ".epub" }, false);
-			vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(Id, 0, 0));
+			if (!vm.LibraryList.Any(b => b.BookId == id))
+				vm.AddBook(new BookViewModel { BookId = id, BookTitle = "Reader" }, new List<object> { "LocalFileName", path, "FileExt", ".epub" }, false);
+			vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(id, 0, 0));
 		});
 		TestApp.WaitFor(() => true);
-		int opened = Opened();
-		TestApp.OnUI(() => vm.OpenBookCommand.Execute(Id));
-		TestApp.WaitFor(() => Opened() > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
+		int opened = Opened(id);
+		TestApp.OnUI(() => vm.OpenBookCommand.Execute(id));
+		TestApp.WaitFor(() => Opened(id) > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
 		Thread.Sleep(300);
 		return BookReaderPage.Static;
 	}
 
-	static int Opened()
+	static int Opened(string id = Id)
 	{
-		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == Id); }
+		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == id); }
 		catch (Exception) { return -1; } // read while being written
 	}
 
 	static WordRef Pos => BookReaderPage.CurrentRenderPosition;
 
 	/// <summary>Waits until the position is the one given (or stays put for a second when it does not change).</summary>
-	static void Expect(int c, int w)
+	internal static void Expect(int c, int w)
 	{
 		try { TestApp.WaitFor(() => Pos.c == c && Pos.w == w, 5); } catch (TimeoutException) { }
 		Assert.Equal($"{c}:{w}", Pos.ToString());
@@ -92,12 +92,12 @@ public class ReaderTests
 		Expect(2, 0);
 	}
 
-	static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
+	internal static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
 
-	static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);
+	internal static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);
 
 	/// <summary>Taps the n-th list or row button of the popup on top.</summary>
-	static void Press(int n) => TestApp.OnUI(() =>
+	internal static void Press(int n) => TestApp.OnUI(() =>
 	{
 		var b = All(Top()).OfType<Freda_Maui.View.FredaTextButton>().ElementAt(n);
 		((IButtonController)b).SendPressed();
@@ -160,7 +160,7 @@ public class ReaderTests
 
 	/// <summary>Until pagination lands: each chapter is one page filled with a colour of its own.</summary>
 	/// <summary>The sampled pixels of the frame.</summary>
-	static SKColor[] Sample(SKImage frame)
+	internal static SKColor[] Sample(SKImage frame)
 	{
 		using var bmp = SKBitmap.FromImage(frame);
 		var pixels = new List<SKColor>();
@@ -171,10 +171,10 @@ public class ReaderTests
 	}
 
 	/// <summary>The share of sampled pixels that differ between two frames.</summary>
-	static double Difference(SKColor[] a, SKColor[] b) => (double)a.Zip(b).Count(p => p.First != p.Second) / a.Length;
+	internal static double Difference(SKColor[] a, SKColor[] b) => (double)a.Zip(b).Count(p => p.First != p.Second) / a.Length;
 
 	/// <summary>The frame the page shows once it has stopped changing (read on the UI thread, where frames are made).</summary>
-	static SKColor[] Settled(BookReaderPage page)
+	internal static SKColor[] Settled(BookReaderPage page)
 	{
 		SKColor[] last = null, now = null;
 		TestApp.WaitFor(() =>
