@@ -110,6 +110,8 @@ public partial class BookReaderPage
 		Appearing += (o, e) => { FredaView.Instance.FredaOnPageAppearing(this); SetPauseState(false, true); };
 		NavigatedTo += (o, e) => FredaView.Instance.FredaOnPageNavigatedTo(this);
 		SizeChanged += (o, e) => FetchScreenSizeSettingsFromSkiaSharpView();
+		// A changed setting is drawn anew by the page shown.
+		MainViewModel.Instance.SettingsChanged += (o, e) => { if (Static == this) ClearSelectionAndReinitialise(); };
 	}
 
 	// BOOK AND POSITION *****************************************
@@ -203,7 +205,7 @@ public partial class BookReaderPage
 	/// <summary>
 	/// Carries out a reader command (ReaderCommand, keys, taps, menus). Go-to commands take an optional
 	/// number, 1 for the first: "gotopage 12", "gotochapter 2", "gotosection 1", "contents 3"; without it
-	/// they show their popup.
+	/// they show their popup. "settings [section]" goes to the settings page at that section.
 	/// </summary>
 	public void ObeyCommandText(string commandText, object? popupAt)
 	{
@@ -231,6 +233,7 @@ public partial class BookReaderPage
 			case "back": if (BackStack.Count > 0) { var wr = BackStack[^1]; BackStack.RemoveAt(BackStack.Count - 1); GoTo(wr, false, true); } break;
 			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
 			case "menu": OpenAllFloatingRibbons(false); break;
+			case "settings": FredaPageNavigation.GoToSettingsPage(parts.Length > 1 ? parts[1].Trim() : "textappearance"); break;
 			case "read":
 				string mode = MainViewModel.Instance.GetSettingValue("readingmode") as string ?? "";
 				if (ReadingModes.Contains(mode)) StartReadingMode(mode); else ShowReadingModePopup(popupAt is Point rp ? rp : new Point());
