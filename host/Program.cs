@@ -89,7 +89,8 @@ static Application StartApp(string dataFolder)
 	return app;
 }
 
-// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text.
+// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that
+// text, or its image button of that glyph.
 static void InputOnPopup(string name, string argument)
 {
 	var popup = Freda_Maui.View.FredaView.GetTopPopup(null) as IVisualTreeElement;
@@ -97,6 +98,7 @@ static void InputOnPopup(string name, string argument)
 	string[] a = argument.Split(' ', 2);
 	if (name == "fill" && int.TryParse(a[0], out int n) && views.OfType<Entry>().ElementAtOrDefault(n) is { } entry) entry.Text = a.Length > 1 ? a[1] : "";
 	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase)) is Microsoft.Maui.IButton button) button.Clicked();
+	else if (name == "press" && views.OfType<ImageButton>().FirstOrDefault(b => (b.Source as FontImageSource)?.Glyph == argument) is Microsoft.Maui.IButton imageButton) imageButton.Clicked();
 	else Console.WriteLine($"host: no popup input for {name} {argument}");
 }
 
