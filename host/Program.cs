@@ -3,7 +3,8 @@
 // button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
 // changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
-// is the file the picker returns next. After each line a new reader frame is written to <data>/frames (and the speed
+// is the file the picker returns next, "ui <id> [value]" taps or sets a control of the page shown, "back" is the
+// device's back button. After each line a new reader frame is written to <data>/frames (and the speed
 // reader's word is printed), and a new popup's texts are printed. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
@@ -41,6 +42,8 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "frame") lastFrameWritten = null;
+		else if (name == "ui") Console.WriteLine("host: " + Touch.Use(Freda_Maui.View.FredaView.GetCurrentPage(), a.ElementAtOrDefault(0) ?? "", argument != null && argument.Contains(' ') ? argument.Substring(argument.IndexOf(' ') + 1) : null));
+		else if (name == "back") Shell.Current.SendBackButtonPressed();
 		else if (name == "setting" && a.Length > 1) MainViewModel.Instance.ApplySettingCommand.Execute(Tuple.Create(a[0], (object)string.Join(' ', a.Skip(1))));
 		else if (name == "pick") DeviceHost.FileToPick = argument;
 		else if (name == "fill" || name == "press" || name == "tick") InputOnPopup(name, argument ?? "");
