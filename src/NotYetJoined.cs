@@ -18,24 +18,8 @@ namespace Freda_Maui.View.Pages
 	}
 }
 
-namespace Freda_Maui.ViewModel
-{
-	// The downloads issue: DownloadBookCommand.cs
-	public partial class MainViewModel
-	{
-		public FredaUiCommand DownloadBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadBookCommand: downloads are not joined yet"));
-		public FredaUiCommand DownloadAndOpenBookCommand { get; } = new FredaUiCommand(o => App.LogMessage("INFO: MainViewModel.DownloadAndOpenBookCommand: downloads are not joined yet"));
-	}
-
-}
-
 namespace Freda_Maui.Model
 {
-	public partial class WebsiteBookSource
-	{
-		public static string BookIdForUri(Uri uri) => uri.ToString();
-	}
-
 	// SynologyBookSource.cs (the cloud sources issue): what the sources list keeps of a Synology source
 	public partial class SynologyBookSource : BookSource
 	{
@@ -58,14 +42,5 @@ namespace Freda_Maui.Model
 		public void SetHost(string h) => _host = h;
 		public void SetPort(int p) => _port = p;
 		public void SetIsHttps(bool i) => _isHttps = i;
-	}
-}
-
-namespace Freda_Maui.Model
-{
-	// DownloadManager.cs
-	public class DownloadTask
-	{
-		public enum State { Unknown, Queued, Started, Aborted, Failed, Succeeded }
 	}
 }
