@@ -3,7 +3,8 @@
 // button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>" and "hold <x> <y>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
 // changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
-// is the file the picker returns next. After each line a new reader frame is written to <data>/frames (and the speed
+// is the file the picker returns next, "ui <id> [value]" taps or sets a control of the page shown, "back" is the
+// device's back button. After each line a new reader frame is written to <data>/frames (and the speed
 // reader's word is printed), and a new popup's texts are printed. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
@@ -42,6 +43,8 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "hold" && grid != null) grid.RaiseSecondaryAction(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "frame") lastFrameWritten = null;
+		else if (name == "ui") Console.WriteLine("host: " + Touch.Use(Freda_Maui.View.FredaView.GetCurrentPage(), a.ElementAtOrDefault(0) ?? "", argument != null && argument.Contains(' ') ? argument.Substring(argument.IndexOf(' ') + 1) : null));
+		else if (name == "back") Shell.Current.SendBackButtonPressed();
 		else if (name == "setting" && a.Length > 1) MainViewModel.Instance.ApplySettingCommand.Execute(Tuple.Create(a[0], (object)string.Join(' ', a.Skip(1))));
 		else if (name == "pick") DeviceHost.FileToPick = argument;
 		else if (name == "fill" || name == "press" || name == "tick") InputOnPopup(name, argument ?? "");
@@ -117,10 +120,9 @@ static void Tap(IButtonController button)
 }
 
 // "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text
-// (or function, or colour number), or, when it has none, the first button inside the page's element of that name (the start
-// page's licence banner gdPremiumFeaturesLocked), or with no popup the page's menu item of that function (the reader's text
-// actions menu); "tick" ticks (or unticks) its check box.
-
+// (or function, or colour number), or its image button of that glyph, or, when it has none, the first button inside the
+// page's element of that name (the start page's licence banner gdPremiumFeaturesLocked), or with no popup the page's menu
+// item of that function (the reader's text actions menu); "tick" ticks (or unticks) its check box.
 static void InputOnPopup(string name, string argument)
 {
 	var popup = Freda_Maui.View.FredaView.GetTopPopup(null) as IVisualTreeElement;
@@ -128,6 +130,7 @@ static void InputOnPopup(string name, string argument)
 	string[] a = argument.Split(' ', 2);
 	if (name == "fill" && int.TryParse(a[0], out int n) && views.OfType<Entry>().ElementAtOrDefault(n) is { } entry) entry.Text = a.Length > 1 ? a[1] : "";
 	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == argument) is { } button) Tap(button);
+	else if (name == "press" && views.OfType<ImageButton>().FirstOrDefault(b => (b.Source as FontImageSource)?.Glyph == argument) is Microsoft.Maui.IButton imageButton) imageButton.Clicked();
 	else if (name == "press" && (FredaView.GetCurrentPage()?.FindByName(argument) as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Microsoft.Maui.IButton>().FirstOrDefault() is { } named) named.Clicked();
 	else if (name == "press" && popup == null && (FredaView.GetCurrentPage() as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.CommandParameter as string == argument) is { } item) Tap(item);
 	else if (name == "tick" && views.OfType<CheckBox>().FirstOrDefault() is { } box) box.IsChecked = !box.IsChecked;

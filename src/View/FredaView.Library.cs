@@ -102,4 +102,23 @@ public partial class FredaView
 			ShowButtonsPopup(title, null, new[] { message }, ("close", () => { }));
 		});
 	}
+
+	/// <summary>Tells the user that the book is being downloaded; the message goes when the download ends.</summary>
+	public static void ShowBookDownloadStartedMessage(string bookId)
+	{
+		DispatcherHelper.CheckBeginInvokeOnUI(() =>
+		{
+			var bvm = MainViewModel.Instance.LibraryList.FirstOrDefault(b => b.BookId == bookId);
+			if (bvm == null) return;
+			var message = new Label { Text = GetLocalizedString("FredaLibrary_DownloadProgressStarted"), TextColor = Instance.UiForegroundBrush };
+			var pop = ShowButtonsPopup(bvm.BookTitle, null, new[] { message }, ("close", () => { }));
+			EventHandler<FredaDownloadEventArgs>? ended = null;
+			ended = (o, e) =>
+			{
+				bvm.DownloadTerminated -= ended;
+				pop.Dismiss();
+			};
+			bvm.DownloadTerminated += ended;
+		});
+	}
 }

@@ -83,6 +83,8 @@ public class MarksTests
 		Assert.Equal(1, BookReaderPage.SelectedWordStart.wr.c);
 		Do("previousword");
 		Assert.Equal("two", Selected);
+		TestApp.WaitFor(() => true);
+		Assert.Null(Freda_Maui.View.FredaView.GetTopPopup(null));
 	}
 
 	[Fact]
@@ -111,6 +113,8 @@ public class MarksTests
 		Assert.Empty(VM.Bookmarks.Items);
 		Assert.Empty(BookmarksStore.GetBookmarkRows(Id));
 		Assert.Equal(FredaJournalEntry.ActionType.DeleteBookmark, LastJournalEntry().actionType);
+		TestApp.WaitFor(() => true);
+		Assert.Null(Freda_Maui.View.FredaView.GetTopPopup(null));
 	}
 
 	[Fact]
@@ -138,12 +142,15 @@ public class MarksTests
 		Do("highlights");
 		Press("Save");
 		Assert.Contains("One two</span>", File.ReadAllText(Path.Combine(App.AppDataFolder, "Freda Highlights.html")));
+		Press("Close");
 		Do("selectnextword");
 		Do("highlight");
 		Press("Delete");
 		Assert.Empty(BookmarksStore.GetHighlightRows(Id));
 		Assert.Equal(FredaJournalEntry.ActionType.DeleteHighlight, LastJournalEntry().actionType);
 		Assert.Equal(plain, Frame(page));
+		TestApp.WaitFor(() => true);
+		Assert.Null(Freda_Maui.View.FredaView.GetTopPopup(null));
 	}
 
 	[Fact]
@@ -167,6 +174,8 @@ public class MarksTests
 		Assert.NotEqual(found, Frame(page));
 		Do("findagain");
 		Assert.Equal("five", Selected);
+		TestApp.WaitFor(() => true);
+		Assert.Null(Freda_Maui.View.FredaView.GetTopPopup(null));
 	}
 
 	[Fact]
@@ -180,9 +189,17 @@ public class MarksTests
 		TestApp.WaitFor(() => Freda_Maui.View.FredaView.GetTopPopup(null) is VerticalStackLayout);
 		Press("Dictionary.com");
 		TestApp.WaitFor(() => (string)VM.GetSettingValue("dictionarysettings") == "https://www.dictionary.com/browse/{0}" && lookup.Text == "www.dictionary.com");
+		TestApp.WaitFor(() => Freda_Maui.View.FredaView.GetTopPopup(null) is Freda_Maui.View.FredaPopupBox);
 		TestApp.OnUI(() => page.canvasGrid.RaiseKeyDown(27));
+		Assert.Null(Freda_Maui.View.FredaView.GetTopPopup(null));
+		Thread.Sleep(500); // a changed setting may have the page laid out anew, without the selection
+		TestApp.WaitFor(() => true);
+		Do("nextword");
+		Do("previousword");
 		Do("selectnextword");
 		Do("dictionary");
 		Assert.Contains("https://www.dictionary.com/browse/One two", DeviceHost.OpenedAddresses);
+		TestApp.WaitFor(() => true);
+		Assert.Null(Freda_Maui.View.FredaView.GetTopPopup(null));
 	}
 }

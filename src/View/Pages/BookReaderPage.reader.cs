@@ -110,6 +110,8 @@ public partial class BookReaderPage
 		Appearing += (o, e) => { FredaView.Instance.FredaOnPageAppearing(this); SetPauseState(false, true); };
 		NavigatedTo += (o, e) => FredaView.Instance.FredaOnPageNavigatedTo(this);
 		SizeChanged += (o, e) => FetchScreenSizeSettingsFromSkiaSharpView();
+		// A changed setting is drawn anew by the page shown.
+		MainViewModel.Instance.SettingsChanged += (o, e) => { if (Static == this) ClearSelectionAndReinitialise(); };
 	}
 
 	// BOOK AND POSITION *****************************************
@@ -224,7 +226,7 @@ public partial class BookReaderPage
 	/// <summary>
 	/// Carries out a reader command (ReaderCommand, keys, taps, menus). Go-to commands take an optional
 	/// number, 1 for the first: "gotopage 12", "gotochapter 2", "gotosection 1", "contents 3"; without it
-	/// they show their popup.
+	/// they show their popup. "settings [section]" goes to the settings page at that section.
 	/// </summary>
 	public void ObeyCommandText(string commandText, object? popupAt)
 	{
@@ -277,6 +279,7 @@ public partial class BookReaderPage
 			case "nextsection": case "previoussection": case "selectnextsection": case "selectprevioussection":
 				MoveSelection(cmd.StartsWith("select"), cmd.Replace("select", ""));
 				break;
+			case "settings": FredaPageNavigation.GoToSettingsPage(parts.Length > 1 ? parts[1].Trim() : "textappearance"); break;
 			case "read":
 				string mode = MainViewModel.Instance.GetSettingValue("readingmode") as string ?? "";
 				if (ReadingModes.Contains(mode)) StartReadingMode(mode); else ShowReadingModePopup(popupAt is Point rp ? rp : new Point());
