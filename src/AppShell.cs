@@ -21,6 +21,7 @@ public class AppShell : Shell
 		Routing.RegisterRoute("settings", typeof(SettingsPage));
 		Routing.RegisterRoute("sourcelist", typeof(SourceListPage));
 		Routing.RegisterRoute("sourcenavigator", typeof(SourceNavigatorPage));
+		Routing.RegisterRoute("backuprestore", typeof(BackupRestorePage));
 	}
 
 	/// <summary>Runs the action once the shell and the view model are initialised: now, or then.</summary>

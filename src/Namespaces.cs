@@ -4,3 +4,4 @@ namespace FredaMauiShared { }
 namespace Freda_Maui.ViewModels { }
 namespace Freda_Maui.Events { }
 namespace Freda_Maui.View.MyControls { }
+namespace Freda_Maui.Common { }

@@ -44,3 +44,16 @@ namespace Freda_Maui.Model
 		public void SetIsHttps(bool i) => _isHttps = i;
 	}
 }
+
+namespace Freda_Maui.Model
+{
+	// OneDriveConnector.cs (the cloud sources issue): what backup and restore call; nothing is reached yet
+	public static class OneDriveConnector
+	{
+		public static Task<bool> SignInIsNeeded() => Task.FromResult(true);
+		public static Task SignInAsync(bool silentOnly) { App.LogMessage("INFO: OneDriveConnector: OneDrive is not joined yet"); return Task.CompletedTask; }
+		public static Task<string> GetIdForFileAsync(string path, CancellationToken ct) => Task.FromResult("");
+		public static Task<bool> DownloadFileByPathAsync(string path, string localPath, Action<long, long> progress, CancellationToken ct) => Task.FromResult(false);
+		public static Task<bool> UploadFileAsync(string path, string localPath, Action<long, long> progress, CancellationToken ct) => Task.FromResult(false);
+	}
+}

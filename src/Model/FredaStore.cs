@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.Model;
 
@@ -143,4 +144,82 @@ public static class BookmarksStore
 		var all = FredaStore.Load<HighlightRow>(HIGHLIGHTS);
 		if (all.RemoveAll(r => r.BookId == bookId) > 0) FredaStore.Save(HIGHLIGHTS, all);
 	}
+
+	/// <summary>Replaces the bookmark at that place of the book with change(the old one or null); null removes it.</summary>
+	public static void UpdateBookmarkRows(string bookId, int chapter, int word, Func<BookmarkRow, BookmarkRow> change)
+	{
+		var all = FredaStore.Load<BookmarkRow>(BOOKMARKS);
+		var old = all.FirstOrDefault(r => r.BookId == bookId && r.ChapterNumber == chapter && r.WordNumber == word);
+		all.Remove(old);
+		if (change(old) is BookmarkRow row) all.Add(row);
+		FredaStore.Save(BOOKMARKS, all);
+		ReloadOpenBook(bookId);
+	}
+
+	public static void UpdateHighlightRows(string bookId, int chapter, int word, Func<HighlightRow, HighlightRow> change)
+	{
+		var all = FredaStore.Load<HighlightRow>(HIGHLIGHTS);
+		var old = all.FirstOrDefault(r => r.BookId == bookId && r.Chapter == chapter && r.Word == word);
+		all.Remove(old);
+		if (change(old) is HighlightRow row) all.Add(row);
+		FredaStore.Save(HIGHLIGHTS, all);
+		ReloadOpenBook(bookId);
+	}
+
+	/// <summary>The open book shows the stored bookmarks and highlights again.</summary>
+	static void ReloadOpenBook(string bookId)
+	{
+		var vm = MainViewModel.Instance;
+		if (vm == null || !vm.BookIsOpen(bookId)) return;
+		DispatcherHelper.CheckBeginInvokeOnUI(() =>
+		{
+			vm.Bookmarks.ClearAllBookmarks();
+			vm.Bookmarks.LoadFromBookmarkRows(GetBookmarkRows(bookId));
+			vm.Highlights.ClearAllHighlights();
+			vm.Highlights.LoadFromHighlightRows(GetHighlightRows(bookId));
+			vm.FireEventsForBookmarksChanged();
+			vm.FireEventsForHighlightsChanged();
+		});
+	}
+
+	public static Task DeleteAllBookmarksAndHighlightsAsync()
+	{
+		FredaStore.Save(BOOKMARKS, new List<BookmarkRow>());
+		FredaStore.Save(HIGHLIGHTS, new List<HighlightRow>());
+		if (FredaModel.Book is { } b) ReloadOpenBook(b.loadedBookId);
+		return Task.CompletedTask;
+	}
+
+	/// <summary>Adds each entry to the books of its title and author, replacing the one at the same place.</summary>
+	public static Task<bool> MergeBookmarkBackupEntriesAsync(List<BookmarkBackupEntry> entries, Action<string> progressCallback)
+	{
+		foreach (var e in entries)
+		{
+			foreach (var bvm in BooksCalled(e.BookTitle, e.BookAuthor, progressCallback))
+			{
+				UpdateBookmarkRows(bvm.BookId, e.ChapterNumber, e.WordNumber, r => new BookmarkRow(bvm.BookId, e.ChapterNumber, e.WordNumber, e.WordText, e.Annotation, e.LeftContext, e.RightContext, e.BookmarkLength, e.Colour, e.CreatedBy, e.NumWordsInChapter, e.CfiReference, e.LengthInChars));
+			}
+		}
+		return Task.FromResult(true);
+	}
+
+	public static Task<bool> MergeHighlightBackupEntriesAsync(List<HighlightBackupEntry> entries, Action<string> progressCallback)
+	{
+		foreach (var e in entries)
+		{
+			foreach (var bvm in BooksCalled(e.BookTitle, e.BookAuthor, progressCallback))
+			{
+				UpdateHighlightRows(bvm.BookId, e.Chapter, e.Word, r => new HighlightRow(bvm.BookId, e.Chapter, e.Word, e.HighlightLength, e.Colour, e.CreatedBy, e.NumWordsInChapter, e.CfiReference, e.LengthInChars));
+			}
+		}
+		return Task.FromResult(true);
+	}
+
+	static List<BookViewModel> BooksCalled(string title, string author, Action<string> progressCallback)
+	{
+		var books = MainViewModel.Instance.LibraryList.Where(b => b.BookTitle == title && b.Author == author).ToList();
+		if (books.Count == 0) progressCallback("No book '" + title + "' by " + author + " in the library");
+		return books;
+	}
 }
+

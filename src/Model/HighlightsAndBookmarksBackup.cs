@@ -197,4 +197,9 @@ namespace Freda_Maui.Model
             catch (Exception e) { App.LogMessage("ERROR: HighlightsAndBookmarksBackup.LoadFromStream: exception ", e);  }
         }
     }
+
+	/// <summary>OneDrive could not be signed in to.</summary>
+	public class OneDriveAuthenticationException : Exception
+	{
+	}
 }

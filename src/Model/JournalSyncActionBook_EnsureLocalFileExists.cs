@@ -17,6 +17,7 @@ namespace Freda_Maui.Model
         public string fileExt;
         public string coverImageExt;
         public bool completeDownloadsBeforeReturning;
+        public bool coverImageOnly; // a ChangeCoverImage entry: the cover alone
 
         public JournalSyncActionBook_EnsureLocalFileExists(DateTime _timeStamp, string _deviceid, bool _needsToBeApplied, string _title, string _author, string _fileExt, string _coverImageExt) : base()
         {
@@ -156,6 +157,10 @@ namespace Freda_Maui.Model
                 }
             }
 
+            if (coverImageOnly)
+            {
+                return true;
+            }
             // The book-file step runs whether or not the cover image step succeeded. The cover
             // outcome never changes the return value.
             bool localBookFileExists = (!string.IsNullOrEmpty(bvm.LocalFileName)) && (await FredaModel.FileExistsWithNonZeroSizeAsync(bvm.LocalFileName));

@@ -25,6 +25,7 @@ public static class FredaPageNavigation
 		new PageDetails(typeof(BookListContentView)),
 		new PageDetails(typeof(SettingsContentView)),
 		new PageDetails(typeof(SourceListContentView)),
+		new PageDetails(typeof(BackupRestoreContentView)),
 	};
 
 	private static Shell? AppShellInstance => Shell.Current ?? AppShell.Static;

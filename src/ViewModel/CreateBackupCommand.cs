@@ -380,15 +380,15 @@ public class CreateBackupCommand : FredaCommand
                             }
                         }
 
-                        bool usingLocal = true;
+                        bool usingOneDrive = true;
 
                         // A location with no path separator is treated as a file name in the
                         // OneDrive "freda/save/" folder. Any separator means it is a local file
                         // path.
                         if (parameters.location.Contains('/') || parameters.location.Contains('\\'))
-                            usingLocal = false;
+                            usingOneDrive = false;
 
-                        if (usingLocal)
+                        if (usingOneDrive)
                         {
                             // on Android, we use the app's package storage folder
                             // (otherwise I get into problems at time of download)
@@ -422,7 +422,15 @@ public class CreateBackupCommand : FredaCommand
 
                             // The staged file is deleted only after a successful, uncancelled
                             // upload. A cancellation here leaves the temp file behind.
-                            await OneDriveConnector.UploadFileAsync(oneDrivePath, localWritePath, (l1, l2) => { }, parameters.cts.Token);
+                            bool uploaded;
+                            try { uploaded = await OneDriveConnector.UploadFileAsync(oneDrivePath, localWritePath, (l1, l2) => { }, parameters.cts.Token); }
+                            catch (Exception ex) { App.LogMessage("ERROR: CreateBackupCommand: upload failed", ex); uploaded = false; }
+                            if (!uploaded && !parameters.cts.IsCancellationRequested)
+                            {
+                                parameters.logger("ERROR", $"*** create backup command: failed to upload the backup journal to OneDrive as {oneDrivePath}");
+                                parameters.OnCompleted?.Invoke(false);
+                                return;
+                            }
 
                             if (parameters.cts.IsCancellationRequested)
                             {

@@ -35,6 +35,7 @@ public class LoadBackupCommand : FredaCommand
             // begins.
             DispatcherHelper.RunAsyncOnUI(async () =>
             {
+                bool ownsJournalWork = false;
                 try
                 {
                     if (parameters.logger == null)
@@ -70,6 +71,7 @@ public class LoadBackupCommand : FredaCommand
                     // From here on, the finally block always clears the flag, including on
                     // cancellation and on errors.
                     FredaJournal.DoingJournalWork = true;
+                    ownsJournalWork = true;
 
                     // location is either a OneDrive path (meaning the app must download
                     // its journal from OneDrive) or a local file path (on the device) 
@@ -294,12 +296,14 @@ public class LoadBackupCommand : FredaCommand
                 catch (Exception ex)
                 {
                     App.LogMessage("ERROR: LoadBackupCommand.Execute: Exception thrown: ", ex);
+                    parameters.logger("ERROR", $"*** load backup command: failed: {ex.Message}");
                     parameters.OnCompleted?.Invoke(false);
                     return;
                 }
                 finally
                 {
-                    FredaJournal.DoingJournalWork = false;
+                    if (ownsJournalWork)
+                        FredaJournal.DoingJournalWork = false;
                     App.ApplyKeepScreenOnSetting();
                 }
             });

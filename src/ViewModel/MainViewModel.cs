@@ -60,6 +60,8 @@ public partial class MainViewModel : BindableBase
 	public CloseBookCommand CloseBookCommand { get; }
 	public DownloadBookCommand DownloadBookCommand { get; }
 	public DownloadBookCommand DownloadAndOpenBookCommand { get; }
+	public CreateBackupCommand CreateBackupCommand { get; }
+	public LoadBackupCommand LoadBackupCommand { get; }
 
 	public MainViewModel()
 	{
@@ -95,6 +97,8 @@ public partial class MainViewModel : BindableBase
 		CloseBookCommand = new CloseBookCommand(this, CommandSource.UserAction);
 		DownloadBookCommand = new DownloadBookCommand(this, CommandSource.UserAction, false);
 		DownloadAndOpenBookCommand = new DownloadBookCommand(this, CommandSource.UserAction, true);
+		CreateBackupCommand = new CreateBackupCommand(this, CommandSource.UserAction);
+		LoadBackupCommand = new LoadBackupCommand(this, CommandSource.UserAction);
 		CreateSourceCommands();
 	}
 

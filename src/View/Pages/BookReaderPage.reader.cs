@@ -234,6 +234,7 @@ public partial class BookReaderPage
 			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
 			case "menu": OpenAllFloatingRibbons(false); break;
 			case "settings": FredaPageNavigation.GoToSettingsPage(parts.Length > 1 ? parts[1].Trim() : "textappearance"); break;
+			case "sync": case "syncandarchive": FredaPageNavigation.GoTo("backuprestore"); break;
 			case "read":
 				string mode = MainViewModel.Instance.GetSettingValue("readingmode") as string ?? "";
 				if (ReadingModes.Contains(mode)) StartReadingMode(mode); else ShowReadingModePopup(popupAt is Point rp ? rp : new Point());
