@@ -143,6 +143,12 @@ public class CreateBackupCommand : FredaCommand
                                 attributes.Add(bvm.LastOpenedTicks.ToString());
                             }
 
+                            // the reading position, so that the restored book opens where it was left
+                            if (bvm.CurrentPositionChapter != 0 || bvm.CurrentPositionWord != 0)
+                            {
+                                attributes.AddRange(new[] { "CurrentPositionChapter", bvm.CurrentPositionChapter.ToString(), "CurrentPositionWord", bvm.CurrentPositionWord.ToString() });
+                            }
+
                             // The entry is emitted only when at least one attribute exists. The
                             // id, title and author are put in front afterwards, so a book with
                             // only Series "X" gives [id, title, author, "Series", "X"].
