@@ -231,6 +231,7 @@ namespace Freda_Maui.Model
 
                                     // Each further buy link in the same entry adds another "[$]".
                                     curEntry.title = "[$]" + curEntry.title;
+                                    curEntry.href = href;
                                     curEntry.isBookHref = true;
                                     curEntry.fileType = FileTypeForHref.Unknown;
                                 }

@@ -63,8 +63,8 @@ namespace Freda_Maui.Model
                 author = pieces[1];
                 href = pieces[2];
                 rel = pieces[3];
-                summary = pieces[4];
-                language = pieces[5];
+                language = pieces[4];
+                summary = pieces[5];
                 content = pieces[6];
                 thumbnailHref = pieces[7];
                 id = pieces[8];
@@ -218,6 +218,7 @@ namespace Freda_Maui.Model
             DispatcherHelper.CheckBeginInvokeOnUI(
                 () =>
                 {
+                    _thumbnailImageSource = null;
                     OnPropertyChanged("ThumbnailImageSource");
                 }
             );

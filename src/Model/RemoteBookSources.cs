@@ -70,9 +70,9 @@ public partial class OpdsCatalogBookSource : AddressBookSource
 }
 
 /// <summary>A Calibre content server, whose catalogue is OPDS at its address.</summary>
-public partial class CalibreBookSource : AddressBookSource
+public partial class CalibreBookSource : OpdsCatalogBookSource
 {
-	public const string SourceTypeName = "Calibre";
+	public new const string SourceTypeName = "Calibre";
 
 	public CalibreBookSource(string name, bool isHidden, string address) : base(name, isHidden, address)
 	{

@@ -131,6 +131,7 @@ public sealed class LocalServer : IDisposable
 
 	void ServeFolder(HttpListenerContext ctx, string prefix, string relative)
 	{
+		if (relative.Trim('/') == "opds") relative = "";   // where a Calibre content server has its catalogue
 		string full = Path.GetFullPath(Path.Combine(Folder, relative));
 		if (!full.StartsWith(Folder))
 			ctx.Response.StatusCode = 403;
@@ -183,7 +184,7 @@ public sealed class LocalServer : IDisposable
 		int pages = Math.Max(1, (items.Count + PageSize - 1) / PageSize);
 		var feed = new XElement(atom + "feed",
 			new XElement(atom + "id", "urn:freda-local:" + self),
-			new XElement(atom + "title", relative == "" ? "Books" : Path.GetFileName(full)),
+			new XElement(atom + "title", relative == "" ? "Books" : Path.GetFileName(full.TrimEnd('/'))),
 			new XElement(atom + "updated", Directory.GetLastWriteTimeUtc(full).ToString("o")),
 			new XElement(atom + "link", new XAttribute("rel", "self"), new XAttribute("type", "application/atom+xml;profile=opds-catalog"), new XAttribute("href", self + "?page=" + page)));
 		if (page < pages)
@@ -203,6 +204,8 @@ public sealed class LocalServer : IDisposable
 			entry.Add(dir
 				? new XElement(atom + "link", new XAttribute("rel", "subsection"), new XAttribute("type", "application/atom+xml;profile=opds-catalog;kind=navigation"), new XAttribute("href", href))
 				: new XElement(atom + "link", new XAttribute("rel", "http://opds-spec.org/acquisition"), new XAttribute("type", ContentType(path)), new XAttribute("href", href)));
+			if (!dir && new[] { ".jpg", ".png" }.Select(x => Path.ChangeExtension(path, x)).FirstOrDefault(File.Exists) is string cover)
+				entry.Add(new XElement(atom + "link", new XAttribute("rel", "http://opds-spec.org/image/thumbnail"), new XAttribute("type", ContentType(cover)), new XAttribute("href", self + Uri.EscapeDataString(Path.GetFileName(cover)))));
 			feed.Add(entry);
 		}
 		byte[] body = Encoding.UTF8.GetBytes(new XDocument(new XDeclaration("1.0", "utf-8", null), feed).ToString());

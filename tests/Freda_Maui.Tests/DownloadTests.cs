@@ -1,5 +1,8 @@
 using Freda_Maui.Model;
+using Freda_Maui.Stubs.Host;
 using Freda_Maui.Stubs.Servers;
+using Freda_Maui.View;
+using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.Tests;
@@ -12,8 +15,12 @@ public class DownloadTests
 		_ = TestApp.App;
 		string folder = Path.Combine(Path.GetTempPath(), "freda-server-" + Guid.NewGuid().ToString("N"));
 		Directory.CreateDirectory(Path.Combine(folder, "Shelf"));
+		Directory.CreateDirectory(Path.Combine(folder, "Loose"));
+		File.WriteAllBytes(Path.Combine(folder, "Loose", "a.epub"), Epub("First Book", "Ann One"));
+		File.WriteAllBytes(Path.Combine(folder, "Loose", "b.epub"), Epub("Second Book", "Bob Two"));
 		File.WriteAllBytes(Path.Combine(folder, "Shelf", "one.epub"), Epub("First Book", "Ann One"));
 		File.WriteAllBytes(Path.Combine(folder, "Shelf", "two.epub"), Epub("Second Book", "Bob Two"));
+		File.WriteAllBytes(Path.Combine(folder, "Shelf", "two.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
 		File.WriteAllBytes(Path.Combine(folder, "big.epub"), new byte[1 << 20]);
 		return LocalServer.Start(folder);
 	});
@@ -58,10 +65,10 @@ public class DownloadTests
 		StorageHelper.StoreSetting("HttpPassword_locked", Server.Password, true);
 		StorageHelper.StoreSetting("HttpUserName_wrong", Server.User, true);
 		StorageHelper.StoreSetting("HttpPassword_wrong", "not the password", true);
-		var digest = AddRemoteBook("dl-digest", "digest/Shelf/one.epub", "locked");
-		var basic = AddRemoteBook("dl-basic", "basic/Shelf/two.epub", "locked");
-		var wrong = AddRemoteBook("dl-wrong", "digest/Shelf/two.epub", "wrong");
-		var anonymous = AddRemoteBook("dl-anon", "basic/Shelf/two.epub");
+		var digest = AddRemoteBook("dl-digest", "digest/Loose/a.epub", "locked");
+		var basic = AddRemoteBook("dl-basic", "basic/Loose/b.epub", "locked");
+		var wrong = AddRemoteBook("dl-wrong", "digest/Loose/b.epub", "wrong");
+		var anonymous = AddRemoteBook("dl-anon", "basic/Loose/b.epub");
 
 		Assert.Equal(DownloadTask.State.Succeeded, Download(TestApp.VM.DownloadBookCommand, digest).state);
 		Assert.Equal(DownloadTask.State.Succeeded, Download(TestApp.VM.DownloadBookCommand, basic).state);
@@ -79,7 +86,7 @@ public class DownloadTests
 	[Fact]
 	public void OpenBookOnABookNotDownloadedDownloadsAndOpensIt()
 	{
-		var bvm = AddRemoteBook("dl-open", "Shelf/two.epub");
+		var bvm = AddRemoteBook("dl-open", "Loose/b.epub");
 		TestApp.OnUI(() => TestApp.VM.OpenBookCommand.Execute(bvm.BookId));
 		TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == "dl-open");
 		Assert.Equal("Second Book", FredaModel.Book.title);
@@ -110,5 +117,108 @@ public class DownloadTests
 		{
 			Server.ChunkDelayMs = 0;
 		}
+	}
+
+	/// <summary>Adds a source of the type at the address with the credentials, and shows it in the navigator.</summary>
+	static SourceViewModel ShowSource(string type, string address, string password)
+	{
+		var vm = TestApp.VM;
+		TestApp.OnUI(() => vm.AddSourceCommand.Execute(type));
+		var svm = vm.SourcesList.Last();
+		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { svm.SourceName, "website", address, "username", Server.User, "password", password }));
+		TestApp.OnUI(() => new SourceNavigatorPage().ApplyQueryAttributes(new Dictionary<string, object> { ["source"] = svm.SourceName }));
+		TestApp.WaitFor(() => !svm.IsBusy);
+		return svm;
+	}
+
+	/// <summary>Taps the entry of the current source that has the title, and waits for the navigation it starts.</summary>
+	static void Tap(SourceViewModel svm, string title)
+	{
+		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(svm.Items.First(e => e.Title == title)));
+		TestApp.WaitFor(() => !svm.IsBusy);
+	}
+
+	static string[] Titles(SourceViewModel svm) => svm.Items.Select(e => e.Title).ToArray();
+
+	[Fact]
+	public void AnOpdsSourceBehindDigestBrowsesPagesAndDownloadsTwoBooksAndOpensOne()
+	{
+		Server.PageSize = 1;
+		try
+		{
+			var svm = ShowSource("OpdsCatalog", Server.BaseUrl + "digest/", Server.Password);
+			Assert.Equal(new[] { "Loose", "[REL: next]" }, Titles(svm));
+			Tap(svm, "[REL: next]");
+			Assert.Equal(new[] { "Shelf", "[REL: previous]", "[REL: next]" }, Titles(svm));
+			Tap(svm, "Shelf");
+			Assert.Equal("Shelf", svm.CurrentEntryLabel);
+			Assert.Equal(new[] { "First Book", "[REL: next]" }, Titles(svm));
+			Tap(svm, "[REL: next]");
+			Assert.Equal(new[] { "Second Book", "[REL: previous]" }, Titles(svm));
+			var second = (OPDSEntry)svm.Items[0];
+			TestApp.WaitFor(() => URICache.GetLocalFile(second.thumbnailHref) != null);
+			Tap(svm, "[REL: previous]");
+			Assert.Equal(new[] { "First Book", "[REL: next]" }, Titles(svm));
+
+			svm.IsInMultiSelectMode = true;
+			Tap(svm, "First Book");
+			TestApp.OnUI(SourceNavigatorContentView.DownloadSelected);
+			var first = TestApp.VM.LibraryList.Single(b => b.BookURI.EndsWith("/digest/Shelf/one.epub"));
+			TestApp.WaitFor(() => first.LocalFileName != "");
+			Assert.Equal(("First Book", "Ann One", svm.SourceName), (first.BookTitle, first.Author, first.Source));
+			Tap(svm, "[REL: next]");
+			Tap(svm, "Second Book");
+			TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == second.href);
+			Assert.Equal("Second Book", FredaModel.Book.title);
+			Assert.Contains("bookcache", TestApp.VM.LibraryList.Single(b => b.BookURI == second.href).LocalFileName);
+			TestApp.OnUI(() => svm.NavigateCommand.Execute("back"));
+			TestApp.WaitFor(() => !svm.IsBusy);
+			Assert.True(svm.Items.OfType<OPDSEntry>().Single(e => e.title == "First Book").IsDownloaded);
+		}
+		finally
+		{
+			Server.PageSize = 25;
+		}
+	}
+
+	[Fact]
+	public void ACalibreSourceBehindBasicReportsAWrongPasswordAndBrowsesWithTheRightOne()
+	{
+		var svm = ShowSource("Calibre", Server.BaseUrl + "basic", "wrong");
+		Assert.Empty(svm.Items);
+		Assert.Contains(svm.SourceName, svm.StatusMessage);
+		TestApp.OnUI(() => TestApp.VM.EditSourceCommand.Execute(new List<object> { svm.SourceName, "password", Server.Password }));
+		TestApp.OnUI(() => svm.NavigateCommand.Execute("refresh"));
+		TestApp.WaitFor(() => !svm.IsBusy);
+		Assert.Equal("", svm.StatusMessage);
+		Assert.Equal(new[] { "Loose", "Shelf", "big" }, Titles(svm));
+	}
+
+	[Fact]
+	public void ABookFilePickedFromAFolderSourceLandsInTheLibraryWithItsMetadataAndOpens()
+	{
+		string folder = Directory.CreateTempSubdirectory("freda-pick").FullName;
+		string file = Path.Combine(folder, "picked.epub");
+		File.WriteAllBytes(file, Epub("Picked Book", "Pat Picker"));
+		var vm = TestApp.VM;
+		var svm = vm.SourcesList.First(s => s.IsFolderBookSource);
+		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { svm.SourceName, "folder", folder }));
+		TestApp.OnUI(() => vm.OpenSourceCommand.Execute(svm.SourceName));
+		DeviceHost.FileToPick = file;
+		try
+		{
+			TestApp.OnUI(() => ((IButton)((IVisualTreeElement)FredaView.GetTopPopup(null)!).GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == FredaView.GetMenuText("open"))).Clicked());
+			TestApp.WaitFor(() => vm.LibraryList.Any(b => b.BookURI.EndsWith(file) && b.Author == "Pat Picker"));
+		}
+		finally
+		{
+			DeviceHost.FileToPick = null;
+		}
+		var bvm = vm.LibraryList.Single(b => b.BookURI.EndsWith(file));
+		Assert.Equal(("Picked Book", svm.SourceName), (bvm.BookTitle, bvm.Source));
+		Assert.True(File.Exists(bvm.CoverImageString) || bvm.CoverImageString == "");
+		TestApp.OnUI(() => vm.OpenBookCommand.Execute(bvm.BookId));
+		TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == bvm.BookId);
+		Assert.True(File.Exists(file));
 	}
 }
