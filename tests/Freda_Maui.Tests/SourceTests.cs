@@ -153,7 +153,8 @@ public class SourceTests
 	public void AFolderSourceListsItsBookFilesAndHandsThePickedFileOn()
 	{
 		string folder = Directory.CreateTempSubdirectory("freda-folder").FullName;
-		foreach (string f in new[] { "b.epub", "a.txt", "cover.jpg" }) File.WriteAllText(Path.Combine(folder, f), "x");
+		foreach (string f in new[] { "a.txt", "cover.jpg" }) File.WriteAllText(Path.Combine(folder, f), "x");
+		File.WriteAllBytes(Path.Combine(folder, "b.epub"), DownloadTests.Epub("Picked", "Ann"));
 		var vm = FirstRunWith("Folder", out string name);
 		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "folder", folder }));
 		TestApp.OnUI(() => vm.OpenSourceCommand.Execute(name));
@@ -175,6 +176,9 @@ public class SourceTests
 			DeviceHost.FileToPick = null;
 		}
 		Assert.Null(FredaView.GetTopPopup(null));
+		string uri = "folderstorage:/" + Path.Combine(folder, "b.epub");
+		TestApp.WaitFor(() => vm.LibraryList.Any(b => b.BookURI == uri && b.BookTitle == "Picked"));
+		Assert.Equal(name, vm.LibraryList.First(b => b.BookURI == uri).Source);
 	}
 
 	[Fact]
