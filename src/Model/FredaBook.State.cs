@@ -400,10 +400,29 @@ namespace Freda_Maui.Model
             }
         }
 
-        /// <summary>No SVG rasteriser is to be had beside SkiaSharp 2.88 here, so an SVG is reported and not shown.</summary>
+        /// <summary>
+        /// Draws an SVG file (through Svg.Skia) into a JPEG in the temp folder, at the size the SVG declares. Images
+        /// it names are taken from the book, relative to the SVG's place in it: the chapter for an inline SVG (whose
+        /// href is its file), else the href from the chapter. Null when it cannot be drawn.
+        /// </summary>
         private string ConvertSvgFileToJpeg(string svgFile, string href, string tempFolder, string chapterPath, string localFile, string opfFolder, string bookId)
         {
-            App.LogMessage("INFO: FredaBook.ConvertSvgFileToJpeg: SVG images cannot be rendered here: " + href);
+            try
+            {
+                string svgPath = href == svgFile ? chapterPath : JoinPaths(Path.GetDirectoryName(chapterPath) ?? "", href.Split('#')[0], '/');
+                var doc = Svg.SvgDocument.Open<Svg.SvgDocument>(svgFile);
+                foreach (var image in doc.Descendants().OfType<Svg.SvgImage>())
+                    image.Href = CreateMediaFileForUri(image.Href, tempFolder, svgPath, opfFolder, localFile, bookId) ?? image.Href;
+                string jpeg = svgFile + ".jpg";
+                using var svg = new Svg.Skia.SKSvg();
+                if (svg.FromSvgDocument(doc) != null && svg.Save(jpeg, SKColors.White, SKEncodedImageFormat.Jpeg, 90, 1, 1))
+                    return jpeg;
+                App.LogMessage("ERROR: FredaBook.ConvertSvgFileToJpeg: nothing drawn for " + href);
+            }
+            catch (Exception ex)
+            {
+                App.LogMessage("ERROR: FredaBook.ConvertSvgFileToJpeg: " + href + ": ", ex);
+            }
             return null;
         }
 

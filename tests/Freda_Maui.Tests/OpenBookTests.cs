@@ -153,6 +153,25 @@ public class OpenBookTests
 	}
 
 	[Fact]
+	public void SvgImageAndInlineSvgAreDrawnAsJpegsWithTheImagesTheyName()
+	{
+		const string shapes = "<rect width=\"40\" height=\"50\" fill=\"#00f\"/><circle cx=\"70\" cy=\"25\" r=\"20\" fill=\"#0f0\"/>";
+		var b = Open("svg.epub", Zip(("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"OEBPS/content.opf\"/></rootfiles></container>"),
+			("OEBPS/content.opf", "<package><manifest><item id=\"c\" href=\"c.xhtml\"/></manifest><spine><itemref idref=\"c\"/></spine></package>"),
+			("OEBPS/c.xhtml", string.Format(Xhtml, "S", "<p><img src=\"img/x.svg\"/></p><svg xmlns=\"http://www.w3.org/2000/svg\" width=\"100\" height=\"50\">" + shapes + "</svg>")),
+			("OEBPS/img/x.svg", "<svg xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" width=\"100\" height=\"50\">" + shapes + "<image x=\"90\" y=\"40\" width=\"10\" height=\"10\" xlink:href=\"red.png\"/></svg>"),
+			("OEBPS/img/red.png", Png())));
+		var bitmaps = Words(b, 0).Where(w => w.isImage).Select(w => SKBitmap.Decode(w.s)).ToList();
+		Assert.Equal(2, bitmaps.Count);
+		foreach (var (bmp, corner) in bitmaps.Zip(new[] { SKColors.Red, SKColors.White }))
+		{
+			Assert.Equal((100, 50), (bmp.Width, bmp.Height));
+			foreach (var (x, y, c) in new[] { (20, 25, SKColors.Blue), (70, 25, SKColors.Lime), (95, 45, corner) })
+				Assert.True(Math.Abs(bmp.GetPixel(x, y).Red - c.Red) + Math.Abs(bmp.GetPixel(x, y).Green - c.Green) + Math.Abs(bmp.GetPixel(x, y).Blue - c.Blue) < 60, $"{bmp.GetPixel(x, y)} at {x},{y}");
+		}
+	}
+
+	[Fact]
 	public void DamagedEpubShowsTheFailurePopup()
 	{
 		Freda_Maui.View.FredaPopupBox? Popup() => TestApp.OnUI(() => Freda_Maui.View.FredaView.GetTopPopup(null) as Freda_Maui.View.FredaPopupBox);
