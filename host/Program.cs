@@ -2,11 +2,13 @@
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
 // button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
-// changes a setting as the settings page would. After each line a new reader frame is written to <data>/frames
-// (and the speed reader's word is printed). Ends at end of input.
+// changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
+// is the file the picker returns next. After each line a new reader frame is written to <data>/frames (and the speed
+// reader's word is printed), and a new popup's texts are printed. Ends at end of input.
 using System.Windows.Input;
 using Freda_Maui;
 using Freda_Maui.Stubs.Host;
+using Freda_Maui.View;
 using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 using Microsoft.Maui.Controls;
@@ -21,6 +23,7 @@ var app = StartApp(dataFolder);
 string framesFolder = Directory.CreateDirectory(Path.Combine(dataFolder, "frames")).FullName;
 int frameNumber = 0;
 object? lastFrameWritten = null;
+object? lastPopupPrinted = null;
 
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -40,13 +43,14 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "frame") lastFrameWritten = null;
 		else if (name == "setting" && a.Length > 1) MainViewModel.Instance.ApplySettingCommand.Execute(Tuple.Create(a[0], (object)string.Join(' ', a.Skip(1))));
 		else if (name == "pick") DeviceHost.FileToPick = argument;
-		else if (name == "fill" || name == "press") InputOnPopup(name, argument ?? "");
+		else if (name == "fill" || name == "press" || name == "tick") InputOnPopup(name, argument ?? "");
 		else Execute(name, argument);
 	});
 	DeviceHost.Dispatcher.Drain();
 	Thread.Sleep(500);
 	DeviceHost.Dispatcher.Drain();
 	WriteFrame();
+	PrintPopup();
 }
 // Background work (such as the throttled save of the library) is given time to finish.
 Thread.Sleep(1000);
@@ -74,6 +78,20 @@ void WriteFrame()
 	});
 }
 
+// Prints the texts of the popup on top when it is new: labels, [buttons] and <entries>.
+void PrintPopup()
+{
+	DeviceHost.Dispatcher.Invoke(() =>
+	{
+		var popup = FredaView.GetTopPopup(null);
+		if (popup == lastPopupPrinted) return;
+		lastPopupPrinted = popup;
+		if (popup == null) return;
+		var texts = ((IVisualTreeElement)popup).GetVisualTreeDescendants().Select(e => e switch { Label l => l.Text, Button b => "[" + b.Text + "]", Entry en => "<" + en.Text + ">", _ => null });
+		Console.WriteLine("host: popup: " + string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t))));
+	});
+}
+
 static Application StartApp(string dataFolder)
 {
 	Directory.CreateDirectory(dataFolder);
@@ -89,7 +107,9 @@ static Application StartApp(string dataFolder)
 	return app;
 }
 
-// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text.
+// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text,
+// or, when it has none, the first button inside the page's element of that name (the start page's licence banner
+// gdPremiumFeaturesLocked); "tick" ticks (or unticks) its check box.
 static void InputOnPopup(string name, string argument)
 {
 	var popup = Freda_Maui.View.FredaView.GetTopPopup(null) as IVisualTreeElement;
@@ -97,6 +117,8 @@ static void InputOnPopup(string name, string argument)
 	string[] a = argument.Split(' ', 2);
 	if (name == "fill" && int.TryParse(a[0], out int n) && views.OfType<Entry>().ElementAtOrDefault(n) is { } entry) entry.Text = a.Length > 1 ? a[1] : "";
 	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase)) is Microsoft.Maui.IButton button) button.Clicked();
+	else if (name == "press" && (FredaView.GetCurrentPage()?.FindByName(argument) as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Microsoft.Maui.IButton>().FirstOrDefault() is { } named) named.Clicked();
+	else if (name == "tick" && views.OfType<CheckBox>().FirstOrDefault() is { } box) box.IsChecked = !box.IsChecked;
 	else Console.WriteLine($"host: no popup input for {name} {argument}");
 }
 
