@@ -59,6 +59,30 @@ public class LicenceTests
 	}
 
 	[Fact]
+	public void AnAcquiredPurchaseUnlocksForSevenDaysOnly()
+	{
+		_ = TestApp.App;
+		int today = (int)DateTime.Now.Subtract(DateTime.MinValue).TotalDays;
+		StorageHelper.StoreObfuscatedSetting("PremiumFeaturesPurchaseState", (long)LicenceManager.LocalPurchaseState.Acquired);
+		// The test's own call has the store report the payment pending, acquired on the day stored.
+		Stubs.Store.StoreBilling.Answer = Stubs.Store.StorePurchaseState.Pending;
+		try
+		{
+			foreach (var (daysAgo, locked) in new[] { (7, false), (8, true) })
+			{
+				StorageHelper.StoreSetting("PremiumFeaturesAcquisitionDate", (today - daysAgo).ToString(), true);
+				LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
+				TestApp.WaitFor(() => TestApp.VM.PremiumFeaturesLocked == locked);
+			}
+			Assert.Equal(LicenceManager.LocalPurchaseState.Acquired, LicenceManager.GetLocalPurchaseState());
+		}
+		finally
+		{
+			TestApp.LockPremiumFeatures();
+		}
+	}
+
+	[Fact]
 	public void BannerOpensTheManagementPopupAndCheckIsRefused()
 	{
 		OpenManagementPopup();

@@ -61,8 +61,7 @@ public static class TestApp
 
 	/// <summary>
 	/// Unlocks premium features the one way a test may: its own call has the store stand-in answer paid,
-	/// and the licence check runs. Disposing it has the store answer unpaid again, on a device that never
-	/// bought, and locks them.
+	/// and the licence check runs. Disposing it locks them again (LockPremiumFeatures).
 	/// </summary>
 	public static IDisposable PremiumFeaturesUnlocked()
 	{
@@ -74,13 +73,16 @@ public static class TestApp
 
 	private sealed class Relock : IDisposable
 	{
-		public void Dispose()
-		{
-			StoreBilling.Answer = StorePurchaseState.None;
-			StorageHelper.StoreObfuscatedSetting("PremiumFeaturesPurchaseState", (long)LicenceManager.LocalPurchaseState.NotPurchased);
-			LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
-			WaitFor(() => VM.PremiumFeaturesLocked);
-		}
+		public void Dispose() => LockPremiumFeatures();
+	}
+
+	/// <summary>The store stand-in answers unpaid again, on a device that never bought, and the check locks premium features.</summary>
+	public static void LockPremiumFeatures()
+	{
+		StoreBilling.Answer = StorePurchaseState.None;
+		StorageHelper.StoreObfuscatedSetting("PremiumFeaturesPurchaseState", (long)LicenceManager.LocalPurchaseState.NotPurchased);
+		LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
+		WaitFor(() => VM.PremiumFeaturesLocked);
 	}
 
 	public static void WaitFor(Func<bool> condition, int seconds = 30)
