@@ -12,17 +12,21 @@ public class ReaderTests
 {
 	const string Id = "test:reader.epub";
 
-	static byte[] Epub()
+	static byte[] Epub() => Epub(Ch("<p>One two</p>"), Ch("<p>Three <b>four</b></p><section><h2>S</h2><p>five six</p></section>"), Ch("<p>seven</p><p id=\"x\">eight nine</p>"));
+
+	internal static string Ch(string body) => "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + body + "</body></html>";
+
+	/// <summary>An EPUB of three chapters a.xhtml, b.xhtml and c.xhtml, with a contents entry for a and for c#x.</summary>
+	internal static byte[] Epub(string a, string b, string c)
 	{
-		string Ch(string body) => "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + body + "</body></html>";
 		var ms = new MemoryStream();
 		using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
-			foreach (var (n, c) in new[] {
+			foreach (var (n, text) in new[] {
 				("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
 				("content.opf", "<package><metadata/><manifest><item id=\"a\" href=\"a.xhtml\"/><item id=\"b\" href=\"b.xhtml\"/><item id=\"c\" href=\"c.xhtml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest><spine toc=\"ncx\"><itemref idref=\"a\"/><itemref idref=\"b\"/><itemref idref=\"c\"/></spine></package>"),
 				("toc.ncx", "<ncx><navMap><navPoint><navLabel><text>A</text></navLabel><content src=\"a.xhtml\"/></navPoint><navPoint><navLabel><text>C</text></navLabel><content src=\"c.xhtml#x\"/></navPoint></navMap></ncx>"),
-				("a.xhtml", Ch("<p>One two</p>")), ("b.xhtml", Ch("<p>Three <b>four</b></p><section><h2>S</h2><p>five six</p></section>")), ("c.xhtml", Ch("<p>seven</p><p id=\"x\">eight nine</p>")) })
-				using (var s = z.CreateEntry(n).Open()) s.Write(Encoding.UTF8.GetBytes(c));
+				("a.xhtml", a), ("b.xhtml", b), ("c.xhtml", c) })
+				using (var s = z.CreateEntry(n).Open()) s.Write(Encoding.UTF8.GetBytes(text));
 		return ms.ToArray();
 	}
 
