@@ -60,16 +60,13 @@ public class SettingsContentView : ContentView, IFredaContentView
 		["uihierarchy"] = new[] { "OnStartPage", "OnMenu", "OnTab" },
 	};
 
-	/// <summary>The settings views shown, for OnExitedContainingPage.</summary>
-	static readonly List<SettingsContentView> _Shown = new();
-
 	string? _SectionKey;
 	bool _Refreshing;
 	readonly VerticalStackLayout sectionContent = new() { Padding = 8, Spacing = 4 };
 	/// <summary>Of each setting of the shown section: how to show a value on its controls and value text.</summary>
 	readonly Dictionary<string, Action<object>> _Shows = new();
-	/// <summary>Text entries not yet applied, applied when the page is left.</summary>
-	readonly List<Entry> _PendingEntries = new();
+	/// <summary>Text entries typed in and not yet applied: applied when their section or page is left.</summary>
+	static readonly List<Entry> _PendingEntries = new();
 
 	public SettingsContentView()
 	{
@@ -90,14 +87,12 @@ public class SettingsContentView : ContentView, IFredaContentView
 		Grid.SetRow(content, 1);
 		Loaded += (o, e) =>
 		{
-			_Shown.Add(this);
 			MainViewModel.Instance.SettingsChanged += OnSettingsChanged;
 			MainViewModel.Instance.PresetsChanged += OnPresetsChanged;
 			if (NoSectionLoaded()) LoadSections(Sections[0].key);
 		};
 		Unloaded += (o, e) =>
 		{
-			_Shown.Remove(this);
 			MainViewModel.Instance.SettingsChanged -= OnSettingsChanged;
 			MainViewModel.Instance.PresetsChanged -= OnPresetsChanged;
 		};
@@ -115,8 +110,8 @@ public class SettingsContentView : ContentView, IFredaContentView
 			section = Sections[0];
 		}
 		_SectionKey = section.key;
+		OnExitedContainingPage();
 		_Shows.Clear();
-		_PendingEntries.Clear();
 		sectionContent.Children.Clear();
 		sectionContent.Children.Add(NewLabel(FredaView.GetLocalizedString(section.title), 18, true));
 		if (section.key == "presets")
@@ -132,15 +127,12 @@ public class SettingsContentView : ContentView, IFredaContentView
 			: ": " + string.Join(", ", section.settings.Select(n => n + " = " + Setting.SettingValueToString(MainViewModel.Instance.GetSettingValue(n), n, true)))));
 	}
 
-	/// <summary>Applies the text entries not yet applied when the page that holds the settings is left.</summary>
+	/// <summary>Applies the text typed in and not yet entered when the page (or section) that holds it is left.</summary>
 	public static void OnExitedContainingPage()
 	{
-		foreach (var view in _Shown.ToList())
+		foreach (var entry in _PendingEntries.ToList())
 		{
-			foreach (var entry in view._PendingEntries.ToList())
-			{
-				entry.SendCompleted();
-			}
+			entry.SendCompleted();
 		}
 	}
 
@@ -260,6 +252,7 @@ public class SettingsContentView : ContentView, IFredaContentView
 			return picker;
 		}
 		var entry = NewEntry(name, Setting.SettingValueToString(value, name, false));
+		entry.IsPassword = name == "password";
 		entry.Completed += (o, e) =>
 		{
 			_PendingEntries.Remove(entry);

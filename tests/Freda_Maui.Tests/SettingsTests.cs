@@ -12,6 +12,8 @@ public class SettingsTests
 {
 	static string Use(string id, string? value = null) => TestApp.OnUI(() => Touch.Use(Shell.Current.CurrentPage, id, value));
 
+	static T Control<T>(string id) => Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<T>().First(v => ((VisualElement)(object)v).AutomationId == id);
+
 	static void WaitForSetting(string name, object value) => TestApp.WaitFor(() => Equals(TestApp.VM.GetSettingValue(name), value), 5);
 
 	static void ShowPage<T>(Action go) where T : Page
@@ -54,14 +56,18 @@ public class SettingsTests
 	{
 		try
 		{
-			Assert.Contains(TestApp.OnUI(() => StartPage.Static.contentPanorama.Children.ToList()), v => v is SettingsContentView);
 			OpenReaderAndSettings("textappearance");
+			Assert.Contains(TestApp.OnUI(() => StartPage.Static.contentPanorama.Children.ToList()), v => v is SettingsContentView);
 			Assert.EndsWith("used", Use("fontsize"));
 			Assert.StartsWith("no control", Use("preset/name"));
 			Use("section/presets");
 			Assert.EndsWith("used", Use("preset/name"));
 			Assert.StartsWith("no control", Use("fontsize"));
+			// Text typed but not yet entered is applied when the page is left.
+			Use("section/controls");
+			TestApp.OnUI(() => Control<Entry>("dictionarysettings").Text = "https://example.org/{0}");
 			ShowPage<BookReaderPage>(() => Shell.Current.SendBackButtonPressed());
+			WaitForSetting("dictionarysettings", "https://example.org/{0}");
 		}
 		finally { Reset(); }
 	}
@@ -74,7 +80,7 @@ public class SettingsTests
 			var reader = OpenReaderAndSettings("textappearance");
 			int ink = Ink(Frame(reader), SKColors.White);
 			Use("bookstyleoverridescolours", "false");
-			Use("bgcolor/rgb", "#FF00FF00");
+			TestApp.OnUI(() => Control<FredaColourChooser>("bgcolor").ColourNumber = 2);
 			WaitForSetting("bgcolor", Color.FromArgb("#FF00FF00"));
 			// A value out of the stepper's range given on it becomes the range's end...
 			Use("fontsize", "200");
@@ -83,7 +89,7 @@ public class SettingsTests
 			// ... and one set elsewhere stays as it is, shown as the end.
 			TestApp.VM.ApplySetting("fontsize", 100, false);
 			TestApp.WaitFor(() => true);
-			Assert.Equal(72, TestApp.OnUI(() => Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<Stepper>().First(s => s.AutomationId == "fontsize").Value));
+			Assert.Equal(72, TestApp.OnUI(() => Control<Stepper>("fontsize").Value));
 			Assert.Equal(100, TestApp.VM.GetSettingValue("fontsize"));
 			ShowPage<BookReaderPage>(() => Shell.Current.SendBackButtonPressed());
 			TestApp.WaitFor(() => Frame(reader).GetPixel(2, 2) == SKColors.Lime && Ink(Frame(reader), SKColors.Lime) > 2 * ink);
