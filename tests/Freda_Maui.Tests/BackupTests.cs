@@ -41,6 +41,20 @@ public class BackupTests
 		return done.Value;
 	}
 
+	/// <summary>Leaves the app as the other tests expect it: without the book, its preset, the source and the setting.</summary>
+	static void Cleanup(string source = null)
+	{
+		var vm = TestApp.VM;
+		TestApp.OnUI(() =>
+		{
+			if (source != null) vm.Sync_DeleteSourceCommand.Execute(source);
+			if (Book() is { } b) vm.Sync_DeleteBookCommand.Execute(b.BookId);
+			vm.Sync_DeletePresetCommand.Execute("Roomy");
+			vm.ApplySetting("linespacing", new Settings()["linespacing"].value, false);
+		});
+		TestApp.WaitFor(() => Book() == null && !vm.GetPresetDescriptions().Any());
+	}
+
 	static string Folder() => Path.Combine(Path.GetTempPath(), "freda-backup-" + Guid.NewGuid().ToString("N"));
 
 	[Fact]
@@ -65,6 +79,7 @@ public class BackupTests
 		Assert.True(File.Exists(Path.Combine(folder, "thumbnails", JournalSyncAction.GetSafeFileName(Title, Author, true, ".png"))));
 		log = string.Join("\n", lines);
 		Assert.Contains("completed backup actions", log);
+		Cleanup();
 	}
 
 	[Fact]
@@ -107,11 +122,6 @@ public class BackupTests
 		Assert.False(Run(vm.LoadBackupCommand, new BackupParameters { location = Path.Combine(Folder(), "none.jnl") }, log));
 		Assert.Contains(log, l => l.StartsWith("ERROR"));
 
-		TestApp.OnUI(() =>
-		{
-			vm.Sync_DeleteSourceCommand.Execute(source);
-			vm.Sync_DeleteBookCommand.Execute(bvm.BookId);
-			vm.ApplySetting("linespacing", new Settings()["linespacing"].value, false);
-		});
+		Cleanup(source);
 	}
 }
