@@ -75,12 +75,25 @@ public static class DeviceHost
     public static LicenceServerStandIn LicenceServer { get; } = new();
     public static PayPalServerStandIn PayPalServer { get; } = new();
 
+    /// <summary>The local server (stubs/Servers) serving &lt;data&gt;/cloud as the user's OneDrive, Dropbox and Synology NAS.</summary>
+    public static LocalServer? CloudServer { get; private set; }
+
+    /// <summary>True: the user cancels the next sign-ins; false: the user signs in.</summary>
+    public static bool SignInCancelled { get; set; }
+
     /// <summary>Points the app's server settings at the stand-ins, so that no run reaches an outside address.</summary>
     static void PointAtLocalServers()
     {
         Preferences.Default.Set("LicenceServerUrl", LicenceServer.BaseUrl);
         Preferences.Default.Set("paypal_base_url", PayPalServer.BaseUrl);
-        Log($"[DeviceHost] licence server {LicenceServer.BaseUrl}, PayPal {PayPalServer.BaseUrl}");
+        CloudServer?.Dispose();
+        CloudServer = LocalServer.Start(Directory.CreateDirectory(Path.Combine(DataFolder, "cloud")).FullName);
+        CloudRoutes.AddTo(CloudServer);
+        Preferences.Default.Set("onedrive_graph_url", CloudServer.BaseUrl + "graph/v1.0");
+        Preferences.Default.Set("onedrive_login_url", CloudServer.BaseUrl + "graph/oauth2");
+        foreach (string service in new[] { "dropbox_api_url", "dropbox_content_url", "dropbox_login_url" })
+            Preferences.Default.Set(service, CloudServer.BaseUrl + "dropbox");
+        Log($"[DeviceHost] licence server {LicenceServer.BaseUrl}, PayPal {PayPalServer.BaseUrl}, cloud {CloudServer.BaseUrl} on {CloudServer.Folder}");
     }
 
     static void TryInstall(Type facade, string hook, object implementation)

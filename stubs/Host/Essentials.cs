@@ -211,17 +211,31 @@ sealed class HostFilePicker : IFilePicker
         await PickAsync(options) is { } file ? [file] : null;
 }
 
-/// <summary>Sign-in stand-in: logs the address and behaves as if the user closed the browser.</summary>
+/// <summary>
+/// Sign-in stand-in, the browser and the user at the sign-in page: unless DeviceHost.SignInCancelled, it opens the
+/// address and follows the page's answer back to the app's callback address, whose query (a code and the state)
+/// it returns; else the user closes the page.
+/// </summary>
 sealed class HostWebAuthenticator : IWebAuthenticator
 {
     public Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions webAuthenticatorOptions) =>
         AuthenticateAsync(webAuthenticatorOptions, CancellationToken.None);
 
-    public Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions webAuthenticatorOptions, CancellationToken cancellationToken)
+    public async Task<WebAuthenticatorResult> AuthenticateAsync(WebAuthenticatorOptions webAuthenticatorOptions, CancellationToken cancellationToken)
     {
         var url = webAuthenticatorOptions?.Url?.ToString() ?? "";
         lock (DeviceHost.OpenedAddresses) DeviceHost.OpenedAddresses.Add(url);
-        DeviceHost.Log($"[WebAuthenticator] sign-in at {url} (callback {webAuthenticatorOptions?.CallbackUrl}) -> cancelled by user");
-        return Task.FromException<WebAuthenticatorResult>(new TaskCanceledException("User canceled authentication"));
+        if (DeviceHost.SignInCancelled)
+        {
+            DeviceHost.Log($"[WebAuthenticator] sign-in at {url} -> cancelled by user");
+            throw new TaskCanceledException("User canceled authentication");
+        }
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        using var page = await http.GetAsync(url, cancellationToken);
+        var back = page.Headers.Location;
+        DeviceHost.Log($"[WebAuthenticator] sign-in at {url} -> {(int)page.StatusCode} {back}");
+        if (back == null || !back.ToString().StartsWith(webAuthenticatorOptions!.CallbackUrl.ToString()))
+            throw new HttpRequestException("the sign-in page did not send the browser back to " + webAuthenticatorOptions!.CallbackUrl);
+        return new WebAuthenticatorResult(back);
     }
 }
