@@ -111,8 +111,9 @@ public static class OneDriveConnector
 	{
 		var (client, drive) = await DriveAsync(ct);
 		using var input = File.OpenRead(localPath);
+		long length = input.Length; // the upload closes the stream
 		await client.Drives[drive].Items["root"].ItemWithPath(path).Content.PutAsync(input, cancellationToken: ct);
-		progress?.Invoke(input.Length, input.Length);
+		progress?.Invoke(length, length);
 		return true;
 	}
 }

@@ -1,4 +1,8 @@
 using Freda_Maui.Model;
+using System.Xml.Serialization;
+using Freda_Maui.Stubs.Host;
+using Freda_Maui.View;
+using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.Tests;
@@ -123,5 +127,53 @@ public class BackupTests
 		Assert.Contains(log, l => l.StartsWith("ERROR"));
 
 		Cleanup(source);
+	}
+
+	[Fact]
+	public void BackupToOneDriveAndRestoreFromItBringBackTheBookWithItsFileAndCover()
+	{
+		Setup();
+		var vm = TestApp.VM;
+		OneDriveConnector.SignInAsync(false).Wait();
+		var log = new List<string>();
+		Assert.True(Run(vm.CreateBackupCommand, new BackupParameters { location = "test-backup.jnl", includeSources = false, includeSettings = false }, log));
+		string save = Path.Combine(DeviceHost.CloudServer.Folder, "freda", "save");
+		Assert.True(File.Exists(Path.Combine(save, "test-backup.jnl")));
+		Assert.True(File.Exists(Path.Combine(save, "books", JournalSyncAction.GetSafeFileName(Title, Author, true, ".epub"))));
+		Assert.True(File.Exists(Path.Combine(save, "thumbnails", JournalSyncAction.GetSafeFileName(Title, Author, true, ".png"))));
+
+		TestApp.OnUI(() => vm.Sync_DeleteBookCommand.Execute(Id));
+		TestApp.WaitFor(() => Book() == null);
+		Assert.True(Run(vm.LoadBackupCommand, new BackupParameters { location = "test-backup.jnl" }, log));
+		var bvm = Book();
+		Assert.StartsWith("skydrive:/", bvm.BookURI);
+		TestApp.WaitFor(() => File.Exists(bvm.LocalFileName ?? ""));
+		Assert.Equal(DownloadTests.Epub(Title, Author), File.ReadAllBytes(bvm.LocalFileName));
+		Assert.Contains(JournalSyncAction.GetSafeFileName(Title, Author, true, ".png"), bvm.CoverImageString);
+		Cleanup();
+	}
+
+	[Fact]
+	public void TheBackupPageRestoresBookmarksAndHighlightsFromALegacyXmlFile()
+	{
+		Setup();
+		string folder = Folder(), file = Path.Combine(Directory.CreateDirectory(folder).FullName, "bookmarks.xml");
+		var backup = new HighlightsAndBookmarksBackup();
+		backup.BookmarkEntries.Add(new BookmarkBackupEntry { BookTitle = Title, BookAuthor = Author, ChapterNumber = 1, WordNumber = 7, Annotation = "old note" });
+		backup.HighlightEntries.Add(new HighlightBackupEntry { BookTitle = Title, BookAuthor = Author, Chapter = 1, Word = 9, HighlightLength = 3 });
+		using (var w = File.Create(file)) new XmlSerializer(typeof(HighlightsAndBookmarksBackup)).Serialize(w, backup);
+
+		FredaPageNavigation.GoTo("backuprestore");
+		TestApp.WaitFor(() => Shell.Current.CurrentPage is BackupRestorePage);
+		string Use(string id, string value = null) => TestApp.OnUI(() => Touch.Use(Shell.Current.CurrentPage, id, value));
+		Use("backup/location", "1");
+		Use("backup/folder", folder);
+		Use("backup/file", "bookmarks.xml");
+		Use("backup/legacy");
+		TestApp.WaitFor(() => BookmarksStore.GetHighlightRows(Id).Count() == 2);
+		Assert.Contains(BookmarksStore.GetBookmarkRows(Id), r => r.ChapterNumber == 1 && r.WordNumber == 7 && r.Annotation == "old note");
+		TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
+		TestApp.WaitFor(() => Shell.Current.CurrentPage is StartPage);
+		Cleanup();
 	}
 }
