@@ -1,8 +1,8 @@
 namespace Freda_Maui.Model;
 
-// The sources kept elsewhere: their names and details for the sources list. Browsing the OPDS,
-// Calibre, Dropbox and OneDrive sources comes with their connectors; Google Drive and websites open
-// in the browser.
+// The sources kept elsewhere: their names and details for the sources list. The OPDS, Calibre,
+// Dropbox and OneDrive sources are browsed (OpdsCatalogBookSource.cs, CloudFolderBookSource.cs);
+// Google Drive and websites open in the browser.
 
 /// <summary>Google Drive: opened in the browser.</summary>
 public partial class GoogleDriveBookSource : BookSource
@@ -82,35 +82,25 @@ public partial class CalibreBookSource : OpdsCatalogBookSource
 }
 
 /// <summary>A Dropbox account, at the folder last shown.</summary>
-public partial class DropBoxBookSource : BookSource
+public partial class DropBoxBookSource : CloudFolderBookSource
 {
 	public const string SourceTypeName = "DropBox";
 
-	protected string _currentPath;
-
-	public DropBoxBookSource(string name, bool isHidden, string currentPath) : base(name, isHidden)
+	public DropBoxBookSource(string name, bool isHidden, string currentPath) : base(name, isHidden, currentPath)
 	{
-		_currentPath = currentPath ?? "";
 	}
-
-	public override string CreateStringFromSource() => Line(_currentPath);
 
 	public override string GetSourceTypeName() => SourceTypeName;
 }
 
 /// <summary>A OneDrive account, at the folder last shown.</summary>
-public partial class SkyDriveBookSource : BookSource
+public partial class SkyDriveBookSource : CloudFolderBookSource
 {
 	public const string SourceTypeName = "OneDrive";
 
-	protected string _currentPath;
-
-	public SkyDriveBookSource(string name, bool isHidden, string currentPath) : base(name, isHidden)
+	public SkyDriveBookSource(string name, bool isHidden, string currentPath) : base(name, isHidden, currentPath)
 	{
-		_currentPath = currentPath ?? "";
 	}
-
-	public override string CreateStringFromSource() => Line(_currentPath);
 
 	public override string GetSourceTypeName() => SourceTypeName;
 }

@@ -20,4 +20,7 @@ public partial class SynologyBookSource
 			default: base.SetDetail(name, value); break;
 		}
 	}
+
+	public override List<List<object>> BookIdsAndAttributesForEntries(IEnumerable<SourceCatalogEntry> entries) =>
+		SynologyDirEntry.BookIdsAndAttributesForEntries(entries, _name);
 }

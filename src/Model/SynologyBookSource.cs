@@ -12,7 +12,7 @@ namespace Freda_Maui.Model
     // and also to a lesser degree
     // https://global.download.synology.com/download/Document/Software/DeveloperGuide/Os/DSM/All/enu/DSM_Web_API_Guide_enu.pdf
 
-    public class SynologyBookSource : BookSource
+    public partial class SynologyBookSource : BookSource
     {
         // this is the "well known" name of this source type that goes in bookcatalog.csv
         public const string SourceTypeName = "Synology";

@@ -8,7 +8,7 @@ namespace Freda_Maui.Model;
 /// credentials, cookies, redirects and progress) and copies local and picked files into its cache
 /// folder, with an index of the copies and their last use. The oldest copies are purged.
 /// </summary>
-public static class URICache
+public static partial class URICache
 {
 	public delegate void UriCacheCallback(string localFileName, string uri);
 	public delegate void UriCacheProgressCallback(string localFileName, string uri, long bytesSoFar, long totalBytes, double pctDone);
@@ -76,6 +76,8 @@ public static class URICache
 					return DownloadUsingBasicAuthentication(uri, extension, cb, user, pwd, cookies, progress);
 				return DownloadUsingDigestAuthentication(uri, extension, cb, user, pwd, cookies, progress);
 			}
+			if (DownloadFromCloud(uri, extension, cb, progress))
+				return null;
 			string? path = uri.StartsWith("file:") ? new Uri(uri).LocalPath
 				: uri.StartsWith("folderstorage:") || uri.StartsWith("storagecard:") ? uri.Substring(uri.IndexOf(':') + 1) : null;
 			if (path == null)

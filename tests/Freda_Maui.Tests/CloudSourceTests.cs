@@ -1,5 +1,8 @@
 using Freda_Maui.Model;
 using Freda_Maui.Stubs.Host;
+using Freda_Maui.View;
+using Freda_Maui.View.Pages;
+using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.Tests;
 
@@ -15,19 +18,9 @@ public class CloudSourceTests
 	}
 
 	[Fact]
-	public void OneDriveSignsInAfterACancelThenUploadsFindsAndDownloadsByPath()
+	public void OneDriveConnectorSignsInUploadsFindsAndDownloadsByPath()
 	{
 		_ = TestApp.App;
-		DeviceHost.SignInCancelled = true;
-		try
-		{
-			Assert.True(OneDriveConnector.SignInIsNeeded().Result);
-			Assert.IsType<OAuthUserCancelledException>(Assert.ThrowsAny<AggregateException>(() => OneDriveConnector.SignInAsync(false).Wait()).InnerException);
-		}
-		finally
-		{
-			DeviceHost.SignInCancelled = false;
-		}
 		OneDriveConnector.SignInAsync(false).Wait();
 		Assert.False(OneDriveConnector.SignInIsNeeded().Result);
 		string local = Path.GetTempFileName();
@@ -40,5 +33,86 @@ public class CloudSourceTests
 		Assert.True(OneDriveConnector.DownloadFileByPathAsync("freda/save/backup.jnl", local + ".copy", (n, total) => progress.Add(total), default).Result);
 		Assert.Equal("journal", File.ReadAllText(local + ".copy"));
 		Assert.Equal(7, progress.Last());
+	}
+
+	/// <summary>Opens the source in the navigator and waits for its listing.</summary>
+	static SourceViewModel Open(string source)
+	{
+		var vm = TestApp.VM;
+		TestApp.OnUI(() => new SourceNavigatorPage().ApplyQueryAttributes(new Dictionary<string, object> { ["source"] = source }));
+		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy);
+		return vm.CurrentSource;
+	}
+
+	/// <summary>Taps the folder, then downloads and opens the book of that title in it, as a tap does when items open.</summary>
+	static void BrowseDownloadAndOpen(SourceViewModel svm, string folder, string title)
+	{
+		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(svm.Items.Single(e => e.Title == folder)));
+		TestApp.WaitFor(() => !svm.IsBusy && svm.CurrentEntryLabel.EndsWith(folder));
+		Assert.True(svm.CanNavigateUp);
+		var book = svm.Items.Single(e => e.Title == title);
+		TestApp.OnUI(() => svm.SourceModel.BookIdsAndAttributesForEntries(new[] { book }).ForEach(TestApp.VM.DownloadAndOpenBookCommand.Execute));
+		TestApp.WaitFor(() => FredaModel.Book?.title == title + " Book");
+		var bvm = TestApp.VM.LibraryList.Single(b => b.BookId == FredaModel.Book.loadedBookId);
+		Assert.Equal(svm.SourceName, bvm.Source);
+		Assert.Contains("bookcache", bvm.LocalFileName);
+	}
+
+	[Fact]
+	public void OneDriveSourceBrowsesAFolderAndDownloadsAndOpensABook()
+	{
+		_ = TestApp.App;
+		Cloud("Drive Shelf/Drive.epub", DownloadTests.Epub("Drive Book", "Dee"));
+		var svm = Open("OneDrive");
+		Assert.Contains(svm.Items, e => e.Title == "Drive Shelf" && e.IsFolderEntry);
+		BrowseDownloadAndOpen(svm, "Drive Shelf", "Drive");
+	}
+
+	[Fact]
+	public void DropboxSourceReportsACancelledSignInThenSignsInPagesAndDownloads()
+	{
+		_ = TestApp.App;
+		for (int i = 0; i < 3; i++) Cloud($"Box Shelf/extra{i}.txt", new byte[] { 120 });
+		Cloud("Box Shelf/Box.epub", DownloadTests.Epub("Box Book", "Bo"));
+		DeviceHost.SignInCancelled = true;
+		try
+		{
+			Assert.Equal(FredaView.GetLocalizedString("BookSource_NavigationCancelledText"), Open("Dropbox").StatusMessage);
+		}
+		finally
+		{
+			DeviceHost.SignInCancelled = false;
+		}
+		DeviceHost.CloudServer.PageSize = 2;
+		try
+		{
+			var svm = Open("Dropbox");
+			Assert.Equal("", svm.StatusMessage);
+			BrowseDownloadAndOpen(svm, "Box Shelf", "Box");
+			Assert.Equal(4, svm.Items.Count);
+		}
+		finally
+		{
+			DeviceHost.CloudServer.PageSize = 25;
+		}
+	}
+
+	[Fact]
+	public void SynologySourceReportsAWrongPasswordThenListsSharesAndDownloads()
+	{
+		_ = TestApp.App;
+		Cloud("nas/Shelf/Nas.epub", DownloadTests.Epub("Nas Book", "Na"));
+		var vm = TestApp.VM;
+		TestApp.OnUI(() => vm.AddSourceCommand.Execute("Synology"));
+		string name = vm.SourcesList.Last().SourceName;
+		var server = new Uri(DeviceHost.CloudServer.BaseUrl);
+		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "host", server.Host, "port", server.Port.ToString(), "username", "reader", "password", "wrong" }));
+		Assert.Contains("(login)", Open(name).StatusMessage);
+		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "password", DeviceHost.CloudServer.Password }));
+		var svm = Open(name);
+		Assert.Contains(svm.Items, e => e.Title == "nas");
+		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(svm.Items.Single(e => e.Title == "nas")));
+		TestApp.WaitFor(() => !svm.IsBusy && svm.CurrentEntryLabel == "/nas");
+		BrowseDownloadAndOpen(svm, "Shelf", "Nas");
 	}
 }
