@@ -238,10 +238,11 @@ namespace Freda_Maui.Model {
                 // apply failure case
                 if (String.IsNullOrEmpty(bookIdFromOneDrive)) {
                     // With no backup found the book still gets added, so its URI points at the
-                    // primary-scheme name under a "skydrive:/" prefix without a OneDrive item id.
+                    // primary-scheme name under a "skydrive:/" prefix without a OneDrive item id,
+                    // a path from OneDrive's root that URICache downloads by path once the file is there.
                     var fallbackPath = "skydrive:/freda/save/books/" + JournalSyncAction.GetSafeFileName(title, author, true, ext); // rely on as many defaults as possible which we do by explicitly accessing the previous naming scheme
                     logger("ERROR", ":::: create book action can find no OneDrive backup of this book.");
-                    logger("ERROR", ":::: a fake OneDrive path will be used: " + fallbackPath); // may cause a crash if this book is used or backed up
+                    logger("ERROR", ":::: the OneDrive path will be used: " + fallbackPath);
                     bookId = fallbackPath;
                     bookAttributes.AddRange(new List<object> { "BookURI", fallbackPath, "FileExt", ext });
                 } else {
