@@ -163,6 +163,7 @@ public class BackupTests
 		backup.HighlightEntries.Add(new HighlightBackupEntry { BookTitle = Title, BookAuthor = Author, Chapter = 1, Word = 9, HighlightLength = 3 });
 		using (var w = File.Create(file)) new XmlSerializer(typeof(HighlightsAndBookmarksBackup)).Serialize(w, backup);
 
+		var before = Shell.Current.CurrentPage;
 		FredaPageNavigation.GoTo("backuprestore");
 		TestApp.WaitFor(() => Shell.Current.CurrentPage is BackupRestorePage);
 		string Use(string id, string value = null) => TestApp.OnUI(() => Touch.Use(Shell.Current.CurrentPage, id, value));
@@ -173,7 +174,7 @@ public class BackupTests
 		TestApp.WaitFor(() => BookmarksStore.GetHighlightRows(Id).Count() == 2);
 		Assert.Contains(BookmarksStore.GetBookmarkRows(Id), r => r.ChapterNumber == 1 && r.WordNumber == 7 && r.Annotation == "old note");
 		TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
-		TestApp.WaitFor(() => Shell.Current.CurrentPage is StartPage);
+		TestApp.WaitFor(() => Shell.Current.CurrentPage == before);
 		Cleanup();
 	}
 }
