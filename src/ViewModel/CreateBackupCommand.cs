@@ -143,6 +143,12 @@ public class CreateBackupCommand : FredaCommand
                                 attributes.Add(bvm.LastOpenedTicks.ToString());
                             }
 
+                            // the reading position, so that the restored book opens where it was left
+                            if (bvm.CurrentPositionChapter != 0 || bvm.CurrentPositionWord != 0)
+                            {
+                                attributes.AddRange(new[] { "CurrentPositionChapter", bvm.CurrentPositionChapter.ToString(), "CurrentPositionWord", bvm.CurrentPositionWord.ToString() });
+                            }
+
                             // The entry is emitted only when at least one attribute exists. The
                             // id, title and author are put in front afterwards, so a book with
                             // only Series "X" gives [id, title, author, "Series", "X"].
@@ -380,15 +386,15 @@ public class CreateBackupCommand : FredaCommand
                             }
                         }
 
-                        bool usingLocal = true;
+                        bool usingOneDrive = true;
 
                         // A location with no path separator is treated as a file name in the
                         // OneDrive "freda/save/" folder. Any separator means it is a local file
                         // path.
                         if (parameters.location.Contains('/') || parameters.location.Contains('\\'))
-                            usingLocal = false;
+                            usingOneDrive = false;
 
-                        if (usingLocal)
+                        if (usingOneDrive)
                         {
                             // on Android, we use the app's package storage folder
                             // (otherwise I get into problems at time of download)
@@ -422,7 +428,15 @@ public class CreateBackupCommand : FredaCommand
 
                             // The staged file is deleted only after a successful, uncancelled
                             // upload. A cancellation here leaves the temp file behind.
-                            await OneDriveConnector.UploadFileAsync(oneDrivePath, localWritePath, (l1, l2) => { }, parameters.cts.Token);
+                            bool uploaded;
+                            try { uploaded = await OneDriveConnector.UploadFileAsync(oneDrivePath, localWritePath, (l1, l2) => { }, parameters.cts.Token); }
+                            catch (Exception ex) { App.LogMessage("ERROR: CreateBackupCommand: upload failed", ex); uploaded = false; }
+                            if (!uploaded && !parameters.cts.IsCancellationRequested)
+                            {
+                                parameters.logger("ERROR", $"*** create backup command: failed to upload the backup journal to OneDrive as {oneDrivePath}");
+                                parameters.OnCompleted?.Invoke(false);
+                                return;
+                            }
 
                             if (parameters.cts.IsCancellationRequested)
                             {
