@@ -46,6 +46,7 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "back") Shell.Current.SendBackButtonPressed();
 		else if (name == "setting" && a.Length > 1) MainViewModel.Instance.ApplySettingCommand.Execute(Tuple.Create(a[0], (object)string.Join(' ', a.Skip(1))));
 		else if (name == "pick") DeviceHost.FileToPick = argument;
+		else if (name == "entry") TapEntry(argument ?? "");
 		else if (name == "fill" || name == "press" || name == "tick") InputOnPopup(name, argument ?? "");
 		else Execute(name, argument);
 	});
@@ -128,6 +129,12 @@ static void InputOnPopup(string name, string argument)
 
 // A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the
 // reader's running reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
+static void TapEntry(string title)
+{
+	if (MainViewModel.Instance.CurrentSource?.Items.FirstOrDefault(e => e.Title == title) is { } entry) SourceNavigatorContentView.EntryTapped(entry);
+	else Console.WriteLine($"host: no entry {title}");
+}
+
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;

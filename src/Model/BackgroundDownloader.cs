@@ -50,23 +50,18 @@ public static class BackgroundDownloader
 		}
 	}
 
-	/// <summary>Aborts the book's queued and running tasks; a task that had not started is reported as aborted at once.</summary>
+	/// <summary>Aborts the book's queued and running tasks; a running download stops and leaves no file.</summary>
 	public static void QueueForAbort(string bookId)
 	{
-		List<DownloadTask> queued;
 		lock (_Tasks)
 		{
-			List<DownloadTask> aborted = _Tasks.Where(t => t.bookId == bookId && t.downloadState is DownloadTask.State.Queued or DownloadTask.State.Started).ToList();
-			queued = aborted.Where(t => t.downloadState == DownloadTask.State.Queued).ToList();
-			foreach (DownloadTask t in aborted)
+			foreach (DownloadTask t in _Tasks.Where(t => t.bookId == bookId && t.downloadState is DownloadTask.State.Queued or DownloadTask.State.Started))
 			{
 				t.downloadState = DownloadTask.State.Aborted;
-				t.webRequest?.Abort();
+				if (t.webRequest != null) URICache.AbortDownload(t.webRequest);
 			}
-			_Tasks.RemoveAll(queued.Contains);
+			_Tasks.RemoveAll(t => t.downloadState == DownloadTask.State.Aborted);
 		}
-		foreach (DownloadTask t in queued)
-			DownloadManager.ReportFailure(t);
 	}
 
 	/// <summary>The state of the book's queued or running task, or null when it has none.</summary>

@@ -20,6 +20,9 @@ public static class URICache
 	static readonly object _Lock = new();
 	static List<URICacheEntry>? _entries;
 
+	/// <summary>The requests whose downloads were aborted: their copies stop at the next chunk.</summary>
+	static readonly System.Runtime.CompilerServices.ConditionalWeakTable<HttpWebRequest, object> _Aborted = new();
+
 	static string CacheFolder => Directory.CreateDirectory(Path.Combine(App.TempFolder, "uricache")).FullName;
 
 	static List<URICacheEntry> Entries => _entries ??= FredaStore.Load<URICacheEntry>("uricache");
@@ -94,6 +97,13 @@ public static class URICache
 		return null;
 	}
 
+	/// <summary>Aborts the request and the copy of what it answered, which leaves no file.</summary>
+	public static void AbortDownload(HttpWebRequest request)
+	{
+		_Aborted.AddOrUpdate(request, request);
+		request.Abort();
+	}
+
 	/// <summary>Copies the file the user picked into the cache, as the copy of the address.</summary>
 	public static void DownloadFromFilePickerResult(string uri, FileResult fr, UriCacheCallback cb)
 	{
@@ -104,13 +114,15 @@ public static class URICache
 		List<Cookie>? cookies, UriCacheProgressCallback progress)
 	{
 		var client = new DigestAuthenticationClient(user, pwd, cb, uri, extension, cookies, progress);
-		return client.GetResponseString(new Uri(uri), result =>
+		HttpWebRequest? request = null;
+		request = client.GetResponseString(new Uri(uri), result =>
 		{
 			if (result.AsyncState is Stream s)
-				SaveResponse(uri, extension, s, -1, cb, progress);
+				SaveResponse(uri, extension, s, -1, cb, progress, request);
 			else
 				cb(null, uri);
 		});
+		return request;
 	}
 
 	public static HttpWebRequest DownloadUsingBasicAuthentication(string uri, string extension, UriCacheCallback cb, string user, string pwd,
@@ -130,7 +142,7 @@ public static class URICache
 				var response = (HttpWebResponse)request.EndGetResponse(ar);
 				if (cookies != null)
 					cookies.AddRange(response.Cookies.Where(c => !cookies.Any(k => k.Name == c.Name)));
-				SaveResponse(uri, extension, response.GetResponseStream(), response.ContentLength, cb, progress);
+				SaveResponse(uri, extension, response.GetResponseStream(), response.ContentLength, cb, progress, request);
 			}
 			catch (Exception ex)
 			{
@@ -141,9 +153,13 @@ public static class URICache
 		return request;
 	}
 
-	static void SaveResponse(string uri, string extension, Stream s, long total, UriCacheCallback cb, UriCacheProgressCallback progress)
+	static void SaveResponse(string uri, string extension, Stream s, long total, UriCacheCallback cb, UriCacheProgressCallback progress, HttpWebRequest? request)
 	{
-		CopyToCache(uri, extension, () => s, cb, (path, soFar) => progress?.Invoke(path, uri, soFar, total, total > 0 ? 100.0 * soFar / total : 0));
+		CopyToCache(uri, extension, () => s, cb, (path, soFar) =>
+		{
+			if (request != null && _Aborted.TryGetValue(request, out _)) throw new OperationCanceledException("aborted");
+			progress?.Invoke(path, uri, soFar, total, total > 0 ? 100.0 * soFar / total : 0);
+		});
 	}
 
 	/// <summary>

@@ -21,17 +21,17 @@ public class DownloadTests
 		File.WriteAllBytes(Path.Combine(folder, "Shelf", "one.epub"), Epub("First Book", "Ann One"));
 		File.WriteAllBytes(Path.Combine(folder, "Shelf", "two.epub"), Epub("Second Book", "Bob Two"));
 		File.WriteAllBytes(Path.Combine(folder, "Shelf", "two.png"), new byte[] { 0x89, 0x50, 0x4E, 0x47 });
-		File.WriteAllBytes(Path.Combine(folder, "big.epub"), new byte[1 << 20]);
+		File.WriteAllBytes(Path.Combine(folder, "big.epub"), Epub("Big Book", "Bea Big", ("pad.bin", System.Security.Cryptography.RandomNumberGenerator.GetBytes(1 << 20))));
 		return LocalServer.Start(folder);
 	});
 
 	internal static LocalServer Server => _Server.Value;
 
-	internal static byte[] Epub(string title, string author) => OpenBookTests.Zip(("mimetype", "application/epub+zip"),
+	internal static byte[] Epub(string title, string author, params (string, object)[] more) => OpenBookTests.Zip(more.Prepend(("mimetype", "application/epub+zip")).Concat(new (string, object)[] {
 		("META-INF/container.xml", "<container xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
 		("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><metadata><dc:title>" + title + "</dc:title><dc:creator>" + author + "</dc:creator></metadata>" +
 			"<manifest><item id=\"a\" href=\"a.xhtml\" media-type=\"application/xhtml+xml\"/></manifest><spine><itemref idref=\"a\"/></spine></package>"),
-		("a.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body><p>" + title + " text</p></body></html>"));
+		("a.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body><p>" + title + " text</p></body></html>") }).ToArray());
 
 	static BookViewModel Book(string id) => TestApp.VM.LibraryList.FirstOrDefault(b => b.BookId == id);
 
@@ -95,28 +95,29 @@ public class DownloadTests
 	}
 
 	[Fact]
-	public void AnAbortedDownloadLeavesNoFile()
+	public void OpeningABookWhileItDownloadsInTheBackgroundAbortsThatDownloadWhichLeavesNoFile()
 	{
+		var vm = TestApp.VM;
 		var bvm = AddRemoteBook("dl-abort", "big.epub");
 		string cache = Directory.CreateDirectory(Path.Combine(App.TempFolder, "uricache")).FullName;
-		Server.ChunkDelayMs = 50;
+		Server.ChunkDelayMs = 40;
 		try
 		{
-			FredaDownloadEventArgs ended = null;
-			bvm.DownloadTerminated += (o, e) => ended = e;
-			TestApp.OnUI(() => TestApp.VM.DownloadBookCommand.Execute(bvm.BookId));
+			TestApp.OnUI(() => vm.DownloadBookCommand.Execute(bvm.BookId));
 			TestApp.WaitFor(() => DownloadManager.DownloadIsOngoing(bvm.BookId) && Directory.GetFiles(cache, "*.part").Length > 0);
-			DownloadManager.AbortOngoingDownloads(bvm.BookId);
-			TestApp.WaitFor(() => ended != null);
-			Assert.Equal(DownloadTask.State.Aborted, ended.state);
-			TestApp.WaitFor(() => Directory.GetFiles(cache, "*.part").Length == 0, 5);
-			Assert.Equal("", bvm.LocalFileName);
-			Assert.False(URICache.LocalFileExistsForUri(bvm.BookURI));
+			string queued = Directory.GetFiles(cache, "*.part").Single();
+			TestApp.OnUI(() => vm.OpenBookCommand.Execute(bvm.BookId));
+			TestApp.WaitFor(() => !File.Exists(queued), 2);
+			Assert.False(DownloadManager.DownloadIsOngoing(bvm.BookId));
+			TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == bvm.BookId);
 		}
 		finally
 		{
 			Server.ChunkDelayMs = 0;
 		}
+		Assert.Empty(Directory.GetFiles(cache, "*.part"));
+		Assert.Contains("bookcache", bvm.LocalFileName);
+		Assert.Equal(new FileInfo(bvm.LocalFileName).Length, bvm.TotalBytes);
 	}
 
 	/// <summary>Adds a source of the type at the address with the credentials, and shows it in the navigator.</summary>
@@ -191,7 +192,7 @@ public class DownloadTests
 		TestApp.OnUI(() => svm.NavigateCommand.Execute("refresh"));
 		TestApp.WaitFor(() => !svm.IsBusy);
 		Assert.Equal("", svm.StatusMessage);
-		Assert.Equal(new[] { "Loose", "Shelf", "big" }, Titles(svm));
+		Assert.Equal(new[] { "Loose", "Shelf", "Big Book" }, Titles(svm));
 	}
 
 	[Fact]
