@@ -155,7 +155,7 @@ public static partial class URICache
 		return request;
 	}
 
-	static void SaveResponse(string uri, string extension, Stream s, long total, UriCacheCallback cb, UriCacheProgressCallback progress, HttpWebRequest? request)
+	static void SaveResponse(string uri, string extension, Stream s, long total, UriCacheCallback cb, UriCacheProgressCallback progress, HttpWebRequest? request = null)
 	{
 		CopyToCache(uri, extension, () => s, cb, (path, soFar) =>
 		{
