@@ -84,6 +84,19 @@ public class DownloadTests
 	}
 
 	[Fact]
+	public void TheMultipleDownloadPopupDownloadsTheSelectedBooks()
+	{
+		var vm = TestApp.VM;
+		var books = new[] { AddRemoteBook("dl-multi-1", "Shelf/one.epub"), AddRemoteBook("dl-multi-2", "Shelf/two.epub") };
+		foreach (var b in books)
+			TestApp.OnUI(() => vm.LibraryItemsCommand.Execute(new Tuple<string, object>("selectplus", b)));
+		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute("downloadselected"));
+		TestApp.OnUI(() => ((IButton)((IVisualTreeElement)FredaView.GetTopPopup(null)!).GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == FredaView.GetMenuText("download"))).Clicked());
+		TestApp.WaitFor(() => books.All(b => b.LocalFileName != "" && b.Author != ""));
+		Assert.Equal(new[] { "First Book", "Second Book" }, books.Select(b => b.BookTitle));
+	}
+
+	[Fact]
 	public void OpenBookOnABookNotDownloadedDownloadsAndOpensIt()
 	{
 		var bvm = AddRemoteBook("dl-open", "Loose/b.epub");
