@@ -108,6 +108,20 @@ public class DownloadTests
 	}
 
 	[Fact]
+	public void OpenBookOnAWebAddressAddsTheBookDownloadsAndOpensItAndFindsItAgain()
+	{
+		var vm = TestApp.VM;
+		var uri = new Uri(Server.BaseUrl + "Loose/a.epub");
+		TestApp.OnUI(() => vm.OpenBookCommand.Execute(uri));
+		TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == uri.ToString());
+		var bvm = vm.LibraryList.Single(b => b.BookURI == uri.ToString());
+		Assert.Equal(("a", ".epub"), (bvm.BookTitle, bvm.FileExt));
+		Assert.Contains("bookcache", bvm.LocalFileName);
+		TestApp.OnUI(() => vm.OpenBookCommand.Execute(uri));
+		Assert.Single(vm.LibraryList, b => b.BookURI == uri.ToString());
+	}
+
+	[Fact]
 	public void OpeningABookWhileItDownloadsInTheBackgroundAbortsThatDownloadWhichLeavesNoFile()
 	{
 		var vm = TestApp.VM;
