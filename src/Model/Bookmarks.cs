@@ -48,11 +48,10 @@ namespace Freda_Maui.Model
             // Make sure the bookmark is inserted at the correct position in the list, to keep it sorted
             for (int ii = 0; ii < Items.Count; ii++)
             {
-                // The first item that is not after the new one gets it placed in front, so the
-                // list runs from the last position to the first, and a duplicate position goes
-                // ahead of the existing one. E.g. items at words 30, 10 with a new one at 20: 30
-                // is not smaller, 10 is, so the order becomes 30, 20, 10.
-                if (Items[ii].CompareTo(item) <= 0)
+                // The first item after the new one gets it placed in front, so the list runs from
+                // the first position to the last. E.g. items at words 10, 30 with a new one at 20:
+                // 10 is not after it, 30 is, so the order becomes 10, 20, 30.
+                if (Items[ii].CompareTo(item) > 0)
                 {
                     Items.Insert(ii, item);
                     return;

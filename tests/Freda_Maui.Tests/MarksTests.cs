@@ -78,6 +78,20 @@ public class MarksTests
 		Assert.Equal("One two", Selected);
 		Press("copy");
 		Assert.Equal("One two", Clipboard.Default.GetTextAsync().Result);
+		Thread.Sleep(300);
+		var handle = TestApp.OnUI(() => page.baseLayout.Children.OfType<Grid>().Single(g => g.AutomationId == "SelectionHandleEnd"));
+		var pan = (IPanGestureController)handle.GestureRecognizers.Single();
+		bool magnified = false;
+		TestApp.OnUI(() =>
+		{
+			pan.SendPanStarted(handle, 1);
+			pan.SendPan(handle, -50, 0, 1);
+			magnified = page.baseLayout.Children.OfType<Grid>().Any(g => g.IsVisible && g != page.canvasGrid && g.Children.FirstOrDefault() is SkiaSharp.Views.Maui.Controls.SKCanvasView);
+			pan.SendPanCompleted(handle, 1);
+		});
+		Assert.True(magnified);
+		Assert.Equal("One", Selected);
+		TestApp.OnUI(() => page.canvasGrid.RaiseKeyDown(32, shift: true));
 		Do("nextparagraph");
 		Assert.Equal("Three four", Selected);
 		Assert.Equal(1, BookReaderPage.SelectedWordStart.wr.c);
@@ -108,6 +122,26 @@ public class MarksTests
 		Type("second note");
 		Assert.Equal("second note", BookmarksStore.GetBookmarkRows(Id).Single().Annotation);
 		Assert.Equal(FredaJournalEntry.ActionType.EditBookmark, LastJournalEntry().actionType);
+		Do("nextword");
+		Do("bookmark");
+		Assert.Equal(new[] { "One", "two" }, VM.Bookmarks.Items.Select(b => b.WordText));
+		Do("nextparagraph");
+		Do("nextparagraph");
+		Do("bookmark");
+		TestApp.WaitFor(() => BookReaderPage.CurrentRenderPosition.c == 1);
+		Do("previousword");
+		Do("previousword");
+		Do("selectnextword");
+		Assert.Equal("two Three", Selected);
+		TestApp.OnUI(() => page.ShowTextActionsMenu(new Point(10, 10), true));
+		Press("note");
+		Assert.Contains(All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Button>(), b => b.Text == "Delete");
+		Press("Cancel");
+		TestApp.OnUI(() => VM.ClearBookmarkCommand.Execute(new WordRef(1, 0)));
+		Do("previousword");
+		Do("bookmark");
+		Press("Delete");
+		Do("nextword");
 		Do("bookmark");
 		Press("Delete");
 		Assert.Empty(VM.Bookmarks.Items);

@@ -7,8 +7,8 @@ public partial class BookReaderPage
 	/// <summary>The reader commands that are premium features, with the key of the message that says so.</summary>
 	private static readonly Dictionary<string, string> _PremiumFeatureMessageKeys = new()
 	{
-		["bookmark"] = "PremiumFeature_BookmarkMessage", ["addbookmark"] = "PremiumFeature_BookmarkMessage", ["note"] = "PremiumFeature_BookmarkMessage",
-		["highlight"] = "PremiumFeature_HighlightMessage", ["search"] = "PremiumFeature_SearchMessage",
+		["bookmark"] = "PremiumFeature_BookmarkMessage", ["addbookmark"] = "PremiumFeature_BookmarkMessage", ["note"] = "PremiumFeature_BookmarkMessage", ["addannotation"] = "PremiumFeature_BookmarkMessage",
+		["highlight"] = "PremiumFeature_HighlightMessage", ["search"] = "PremiumFeature_SearchMessage", ["find"] = "PremiumFeature_SearchMessage",
 		["read"] = "PremiumFeature_AutoReadMessage", ["readaloud"] = "PremiumFeature_AutoReadMessage", ["autoscroll"] = "PremiumFeature_AutoReadMessage", ["speedread"] = "PremiumFeature_AutoReadMessage",
 	};
 

@@ -254,11 +254,11 @@ public partial class BookReaderPage
 			case "back": if (BackStack.Count > 0) { var wr = BackStack[^1]; BackStack.RemoveAt(BackStack.Count - 1); GoTo(wr, false, true); } break;
 			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
 			case "menu": OpenAllFloatingRibbons(false); break;
-			case "bookmark": case "addbookmark": case "note":
+			case "bookmark": case "addbookmark": case "note": case "addannotation":
 				Point at = popupAt is Point p ? p : new Point();
 				if (SelectedWordStart?.wr != null && MainViewModel.Instance.GetBookmarkCopy(SelectedWordStart.wr) is { } existing) ShowBookmarkPopup(existing, false, at, null);
-				else if (SelectedWordStart != null && SelectedWordEnd != null) SetBookmarkOnCurrentSelection(cmd == "note", at);
-				else SetBookmarkOnCurrentPage(cmd == "note", at);
+				else if (SelectedWordStart != null && SelectedWordEnd != null) SetBookmarkOnCurrentSelection(cmd == "note" || cmd == "addannotation", at);
+				else SetBookmarkOnCurrentPage(cmd == "note" || cmd == "addannotation", at);
 				break;
 			case "highlight": SetHighlightOnCurrentLocation(false); break;
 			case "highlights": ShowHighlightsPopup(popupAt); break;
@@ -581,9 +581,58 @@ public partial class BookReaderPage
 		return new Tuple<Point?, Point?>(first, last);
 	}
 
+	/// <summary>
+	/// Puts the start handle above the left of the first selected word and the end handle below the right
+	/// of the last (render pixels in); a handle whose word is not shown is hidden, and one being dragged stays.
+	/// </summary>
 	void SetSelectionHandlePositionsAndVisibility(Tuple<Point?, Point?>? current, Tuple<Point?, Point?>? next)
 	{
 		SelectionHandlesAndAffordancesNeedsDrawing = false;
+		double size = FredaView.Instance.LayoutUnit / 2, d = FredaView.Instance.MainDisplayDensity;
+		if (SelectionHandleStart?.Parent != lyPage)
+		{
+			SelectionHandleStart = NewSelectionHandle(true, size);
+			SelectionHandleEnd = NewSelectionHandle(false, size);
+		}
+		Point? first = current?.Item1 ?? next?.Item1, last = current?.Item2 ?? next?.Item2;
+		foreach (var (handle, at, offset) in new[] { (SelectionHandleStart, first, -size), (SelectionHandleEnd, last, 0.0) })
+		{
+			if (handle == _DraggedHandle) continue;
+			handle.IsVisible = at != null;
+			if (at is Point p) (handle.TranslationX, handle.TranslationY) = (p.X / d + offset, p.Y / d + offset);
+		}
+	}
+
+	static Grid? _DraggedHandle;
+
+	/// <summary>A selection handle: dragged, it moves its end of the selection to the word under its inner corner, the magnifier showing that place.</summary>
+	Grid NewSelectionHandle(bool isStart, double size)
+	{
+		var handle = new Grid { WidthRequest = size, HeightRequest = size, IsVisible = false, BackgroundColor = MidColour, AutomationId = isStart ? "SelectionHandleStart" : "SelectionHandleEnd" };
+		var pan = new PanGestureRecognizer();
+		double x0 = 0, y0 = 0;
+		pan.PanUpdated += (o, e) =>
+		{
+			if (e.StatusType == GestureStatus.Started) { (x0, y0, _DraggedHandle) = (handle.TranslationX, handle.TranslationY, handle); return; }
+			if (e.StatusType != GestureStatus.Running)
+			{
+				(_DraggedHandle, magnifier.IsVisible) = (null, false);
+				SetPauseState(false, true);
+				return;
+			}
+			(handle.TranslationX, handle.TranslationY) = (x0 + e.TotalX, y0 + e.TotalY);
+			var at = new Point(handle.TranslationX + (isStart ? size : 0), handle.TranslationY + (isStart ? size : 0));
+			(magnifier.TranslationX, magnifier.TranslationY, magnifier.IsVisible) = (at.X - 5 * FredaFontSize, at.Y - 5 * FredaFontSize, true);
+			((SKCanvasView)magnifier.Children[0]).InvalidateSurface();
+			if (WordRefAtPoint(at) is not { } wr || SelectedWordStart?.wr == null || SelectedWordEnd?.endWordRef == null) return;
+			var wd = WordAt(wr);
+			if (isStart && wd.wr.c <= SelectedWordEnd.endWordRef.c && (wd.wr.c < SelectedWordEnd.endWordRef.c || wd.wr.w <= SelectedWordEnd.endWordRef.w)) SelectedWordStart = wd;
+			else if (!isStart && wd.endWordRef.c >= SelectedWordStart.wr.c && (wd.endWordRef.c > SelectedWordStart.wr.c || wd.endWordRef.w >= SelectedWordStart.wr.w)) SelectedWordEnd = wd;
+			SetPauseState(false, true);
+		};
+		handle.GestureRecognizers.Add(pan);
+		lyPage.Children.Add(handle);
+		return handle;
 	}
 
 	void RefreshSelectionHandlesAndAffordances(bool force) => SelectionHandlesAndAffordancesNeedsDrawing = true;
