@@ -81,8 +81,7 @@ public static partial class URICache
 			}
 			if (DownloadFromCloud(uri, extension, cb, progress))
 				return null;
-			string? path = uri.StartsWith("file:") ? new Uri(uri).LocalPath
-				: uri.StartsWith("folderstorage:") || uri.StartsWith("storagecard:") ? uri.Substring(uri.IndexOf(':') + 1) : null;
+			string? path = uri.StartsWith("folderstorage:") || uri.StartsWith("storagecard:") ? uri.Substring(uri.IndexOf(':') + 1) : null;
 			if (path == null)
 			{
 				App.LogMessage("ERROR: URICache.GetLocalFile: no way to download '" + uri + "'");
