@@ -1,6 +1,6 @@
 // The example host: does the phone's part and no more. Installs the device host stand-in, starts the app
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
-// button bound to that command would; "key <code>", "wheel <delta>" and "tap <x> <y>" are input on the reader,
+// button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>" and "hold <x> <y>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
 // changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
 // is the file the picker returns next, "signin cancel" (or "signin ok") has the user cancel (or agree to) the next
@@ -38,9 +38,10 @@ while ((line = Console.ReadLine()) != null)
 	{
 		var grid = BookReaderPage.Static?.canvasGrid;
 		string[] a = (argument ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
-		if (name == "key" && grid != null) grid.RaiseKeyDown(int.Parse(a[0]));
+		if (name == "key" && grid != null) grid.RaiseKeyDown(int.Parse(a[0]), a.Contains("shift"), a.Contains("ctrl"));
 		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
+		else if (name == "hold" && grid != null) grid.RaiseSecondaryAction(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "frame") lastFrameWritten = null;
 		else if (name == "ui") Console.WriteLine("host: " + Touch.Use(Freda_Maui.View.FredaView.GetCurrentPage(), a.ElementAtOrDefault(0) ?? "", argument != null && argument.Contains(' ') ? argument.Substring(argument.IndexOf(' ') + 1) : null));
 		else if (name == "back") Shell.Current.SendBackButtonPressed();
@@ -112,18 +113,28 @@ static Application StartApp(string dataFolder)
 	return app;
 }
 
-// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text,
-// or its image button of that glyph, or, when it has none, the first button inside the page's element of that name (the
-// start page's licence banner gdPremiumFeaturesLocked); "tick" ticks (or unticks) its check box.
+// A tap on the button: pressed, released and clicked.
+static void Tap(IButtonController button)
+{
+	button.SendPressed();
+	button.SendReleased();
+	button.SendClicked();
+}
+
+// "fill <n> <text>" types the text into the n-th (from 0) entry of the top popup; "press <text>" taps its button of that text
+// (or function, or colour number), or its image button of that glyph, or, when it has none, the first button inside the
+// page's element of that name (the start page's licence banner gdPremiumFeaturesLocked), or with no popup the page's menu
+// item of that function (the reader's text actions menu); "tick" ticks (or unticks) its check box.
 static void InputOnPopup(string name, string argument)
 {
 	var popup = Freda_Maui.View.FredaView.GetTopPopup(null) as IVisualTreeElement;
 	var views = popup?.GetVisualTreeDescendants() ?? [];
 	string[] a = argument.Split(' ', 2);
 	if (name == "fill" && int.TryParse(a[0], out int n) && views.OfType<Entry>().ElementAtOrDefault(n) is { } entry) entry.Text = a.Length > 1 ? a[1] : "";
-	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase)) is Microsoft.Maui.IButton button) button.Clicked();
+	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == argument) is { } button) Tap(button);
 	else if (name == "press" && views.OfType<ImageButton>().FirstOrDefault(b => (b.Source as FontImageSource)?.Glyph == argument) is Microsoft.Maui.IButton imageButton) imageButton.Clicked();
 	else if (name == "press" && (FredaView.GetCurrentPage()?.FindByName(argument) as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Microsoft.Maui.IButton>().FirstOrDefault() is { } named) named.Clicked();
+	else if (name == "press" && popup == null && (FredaView.GetCurrentPage() as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.CommandParameter as string == argument) is { } item) Tap(item);
 	else if (name == "tick" && views.OfType<CheckBox>().FirstOrDefault() is { } box) box.IsChecked = !box.IsChecked;
 	else Console.WriteLine($"host: no popup input for {name} {argument}");
 }
