@@ -1,4 +1,5 @@
 using SkiaSharp;
+using System.ComponentModel;
 
 namespace Freda_Maui.Model
 {
