@@ -54,6 +54,15 @@ public class MarksTests
 		return page;
 	}
 
+	/// <summary>The selection handle of that name, once the page shows it.</summary>
+	static Grid Handle(BookReaderPage page, string name)
+	{
+		Grid handle = null;
+		TestApp.WaitFor(() => (handle = TestApp.OnUI(() => page.baseLayout.Children.OfType<Grid>().FirstOrDefault(g => g.AutomationId == name && g.IsVisible))) != null);
+		Thread.Sleep(200);
+		return handle;
+	}
+
 	static FredaJournalEntry LastJournalEntry() => MainViewModel.ReadJournal().Last();
 
 	static SKColor[] Frame(BookReaderPage page)
@@ -70,22 +79,23 @@ public class MarksTests
 	public void HoldSelectsAWordAndKeysWidenAndMoveTheSelection()
 	{
 		var page = OpenAndSelectFirstWord();
+		var start = Handle(page, "SelectionHandleStart");
+		var onFirstWord = TestApp.OnUI(() => new Point(start.TranslationX + start.WidthRequest + 3, start.TranslationY + start.HeightRequest + 3));
 		Do("nextword");
 		Assert.Equal("two", Selected);
-		TestApp.OnUI(() => page.canvasGrid.RaiseSecondaryAction(new Point(20, 18)));
+		TestApp.OnUI(() => page.canvasGrid.RaiseSecondaryAction(onFirstWord));
 		Assert.Equal("One", Selected);
 		TestApp.OnUI(() => page.canvasGrid.RaiseKeyDown(32, shift: true));
 		Assert.Equal("One two", Selected);
 		Press("copy");
 		Assert.Equal("One two", Clipboard.Default.GetTextAsync().Result);
-		Thread.Sleep(300);
-		var handle = TestApp.OnUI(() => page.baseLayout.Children.OfType<Grid>().Single(g => g.AutomationId == "SelectionHandleEnd"));
+		var handle = Handle(page, "SelectionHandleEnd");
 		var pan = (IPanGestureController)handle.GestureRecognizers.Single();
 		bool magnified = false;
 		TestApp.OnUI(() =>
 		{
 			pan.SendPanStarted(handle, 1);
-			pan.SendPan(handle, -50, 0, 1);
+			pan.SendPan(handle, onFirstWord.X - handle.TranslationX, onFirstWord.Y - handle.TranslationY, 1);
 			magnified = page.baseLayout.Children.OfType<Grid>().Any(g => g.IsVisible && g != page.canvasGrid && g.Children.FirstOrDefault() is SkiaSharp.Views.Maui.Controls.SKCanvasView);
 			pan.SendPanCompleted(handle, 1);
 		});
@@ -104,7 +114,7 @@ public class MarksTests
 	[Fact]
 	public void ABookmarkWithANoteIsAddedEditedAndClearedAndSurvivesARestart()
 	{
-		using var unlocked = TestApp.PremiumFeaturesUnlocked();
+		var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var page = OpenAtStart();
 		var plain = Frame(page);
 		Do("selectnextword");
@@ -114,7 +124,9 @@ public class MarksTests
 		Assert.Equal("first note", VM.Bookmarks.Items.Single().AnnotationText);
 		Assert.Equal(FredaJournalEntry.ActionType.AddBookmark, LastJournalEntry().actionType);
 		Assert.NotEqual(plain, Frame(page));
+		unlocked.Dispose(); // a restart while unlocked would leave the old view model unlocked
 		TestApp.Restart();
+		using var unlockedAgain = TestApp.PremiumFeaturesUnlocked();
 		page = OpenAndSelectFirstWord();
 		Assert.Equal("One", VM.Bookmarks.Items.Single().WordText);
 		TestApp.OnUI(() => page.ShowTextActionsMenu(new Point(10, 10), true));
