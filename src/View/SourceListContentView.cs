@@ -51,7 +51,7 @@ public class SourceListContentView : ContentView, IFredaContentView
 			b.SetBinding(Button.CommandParameterProperty, nameof(SourceViewModel.SourceName));
 			if (function == "hide" || function == "unhide")
 			{
-				b.SetBinding(IsVisibleProperty, new Binding(nameof(SourceViewModel.IsHidden), converter: new IsEqualConverter(function == "unhide")));
+				b.SetBinding(IsVisibleProperty, new Binding(nameof(SourceViewModel.IsHidden), converter: function == "hide" ? new BooleanNegationConverter() : null));
 			}
 			b.Clicked += (o, e) =>
 			{
@@ -73,13 +73,5 @@ public class SourceListContentView : ContentView, IFredaContentView
 	{
 		l.SetBinding(Label.TextColorProperty, new Binding(nameof(FredaView.UiForegroundBrush), source: FredaView.Instance));
 		return l;
-	}
-
-	public class IsEqualConverter : IValueConverter
-	{
-		private readonly object _value;
-		public IsEqualConverter(object value) => _value = value;
-		public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) => Equals(value, _value);
-		public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) => throw new NotSupportedException();
 	}
 }
