@@ -3,16 +3,16 @@ using Freda_Maui.ViewModel;
 namespace Freda_Maui.Model;
 
 /// <summary>
-/// A source browsed as the folders of a cloud account (Dropbox, OneDrive): the folder shown, kept in the
-/// source's line, with back, up, home, refresh, stop and sort by date. Each navigation signs in first when
-/// the account needs it; a cancelled sign-in is reported as cancelled, any other failure as such.
+/// A source browsed as folders (a cloud account: Dropbox, OneDrive; or a storage card): the folder shown,
+/// kept in the source's line, with back, up, home, refresh, stop and sort by date. Each navigation signs in
+/// first when the account needs it; a cancelled sign-in is reported as cancelled, any other failure as such.
 /// </summary>
 public abstract class CloudFolderBookSource : BookSource
 {
 	protected string _currentPath;
 	private string? _parentPath;
 	private string _folderLabel = "";
-	private readonly List<string> _backStack = new();
+	protected readonly List<string> _backStack = new();
 	private List<SourceCatalogEntry> _entries = new();
 	private CancellationTokenSource _cts = new();
 
@@ -37,6 +37,9 @@ public abstract class CloudFolderBookSource : BookSource
 
 	protected abstract string UriOf(SourceCatalogEntry entry);
 
+	/// <summary>The folder "home" shows.</summary>
+	protected virtual string HomePath => "";
+
 	public override List<SourceCatalogEntry> GetItems() => _entries;
 	public override bool CanNavigateUp => !IsBusy && _parentPath != null;
 	public override bool SupportsMultiSelect => true;
@@ -60,7 +63,7 @@ public abstract class CloudFolderBookSource : BookSource
 			SourceCatalogEntry { IsFolderEntry: true } e => FolderOf(e),
 			"back" => _backStack.Count > 0 ? _backStack[^1] : _currentPath,
 			"up" => _parentPath ?? _currentPath,
-			"home" => "",
+			"home" => HomePath,
 			_ => null,
 		};
 		if (target == null)

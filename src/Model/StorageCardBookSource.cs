@@ -1,22 +1,18 @@
-using Freda_Maui.ViewModel;
-
 namespace Freda_Maui.Model;
 
 /// <summary>
 /// A storage card (here: a local folder) browsed in the source navigator: its sub-folders and book
 /// files as StorageCardDirEntry items, with back, up, home, refresh, stop and sort by date.
 /// </summary>
-public class StorageCardBookSource : BookSource
+public class StorageCardBookSource : CloudFolderBookSource
 {
 	public const string SourceTypeName = "StorageCard";
 
-	private string _home, _current;
-	private readonly List<string> _backStack = new();
-	private List<SourceCatalogEntry> _entries = new();
+	private string _home;
 
-	public StorageCardBookSource(string name, bool isHidden, string folder) : base(name, isHidden)
+	public StorageCardBookSource(string name, bool isHidden, string folder) : base(name, isHidden, folder)
 	{
-		_home = _current = folder;
+		_home = _currentPath;
 	}
 
 	public override string CreateStringFromSource() => Line(_home);
@@ -30,7 +26,7 @@ public class StorageCardBookSource : BookSource
 	public override void SetDetail(string name, string value)
 	{
 		if (name != "folder") { base.SetDetail(name, value); return; }
-		_home = _current = value;
+		_home = _currentPath = value;
 		_backStack.Clear();
 	}
 
@@ -40,80 +36,28 @@ public class StorageCardBookSource : BookSource
 		return Path.GetDirectoryName(path.TrimEnd('/', '\\')) ?? "";
 	}
 
-	public override List<SourceCatalogEntry> GetItems() => _entries;
-	public override string GetSubtitleLabel() => _current;
+	public override string GetSubtitleLabel() => _currentPath;
 
 	public override List<List<object>> BookIdsAndAttributesForEntries(IEnumerable<SourceCatalogEntry> entries) =>
 		StorageCardDirEntry.BookIdsAndAttributesForEntries(entries.Where(e => !e.IsFolderEntry), _name);
-	public override bool CanNavigateUp => !IsBusy && _current != _home && GetDotDotPath(_current, 0) != "";
-	public override bool SupportsMultiSelect => true;
-	public override bool CanNavigateBack => !IsBusy && _backStack.Count > 0;
-	public override bool CanNavigateHome => !IsBusy;
-	public override bool CanNavigateRefresh => !IsBusy;
-	public override bool CanSortByDate => true;
-	public override string CurrentEntryLabel => IsBusy ? "..." : Path.GetFileName(_current.TrimEnd('/', '\\'));
 
-	public override void OnSortByDateChanged()
+	protected override string HomePath => _home;
+	protected override Task<bool> SignInIsNeededAsync() => Task.FromResult(false);
+	protected override Task SignInAsync() => Task.CompletedTask;
+
+	/// <summary>The folder's sub-folders and book files; no parent above the card's own folder.</summary>
+	protected override Task<(string? parent, string label, List<SourceCatalogEntry> entries)> ListFolderAsync(string folder, CancellationToken ct)
 	{
-		base.OnSortByDateChanged();
-		Navigate("refresh");
+		var dir = new DirectoryInfo(folder);
+		var entries = dir.GetDirectories().Select(d => new StorageCardDirEntry(d.FullName, d.LastWriteTimeUtc.ToString("o"), true))
+			.Concat(dir.GetFiles().Where(f => FolderBookSource.BookFileExtensions.Contains(f.Extension.ToLowerInvariant()))
+				.Select(f => new StorageCardDirEntry(f.FullName, f.LastWriteTimeUtc.ToString("o"), false)))
+			.ToList<SourceCatalogEntry>();
+		string? parent = folder != _home && GetDotDotPath(folder, 0) != "" ? GetDotDotPath(folder, 0) : null;
+		return Task.FromResult((parent, Path.GetFileName(folder.TrimEnd('/', '\\')), entries));
 	}
 
-	public override void Navigate(object navigateTarget, OnSuccessDelegate onSuccess, OnFailureDelegate onFailure)
-	{
-		string target = navigateTarget switch
-		{
-			null => _current,
-			StorageCardDirEntry { IsFolder: true } e => e.Path,
-			"back" => _backStack.Count > 0 ? _backStack[^1] : _current,
-			"up" => CanNavigateUp ? GetDotDotPath(_current, 0) : _current,
-			"home" => _home,
-			_ => null,
-		};
-		if (target == null)
-		{
-			_errorState = navigateTarget as string == "stop" ? View.FredaView.GetLocalizedString("BookSource_NavigationCancelledText")
-				: string.Format(View.FredaView.GetLocalizedString("BookSource_StatusSourceCouldntDownload_1"), navigateTarget);
-			_entries = new List<SourceCatalogEntry>();
-			DispatcherHelper.CheckBeginInvokeOnUI(() => onFailure(_errorState));
-			return;
-		}
-		if (navigateTarget as string == "back") { if (_backStack.Count > 0) _backStack.RemoveAt(_backStack.Count - 1); }
-		else if (target != _current) _backStack.Add(_current);
-		_current = target;
-		bool byDate = SortByDate;
-		DispatcherHelper.RunOnNewThread(() =>
-		{
-			try
-			{
-				var dir = new DirectoryInfo(target);
-				var files = dir.GetFiles().Where(f => FolderBookSource.BookFileExtensions.Contains(f.Extension.ToLowerInvariant()));
-				var items = dir.GetDirectories().OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase).Select(d => new StorageCardDirEntry(d.FullName, d.LastWriteTimeUtc.ToString("o"), true))
-					.Concat((byDate ? files.OrderByDescending(f => f.LastWriteTimeUtc) : files.OrderBy(f => f.Name, StringComparer.CurrentCultureIgnoreCase))
-						.Select(f => new StorageCardDirEntry(f.FullName, f.LastWriteTimeUtc.ToString("o"), false)))
-					.ToList<SourceCatalogEntry>();
-				DispatcherHelper.CheckBeginInvokeOnUI(() =>
-				{
-					lock (MainViewModel.LibraryListLock)
-					{
-						foreach (StorageCardDirEntry e in items)
-							e.IsDownloaded = !e.IsFolder && MainViewModel.Instance.LibraryList.Any(b => b.BookURI == e.UriStringForEntry(_name) && b.IsDownloaded);
-					}
-					_errorState = null;
-					_entries = items;
-					onSuccess();
-				});
-			}
-			catch (Exception ex)
-			{
-				App.LogMessage("ERROR: StorageCardBookSource.Navigate: can't list " + target, ex);
-				_errorState = string.Format(View.FredaView.GetLocalizedString("BookSource_StatusSourceCouldntDownload_1"), target);
-				DispatcherHelper.CheckBeginInvokeOnUI(() =>
-				{
-					_entries = new List<SourceCatalogEntry>();
-					onFailure(_errorState);
-				});
-			}
-		});
-	}
+	protected override string FolderOf(SourceCatalogEntry entry) => ((StorageCardDirEntry)entry).Path;
+	protected override string TimeOf(SourceCatalogEntry entry) => ((StorageCardDirEntry)entry).TimeStamp;
+	protected override string UriOf(SourceCatalogEntry entry) => ((StorageCardDirEntry)entry).UriStringForEntry(_name);
 }
