@@ -144,8 +144,6 @@ public class ReadAloudController : AutoReadController
 		return voices.Contains(chosen) ? chosen : voices.FirstOrDefault() ?? "";
 	}
 
-	private static bool Before(WordRef a, WordRef b) => a.c < b.c || (a.c == b.c && a.w < b.w);
-
 	/// <summary>Speaks from wdParagraph to the start of the next paragraph, with the page breaks on the way.</summary>
 	private void SpeakParagraph()
 	{
@@ -163,16 +161,16 @@ public class ReadAloudController : AutoReadController
 		var pageBreaks = new List<Tuple<int, WordRef>>();
 		WordRef pageEnd = vm.NextPage(bvm.BookId, wdParagraph.wr);
 		WordDetails wd = wdParagraph;
-		while (wd?.wr != null && !wd.wr.isInvalid && !wd.wr.isTBD && (end == null || Before(wd.wr, end)))
+		while (wd?.wr != null && !wd.wr.isInvalid && !wd.wr.isTBD && (end == null || BookReaderPage.Before(wd.wr, end)))
 		{
-			if (!pageEnd.isInvalid && !pageEnd.isTBD && !Before(wd.wr, pageEnd))
+			if (!pageEnd.isInvalid && !pageEnd.isTBD && !BookReaderPage.Before(wd.wr, pageEnd))
 			{
 				pageBreaks.Add(Tuple.Create(text.Length, wd.wr));
 				pageEnd = vm.NextPage(bvm.BookId, wd.wr);
 			}
 			if (!wd.isImage) text.Append(wd.text).Append(' ');
 			else if (describeImages && wd.isRealImage) text.Append(wd.text).Append(". ");
-			if (wrSelectionEnd != null && !Before(wd.endWordRef, wrSelectionEnd))
+			if (wrSelectionEnd != null && !BookReaderPage.Before(wd.endWordRef, wrSelectionEnd))
 			{
 				wd = null;
 				break;

@@ -60,7 +60,7 @@ public partial class BookReaderPage
 
 	public bool AutoRead_PageHasBeenClosed() => Static != this || !IsLoaded;
 
-	static bool Before(WordRef a, WordRef b) => a.c < b.c || (a.c == b.c && a.w < b.w);
+	internal static bool Before(WordRef a, WordRef b) => a.c < b.c || (a.c == b.c && a.w < b.w);
 
 	/// <summary>Shows the page the word is on: the next page turns forward as set, any other is gone to.</summary>
 	public void AutoRead_ChangePageIfNecessary(WordRef wr)
