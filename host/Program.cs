@@ -155,14 +155,15 @@ static void InputOnPopup(string name, string argument)
 	else Console.WriteLine($"host: no popup input for {name} {argument}");
 }
 
-// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the
-// reader's running reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
+// "entry <title>": a tap on the entry of that title in the source shown.
 static void TapEntry(string title)
 {
 	if (MainViewModel.Instance.CurrentSource?.Items.FirstOrDefault(e => e.Title == title) is { } entry) SourceNavigatorContentView.EntryTapped(entry);
 	else Console.WriteLine($"host: no entry {title}");
 }
 
+// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the
+// reader's running reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;
