@@ -5,7 +5,7 @@ using Freda_Maui.View;
 
 namespace Freda_Maui.Tests;
 
-/// <summary>The device settings on the activity's window, the keyboard modifiers and the media viewer of a book.</summary>
+/// <summary>The device settings on the activity's window and the media viewer of a book.</summary>
 public class DeviceTests
 {
 	static Android.Views.Window Window => MainActivity.Instance.Window;
