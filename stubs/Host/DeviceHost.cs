@@ -72,12 +72,12 @@ public static class DeviceHost
         }
     }
 
-    /// <summary>The licence server and PayPal stand-ins (stubs/Servers), started on free ports of this machine.</summary>
-    public static LicenceServerStandIn LicenceServer { get; } = new();
-    public static PayPalServerStandIn PayPalServer { get; } = new();
-
-    /// <summary>The local server (stubs/Servers) serving &lt;data&gt;/cloud as the user's OneDrive, Dropbox and Synology NAS.</summary>
+    /// <summary>
+    /// The local server (stubs/Servers) serving &lt;data&gt;/cloud as the user's OneDrive, Dropbox and Synology NAS, with
+    /// the licence server and PayPal stand-ins (Purchases).
+    /// </summary>
     public static LocalServer? CloudServer { get; private set; }
+    public static PurchaseRoutes? Purchases { get; private set; }
 
     /// <summary>True: the user cancels the next sign-ins; false: the user signs in.</summary>
     public static bool SignInCancelled { get; set; }
@@ -85,16 +85,17 @@ public static class DeviceHost
     /// <summary>Points the app's server settings at the stand-ins, so that no run reaches an outside address.</summary>
     static void PointAtLocalServers()
     {
-        Preferences.Default.Set("LicenceServerUrl", LicenceServer.BaseUrl);
-        Preferences.Default.Set("paypal_base_url", PayPalServer.BaseUrl);
         CloudServer?.Dispose();
         CloudServer = LocalServer.Start(Directory.CreateDirectory(Path.Combine(DataFolder, "cloud")).FullName);
         CloudRoutes.AddTo(CloudServer);
+        Purchases = PurchaseRoutes.AddTo(CloudServer);
+        Preferences.Default.Set("LicenceServerUrl", Purchases.LicenceUrl);
+        Preferences.Default.Set("paypal_base_url", Purchases.PayPalUrl);
         Preferences.Default.Set("onedrive_graph_url", CloudServer.BaseUrl + "graph/v1.0");
         Preferences.Default.Set("onedrive_login_url", CloudServer.BaseUrl + "graph/oauth2");
         foreach (string service in new[] { "dropbox_api_url", "dropbox_content_url", "dropbox_login_url" })
             Preferences.Default.Set(service, CloudServer.BaseUrl + "dropbox");
-        Log($"[DeviceHost] licence server {LicenceServer.BaseUrl}, PayPal {PayPalServer.BaseUrl}, cloud {CloudServer.BaseUrl} on {CloudServer.Folder}");
+        Log($"[DeviceHost] local server {CloudServer.BaseUrl} on {CloudServer.Folder}: cloud, licence and PayPal routes");
     }
 
     static void TryInstall(Type facade, string hook, object implementation)

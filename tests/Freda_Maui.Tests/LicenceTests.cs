@@ -100,14 +100,14 @@ public class LicenceTests
 	[Fact]
 	public void BuyWhenSideloadedMakesAnUnpaidPayPalOrderAndUnlocksNothing()
 	{
-		int orders = DeviceHost.PayPalServer.Orders.Count;
+		int orders = DeviceHost.Purchases!.Orders.Count;
 		OpenManagementPopup();
 		TestApp.OnUI(() => Click(Text("menutext_buy")));
 		WaitForPopupWith(Text("PremiumFeature_PurchaseSideloadedRequestSignIn"));
 		SignInAndTap(Text("menutext_buy"), consent: true);
 		WaitForPopupWith(Text("PremiumFeature_ConfirmPurchaseSideloaded"));
-		Assert.Equal(orders + 1, DeviceHost.PayPalServer.Orders.Count);
-		lock (DeviceHost.OpenedAddresses) Assert.Contains(DeviceHost.OpenedAddresses, a => a.StartsWith(DeviceHost.PayPalServer.BaseUrl + "/checkoutnow"));
+		Assert.Equal(orders + 1, DeviceHost.Purchases!.Orders.Count);
+		lock (DeviceHost.OpenedAddresses) Assert.Contains(DeviceHost.OpenedAddresses, a => a.StartsWith(DeviceHost.Purchases!.PayPalUrl + "/checkoutnow"));
 		Assert.True(TestApp.VM.PremiumFeaturesLocked);
 		CloseAllPopups();
 	}
@@ -115,7 +115,7 @@ public class LicenceTests
 	[Fact]
 	public void BuyWhenInstalledFromTheStoreGoesToTheStoreWhichAnswersUnpaid()
 	{
-		int orders = DeviceHost.PayPalServer.Orders.Count;
+		int orders = DeviceHost.Purchases!.Orders.Count;
 		Android.Content.PM.PackageManager.InstallerPackageName = "com.android.vending";
 		try
 		{
@@ -127,7 +127,7 @@ public class LicenceTests
 		{
 			Android.Content.PM.PackageManager.InstallerPackageName = null;
 		}
-		Assert.Equal(orders, DeviceHost.PayPalServer.Orders.Count);
+		Assert.Equal(orders, DeviceHost.Purchases!.Orders.Count);
 		Assert.True(TestApp.VM.PremiumFeaturesLocked);
 		CloseAllPopups();
 	}
