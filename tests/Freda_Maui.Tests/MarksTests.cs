@@ -101,7 +101,6 @@ public class MarksTests
 		});
 		Assert.True(magnified);
 		Assert.Equal("One", Selected);
-		TestApp.OnUI(() => page.canvasGrid.RaiseKeyDown(32, shift: true));
 		Do("nextparagraph");
 		Assert.Equal("Three four", Selected);
 		Assert.Equal(1, BookReaderPage.SelectedWordStart.wr.c);
