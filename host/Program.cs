@@ -3,7 +3,7 @@
 // button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>", "hold <x> <y>" and "drag <id> <dx> <dy>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
 // changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
-// is the file the picker returns next, "signin cancel" (or "signin ok") has the user cancel (or agree to) the next
+// is the file the picker returns next, "entry <title>" taps the source navigator's entry, "signin cancel" (or "signin ok") has the user cancel (or agree to) the next
 // sign-ins, "ui <id> [value]" taps or sets a control of the page shown, "back" is the device's back button.
 // After each line a new reader frame is written to <data>/frames (and the speed reader's word is printed), and a new popup's texts are printed. Ends at end of input.
 using System.Windows.Input;
@@ -155,14 +155,15 @@ static void InputOnPopup(string name, string argument)
 	else Console.WriteLine($"host: no popup input for {name} {argument}");
 }
 
-// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the
-// reader's running reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
+// A tap on the source navigator's entry of that title.
 static void TapEntry(string title)
 {
 	if (MainViewModel.Instance.CurrentSource?.Items.FirstOrDefault(e => e.Title == title) is { } entry) SourceNavigatorContentView.EntryTapped(entry);
 	else Console.WriteLine($"host: no entry {title}");
 }
 
+// A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the
+// reader's running reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;
