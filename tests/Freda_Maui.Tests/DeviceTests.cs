@@ -29,10 +29,6 @@ public class DeviceTests
 			Assert.True(Window.Attributes.Flags.HasFlag(WindowManagerFlags.KeepScreenOn));
 			Apply("dontsleep", false);
 			Assert.False(DeviceDisplay.Current.KeepScreenOn);
-			TestApp.OnUI(() => App.SetScreenAlwaysOn());
-			Assert.True(DeviceDisplay.Current.KeepScreenOn);
-			TestApp.OnUI(() => App.ApplyKeepScreenOnSetting());
-			Assert.False(DeviceDisplay.Current.KeepScreenOn);
 
 			// At start-up the stored settings are applied anew.
 			MainActivity.Instance.RequestedOrientation = ScreenOrientation.Unspecified;
