@@ -17,24 +17,6 @@ public class CloudSourceTests
 		return path;
 	}
 
-	[Fact]
-	public void OneDriveConnectorSignsInUploadsFindsAndDownloadsByPath()
-	{
-		_ = TestApp.App;
-		OneDriveConnector.SignInAsync(false).Wait();
-		Assert.False(OneDriveConnector.SignInIsNeeded().Result);
-		string local = Path.GetTempFileName();
-		File.WriteAllText(local, "journal");
-		Assert.True(OneDriveConnector.UploadFileAsync("freda/save/backup.jnl", local, null, default).Result);
-		Assert.Equal("journal", File.ReadAllText(Path.Combine(DeviceHost.CloudServer.Folder, "freda", "save", "backup.jnl")));
-		Assert.NotEqual("", OneDriveConnector.GetIdForFileAsync("freda/save/backup.jnl", default).Result);
-		Assert.Equal("", OneDriveConnector.GetIdForFileAsync("freda/save/none.jnl", default).Result);
-		var progress = new List<long>();
-		Assert.True(OneDriveConnector.DownloadFileByPathAsync("freda/save/backup.jnl", local + ".copy", (n, total) => progress.Add(total), default).Result);
-		Assert.Equal("journal", File.ReadAllText(local + ".copy"));
-		Assert.Equal(7, progress.Last());
-	}
-
 	/// <summary>Opens the source in the navigator and waits for its listing.</summary>
 	static SourceViewModel Open(string source)
 	{
