@@ -242,6 +242,7 @@ public class DownloadTests
 		{
 			DeviceHost.FileToPick = null;
 		}
+		Assert.Null(FredaView.GetTopPopup(null));
 		var bvm = vm.LibraryList.Single(b => b.BookURI.EndsWith(file));
 		Assert.Equal(("Picked Book", svm.SourceName), (bvm.BookTitle, bvm.Source));
 		Assert.True(File.Exists(bvm.CoverImageString) || bvm.CoverImageString == "");

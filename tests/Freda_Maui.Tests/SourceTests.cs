@@ -150,35 +150,17 @@ public class SourceTests
 	}
 
 	[Fact]
-	public void AFolderSourceListsItsBookFilesAndHandsThePickedFileOn()
+	public void AFolderSourceListsItsBookFiles()
 	{
 		string folder = Directory.CreateTempSubdirectory("freda-folder").FullName;
-		foreach (string f in new[] { "a.txt", "cover.jpg" }) File.WriteAllText(Path.Combine(folder, f), "x");
-		File.WriteAllBytes(Path.Combine(folder, "b.epub"), DownloadTests.Epub("Picked", "Ann"));
+		foreach (string f in new[] { "a.txt", "cover.jpg", "b.epub" }) File.WriteAllText(Path.Combine(folder, f), "x");
 		var vm = FirstRunWith("Folder", out string name);
 		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "folder", folder }));
 		TestApp.OnUI(() => vm.OpenSourceCommand.Execute(name));
 		var texts = PopupViews().OfType<Button>().Select(b => b.Text).ToList();
 		Assert.Equal(new[] { "a.txt", "b.epub" }, texts.Take(2));
 		Assert.DoesNotContain("cover.jpg", texts);
-		var log = new List<string>();
-		var hostLog = DeviceHost.Log;
-		DeviceHost.Log = log.Add;
-		DeviceHost.FileToPick = Path.Combine(folder, "b.epub");
-		try
-		{
-			Press("open");
-			TestApp.WaitFor(() => log.Any(l => l.Contains("[FilePicker] pick -> " + DeviceHost.FileToPick)));
-		}
-		finally
-		{
-			DeviceHost.Log = hostLog;
-			DeviceHost.FileToPick = null;
-		}
-		Assert.Null(FredaView.GetTopPopup(null));
-		string uri = "folderstorage:/" + Path.Combine(folder, "b.epub");
-		TestApp.WaitFor(() => vm.LibraryList.Any(b => b.BookURI == uri && b.BookTitle == "Picked"));
-		Assert.Equal(name, vm.LibraryList.First(b => b.BookURI == uri).Source);
+		TestApp.OnUI(() => FredaView.ClearPopup(FredaView.GetTopPopup(null)));
 	}
 
 	[Fact]
