@@ -121,8 +121,6 @@ namespace Android.Views
         public int ChildCount => children.Count;
 
         public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
-
-        public void AddView(View child) => children.Add(child ?? throw new ArgumentNullException(nameof(child)));
     }
 }
 

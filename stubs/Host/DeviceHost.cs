@@ -32,9 +32,6 @@ public static class DeviceHost
     /// <summary>Addresses handed to Browser, Launcher and WebAuthenticator (lock it when reading from another thread).</summary>
     public static List<string> OpenedAddresses { get; } = new();
 
-    /// <summary>Names of the Essentials services installed.</summary>
-    public static IReadOnlyList<string> InstalledServices => s_installed;
-
     /// <summary>Starts the UI thread, sets it as MAUI's dispatcher and installs the Essentials stand-ins.
     /// A second call only switches the data and package folders.</summary>
     public static void Install(string dataFolder, string? packageFolder = null)
@@ -144,14 +141,6 @@ public static class DeviceHost
             Show(window);
             return window;
         });
-    }
-
-    /// <summary>After navigation: lays out the window's current (top) page at the window size, sends the page
-    /// shown before it Disappearing and the new one Appearing and NavigatedTo.</summary>
-    public static void Relayout(Window window)
-    {
-        if (Dispatcher is null) throw new InvalidOperationException("DeviceHost.Install first.");
-        Dispatcher.Invoke(() => Show(window));
     }
 
     static void Show(Window window)
