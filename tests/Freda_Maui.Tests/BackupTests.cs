@@ -166,11 +166,10 @@ public class BackupTests
 		var before = Shell.Current.CurrentPage;
 		FredaPageNavigation.GoTo("backuprestore");
 		TestApp.WaitFor(() => Shell.Current.CurrentPage is BackupRestorePage);
-		string Use(string id, string value = null) => TestApp.OnUI(() => Touch.Use(Shell.Current.CurrentPage, id, value));
-		Use("backup/location", "1");
-		Use("backup/folder", folder);
-		Use("backup/file", "bookmarks.xml");
-		Use("backup/legacy");
+		SettingsTests.Use("backup/location", "1");
+		SettingsTests.Use("backup/folder", folder);
+		SettingsTests.Use("backup/file", "bookmarks.xml");
+		SettingsTests.Use("backup/legacy");
 		TestApp.WaitFor(() => BookmarksStore.GetHighlightRows(Id).Count() == 2);
 		Assert.Contains(BookmarksStore.GetBookmarkRows(Id), r => r.ChapterNumber == 1 && r.WordNumber == 7 && r.Annotation == "old note");
 		TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());

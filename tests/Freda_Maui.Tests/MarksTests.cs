@@ -15,13 +15,11 @@ public class MarksTests
 
 	static void Do(string command) => TestApp.OnUI(() => BookReaderPage.Static.ObeyCommandText(command, null));
 
-	static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
-
 	/// <summary>Taps the button of that text or function on the popup on top, else on the reader (its text actions menu).</summary>
 	static void Press(string name) => TestApp.OnUI(() =>
 	{
 		Element top = (Element)Freda_Maui.View.FredaView.GetTopPopup(null) ?? BookReaderPage.Static;
-		var b = All(top).OfType<Button>().First(b => string.Equals(b.Text, name, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == name);
+		var b = ReaderTests.All(top).OfType<Button>().First(b => string.Equals(b.Text, name, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == name);
 		((IButtonController)b).SendPressed();
 		((IButtonController)b).SendReleased();
 		((IButtonController)b).SendClicked();
@@ -29,7 +27,7 @@ public class MarksTests
 
 	static void Type(string text) => TestApp.OnUI(() =>
 	{
-		var e = All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Entry>().First();
+		var e = ReaderTests.All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Entry>().First();
 		e.Text = text;
 		e.SendCompleted();
 	});
@@ -147,7 +145,7 @@ public class MarksTests
 		Assert.Equal("two Three", Selected);
 		TestApp.OnUI(() => page.ShowTextActionsMenu(new Point(10, 10), true));
 		Press("note");
-		Assert.Contains(All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Button>(), b => b.Text == "Delete");
+		Assert.Contains(ReaderTests.All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Button>(), b => b.Text == "Delete");
 		Press("Cancel");
 		TestApp.OnUI(() => VM.ClearBookmarkCommand.Execute(new WordRef(1, 0)));
 		Do("previousword");
@@ -230,7 +228,7 @@ public class MarksTests
 		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var page = OpenAndSelectFirstWord();
 		Do("search");
-		var lookup = TestApp.OnUI(() => All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Freda_Maui.View.FredaTextButton>().First());
+		var lookup = TestApp.OnUI(() => ReaderTests.All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Freda_Maui.View.FredaTextButton>().First());
 		TestApp.OnUI(() => ((IButtonController)lookup).SendPressed());
 		TestApp.WaitFor(() => Freda_Maui.View.FredaView.GetTopPopup(null) is VerticalStackLayout);
 		Press("Dictionary.com");

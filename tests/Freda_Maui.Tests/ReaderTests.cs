@@ -162,7 +162,6 @@ public class ReaderTests
 		Expect(1, 0);
 	}
 
-	/// <summary>Until pagination lands: each chapter is one page filled with a colour of its own.</summary>
 	/// <summary>The sampled pixels of the frame.</summary>
 	internal static SKColor[] Sample(SKImage frame)
 	{

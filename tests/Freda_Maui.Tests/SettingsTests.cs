@@ -10,7 +10,7 @@ namespace Freda_Maui.Tests;
 /// <summary>The settings page as the user uses it: its sections, changes that the reader draws, presets, the theme.</summary>
 public class SettingsTests
 {
-	static string Use(string id, string? value = null) => TestApp.OnUI(() => Touch.Use(Shell.Current.CurrentPage, id, value));
+	internal static string Use(string id, string? value = null) => TestApp.OnUI(() => Touch.Use(Shell.Current.CurrentPage, id, value));
 
 	static T Control<T>(string id) => Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<T>().First(v => ((VisualElement)(object)v).AutomationId == id);
 
