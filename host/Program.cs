@@ -155,7 +155,7 @@ static void InputOnPopup(string name, string argument)
 	else Console.WriteLine($"host: no popup input for {name} {argument}");
 }
 
-// A tap on the source navigator's entry of that title.
+// "entry <title>": a tap on the entry of that title in the source shown.
 static void TapEntry(string title)
 {
 	if (MainViewModel.Instance.CurrentSource?.Items.FirstOrDefault(e => e.Title == title) is { } entry) SourceNavigatorContentView.EntryTapped(entry);
