@@ -19,13 +19,11 @@ public class OpenBookTests
 			if (!vm.LibraryList.Any(b => b.BookId == id))
 				vm.AddBook(new BookViewModel { BookId = id, BookTitle = name }, new List<object> { "LocalFileName", path, "FileExt", Path.GetExtension(name) }, false);
 		});
-		int opened = Opened(id);
+		int opened = TestApp.Opened(id);
 		TestApp.OnUI(() => vm.OpenBookCommand.Execute(id));
-		TestApp.WaitFor(until ?? (() => Opened(id) > opened));
+		TestApp.WaitFor(until ?? (() => TestApp.Opened(id) > opened));
 		return FredaModel.Book;
 	}
-
-	static int Opened(string id) => MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == id);
 
 	static List<WordRow> Words(FredaBook b, int ch)
 	{

@@ -50,11 +50,7 @@ public class ReaderTests
 		return BookReaderPage.Static;
 	}
 
-	static int Opened(string id = Id)
-	{
-		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == id); }
-		catch (Exception) { return -1; } // read while being written
-	}
+	static int Opened(string id = Id) => TestApp.Opened(id);
 
 	static WordRef Pos => BookReaderPage.CurrentRenderPosition;
 

@@ -24,9 +24,7 @@ public class SourceTests
 	/// <summary>A first run's sources and the source given, added by its type.</summary>
 	private static MainViewModel FirstRunWith(string type, out string name)
 	{
-		_ = TestApp.App;
-		File.Delete(FredaStore.FileName("sources"));
-		var vm = TestApp.Restart();
+		var vm = TestApp.Restart(() => File.Delete(FredaStore.FileName("sources")));
 		TestApp.OnUI(() => vm.AddSourceCommand.Execute(type));
 		name = vm.SourcesList.Last().SourceName;
 		return vm;

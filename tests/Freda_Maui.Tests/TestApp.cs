@@ -1,7 +1,9 @@
+using System.Xml.Serialization;
 using Freda_Maui;
 using Freda_Maui.Model;
 using Freda_Maui.Stubs.Host;
 using Freda_Maui.Stubs.Store;
+using Freda_Maui.View;
 using Freda_Maui.ViewModel;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -21,6 +23,7 @@ public static class TestApp
 		new MainActivity();
 		var app = DeviceHost.StartApp(MauiProgram.CreateMauiApp);
 		WaitFor(() => MainViewModel.Instance?.isInitialised ?? false);
+		FirstRunSources = DeviceHost.Dispatcher.Invoke(() => MainViewModel.Instance.SourcesList.Select(s => s.Details).ToList());
 		return app;
 	});
 
@@ -42,9 +45,14 @@ public static class TestApp
 	/// Starts the view model anew from what is stored, as a restart of the app would, after adding
 	/// the books given (title, author, tags) to the stored library.
 	/// </summary>
-	public static MainViewModel Restart(params (string id, string title, string author, string[] tags)[] books)
+	public static MainViewModel Restart(params (string id, string title, string author, string[] tags)[] books) => Restart(() => { }, books);
+
+	/// <summary>Restarts after the change given to what the stopped app stored, and the books given.</summary>
+	public static MainViewModel Restart(Action storeChange, params (string id, string title, string author, string[] tags)[] books)
 	{
 		_ = App;
+		WaitForSaved();
+		storeChange();
 		var rows = FredaStore.Load<FredaLibraryRow>("library");
 		var tags = FredaStore.Load<TagRow>("tags");
 		foreach (var b in books)
@@ -54,9 +62,46 @@ public static class TestApp
 		}
 		FredaStore.Save("library", rows);
 		FredaStore.Save("tags", tags);
+		string last = StorageHelper.GetSetting("CurrentBookId", "");
+		int opened = Opened(last);
 		OnUI(() => MainViewModel.CreateAndInitialise());
 		WaitFor(() => MainViewModel.Instance.isInitialised);
+		// The book last read opens again as the app starts, before a test goes on.
+		if (MainViewModel.Instance.LibraryList.Any(b => b.BookId == last))
+			WaitFor(() => Opened(last) > opened || FredaView.GetTopPopup(null) != null);
 		return MainViewModel.Instance;
+	}
+
+	/// <summary>
+	/// Waits until the app has stored the library, tags and sources it holds, as an app has once it
+	/// stops: else a delayed save of the view model that a restart replaces lands on what follows.
+	/// </summary>
+	private static void WaitForSaved()
+	{
+		var vm = VM;
+		WaitFor(() => DeviceHost.Dispatcher.Invoke(() => Stored(vm.LibraryList.Select(b => new FredaLibraryRow(b)), vm.LibraryList.SelectMany(b => b.Tags.Select(t => new TagRow(b.BookId, t))), vm.SourcesList.Select(s => s.Details)))
+			== Stored(FredaStore.Load<FredaLibraryRow>("library"), FredaStore.Load<TagRow>("tags"),
+				File.Exists(FredaStore.FileName("sources")) ? FredaStore.Load<string>("sources").Select(BookSource.CreateSourceFromString).Where(s => s != null).Select(s => s.CreateStringFromSource()) : FirstRunSources));
+	}
+
+	/// <summary>The sources of a first run, which are stored once they change.</summary>
+	private static List<string> FirstRunSources;
+
+	/// <summary>The books (as a restart reads them), tags and sources.</summary>
+	private static string Stored(IEnumerable<FredaLibraryRow> books, IEnumerable<TagRow> tags, IEnumerable<string> sources)
+	{
+		var serializer = new XmlSerializer(typeof(List<FredaLibraryRow>));
+		StringWriter written = new(), read = new();
+		serializer.Serialize(written, books.ToList());
+		serializer.Serialize(read, ((List<FredaLibraryRow>)serializer.Deserialize(new StringReader(written.ToString()))).Select(r => new FredaLibraryRow(new BookViewModel(r))).ToList());
+		return read + string.Join("\n", tags.Select(t => t.BookId + ":" + t.Tag).Concat(sources));
+	}
+
+	/// <summary>How many times the book has been opened, by the journal.</summary>
+	public static int Opened(string id)
+	{
+		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == id); }
+		catch (Exception) { return -1; } // read while being written
 	}
 
 	/// <summary>
