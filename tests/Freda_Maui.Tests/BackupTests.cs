@@ -134,6 +134,7 @@ public class BackupTests
 	{
 		Setup();
 		var vm = TestApp.VM;
+		byte[] epub = File.ReadAllBytes(Book().LocalFileName);
 		OneDriveConnector.SignInAsync(false).Wait();
 		var log = new List<string>();
 		Assert.True(Run(vm.CreateBackupCommand, new BackupParameters { location = "test-backup.jnl", includeSources = false, includeSettings = false }, log));
@@ -148,7 +149,7 @@ public class BackupTests
 		var bvm = Book();
 		Assert.StartsWith("skydrive:/", bvm.BookURI);
 		TestApp.WaitFor(() => File.Exists(bvm.LocalFileName ?? ""));
-		Assert.Equal(DownloadTests.Epub(Title, Author), File.ReadAllBytes(bvm.LocalFileName));
+		Assert.Equal(epub, File.ReadAllBytes(bvm.LocalFileName));
 		Assert.Contains(JournalSyncAction.GetSafeFileName(Title, Author, true, ".png"), bvm.CoverImageString);
 		Cleanup();
 	}
