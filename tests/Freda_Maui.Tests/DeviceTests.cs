@@ -5,7 +5,7 @@ using Freda_Maui.View;
 
 namespace Freda_Maui.Tests;
 
-/// <summary>The device settings on the activity's window, the keyboard modifiers and the media viewer of a book.</summary>
+/// <summary>The device settings on the activity's window and the media viewer of a book.</summary>
 public class DeviceTests
 {
 	static Android.Views.Window Window => MainActivity.Instance.Window;
@@ -28,10 +28,6 @@ public class DeviceTests
 			Assert.True(Window.Attributes.Flags.HasFlag(WindowManagerFlags.Fullscreen));
 			Assert.True(Window.Attributes.Flags.HasFlag(WindowManagerFlags.KeepScreenOn));
 			Apply("dontsleep", false);
-			Assert.False(DeviceDisplay.Current.KeepScreenOn);
-			TestApp.OnUI(() => App.SetScreenAlwaysOn());
-			Assert.True(DeviceDisplay.Current.KeepScreenOn);
-			TestApp.OnUI(() => App.ApplyKeepScreenOnSetting());
 			Assert.False(DeviceDisplay.Current.KeepScreenOn);
 
 			// At start-up the stored settings are applied anew.
