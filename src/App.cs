@@ -101,7 +101,7 @@ public partial class App : Application
 
 	/// <summary>
 	/// Makes the device settings among the names take effect on the activity: chosenorientation,
-	/// fullscreenmode and dontsleep; other names are passed over. Runs on the UI thread.
+	/// fullscreenmode, dontsleep and brightness (the window's); other names are passed over. Runs on the UI thread.
 	/// </summary>
 	public static void ApplyDeviceSettings(IEnumerable<string> names)
 	{
@@ -122,6 +122,14 @@ public partial class App : Application
 					break;
 				case "dontsleep":
 					ApplyKeepScreenOnSetting();
+					break;
+				case "brightness":
+					if (MainActivity.Instance?.Window is { } window)
+					{
+						var attributes = window.Attributes;
+						attributes.ScreenBrightness = (MainViewModel.Instance?.GetSettingValue(name) as int? ?? 100) / 100f;
+						window.Attributes = attributes;
+					}
 					break;
 			}
 		}

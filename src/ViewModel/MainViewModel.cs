@@ -137,7 +137,7 @@ public partial class MainViewModel : BindableBase
 				Instance.isInitialised = true;
 				App.LogMessage($"INFO: MainViewModel: initialised with {Instance.LibraryList.Count} book(s)");
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
-				App.ApplyDeviceSettings(new[] { "chosenorientation", "fullscreenmode", "dontsleep" });
+				App.ApplyDeviceSettings(new[] { "chosenorientation", "fullscreenmode", "dontsleep", "brightness" });
 				FredaView.ViewAndModelInitialised();
 				LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
 				// The book that was open when the app last stopped opens again at its position.

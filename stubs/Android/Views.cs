@@ -31,6 +31,9 @@ namespace Android.Views
     public class WindowManagerLayoutParams : Java.Lang.Object
     {
         public WindowManagerFlags Flags { get; set; }
+
+        /// <summary>The window's screen brightness, 0 to 1, or -1 for the system's (here remembered and logged).</summary>
+        public float ScreenBrightness { get; set; } = -1;
     }
 
     /// <summary>Insets of a window; here only which inset types (system bars) are visible.</summary>
@@ -78,7 +81,7 @@ namespace Android.Views
     public class Window : Java.Lang.Object
     {
         private readonly ViewGroup decorView = new ViewGroup();
-        private readonly WindowManagerLayoutParams attributes = new WindowManagerLayoutParams();
+        private WindowManagerLayoutParams attributes = new WindowManagerLayoutParams();
         private readonly IWindowInsetsController insetsController;
 
         public Window(Android.Content.Context context)
@@ -89,7 +92,11 @@ namespace Android.Views
 
         public Android.Content.Context Context { get; }
 
-        public WindowManagerLayoutParams Attributes => attributes;
+        public WindowManagerLayoutParams Attributes
+        {
+            get => attributes;
+            set { attributes = value; Freda_Maui.Stubs.Host.DeviceHost.Log($"[Window] screen brightness {value.ScreenBrightness}"); }
+        }
 
         public View DecorView => decorView;
 

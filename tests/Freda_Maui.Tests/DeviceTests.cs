@@ -54,6 +54,31 @@ public class DeviceTests
 	}
 
 	[Fact]
+	public void TapActionsStepTheWindowBrightnessAndToggleTheSwipeAction()
+	{
+		var page = ReaderTests.Open();
+		void TapTopLeft() => TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(1, 1)));
+		try
+		{
+			Apply("brightness", 50);
+			Apply("tapcornertopleftaction", "BrightnessUp");
+			TapTopLeft();
+			Assert.Equal(60, TestApp.VM.GetSettingValue("brightness"));
+			Assert.Equal(0.6f, Window.Attributes.ScreenBrightness, 3);
+			Apply("tapcornertopleftaction", "ToggleSwipeAction");
+			TapTopLeft();
+			Assert.Equal("SwipeIgnored", TestApp.VM.GetSettingValue("swipeaction"));
+			TapTopLeft();
+			Assert.Equal("ChangePage", TestApp.VM.GetSettingValue("swipeaction"));
+		}
+		finally
+		{
+			Apply("brightness", 100);
+			Apply("tapcornertopleftaction", "PageBackward");
+		}
+	}
+
+	[Fact]
 	public void TappingAnAudioItemOpensTheViewerThatPlaysSharesAndSavesIt()
 	{
 		byte[] sound = System.Text.Encoding.UTF8.GetBytes("not really a song");

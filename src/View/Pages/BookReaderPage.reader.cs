@@ -252,7 +252,7 @@ public partial class BookReaderPage
 				else ShowTableOfContentsPopup(popupAt);
 				break;
 			case "back": if (BackStack.Count > 0) { var wr = BackStack[^1]; BackStack.RemoveAt(BackStack.Count - 1); GoTo(wr, false, true); } break;
-			case "tools": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
+			case "tools": case "openshortcuts": ShowTextActionsMenu(popupAt is Point ? popupAt : new Point(Width / 4, Height / 2), true); break;
 			case "menu": OpenAllFloatingRibbons(false); break;
 			case "bookmark": case "addbookmark": case "note": case "addannotation":
 				Point at = popupAt is Point p ? p : new Point();
@@ -287,9 +287,22 @@ public partial class BookReaderPage
 				break;
 			case "readaloud": case "autoscroll": case "speedread": StartReadingMode(cmd); break;
 			case "togglefullscreen": Services.ExtendedDeviceInfo.SetImmersiveMode(!Services.ExtendedDeviceInfo.InImmersiveMode()); break;
-			default: App.LogMessage("INFO: BookReaderPage.ObeyCommandText: '" + commandText + "' is not joined yet"); break;
+			case "brightnessup": case "brightnessdown":
+				int brightness = MainViewModel.Instance.GetSettingValue("brightness") as int? ?? 100;
+				MainViewModel.Instance.ApplySettingCommand.Execute(new Tuple<string, object>("brightness", Math.Clamp(brightness + (cmd == "brightnessup" ? 10 : -10), 10, 100)));
+				break;
+			case "toggleswipeaction":
+				string swipe = MainViewModel.Instance.GetSettingValue("swipeaction") as string ?? "SwipeIgnored";
+				if (swipe != "SwipeIgnored") SwipeActionBeforeToggle = swipe;
+				MainViewModel.Instance.ApplySettingCommand.Execute(new Tuple<string, object>("swipeaction", swipe == "SwipeIgnored" ? SwipeActionBeforeToggle : "SwipeIgnored"));
+				break;
+			case "tapignored": break;
+			default: App.LogMessage("ERROR: BookReaderPage.ObeyCommandText: unknown command '" + commandText + "'"); break;
 		}
 	}
+
+	/// <summary>The swipe action that the tap action ToggleSwipeAction brings back after SwipeIgnored.</summary>
+	static string SwipeActionBeforeToggle = (string)Setting.Catalogue["swipeaction"].defaultValue;
 
 	/// <summary>The movement of the "pagechangemotion" setting, forward or back.</summary>
 	ForcePageMovement MovementForSetting(bool forward)
