@@ -167,7 +167,8 @@ public partial class BookReaderPage
 		if (_canPageForward == null)
 		{
 			WordRef wr = MainViewModel.Instance.NextPage(BookId, CurrentRenderPosition);
-			_canPageForward = !wr.isInvalid && !wr.isTBD;
+			if (wr.isTBD) return false; // not paginated yet: asked again
+			_canPageForward = !wr.isInvalid;
 		}
 		return _canPageForward.Value;
 	}
@@ -177,7 +178,8 @@ public partial class BookReaderPage
 		if (_canPageBackward == null)
 		{
 			WordRef wr = MainViewModel.Instance.PreviousPage(BookId, CurrentRenderPosition);
-			_canPageBackward = !wr.isInvalid && !wr.isTBD;
+			if (wr.isTBD) return false; // not paginated yet: asked again
+			_canPageBackward = !wr.isInvalid;
 		}
 		return _canPageBackward.Value;
 	}
