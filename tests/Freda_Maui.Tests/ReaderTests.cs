@@ -46,6 +46,7 @@ public class ReaderTests
 		int opened = Opened(id);
 		TestApp.OnUI(() => vm.OpenBookCommand.Execute(id));
 		TestApp.WaitFor(() => Opened(id) > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
+		TestApp.WaitFor(() => Enumerable.Range(0, FredaModel.Book.chapters.Count).All(c => !BookLoader.ChapterNeedsPaginating(id, c)));
 		Thread.Sleep(300);
 		return BookReaderPage.Static;
 	}
