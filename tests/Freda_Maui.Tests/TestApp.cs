@@ -87,14 +87,15 @@ public static class TestApp
 	/// <summary>The sources of a first run, which are stored once they change.</summary>
 	private static List<string> FirstRunSources;
 
-	/// <summary>The books (as a restart reads them), tags and sources.</summary>
+	/// <summary>The books (as a restart reads them), tags and sources (type, name and hidden: a cloud source's line
+	/// also holds the folder it shows, which browsing changes without storing it).</summary>
 	private static string Stored(IEnumerable<FredaLibraryRow> books, IEnumerable<TagRow> tags, IEnumerable<string> sources)
 	{
 		var serializer = new XmlSerializer(typeof(List<FredaLibraryRow>));
 		StringWriter written = new(), read = new();
 		serializer.Serialize(written, books.ToList());
 		serializer.Serialize(read, ((List<FredaLibraryRow>)serializer.Deserialize(new StringReader(written.ToString()))).Select(r => new FredaLibraryRow(new BookViewModel(r))).ToList());
-		return read + string.Join("\n", tags.Select(t => t.BookId + ":" + t.Tag).Concat(sources));
+		return read + string.Join("\n", tags.Select(t => t.BookId + ":" + t.Tag).Concat(sources.Select(s => string.Join("|", s.Split('|').Take(3)))));
 	}
 
 	/// <summary>How many times the book has been opened, by the journal.</summary>
