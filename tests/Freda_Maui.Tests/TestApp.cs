@@ -23,6 +23,8 @@ public static class TestApp
 		new MainActivity();
 		var app = DeviceHost.StartApp(MauiProgram.CreateMauiApp);
 		WaitFor(() => MainViewModel.Instance?.isInitialised ?? false);
+		// The start's licence check ends before a test begins: else it reads a purchase state that a test stores.
+		WaitFor(() => LicenceManager.GetNetworkLicenceState() != LicenceManager.NetworkLicenceState.Unknown);
 		FirstRunSources = DeviceHost.Dispatcher.Invoke(() => MainViewModel.Instance.SourcesList.Select(s => s.Details).ToList());
 		return app;
 	});
