@@ -49,13 +49,7 @@ namespace Freda_Maui.Model
                 currentBookId = bvm.BookId;
                 currentBook = bvm;
                 // The open book's bookmarks and highlights come from the store
-                DispatcherHelper.CheckBeginInvokeOnUI(() =>
-                {
-                    MainViewModel.Instance.Bookmarks.ClearAllBookmarks();
-                    MainViewModel.Instance.Bookmarks.LoadFromBookmarkRows(BookmarksStore.GetBookmarkRows(bvm.BookId));
-                    MainViewModel.Instance.Highlights.ClearAllHighlights();
-                    MainViewModel.Instance.Highlights.LoadFromHighlightRows(BookmarksStore.GetHighlightRows(bvm.BookId));
-                });
+                DispatcherHelper.CheckBeginInvokeOnUI(() => BookmarksStore.LoadStoredMarks(MainViewModel.Instance, bvm.BookId));
                 App.LogMessage("INFO: BookLoader.OpenBook: " + bvm.BookId + " has " + book.chapters.Count + " chapters");
                 int first = startAt != null && startAt.c >= 0 && startAt.c < book.chapters.Count ? startAt.c : 0;
                 foreach (int ch in new[] { first }.Concat(Enumerable.Range(0, book.chapters.Count).Where(c => c != first)))

@@ -173,13 +173,19 @@ public static class BookmarksStore
 		if (vm == null || !vm.BookIsOpen(bookId)) return;
 		DispatcherHelper.CheckBeginInvokeOnUI(() =>
 		{
-			vm.Bookmarks.ClearAllBookmarks();
-			vm.Bookmarks.LoadFromBookmarkRows(GetBookmarkRows(bookId));
-			vm.Highlights.ClearAllHighlights();
-			vm.Highlights.LoadFromHighlightRows(GetHighlightRows(bookId));
+			LoadStoredMarks(vm, bookId);
 			vm.FireEventsForBookmarksChanged();
 			vm.FireEventsForHighlightsChanged();
 		});
+	}
+
+	/// <summary>The view model's bookmarks and highlights become the book's stored ones (on the UI thread).</summary>
+	internal static void LoadStoredMarks(MainViewModel vm, string bookId)
+	{
+		vm.Bookmarks.ClearAllBookmarks();
+		vm.Bookmarks.LoadFromBookmarkRows(GetBookmarkRows(bookId));
+		vm.Highlights.ClearAllHighlights();
+		vm.Highlights.LoadFromHighlightRows(GetHighlightRows(bookId));
 	}
 
 	public static Task DeleteAllBookmarksAndHighlightsAsync()
