@@ -92,7 +92,7 @@ public class DownloadTests
 			TestApp.OnUI(() => vm.LibraryItemsCommand.Execute(new Tuple<string, object>("selectplus", b)));
 		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute("downloadselected"));
 		TestApp.OnUI(() => ((IButton)((IVisualTreeElement)FredaView.GetTopPopup(null)!).GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == FredaView.GetMenuText("download"))).Clicked());
-		TestApp.WaitFor(() => books.All(b => b.LocalFileName != "" && b.Author != ""));
+		TestApp.WaitFor(() => books.All(b => b.LocalFileName != "" && b.Author != "" && b.BookTitle != b.BookId));
 		Assert.Equal(new[] { "First Book", "Second Book" }, books.Select(b => b.BookTitle));
 	}
 
