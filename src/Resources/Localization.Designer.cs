@@ -2098,21 +2098,9 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Documentation_displayiconsforcustomactions {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_displayiconsforcustomactions", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Documentation_dontsleep {
             get {
                 return ResourceManager.GetString("Setting_Documentation_dontsleep", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_edgewidth {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_edgewidth", resourceCulture);
             }
         }
         
@@ -2125,12 +2113,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Documentation_fgcolor {
             get {
                 return ResourceManager.GetString("Setting_Documentation_fgcolor", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_findmode {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_findmode", resourceCulture);
             }
         }
         
@@ -2212,12 +2194,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Documentation_openimagegesture {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_openimagegesture", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Documentation_pagechangemotion {
             get {
                 return ResourceManager.GetString("Setting_Documentation_pagechangemotion", resourceCulture);
@@ -2281,30 +2257,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Documentation_recolourmonochromeimages {
             get {
                 return ResourceManager.GetString("Setting_Documentation_recolourmonochromeimages", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_removeblanklinesintxtfiles {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_removeblanklinesintxtfiles", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_reversepagechangedirection {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_reversepagechangedirection", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_scrollstepsize {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_scrollstepsize", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_smartparabreaksintxtfiles {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_smartparabreaksintxtfiles", resourceCulture);
             }
         }
         
@@ -2374,12 +2326,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Documentation_tapedgeaction {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_tapedgeaction", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Documentation_taplinkaction {
             get {
                 return ResourceManager.GetString("Setting_Documentation_taplinkaction", resourceCulture);
@@ -2389,12 +2335,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Documentation_tapmiddleaction {
             get {
                 return ResourceManager.GetString("Setting_Documentation_tapmiddleaction", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_tapwordaction {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_tapwordaction", resourceCulture);
             }
         }
         
@@ -2428,27 +2368,9 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Documentation_turnonepageatatime {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_turnonepageatatime", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Documentation_uibackground {
             get {
                 return ResourceManager.GetString("Setting_Documentation_uibackground", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_uihierarchy {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_uihierarchy", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_uilanguage {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_uilanguage", resourceCulture);
             }
         }
         
@@ -2464,21 +2386,9 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Documentation_usemediabuttons {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_usemediabuttons", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Documentation_usesnakes {
             get {
                 return ResourceManager.GetString("Setting_Documentation_usesnakes", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Documentation_volumebuttonchangespage {
-            get {
-                return ResourceManager.GetString("Setting_Documentation_volumebuttonchangespage", resourceCulture);
             }
         }
         
@@ -2560,21 +2470,9 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Name_displayiconsforcustomactions {
-            get {
-                return ResourceManager.GetString("Setting_Name_displayiconsforcustomactions", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Name_dontsleep {
             get {
                 return ResourceManager.GetString("Setting_Name_dontsleep", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_edgewidth {
-            get {
-                return ResourceManager.GetString("Setting_Name_edgewidth", resourceCulture);
             }
         }
         
@@ -2587,12 +2485,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Name_fgcolor {
             get {
                 return ResourceManager.GetString("Setting_Name_fgcolor", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_findmode {
-            get {
-                return ResourceManager.GetString("Setting_Name_findmode", resourceCulture);
             }
         }
         
@@ -2680,12 +2572,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Name_openimagegesture {
-            get {
-                return ResourceManager.GetString("Setting_Name_openimagegesture", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Name_pagechangemotion {
             get {
                 return ResourceManager.GetString("Setting_Name_pagechangemotion", resourceCulture);
@@ -2749,30 +2635,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Name_recolourmonochromeimages {
             get {
                 return ResourceManager.GetString("Setting_Name_recolourmonochromeimages", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_removeblanklinesintxtfiles {
-            get {
-                return ResourceManager.GetString("Setting_Name_removeblanklinesintxtfiles", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_reversepagechangedirection {
-            get {
-                return ResourceManager.GetString("Setting_Name_reversepagechangedirection", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_scrollstepsize {
-            get {
-                return ResourceManager.GetString("Setting_Name_scrollstepsize", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_smartparabreaksintxtfiles {
-            get {
-                return ResourceManager.GetString("Setting_Name_smartparabreaksintxtfiles", resourceCulture);
             }
         }
         
@@ -2842,12 +2704,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Name_tapedgeaction {
-            get {
-                return ResourceManager.GetString("Setting_Name_tapedgeaction", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Name_taplinkaction {
             get {
                 return ResourceManager.GetString("Setting_Name_taplinkaction", resourceCulture);
@@ -2857,12 +2713,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Name_tapmiddleaction {
             get {
                 return ResourceManager.GetString("Setting_Name_tapmiddleaction", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_tapwordaction {
-            get {
-                return ResourceManager.GetString("Setting_Name_tapwordaction", resourceCulture);
             }
         }
         
@@ -2902,27 +2752,9 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Name_turnonepageatatime {
-            get {
-                return ResourceManager.GetString("Setting_Name_turnonepageatatime", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Name_uibackground {
             get {
                 return ResourceManager.GetString("Setting_Name_uibackground", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_uihierarchy {
-            get {
-                return ResourceManager.GetString("Setting_Name_uihierarchy", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_uilanguage {
-            get {
-                return ResourceManager.GetString("Setting_Name_uilanguage", resourceCulture);
             }
         }
         
@@ -2938,21 +2770,9 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Name_usemediabuttons {
-            get {
-                return ResourceManager.GetString("Setting_Name_usemediabuttons", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Name_usesnakes {
             get {
                 return ResourceManager.GetString("Setting_Name_usesnakes", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Name_volumebuttonchangespage {
-            get {
-                return ResourceManager.GetString("Setting_Name_volumebuttonchangespage", resourceCulture);
             }
         }
         
@@ -3082,12 +2902,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Value_Dictionary {
-            get {
-                return ResourceManager.GetString("Setting_Value_Dictionary", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Value_Download {
             get {
                 return ResourceManager.GetString("Setting_Value_Download", resourceCulture);
@@ -3097,12 +2911,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Value_Find {
             get {
                 return ResourceManager.GetString("Setting_Value_Find", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_FindInText {
-            get {
-                return ResourceManager.GetString("Setting_Value_FindInText", resourceCulture);
             }
         }
         
@@ -3142,12 +2950,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Value_Hold {
-            get {
-                return ResourceManager.GetString("Setting_Value_Hold", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Value_IfScreenIsLarge {
             get {
                 return ResourceManager.GetString("Setting_Value_IfScreenIsLarge", resourceCulture);
@@ -3157,12 +2959,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Value_Ignored {
             get {
                 return ResourceManager.GetString("Setting_Value_Ignored", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_Internet {
-            get {
-                return ResourceManager.GetString("Setting_Value_Internet", resourceCulture);
             }
         }
         
@@ -3190,12 +2986,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Value_Never {
-            get {
-                return ResourceManager.GetString("Setting_Value_Never", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Value_No {
             get {
                 return ResourceManager.GetString("Setting_Value_No", resourceCulture);
@@ -3208,45 +2998,15 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Value_OnMenu {
-            get {
-                return ResourceManager.GetString("Setting_Value_OnMenu", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_OnStartPage {
-            get {
-                return ResourceManager.GetString("Setting_Value_OnStartPage", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_OnTab {
-            get {
-                return ResourceManager.GetString("Setting_Value_OnTab", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Value_Open {
             get {
                 return ResourceManager.GetString("Setting_Value_Open", resourceCulture);
             }
         }
         
-        internal static string Setting_Value_OpenDictionary {
-            get {
-                return ResourceManager.GetString("Setting_Value_OpenDictionary", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Value_OpenShortcuts {
             get {
                 return ResourceManager.GetString("Setting_Value_OpenShortcuts", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_OpenTranslate {
-            get {
-                return ResourceManager.GetString("Setting_Value_OpenTranslate", resourceCulture);
             }
         }
         
@@ -3316,12 +3076,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Value_Read {
-            get {
-                return ResourceManager.GetString("Setting_Value_Read", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Value_ReadAloud {
             get {
                 return ResourceManager.GetString("Setting_Value_ReadAloud", resourceCulture);
@@ -3349,12 +3103,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Value_RTL {
             get {
                 return ResourceManager.GetString("Setting_Value_RTL", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_SameAsTap {
-            get {
-                return ResourceManager.GetString("Setting_Value_SameAsTap", resourceCulture);
             }
         }
         
@@ -3406,30 +3154,6 @@ namespace Freda_Maui.Resources {
             }
         }
         
-        internal static string Setting_Value_Step20pct {
-            get {
-                return ResourceManager.GetString("Setting_Value_Step20pct", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_Step25pct {
-            get {
-                return ResourceManager.GetString("Setting_Value_Step25pct", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_Step33pct {
-            get {
-                return ResourceManager.GetString("Setting_Value_Step33pct", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_Step50pct {
-            get {
-                return ResourceManager.GetString("Setting_Value_Step50pct", resourceCulture);
-            }
-        }
-        
         internal static string Setting_Value_StepBackward {
             get {
                 return ResourceManager.GetString("Setting_Value_StepBackward", resourceCulture);
@@ -3475,12 +3199,6 @@ namespace Freda_Maui.Resources {
         internal static string Setting_Value_ToggleSwipeAction {
             get {
                 return ResourceManager.GetString("Setting_Value_ToggleSwipeAction", resourceCulture);
-            }
-        }
-        
-        internal static string Setting_Value_Translate {
-            get {
-                return ResourceManager.GetString("Setting_Value_Translate", resourceCulture);
             }
         }
         

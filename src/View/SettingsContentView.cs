@@ -20,12 +20,12 @@ public class SettingsContentView : ContentView, IFredaContentView
 	{
 		("textappearance", "SettingsPageSection_Text", new[] { "fontname", "fontsize", "forceboldtext", "fgcolor", "bgcolor", "hrefcolor", "bookstyleoverridescolours", "linespacing", "wordspacing", "alignment", "indentfirstline", "linebreakafterpara" }),
 		("textlayout", "SettingsPageSection_Layout", new[] { "textcolumnsportrait", "textcolumnslandscape", "pagepaddingtop", "pagepaddingbottom", "pagepaddingleft", "pagepaddingright", "pagepaddingbetweencolumns", "hyphenate", "textdirection" }),
-		("readingpage", "SettingsPageSection_ReadingPage", new[] { "pagenumberstyle", "pagechangemotion", "turnonepageatatime", "reversepagechangedirection", "brightness", "fullscreenmode", "chosenorientation", "dontsleep", "displaybackgroundimages", "recolourmonochromeimages", "usesnakes", "trimpdfmargins" }),
-		("screencontrols", "SettingsPageSection_ScreenControls", new[] { "tapcornertopleftaction", "tapcentretopaction", "tapcornertoprightaction", "tapcentreleftaction", "tapmiddleaction", "tapcentrerightaction", "tapcornerbottomleftaction", "tapcentrebottomaction", "tapcornerbottomrightaction", "tapedgeaction", "edgewidth", "tapwordaction", "taplinkaction", "openimagegesture", "swipeaction", "touchsensitivity" }),
-		("controls", "SettingsPageSection_Controls", new[] { "readingmode", "scrollstepsize", "findmode", "dictionarysettings", "translatesettings", "accessiblemenu", "displayiconsforcustomactions", "usemediabuttons", "volumebuttonchangespage", "speakselectedtext", "readalouddescribesimages", "lockscreenwhilereadingaloud", "continuereadinginbackground" }),
+		("readingpage", "SettingsPageSection_ReadingPage", new[] { "pagenumberstyle", "pagechangemotion", "brightness", "fullscreenmode", "chosenorientation", "dontsleep", "displaybackgroundimages", "recolourmonochromeimages", "usesnakes", "trimpdfmargins" }),
+		("screencontrols", "SettingsPageSection_ScreenControls", new[] { "tapcornertopleftaction", "tapcentretopaction", "tapcornertoprightaction", "tapcentreleftaction", "tapmiddleaction", "tapcentrerightaction", "tapcornerbottomleftaction", "tapcentrebottomaction", "tapcornerbottomrightaction", "taplinkaction", "swipeaction", "touchsensitivity" }),
+		("controls", "SettingsPageSection_Controls", new[] { "readingmode", "dictionarysettings", "translatesettings", "accessiblemenu", "speakselectedtext", "readalouddescribesimages", "lockscreenwhilereadingaloud", "continuereadinginbackground" }),
 		("keyboard", "SettingsPageSection_Keys", new[] { "spacekeychangespage", "keysettings" }),
-		("behaviour", "SettingsPageSection_Behaviour", new[] { "uitheme", "uithemeisdark", "uibackground", "uihierarchy", "uilanguage", "booksourceitembehaviour", "autosync", "password", "lowmemorymode" }),
-		("bookprocessing", "SettingsPageSection_BookProcessing", new[] { "cssrenderingmode", "encoding", "logogrammode", "hyphenationrules", "removeblanklinesintxtfiles", "smartparabreaksintxtfiles" }),
+		("behaviour", "SettingsPageSection_Behaviour", new[] { "uitheme", "uithemeisdark", "uibackground", "booksourceitembehaviour", "autosync", "password", "lowmemorymode" }),
+		("bookprocessing", "SettingsPageSection_BookProcessing", new[] { "cssrenderingmode", "encoding", "logogrammode", "hyphenationrules" }),
 		("presets", "SettingsPageSection_Presets", Array.Empty<string>()),
 	};
 
@@ -35,7 +35,7 @@ public class SettingsContentView : ContentView, IFredaContentView
 		["fontsize"] = (6, 72, 1), ["linespacing"] = (80, 300, 10), ["wordspacing"] = (50, 300, 10),
 		["textcolumnsportrait"] = (1, 4, 1), ["textcolumnslandscape"] = (1, 4, 1),
 		["pagepaddingtop"] = (0, 200, 2), ["pagepaddingbottom"] = (0, 200, 2), ["pagepaddingleft"] = (0, 200, 2), ["pagepaddingright"] = (0, 200, 2), ["pagepaddingbetweencolumns"] = (0, 200, 2),
-		["brightness"] = (10, 100, 10), ["edgewidth"] = (0, 50, 1), ["touchsensitivity"] = (1, 10, 1),
+		["brightness"] = (10, 100, 10), ["touchsensitivity"] = (1, 10, 1),
 	};
 
 	static readonly string[] TapActions = { "PageForward", "PageBackward", "StepForward", "StepBackward", "ChapterForward", "ChapterBackward", "AddBookmark", "AddAnnotation", "Settings", "Goto", "TOC", "Find", "BrightnessUp", "BrightnessDown", "ToggleFullScreen", "ToggleSwipeAction", "AutoScroll", "SpeedRead", "ReadAloud", "OpenShortcuts", "TapIgnored" };
@@ -47,17 +47,11 @@ public class SettingsContentView : ContentView, IFredaContentView
 		["booksourceitembehaviour"] = new[] { "Open", "Download", "Ask" },
 		["chosenorientation"] = new[] { "Automatic", "Portrait", "Landscape" },
 		["cssrenderingmode"] = new[] { "Full", "Simplified" },
-		["findmode"] = new[] { "FindInText", "Dictionary", "Translate", "Internet" },
-		["openimagegesture"] = new[] { "Hold", "Tap", "Never" },
 		["pagechangemotion"] = new[] { "Slide", "Pan", "Spin", "Scroll", "PageTurn", "PageChangeNone" },
 		["readingmode"] = new[] { "Tap", "AutoScroll", "SpeedRead", "ReadAloud" },
-		["scrollstepsize"] = new[] { "Step20pct", "Step25pct", "Step33pct", "Step50pct" },
 		["swipeaction"] = new[] { "ChangePage", "ChangePageLeftRightOnly", "ChangePageUpDownOnly", "Select", "SwipeIgnored" },
-		["tapedgeaction"] = TapActions.Prepend("SameAsTap").ToArray(),
 		["taplinkaction"] = new[] { "Follow", "Ask", "Ignored" },
-		["tapwordaction"] = new[] { "Select", "OpenDictionary", "OpenTranslate", "Read", "Ignored" },
 		["uibackground"] = new[] { "SourcesBackgroundNone", "Bookshelf", "Paper", "Wood", "Water", "Fire" },
-		["uihierarchy"] = new[] { "OnStartPage", "OnMenu", "OnTab" },
 	};
 
 	string? _SectionKey;
