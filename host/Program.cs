@@ -1,6 +1,6 @@
 // The example host: does the phone's part and no more. Installs the device host stand-in, starts the app
 // at a phone size, then executes each line typed on standard input, "CommandName [argument]", as a tap on a
-// button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>", "hold <x> <y>" and "drag <id> <dx> <dy>" are input on the reader,
+// button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>", "hold <x> <y>", "swipe <dx> <dy>" and "drag <id> <dx> <dy>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
 // changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
 // is the file the picker returns next, "entry <title>" taps the source navigator's entry, "signin cancel" (or "signin ok") has the user cancel (or agree to) the next
@@ -42,6 +42,7 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "wheel" && grid != null) grid.RaiseMouseWheel(double.Parse(a[0]));
 		else if (name == "tap" && grid != null) grid.RaiseTap(new Point(double.Parse(a[0]), double.Parse(a[1])));
 		else if (name == "hold" && grid != null) grid.RaiseSecondaryAction(new Point(double.Parse(a[0]), double.Parse(a[1])));
+		else if (name == "swipe" && grid != null) Touch.Swipe(grid, new Point(grid.Width / 2, grid.Height / 2), double.Parse(a[0]), double.Parse(a[1]));
 		else if (name == "drag" && a.Length > 2) Drag(a[0], double.Parse(a[1]), double.Parse(a[2]));
 		else if (name == "frame") lastFrameWritten = null;
 		else if (name == "ui") Console.WriteLine("host: " + Touch.Use(Freda_Maui.View.FredaView.GetCurrentPage(), a.ElementAtOrDefault(0) ?? "", argument != null && argument.Contains(' ') ? argument.Substring(argument.IndexOf(' ') + 1) : null));

@@ -19,8 +19,8 @@ public class FredaPointEventArgs : EventArgs
 
 /// <summary>
 /// A grid that carries the item its actions are for, and raises taps (primary action), holds and
-/// secondary clicks (secondary action), pans, keys and mouse wheel moves. MAUI gives it taps and
-/// pans; keys and the wheel come from the platform, which calls RaiseKeyDown and RaiseMouseWheel.
+/// secondary clicks (secondary action), pointer presses, pans, keys and mouse wheel moves. MAUI gives it taps,
+/// pointer presses and pans; keys and the wheel come from the platform, which calls RaiseKeyDown and RaiseMouseWheel.
 /// </summary>
 public class FredaGrid : Grid
 {
@@ -39,14 +39,20 @@ public class FredaGrid : Grid
 		tap.Tapped += (o, e) => RaiseTap(e.GetPosition(this) ?? new Point(Width / 2, Height / 2));
 		var secondary = new TapGestureRecognizer { Buttons = ButtonsMask.Secondary };
 		secondary.Tapped += (o, e) => RaiseSecondaryAction(e.GetPosition(this) ?? new Point(Width / 2, Height / 2));
+		var pointer = new PointerGestureRecognizer();
+		pointer.PointerPressed += (o, e) => PointerDown?.Invoke(this, new FredaPointEventArgs { position = e.GetPosition(this) ?? new Point(Width / 2, Height / 2) });
 		var pan = new PanGestureRecognizer();
+		double totalX = 0, totalY = 0;
 		pan.PanUpdated += (o, e) =>
 		{
-			var args = new FredaPanningEventArgs(e.TotalX, e.TotalY);
+			// Completed comes with no totals: the pan ended where its last update left it.
+			if (e.StatusType != GestureStatus.Completed) (totalX, totalY) = (e.TotalX, e.TotalY);
+			var args = new FredaPanningEventArgs(totalX, totalY);
 			(e.StatusType switch { GestureStatus.Started => PanStarted, GestureStatus.Running => Panning, GestureStatus.Completed => PanCompleted, _ => PanCancelled })?.Invoke(this, args);
 		};
 		GestureRecognizers.Add(tap);
 		GestureRecognizers.Add(secondary);
+		GestureRecognizers.Add(pointer);
 		GestureRecognizers.Add(pan);
 	}
 

@@ -1,5 +1,6 @@
 // Stand-in for the user's finger on the phone's screen: finds a control of a page by its AutomationId and uses it
-// as a touch would, with no screen: a button is tapped, a switch turned, a stepper, a picker or an entry given a value.
+// as a touch would, with no screen: a button is tapped, a switch turned, a stepper, a picker or an entry given a value;
+// and swipes across a view.
 namespace Freda_Maui.Stubs.Host;
 
 public static class Touch
@@ -25,5 +26,20 @@ public static class Touch
 			default: return $"no control {id} on {page?.GetType().Name}";
 		}
 		return $"{id} on {page?.GetType().Name} used";
+	}
+
+	/// <summary>A finger put down on the view at the point and moved by dx, dy (layout units) before it is lifted: pressed, then a pan that runs and completes.</summary>
+	public static void Swipe(View view, Point from, double dx, double dy)
+	{
+		// MAUI's platform code sends the press through an internal method.
+		var press = typeof(PointerGestureRecognizer).GetMethod("SendPointerPressed", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+		foreach (var pointer in view.GestureRecognizers.OfType<PointerGestureRecognizer>()) press.Invoke(pointer, new object?[] { view, (Func<IElement?, Point?>)(_ => from), null, ButtonsMask.Primary });
+		foreach (IPanGestureController pan in view.GestureRecognizers.OfType<PanGestureRecognizer>())
+		{
+			pan.SendPanStarted(view, 1);
+			pan.SendPan(view, dx / 2, dy / 2, 1);
+			pan.SendPan(view, dx, dy, 1);
+			pan.SendPanCompleted(view, 1);
+		}
 	}
 }

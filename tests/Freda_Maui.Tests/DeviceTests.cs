@@ -12,7 +12,7 @@ public class DeviceTests
 
 	static bool BarsShown => Window.DecorView.RootWindowInsets.IsVisible(WindowInsets.Type.SystemBars());
 
-	static void Apply(string name, object value) => TestApp.OnUI(() => TestApp.VM.ApplySettingCommand.Execute(new Tuple<string, object>(name, value)));
+	internal static void Apply(string name, object value) => TestApp.OnUI(() => TestApp.VM.ApplySettingCommand.Execute(new Tuple<string, object>(name, value)));
 
 	[Fact]
 	public void DeviceSettingsReachTheWindowWhenChangedAtStartAndByTheMenuToggle()

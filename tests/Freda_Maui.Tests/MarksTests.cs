@@ -32,7 +32,7 @@ public class MarksTests
 		e.SendCompleted();
 	});
 
-	static string Selected => BookReaderPage.SelectedWordStart == null ? "" : VM.GetText(Id, BookReaderPage.SelectedWordStart.wr, BookReaderPage.SelectedWordEnd.endWordRef);
+	internal static string Selected => BookReaderPage.SelectedWordStart == null ? "" : VM.GetText(Id, BookReaderPage.SelectedWordStart.wr, BookReaderPage.SelectedWordEnd.endWordRef);
 
 	/// <summary>Opens the book at its start, with nothing selected.</summary>
 	static BookReaderPage OpenAtStart()

@@ -93,6 +93,41 @@ public class ReaderTests
 		Expect(2, 0);
 	}
 
+	[Fact]
+	public void SwipesTurnPagesOrSelectAsTheSwipeActionAndTouchSensitivitySay()
+	{
+		var page = Open();
+		void Swipe(double dx, double dy) => OnPage(p => Freda_Maui.Stubs.Host.Touch.Swipe(p.canvasGrid, new Point(30, 28), dx, dy));
+		// A changed setting draws the page anew, which a page turn meanwhile does not survive.
+		void Set(string name, object value) { DeviceTests.Apply(name, value); Settled(page); }
+		try
+		{
+			Set("swipeaction", "Select");
+			Set("touchsensitivity", 1);
+			Swipe(45, 0);
+			Assert.Equal("One two", MarksTests.Selected);
+			Set("swipeaction", "ChangePage");
+			Swipe(-200, 0);
+			Expect(1, 0);
+			Swipe(200, 0);
+			Expect(0, 0);
+			// A swipe shorter than the touch sensitivity's 10 25ths of the width does nothing, as a sideways one does when only up and down turn.
+			Set("touchsensitivity", 10);
+			Swipe(-100, 0);
+			Swipe(-200, 0);
+			Expect(1, 0);
+			Set("swipeaction", "ChangePageUpDownOnly");
+			Swipe(-200, 0);
+			Swipe(0, -300);
+			Expect(2, 0);
+		}
+		finally
+		{
+			DeviceTests.Apply("swipeaction", "ChangePage");
+			DeviceTests.Apply("touchsensitivity", 5);
+		}
+	}
+
 	internal static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
 
 	internal static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);

@@ -718,7 +718,10 @@ public partial class BookReaderPage
 
 	// INPUT *****************************************************
 
-	void gdCanvasAnimatedControl_PointerDown(object? sender, FredaPointEventArgs e) { }
+	/// <summary>Where the finger went down last: where a swipe started.</summary>
+	Point PointerDownPosition;
+
+	void gdCanvasAnimatedControl_PointerDown(object? sender, FredaPointEventArgs e) => PointerDownPosition = e.position;
 
 	void gdCanvasAnimatedControl_PointerUp(object? sender, FredaPointEventArgs e) { }
 
@@ -728,11 +731,24 @@ public partial class BookReaderPage
 
 	void gdCanvasAnimatedControl_PanCancelled(object? sender, FredaPanningEventArgs e) { }
 
-	/// <summary>A horizontal swipe of a fifth of the width turns the page (right to left goes forward).</summary>
+	/// <summary>
+	/// A swipe at least touchsensitivity 25ths of the width long does the swipeaction setting: along its longer
+	/// side it turns the page (right to left or bottom to top goes forward), either way or only the one the setting
+	/// names; Select selects the words from where it started to where it ended.
+	/// </summary>
 	void gdCanvasAnimatedControl_PanCompleted(object? sender, FredaPanningEventArgs e)
 	{
-		if ((MainViewModel.Instance.GetSettingValue("swipeaction") as string) != "ChangePage" || Math.Abs(e.deltaX) < Width / 5) return;
-		ObeyCommandText(e.deltaX < 0 ? "pageforward" : "pagebackward", null);
+		string action = MainViewModel.Instance.GetSettingValue("swipeaction") as string ?? "";
+		bool sideways = Math.Abs(e.deltaX) >= Math.Abs(e.deltaY);
+		double delta = sideways ? e.deltaX : e.deltaY;
+		if (Math.Abs(delta) < (MainViewModel.Instance.GetSettingValue("touchsensitivity") as int? ?? 5) * Width / 25) return;
+		if (action == "Select" && WordRefAtPoint(PointerDownPosition) is { } from && WordRefAtPoint(PointerDownPosition.Offset(e.deltaX, e.deltaY)) is { } to)
+		{
+			bool backwards = to.c < from.c || (to.c == from.c && to.w < from.w);
+			SelectWords(WordAt(backwards ? to : from), WordAt(backwards ? from : to));
+		}
+		else if (action == "ChangePage" || action == (sideways ? "ChangePageLeftRightOnly" : "ChangePageUpDownOnly"))
+			ObeyCommandText(delta < 0 ? "pageforward" : "pagebackward", null);
 	}
 
 	/// <summary>
