@@ -701,13 +701,14 @@ namespace Freda_Maui.Model
                                         rawHref = System.Uri.UnescapeDataString(rawHref);
                                         //  treat directory separator and '/' the same
                                         string resolvedHref;
-                                        // Absolute paths and http or https links are kept as
+                                        // Absolute paths and http, https or mailto links are kept as
                                         // written apart from separator normalisation; everything
                                         // else is taken as relative to the chapter's folder.
                                         if (rawHref.StartsWith("/") ||
                                             rawHref.StartsWith("\\") ||
                                             rawHref.StartsWith("http://") ||
-                                            rawHref.StartsWith("https://")) {
+                                            rawHref.StartsWith("https://") ||
+                                            rawHref.StartsWith("mailto:")) {
                                             // Example: "\\notes\\n1.html#a" becomes
                                             // "/notes/n1.html#a".
                                             resolvedHref = rawHref.Replace('\\', '/');

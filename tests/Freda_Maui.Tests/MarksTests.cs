@@ -16,7 +16,7 @@ public class MarksTests
 	static void Do(string command) => TestApp.OnUI(() => BookReaderPage.Static.ObeyCommandText(command, null));
 
 	/// <summary>Taps the button of that text or function on the popup on top, else on the reader (its text actions menu).</summary>
-	static void Press(string name) => TestApp.OnUI(() =>
+	internal static void Press(string name) => TestApp.OnUI(() =>
 	{
 		Element top = (Element)Freda_Maui.View.FredaView.GetTopPopup(null) ?? BookReaderPage.Static;
 		var b = ReaderTests.All(top).OfType<Button>().First(b => string.Equals(b.Text, name, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == name);

@@ -172,6 +172,36 @@ public class ReaderTests
 	}
 
 	[Fact]
+	public void TapOnALinkFollowsItAsksFirstOrLeavesTheTapToItsZone()
+	{
+		const string links = "test:links.epub";
+		var page = Open(links, Epub(Ch("<p><a href=\"c.xhtml#x\">Go</a></p>"), Ch("<p><a href=\"https://example.com/\">Web</a></p>"), Ch("<p>seven</p><p id=\"x\">eight nine</p>")));
+		void TapFirstWord() => OnPage(p => p.canvasGrid.RaiseTap(new Point(30, 28)));
+		try
+		{
+			TapFirstWord();
+			Expect(2, WordCache.GetCacheFile(links, 2).GetLabelRowForId("x").word);
+			OnPage(p => p.ObeyCommandText("gotochapter 2", null));
+			Expect(1, 0);
+			DeviceTests.Apply("taplinkaction", "Ask");
+			Settled(page);
+			TapFirstWord();
+			Assert.Contains(All(Top()).OfType<Label>(), l => l.Text == "https://example.com/");
+			MarksTests.Press("follow");
+			lock (Freda_Maui.Stubs.Host.DeviceHost.OpenedAddresses) Assert.Contains("https://example.com/", Freda_Maui.Stubs.Host.DeviceHost.OpenedAddresses);
+			// Ignored leaves the tap to the top left corner's action, PageBackward.
+			DeviceTests.Apply("taplinkaction", "Ignored");
+			Settled(page);
+			TapFirstWord();
+			Expect(0, 0);
+		}
+		finally
+		{
+			DeviceTests.Apply("taplinkaction", "Follow");
+		}
+	}
+
+	[Fact]
 	public void PositionSurvivesSleepAndRestart()
 	{
 		var page = Open();

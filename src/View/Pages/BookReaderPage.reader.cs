@@ -753,18 +753,41 @@ public partial class BookReaderPage
 
 	/// <summary>
 	/// A tap closes the text actions menu when it is open, opens the media viewer on an audio or video
-	/// item, else does the action set for where it falls: the page is three by three, corners, the
-	/// centres of the edges and the middle.
+	/// item, does the taplinkaction setting on a link, else does the action set for where it falls: the
+	/// page is three by three, corners, the centres of the edges and the middle.
 	/// </summary>
 	void gdCanvasAnimatedControl_PrimaryAction(object? sender, FredaPointEventArgs e)
 	{
 		if (ActionsMenu != null) { ActionsMenu.Dismiss(); return; }
-		if (ShowMediaViewerForPoint(e.position)) return;
+		if (ShowMediaViewerForPoint(e.position) || TapLink(e.position)) return;
 		int col = Math.Clamp((int)(3 * e.position.X / Math.Max(1, gdCanvasAnimatedControl.Width)), 0, 2);
 		int row = Math.Clamp((int)(3 * e.position.Y / Math.Max(1, gdCanvasAnimatedControl.Height)), 0, 2);
 		string[,] zones = { { "tapcornertopleftaction", "tapcentretopaction", "tapcornertoprightaction" }, { "tapcentreleftaction", "tapmiddleaction", "tapcentrerightaction" }, { "tapcornerbottomleftaction", "tapcentrebottomaction", "tapcornerbottomrightaction" } };
 		string action = MainViewModel.Instance.GetSettingValue(zones[row, col]) as string ?? "";
 		ObeyCommandText(action == "Settings" ? "menu" : action, e.position);
+	}
+
+	/// <summary>
+	/// A tap on a link of the page: Follow follows it, Ask first shows its target with follow and cancel; false
+	/// when the point is on no link, or the setting is Ignored, which leaves the tap to its zone.
+	/// </summary>
+	bool TapLink(Point p)
+	{
+		string action = MainViewModel.Instance.GetSettingValue("taplinkaction") as string ?? "";
+		if (action == "Ignored" || !XamlToSkiaCoordinates(p, out Point s, out _)) return false;
+		var link = CurrentPageHrefs.FirstOrDefault(h => s.X >= h.x1 && s.X <= h.x2 && s.Y >= h.y1 && s.Y <= h.y2);
+		if (link == null) return false;
+		if (action == "Ask") FredaView.ShowButtonsPopup(link.associatedLabel, p, Array.Empty<Microsoft.Maui.Controls.View>(), ("follow", () => FollowLink(link.associatedLabel)), ("cancel", () => { }));
+		else FollowLink(link.associatedLabel);
+		return true;
+	}
+
+	/// <summary>Opens a web address in the browser and a mail address with the launcher; a place in the book is gone to as a contents entry is.</summary>
+	void FollowLink(string href)
+	{
+		if (href.StartsWith("http://") || href.StartsWith("https://")) Browser.Default.OpenAsync(new Uri(href), BrowserLaunchMode.SystemPreferred);
+		else if (href.StartsWith("mailto:")) Launcher.Default.OpenAsync(new Uri(href));
+		else GoToTocEntry(new TocEntry { href = href });
 	}
 
 	/// <summary>A hold (or secondary click) on a word outside the selection selects it; the text actions menu opens.</summary>
