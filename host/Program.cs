@@ -86,7 +86,7 @@ void WriteFrame()
 	});
 }
 
-// Prints the texts of the popup on top when it is new: labels, [buttons] and <entries>.
+// Prints the texts of the popup on top when it is new: labels, [buttons], <entries> and (media players).
 void PrintPopup()
 {
 	DeviceHost.Dispatcher.Invoke(() =>
@@ -95,7 +95,8 @@ void PrintPopup()
 		if (popup == lastPopupPrinted) return;
 		lastPopupPrinted = popup;
 		if (popup == null) return;
-		var texts = ((IVisualTreeElement)popup).GetVisualTreeDescendants().Select(e => e switch { Label l => l.Text, Button b => "[" + b.Text + "]", Entry en => "<" + en.Text + ">", _ => null });
+		var texts = ((IVisualTreeElement)popup).GetVisualTreeDescendants().Select(e => e switch { Label l => l.Text, Button b => "[" + b.Text + "]", Entry en => "<" + en.Text + ">",
+			CommunityToolkit.Maui.Views.MediaElement m => $"(player of {Path.GetFileName(m.Source?.Path)}{(m.HeightRequest > 0 ? $", {m.HeightRequest} high" : "")})", _ => null });
 		Console.WriteLine("host: popup: " + string.Join(" | ", texts.Where(t => !string.IsNullOrEmpty(t))));
 	});
 }

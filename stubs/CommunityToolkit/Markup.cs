@@ -53,7 +53,10 @@ namespace CommunityToolkit.Maui.Markup
 
 namespace CommunityToolkit.Maui.Views
 {
-	/// <summary>Media player view: keeps (and logs) the state a real player would be in; there is no sound device here.</summary>
+	/// <summary>
+	/// Media player view: keeps (and logs) the state a real player would be in; there is no sound device here. As an
+	/// element without a handler does nothing on a phone, it plays, pauses and stops only while it is on a shown page.
+	/// </summary>
 	public class MediaElement : Microsoft.Maui.Controls.View
 	{
 		public MediaSource? Source { get; set; }
@@ -64,6 +67,7 @@ namespace CommunityToolkit.Maui.Views
 
 		void SetState(string state)
 		{
+			if (Window == null) return;
 			State = state;
 			Freda_Maui.Stubs.Host.DeviceHost.Log($"[MediaElement] {state} {Source?.Path}");
 		}

@@ -79,7 +79,7 @@ public class DeviceTests
 	}
 
 	[Fact]
-	public void TappingAnAudioItemOpensTheViewerThatPlaysSharesAndSavesIt()
+	public void TappingAnAudioItemOpensTheViewerWhosePlayerPlaysUntilItClosesAndThatSharesAndSavesIt()
 	{
 		byte[] sound = System.Text.Encoding.UTF8.GetBytes("not really a song");
 		byte[] epub = OpenBookTests.Zip(("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
@@ -94,13 +94,16 @@ public class DeviceTests
 		{
 			// The first word of the page, "Listen", sits at its top left, inside the padding of 16.
 			TestApp.WaitFor(() => { TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28))); return ReaderTests.Top() != null; }, 10);
+			// The player, which plays only on the page shown: ▶ ⏸ ⏹ ▶, then closing the viewer stops it.
 			var imageButtons = ReaderTests.All(ReaderTests.Top()).OfType<ImageButton>().ToList();
-			foreach (var b in imageButtons) TestApp.OnUI(() => ((IButtonController)b).SendClicked());
+			foreach (var b in imageButtons.Append(imageButtons[0])) TestApp.OnUI(() => ((IButtonController)b).SendClicked());
+			MarksTests.Press("Cancel");
 			string[] played;
 			lock (log) played = log.Where(l => l.StartsWith("[MediaElement]")).ToArray();
-			Assert.Equal(new[] { "Playing", "Paused", "Stopped" }, played.Select(l => l.Split(' ')[1]));
+			Assert.Equal(new[] { "Playing", "Paused", "Stopped", "Playing", "Stopped" }, played.Select(l => l.Split(' ')[1]));
 			string media = played[0].Split(' ', 3)[2];
 			Assert.Equal(sound, File.ReadAllBytes(media));
+			TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28)));
 			TestApp.OnUI(() => ((IButtonController)ReaderTests.All(ReaderTests.Top()).OfType<FredaMenuButton>().First()).SendClicked());
 			string shared = Path.Combine(DeviceHost.DataFolder, "outbox", Path.GetFileName(media));
 			TestApp.WaitFor(() => File.Exists(shared));

@@ -123,7 +123,7 @@ public partial class BookReaderPage
         string path = e == null ? null : MediaPath(e);
         if (path == null || !File.Exists(path)) return false;
         using (var stream = File.OpenRead(path))
-            ShowMediaViewer(new MediaElement { Source = MediaSource.FromFile(path) }, stream, path);
+            ShowMediaViewer(new MediaElement { Source = MediaSource.FromFile(path), HeightRequest = e.name == "video" ? 2 * FredaView.Instance.LayoutUnit : -1 }, stream, path);
         return true;
     }
 
@@ -136,12 +136,13 @@ public partial class BookReaderPage
 
     void ShowMediaViewer(CommunityToolkit.Maui.Views.MediaElement mel, Stream theMediaStream, string filePath)
     {
-        // Created first so the button handlers below can dismiss it.
-        var pop = new FredaPopupBox();
+        // Created first so the button handlers below can dismiss it; closing it stops the player.
+        var pop = new FredaPopupBox(onDismissed: () => mel.Stop());
 
         ((IElement)mel).Handler?.DisconnectHandler();
         
         var v = new VerticalStackLayout { WidthRequest = 3 * FredaView.Instance.LayoutUnit };
+        v.Children.Add(mel);
         
         // Each action dismisses the popup before acting, so the share or save UI is not stacked
         // over it.
