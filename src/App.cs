@@ -43,6 +43,13 @@ public partial class App : Application
 		return new Window(shell);
 	}
 
+	/// <summary>A book link that the system opens with the app: the book at that address is downloaded and opened.</summary>
+	protected override void OnAppLinkRequestReceived(Uri uri)
+	{
+		base.OnAppLinkRequestReceived(uri);
+		AppShell.OnceInitialised(() => MainViewModel.Instance.OpenBookCommand.Execute(uri));
+	}
+
 	protected override void OnSleep()
 	{
 		base.OnSleep();

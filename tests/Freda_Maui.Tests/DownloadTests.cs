@@ -108,11 +108,11 @@ public class DownloadTests
 	}
 
 	[Fact]
-	public void OpenBookOnAWebAddressAddsTheBookDownloadsAndOpensItAndFindsItAgain()
+	public void ABookLinkOpenedWithTheAppAddsTheBookDownloadsAndOpensItAndFindsItAgain()
 	{
 		var vm = TestApp.VM;
 		var uri = new Uri(Server.BaseUrl + "Loose/a.epub");
-		TestApp.OnUI(() => vm.OpenBookCommand.Execute(uri));
+		TestApp.OnUI(() => TestApp.App.SendOnAppLinkRequestReceived(uri));
 		TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == uri.ToString());
 		var bvm = vm.LibraryList.Single(b => b.BookURI == uri.ToString());
 		Assert.Equal(("a", ".epub"), (bvm.BookTitle, bvm.FileExt));
