@@ -168,6 +168,8 @@ static void TapEntry(string title)
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;
+	// A command that only a premium feature's control reaches goes through that control's check: while they are locked, the premium features message.
+	if (new Dictionary<string, string> { ["FindTextCommand"] = "search", ["SetBookmarkCommand"] = "bookmark", ["ClearBookmarkCommand"] = "bookmark", ["SetHighlightCommand"] = "highlight", ["ClearHighlightCommand"] = "highlight" }.TryGetValue(name, out string? feature) && BookReaderPage.PremiumFeatureIsLocked(feature)) return;
 	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm), vm?.GetType().GetProperty("CurrentSource")?.GetValue(vm), BookReaderPage.Static?.AutoReader })
 	{
 		if (target?.GetType().GetProperty(name)?.GetValue(target) is ICommand command)

@@ -16,7 +16,7 @@ public partial class BookReaderPage
 	/// True when the command is a premium feature and premium features are locked: the nagging message
 	/// then says so, and the command is not carried out.
 	/// </summary>
-	bool PremiumFeatureIsLocked(string command)
+	public static bool PremiumFeatureIsLocked(string command)
 	{
 		if (!MainViewModel.Instance.PremiumFeaturesLocked || !_PremiumFeatureMessageKeys.TryGetValue(command, out string? key))
 		{
@@ -27,7 +27,7 @@ public partial class BookReaderPage
 	}
 
 	/// <summary>Shows the feature's message and the nagging message, one at a time, with a way to the licence popup.</summary>
-	void ShowPremiumFeaturesNaggingMessage(string featureMessage)
+	static void ShowPremiumFeaturesNaggingMessage(string featureMessage)
 	{
 		if (_ShowPremiumFeaturesNaggingMessageIsRunning) return;
 		_ShowPremiumFeaturesNaggingMessageIsRunning = true;
