@@ -3,7 +3,7 @@
 // button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>", "hold <x> <y>" and "drag <id> <dx> <dy>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
 // changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
-// is the file the picker returns next, "entry <title>" taps the source navigator's entry, "open <address>" opens a link with the app as the system does, "signin cancel" (or "signin ok") has the user cancel (or agree to) the next
+// is the file the picker returns next, "entry <title>" taps the source navigator's entry, "book <title>" the library's book row, "open <address>" opens a link with the app as the system does, "signin cancel" (or "signin ok") has the user cancel (or agree to) the next
 // sign-ins, "ui <id> [value]" taps or sets a control of the page shown, "back" is the device's back button.
 // After each line a new reader frame is written to <data>/frames (and the speed reader's word is printed), and a new popup's texts are printed. Ends at end of input.
 using System.Windows.Input;
@@ -49,6 +49,7 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "setting" && a.Length > 1) MainViewModel.Instance.ApplySettingCommand.Execute(Tuple.Create(a[0], (object)string.Join(' ', a.Skip(1))));
 		else if (name == "pick") DeviceHost.FileToPick = argument;
 		else if (name == "entry") TapEntry(argument ?? "");
+		else if (name == "book") TapBook(argument ?? "");
 		else if (name == "open" && Uri.TryCreate(argument, UriKind.Absolute, out var link)) app.SendOnAppLinkRequestReceived(link);
 		else if (name == "signin") DeviceHost.SignInCancelled = argument == "cancel";
 		else if (name == "fill" || name == "press" || name == "tick") InputOnPopup(name, argument ?? "");
@@ -161,6 +162,13 @@ static void TapEntry(string title)
 {
 	if (MainViewModel.Instance.CurrentSource?.Items.FirstOrDefault(e => e.Title == title) is { } entry) SourceNavigatorContentView.EntryTapped(entry);
 	else Console.WriteLine($"host: no entry {title}");
+}
+
+// "book <title>": a tap on the library's book row of that title.
+static void TapBook(string title)
+{
+	if (MainViewModel.Instance.LibraryFilteredList.OfType<BookViewModel>().FirstOrDefault(b => b.BookTitle == title) is { } bvm) BookListContentView.BookTapped(new FredaGrid { ActionParameter = bvm });
+	else Console.WriteLine($"host: no book {title}");
 }
 
 // A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the

@@ -104,6 +104,24 @@ public class LibraryTests
 	}
 
 	[Fact]
+	public void ATapOnABookRowShowsItsDetailPageAndInMultiSelectModePicksOrDropsIt()
+	{
+		var vm = TestApp.Restart(("tap-1", "Tapped", "Ann", new string[0]), ("tap-2", "Also there", "Bob", new string[0]));
+		var row = TestApp.OnUI(() => new FredaGrid { ActionParameter = Book(vm, "tap-1") });
+		TestApp.OnUI(() => BookListContentView.BookTapped(row));
+		TestApp.WaitFor(() => Shell.Current.CurrentPage is BookDetailPage page && ((BookDetailContentView)page.FindByName("cvBookDetail")).BindingContext == Book(vm, "tap-1"));
+		TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
+		TestApp.WaitFor(() => Shell.Current.CurrentPage is StartPage);
+
+		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute("selectall"));
+		TestApp.OnUI(() => BookListContentView.BookTapped(row));
+		Assert.False(Book(vm, "tap-1").IsSelected);
+		TestApp.OnUI(() => BookListContentView.BookTapped(row));
+		Assert.True(Book(vm, "tap-1").IsSelected);
+		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute("selectnone"));
+	}
+
+	[Fact]
 	public void DetailPageShowsTheBookItIsGivenAndNothingWithoutACurrentBook()
 	{
 		var vm = TestApp.Restart(("detail-1", "Shown %41 book", "Ann", new string[0]));
