@@ -12,7 +12,7 @@ public class SourceListContentView : ContentView, IFredaContentView
 	{
 		var add = new Button { Text = FredaView.GetMenuText("source") + " +", FontSize = 10, Padding = 2 };
 		add.Clicked += (o, e) => MainViewModel.Instance.AddSourceCommand.Execute(new Tuple<string, object>("", add));
-		var includeHidden = new CheckBox();
+		var includeHidden = new CheckBox { AutomationId = "sources/includehidden" };
 		includeHidden.SetBinding(CheckBox.IsCheckedProperty, nameof(MainViewModel.SourcesListIncludesHidden));
 		var message = new Label { FontSize = 10, VerticalOptions = LayoutOptions.Center };
 		message.SetBinding(Label.TextProperty, nameof(MainViewModel.SourcesListMessage));

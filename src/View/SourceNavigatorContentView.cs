@@ -27,13 +27,13 @@ public class SourceNavigatorContentView : ContentView, IFredaContentView
 			b.SetBinding(IsEnabledProperty, "CurrentSource." + canPath);
 			buttons.Children.Add(b);
 		}
-		var byDate = new Button { Text = FredaView.GetMenuText("date"), FontSize = 10, Padding = 2 };
+		var byDate = new Button { Text = FredaView.GetMenuText("date"), AutomationId = "source/date", FontSize = 10, Padding = 2 };
 		byDate.SetBinding(IsVisibleProperty, "CurrentSource.CanSortByDate");
 		byDate.Clicked += (o, e) => { if (MainViewModel.Instance.CurrentSource is { } s) s.SortByDate = !s.SortByDate; };
-		var multi = new Button { Text = FredaView.GetMenuText("multiselect"), FontSize = 10, Padding = 2 };
+		var multi = new Button { Text = FredaView.GetMenuText("multiselect"), AutomationId = "source/multiselect", FontSize = 10, Padding = 2 };
 		multi.SetBinding(IsVisibleProperty, "CurrentSource.SupportsMultiSelect");
 		multi.Clicked += (o, e) => { if (MainViewModel.Instance.CurrentSource is { } s) s.IsInMultiSelectMode = !s.IsInMultiSelectMode; };
-		var download = new Button { Text = FredaView.GetMenuText("downloadselected"), FontSize = 10, Padding = 2 };
+		var download = new Button { Text = FredaView.GetMenuText("downloadselected"), AutomationId = "source/downloadselected", FontSize = 10, Padding = 2 };
 		download.SetBinding(IsVisibleProperty, "CurrentSource.IsInMultiSelectMode");
 		download.Clicked += (o, e) => DownloadSelected();
 		buttons.Children.Add(byDate);

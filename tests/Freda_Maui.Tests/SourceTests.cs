@@ -175,11 +175,13 @@ public class SourceTests
 	}
 
 	[Fact]
-	public void TheNavigatorBrowsesAStorageCardsFoldersAndGoesUpAndBack()
+	public void TheNavigatorBrowsesAStorageCardsFoldersSortsThemByDateAndGoesUpAndBack()
 	{
 		string card = Directory.CreateTempSubdirectory("freda-card").FullName;
 		Directory.CreateDirectory(Path.Combine(card, "Sub"));
 		File.WriteAllText(Path.Combine(card, "a.epub"), "x");
+		File.WriteAllText(Path.Combine(card, "c.epub"), "x");
+		File.SetLastWriteTime(Path.Combine(card, "a.epub"), new DateTime(2020, 1, 1));
 		File.WriteAllText(Path.Combine(card, "Sub", "b.fb2"), "x");
 		var vm = FirstRunWith("Folder", out _);
 		TestApp.OnUI(() => MainViewModel.AddSourceFromSyncRecord("Card", "StorageCard", "storagecard|Card|False|" + card, 1));
@@ -187,7 +189,10 @@ public class SourceTests
 		var page = new SourceNavigatorPage();
 		TestApp.OnUI(() => page.ApplyQueryAttributes(new Dictionary<string, object> { ["source"] = "Card" }));
 		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy);
-		Assert.Equal(new[] { "Sub", "a" }, vm.CurrentSource.Items.Select(e => e.Title));
+		Assert.Equal(new[] { "Sub", "a", "c" }, vm.CurrentSource.Items.Select(e => e.Title));
+		TestApp.OnUI(() => Touch.Use(page, "source/date", null));
+		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.Items.Select(e => e.Title).SequenceEqual(new[] { "Sub", "c", "a" }));
+		TestApp.OnUI(() => Touch.Use(page, "source/date", null));
 		Assert.False(vm.CurrentSource.CanNavigateUp);
 		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(vm.CurrentSource.Items[0]));
 		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.CurrentEntryLabel == "Sub");
