@@ -108,10 +108,11 @@ public class LibraryTests
 	{
 		var vm = TestApp.Restart(("tap-1", "Tapped", "Ann", new string[0]), ("tap-2", "Also there", "Bob", new string[0]));
 		var row = TestApp.OnUI(() => new FredaGrid { ActionParameter = Book(vm, "tap-1") });
+		var before = Shell.Current.CurrentPage;
 		TestApp.OnUI(() => BookListContentView.BookTapped(row));
 		TestApp.WaitFor(() => Shell.Current.CurrentPage is BookDetailPage page && ((BookDetailContentView)page.FindByName("cvBookDetail")).BindingContext == Book(vm, "tap-1"));
 		TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
-		TestApp.WaitFor(() => Shell.Current.CurrentPage is StartPage);
+		TestApp.WaitFor(() => Shell.Current.CurrentPage == before);
 
 		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute("selectall"));
 		TestApp.OnUI(() => BookListContentView.BookTapped(row));
