@@ -3,7 +3,7 @@
 // button bound to that command would; "key <code>", "wheel <delta>", "tap <x> <y>", "hold <x> <y>", "swipe <dx> <dy>" and "drag <id> <dx> <dy>" are input on the reader,
 // "Speed <n>" sets the running reading mode's speed, "frame" writes the reader's frame, "setting <name> <value>"
 // changes a setting as the settings page would, "fill", "press" and "tick" are input on the top popup, "pick <path>"
-// is the file the picker returns next, "entry <title>" taps the source navigator's entry, "signin cancel" (or "signin ok") has the user cancel (or agree to) the next
+// is the file the picker returns next, "entry <title>" taps the source navigator's entry, "book <title>" the library's book row, "open <address>" opens a link with the app as the system does, "signin cancel" (or "signin ok") has the user cancel (or agree to) the next
 // sign-ins, "ui <id> [value]" taps or sets a control of the page shown, "back" is the device's back button.
 // After each line a new reader frame is written to <data>/frames (and the speed reader's word is printed), and a new popup's texts are printed. Ends at end of input.
 using System.Windows.Input;
@@ -50,6 +50,8 @@ while ((line = Console.ReadLine()) != null)
 		else if (name == "setting" && a.Length > 1) MainViewModel.Instance.ApplySettingCommand.Execute(Tuple.Create(a[0], (object)string.Join(' ', a.Skip(1))));
 		else if (name == "pick") DeviceHost.FileToPick = argument;
 		else if (name == "entry") TapEntry(argument ?? "");
+		else if (name == "book") TapBook(argument ?? "");
+		else if (name == "open" && Uri.TryCreate(argument, UriKind.Absolute, out var link)) app.SendOnAppLinkRequestReceived(link);
 		else if (name == "signin") DeviceHost.SignInCancelled = argument == "cancel";
 		else if (name == "fill" || name == "press" || name == "tick") InputOnPopup(name, argument ?? "");
 		else Execute(name, argument);
@@ -151,7 +153,7 @@ static void InputOnPopup(string name, string argument)
 	if (name == "fill" && int.TryParse(a[0], out int n) && views.OfType<Entry>().ElementAtOrDefault(n) is { } entry) entry.Text = a.Length > 1 ? a[1] : "";
 	else if (name == "press" && views.OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, argument, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == argument) is { } button) Tap(button);
 	else if (name == "press" && views.OfType<ImageButton>().FirstOrDefault(b => (b.Source as FontImageSource)?.Glyph == argument) is Microsoft.Maui.IButton imageButton) imageButton.Clicked();
-	else if (name == "press" && (FredaView.GetCurrentPage()?.FindByName(argument) as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Microsoft.Maui.IButton>().FirstOrDefault() is { } named) named.Clicked();
+	else if (name == "press" && FredaView.GetCurrentPage() is { } page && (Microsoft.Maui.Controls.Internals.NameScope.GetNameScope(page)?.FindByName(argument) as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Microsoft.Maui.IButton>().FirstOrDefault() is { } named) named.Clicked();
 	else if (name == "press" && popup == null && (FredaView.GetCurrentPage() as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<Button>().FirstOrDefault(b => b.CommandParameter as string == argument) is { } item) Tap(item);
 	else if (name == "tick" && views.OfType<CheckBox>().FirstOrDefault() is { } box) box.IsChecked = !box.IsChecked;
 	else Console.WriteLine($"host: no popup input for {name} {argument}");
@@ -164,11 +166,20 @@ static void TapEntry(string title)
 	else Console.WriteLine($"host: no entry {title}");
 }
 
+// "book <title>": a tap on the library's book row of that title.
+static void TapBook(string title)
+{
+	if (MainViewModel.Instance.LibraryFilteredList.OfType<BookViewModel>().FirstOrDefault(b => b.BookTitle == title) is { } bvm) BookListContentView.BookTapped(new FredaGrid { ActionParameter = bvm });
+	else Console.WriteLine($"host: no book {title}");
+}
+
 // A command of that name on MainViewModel.Instance, else on its CurrentBook, else on its CurrentSource, else on the
 // reader's running reading mode (its AutoReader); a number property of that name there is set, as a slider bound to it would.
 static void Execute(string name, string? argument)
 {
 	var vm = MainViewModel.Instance;
+	// A command that only a premium feature's control reaches goes through that control's check: while they are locked, the premium features message.
+	if (new Dictionary<string, string> { ["FindTextCommand"] = "search", ["SetBookmarkCommand"] = "bookmark", ["ClearBookmarkCommand"] = "bookmark", ["SetHighlightCommand"] = "highlight", ["ClearHighlightCommand"] = "highlight" }.TryGetValue(name, out string? feature) && BookReaderPage.PremiumFeatureIsLocked(feature)) return;
 	foreach (object? target in new object?[] { vm, vm?.GetType().GetProperty("CurrentBook")?.GetValue(vm), vm?.GetType().GetProperty("CurrentSource")?.GetValue(vm), BookReaderPage.Static?.AutoReader })
 	{
 		if (target?.GetType().GetProperty(name)?.GetValue(target) is ICommand command)
