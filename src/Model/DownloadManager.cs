@@ -51,6 +51,7 @@ namespace Freda_Maui.Model
 
                     // before performing immediate download, abort any others for the same book id that may be in the queue
                     AbortOngoingDownloads(task.bookId);
+                    BackgroundDownloader.AddImmediateDownload(task);
                     PerformImmediateDownload(task);
                 }
                 else

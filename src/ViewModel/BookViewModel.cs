@@ -181,8 +181,6 @@ public class BookViewModel : LibraryListItem
 
 	public void FireEventsForDownloadNotCompleted(DownloadTask.State state)
 	{
-		// an aborted task was replaced by another download of the book, which reports how it ends
-		if (state == DownloadTask.State.Aborted) return;
 		SetDownloadState(state);
 		DownloadTerminated?.Invoke(this, new FredaDownloadEventArgs(state));
 	}

@@ -67,6 +67,23 @@ public class DownloadBookCommand : FredaCommand
 					App.LogMessage("ERROR: DownloadBookCommand.Execute: called for a book that has no download URI; book ID: " + bookId);
 					return;
 				}
+				// One download of a book at a time: none starts while the book is downloading or queued, but a download
+				// to open it takes over from one in the background, which it aborts, once that one has ended.
+				if (DownloadManager.DownloadIsOngoing(bookId!) || DownloadManager.DownloadIsWaiting(bookId!))
+				{
+					if (this.openAfterDownloading)
+					{
+						EventHandler<FredaDownloadEventArgs>? ended = null;
+						ended = (o, e) =>
+						{
+							bvm.DownloadTerminated -= ended;
+							if (e.state == DownloadTask.State.Aborted) this.Execute(arg);
+						};
+						bvm.DownloadTerminated += ended;
+						DownloadManager.AbortOngoingDownloads(bookId!);
+					}
+					return;
+				}
 				// A storage-folder book without a FileResult cannot be copied, so only its stale
 				// data files are cleared and no download is started.
 				if (bvm.BookURI.StartsWith("folderstorage:") && fileToDownload == null)

@@ -135,7 +135,6 @@ public class DownloadTests
 			string queued = Directory.GetFiles(cache, "*.part").Single();
 			TestApp.OnUI(() => vm.OpenBookCommand.Execute(bvm.BookId));
 			TestApp.WaitFor(() => !File.Exists(queued), 2);
-			Assert.False(DownloadManager.DownloadIsOngoing(bvm.BookId));
 			TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == bvm.BookId);
 		}
 		finally
@@ -145,6 +144,30 @@ public class DownloadTests
 		Assert.Empty(Directory.GetFiles(cache, "*.part"));
 		Assert.Contains("bookcache", bvm.LocalFileName);
 		Assert.Equal(new FileInfo(bvm.LocalFileName).Length, bvm.TotalBytes);
+		Assert.Single(MainViewModel.ReadJournal(), e => e.actionType == FredaJournalEntry.ActionType.DownloadBook && e.args[0] == bvm.BookId);
+	}
+
+	[Fact]
+	public void OpeningABookAgainWhileItDownloadsStartsNoSecondDownload()
+	{
+		var vm = TestApp.VM;
+		var bvm = AddRemoteBook("dl-twice", "big.epub");
+		Server.ChunkDelayMs = 40;
+		try
+		{
+			TestApp.OnUI(() => vm.OpenBookCommand.Execute(bvm.BookId));
+			TestApp.WaitFor(() => DownloadManager.DownloadIsOngoing(bvm.BookId));
+			TestApp.OnUI(() => vm.OpenBookCommand.Execute(bvm.BookId));
+			TestApp.WaitFor(() => !DownloadManager.DownloadIsOngoing(bvm.BookId) && TestApp.Opened(bvm.BookId) > 0);
+		}
+		finally
+		{
+			Server.ChunkDelayMs = 0;
+		}
+		TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == bvm.BookId);
+		Assert.Single(MainViewModel.ReadJournal(), e => e.actionType == FredaJournalEntry.ActionType.DownloadBook && e.args[0] == bvm.BookId);
+		Assert.Equal(1, TestApp.Opened(bvm.BookId));
+		Assert.Equal(bvm.TotalBytes, bvm.DownloadedSoFar);
 	}
 
 	/// <summary>Adds a source of the type at the address with the credentials, and shows it in the navigator.</summary>
