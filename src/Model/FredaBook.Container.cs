@@ -35,7 +35,7 @@ namespace Freda_Maui.Model
             switch (fileType)
             {
                 case FileTypeForHref.Epub: OpenEpub(); break;
-                case FileTypeForHref.Html: AddChapter(localFile, null); title = Path.GetFileNameWithoutExtension(localFile); break;
+                case FileTypeForHref.Html: AddChapter(localFile, null); break;
                 case FileTypeForHref.Text: OpenText(); break;
                 case FileTypeForHref.Fb2: OpenFb2(); break;
                 case FileTypeForHref.Pdf: OpenPdf(); break;
@@ -153,7 +153,6 @@ namespace Freda_Maui.Model
             catch (DecoderFallbackException) { text = Encoding.Latin1.GetString(bytes); }
             text = text.Replace("\r\n", "\n");
             var paras = (text.Contains("\n\n") ? text.Split("\n\n") : text.Split('\n')).Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
-            title = Path.GetFileNameWithoutExtension(_localFile);
             for (int i = 0; i == 0 || i < paras.Count; i += 200)
             {
                 var sb = new StringBuilder("<html><head><title></title></head><body>");

@@ -130,6 +130,27 @@ public class BackupTests
 	}
 
 	[Fact]
+	public void ARestoredTextBookKeepsTheTitleOfItsRowAndItsBookmarks()
+	{
+		var vm = TestApp.VM;
+		const string id = "backup-txt", title = "Plain Notes";
+		string file = Path.Combine(App.CachedBookFilesFolder, id + ".txt"), journal = Path.Combine(Folder(), "backup.jnl");
+		File.WriteAllText(file, "Some plain notes.");
+		TestApp.OnUI(() => vm.AddBook(new BookViewModel { BookId = id, BookTitle = title, Author = Author }, new List<object> { "FileExt", ".txt", "LocalFileName", file }, false));
+		BookmarksStore.UpdateBookmarkRows(id, 0, 1, r => new BookmarkRow(id, 0, 1, "plain", "a note", "", "", 1, 2, "", 3, "", 5));
+		var log = new List<string>();
+		Assert.True(Run(vm.CreateBackupCommand, new BackupParameters { location = journal, includeSources = false, includeSettings = false }, log));
+		TestApp.OnUI(() => vm.Sync_DeleteBookCommand.Execute(id));
+		BookmarksStore.DeleteBookmarkRows(id);
+
+		Assert.True(Run(vm.LoadBackupCommand, new BackupParameters { location = journal }, log));
+		var bvm = Assert.Single(vm.LibraryList, b => b.Author == Author && b.FileExt == ".txt");
+		Assert.Equal(title, bvm.BookTitle);
+		Assert.Equal("a note", Assert.Single(BookmarksStore.GetBookmarkRows(bvm.BookId)).Annotation);
+		TestApp.OnUI(() => vm.Sync_DeleteBookCommand.Execute(bvm.BookId));
+	}
+
+	[Fact]
 	public void BackupToOneDriveAndRestoreFromItBringBackTheBookWithItsFileAndCover()
 	{
 		Setup();
