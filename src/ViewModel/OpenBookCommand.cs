@@ -125,18 +125,18 @@ public class OpenBookCommand : FredaCommand
 						{
 							vm.ApplySettingCommand.Execute(new Tuple<string, object>("hyphenationrules", hyphenationRules));
 						}
+						// A book that fails to open leaves the current book, its ticks and the book to reopen as they were.
+						if (!BookLoader.OpenBook(bvm, wr, commandSource == CommandSource.UserAction))
+						{
+							StorageHelper.StoreSetting("CurrentBookId", recentBookId, true);
+							FredaView.ShowBookFailedToDownloadAndOpenPopup(bvm.BookTitle);
+							return;
+						}
 						DispatcherHelper.CheckBeginInvokeOnUI(() =>
 						{
 							this.vm.ApplyBookAttributeAssignments(bvm, new List<object> { "LastOpenedTicks", DateTime.UtcNow.Ticks }, commandSource == CommandSource.UserAction);
 							this.vm.CurrentBook = bvm;  // ensure this is up-to-date
 						});
-						// CurrentBook is set via the UI queue while the book loads on this thread,
-						// so the two are not ordered.
-						if (!BookLoader.OpenBook(bvm, wr, commandSource == CommandSource.UserAction))
-						{
-							FredaView.ShowBookFailedToDownloadAndOpenPopup(bvm.BookTitle);
-							return;
-						}
 
 						this.vm.AddToJournal(new FredaJournalEntry(
 							FredaJournalEntry.ActionType.OpenBook,

@@ -178,4 +178,19 @@ public class OpenBookTests
 		Assert.Contains(TestApp.OnUI(() => ReaderTests.All(popup).OfType<Label>().ToList()), l => l.Text == "The book broken.epub could not be opened.");
 		TestApp.OnUI(() => popup.Dismiss());
 	}
+
+	[Fact]
+	public void AFailedOpenLeavesTheCurrentBookItsTicksAndTheBookToReopen()
+	{
+		var vm = TestApp.VM;
+		Open("current.txt", Encoding.UTF8.GetBytes("Still reading this."));
+		TestApp.OnUI(() => vm.ReaderPageChangePositionCommand.Execute(Tuple.Create("test:current.txt", 0, 1)));
+		var current = vm.CurrentBook;
+		Open("damaged.epub", Zip(("mimetype", "application/epub+zip")), () => Freda_Maui.View.FredaView.GetTopPopup(null) != null);
+		TestApp.OnUI(() => (Freda_Maui.View.FredaView.GetTopPopup(null) as Freda_Maui.View.FredaPopupBox)!.Dismiss());
+		Assert.Equal(("test:current.txt", "test:current.txt"), (current.BookId, vm.CurrentBook.BookId));
+		Assert.True(vm.LibraryList.Single(b => b.BookId == "test:damaged.epub").LastOpenedTicks < current.LastOpenedTicks);
+		Assert.DoesNotContain(MainViewModel.ReadJournal(), e => e.args[0] == "test:damaged.epub");
+		Assert.Equal("test:current.txt", StorageHelper.GetSetting("CurrentBookId", ""));
+	}
 }
