@@ -232,15 +232,22 @@ namespace Freda_Maui.Model
             for (int ch = 0; target.Length > 0 && ch < b.chapters.Count; ch++)
             {
                 var f = WordCache.GetCacheFile(b.loadedBookId, ch);
-                var words = Enumerable.Range(0, f.NumWordRows()).Select(i => f.GetWordRow(i)).Where(w => !w.isImage).ToList();
+                var rows = Enumerable.Range(0, f.NumWordRows()).Select(i => f.GetWordRow(i)).ToList();
+                // Whole words, as the selection joins them (WordAt): a wordlet with no space before it is part of the word before
+                var parts = new List<List<WordRow>>();
+                for (int i = 0; i < rows.Count; i++)
+                    if (rows[i].isImage) continue;
+                    else if (rows[i].noSpaceBefore && i > 0 && !rows[i - 1].isImage) parts[^1].Add(rows[i]);
+                    else parts.Add(new List<WordRow> { rows[i] });
+                var words = parts.Select(p => (first: p[0], s: string.Concat(p.Select(w => w.s)), all: p)).ToList();
                 for (int i = 0; i + target.Length <= words.Count; i++)
                     if (Enumerable.Range(0, target.Length).All(k => words[i + k].s.ToLowerInvariant().Contains(target[k])))
                     {
-                        found.AddRange(Enumerable.Range(0, target.Length).Select(k => new WordRef(ch, words[i + k].indexInList)));
+                        found.AddRange(words.Skip(i).Take(target.Length).SelectMany(w => w.all).Select(w => new WordRef(ch, w.indexInList)));
                         // The hit in its context: up to five words each side
                         string before = string.Join(" ", words.Skip(Math.Max(0, i - 5)).Take(Math.Min(i, 5)).Select(w => w.s)), hit = string.Join(" ", words.Skip(i).Take(target.Length).Select(w => w.s));
                         int start = before.Length + (before.Length > 0 ? 1 : 0);
-                        hits.Add(new FoundTextEventArgs(new WordRef(ch, words[i].indexInList), (before + " " + hit + " " + string.Join(" ", words.Skip(i + target.Length).Take(5).Select(w => w.s))).Trim(), start, start + hit.Length));
+                        hits.Add(new FoundTextEventArgs(new WordRef(ch, words[i].first.indexInList), (before + " " + hit + " " + string.Join(" ", words.Skip(i + target.Length).Take(5).Select(w => w.s))).Trim(), start, start + hit.Length));
                     }
             }
             lock (b.foundText)

@@ -222,6 +222,16 @@ public class MarksTests
 	}
 
 	[Fact]
+	public void SearchFindsAWholeWordThatIsStoredInHyphenationPieces()
+	{
+		using var unlocked = TestApp.PremiumFeaturesUnlocked();
+		ReaderTests.Open("test:search.epub", ReaderTests.Epub(ReaderTests.Ch("<p>My grandfather kept many notebooks</p>"), ReaderTests.Ch("<p>Two</p>"), ReaderTests.Ch("<p>Three</p>")));
+		Do("search");
+		Type("grandfather");
+		TestApp.WaitFor(() => BookReaderPage.SelectedWordStart?.text == "grandfather");
+	}
+
+	[Fact]
 	public void TheDictionaryOpensTheChosenSiteWithTheSelectedWord()
 	{
 		using var unlocked = TestApp.PremiumFeaturesUnlocked();
