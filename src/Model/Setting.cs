@@ -123,7 +123,7 @@ public class Setting
 			if (t == typeof(int)) return int.Parse(s, CultureInfo.InvariantCulture);
 			if (t == typeof(float)) return float.Parse(s, CultureInfo.InvariantCulture);
 			if (t == typeof(double)) return double.Parse(s, CultureInfo.InvariantCulture);
-			if (t == typeof(Color)) return Color.FromArgb(s);
+			if (t == typeof(Color)) return Color.TryParse(s, out Color c) ? c : throw new FormatException();
 			if (t == typeof(System.Text.Encoding)) return System.Text.Encoding.GetEncoding(s);
 			if (t.IsEnum) return Enum.Parse(t, s);
 			if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(BookStyleOr<>)) return Activator.CreateInstance(t, s, name);

@@ -188,6 +188,23 @@ public class SettingsTests
 	}
 
 	[Fact]
+	public void AnUnreadableColourTypedIsRefusedAndTheSettingKeepsItsValue()
+	{
+		try
+		{
+			ShowPage<SettingsPage>(() => FredaPageNavigation.GoToSettingsPage("textappearance"));
+			Use("fgcolor/rgb", "#FF202020");
+			WaitForSetting("fgcolor", Color.FromArgb("#FF202020"));
+			Use("fgcolor/rgb", "notacolour");
+			Use("hrefcolor/rgb", "");
+			TestApp.WaitFor(() => true);
+			Assert.Equal(Color.FromArgb("#FF202020"), TestApp.VM.GetSettingValue("fgcolor"));
+			Assert.Equal(new Settings()["hrefcolor"].value, TestApp.VM.GetSettingValue("hrefcolor"));
+		}
+		finally { Reset(); }
+	}
+
+	[Fact]
 	public void TheUIThemeFollowsTheThemeSettings()
 	{
 		try
