@@ -151,7 +151,8 @@ public partial class MainViewModel
 	/// <summary>
 	/// Sets the source's attributes: "SourceName", "IsHidden", or one of its details (its
 	/// DetailNames, e.g. "website", "username"). A user's change is journalled as the source added
-	/// again with its new details (after its old name deleted, for a new name).
+	/// again with its new details (after its old name deleted, for a new name). A name that is empty or taken
+	/// refuses the whole change, which journals nothing.
 	/// </summary>
 	public void ApplySourceAttributeAssignments(SourceViewModel svm, List<object> nameValuePairs, bool syncToOtherDevices)
 	{
@@ -165,7 +166,7 @@ public partial class MainViewModel
 				if (string.IsNullOrWhiteSpace(value) || (value != svm.SourceName && GetSourceViewModel(value) != null))
 				{
 					App.LogMessage($"ERROR: MainViewModel.ApplySourceAttributeAssignments: can't name source '{svm.SourceName}' '{value}'");
-					continue;
+					return;
 				}
 				string user = svm.SourceModel.GetDetail("username"), pwd = svm.SourceModel.GetDetail("password");
 				svm.SourceModel.Label = value;

@@ -86,6 +86,21 @@ public class SourceTests
 	}
 
 	[Fact]
+	public void ANewSourceGivenATakenNameIsRefusedAndJournalsNothing()
+	{
+		var vm = TestApp.VM;
+		TestApp.OnUI(() => vm.AddSourceCommand.Execute(new Tuple<string, object>("OpdsCatalog", new Point(1, 1))));
+		var svm = vm.SourcesList.Last();
+		int entries = MainViewModel.ReadJournal().Count;
+		var fields = PopupViews().OfType<Entry>().ToList();
+		TestApp.OnUI(() => { fields[0].Text = vm.SourcesList[0].SourceName; fields[1].Text = "http://127.0.0.1:8080/opds"; });
+		Press("save");
+		Assert.Equal(entries, MainViewModel.ReadJournal().Count);
+		Assert.Equal("", svm.SourceModel.GetDetail("website"));
+		TestApp.OnUI(() => vm.DeleteSourceCommand.Execute(svm.SourceName));
+	}
+
+	[Fact]
 	public void HiddenSourcesLeaveTheListUntilIncludedOrUnhiddenAndStayHiddenOverRestart()
 	{
 		var vm = FirstRunWith("Website", out string name);
