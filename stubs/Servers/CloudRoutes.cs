@@ -3,7 +3,9 @@
 // its sign-in under /graph/oauth2), as the user's Dropbox (API v2 and its sign-in under /dropbox) and as a
 // Synology NAS whose shares are the folder's sub-folders (File Station web API under /webapi, user and password
 // the server's). The sign-in pages answer at once, as a user who agrees: /authorize sends the browser back to
-// the app's callback with a code, which /token turns into bearer tokens (PKCE checked). Called routes only.
+// the app's callback with a code, which /token turns into bearer tokens (PKCE checked). The tokens issued, with
+// their expiry, are kept in the folder's .tokens file (left out of its listings), so that a server started again
+// on the same folder still knows them. Called routes only.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
@@ -16,11 +18,17 @@ namespace Freda_Maui.Stubs.Servers;
 public sealed class CloudRoutes
 {
 	readonly LocalServer _server;
-	readonly ConcurrentDictionary<string, string> _codes = new(), _tokens = new(), _sids = new();
+	readonly ConcurrentDictionary<string, string> _codes = new(), _sids = new();
+	readonly ConcurrentDictionary<string, (string kind, DateTime expires)> _tokens = new();
+
+	string TokensFile => Path.Combine(_server.Folder, ".tokens");
 
 	CloudRoutes(LocalServer server)
 	{
 		_server = server;
+		if (System.IO.File.Exists(TokensFile))
+			foreach (string[] t in System.IO.File.ReadAllLines(TokensFile).Select(l => l.Split(' ')))
+				_tokens[t[0]] = (t[1], new DateTime(long.Parse(t[2]), DateTimeKind.Utc));
 		server.Routes["graph"] = Graph;
 		server.Routes["dropbox"] = Dropbox;
 		server.Routes["webapi"] = Synology;
@@ -57,6 +65,9 @@ public sealed class CloudRoutes
 		return full.StartsWith(_server.Folder) ? full.TrimEnd('/') : null;
 	}
 
+	/// <summary>The folder's entries, without the tokens file.</summary>
+	string[] Entries(string folder) => Directory.GetFileSystemEntries(folder).Where(e => e != TokensFile).ToArray();
+
 	string Relative(string full) => Path.GetRelativePath(_server.Folder, full).Replace('\\', '/') is var r && r == "." ? "" : r;
 
 	/// <summary>The sign-in service: the authorize page (agreed at once) and the token endpoint; true when it answered.</summary>
@@ -76,7 +87,7 @@ public sealed class CloudRoutes
 		{
 			"authorization_code" => _codes.TryRemove(form["code"] ?? "", out string? expected)
 				&& expected == Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(form["code_verifier"] ?? ""))).TrimEnd('=').Replace('+', '-').Replace('/', '_') + " " + form["redirect_uri"],
-			"refresh_token" => _tokens.TryGetValue(form["refresh_token"] ?? "", out string? kind) && kind == "refresh",
+			"refresh_token" => _tokens.TryGetValue(form["refresh_token"] ?? "", out var token) && token.kind == "refresh",
 			_ => false,
 		};
 		if (!granted)
@@ -85,14 +96,15 @@ public sealed class CloudRoutes
 			return true;
 		}
 		string access = NewSecret(), refresh = NewSecret();
-		_tokens[access] = "access";
-		_tokens[refresh] = "refresh";
+		_tokens[access] = ("access", DateTime.UtcNow.AddSeconds(3600));
+		_tokens[refresh] = ("refresh", DateTime.MaxValue);
+		lock (_tokens) System.IO.File.WriteAllLines(TokensFile, _tokens.Select(t => $"{t.Key} {t.Value.kind} {t.Value.expires.Ticks}"));
 		Json(ctx, new { token_type = "Bearer", access_token = access, refresh_token = refresh, expires_in = 3600, scope = form["scope"] ?? "" });
 		return true;
 	}
 
 	bool Authorised(HttpListenerContext ctx) =>
-		ctx.Request.Headers["Authorization"] is string h && h.StartsWith("Bearer ") && _tokens.TryGetValue(h.Substring(7), out string? kind) && kind == "access";
+		ctx.Request.Headers["Authorization"] is string h && h.StartsWith("Bearer ") && _tokens.TryGetValue(h.Substring(7), out var token) && token.kind == "access" && token.expires > DateTime.UtcNow;
 
 	// ---- Microsoft Graph: the drive is the folder; an item's id is its path from the folder, hex-coded, and "root" for the folder.
 
@@ -112,7 +124,7 @@ public sealed class CloudRoutes
 			["size"] = dir ? 0 : ((FileInfo)info).Length,
 			["lastModifiedDateTime"] = info.LastWriteTimeUtc.ToString("yyyy-MM-ddTHH:mm:ssZ"),
 			["parentReference"] = rel == "" ? null : new { driveId = "local", id = Id(Relative(Path.GetDirectoryName(full)!)) },
-			[dir ? "folder" : "file"] = dir ? new { childCount = Directory.GetFileSystemEntries(full).Length } : new { mimeType = "application/octet-stream" },
+			[dir ? "folder" : "file"] = dir ? new { childCount = Entries(full).Length } : new { mimeType = "application/octet-stream" },
 		};
 	}
 
@@ -141,7 +153,7 @@ public sealed class CloudRoutes
 		else if (full == null || !Path.Exists(full))
 			Json(ctx, new { error = new { code = "itemNotFound", message = "The resource could not be found." } }, 404);
 		else if (sub == "/children")
-			Json(ctx, new { value = Directory.GetFileSystemEntries(full).Order().Select(Item) });
+			Json(ctx, new { value = Entries(full).Order().Select(Item) });
 		else if (sub == "/content")
 			File(ctx, full);
 		else
@@ -168,7 +180,7 @@ public sealed class CloudRoutes
 			Json(ctx, new { error_summary = "path/not_found/..", error = new { tag = "path" } }, 409);
 			return;
 		}
-		var all = Directory.GetFileSystemEntries(full).Order().ToList();
+		var all = Entries(full).Order().ToList();
 		int end = Math.Min(all.Count, offset + _server.PageSize);
 		string cursor = Convert.ToBase64String(Encoding.UTF8.GetBytes(end + "|" + path));
 		Json(ctx, new { entries = all.Skip(offset).Take(end - offset).Select(DropboxEntry), cursor, has_more = end < all.Count });

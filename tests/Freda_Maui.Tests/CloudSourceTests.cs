@@ -80,6 +80,25 @@ public class CloudSourceTests
 	}
 
 	[Fact]
+	public void OneDriveAndDropboxSignInsOutliveARestartOfTheCloudServer()
+	{
+		_ = TestApp.App;
+		Cloud("Kept Shelf/Kept.epub", DownloadTests.Epub("Kept Book", "Kay"));
+		var sources = new[] { "OneDrive", "Dropbox" };
+		Assert.All(sources, s => Assert.Equal("", Open(s).StatusMessage));
+		Freda_Maui.Stubs.Servers.CloudRoutes.AddTo(DeviceHost.CloudServer); // started again on its folder
+		DeviceHost.SignInCancelled = true;
+		try
+		{
+			Assert.All(sources, s => Assert.Equal("", Open(s).StatusMessage));
+		}
+		finally
+		{
+			DeviceHost.SignInCancelled = false;
+		}
+	}
+
+	[Fact]
 	public void SynologySourceReportsAWrongPasswordThenListsSharesAndDownloads()
 	{
 		_ = TestApp.App;
