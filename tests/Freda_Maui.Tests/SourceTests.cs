@@ -208,6 +208,7 @@ public class SourceTests
 		TestApp.OnUI(() => Touch.Use(page, "source/date", null));
 		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.Items.Select(e => e.Title).SequenceEqual(new[] { "Sub", "c", "a" }));
 		TestApp.OnUI(() => Touch.Use(page, "source/date", null));
+		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.Items.Select(e => e.Title).SequenceEqual(new[] { "Sub", "a", "c" }));
 		Assert.False(vm.CurrentSource.CanNavigateUp);
 		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(vm.CurrentSource.Items[0]));
 		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.CurrentEntryLabel == "Sub");
