@@ -18,7 +18,8 @@ public partial class App : Application
 	/// </summary>
 	public static bool ApplicationSuspended { get; set; }
 
-	public static string MyDeviceId { get; private set; } = "00000000";
+	/// <summary>This device's id, from its Android id.</summary>
+	public static string MyDeviceId => ExtendedDeviceInfo.DeviceId();
 
 	public static string AppDataFolder => FileSystem.AppDataDirectory;
 	public static string TempFolder => MakeFolder(Path.Combine(FileSystem.CacheDirectory, "temp"));
@@ -29,7 +30,6 @@ public partial class App : Application
 	public App()
 	{
 		LogMessage("INFO: App: starting");
-		MyDeviceId = ExtendedDeviceInfo.DeviceId();
 		LogMessage($"INFO: App: data folder {AppDataFolder}, device {MyDeviceId}");
 		FredaView.Instance = new FredaView();
 		LogMessage("INFO: App: view created");

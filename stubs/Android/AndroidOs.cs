@@ -1,7 +1,8 @@
 // Stand-in for the Android binding types (Android.OS, Android.Provider, Android.App, Android.Content,
 // Android.Content.PM, Android.Runtime, Android.Util, Android.Icu.Text): there is no Android here. Instead:
 // Build reports fixed plain values of a virtual phone (model "Host", Android 14, API 34); the secure
-// Android id is a stable id of this machine (/etc/machine-id, else the host name); Activity, Context and
+// Android id is a stable id of this machine (/etc/machine-id, else the host name) and of the data folder, so
+// that each data folder is a phone of its own; Activity, Context and
 // Application are plain objects that remember what is set on them; ParcelFileDescriptor opens a real file.
 // Called members only.
 using System.Reflection;
@@ -201,12 +202,12 @@ namespace Android.Provider
 
             /// <summary>
             /// <see cref="AndroidId"/> gives a stable id of this machine (contents of /etc/machine-id, else
-            /// the host name); any other setting is unknown (null), as on a phone that has no such key.
+            /// the host name) and the data folder; any other setting is unknown (null), as on a phone that has no such key.
             /// </summary>
             public static string GetString(Android.Content.ContentResolver resolver, string name)
             {
                 if (name == AndroidId)
-                    return _MachineId.Value;
+                    return _MachineId.Value + ":" + Freda_Maui.Stubs.Host.DeviceHost.DataFolder;
                 return null;
             }
 
