@@ -2,10 +2,106 @@ using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.Model;
 
-/// <summary>Keeps a restore and a journal sync from running at once.</summary>
+/// <summary>
+/// Syncs this device's journal with the other devices'; DoingJournalWork keeps a restore and a journal sync from
+/// running at once.
+/// </summary>
 public static class FredaJournal
 {
 	public static bool DoingJournalWork { get; set; }
+
+	/// <summary>
+	/// With the autosync setting on and premium features unlocked, syncs at the backup panel's location; else does
+	/// nothing and gives false.
+	/// </summary>
+	public static Task<bool> AutoSyncAsync()
+	{
+		var vm = MainViewModel.Instance;
+		string folder = Freda_Maui.View.BackupRestoreContentView.SyncFolder;
+		if (vm?.GetSettingValue("autosync") is not true || vm.PremiumFeaturesLocked || folder == null) return Task.FromResult(false);
+		return SyncAsync(folder, (level, message) => App.LogMessage(level + ": " + message));
+	}
+
+	/// <summary>
+	/// Writes this device's journal to the folder (OneDrive's freda/save when it is "") as &lt;device id&gt;.jnl, then
+	/// reads the other devices' journals there. Their entries for other devices that are newer than the last one
+	/// applied from each device, and this device's own entries, become actions that in time order build the replay
+	/// list by their rules (the actions still to come are the review list); those of other devices are replayed
+	/// as a restore replays them.
+	/// </summary>
+	public static async Task<bool> SyncAsync(string folder, Action<string, string> logger)
+	{
+		if (DoingJournalWork)
+		{
+			logger("INFO", "*** journal sync: skipped, another journal job is running");
+			return false;
+		}
+		DoingJournalWork = true;
+		bool oneDrive = folder == "";
+		var cts = new CancellationTokenSource();
+		string mine = App.MyDeviceId + ".jnl", temp = Path.Combine(App.TempFolder, $"{Guid.NewGuid():N}.jnl");
+		try
+		{
+			logger("INFO", "*** journal sync: writing this device's journal to " + (oneDrive ? "OneDrive" : folder) + " as " + mine);
+			if (!oneDrive)
+				MainViewModel.CopyJournal(Path.Combine(Directory.CreateDirectory(folder).FullName, mine));
+			else if (MainViewModel.CopyJournal(temp))
+				await OneDriveConnector.UploadFileAsync("freda/save/" + mine, temp, null, cts.Token);
+
+			var journals = new Dictionary<string, List<FredaJournalEntry>>();
+			string saveId = oneDrive ? await OneDriveConnector.GetIdForFileAsync("freda/save", cts.Token) : null;
+			var names = !oneDrive ? Directory.GetFiles(folder).Select(Path.GetFileName).ToList()
+				: saveId == "" ? new List<string>() : (await OneDriveConnector.ListFolderAsync(saveId, cts.Token)).entries.Select(e => e.name).ToList();
+			foreach (string name in names.Where(n => n != mine && System.Text.RegularExpressions.Regex.IsMatch(n, "^[0-9A-F]{8}\\.jnl$")))
+			{
+				if (oneDrive && !await OneDriveConnector.DownloadFileByPathAsync("freda/save/" + name, temp, null, cts.Token))
+				{
+					logger("ERROR", ":: journal sync: can't download the journal " + name);
+					continue;
+				}
+				journals[name.Substring(0, 8)] = MainViewModel.ReadJournal(oneDrive ? temp : Path.Combine(folder, name));
+			}
+
+			var actions = MainViewModel.ReadJournal().SelectMany(e => JournalSyncAction.CreateActionsForJournalEntry(e, App.MyDeviceId, false, false, logger) ?? new()).ToList();
+			foreach (var (device, entries) in journals)
+			{
+				long last = StorageHelper.GetSettingLong("journalsync_" + device, 0);
+				foreach (var e in entries.Where(e => e.syncToOtherDevices && e.timeStamp.Ticks > last))
+					actions.AddRange(JournalSyncAction.CreateActionsForJournalEntry(e, device, true, false, logger) ?? new());
+			}
+			var review = actions.OrderBy(a => a.timeStamp).ToList();
+			var replay = new List<JournalSyncAction>();
+			while (review.Count > 0)
+			{
+				var action = review[0];
+				review.RemoveAt(0);
+				action.AddAndCondenseActions(replay, review, logger);
+			}
+
+			var toDo = replay.Where(a => a.needsToBeApplied).ToList();
+			logger("INFO", $"journal sync: {toDo.Count} actions of {journals.Count} other devices must be performed");
+			foreach (var action in toDo)
+			{
+				logger("INFO", $":: journal sync: applying action of type {action.GetType()}");
+				await action.ReplayAsync(logger, cts, folder);
+			}
+			foreach (var (device, entries) in journals.Where(j => j.Value.Count > 0))
+				StorageHelper.StoreSetting("journalsync_" + device, entries.Max(e => e.timeStamp.Ticks).ToString(), true);
+			logger("INFO", "*** journal sync: completed");
+			return true;
+		}
+		catch (Exception ex)
+		{
+			App.LogMessage("ERROR: FredaJournal.SyncAsync: ", ex);
+			logger("ERROR", "*** journal sync: failed: " + ex.Message);
+			return false;
+		}
+		finally
+		{
+			FredaModel.FileDeleteIfExists(temp);
+			DoingJournalWork = false;
+		}
+	}
 }
 
 /// <summary>

@@ -84,9 +84,9 @@ public static class LicenceManager
 	/// Checks the licence (the store's purchase state, then the licence server) and locks or unlocks
 	/// premium features by the result; when they stay locked and showFailureAlert, says why.
 	/// </summary>
-	public static void CheckPremiumFeaturesLicence(bool showFailureAlert)
+	public static Task CheckPremiumFeaturesLicence(bool showFailureAlert)
 	{
-		_ = Task.Run(async () =>
+		return Task.Run(async () =>
 		{
 			try
 			{

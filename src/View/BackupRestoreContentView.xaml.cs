@@ -18,7 +18,9 @@ public partial class BackupRestoreContentView : ContentView, IFredaContentView
         InitializeComponent();
         Instance = this;
         pkLocation.ItemsSource = new List<string> { Localization.BackupRestorePage_Location_OneDrive, Localization.BackupRestorePage_Location_ChooseLocalFolder };
-        pkLocation.SelectedIndex = 0;
+        pkLocation.SelectedIndex = StorageHelper.GetSettingInteger("backuplocation", 0);
+        enFolder.Text = StorageHelper.GetSetting("backupfolder", "");
+        enFolder.TextChanged += (o, e) => StorageHelper.StoreSetting("backupfolder", enFolder.Text ?? "", true);
         cvLog.ItemsSource = log;
         cvLog.ItemTemplate = new DataTemplate(() => new LogEntryTemplate().LoadDataTemplate());
         UpdateOneDriveStatus();
@@ -59,7 +61,11 @@ public partial class BackupRestoreContentView : ContentView, IFredaContentView
     private void Location_Changed(object sender, EventArgs e)
     {
         enFolder.IsVisible = pkLocation.SelectedIndex == 1;
+        StorageHelper.StoreSetting("backuplocation", pkLocation.SelectedIndex.ToString(), true);
     }
+
+    /// <summary>The place of journal syncs, kept from the last use of the panel: its local folder, "" for OneDrive, or null when no folder is chosen.</summary>
+    public static string SyncFolder => StorageHelper.GetSettingInteger("backuplocation", 0) == 0 ? "" : StorageHelper.GetSetting("backupfolder", "") is { Length: > 0 } folder ? folder : null;
 
     private async void ChooseFile_Clicked(object sender, EventArgs e)
     {

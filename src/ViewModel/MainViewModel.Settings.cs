@@ -103,6 +103,9 @@ public partial class MainViewModel
 				Freda_Maui.View.Pages.StartPage.Static?.SetBackgroundImage();
 			}
 			App.ApplyDeviceSettings(changes.Select(c => c.Item1));
+			// Auto-sync is a premium feature: turned on while they are locked, it says so, and nothing syncs.
+			if (syncToOtherDevices && PremiumFeaturesLocked && changes.Any(c => c.Item1 == "autosync" && c.Item3 is true))
+				Freda_Maui.View.Pages.BookReaderPage.ShowPremiumFeaturesNaggingMessage(FredaView.GetLocalizedString("PremiumFeature_AutosyncMessage"));
 			SettingsChanged?.Invoke(this, new SettingsChangedEventArgs(changes));
 		});
 	}

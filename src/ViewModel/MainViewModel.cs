@@ -139,7 +139,8 @@ public partial class MainViewModel : BindableBase
 				FredaView.Instance.ApplyThemeColours(GetFredaUITheme(), GetFredaUIThemeIsDark());
 				App.ApplyDeviceSettings(new[] { "chosenorientation", "fullscreenmode", "dontsleep", "brightness" });
 				FredaView.ViewAndModelInitialised();
-				LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false);
+				// Once the licence is checked, the journal syncs with the other devices' (when autosync is on and premium features unlocked).
+				LicenceManager.CheckPremiumFeaturesLicence(showFailureAlert: false).ContinueWith(t => DispatcherHelper.CheckBeginInvokeOnUI(() => FredaJournal.AutoSyncAsync()));
 				// The book that was open when the app last stopped opens again at its position.
 				string lastBookId = StorageHelper.GetSetting("CurrentBookId", "");
 				if (Instance.LibraryList.Any(b => b.BookId == lastBookId))
@@ -175,14 +176,15 @@ public partial class MainViewModel : BindableBase
 		}
 	}
 
-	/// <summary>The entries of this device's journal, oldest first.</summary>
-	public static List<FredaJournalEntry> ReadJournal()
+	/// <summary>The entries of this device's journal, or of the journal file given, oldest first.</summary>
+	public static List<FredaJournalEntry> ReadJournal(string path = null)
 	{
 		var entries = new List<FredaJournalEntry>();
+		path ??= JournalFileName;
 		lock (_JournalLock)
 		{
-			if (!File.Exists(JournalFileName)) return entries;
-			using var f = File.OpenRead(JournalFileName);
+			if (!File.Exists(path)) return entries;
+			using var f = File.OpenRead(path);
 			using var r = new BinaryReader(f);
 			while (f.Position < f.Length)
 			{
@@ -190,6 +192,17 @@ public partial class MainViewModel : BindableBase
 			}
 		}
 		return entries;
+	}
+
+	/// <summary>Copies this device's journal to the path; false when it has none.</summary>
+	public static bool CopyJournal(string path)
+	{
+		lock (_JournalLock)
+		{
+			if (!File.Exists(JournalFileName)) return false;
+			File.Copy(JournalFileName, path, true);
+			return true;
+		}
 	}
 
 	// BOOKMARKS AND HIGHLIGHTS **********************************

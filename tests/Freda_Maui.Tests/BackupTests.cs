@@ -177,4 +177,88 @@ public class BackupTests
 		TestApp.WaitFor(() => Shell.Current.CurrentPage == before);
 		Cleanup();
 	}
+
+	/// <summary>
+	/// Two devices (two data folders) with the same local folder as the panel's location and autosync on: while premium
+	/// features are locked nothing syncs; once unlocked, what the first changes reaches the second as it starts, and only once.
+	/// </summary>
+	[Fact]
+	public void TwoDevicesWithAutosyncOnSyncTheirJournalsThroughTheSameFolder()
+	{
+		_ = TestApp.App;
+		string home = DeviceHost.DataFolder, folder = Folder();
+		var books = new[] { ("sync-1", "Synced", "Ann", new string[0]), ("sync-2", "Gone", "Bob", new string[0]) };
+		bool Sync() => TestApp.OnUI(() => FredaJournal.AutoSyncAsync()).Result;
+		void Autosync(MainViewModel vm) => TestApp.OnUI(() => vm.ApplySettingCommand.Execute(Tuple.Create("autosync", (object)true)));
+		MainViewModel Device()
+		{
+			var vm = TestApp.Restart(() => DeviceHost.Install(Folder()), books);
+			FredaPageNavigation.GoTo("backuprestore");
+			TestApp.WaitFor(() => Shell.Current.CurrentPage is BackupRestorePage);
+			SettingsTests.Use("backup/location", "1");
+			SettingsTests.Use("backup/folder", folder);
+			TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
+			return vm;
+		}
+
+		var first = Device();
+		Autosync(first);
+		LicenceTests.WaitForPopupWith(LicenceTests.Text("PremiumFeature_AutosyncMessage"));
+		LicenceTests.CloseAllPopups();
+		Assert.False(Sync());
+		Assert.False(Directory.Exists(folder));
+		using (TestApp.PremiumFeaturesUnlocked())
+		{
+			TestApp.OnUI(() =>
+			{
+				first.ApplyBookTagChanges(first.LibraryList.First(b => b.BookId == "sync-1"), new List<string> { "shared" }, new List<string>(), true);
+				first.ApplySettingCommand.Execute(Tuple.Create("linespacing", (object)150));
+				first.DeleteBookCommand.Execute("sync-2");
+			});
+			Assert.True(Sync());
+
+			var second = Device();
+			TestApp.WaitFor(() => !second.PremiumFeaturesLocked);
+			Autosync(second);
+			second = TestApp.Restart();
+			BookViewModel Synced() => second.LibraryList.First(b => b.BookId == "sync-1");
+			TestApp.WaitFor(() => Synced().Tags.Contains("shared") && Equals(second.GetSettingValue("linespacing"), 150) && second.LibraryList.All(b => b.BookId != "sync-2"));
+
+			TestApp.OnUI(() => { second.ApplySetting("linespacing", 120, false); second.ApplyBookTagChanges(Synced(), new List<string>(), new List<string> { "shared" }, false); });
+			Assert.True(Sync());
+			Assert.Equal(120, second.GetSettingValue("linespacing"));
+			Assert.DoesNotContain("shared", Synced().Tags);
+			TestApp.Restart(() => DeviceHost.Install(home));
+		}
+	}
+
+	/// <summary>
+	/// A sync's merge rules: a deletion from one device is dropped while another device still changes the book, and a
+	/// rename from one device amends the later actions of another on the old title.
+	/// </summary>
+	[Fact]
+	public void ASyncDropsADeletionAnotherDeviceStillNeedsAndAmendsActionsOnARenamedBook()
+	{
+		var vm = TestApp.Restart(("rule-1", "Rule kept", "Ann", new string[0]), ("rule-2", "Rule old", "Bob", new string[0]));
+		string folder = Directory.CreateDirectory(Folder()).FullName;
+		var t = DateTime.UtcNow;
+		void Journal(string device, params FredaJournalEntry[] entries)
+		{
+			using var w = new BinaryWriter(File.Create(Path.Combine(folder, device + ".jnl")));
+			foreach (var e in entries) e.Write(w);
+		}
+		Journal("0000000A",
+			new(FredaJournalEntry.ActionType.DeleteBook, true, new List<string> { "rule-1", "Rule kept", "Ann" }, t),
+			new(FredaJournalEntry.ActionType.AssignBookAttributes, true, new List<string> { "rule-2", "Rule old", "Bob", "BookTitle", "Rule new" }, t.AddSeconds(1)));
+		Journal("0000000B",
+			new(FredaJournalEntry.ActionType.AddBookTags, true, new List<string> { "rule-1", "Rule kept", "Ann", "still-read" }, t.AddSeconds(2)),
+			new(FredaJournalEntry.ActionType.AddBookTags, true, new List<string> { "rule-2", "Rule old", "Bob", "renamed" }, t.AddSeconds(3)));
+
+		Assert.True(TestApp.OnUI(() => FredaJournal.SyncAsync(folder, (level, msg) => { })).Result);
+		Assert.Contains("still-read", vm.LibraryList.First(b => b.BookId == "rule-1").Tags);
+		var renamed = vm.LibraryList.First(b => b.BookId == "rule-2");
+		Assert.Equal("Rule new", renamed.BookTitle);
+		Assert.Contains("renamed", renamed.Tags);
+		TestApp.OnUI(() => { vm.Sync_DeleteBookCommand.Execute("rule-1"); vm.Sync_DeleteBookCommand.Execute("rule-2"); });
+	}
 }

@@ -13,12 +13,12 @@ namespace Freda_Maui.Tests;
 /// </summary>
 public class LicenceTests
 {
-	static string Text(string key) => FredaView.GetLocalizedString(key);
+	internal static string Text(string key) => FredaView.GetLocalizedString(key);
 
-	static void WaitForPopupWith(string text) =>
+	internal static void WaitForPopupWith(string text) =>
 		TestApp.WaitFor(() => TestApp.OnUI(() => FredaView.GetTopPopup(null) != null && InTopPopup<Label>().Any(l => l.Text?.Contains(text) == true)));
 
-	static void CloseAllPopups() => TestApp.OnUI(() => { while (FredaView.GetTopPopup(null) is FredaPopupBox p) p.Dismiss(); });
+	internal static void CloseAllPopups() => TestApp.OnUI(() => { while (FredaView.GetTopPopup(null) is FredaPopupBox p) p.Dismiss(); });
 
 	/// <summary>Taps the start page's banner button, which opens the licence management popup.</summary>
 	static void OpenManagementPopup()

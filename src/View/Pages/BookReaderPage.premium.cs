@@ -27,7 +27,7 @@ public partial class BookReaderPage
 	}
 
 	/// <summary>Shows the feature's message and the nagging message, one at a time, with a way to the licence popup.</summary>
-	void ShowPremiumFeaturesNaggingMessage(string featureMessage)
+	internal static void ShowPremiumFeaturesNaggingMessage(string featureMessage)
 	{
 		if (_ShowPremiumFeaturesNaggingMessageIsRunning) return;
 		_ShowPremiumFeaturesNaggingMessageIsRunning = true;

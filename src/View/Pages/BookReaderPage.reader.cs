@@ -108,6 +108,8 @@ public partial class BookReaderPage
 		};
 		Unloaded += (o, e) => { FredaView.Instance.FredaOnPageUnloaded(this); SetPauseState(true, true); };
 		Appearing += (o, e) => { FredaView.Instance.FredaOnPageAppearing(this); SetPauseState(false, true); };
+		// Leaving the reader syncs the journal with the other devices' (when autosync is on and premium features unlocked).
+		Disappearing += (o, e) => FredaJournal.AutoSyncAsync();
 		NavigatedTo += (o, e) => FredaView.Instance.FredaOnPageNavigatedTo(this);
 		SizeChanged += (o, e) => FetchScreenSizeSettingsFromSkiaSharpView();
 		// A changed setting is drawn anew by the page shown.
