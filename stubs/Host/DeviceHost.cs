@@ -79,13 +79,16 @@ public static class DeviceHost
     /// <summary>True: the user cancels the next sign-ins; false: the user signs in.</summary>
     public static bool SignInCancelled { get; set; }
 
-    /// <summary>Points the app's server settings at the stand-ins, so that no run reaches an outside address.</summary>
+    /// <summary>Points the app's server settings at the stand-ins, so that no run reaches an outside address; a data
+    /// folder installed later (another device) uses the same server, as devices share one cloud.</summary>
     static void PointAtLocalServers()
     {
-        CloudServer?.Dispose();
-        CloudServer = LocalServer.Start(Directory.CreateDirectory(Path.Combine(DataFolder, "cloud")).FullName);
-        CloudRoutes.AddTo(CloudServer);
-        Purchases = PurchaseRoutes.AddTo(CloudServer);
+        if (CloudServer is null)
+        {
+            CloudServer = LocalServer.Start(Directory.CreateDirectory(Path.Combine(DataFolder, "cloud")).FullName);
+            CloudRoutes.AddTo(CloudServer);
+            Purchases = PurchaseRoutes.AddTo(CloudServer);
+        }
         Preferences.Default.Set("LicenceServerUrl", Purchases.LicenceUrl);
         Preferences.Default.Set("paypal_base_url", Purchases.PayPalUrl);
         Preferences.Default.Set("onedrive_graph_url", CloudServer.BaseUrl + "graph/v1.0");

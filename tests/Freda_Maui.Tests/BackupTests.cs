@@ -180,7 +180,8 @@ public class BackupTests
 
 	/// <summary>
 	/// Two devices (two data folders) with the same local folder as the panel's location and autosync on: while premium
-	/// features are locked nothing syncs; once unlocked, what the first changes reaches the second as it starts, and only once.
+	/// features are locked nothing syncs; once unlocked, what the first changes reaches the second (the first syncs as its reader is left, the second as it starts),
+	/// and only once.
 	/// </summary>
 	[Fact]
 	public void TwoDevicesWithAutosyncOnSyncTheirJournalsThroughTheSameFolder()
@@ -188,11 +189,13 @@ public class BackupTests
 		_ = TestApp.App;
 		string home = DeviceHost.DataFolder, folder = Folder();
 		var books = new[] { ("sync-1", "Synced", "Ann", new string[0]), ("sync-2", "Gone", "Bob", new string[0]) };
+		// what the device left saves after a delay (300 ms) lands in its own folder before the next device starts
+		MainViewModel SwitchTo(string data, params (string, string, string, string[])[] b) => TestApp.Restart(() => { Thread.Sleep(400); DeviceHost.Install(data); }, b);
 		bool Sync() => TestApp.OnUI(() => FredaJournal.AutoSyncAsync()).Result;
 		void Autosync(MainViewModel vm) => TestApp.OnUI(() => vm.ApplySettingCommand.Execute(Tuple.Create("autosync", (object)true)));
 		MainViewModel Device()
 		{
-			var vm = TestApp.Restart(() => DeviceHost.Install(Folder()), books);
+			var vm = SwitchTo(Folder(), books);
 			FredaPageNavigation.GoTo("backuprestore");
 			TestApp.WaitFor(() => Shell.Current.CurrentPage is BackupRestorePage);
 			SettingsTests.Use("backup/location", "1");
@@ -201,34 +204,43 @@ public class BackupTests
 			return vm;
 		}
 
-		var first = Device();
-		Autosync(first);
-		LicenceTests.WaitForPopupWith(LicenceTests.Text("PremiumFeature_AutosyncMessage"));
-		LicenceTests.CloseAllPopups();
-		Assert.False(Sync());
-		Assert.False(Directory.Exists(folder));
-		using (TestApp.PremiumFeaturesUnlocked())
+		try
 		{
-			TestApp.OnUI(() =>
+			var first = Device();
+			Autosync(first);
+			LicenceTests.WaitForPopupWith(LicenceTests.Text("PremiumFeature_AutosyncMessage"));
+			LicenceTests.CloseAllPopups();
+			Assert.False(Sync());
+			Assert.False(Directory.Exists(folder));
+			using (TestApp.PremiumFeaturesUnlocked())
 			{
-				first.ApplyBookTagChanges(first.LibraryList.First(b => b.BookId == "sync-1"), new List<string> { "shared" }, new List<string>(), true);
-				first.ApplySettingCommand.Execute(Tuple.Create("linespacing", (object)150));
-				first.DeleteBookCommand.Execute("sync-2");
-			});
-			Assert.True(Sync());
+				ReaderTests.Open();
+				TestApp.OnUI(() =>
+				{
+					first.ApplyBookTagChanges(first.LibraryList.First(b => b.BookId == "sync-1"), new List<string> { "shared" }, new List<string>(), true);
+					first.ApplySettingCommand.Execute(Tuple.Create("linespacing", (object)150));
+					first.DeleteBookCommand.Execute("sync-2");
+				});
+				// leaving the reader syncs: the first device's journal is written to the folder
+				TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
+				TestApp.WaitFor(() => File.Exists(Path.Combine(folder, App.MyDeviceId + ".jnl")) && !FredaJournal.DoingJournalWork);
 
-			var second = Device();
-			TestApp.WaitFor(() => !second.PremiumFeaturesLocked);
-			Autosync(second);
-			second = TestApp.Restart();
-			BookViewModel Synced() => second.LibraryList.First(b => b.BookId == "sync-1");
-			TestApp.WaitFor(() => Synced().Tags.Contains("shared") && Equals(second.GetSettingValue("linespacing"), 150) && second.LibraryList.All(b => b.BookId != "sync-2"));
+				var second = Device();
+				TestApp.WaitFor(() => !second.PremiumFeaturesLocked);
+				Autosync(second);
+				second = TestApp.Restart();
+				BookViewModel Synced() => second.LibraryList.First(b => b.BookId == "sync-1");
+				TestApp.WaitFor(() => Synced().Tags.Contains("shared") && Equals(second.GetSettingValue("linespacing"), 150) && second.LibraryList.All(b => b.BookId != "sync-2"));
 
-			TestApp.OnUI(() => { second.ApplySetting("linespacing", 120, false); second.ApplyBookTagChanges(Synced(), new List<string>(), new List<string> { "shared" }, false); });
-			Assert.True(Sync());
-			Assert.Equal(120, second.GetSettingValue("linespacing"));
-			Assert.DoesNotContain("shared", Synced().Tags);
-			TestApp.Restart(() => DeviceHost.Install(home));
+				TestApp.OnUI(() => { second.ApplySetting("linespacing", 120, false); second.ApplyBookTagChanges(Synced(), new List<string>(), new List<string> { "shared" }, false); });
+				Assert.True(Sync());
+				Assert.Equal(120, second.GetSettingValue("linespacing"));
+				Assert.DoesNotContain("shared", Synced().Tags);
+			}
+		}
+		finally
+		{
+			SwitchTo(home);
 		}
 	}
 
