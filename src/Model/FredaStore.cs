@@ -145,24 +145,20 @@ public static class BookmarksStore
 		if (all.RemoveAll(r => r.BookId == bookId) > 0) FredaStore.Save(HIGHLIGHTS, all);
 	}
 
-	/// <summary>Replaces the bookmark at that place of the book with change(the old one or null); null removes it.</summary>
-	public static void UpdateBookmarkRows(string bookId, int chapter, int word, Func<BookmarkRow, BookmarkRow> change)
+	/// <summary>Replaces the bookmark (or highlight) at that place of the book with change(the old one or null); null removes it.</summary>
+	public static void UpdateMarkRows<T>(string bookId, int chapter, int word, Func<T, T> change) where T : class
 	{
-		var all = FredaStore.Load<BookmarkRow>(BOOKMARKS);
-		var old = all.FirstOrDefault(r => r.BookId == bookId && r.ChapterNumber == chapter && r.WordNumber == word);
+		string name = typeof(T) == typeof(BookmarkRow) ? BOOKMARKS : HIGHLIGHTS;
+		var all = FredaStore.Load<T>(name);
+		var old = all.FirstOrDefault(r => r switch
+		{
+			BookmarkRow b => (b.BookId, b.ChapterNumber, b.WordNumber) == (bookId, chapter, word),
+			HighlightRow h => (h.BookId, h.Chapter, h.Word) == (bookId, chapter, word),
+			_ => false,
+		});
 		all.Remove(old);
-		if (change(old) is BookmarkRow row) all.Add(row);
-		FredaStore.Save(BOOKMARKS, all);
-		ReloadOpenBook(bookId);
-	}
-
-	public static void UpdateHighlightRows(string bookId, int chapter, int word, Func<HighlightRow, HighlightRow> change)
-	{
-		var all = FredaStore.Load<HighlightRow>(HIGHLIGHTS);
-		var old = all.FirstOrDefault(r => r.BookId == bookId && r.Chapter == chapter && r.Word == word);
-		all.Remove(old);
-		if (change(old) is HighlightRow row) all.Add(row);
-		FredaStore.Save(HIGHLIGHTS, all);
+		if (change(old) is T row) all.Add(row);
+		FredaStore.Save(name, all);
 		ReloadOpenBook(bookId);
 	}
 
@@ -203,7 +199,7 @@ public static class BookmarksStore
 		{
 			foreach (var bvm in BooksCalled(e.BookTitle, e.BookAuthor, progressCallback))
 			{
-				UpdateBookmarkRows(bvm.BookId, e.ChapterNumber, e.WordNumber, r => new BookmarkRow(bvm.BookId, e.ChapterNumber, e.WordNumber, e.WordText, e.Annotation, e.LeftContext, e.RightContext, e.BookmarkLength, e.Colour, e.CreatedBy, e.NumWordsInChapter, e.CfiReference, e.LengthInChars));
+				UpdateMarkRows<BookmarkRow>(bvm.BookId, e.ChapterNumber, e.WordNumber, r => new BookmarkRow(bvm.BookId, e.ChapterNumber, e.WordNumber, e.WordText, e.Annotation, e.LeftContext, e.RightContext, e.BookmarkLength, e.Colour, e.CreatedBy, e.NumWordsInChapter, e.CfiReference, e.LengthInChars));
 			}
 		}
 		return Task.FromResult(true);
@@ -215,7 +211,7 @@ public static class BookmarksStore
 		{
 			foreach (var bvm in BooksCalled(e.BookTitle, e.BookAuthor, progressCallback))
 			{
-				UpdateHighlightRows(bvm.BookId, e.Chapter, e.Word, r => new HighlightRow(bvm.BookId, e.Chapter, e.Word, e.HighlightLength, e.Colour, e.CreatedBy, e.NumWordsInChapter, e.CfiReference, e.LengthInChars));
+				UpdateMarkRows<HighlightRow>(bvm.BookId, e.Chapter, e.Word, r => new HighlightRow(bvm.BookId, e.Chapter, e.Word, e.HighlightLength, e.Colour, e.CreatedBy, e.NumWordsInChapter, e.CfiReference, e.LengthInChars));
 			}
 		}
 		return Task.FromResult(true);

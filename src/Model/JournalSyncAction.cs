@@ -103,21 +103,21 @@ public abstract class JournalSyncAction
 				case FredaJournalEntry.ActionType.ChangePosition:
 					return new() { Book(Arg(1), Arg(2), "position", b => vm.Sync_EditBookCommand.Execute(new List<object> { b.BookId, "CurrentPositionChapter", Arg(3), "CurrentPositionWord", Arg(4) })) };
 				case FredaJournalEntry.ActionType.AddBookmark:
-					return new() { Book(Arg(1), Arg(2), "bookmark", b => BookmarksStore.UpdateBookmarkRows(b.BookId, Int(3), Int(4),
+					return new() { Book(Arg(1), Arg(2), "bookmark", b => BookmarksStore.UpdateMarkRows<BookmarkRow>(b.BookId, Int(3), Int(4),
 						r => new BookmarkRow(b.BookId, Int(3), Int(4), Arg(7), Arg(5), Arg(8), Arg(9), Int(10), Int(6), deviceId, Int(11), Arg(12), Int(13)))) };
 				case FredaJournalEntry.ActionType.EditBookmark:
-					return new() { Book(Arg(1), Arg(2), "bookmark", b => BookmarksStore.UpdateBookmarkRows(b.BookId, Int(3), Int(4),
+					return new() { Book(Arg(1), Arg(2), "bookmark", b => BookmarksStore.UpdateMarkRows<BookmarkRow>(b.BookId, Int(3), Int(4),
 						r => { if (r != null) { r.Annotation = Arg(5); r.Colour = Int(6); } return r; })) };
 				case FredaJournalEntry.ActionType.DeleteBookmark:
-					return new() { Book(Arg(1), Arg(2), "bookmark", b => BookmarksStore.UpdateBookmarkRows(b.BookId, Int(3), Int(4), r => null)) };
+					return new() { Book(Arg(1), Arg(2), "bookmark", b => BookmarksStore.UpdateMarkRows<BookmarkRow>(b.BookId, Int(3), Int(4), r => null)) };
 				case FredaJournalEntry.ActionType.AddHighlight:
-					return new() { Book(Arg(1), Arg(2), "highlight", b => BookmarksStore.UpdateHighlightRows(b.BookId, Int(3), Int(4),
+					return new() { Book(Arg(1), Arg(2), "highlight", b => BookmarksStore.UpdateMarkRows<HighlightRow>(b.BookId, Int(3), Int(4),
 						r => new HighlightRow(b.BookId, Int(3), Int(4), Int(6), Int(5), deviceId, Int(7), Arg(8), Int(9)))) };
 				case FredaJournalEntry.ActionType.EditHighlight:
-					return new() { Book(Arg(1), Arg(2), "highlight", b => BookmarksStore.UpdateHighlightRows(b.BookId, Int(3), Int(4),
+					return new() { Book(Arg(1), Arg(2), "highlight", b => BookmarksStore.UpdateMarkRows<HighlightRow>(b.BookId, Int(3), Int(4),
 						r => { if (r != null) r.Colour = Int(5); return r; })) };
 				case FredaJournalEntry.ActionType.DeleteHighlight:
-					return new() { Book(Arg(1), Arg(2), "highlight", b => BookmarksStore.UpdateHighlightRows(b.BookId, Int(3), Int(4), r => null)) };
+					return new() { Book(Arg(1), Arg(2), "highlight", b => BookmarksStore.UpdateMarkRows<HighlightRow>(b.BookId, Int(3), Int(4), r => null)) };
 				case FredaJournalEntry.ActionType.AddSource:
 					return new() { Other("add source " + Arg(0), () => MainViewModel.AddSourceFromSyncRecord(Arg(0), Arg(1), Arg(2), Int(3))) };
 				case FredaJournalEntry.ActionType.DeleteSource:

@@ -143,12 +143,6 @@ public class CreateBackupCommand : FredaCommand
                                 attributes.Add(bvm.LastOpenedTicks.ToString());
                             }
 
-                            // the reading position, so that the restored book opens where it was left
-                            if (bvm.CurrentPositionChapter != 0 || bvm.CurrentPositionWord != 0)
-                            {
-                                attributes.AddRange(new[] { "CurrentPositionChapter", bvm.CurrentPositionChapter.ToString(), "CurrentPositionWord", bvm.CurrentPositionWord.ToString() });
-                            }
-
                             // The entry is emitted only when at least one attribute exists. The
                             // id, title and author are put in front afterwards, so a book with
                             // only Series "X" gives [id, title, author, "Series", "X"].
@@ -386,15 +380,15 @@ public class CreateBackupCommand : FredaCommand
                             }
                         }
 
-                        bool usingOneDrive = true;
+                        bool usingLocal = true;
 
                         // A location with no path separator is treated as a file name in the
                         // OneDrive "freda/save/" folder. Any separator means it is a local file
                         // path.
                         if (parameters.location.Contains('/') || parameters.location.Contains('\\'))
-                            usingOneDrive = false;
+                            usingLocal = false;
 
-                        if (usingOneDrive)
+                        if (usingLocal)
                         {
                             // on Android, we use the app's package storage folder
                             // (otherwise I get into problems at time of download)

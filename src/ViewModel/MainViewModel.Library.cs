@@ -59,18 +59,21 @@ public partial class MainViewModel
 		RebuildFilteredList();
 	}
 
-	private int _SaveIsPending;
+	private readonly System.Runtime.CompilerServices.StrongBox<int> _SaveIsPending = new();
 
-	/// <summary>Saves the library and tags shortly, once for any number of changes made meanwhile.</summary>
-	public void DelayedSaveLibraryAndTags()
+	/// <summary>Runs save shortly, once for any number of calls made meanwhile while pending is set.</summary>
+	private static void DelayedSave(System.Runtime.CompilerServices.StrongBox<int> pending, Action save)
 	{
-		if (Interlocked.Exchange(ref _SaveIsPending, 1) == 1) return;
+		if (Interlocked.Exchange(ref pending.Value, 1) == 1) return;
 		Task.Delay(300).ContinueWith(_ =>
 		{
-			Interlocked.Exchange(ref _SaveIsPending, 0);
-			SaveLibraryAndTags();
+			Interlocked.Exchange(ref pending.Value, 0);
+			save();
 		});
 	}
+
+	/// <summary>Saves the library and tags shortly, once for any number of changes made meanwhile.</summary>
+	public void DelayedSaveLibraryAndTags() => DelayedSave(_SaveIsPending, SaveLibraryAndTags);
 
 	public void SaveLibraryAndTags()
 	{

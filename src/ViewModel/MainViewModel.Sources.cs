@@ -100,23 +100,18 @@ public partial class MainViewModel
 		UpdateFilteredSourceViewRowsMoved();
 	}
 
-	private int _SourcesSaveIsPending;
+	private readonly System.Runtime.CompilerServices.StrongBox<int> _SourcesSaveIsPending = new();
 
 	/// <summary>Saves the sources shortly, once for any number of changes made meanwhile.</summary>
-	public void DelayedSaveSourceInfoRows()
+	public void DelayedSaveSourceInfoRows() => DelayedSave(_SourcesSaveIsPending, () =>
 	{
-		if (Interlocked.Exchange(ref _SourcesSaveIsPending, 1) == 1) return;
-		Task.Delay(300).ContinueWith(_ =>
+		List<string> rows;
+		lock (SourcesListLock)
 		{
-			Interlocked.Exchange(ref _SourcesSaveIsPending, 0);
-			List<string> rows;
-			lock (SourcesListLock)
-			{
-				rows = SourcesList.Select(s => s.Details).ToList();
-			}
-			FredaStore.Save(SOURCES, rows);
-		});
-	}
+			rows = SourcesList.Select(s => s.Details).ToList();
+		}
+		FredaStore.Save(SOURCES, rows);
+	});
 
 	// THE SHOWN LIST ********************************************
 

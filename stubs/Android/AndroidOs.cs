@@ -8,11 +8,10 @@ using System.Reflection;
 
 namespace Android.OS
 {
-    /// <summary>The API levels of the binding's enum that matter here (the stand-in phone is on 34).</summary>
+    /// <summary>The API level of the stand-in phone (34).</summary>
     public enum BuildVersionCodes
     {
-        Lollipop = 21, LollipopMr1 = 22, M = 23, N = 24, NMr1 = 25, O = 26, OMr1 = 27, P = 28, Q = 29,
-        R = 30, S = 31, SV2 = 32, Tiramisu = 33, UpsideDownCake = 34,
+        UpsideDownCake = 34,
     }
 
     /// <summary>Fixed plain values of the virtual phone this host stands in for.</summary>
@@ -32,15 +31,9 @@ namespace Android.OS
     {
     }
 
-    [Flags]
     public enum ParcelFileMode
     {
-        Append = 0x02000000,
-        Truncate = 0x04000000,
-        Create = 0x08000000,
         ReadOnly = 0x10000000,
-        WriteOnly = 0x20000000,
-        ReadWrite = 0x30000000,
     }
 
     /// <summary>An open file; holds a real <see cref="FileStream"/> on the file.</summary>
@@ -59,24 +52,9 @@ namespace Android.OS
         public static ParcelFileDescriptor Open(Java.IO.File file, ParcelFileMode mode)
         {
             ArgumentNullException.ThrowIfNull(file);
-            FileAccess access = (mode & ParcelFileMode.ReadWrite) switch
-            {
-                ParcelFileMode.ReadWrite => FileAccess.ReadWrite,
-                ParcelFileMode.WriteOnly => FileAccess.Write,
-                _ => FileAccess.Read,
-            };
-            FileMode fileMode;
-            if ((mode & ParcelFileMode.Create) != 0)
-                fileMode = (mode & ParcelFileMode.Truncate) != 0 ? FileMode.Create : FileMode.OpenOrCreate;
-            else
-                fileMode = (mode & ParcelFileMode.Truncate) != 0 ? FileMode.Truncate : FileMode.Open;
-            if (access == FileAccess.Read)
-                fileMode = FileMode.Open;
-            if (fileMode == FileMode.Open && !System.IO.File.Exists(file.Path))
+            if (!System.IO.File.Exists(file.Path))
                 throw new FileNotFoundException("No such file: " + file.Path, file.Path);
-            var stream = new FileStream(file.Path, fileMode, access, FileShare.ReadWrite | FileShare.Delete);
-            if ((mode & ParcelFileMode.Append) != 0)
-                stream.Seek(0, SeekOrigin.End);
+            var stream = new FileStream(file.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             return new ParcelFileDescriptor(file.Path, stream);
         }
 
@@ -161,7 +139,7 @@ namespace Android.App
 
         public Activity()
         {
-            Window = new Android.Views.Window(this);
+            Window = new Android.Views.Window();
             Current = this;
         }
 

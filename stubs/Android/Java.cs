@@ -9,13 +9,8 @@ namespace Java.Lang
     /// <summary>Base of every bound Java type; Dispose releases nothing but the stand-in's own state.</summary>
     public class Object : IDisposable
     {
-        public bool IsDisposed { get; private set; }
-
         public void Dispose()
         {
-            if (IsDisposed)
-                return;
-            IsDisposed = true;
             Dispose(true);
             GC.SuppressFinalize(this);
         }
@@ -37,12 +32,6 @@ namespace Java.IO
         }
 
         public string Path { get; }
-
-        public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-
-        public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
-
-        public override string ToString() => Path;
     }
 }
 

@@ -97,14 +97,9 @@ namespace Android.Speech.Tts
 
         public class EngineInfo : Java.Lang.Object
         {
-            internal EngineInfo(string name, string label)
-            {
-                Name = name;
-                Label = label;
-            }
+            internal EngineInfo(string name) => Name = name;
 
             public string Name { get; }
-            public string Label { get; }
 
             public override string ToString() => "EngineInfo{name=" + Name + "}";
         }
@@ -169,7 +164,7 @@ namespace Android.Speech.Tts
                 Task.Delay(20).ContinueWith(_ => Init(), TaskScheduler.Default);
         }
 
-        public IList<EngineInfo> Engines => new List<EngineInfo> { new EngineInfo(EngineName, "Host speech (silent stand-in)") };
+        public IList<EngineInfo> Engines => new List<EngineInfo> { new EngineInfo(EngineName) };
 
         public ICollection<Voice> Voices
         {
@@ -198,8 +193,6 @@ namespace Android.Speech.Tts
                     return voices.First(v => v.Locale.Language == language.Language);
             }
         }
-
-        public Voice Voice => DefaultVoice;
 
         /// <summary>Any language .NET knows is available (and gets its voice); anything else is not supported.</summary>
         public LanguageAvailableResult SetLanguage(Locale loc)

@@ -1,7 +1,7 @@
 // Stand-in for the Android binding types Android.Views and Android.Widget: there is no Android window or
 // view here. Instead: a Window remembers its flags (Attributes.Flags), which system bars its insets
-// controller hid or showed (DecorView.RootWindowInsets.IsVisible, logged), and the decor view's system UI flags;
-// views and text views remember the colours set on them. Nothing is drawn. Called members only.
+// controller hid or showed (DecorView.RootWindowInsets.IsVisible, logged), and the decor view's system UI flags.
+// Nothing is drawn: colours set on views are dropped. Called members only.
 namespace Android.Views
 {
     [Flags]
@@ -84,13 +84,10 @@ namespace Android.Views
         private WindowManagerLayoutParams attributes = new WindowManagerLayoutParams();
         private readonly IWindowInsetsController insetsController;
 
-        public Window(Android.Content.Context context)
+        public Window()
         {
-            Context = context;
             insetsController = new WindowInsetsController(decorView.RootWindowInsets);
         }
-
-        public Android.Content.Context Context { get; }
 
         public WindowManagerLayoutParams Attributes
         {
@@ -116,9 +113,7 @@ namespace Android.Views
 
         public WindowInsets RootWindowInsets => rootWindowInsets;
 
-        internal Android.Graphics.Color? BackgroundColor { get; private set; }
-
-        public void SetBackgroundColor(Android.Graphics.Color color) => BackgroundColor = color;
+        public void SetBackgroundColor(Android.Graphics.Color color) { }
     }
 
     public class ViewGroup : View
@@ -135,10 +130,6 @@ namespace Android.Widget
 {
     public class TextView : Android.Views.View
     {
-        private Android.Graphics.Color textColor = Android.Graphics.Color.Black;
-
-        public int CurrentTextColor => textColor.ToArgb();
-
-        public void SetTextColor(Android.Graphics.Color color) => textColor = color;
+        public void SetTextColor(Android.Graphics.Color color) { }
     }
 }

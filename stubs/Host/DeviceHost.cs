@@ -23,9 +23,6 @@ public static class DeviceHost
 
     public static string DataFolder { get; private set; }
 
-    /// <summary>Folder of the app package files; null = BaseDirectory/Resources/Raw, then BaseDirectory.</summary>
-    public static string? PackageFolder { get; private set; }
-
     /// <summary>The file the FilePicker returns; null = the user cancels the picker.</summary>
     public static string? FileToPick { get; set; }
 
@@ -33,13 +30,12 @@ public static class DeviceHost
     public static List<string> OpenedAddresses { get; } = new();
 
     /// <summary>Starts the UI thread, sets it as MAUI's dispatcher and installs the Essentials stand-ins.
-    /// A second call only switches the data and package folders.</summary>
-    public static void Install(string dataFolder, string? packageFolder = null)
+    /// A second call only switches the data folder.</summary>
+    public static void Install(string dataFolder)
     {
         lock (s_lock)
         {
             DataFolder = Directory.CreateDirectory(dataFolder).FullName;
-            PackageFolder = packageFolder is null ? null : Path.GetFullPath(packageFolder);
             Directory.CreateDirectory(Path.Combine(DataFolder, "appdata"));
             Directory.CreateDirectory(Path.Combine(DataFolder, "cache"));
             if (Dispatcher is not null)

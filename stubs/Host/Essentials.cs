@@ -101,9 +101,7 @@ sealed class HostFileSystem : IFileSystem
 
     static string? Find(string filename)
     {
-        var folders = DeviceHost.PackageFolder is { } p
-            ? new[] { p }
-            : new[] { Path.Combine(AppContext.BaseDirectory, "Resources", "Raw"), AppContext.BaseDirectory };
+        var folders = new[] { Path.Combine(AppContext.BaseDirectory, "Resources", "Raw"), AppContext.BaseDirectory };
         return folders.Select(f => Path.Combine(f, filename.Replace('\\', '/'))).FirstOrDefault(File.Exists);
     }
 

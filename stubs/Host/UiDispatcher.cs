@@ -17,8 +17,6 @@ public sealed class UiDispatcher : IDispatcher, IDisposable
         _thread.Start();
     }
 
-    public Thread Thread => _thread;
-
     public bool IsDispatchRequired => Thread.CurrentThread != _thread;
 
     public bool Dispatch(Action action)

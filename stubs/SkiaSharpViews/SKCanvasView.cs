@@ -29,12 +29,9 @@ namespace SkiaSharp.Views.Maui.Controls
 		/// <summary>Raised after each frame is painted.</summary>
 		public event EventHandler? FramePainted;
 
-		/// <summary>Pixels per layout unit; 0 takes the display density of the device.</summary>
-	public static double Density { get; set; }
-
 		public void InvalidateSurface()
 		{
-			double density = Density > 0 ? Density : Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo.Density;
+			double density = Microsoft.Maui.Devices.DeviceDisplay.Current.MainDisplayInfo.Density;
 			int w = (int)Math.Round(Width * density), h = (int)Math.Round(Height * density);
 			if (w <= 0 || h <= 0)
 			{

@@ -29,8 +29,8 @@ public class BackupTests
 			vm.ApplySetting("linespacing", 170, false);
 			vm.SavePresetCommand.Execute(Tuple.Create("Roomy", vm.CopyCurrentSettings()));
 		});
-		BookmarksStore.UpdateBookmarkRows(Id, 0, 2, r => new BookmarkRow(Id, 0, 2, "text", "a note", "", "", 1, 2, "", 3, "", 4));
-		BookmarksStore.UpdateHighlightRows(Id, 0, 1, r => new HighlightRow(Id, 0, 1, 2, 3, "", 3, "", 9));
+		BookmarksStore.UpdateMarkRows<BookmarkRow>(Id, 0, 2, r => new BookmarkRow(Id, 0, 2, "text", "a note", "", "", 1, 2, "", 3, "", 4));
+		BookmarksStore.UpdateMarkRows<HighlightRow>(Id, 0, 1, r => new HighlightRow(Id, 0, 1, 2, 3, "", 3, "", 9));
 	}
 
 	/// <summary>Runs the backup or restore command and waits for its end; the log lines are gathered.</summary>
