@@ -24,7 +24,7 @@ public sealed class PurchaseRoutes
     {
         LicenceUrl = server.BaseUrl + "licence";
         PayPalUrl = server.BaseUrl + "paypal";
-        server.Routes["licence"] = (ctx, rest) => Answer(ctx, (403, "refused: this licence server grants no licence"));
+        server.Routes["licence"] = (ctx, rest) => Answer(ctx, (403, $"refused {ctx.Request.QueryString["function"]}: this licence server grants no licence"));
         server.Routes["paypal"] = (ctx, rest) => Answer(ctx, PayPal(ctx.Request, "/" + rest, new StreamReader(ctx.Request.InputStream).ReadToEnd()));
     }
 

@@ -30,7 +30,8 @@ public class DownloadTests
 	internal static byte[] Epub(string title, string author, params (string, object)[] more) => OpenBookTests.Zip(more.Prepend(("mimetype", "application/epub+zip")).Concat(new (string, object)[] {
 		("META-INF/container.xml", "<container xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
 		("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><metadata><dc:title>" + title + "</dc:title><dc:creator>" + author + "</dc:creator></metadata>" +
-			"<manifest><item id=\"a\" href=\"a.xhtml\" media-type=\"application/xhtml+xml\"/></manifest><spine><itemref idref=\"a\"/></spine></package>"),
+			"<manifest><item id=\"a\" href=\"a.xhtml\" media-type=\"application/xhtml+xml\"/>" +
+			(more.Any(m => m.Item1 == "cover.png") ? "<item id=\"c\" href=\"cover.png\" media-type=\"image/png\" properties=\"cover-image\"/>" : "") + "</manifest><spine><itemref idref=\"a\"/></spine></package>"),
 		("a.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body><p>" + title + " text</p></body></html>") }).ToArray());
 
 	static BookViewModel Book(string id) => TestApp.VM.LibraryList.FirstOrDefault(b => b.BookId == id);
@@ -227,7 +228,7 @@ public class DownloadTests
 	{
 		string folder = Directory.CreateTempSubdirectory("freda-pick").FullName;
 		string file = Path.Combine(folder, "picked.epub");
-		File.WriteAllBytes(file, Epub("Picked Book", "Pat Picker"));
+		File.WriteAllBytes(file, Epub("Picked Book", "Pat Picker", ("cover.png", OpenBookTests.Png())));
 		var vm = TestApp.VM;
 		var svm = vm.SourcesList.First(s => s.IsFolderBookSource);
 		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { svm.SourceName, "folder", folder }));
@@ -245,7 +246,7 @@ public class DownloadTests
 		Assert.Null(FredaView.GetTopPopup(null));
 		var bvm = vm.LibraryList.Single(b => b.BookURI.EndsWith(file));
 		Assert.Equal(("Picked Book", svm.SourceName), (bvm.BookTitle, bvm.Source));
-		Assert.True(File.Exists(bvm.CoverImageString) || bvm.CoverImageString == "");
+		Assert.Equal(OpenBookTests.Png(), File.ReadAllBytes(bvm.CoverImageString));
 		TestApp.OnUI(() => vm.OpenBookCommand.Execute(bvm.BookId));
 		TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == bvm.BookId);
 		Assert.True(File.Exists(file));

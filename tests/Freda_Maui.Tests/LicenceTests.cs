@@ -20,14 +20,14 @@ public class LicenceTests
 
 	static void CloseAllPopups() => TestApp.OnUI(() => { while (FredaView.GetTopPopup(null) is FredaPopupBox p) p.Dismiss(); });
 
-	/// <summary>Taps the start page's banner button, which opens the licence management popup.</summary>
-	static void OpenManagementPopup()
+	/// <summary>Taps the start page's banner button, which opens the licence management popup with the reason given.</summary>
+	static void OpenManagementPopup(string reason = "PremiumFeature_NoSharedLicenceFound")
 	{
 		_ = TestApp.App;
 		TestApp.OnUI(() => Shell.Current.Navigation.PopToRootAsync());
 		CloseAllPopups();
 		TestApp.OnUI(() => ((IButtonController)Below((Element)StartPage.Static.FindByName("gdPremiumFeaturesLocked")).OfType<ImageButton>().Single()).SendClicked());
-		WaitForPopupWith(Text("PremiumFeature_NoSharedLicenceFound"));
+		WaitForPopupWith(Text(reason));
 	}
 
 	/// <summary>Fills the address and consent of the top popup, then taps its button.</summary>
@@ -142,12 +142,16 @@ public class LicenceTests
 		WaitForPopupWith(Text("PremiumFeature_RequestConsent"));
 		Assert.Equal("reader@mail.example", LicenceManager.UserName);
 
-		OpenManagementPopup();
-		TestApp.OnUI(() => Click(Text("menutext_sharing")));
-		WaitForPopupWith(Text("PremiumFeature_NotLicencedLocally"));
-		SignInAndTap(Text("menutext_sharing"), consent: true);
-		WaitForPopupWith("refused");
-		Assert.True(LicenceManager.LicenceSharingConsented);
+		// A paid device asks the licence server to share its licence, which it refuses.
+		using (TestApp.PremiumFeaturesUnlocked())
+		{
+			OpenManagementPopup("PremiumFeature_ReasonPaidText");
+			TestApp.OnUI(() => Click(Text("menutext_sharing")));
+			WaitForPopupWith(Text("PremiumFeature_LicencedLocally"));
+			SignInAndTap(Text("menutext_sharing"), consent: true);
+			WaitForPopupWith("refused sharelicence");
+			Assert.True(LicenceManager.LicenceSharingConsented);
+		}
 		Assert.True(TestApp.VM.PremiumFeaturesLocked);
 		CloseAllPopups();
 	}

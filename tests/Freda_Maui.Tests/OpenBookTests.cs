@@ -33,7 +33,7 @@ public class OpenBookTests
 
 	static string Text(FredaBook b, int ch) => string.Concat(Words(b, ch).Where(w => !w.isImage).Select((w, i) => (i > 0 && !w.noSpaceBefore ? " " : "") + w.s));
 
-	static byte[] Png()
+	internal static byte[] Png()
 	{
 		using var bmp = new SKBitmap(4, 4);
 		bmp.Erase(SKColors.Red);
@@ -67,10 +67,6 @@ public class OpenBookTests
 			("OEBPS/ch2.xhtml", string.Format(Xhtml, "Two", "<p>Before<img src=\"missing.png\"/></p><p id=\"s2\">Second chapter text</p>")));
 		var b = Open("book.epub", epub);
 		Assert.Equal(("Test Book", "Ann Author", "fr"), (b.title, b.author, b.language));
-		var bvm = TestApp.VM.LibraryList.Single(x => x.BookId == "test:book.epub");
-		TestApp.OnUI(() => FredaBook.ReadBookAttributesFromBookFile(bvm, bvm.LocalFileName, false));
-		Assert.Equal(("Test Book", "Ann Author", "fr"), (bvm.BookTitle, bvm.Author, bvm.Language));
-		Assert.Equal(Png(), File.ReadAllBytes(bvm.CoverImageString));
 		Assert.Equal(new[] { "One", "Two" }, b.toc.entries.Select(e => e.text));
 		Assert.Equal("OEBPS/ch2.xhtml#s2", b.toc.entries[1].href);
 		Assert.All(b.chapters, c => Assert.Contains(c.renderResult.renderProgress, new[] { RenderResult.RenderProgress.Loaded, RenderResult.RenderProgress.Paginating, RenderResult.RenderProgress.Paginated }));

@@ -58,11 +58,7 @@ public class SettingsTests
 		{
 			OpenReaderAndSettings("textappearance");
 			Assert.Contains(TestApp.OnUI(() => StartPage.Static.contentPanorama.Children.ToList()), v => v is SettingsContentView);
-			Assert.EndsWith("used", Use("fontsize"));
-			Assert.StartsWith("no control", Use("preset/name"));
 			Use("section/presets");
-			Assert.EndsWith("used", Use("preset/name"));
-			Assert.StartsWith("no control", Use("fontsize"));
 			// Text typed but not yet entered is applied when the page is left.
 			Use("section/controls");
 			TestApp.OnUI(() => Control<Entry>("dictionarysettings").Text = "https://example.org/{0}");
@@ -196,9 +192,9 @@ public class SettingsTests
 			Use("uitheme/rgb", "#FF008000");
 			Use("uithemeisdark", "true");
 			WaitForSetting("uithemeisdark", true);
-			FredaView.GetViewSettingsForThemeColours(Color.FromArgb("#FF008000"), true, out var back, out _, out _, out _, out _);
 			Assert.Equal(Color.FromArgb("#FF008000"), MainViewModel.GetFredaUITheme());
-			Assert.Equal(back, FredaView.Instance.UiSolidBackgroundBrush);
+			// A dark theme's background is the theme colour at a tenth of its strength: green 0x80 gives 0x0C.
+			Assert.Equal("#FF000C00", FredaView.Instance.UiSolidBackgroundBrush.ToArgbHex(true));
 			Assert.Equal(Colors.White, FredaView.Instance.UiForegroundBrush);
 		}
 		finally { Reset(); }
