@@ -54,13 +54,12 @@ namespace CommunityToolkit.Maui.Markup
 namespace CommunityToolkit.Maui.Views
 {
 	/// <summary>
-	/// Media player view: keeps (and logs) the state a real player would be in; there is no sound device here. As an
+	/// Media player view: logs the state a real player would be in; there is no sound device here. As an
 	/// element without a handler does nothing on a phone, it plays, pauses and stops only while it is on a shown page.
 	/// </summary>
 	public class MediaElement : Microsoft.Maui.Controls.View
 	{
 		public MediaSource? Source { get; set; }
-		public string State { get; private set; } = "Stopped";
 		public void Play() => SetState("Playing");
 		public void Pause() => SetState("Paused");
 		public void Stop() => SetState("Stopped");
@@ -68,7 +67,6 @@ namespace CommunityToolkit.Maui.Views
 		void SetState(string state)
 		{
 			if (Window == null) return;
-			State = state;
 			Freda_Maui.Stubs.Host.DeviceHost.Log($"[MediaElement] {state} {Source?.Path}");
 		}
 	}

@@ -29,8 +29,8 @@ public class BackupTests
 			vm.ApplySetting("linespacing", 170, false);
 			vm.SavePresetCommand.Execute(Tuple.Create("Roomy", vm.CopyCurrentSettings()));
 		});
-		BookmarksStore.UpdateBookmarkRows(Id, 0, 2, r => new BookmarkRow(Id, 0, 2, "text", "a note", "", "", 1, 2, "", 3, "", 4));
-		BookmarksStore.UpdateHighlightRows(Id, 0, 1, r => new HighlightRow(Id, 0, 1, 2, 3, "", 3, "", 9));
+		BookmarksStore.UpdateMarkRows<BookmarkRow>(Id, 0, 2, r => new BookmarkRow(Id, 0, 2, "text", "a note", "", "", 1, 2, "", 3, "", 4));
+		BookmarksStore.UpdateMarkRows<HighlightRow>(Id, 0, 1, r => new HighlightRow(Id, 0, 1, 2, 3, "", 3, "", 9));
 	}
 
 	/// <summary>Runs the backup or restore command and waits for its end; the log lines are gathered.</summary>
@@ -137,7 +137,7 @@ public class BackupTests
 		string file = Path.Combine(App.CachedBookFilesFolder, id + ".txt"), journal = Path.Combine(Folder(), "backup.jnl");
 		File.WriteAllText(file, "Some plain notes.");
 		TestApp.OnUI(() => vm.AddBook(new BookViewModel { BookId = id, BookTitle = title, Author = Author }, new List<object> { "FileExt", ".txt", "LocalFileName", file }, false));
-		BookmarksStore.UpdateBookmarkRows(id, 0, 1, r => new BookmarkRow(id, 0, 1, "plain", "a note", "", "", 1, 2, "", 3, "", 5));
+		BookmarksStore.UpdateMarkRows<BookmarkRow>(id, 0, 1, r => new BookmarkRow(id, 0, 1, "plain", "a note", "", "", 1, 2, "", 3, "", 5));
 		var log = new List<string>();
 		Assert.True(Run(vm.CreateBackupCommand, new BackupParameters { location = journal, includeSources = false, includeSettings = false }, log));
 		TestApp.OnUI(() => vm.Sync_DeleteBookCommand.Execute(id));
