@@ -38,6 +38,7 @@ public class SettingsTests
 	{
 		TestApp.VM.ApplySettings(new Settings(), false);
 		TestApp.OnUI(() => Shell.Current.Navigation.PopToRootAsync());
+		TestApp.WaitFor(() => Shell.Current.CurrentPage is StartPage);
 	}
 
 	static int Ink(SKBitmap frame, SKColor background)
