@@ -235,7 +235,7 @@ public class BackupTests
 			Assert.False(Directory.Exists(folder));
 			using (TestApp.PremiumFeaturesUnlocked())
 			{
-				ReaderTests.Open();
+				TestApp.Open();
 				TestApp.OnUI(() =>
 				{
 					first.ApplyBookTagChanges(first.LibraryList.First(b => b.BookId == "sync-1"), new List<string> { "shared" }, new List<string>(), true);

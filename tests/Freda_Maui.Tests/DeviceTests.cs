@@ -37,7 +37,7 @@ public class DeviceTests
 			Assert.Equal(ScreenOrientation.Landscape, MainActivity.Instance.RequestedOrientation);
 			Assert.False(BarsShown);
 
-			var page = ReaderTests.Open();
+			var page = TestApp.Open();
 			TestApp.OnUI(() => page.ObeyCommandText("togglefullscreen", null));
 			Assert.True(BarsShown);
 			TestApp.OnUI(() => page.ObeyCommandText("togglefullscreen", null));
@@ -56,7 +56,7 @@ public class DeviceTests
 	[Fact]
 	public void TapActionsStepTheWindowBrightnessAndToggleTheSwipeAction()
 	{
-		var page = ReaderTests.Open();
+		var page = TestApp.Open();
 		void TapTopLeft() => TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(1, 1)));
 		try
 		{
@@ -82,40 +82,40 @@ public class DeviceTests
 	public void TappingAnAudioItemOpensTheViewerWhosePlayerPlaysUntilItClosesAndThatSharesAndSavesIt()
 	{
 		byte[] sound = System.Text.Encoding.UTF8.GetBytes("not really a song");
-		byte[] epub = OpenBookTests.Zip(("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
+		byte[] epub = TestApp.Zip(("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
 			("content.opf", "<package><metadata/><manifest><item id=\"a\" href=\"a.xhtml\"/></manifest><spine><itemref idref=\"a\"/></spine></package>"),
 			("a.xhtml", "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body><p><audio controls=\"controls\"><source src=\"bird.mp3\"/>Listen to the bird</audio></p></body></html>"),
 			("bird.mp3", sound));
-		var page = ReaderTests.Open("test:media.epub", epub);
+		var page = TestApp.Open("media.epub", epub);
 		var log = new List<string>();
 		var hostLog = DeviceHost.Log;
 		DeviceHost.Log = line => { lock (log) log.Add(line); hostLog(line); };
 		try
 		{
 			// The first word of the page, "Listen", sits at its top left, inside the padding of 16.
-			TestApp.WaitFor(() => { TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28))); return ReaderTests.Top() != null; }, 10);
+			TestApp.WaitFor(() => { TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28))); return FredaView.GetTopPopup(null) != null; }, 10);
 			// The player, which plays only on the page shown: ▶ ⏸ ⏹ ▶, then closing the viewer stops it.
-			var imageButtons = ReaderTests.All(ReaderTests.Top()).OfType<ImageButton>().ToList();
+			var imageButtons = TestApp.InTopPopup<ImageButton>();
 			foreach (var b in imageButtons.Append(imageButtons[0])) TestApp.OnUI(() => ((IButtonController)b).SendClicked());
-			MarksTests.Press("Cancel");
+			TestApp.Press("Cancel");
 			string[] played;
 			lock (log) played = log.Where(l => l.StartsWith("[MediaElement]")).ToArray();
 			Assert.Equal(new[] { "Playing", "Paused", "Stopped", "Playing", "Stopped" }, played.Select(l => l.Split(' ')[1]));
 			string media = played[0].Split(' ', 3)[2];
 			Assert.Equal(sound, File.ReadAllBytes(media));
 			TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28)));
-			TestApp.OnUI(() => ((IButtonController)ReaderTests.All(ReaderTests.Top()).OfType<FredaMenuButton>().First()).SendClicked());
+			TestApp.OnUI(() => ((IButtonController)TestApp.InTopPopup<FredaMenuButton>().First()).SendClicked());
 			string shared = Path.Combine(DeviceHost.DataFolder, "outbox", Path.GetFileName(media));
 			TestApp.WaitFor(() => File.Exists(shared));
 			Assert.Equal(sound, File.ReadAllBytes(shared));
 			TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28)));
-			TestApp.OnUI(() => ((IButtonController)ReaderTests.All(ReaderTests.Top()).OfType<FredaMenuButton>().ElementAt(1)).SendClicked());
+			TestApp.OnUI(() => ((IButtonController)TestApp.InTopPopup<FredaMenuButton>().ElementAt(1)).SendClicked());
 			Assert.Equal(sound, File.ReadAllBytes(Path.Combine(App.AppDataFolder, "Freda Book Media.mp3")));
 		}
 		finally
 		{
 			DeviceHost.Log = hostLog;
-			TestApp.OnUI(() => { while (ReaderTests.Top() is { } top) FredaView.ClearPopup(top); });
+			TestApp.OnUI(() => { while (FredaView.GetTopPopup(null) is { } top) FredaView.ClearPopup(top); });
 		}
 	}
 }

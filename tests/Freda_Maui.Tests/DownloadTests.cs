@@ -27,7 +27,7 @@ public class DownloadTests
 
 	internal static LocalServer Server => _Server.Value;
 
-	internal static byte[] Epub(string title, string author, params (string, object)[] more) => OpenBookTests.Zip(more.Prepend(("mimetype", "application/epub+zip")).Concat(new (string, object)[] {
+	internal static byte[] Epub(string title, string author, params (string, object)[] more) => TestApp.Zip(more.Prepend(("mimetype", "application/epub+zip")).Concat(new (string, object)[] {
 		("META-INF/container.xml", "<container xmlns=\"urn:oasis:names:tc:opendocument:xmlns:container\"><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
 		("content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><metadata><dc:title>" + title + "</dc:title><dc:creator>" + author + "</dc:creator></metadata>" +
 			"<manifest><item id=\"a\" href=\"a.xhtml\" media-type=\"application/xhtml+xml\"/>" +
@@ -92,7 +92,7 @@ public class DownloadTests
 		foreach (var b in books)
 			TestApp.OnUI(() => vm.LibraryItemsCommand.Execute(new Tuple<string, object>("selectplus", b)));
 		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute("downloadselected"));
-		TestApp.OnUI(() => ((IButton)((IVisualTreeElement)FredaView.GetTopPopup(null)!).GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == FredaView.GetMenuText("download"))).Clicked());
+		TestApp.Press(FredaView.GetMenuText("download"));
 		TestApp.WaitFor(() => books.All(b => b.LocalFileName != "" && b.Author != "" && b.BookTitle != b.BookId));
 		Assert.Equal(new[] { "First Book", "Second Book" }, books.Select(b => b.BookTitle));
 	}
@@ -259,7 +259,7 @@ public class DownloadTests
 		DeviceHost.FileToPick = file;
 		try
 		{
-			TestApp.OnUI(() => ((IButton)((IVisualTreeElement)FredaView.GetTopPopup(null)!).GetVisualTreeDescendants().OfType<Button>().First(b => b.Text == FredaView.GetMenuText("open"))).Clicked());
+			TestApp.Press(FredaView.GetMenuText("open"));
 			TestApp.WaitFor(() => vm.LibraryList.Any(b => b.BookURI.EndsWith(file) && b.Author == "Pat Picker"));
 		}
 		finally

@@ -16,10 +16,11 @@ public class LayoutTests
 		using var bmp = new SKBitmap(300, 120);
 		bmp.Erase(SKColors.Blue);
 		string page = "<html><body><h1>Chapter One</h1>" + Para(0) + "<p><img src=\"pic.png\"/></p>" + string.Concat(Enumerable.Range(1, 14).Select(Para)) + "<p>See <a href=\"c2.xhtml\">the end</a>.</p></body></html>";
-		var b = OpenBookTests.Open("layout.epub", OpenBookTests.Zip(("mimetype", "application/epub+zip"),
+		TestApp.Open("layout.epub", TestApp.Zip(("mimetype", "application/epub+zip"),
 			("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
 			("content.opf", "<package><metadata><dc:language xmlns:dc=\"http://purl.org/dc/elements/1.1/\">en-US</dc:language></metadata><manifest><item id=\"a\" href=\"c1.xhtml\"/><item id=\"b\" href=\"c2.xhtml\"/></manifest><spine><itemref idref=\"a\"/><itemref idref=\"b\"/></spine></package>"),
 			("pic.png", bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray()), ("c1.xhtml", page), ("c2.xhtml", "<html><body><p>The end.</p></body></html>")));
+		var b = FredaModel.Book;
 		BookLoader.SetScreenSize(W, H);
 		WaitPaginated(b);
 		return b;

@@ -137,13 +137,6 @@ public class LibraryTests
 		Assert.True(((BookDetailContentView)empty.FindByName("cvBookDetail")).NoBookLoaded());
 	}
 
-	internal static List<T> InTopPopup<T>() where T : Element =>
-		((IElementController)FredaView.GetTopPopup(null)).LogicalChildren.SelectMany(Below).Prepend(FredaView.GetTopPopup(null)).OfType<T>().ToList();
-
-	internal static IEnumerable<Element> Below(Element e) => ((IElementController)e).LogicalChildren.SelectMany(Below).Prepend(e);
-
-	internal static void Click(string text) => ((IButtonController)InTopPopup<Button>().Single(b => b.Text == text)).SendClicked();
-
 	[Fact]
 	public void EditPopupAndDeleteSelectedPopupGoThroughTheCommands()
 	{
@@ -151,18 +144,18 @@ public class LibraryTests
 		TestApp.OnUI(() => vm.EditBookCommand.Execute("pop-1"));
 		TestApp.OnUI(() =>
 		{
-			var entries = InTopPopup<Entry>();
+			var entries = TestApp.InTopPopup<Entry>();
 			entries[0].Text = "Edited";
 			entries[2].Text = "b, c";
-			Click("Save");
 		});
+		TestApp.Press("Save");
 		Assert.Equal("Edited", Book(vm, "pop-1").BookTitle);
 		Assert.Equal(new[] { "b", "c" }, Book(vm, "pop-1").Tags);
 		Assert.Null(FredaView.GetTopPopup(null));
 
 		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute(new Tuple<string, object>("selectplus", Book(vm, "pop-1"))));
 		TestApp.OnUI(() => vm.LibraryItemsCommand.Execute("deleteselected"));
-		TestApp.OnUI(() => Click("Delete"));
+		TestApp.Press("Delete");
 		Assert.Null(Book(vm, "pop-1"));
 	}
 }

@@ -3,7 +3,6 @@ using Freda_Maui.Stubs.Host;
 using Freda_Maui.View;
 using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
-using static Freda_Maui.Tests.LibraryTests;
 
 namespace Freda_Maui.Tests;
 
@@ -16,7 +15,7 @@ public class LicenceTests
 	internal static string Text(string key) => FredaView.GetLocalizedString(key);
 
 	internal static void WaitForPopupWith(string text) =>
-		TestApp.WaitFor(() => TestApp.OnUI(() => FredaView.GetTopPopup(null) != null && InTopPopup<Label>().Any(l => l.Text?.Contains(text) == true)));
+		TestApp.WaitFor(() => TestApp.OnUI(() => FredaView.GetTopPopup(null) != null && TestApp.InTopPopup<Label>().Any(l => l.Text?.Contains(text) == true)));
 
 	internal static void CloseAllPopups() => TestApp.OnUI(() => { while (FredaView.GetTopPopup(null) is FredaPopupBox p) p.Dismiss(); });
 
@@ -26,7 +25,7 @@ public class LicenceTests
 		_ = TestApp.App;
 		TestApp.OnUI(() => Shell.Current.Navigation.PopToRootAsync());
 		CloseAllPopups();
-		TestApp.OnUI(() => ((IButtonController)Below((Element)StartPage.Static.FindByName("gdPremiumFeaturesLocked")).OfType<ImageButton>().Single()).SendClicked());
+		TestApp.OnUI(() => ((IButtonController)((IVisualTreeElement)StartPage.Static.FindByName("gdPremiumFeaturesLocked")).GetVisualTreeDescendants().OfType<ImageButton>().Single()).SendClicked());
 		WaitForPopupWith(Text(reason));
 	}
 
@@ -35,10 +34,10 @@ public class LicenceTests
 	{
 		TestApp.OnUI(() =>
 		{
-			InTopPopup<Entry>().Single().Text = "reader@mail.example";
-			InTopPopup<CheckBox>().Single().IsChecked = consent;
-			Click(button);
+			TestApp.InTopPopup<Entry>().Single().Text = "reader@mail.example";
+			TestApp.InTopPopup<CheckBox>().Single().IsChecked = consent;
 		});
+		TestApp.Press(button);
 	}
 
 	[Fact]
@@ -86,12 +85,12 @@ public class LicenceTests
 	public void BannerOpensTheManagementPopupAndCheckIsRefused()
 	{
 		OpenManagementPopup();
-		var buttons = TestApp.OnUI(() => InTopPopup<Button>().Select(b => b.Text).ToList());
+		var buttons = TestApp.OnUI(() => TestApp.InTopPopup<Button>().Select(b => b.Text).ToList());
 		Assert.Contains(Text("menutext_buy"), buttons);
 		Assert.Contains(Text("menutext_check"), buttons);
 		Assert.Contains(Text("menutext_sharing"), buttons);
 		Assert.DoesNotContain(Text("menutext_abandon"), buttons);
-		TestApp.OnUI(() => Click(Text("menutext_check")));
+		TestApp.Press(Text("menutext_check"));
 		WaitForPopupWith("refused");
 		Assert.True(TestApp.VM.PremiumFeaturesLocked);
 		CloseAllPopups();
@@ -102,7 +101,7 @@ public class LicenceTests
 	{
 		int orders = DeviceHost.Purchases!.Orders.Count;
 		OpenManagementPopup();
-		TestApp.OnUI(() => Click(Text("menutext_buy")));
+		TestApp.Press(Text("menutext_buy"));
 		WaitForPopupWith(Text("PremiumFeature_PurchaseSideloadedRequestSignIn"));
 		SignInAndTap(Text("menutext_buy"), consent: true);
 		WaitForPopupWith(Text("PremiumFeature_ConfirmPurchaseSideloaded"));
@@ -120,7 +119,7 @@ public class LicenceTests
 		try
 		{
 			OpenManagementPopup();
-			TestApp.OnUI(() => Click(Text("menutext_buy")));
+			TestApp.Press(Text("menutext_buy"));
 			WaitForPopupWith(Text("PremiumFeature_NotLicencedLocally"));
 		}
 		finally
@@ -136,7 +135,7 @@ public class LicenceTests
 	public void SharingNeedsConsentThenTheLicenceServerRefuses()
 	{
 		OpenManagementPopup();
-		TestApp.OnUI(() => Click(Text("menutext_sharing")));
+		TestApp.Press(Text("menutext_sharing"));
 		WaitForPopupWith(Text("PremiumFeature_NotLicencedLocally"));
 		SignInAndTap(Text("menutext_sharing"), consent: false);
 		WaitForPopupWith(Text("PremiumFeature_RequestConsent"));
@@ -146,7 +145,7 @@ public class LicenceTests
 		using (TestApp.PremiumFeaturesUnlocked())
 		{
 			OpenManagementPopup("PremiumFeature_ReasonPaidText");
-			TestApp.OnUI(() => Click(Text("menutext_sharing")));
+			TestApp.Press(Text("menutext_sharing"));
 			WaitForPopupWith(Text("PremiumFeature_LicencedLocally"));
 			SignInAndTap(Text("menutext_sharing"), consent: true);
 			WaitForPopupWith("refused sharelicence");
@@ -159,11 +158,11 @@ public class LicenceTests
 	[Fact]
 	public void APremiumReaderCommandShowsTheNagWhichLeadsToTheLicencePopup()
 	{
-		var page = ReaderTests.Open();
+		var page = TestApp.Open();
 		CloseAllPopups();
 		TestApp.OnUI(() => page.ObeyCommandText("search", null));
 		WaitForPopupWith(Text("PremiumFeature_SearchMessage"));
-		TestApp.OnUI(() => Click(Text("menutext_licence")));
+		TestApp.Press(Text("menutext_licence"));
 		WaitForPopupWith(Text("PremiumFeature_NoSharedLicenceFound"));
 		CloseAllPopups();
 		TestApp.OnUI(() => Shell.Current.Navigation.PopToRootAsync());

@@ -15,19 +15,9 @@ public class MarksTests
 
 	static void Do(string command) => TestApp.OnUI(() => BookReaderPage.Static.ObeyCommandText(command, null));
 
-	/// <summary>Taps the button of that text or function on the popup on top, else on the reader (its text actions menu).</summary>
-	internal static void Press(string name) => TestApp.OnUI(() =>
-	{
-		Element top = (Element)Freda_Maui.View.FredaView.GetTopPopup(null) ?? BookReaderPage.Static;
-		var b = ReaderTests.All(top).OfType<Button>().First(b => string.Equals(b.Text, name, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == name);
-		((IButtonController)b).SendPressed();
-		((IButtonController)b).SendReleased();
-		((IButtonController)b).SendClicked();
-	});
-
 	static void Type(string text) => TestApp.OnUI(() =>
 	{
-		var e = ReaderTests.All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Entry>().First();
+		var e = TestApp.InTopPopup<Entry>().First();
 		e.Text = text;
 		e.SendCompleted();
 	});
@@ -37,7 +27,7 @@ public class MarksTests
 	/// <summary>Opens the book at its start, with nothing selected.</summary>
 	static BookReaderPage OpenAtStart()
 	{
-		var page = ReaderTests.Open();
+		var page = TestApp.Open();
 		Do("gotochapter 1");
 		TestApp.WaitFor(() => BookReaderPage.CurrentRenderPosition.c == 0 && BookReaderPage.CurrentRenderPosition.w == 0 && !BookLoader.ChapterNeedsPaginating(Id, 0));
 		Thread.Sleep(300);
@@ -85,7 +75,7 @@ public class MarksTests
 		Assert.Equal("One", Selected);
 		TestApp.OnUI(() => page.canvasGrid.RaiseKeyDown(32, shift: true));
 		Assert.Equal("One two", Selected);
-		Press("copy");
+		TestApp.Press("copy");
 		Assert.Equal("One two", Clipboard.Default.GetTextAsync().Result);
 		var handle = Handle(page, "SelectionHandleEnd");
 		var pan = (IPanGestureController)handle.GestureRecognizers.Single();
@@ -116,7 +106,7 @@ public class MarksTests
 		var plain = Frame(page);
 		Do("selectnextword");
 		TestApp.OnUI(() => page.ShowTextActionsMenu(new Point(10, 10), true));
-		Press("note");
+		TestApp.Press("note");
 		Type("first note");
 		Assert.Equal("first note", VM.Bookmarks.Items.Single().AnnotationText);
 		Assert.Equal(FredaJournalEntry.ActionType.AddBookmark, LastJournalEntry().actionType);
@@ -127,7 +117,7 @@ public class MarksTests
 		page = OpenAndSelectFirstWord();
 		Assert.Equal("One", VM.Bookmarks.Items.Single().WordText);
 		TestApp.OnUI(() => page.ShowTextActionsMenu(new Point(10, 10), true));
-		Press("bookmark");
+		TestApp.Press("bookmark");
 		Type("second note");
 		Assert.Equal("second note", BookmarksStore.GetBookmarkRows(Id).Single().Annotation);
 		Assert.Equal(FredaJournalEntry.ActionType.EditBookmark, LastJournalEntry().actionType);
@@ -143,16 +133,16 @@ public class MarksTests
 		Do("selectnextword");
 		Assert.Equal("two Three", Selected);
 		TestApp.OnUI(() => page.ShowTextActionsMenu(new Point(10, 10), true));
-		Press("note");
-		Assert.Contains(ReaderTests.All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Button>(), b => b.Text == "Delete");
-		Press("Cancel");
+		TestApp.Press("note");
+		Assert.Contains(TestApp.InTopPopup<Button>(), b => b.Text == "Delete");
+		TestApp.Press("Cancel");
 		TestApp.OnUI(() => VM.ClearBookmarkCommand.Execute(new WordRef(1, 0)));
 		Do("previousword");
 		Do("bookmark");
-		Press("Delete");
+		TestApp.Press("Delete");
 		Do("nextword");
 		Do("bookmark");
-		Press("Delete");
+		TestApp.Press("Delete");
 		Assert.Empty(VM.Bookmarks.Items);
 		Assert.Empty(BookmarksStore.GetBookmarkRows(Id));
 		Assert.Equal(FredaJournalEntry.ActionType.DeleteBookmark, LastJournalEntry().actionType);
@@ -175,20 +165,20 @@ public class MarksTests
 		Assert.NotEqual(plain, yellow);
 		Do("selectnextword");
 		Do("highlight");
-		Press("2");
+		TestApp.Press("2");
 		Assert.Equal(2, VM.Highlights.Items.Single().ColourNumber);
 		Assert.Equal(FredaJournalEntry.ActionType.EditHighlight, LastJournalEntry().actionType);
 		Assert.NotEqual(yellow, Frame(page));
 		Do("highlights");
-		Press("share");
+		TestApp.Press("share");
 		Assert.Contains("One two</span>", File.ReadAllText(Directory.GetFiles(Path.Combine(DeviceHost.DataFolder, "outbox")).OrderBy(File.GetLastWriteTimeUtc).Last()));
 		Do("highlights");
-		Press("Save");
+		TestApp.Press("Save");
 		Assert.Contains("One two</span>", File.ReadAllText(Path.Combine(App.AppDataFolder, "Freda Highlights.html")));
-		Press("Close");
+		TestApp.Press("Close");
 		Do("selectnextword");
 		Do("highlight");
-		Press("Delete");
+		TestApp.Press("Delete");
 		Assert.Empty(BookmarksStore.GetHighlightRows(Id));
 		Assert.Equal(FredaJournalEntry.ActionType.DeleteHighlight, LastJournalEntry().actionType);
 		Assert.Equal(plain, Frame(page));
@@ -210,7 +200,7 @@ public class MarksTests
 		Do("findagain");
 		TestApp.WaitFor(() => Selected == "four");
 		Do("search");
-		Press("previous");
+		TestApp.Press("previous");
 		TestApp.WaitFor(() => Selected == "five");
 		Do("search");
 		Type("");
@@ -225,7 +215,7 @@ public class MarksTests
 	public void SearchFindsAWholeWordThatIsStoredInHyphenationPieces()
 	{
 		using var unlocked = TestApp.PremiumFeaturesUnlocked();
-		ReaderTests.Open("test:search.epub", ReaderTests.Epub(ReaderTests.Ch("<p>My grandfather kept many notebooks</p>"), ReaderTests.Ch("<p>Two</p>"), ReaderTests.Ch("<p>Three</p>")));
+		TestApp.Open("search.epub", ReaderTests.Epub(ReaderTests.Ch("<p>My grandfather kept many notebooks</p>"), ReaderTests.Ch("<p>Two</p>"), ReaderTests.Ch("<p>Three</p>")));
 		Do("search");
 		Type("grandfather");
 		TestApp.WaitFor(() => BookReaderPage.SelectedWordStart?.text == "grandfather");
@@ -237,10 +227,10 @@ public class MarksTests
 		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var page = OpenAndSelectFirstWord();
 		Do("search");
-		var lookup = TestApp.OnUI(() => ReaderTests.All((Element)Freda_Maui.View.FredaView.GetTopPopup(null)).OfType<Freda_Maui.View.FredaTextButton>().First());
+		var lookup = TestApp.OnUI(() => TestApp.InTopPopup<Freda_Maui.View.FredaTextButton>().First());
 		TestApp.OnUI(() => ((IButtonController)lookup).SendPressed());
 		TestApp.WaitFor(() => Freda_Maui.View.FredaView.GetTopPopup(null) is VerticalStackLayout);
-		Press("Dictionary.com");
+		TestApp.Press("Dictionary.com");
 		TestApp.WaitFor(() => (string)VM.GetSettingValue("dictionarysettings") == "https://www.dictionary.com/browse/{0}" && lookup.Text == "www.dictionary.com");
 		TestApp.WaitFor(() => Freda_Maui.View.FredaView.GetTopPopup(null) is Freda_Maui.View.FredaPopupBox);
 		TestApp.OnUI(() => page.canvasGrid.RaiseKeyDown(27));

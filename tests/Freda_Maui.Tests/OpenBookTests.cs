@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text;
 using Freda_Maui.Model;
 using Freda_Maui.ViewModel;
@@ -9,22 +8,6 @@ namespace Freda_Maui.Tests;
 /// <summary>Opens a book of each kind through OpenBookCommand and checks what the chapters were made into.</summary>
 public class OpenBookTests
 {
-	internal static FredaBook Open(string name, byte[] data, Func<bool>? until = null)
-	{
-		var vm = TestApp.VM;
-		string id = "test:" + name, path = Path.Combine(App.CachedBookFilesFolder, name);
-		File.WriteAllBytes(path, data);
-		TestApp.OnUI(() =>
-		{
-			if (!vm.LibraryList.Any(b => b.BookId == id))
-				vm.AddBook(new BookViewModel { BookId = id, BookTitle = name }, new List<object> { "LocalFileName", path, "FileExt", Path.GetExtension(name) }, false);
-		});
-		int opened = TestApp.Opened(id);
-		TestApp.OnUI(() => vm.OpenBookCommand.Execute(id));
-		TestApp.WaitFor(until ?? (() => TestApp.Opened(id) > opened));
-		return FredaModel.Book;
-	}
-
 	static List<WordRow> Words(FredaBook b, int ch)
 	{
 		var f = WordCache.GetCacheFile(b.loadedBookId, ch);
@@ -40,22 +23,12 @@ public class OpenBookTests
 		return bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray();
 	}
 
-	internal static byte[] Zip(params (string name, object content)[] entries)
-	{
-		var ms = new MemoryStream();
-		using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
-			foreach (var (n, c) in entries)
-				using (var s = z.CreateEntry(n).Open())
-					s.Write(c as byte[] ?? Encoding.UTF8.GetBytes((string)c));
-		return ms.ToArray();
-	}
-
 	const string Xhtml = "<?xml version=\"1.0\" encoding=\"utf-8\"?><html xmlns=\"http://www.w3.org/1999/xhtml\"><head><title>{0}</title><link rel=\"stylesheet\" type=\"text/css\" href=\"style.css\"/></head><body>{1}</body></html>";
 
 	[Fact]
 	public void EpubGivesWordsLabelsSectionsTocAndMetadataAndIsReadFromTheCacheWhenReopened()
 	{
-		byte[] epub = Zip(("mimetype", "application/epub+zip"),
+		byte[] epub = TestApp.Zip(("mimetype", "application/epub+zip"),
 			("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"OEBPS/content.opf\"/></rootfiles></container>"),
 			("OEBPS/content.opf", "<package xmlns=\"http://www.idpf.org/2007/opf\" xmlns:dc=\"http://purl.org/dc/elements/1.1/\"><metadata><dc:title>Test Book</dc:title><dc:creator>Ann Author</dc:creator><dc:language>fr</dc:language><meta name=\"cover\" content=\"im\"/></metadata>" +
 				"<manifest><item id=\"im\" href=\"img.png\" media-type=\"image/png\"/><item id=\"c1\" href=\"ch1.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"c2\" href=\"ch2.xhtml\" media-type=\"application/xhtml+xml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest>" +
@@ -65,7 +38,8 @@ public class OpenBookTests
 			("OEBPS/img.png", Png()),
 			("OEBPS/ch1.xhtml", string.Format(Xhtml, "One", "<h1>Chapter One</h1><p class=\"big\">Hello <a href=\"ch2.xhtml#s2\">there</a> &amp; more.</p><section><h2>Part A</h2><p class=\"note\" id=\"n\">Quiet words</p></section><p><img src=\"img.png\" alt=\"red\"/></p>")),
 			("OEBPS/ch2.xhtml", string.Format(Xhtml, "Two", "<p>Before<img src=\"missing.png\"/></p><p id=\"s2\">Second chapter text</p>")));
-		var b = Open("book.epub", epub);
+		TestApp.Open("book.epub", epub);
+		var b = FredaModel.Book;
 		Assert.Equal(("Test Book", "Ann Author", "fr"), (b.title, b.author, b.language));
 		Assert.Equal(new[] { "One", "Two" }, b.toc.entries.Select(e => e.text));
 		Assert.Equal("OEBPS/ch2.xhtml#s2", b.toc.entries[1].href);
@@ -88,7 +62,8 @@ public class OpenBookTests
 		var written = File.GetLastWriteTimeUtc(indexFile);
 		Thread.Sleep(50);
 		FredaModel.CloseBook();
-		var again = Open("book.epub", epub);
+		TestApp.Open("book.epub", epub);
+		var again = FredaModel.Book;
 		Assert.Equal(written, File.GetLastWriteTimeUtc(indexFile));
 		Assert.Equal("Chapter One Hello there & more. Part A Quiet words", Text(again, 0));
 		Assert.NotNull(again.chapters[0].renderResult.loadedRootEpubElement);
@@ -98,7 +73,8 @@ public class OpenBookTests
 	[Fact]
 	public void HtmlIsOneChapterWithItsTitleAndLabels()
 	{
-		var b = Open("page.html", Encoding.UTF8.GetBytes("<html><head><title>Page &amp; Title</title></head><body><p id=\"top\">Plain <i>html</i> text</p></body></html>"));
+		TestApp.Open("page.html", Encoding.UTF8.GetBytes("<html><head><title>Page &amp; Title</title></head><body><p id=\"top\">Plain <i>html</i> text</p></body></html>"));
+		var b = FredaModel.Book;
 		Assert.Single(b.chapters);
 		Assert.Equal("Plain html text", Text(b, 0));
 		Assert.True(Words(b, 0)[1].italic);
@@ -109,7 +85,8 @@ public class OpenBookTests
 	[Fact]
 	public void TxtParagraphsBecomeParagraphs()
 	{
-		var b = Open("notes.txt", Encoding.UTF8.GetBytes("First para\nstill first.\n\nSecond <para>."));
+		TestApp.Open("notes.txt", Encoding.UTF8.GetBytes("First para\nstill first.\n\nSecond <para>."));
+		var b = FredaModel.Book;
 		Assert.Equal("First para still first. Second <para>.", Text(b, 0));
 		Assert.True(Words(b, 0).First(w => w.s == "Second").startOfPara);
 	}
@@ -120,7 +97,8 @@ public class OpenBookTests
 		string fb2 = "<?xml version=\"1.0\" encoding=\"utf-8\"?><FictionBook xmlns=\"http://www.gribuser.ru/xml/fictionbook/2.0\" xmlns:l=\"http://www.w3.org/1999/xlink\"><description><title-info><author><first-name>Lev</first-name><last-name>Tolstoy</last-name></author><book-title>War</book-title><lang>ru</lang></title-info></description>" +
 			"<body><section><title><p>Part One</p></title><p>Well, <emphasis>Prince</emphasis>.</p><image l:href=\"#pic\"/></section><section><title><p>Part Two</p></title><p>Peace.</p></section></body>" +
 			"<binary id=\"pic\" content-type=\"image/png\">" + Convert.ToBase64String(Png()) + "</binary></FictionBook>";
-		var b = Open("war.fb2", Encoding.UTF8.GetBytes(fb2));
+		TestApp.Open("war.fb2", Encoding.UTF8.GetBytes(fb2));
+		var b = FredaModel.Book;
 		Assert.Equal(("War", "Lev Tolstoy", "ru"), (b.title, b.author, b.language));
 		Assert.Equal(new[] { "Part One", "Part Two" }, b.toc.entries.Select(e => e.text));
 		Assert.Equal("Part One Well, Prince.", Text(b, 0));
@@ -136,7 +114,8 @@ public class OpenBookTests
 		string pdf = "%PDF-1.4\n1 0 obj<</Type/Catalog/Pages 2 0 R>>endobj\n2 0 obj<</Type/Pages/Kids[3 0 R 5 0 R]/Count 2>>endobj\n" +
 			"3 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 100]/Contents 4 0 R>>endobj\n5 0 obj<</Type/Page/Parent 2 0 R/MediaBox[0 0 200 100]/Contents 4 0 R>>endobj\n" +
 			$"4 0 obj<</Length {content.Length}>>stream\n{content}\nendstream endobj\ntrailer<</Root 1 0 R/Size 6>>\n%%EOF\n";
-		var b = Open("doc.pdf", Encoding.ASCII.GetBytes(pdf));
+		TestApp.Open("doc.pdf", Encoding.ASCII.GetBytes(pdf));
+		var b = FredaModel.Book;
 		Assert.Equal(2, b.chapters.Count);
 		var page = Words(b, 1).Single(w => w.isImage);
 		using var bmp = SKBitmap.Decode(page.s);
@@ -150,11 +129,12 @@ public class OpenBookTests
 	public void SvgImageAndInlineSvgAreDrawnAsJpegsWithTheImagesTheyName()
 	{
 		const string shapes = "<rect width=\"40\" height=\"50\" fill=\"#00f\"/><circle cx=\"70\" cy=\"25\" r=\"20\" fill=\"#0f0\"/>";
-		var b = Open("svg.epub", Zip(("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"OEBPS/content.opf\"/></rootfiles></container>"),
+		TestApp.Open("svg.epub", TestApp.Zip(("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"OEBPS/content.opf\"/></rootfiles></container>"),
 			("OEBPS/content.opf", "<package><manifest><item id=\"c\" href=\"c.xhtml\"/></manifest><spine><itemref idref=\"c\"/></spine></package>"),
 			("OEBPS/c.xhtml", string.Format(Xhtml, "S", "<p><img src=\"img/x.svg\"/></p><svg xmlns=\"http://www.w3.org/2000/svg\" width=\"100\" height=\"50\">" + shapes + "</svg>")),
 			("OEBPS/img/x.svg", "<svg xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" width=\"100\" height=\"50\">" + shapes + "<image x=\"90\" y=\"40\" width=\"10\" height=\"10\" xlink:href=\"red.png\"/></svg>"),
 			("OEBPS/img/red.png", Png())));
+		var b = FredaModel.Book;
 		var bitmaps = Words(b, 0).Where(w => w.isImage).Select(w => SKBitmap.Decode(w.s)).ToList();
 		Assert.Equal(2, bitmaps.Count);
 		foreach (var (bmp, corner) in bitmaps.Zip(new[] { SKColors.Red, SKColors.White }))
@@ -169,9 +149,10 @@ public class OpenBookTests
 	public void DamagedEpubShowsTheFailurePopup()
 	{
 		Freda_Maui.View.FredaPopupBox? Popup() => TestApp.OnUI(() => Freda_Maui.View.FredaView.GetTopPopup(null) as Freda_Maui.View.FredaPopupBox);
-		Assert.Null(Open("broken.epub", Zip(("mimetype", "application/epub+zip"), ("META-INF/container.xml", "<container><rootfiles>")), () => Popup() != null));
+		TestApp.Open("broken.epub", TestApp.Zip(("mimetype", "application/epub+zip"), ("META-INF/container.xml", "<container><rootfiles>")), () => Popup() != null);
+		Assert.Null(FredaModel.Book);
 		var popup = Popup()!;
-		Assert.Contains(TestApp.OnUI(() => ReaderTests.All(popup).OfType<Label>().ToList()), l => l.Text == "The book broken.epub could not be opened.");
+		Assert.Contains(TestApp.OnUI(() => TestApp.InTopPopup<Label>()), l => l.Text == "The book broken.epub could not be opened.");
 		TestApp.OnUI(() => popup.Dismiss());
 	}
 
@@ -179,10 +160,10 @@ public class OpenBookTests
 	public void AFailedOpenLeavesTheCurrentBookItsTicksAndTheBookToReopen()
 	{
 		var vm = TestApp.VM;
-		Open("current.txt", Encoding.UTF8.GetBytes("Still reading this."));
+		TestApp.Open("current.txt", Encoding.UTF8.GetBytes("Still reading this."));
 		TestApp.OnUI(() => vm.ReaderPageChangePositionCommand.Execute(Tuple.Create("test:current.txt", 0, 1)));
 		var current = vm.CurrentBook;
-		Open("damaged.epub", Zip(("mimetype", "application/epub+zip")), () => Freda_Maui.View.FredaView.GetTopPopup(null) != null);
+		TestApp.Open("damaged.epub", TestApp.Zip(("mimetype", "application/epub+zip")), () => Freda_Maui.View.FredaView.GetTopPopup(null) != null);
 		TestApp.OnUI(() => (Freda_Maui.View.FredaView.GetTopPopup(null) as Freda_Maui.View.FredaPopupBox)!.Dismiss());
 		Assert.Equal(("test:current.txt", "test:current.txt"), (current.BookId, vm.CurrentBook.BookId));
 		Assert.True(vm.LibraryList.Single(b => b.BookId == "test:damaged.epub").LastOpenedTicks < current.LastOpenedTicks);

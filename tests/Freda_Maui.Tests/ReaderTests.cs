@@ -1,6 +1,5 @@
-using System.IO.Compression;
-using System.Text;
 using Freda_Maui.Model;
+using Freda_Maui.View;
 using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 using SkiaSharp;
@@ -12,44 +11,16 @@ public class ReaderTests
 {
 	const string Id = "test:reader.epub";
 
-	static byte[] Epub() => Epub(Ch("<p>One two</p>"), Ch("<p>Three <b>four</b></p><section><h2>S</h2><p>five six</p></section>"), Ch("<p>seven</p><p id=\"x\">eight nine</p>"));
+	internal static byte[] Epub() => Epub(Ch("<p>One two</p>"), Ch("<p>Three <b>four</b></p><section><h2>S</h2><p>five six</p></section>"), Ch("<p>seven</p><p id=\"x\">eight nine</p>"));
 
 	internal static string Ch(string body) => "<html xmlns=\"http://www.w3.org/1999/xhtml\"><body>" + body + "</body></html>";
 
 	/// <summary>An EPUB of three chapters a.xhtml, b.xhtml and c.xhtml, with a contents entry for a and for c#x.</summary>
-	internal static byte[] Epub(string a, string b, string c)
-	{
-		var ms = new MemoryStream();
-		using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
-			foreach (var (n, text) in new[] {
-				("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
-				("content.opf", "<package><metadata/><manifest><item id=\"a\" href=\"a.xhtml\"/><item id=\"b\" href=\"b.xhtml\"/><item id=\"c\" href=\"c.xhtml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest><spine toc=\"ncx\"><itemref idref=\"a\"/><itemref idref=\"b\"/><itemref idref=\"c\"/></spine></package>"),
-				("toc.ncx", "<ncx><navMap><navPoint><navLabel><text>A</text></navLabel><content src=\"a.xhtml\"/></navPoint><navPoint><navLabel><text>C</text></navLabel><content src=\"c.xhtml#x\"/></navPoint></navMap></ncx>"),
-				("a.xhtml", a), ("b.xhtml", b), ("c.xhtml", c) })
-				using (var s = z.CreateEntry(n).Open()) s.Write(Encoding.UTF8.GetBytes(text));
-		return ms.ToArray();
-	}
-
-	/// <summary>Opens the book (this one, or the EPUB given as "test:name") at its start and waits for the reader to paint.</summary>
-	internal static BookReaderPage Open(string id = Id, byte[] epub = null)
-	{
-		var vm = TestApp.VM;
-		string path = Path.Combine(App.CachedBookFilesFolder, id.Substring(5));
-		File.WriteAllBytes(path, epub ?? Epub());
-		TestApp.OnUI(() =>
-		{
-			if (!vm.LibraryList.Any(b => b.BookId == id))
-				vm.AddBook(new BookViewModel { BookId = id, BookTitle = "Reader" }, new List<object> { "LocalFileName", path, "FileExt", ".epub" }, false);
-			vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(id, 0, 0));
-		});
-		TestApp.WaitFor(() => true);
-		int opened = Opened(id);
-		TestApp.OnUI(() => vm.OpenBookCommand.Execute(id));
-		TestApp.WaitFor(() => Opened(id) > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
-		TestApp.WaitFor(() => Enumerable.Range(0, FredaModel.Book.chapters.Count).All(c => !BookLoader.ChapterNeedsPaginating(id, c)));
-		Thread.Sleep(300);
-		return BookReaderPage.Static;
-	}
+	internal static byte[] Epub(string a, string b, string c) => TestApp.Zip(
+		("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
+		("content.opf", "<package><metadata/><manifest><item id=\"a\" href=\"a.xhtml\"/><item id=\"b\" href=\"b.xhtml\"/><item id=\"c\" href=\"c.xhtml\"/><item id=\"ncx\" href=\"toc.ncx\" media-type=\"application/x-dtbncx+xml\"/></manifest><spine toc=\"ncx\"><itemref idref=\"a\"/><itemref idref=\"b\"/><itemref idref=\"c\"/></spine></package>"),
+		("toc.ncx", "<ncx><navMap><navPoint><navLabel><text>A</text></navLabel><content src=\"a.xhtml\"/></navPoint><navPoint><navLabel><text>C</text></navLabel><content src=\"c.xhtml#x\"/></navPoint></navMap></ncx>"),
+		("a.xhtml", a), ("b.xhtml", b), ("c.xhtml", c));
 
 	static int Opened(string id = Id) => TestApp.Opened(id);
 
@@ -65,7 +36,7 @@ public class ReaderTests
 	[Fact]
 	public void OpenBookShowsTheReaderPaintingAtThePosition()
 	{
-		var page = Open();
+		var page = TestApp.Open();
 		Assert.Same(page, Shell.Current.CurrentPage);
 		Assert.Equal(Id, BookReaderPage.BookId);
 		Assert.True(page.canvasView.Width > 0);
@@ -78,7 +49,7 @@ public class ReaderTests
 	public void KeyWheelAndTapTurnPagesAndTheLastPageStays()
 	{
 		var vm = TestApp.VM;
-		var page = Open();
+		var page = TestApp.Open();
 		OnPage(p => p.canvasGrid.RaiseKeyDown(39));
 		Expect(1, 0);
 		Assert.Equal(vm.NextPage(Id, new WordRef(0, 0)), Pos);
@@ -96,7 +67,7 @@ public class ReaderTests
 	[Fact]
 	public void SwipesTurnPagesOrSelectAsTheSwipeActionAndTouchSensitivitySay()
 	{
-		var page = Open();
+		var page = TestApp.Open();
 		void Swipe(double dx, double dy) => OnPage(p => Freda_Maui.Stubs.Host.Touch.Swipe(p.canvasGrid, new Point(30, 28), dx, dy));
 		// A changed setting draws the page anew, which a page turn meanwhile does not survive.
 		void Set(string name, object value) { DeviceTests.Apply(name, value); Settled(page); }
@@ -128,54 +99,42 @@ public class ReaderTests
 		}
 	}
 
-	internal static IEnumerable<Element> All(Element e) => ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(All).Prepend(e);
-
-	internal static Microsoft.Maui.Controls.View Top() => Freda_Maui.View.FredaView.GetTopPopup(null);
-
-	/// <summary>Taps the n-th list or row button of the popup on top.</summary>
-	internal static void Press(int n) => TestApp.OnUI(() =>
-	{
-		var b = All(Top()).OfType<Freda_Maui.View.FredaTextButton>().ElementAt(n);
-		((IButtonController)b).SendPressed();
-		((IButtonController)b).SendReleased();
-	});
-
 	[Fact]
 	public void GoToPageChapterSectionAndContentsEntry()
 	{
 		var vm = TestApp.VM;
-		Open();
+		TestApp.Open();
 		OnPage(p => p.ObeyCommandText("goto", null));
-		Press(0);
-		TestApp.OnUI(() => { var e = All(Top()).OfType<Entry>().Single(); e.Text = "3"; e.SendCompleted(); });
+		TestApp.Press("Go to page");
+		TestApp.OnUI(() => { var e = TestApp.InTopPopup<Entry>().Single(); e.Text = "3"; e.SendCompleted(); });
 		TestApp.WaitFor(() => vm.PageNumberForWord(Id, Pos) == 3, 5);
 		Assert.True(Pos.w == 0 || vm.PageNumberForWord(Id, new WordRef(Pos.c, Pos.w - 1)) < 3);
 		OnPage(p => p.ObeyCommandText("goto", null));
-		Press(1);
-		Press(1);
+		TestApp.Press("Go to chapter");
+		TestApp.Press("S"); // the second chapter, named by its heading
 		Expect(1, 0);
 		OnPage(p => p.ObeyCommandText("goto", null));
-		Press(2);
-		Press(0);
+		TestApp.Press("Go to section");
+		TestApp.Press(" S"); // its first section, indented by its depth
 		var section = vm.GetChapterSections(1).sections[0].sectionStart;
 		Expect(section.c, section.w);
 		OnPage(p => p.ObeyCommandText("contents", null));
-		Press(1);
+		TestApp.Press("C");
 		Expect(2, WordCache.GetCacheFile(Id, 2).GetLabelRowForId("x").word);
 		OnPage(p => p.ObeyCommandText("back", null));
 		Expect(section.c, section.w);
 		bool dismissed = false;
 		OnPage(p => p.ObeyCommandText("goto", null));
-		TestApp.OnUI(() => ((Freda_Maui.View.FredaPopupBox)Top()).Dismissed += (o, e) => dismissed = true);
+		TestApp.OnUI(() => ((FredaPopupBox)FredaView.GetTopPopup(null)).Dismissed += (o, e) => dismissed = true);
 		OnPage(p => p.canvasGrid.RaiseKeyDown(27));
-		Assert.True(dismissed && Top() == null);
+		Assert.True(dismissed && FredaView.GetTopPopup(null) == null);
 	}
 
 	[Fact]
 	public void TapOnALinkFollowsItAsksFirstOrLeavesTheTapToItsZone()
 	{
 		const string links = "test:links.epub";
-		var page = Open(links, Epub(Ch("<p><a href=\"c.xhtml#x\">Go</a></p>"), Ch("<p><a href=\"https://example.com/\">Web</a></p>"), Ch("<p>seven</p><p id=\"x\">eight nine</p>")));
+		var page = TestApp.Open("links.epub", Epub(Ch("<p><a href=\"c.xhtml#x\">Go</a></p>"), Ch("<p><a href=\"https://example.com/\">Web</a></p>"), Ch("<p>seven</p><p id=\"x\">eight nine</p>")));
 		void TapFirstWord() => OnPage(p => p.canvasGrid.RaiseTap(new Point(30, 28)));
 		try
 		{
@@ -186,8 +145,8 @@ public class ReaderTests
 			DeviceTests.Apply("taplinkaction", "Ask");
 			Settled(page);
 			TapFirstWord();
-			Assert.Contains(All(Top()).OfType<Label>(), l => l.Text == "https://example.com/");
-			MarksTests.Press("follow");
+			Assert.Contains(TestApp.InTopPopup<Label>(), l => l.Text == "https://example.com/");
+			TestApp.Press("follow");
 			lock (Freda_Maui.Stubs.Host.DeviceHost.OpenedAddresses) Assert.Contains("https://example.com/", Freda_Maui.Stubs.Host.DeviceHost.OpenedAddresses);
 			// Ignored leaves the tap to the top left corner's action, PageBackward.
 			DeviceTests.Apply("taplinkaction", "Ignored");
@@ -204,7 +163,7 @@ public class ReaderTests
 	[Fact]
 	public void PositionSurvivesSleepAndRestart()
 	{
-		var page = Open();
+		var page = TestApp.Open();
 		OnPage(p => p.ObeyCommandText("gotochapter 2", null));
 		Expect(1, 0);
 		Settled(page);
@@ -261,7 +220,7 @@ public class ReaderTests
 	public void EachPageChangeMotionDrawsFramesBetweenThePages(string motion)
 	{
 		var vm = TestApp.VM;
-		var page = Open();
+		var page = TestApp.Open();
 		TestApp.OnUI(() => vm.ApplySettingCommand.Execute(new Tuple<string, object>("pagechangemotion", motion)));
 		TestApp.WaitFor(() => (string)vm.GetSettingValue("pagechangemotion") == motion);
 		TestApp.WaitFor(() => Enumerable.Range(0, 3).All(c => !BookLoader.ChapterNeedsPaginating(Id, c)));

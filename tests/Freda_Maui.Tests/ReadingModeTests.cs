@@ -21,7 +21,7 @@ public class ReadingModeTests
 	{
 		// Reading modes are premium features.
 		using var unlocked = TestApp.PremiumFeaturesUnlocked();
-		var page = Open();
+		var page = TestApp.Open();
 		var top = Settled(page);
 		var ar = Start(page, "autoscroll");
 		TestApp.OnUI(() => { ar.Speed = 40; ar.PlayCommand.Execute(null); });
@@ -53,10 +53,10 @@ public class ReadingModeTests
 		// Reading modes are premium features.
 		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var vm = TestApp.VM;
-		var page = Open();
+		var page = TestApp.Open();
 		TestApp.OnUI(() => vm.ApplySettingCommand.Execute(new Tuple<string, object>("readingmode", "Tap")));
 		TestApp.OnUI(() => page.ObeyCommandText("read", null));
-		Press(2);
+		TestApp.Press("Speed read");
 		var ar = page.AutoReader;
 		Assert.IsType<SpeedReadController>(ar);
 		Assert.Equal("SpeedRead", vm.GetSettingValue("readingmode"));
@@ -91,7 +91,7 @@ public class ReadingModeTests
 		// Reading modes are premium features.
 		using var unlocked = TestApp.PremiumFeaturesUnlocked();
 		var vm = TestApp.VM;
-		var page = Open(id, Epub(Ch("<p>" + string.Join(" ", Enumerable.Range(0, 600).Select(i => "word" + i)) + "</p>"), Ch("<p>end</p>"), Ch("<p>end</p>")));
+		var page = TestApp.Open("aloud.epub", Epub(Ch("<p>" + string.Join(" ", Enumerable.Range(0, 600).Select(i => "word" + i)) + "</p>"), Ch("<p>end</p>"), Ch("<p>end</p>")));
 		TestApp.WaitFor(() => !BookLoader.ChapterNeedsPaginating(id, 0));
 		var next = vm.NextPage(id, new WordRef(0, 0));
 		Assert.Equal(0, next.c);

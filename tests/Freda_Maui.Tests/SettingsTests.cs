@@ -28,7 +28,7 @@ public class SettingsTests
 	{
 		_ = TestApp.App;
 		TestApp.OnUI(() => Shell.Current.Navigation.PopToRootAsync());
-		var reader = ReaderTests.Open();
+		var reader = TestApp.Open();
 		ShowPage<SettingsPage>(() => reader.ObeyCommandText("settings " + section, null));
 		return reader;
 	}
@@ -172,7 +172,7 @@ public class SettingsTests
 			Assert.Empty(Presets());
 			TestApp.VM.ApplySetting("fontsize", 18, false);
 			ShowPage<BookReaderPage>(() => Shell.Current.SendBackButtonPressed());
-			ReaderTests.Open();
+			TestApp.Open();
 			WaitForSetting("fontsize", 26);
 		}
 		finally

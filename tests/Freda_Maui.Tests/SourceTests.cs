@@ -30,10 +30,6 @@ public class SourceTests
 		return vm;
 	}
 
-	private static IReadOnlyList<IVisualTreeElement> PopupViews() => ((IVisualTreeElement)FredaView.GetTopPopup(null)!).GetVisualTreeDescendants();
-
-	private static void Press(string text) => TestApp.OnUI(() => ((IButton)PopupViews().OfType<Button>().First(b => b.Text == FredaView.GetMenuText(text))).Clicked());
-
 	[Fact]
 	public void AFirstRunListsTheDefaultSourcesWithAFolderSource()
 	{
@@ -51,8 +47,8 @@ public class SourceTests
 		foreach (string type in FredaView.NewSourceTypes)
 		{
 			TestApp.OnUI(() => vm.AddSourceCommand.Execute(new Point(1, 1)));
-			Press(type);
-			Press("save");
+			TestApp.Press(FredaView.GetMenuText(type));
+			TestApp.Press(FredaView.GetMenuText("save"));
 		}
 		var added = vm.SourcesList.Skip(5).ToList();
 		Assert.Equal(new[] { "Folder", "OneDrive", "DropBox", "GoogleDrive", "OpdsCatalog", "Calibre", "Synology", "Website" }, added.Select(s => s.SourceTypeName));
@@ -67,9 +63,9 @@ public class SourceTests
 	{
 		var vm = FirstRunWith("Synology", out _);
 		TestApp.OnUI(() => vm.AddSourceCommand.Execute(new Tuple<string, object>("OpdsCatalog", new Point(1, 1))));
-		var entries = PopupViews().OfType<Entry>().ToList();
+		var entries = TestApp.InTopPopup<Entry>();
 		TestApp.OnUI(() => { entries[0].Text = "My feeds"; entries[1].Text = "http://127.0.0.1:8080/opds"; entries[2].Text = "ann"; });
-		Press("save");
+		TestApp.Press(FredaView.GetMenuText("save"));
 		var svm = vm.GetSourceViewModel("My feeds");
 		Assert.Equal("opdscatalog|My feeds|False|http://127.0.0.1:8080/opds", svm.Details);
 		Assert.Equal(new[] { "OPDS catalog" }, Journal(ActionType.DeleteSource).Last());
@@ -92,9 +88,9 @@ public class SourceTests
 		TestApp.OnUI(() => vm.AddSourceCommand.Execute(new Tuple<string, object>("OpdsCatalog", new Point(1, 1))));
 		var svm = vm.SourcesList.Last();
 		int entries = MainViewModel.ReadJournal().Count;
-		var fields = PopupViews().OfType<Entry>().ToList();
+		var fields = TestApp.InTopPopup<Entry>();
 		TestApp.OnUI(() => { fields[0].Text = vm.SourcesList[0].SourceName; fields[1].Text = "http://127.0.0.1:8080/opds"; });
-		Press("save");
+		TestApp.Press(FredaView.GetMenuText("save"));
 		Assert.Equal(entries, MainViewModel.ReadJournal().Count);
 		Assert.Equal("", svm.SourceModel.GetDetail("website"));
 		TestApp.OnUI(() => vm.DeleteSourceCommand.Execute(svm.SourceName));
@@ -170,7 +166,7 @@ public class SourceTests
 		var vm = FirstRunWith("Folder", out string name);
 		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "folder", folder }));
 		TestApp.OnUI(() => vm.OpenSourceCommand.Execute(name));
-		var texts = PopupViews().OfType<Button>().Select(b => b.Text).ToList();
+		var texts = TestApp.InTopPopup<Button>().Select(b => b.Text).ToList();
 		Assert.Equal(new[] { "a.txt", "b.epub" }, texts.Take(2));
 		Assert.DoesNotContain("cover.jpg", texts);
 		TestApp.OnUI(() => FredaView.ClearPopup(FredaView.GetTopPopup(null)));

@@ -1,9 +1,12 @@
+using System.IO.Compression;
+using System.Text;
 using System.Xml.Serialization;
 using Freda_Maui;
 using Freda_Maui.Model;
 using Freda_Maui.Stubs.Host;
 using Freda_Maui.Stubs.Store;
 using Freda_Maui.View;
+using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -106,6 +109,59 @@ public static class TestApp
 		try { return MainViewModel.ReadJournal().Count(e => e.actionType == FredaJournalEntry.ActionType.OpenBook && e.args[0] == id); }
 		catch (Exception) { return -1; } // read while being written
 	}
+
+	/// <summary>
+	/// Opens the book file given (else the book of ReaderTests) as "test:" and its name through OpenBookCommand, at its
+	/// start when the library has it already, and waits until the condition given, else until the reader has painted and paginated it.
+	/// </summary>
+	public static BookReaderPage Open(string name = "reader.epub", byte[]? data = null, Func<bool>? until = null)
+	{
+		var vm = VM;
+		string id = "test:" + name, path = Path.Combine(Freda_Maui.App.CachedBookFilesFolder, name);
+		File.WriteAllBytes(path, data ?? ReaderTests.Epub());
+		OnUI(() =>
+		{
+			if (vm.LibraryList.Any(b => b.BookId == id))
+				vm.ReaderPageChangePositionCommand.Execute(new Tuple<string, int, int>(id, 0, 0));
+			else
+				vm.AddBook(new BookViewModel { BookId = id, BookTitle = name }, new List<object> { "LocalFileName", path, "FileExt", Path.GetExtension(name) }, false);
+		});
+		WaitFor(() => true);
+		int opened = Opened(id);
+		OnUI(() => vm.OpenBookCommand.Execute(id));
+		if (until != null)
+		{
+			WaitFor(until);
+			return BookReaderPage.Static;
+		}
+		WaitFor(() => Opened(id) > opened && BookReaderPage.Static?.canvasView?.LastFrame != null);
+		WaitFor(() => Enumerable.Range(0, FredaModel.Book.chapters.Count).All(c => !BookLoader.ChapterNeedsPaginating(id, c)));
+		Thread.Sleep(300);
+		return BookReaderPage.Static;
+	}
+
+	/// <summary>A zip of the entries given (text or bytes), as an EPUB is.</summary>
+	public static byte[] Zip(params (string name, object content)[] entries)
+	{
+		var ms = new MemoryStream();
+		using (var z = new ZipArchive(ms, ZipArchiveMode.Create, true))
+			foreach (var (n, c) in entries)
+				using (var s = z.CreateEntry(n).Open())
+					s.Write(c as byte[] ?? Encoding.UTF8.GetBytes((string)c));
+		return ms.ToArray();
+	}
+
+	/// <summary>The views of that type on the popup on top, else on the reader page (its text actions menu).</summary>
+	public static List<T> InTopPopup<T>() => ((IVisualTreeElement)FredaView.GetTopPopup(null) ?? BookReaderPage.Static).GetVisualTreeDescendants().OfType<T>().ToList();
+
+	/// <summary>Taps as a finger does (pressed, released, clicked) the first button whose text, in any case, or function is the name given, on the popup on top, else on the reader page.</summary>
+	public static void Press(string name) => OnUI(() =>
+	{
+		IButtonController b = InTopPopup<Button>().First(b => string.Equals(b.Text, name, StringComparison.OrdinalIgnoreCase) || b.CommandParameter?.ToString() == name);
+		b.SendPressed();
+		b.SendReleased();
+		b.SendClicked();
+	});
 
 	/// <summary>
 	/// Unlocks premium features the one way a test may: its own call has the store stand-in answer paid,
