@@ -1,13 +1,16 @@
 using Freda_Maui.Model;
+using Freda_Maui.Stubs.Host;
+using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 using SkiaSharp;
 
 namespace Freda_Maui.Tests;
 
-/// <summary>Paginates an EPUB at a phone size (412 x 915 at density 2.75) and draws its pages.</summary>
+/// <summary>Paginates an EPUB at the reader's canvas (a phone size, 412 x 915 at density 2.75) and draws its pages.</summary>
 public class LayoutTests
 {
-	const int W = 1133, H = 2516;
+	static int W => BookReaderPage.SkiaSharpScreenWidth;
+	static int H => BookReaderPage.SkiaSharpScreenHeight;
 
 	static FredaBook OpenPaginated()
 	{
@@ -20,10 +23,7 @@ public class LayoutTests
 			("META-INF/container.xml", "<container><rootfiles><rootfile full-path=\"content.opf\"/></rootfiles></container>"),
 			("content.opf", "<package><metadata><dc:language xmlns:dc=\"http://purl.org/dc/elements/1.1/\">en-US</dc:language></metadata><manifest><item id=\"a\" href=\"c1.xhtml\"/><item id=\"b\" href=\"c2.xhtml\"/></manifest><spine><itemref idref=\"a\"/><itemref idref=\"b\"/></spine></package>"),
 			("pic.png", bmp.Encode(SKEncodedImageFormat.Png, 100).ToArray()), ("c1.xhtml", page), ("c2.xhtml", "<html><body><p>The end.</p></body></html>")));
-		var b = FredaModel.Book;
-		BookLoader.SetScreenSize(W, H);
-		WaitPaginated(b);
-		return b;
+		return FredaModel.Book;
 	}
 
 	static void WaitPaginated(FredaBook b) => TestApp.WaitFor(() => Enumerable.Range(0, b.chapters.Count).All(c => !BookLoader.ChapterNeedsPaginating(b.loadedBookId, c)));
@@ -51,6 +51,19 @@ public class LayoutTests
 		TestApp.OnUI(() => vm.ApplySettingCommand.Execute(Tuple.Create<string, object>("fontsize", 18)));
 		WaitPaginated(b);
 		Assert.True(bigger > pages, $"{bigger} pages at 26, {pages} at 18");
+		// A wider window paginates anew at its canvas: fewer pages.
+		DeviceHost.ShowApp(TestApp.App, 600, 915);
+		try
+		{
+			TestApp.WaitFor(() => b.chapters[0].renderResult.paginationKey?.StartsWith("600|") == true && !BookLoader.ChapterNeedsPaginating(id, 0));
+			Assert.True(vm.NumPagesInBook(id) < pages);
+		}
+		finally
+		{
+			DeviceHost.ShowApp(TestApp.App, 412, 915);
+			TestApp.WaitFor(() => b.chapters[0].renderResult.paginationKey?.StartsWith("412|") == true);
+			WaitPaginated(b);
+		}
 	}
 
 	[Fact]

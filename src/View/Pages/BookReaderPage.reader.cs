@@ -442,7 +442,8 @@ public partial class BookReaderPage
 
 	/// <summary>
 	/// Takes the render size from the canvas (layout units times the display density). A change of
-	/// either size (the paint handler may already have taken the new render size) re-lays the book out.
+	/// either size (the paint handler may already have taken the new render size) re-lays the book out,
+	/// and pagination follows it.
 	/// </summary>
 	void FetchScreenSizeSettingsFromSkiaSharpView()
 	{
@@ -453,6 +454,7 @@ public partial class BookReaderPage
 		XamlScreenHeight = (int)canvasView.Height;
 		SkiaSharpScreenWidth = w;
 		SkiaSharpScreenHeight = h;
+		BookLoader.SetScreenSize(w, h);
 		if (changed)
 		{
 			ClearSelection();
