@@ -196,11 +196,12 @@ namespace Freda_Maui.Model
                                             task.retriesRemaining--; // try again!
                                             // Retries after a one second pause on a new thread,
                                             // reusing the same task. The Started event fires again
-                                            // on each retry.
+                                            // on each retry; a task aborted in the pause is not retried, and reports its end.
                                             DispatcherHelper.RunOnNewThread(() =>
                                             {
                                                 DispatcherHelper.Sleep(1000);
-                                                PerformImmediateDownload(task);
+                                                if (task.downloadState == DownloadTask.State.Aborted) ReportFailure(task);
+                                                else PerformImmediateDownload(task);
                                                 return;
                                             });
                                         }

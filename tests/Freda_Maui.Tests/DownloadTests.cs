@@ -171,6 +171,32 @@ public class DownloadTests
 		Assert.Equal(bvm.TotalBytes, bvm.DownloadedSoFar);
 	}
 
+	[Fact]
+	public void OpeningABookWhoseDownloadWaitsToRetryOpensItOnceDownloadedOrShowsTheFailure()
+	{
+		var vm = TestApp.VM;
+		void OpenInRetryPause(BookViewModel bvm)
+		{
+			int starts = 0;
+			EventHandler<FredaDownloadEventArgs> h = (o, e) => starts++;
+			bvm.DownloadStarted += h;
+			TestApp.OnUI(() => vm.DownloadBookCommand.Execute(bvm.BookId));
+			TestApp.WaitFor(() => starts == 1);
+			bvm.DownloadStarted -= h;
+			Thread.Sleep(300); // the server has answered 404: the download waits a second to retry
+			TestApp.OnUI(() => vm.OpenBookCommand.Execute(bvm.BookId));
+		}
+		var missing = AddRemoteBook("dl-missing", "missing.epub");
+		OpenInRetryPause(missing);
+		LicenceTests.WaitForPopupWith("dl-missing");
+		LicenceTests.CloseAllPopups();
+		var late = AddRemoteBook("dl-late", "late.epub");
+		OpenInRetryPause(late);
+		File.WriteAllBytes(Path.Combine(Server.Folder, "late.epub"), Epub("Late Book", "Lee Late"));
+		TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == late.BookId, 15);
+		Assert.Equal("Late Book", FredaModel.Book.title);
+	}
+
 	/// <summary>Adds a source of the type at the address with the credentials, and shows it in the navigator.</summary>
 	static SourceViewModel ShowSource(string type, string address, string password)
 	{
