@@ -702,8 +702,8 @@ namespace Freda_Maui.Model
                                         //  treat directory separator and '/' the same
                                         string resolvedHref;
                                         // Absolute paths and http, https or mailto links are kept as
-                                        // written apart from separator normalisation; everything
-                                        // else is taken as relative to the chapter's folder.
+                                        // written apart from separator normalisation; a fragment alone is in
+                                        // this chapter; everything else is taken as relative to the chapter's folder.
                                         if (rawHref.StartsWith("/") ||
                                             rawHref.StartsWith("\\") ||
                                             rawHref.StartsWith("http://") ||
@@ -712,6 +712,9 @@ namespace Freda_Maui.Model
                                             // Example: "\\notes\\n1.html#a" becomes
                                             // "/notes/n1.html#a".
                                             resolvedHref = rawHref.Replace('\\', '/');
+                                        } else if (rawHref.StartsWith("#")) {
+                                            //  a fragment alone: a place in this chapter
+                                            resolvedHref = chapters[chapterNumber].chapterName.Replace(System.IO.Path.DirectorySeparatorChar, '/') + rawHref;
                                         } else {
                                             //  relative href: join with the chapter's folder
                                             resolvedHref = JoinPaths(System.IO.Path.GetDirectoryName(chapters[chapterNumber].chapterName).Replace(System.IO.Path.DirectorySeparatorChar, '/'), rawHref, '/').Replace('\\', '/');

@@ -134,7 +134,7 @@ public class ReaderTests
 	public void TapOnALinkFollowsItAsksFirstOrLeavesTheTapToItsZone()
 	{
 		const string links = "test:links.epub";
-		var page = TestApp.Open("links.epub", Epub(Ch("<p><a href=\"c.xhtml#x\">Go</a></p>"), Ch("<p><a href=\"https://example.com/\">Web</a></p>"), Ch("<p>seven</p><p id=\"x\">eight nine</p>")));
+		var page = TestApp.Open("links.epub", Epub(Ch("<p><a href=\"c.xhtml#x\">Go</a></p>"), Ch("<p><a href=\"https://example.com/\">Web</a></p>"), Ch("<p><a href=\"#x\">seven</a></p><p id=\"x\">eight nine</p>")));
 		void TapFirstWord() => OnPage(p => p.canvasGrid.RaiseTap(new Point(30, 28)));
 		try
 		{
@@ -153,6 +153,13 @@ public class ReaderTests
 			Settled(page);
 			TapFirstWord();
 			Expect(0, 0);
+			// A link of a fragment alone goes to its place in the chapter it is in.
+			DeviceTests.Apply("taplinkaction", "Follow");
+			OnPage(p => p.ObeyCommandText("gotochapter 3", null));
+			Expect(2, 0);
+			Settled(page);
+			TapFirstWord();
+			Expect(2, WordCache.GetCacheFile(links, 2).GetLabelRowForId("x").word);
 		}
 		finally
 		{
