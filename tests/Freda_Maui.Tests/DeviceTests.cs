@@ -111,6 +111,13 @@ public class DeviceTests
 			TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28)));
 			TestApp.OnUI(() => ((IButtonController)TestApp.InTopPopup<FredaMenuButton>().ElementAt(1)).SendClicked());
 			Assert.Equal(sound, File.ReadAllBytes(Path.Combine(App.AppDataFolder, "Freda Book Media.mp3")));
+			// Leaving the reader with the player playing closes the viewer, which stops it.
+			int before;
+			lock (log) before = log.Count;
+			TestApp.OnUI(() => page.canvasGrid.RaiseTap(new Point(30, 28)));
+			TestApp.OnUI(() => ((IButtonController)TestApp.InTopPopup<ImageButton>()[0]).SendClicked());
+			TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
+			lock (log) Assert.Equal(new[] { "Playing", "Stopped" }, log.Skip(before).Where(l => l.StartsWith("[MediaElement]")).Select(l => l.Split(' ')[1]));
 		}
 		finally
 		{

@@ -136,8 +136,10 @@ public partial class BookReaderPage
 
     void ShowMediaViewer(CommunityToolkit.Maui.Views.MediaElement mel, Stream theMediaStream, string filePath)
     {
-        // Created first so the button handlers below can dismiss it; closing it stops the player.
-        var pop = new FredaPopupBox(onDismissed: () => mel.Stop());
+        // Created first so the button handlers below can dismiss it; closing it stops the player, and leaving the reader closes it.
+        EventHandler leaving = null;
+        var pop = new FredaPopupBox(onDismissed: () => { Disappearing -= leaving; mel.Stop(); });
+        Disappearing += leaving = (o, e) => pop.Dismiss();
 
         ((IElement)mel).Handler?.DisconnectHandler();
         
