@@ -8,7 +8,7 @@ public static class Touch
 	/// <summary>
 	/// Taps the page's control whose AutomationId is id, or gives it the value: a switch or check box "true" or "false", a
 	/// stepper's number, a picker's choice (its text, else its position) or an entry's text, which is then completed.
-	/// Returns what was done, or that there is no such control.
+	/// Returns what was done, or that there is no such control (or no such item in the picker).
 	/// </summary>
 	public static string Use(Page? page, string id, string? value)
 	{
@@ -21,7 +21,9 @@ public static class Touch
 			case Stepper stepper: stepper.Value = double.Parse(value ?? "0", System.Globalization.CultureInfo.InvariantCulture); break;
 			case Picker picker:
 				var items = picker.ItemsSource.Cast<object>().Select(i => i.ToString()).ToList();
-				picker.SelectedIndex = items.Contains(value) ? items.IndexOf(value) : int.Parse(value ?? "0");
+				int index = items.Contains(value) ? items.IndexOf(value) : int.TryParse(value ?? "0", out int n) && n >= 0 && n < items.Count ? n : -1;
+				if (index < 0) return $"no item {value} in {id} on {page?.GetType().Name}";
+				picker.SelectedIndex = index;
 				break;
 			case Entry entry: entry.Text = value ?? ""; entry.SendCompleted(); break;
 			default: return $"no control {id} on {page?.GetType().Name}";
