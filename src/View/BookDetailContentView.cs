@@ -20,9 +20,9 @@ public class BookDetailContentView : ContentView, IFredaContentView
 			l.SetBinding(Label.TextColorProperty, "ViewInstance.UiForegroundBrush");
 			details.Children.Add(l);
 		}
-		var edit = new Button { Text = FredaView.GetLocalizedString("menutext_edit") };
+		var edit = new Button { Text = FredaView.GetLocalizedString("menutext_edit"), AutomationId = "bookdetail/edit" };
 		edit.Clicked += (o, e) => MainViewModel.Instance.EditBookCommand.Execute(new Tuple<string, object>(_BookId, edit));
-		var delete = new Button { Text = FredaView.GetLocalizedString("menutext_delete") };
+		var delete = new Button { Text = FredaView.GetLocalizedString("menutext_delete"), AutomationId = "bookdetail/delete" };
 		delete.Clicked += (o, e) =>
 		{
 			var bvm = MainViewModel.Instance.LibraryList.FirstOrDefault(b => b.BookId == _BookId);
