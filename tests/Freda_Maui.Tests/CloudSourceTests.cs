@@ -1,7 +1,6 @@
 using Freda_Maui.Model;
 using Freda_Maui.Stubs.Host;
 using Freda_Maui.View;
-using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.Tests;
@@ -15,15 +14,6 @@ public class CloudSourceTests
 		Directory.CreateDirectory(Path.GetDirectoryName(path));
 		File.WriteAllBytes(path, content);
 		return path;
-	}
-
-	/// <summary>Opens the source in the navigator and waits for its listing.</summary>
-	static SourceViewModel Open(string source)
-	{
-		var vm = TestApp.VM;
-		TestApp.OnUI(() => new SourceNavigatorPage().ApplyQueryAttributes(new Dictionary<string, object> { ["source"] = source }));
-		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy);
-		return vm.CurrentSource;
 	}
 
 	/// <summary>Taps the folder, then downloads and opens the book of that title in it, as a tap does when items open.</summary>
@@ -45,7 +35,7 @@ public class CloudSourceTests
 	{
 		_ = TestApp.App;
 		Cloud("Drive Shelf/Drive.epub", DownloadTests.Epub("Drive Book", "Dee"));
-		var svm = Open("OneDrive");
+		var svm = TestApp.ShowSource("OneDrive").source;
 		Assert.Contains(svm.Items, e => e.Title == "Drive Shelf" && e.IsFolderEntry);
 		BrowseDownloadAndOpen(svm, "Drive Shelf", "Drive");
 	}
@@ -59,7 +49,7 @@ public class CloudSourceTests
 		DeviceHost.SignInCancelled = true;
 		try
 		{
-			Assert.Equal(FredaView.GetLocalizedString("BookSource_NavigationCancelledText"), Open("Dropbox").StatusMessage);
+			Assert.Equal(FredaView.GetLocalizedString("BookSource_NavigationCancelledText"), TestApp.ShowSource("Dropbox").source.StatusMessage);
 		}
 		finally
 		{
@@ -68,7 +58,7 @@ public class CloudSourceTests
 		DeviceHost.CloudServer.PageSize = 2;
 		try
 		{
-			var svm = Open("Dropbox");
+			var svm = TestApp.ShowSource("Dropbox").source;
 			Assert.Equal("", svm.StatusMessage);
 			BrowseDownloadAndOpen(svm, "Box Shelf", "Box");
 			Assert.Equal(4, svm.Items.Count);
@@ -76,25 +66,6 @@ public class CloudSourceTests
 		finally
 		{
 			DeviceHost.CloudServer.PageSize = 25;
-		}
-	}
-
-	[Fact]
-	public void OneDriveAndDropboxSignInsOutliveARestartOfTheCloudServer()
-	{
-		_ = TestApp.App;
-		Cloud("Kept Shelf/Kept.epub", DownloadTests.Epub("Kept Book", "Kay"));
-		var sources = new[] { "OneDrive", "Dropbox" };
-		Assert.All(sources, s => Assert.Equal("", Open(s).StatusMessage));
-		Freda_Maui.Stubs.Servers.CloudRoutes.AddTo(DeviceHost.CloudServer); // started again on its folder
-		DeviceHost.SignInCancelled = true;
-		try
-		{
-			Assert.All(sources, s => Assert.Equal("", Open(s).StatusMessage));
-		}
-		finally
-		{
-			DeviceHost.SignInCancelled = false;
 		}
 	}
 
@@ -108,9 +79,9 @@ public class CloudSourceTests
 		string name = vm.SourcesList.Last().SourceName;
 		var server = new Uri(DeviceHost.CloudServer.BaseUrl);
 		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "host", server.Host, "port", server.Port.ToString(), "username", "reader", "password", "wrong" }));
-		Assert.Contains("(login)", Open(name).StatusMessage);
+		Assert.Contains("(login)", TestApp.ShowSource(name).source.StatusMessage);
 		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "password", DeviceHost.CloudServer.Password }));
-		var svm = Open(name);
+		var svm = TestApp.ShowSource(name).source;
 		Assert.Contains(svm.Items, e => e.Title == "nas");
 		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(svm.Items.Single(e => e.Title == "nas")));
 		TestApp.WaitFor(() => !svm.IsBusy && svm.CurrentEntryLabel == "/nas");

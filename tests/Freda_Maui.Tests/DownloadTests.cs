@@ -2,7 +2,6 @@ using Freda_Maui.Model;
 using Freda_Maui.Stubs.Host;
 using Freda_Maui.Stubs.Servers;
 using Freda_Maui.View;
-using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 
 namespace Freda_Maui.Tests;
@@ -172,15 +171,13 @@ public class DownloadTests
 	}
 
 	/// <summary>Adds a source of the type at the address with the credentials, and shows it in the navigator.</summary>
-	static SourceViewModel ShowSource(string type, string address, string password)
+	static SourceViewModel AddAndShowSource(string type, string address, string password)
 	{
 		var vm = TestApp.VM;
 		TestApp.OnUI(() => vm.AddSourceCommand.Execute(type));
 		var svm = vm.SourcesList.Last();
 		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { svm.SourceName, "website", address, "username", Server.User, "password", password }));
-		TestApp.OnUI(() => new SourceNavigatorPage().ApplyQueryAttributes(new Dictionary<string, object> { ["source"] = svm.SourceName }));
-		TestApp.WaitFor(() => !svm.IsBusy);
-		return svm;
+		return TestApp.ShowSource(svm.SourceName).source;
 	}
 
 	/// <summary>Taps the entry of the current source that has the title, and waits for the navigation it starts.</summary>
@@ -198,7 +195,7 @@ public class DownloadTests
 		Server.PageSize = 1;
 		try
 		{
-			var svm = ShowSource("OpdsCatalog", Server.BaseUrl + "digest/", Server.Password);
+			var svm = AddAndShowSource("OpdsCatalog", Server.BaseUrl + "digest/", Server.Password);
 			Assert.Equal(new[] { "Loose", "[REL: next]" }, Titles(svm));
 			Tap(svm, "[REL: next]");
 			Assert.Equal(new[] { "Shelf", "[REL: previous]", "[REL: next]" }, Titles(svm));
@@ -236,7 +233,7 @@ public class DownloadTests
 	[Fact]
 	public void ACalibreSourceBehindBasicReportsAWrongPasswordAndBrowsesWithTheRightOne()
 	{
-		var svm = ShowSource("Calibre", Server.BaseUrl + "basic", "wrong");
+		var svm = AddAndShowSource("Calibre", Server.BaseUrl + "basic", "wrong");
 		Assert.Empty(svm.Items);
 		Assert.Contains(svm.SourceName, svm.StatusMessage);
 		TestApp.OnUI(() => TestApp.VM.EditSourceCommand.Execute(new List<object> { svm.SourceName, "password", Server.Password }));

@@ -1,7 +1,6 @@
 using Freda_Maui.Model;
 using Freda_Maui.Stubs.Host;
 using Freda_Maui.View;
-using Freda_Maui.View.Pages;
 using Freda_Maui.ViewModel;
 using static Freda_Maui.Model.FredaJournalEntry;
 
@@ -197,9 +196,7 @@ public class SourceTests
 		var vm = FirstRunWith("Folder", out _);
 		TestApp.OnUI(() => MainViewModel.AddSourceFromSyncRecord("Card", "StorageCard", "storagecard|Card|False|" + card, 1));
 		Assert.Equal("Card", vm.SourcesList[1].SourceName);
-		var page = new SourceNavigatorPage();
-		TestApp.OnUI(() => page.ApplyQueryAttributes(new Dictionary<string, object> { ["source"] = "Card" }));
-		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy);
+		var page = TestApp.ShowSource("Card").page;
 		Assert.Equal(new[] { "Sub", "a", "c" }, vm.CurrentSource.Items.Select(e => e.Title));
 		TestApp.OnUI(() => Touch.Use(page, "source/date", null));
 		TestApp.WaitFor(() => !vm.CurrentSource.IsBusy && vm.CurrentSource.Items.Select(e => e.Title).SequenceEqual(new[] { "Sub", "c", "a" }));

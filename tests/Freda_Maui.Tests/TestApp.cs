@@ -140,6 +140,15 @@ public static class TestApp
 		return BookReaderPage.Static;
 	}
 
+	/// <summary>Shows the source of that name in a new navigator page, given it as the shell gives its route's query, and waits for the listing.</summary>
+	public static (SourceNavigatorPage page, SourceViewModel source) ShowSource(string name)
+	{
+		var page = OnUI(() => new SourceNavigatorPage());
+		OnUI(() => page.ApplyQueryAttributes(new Dictionary<string, object> { ["source"] = name }));
+		WaitFor(() => !VM.CurrentSource.IsBusy);
+		return (page, VM.CurrentSource);
+	}
+
 	/// <summary>A zip of the entries given (text or bytes), as an EPUB is.</summary>
 	public static byte[] Zip(params (string name, object content)[] entries)
 	{
