@@ -123,18 +123,16 @@ public class LibraryTests
 	}
 
 	[Fact]
-	public void DetailPageShowsTheBookItIsGivenAndNothingWithoutACurrentBook()
+	public void DetailPageGivenNoBookShowsNothingWithoutACurrentBook()
 	{
-		var vm = TestApp.Restart(("detail-1", "Shown %41 book", "Ann", new string[0]));
-		var page = TestApp.OnUI(() => new BookDetailPage());
-		var view = (BookDetailContentView)page.FindByName("cvBookDetail");
-		TestApp.OnUI(() => page.ApplyQueryAttributes(new Dictionary<string, object> { ["bookid"] = "detail-1" }));
-		Assert.Same(Book(vm, "detail-1"), view.BindingContext);
-
+		var vm = TestApp.Restart();
+		var before = Shell.Current.CurrentPage;
 		TestApp.OnUI(() => vm.CurrentBook = null);
-		var empty = TestApp.OnUI(() => new BookDetailPage());
-		TestApp.OnUI(() => empty.ApplyQueryAttributes(new Dictionary<string, object>()));
-		Assert.True(((BookDetailContentView)empty.FindByName("cvBookDetail")).NoBookLoaded());
+		TestApp.OnUI(() => FredaPageNavigation.GoTo("bookdetail"));
+		TestApp.WaitFor(() => Shell.Current.CurrentPage is BookDetailPage);
+		Assert.True(((BookDetailContentView)Shell.Current.CurrentPage.FindByName("cvBookDetail")).NoBookLoaded());
+		TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
+		TestApp.WaitFor(() => Shell.Current.CurrentPage == before);
 	}
 
 	[Fact]

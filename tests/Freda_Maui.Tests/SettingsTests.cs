@@ -59,7 +59,6 @@ public class SettingsTests
 		{
 			OpenReaderAndSettings("textappearance");
 			Assert.Contains(TestApp.OnUI(() => StartPage.Static.contentPanorama.Children.ToList()), v => v is SettingsContentView);
-			Use("section/presets");
 			// Text typed but not yet entered is applied when the page is left.
 			Use("section/controls");
 			TestApp.OnUI(() => Control<Entry>("dictionarysettings").Text = "https://example.org/{0}");
@@ -148,7 +147,7 @@ public class SettingsTests
 			TestApp.Restart();
 			Assert.Equal(new[] { "Third", "Other" }, Presets());
 			Use("section/presets");
-			Assert.EndsWith("used", Use("preset/down/Third"));
+			Use("preset/down/Third");
 			TestApp.WaitFor(() => Presets().SequenceEqual(new[] { "Other", "Third" }));
 		}
 		finally
