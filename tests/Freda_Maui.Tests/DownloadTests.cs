@@ -174,24 +174,28 @@ public class DownloadTests
 	public void OpeningABookWhoseDownloadWaitsToRetryOpensItOnceDownloadedOrShowsTheFailure()
 	{
 		var vm = TestApp.VM;
-		void OpenInRetryPause(BookViewModel bvm)
+		// The server misses a file until it is given one: after each miss a background download waits a second to retry.
+		var misses = new System.Collections.Concurrent.ConcurrentDictionary<string, int>();
+		var files = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>();
+		Server.Routes["retry"] = (ctx, rest) =>
 		{
-			int starts = 0;
-			EventHandler<FredaDownloadEventArgs> h = (o, e) => starts++;
-			bvm.DownloadStarted += h;
+			if (files.TryGetValue(rest, out var f)) { ctx.Response.ContentLength64 = f.Length; ctx.Response.OutputStream.Write(f); }
+			else { misses.AddOrUpdate(rest, 1, (k, n) => n + 1); ctx.Response.StatusCode = 404; }
+		};
+		void OpenInRetryPause(BookViewModel bvm, string file)
+		{
 			TestApp.OnUI(() => vm.DownloadBookCommand.Execute(bvm.BookId));
-			TestApp.WaitFor(() => starts == 1);
-			bvm.DownloadStarted -= h;
-			Thread.Sleep(300); // the server has answered 404: the download waits a second to retry
+			TestApp.WaitFor(() => misses.ContainsKey(file));
+			Thread.Sleep(200);
 			TestApp.OnUI(() => vm.OpenBookCommand.Execute(bvm.BookId));
 		}
-		var missing = AddRemoteBook("dl-missing", "missing.epub");
-		OpenInRetryPause(missing);
-		LicenceTests.WaitForPopupWith("dl-missing");
+		var missing = AddRemoteBook("dl-missing", "retry/missing.epub");
+		OpenInRetryPause(missing, "missing.epub");
+		LicenceTests.WaitForPopupWith(string.Format(LicenceTests.Text("PopupMessage_OpenFailed"), "dl-missing"));
 		LicenceTests.CloseAllPopups();
-		var late = AddRemoteBook("dl-late", "late.epub");
-		OpenInRetryPause(late);
-		File.WriteAllBytes(Path.Combine(Server.Folder, "late.epub"), Epub("Late Book", "Lee Late"));
+		var late = AddRemoteBook("dl-late", "retry/late.epub");
+		OpenInRetryPause(late, "late.epub");
+		files["late.epub"] = Epub("Late Book", "Lee Late");
 		TestApp.WaitFor(() => FredaModel.Book?.loadedBookId == late.BookId, 15);
 		Assert.Equal("Late Book", FredaModel.Book.title);
 	}

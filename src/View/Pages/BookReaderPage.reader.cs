@@ -111,7 +111,7 @@ public partial class BookReaderPage
 		// Leaving the reader syncs the journal with the other devices' (when autosync is on and premium features unlocked).
 		Disappearing += (o, e) => FredaJournal.AutoSyncAsync();
 		NavigatedTo += (o, e) => FredaView.Instance.FredaOnPageNavigatedTo(this);
-		SizeChanged += (o, e) => FetchScreenSizeSettingsFromSkiaSharpView();
+		canvasView.SizeChanged += (o, e) => FetchScreenSizeSettingsFromSkiaSharpView();
 		// A changed setting is drawn anew by the page shown.
 		MainViewModel.Instance.SettingsChanged += (o, e) => { if (Static == this) ClearSelectionAndReinitialise(); };
 	}
