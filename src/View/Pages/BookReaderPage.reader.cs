@@ -748,7 +748,7 @@ public partial class BookReaderPage
 		if (Math.Abs(delta) < (MainViewModel.Instance.GetSettingValue("touchsensitivity") as int? ?? 5) * Width / 25) return;
 		if (action == "Select" && WordRefAtPoint(PointerDownPosition) is { } from && WordRefAtPoint(PointerDownPosition.Offset(e.deltaX, e.deltaY)) is { } to)
 		{
-			bool backwards = to.c < from.c || (to.c == from.c && to.w < from.w);
+			bool backwards = Before(to, from);
 			SelectWords(WordAt(backwards ? to : from), WordAt(backwards ? from : to));
 		}
 		else if (action == "ChangePage" || action == (sideways ? "ChangePageLeftRightOnly" : "ChangePageUpDownOnly"))
