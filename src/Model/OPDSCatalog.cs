@@ -80,6 +80,7 @@ namespace Freda_Maui.Model
                                 // whose end tag never arrived is dropped without being added.
                                 curEntry = new OPDSEntry();
                                 curEntry.author = "";
+                                curEntryTitle = "";
                             }
 
                             //Read some details from the entry

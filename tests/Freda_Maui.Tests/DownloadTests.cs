@@ -261,6 +261,16 @@ public class DownloadTests
 	}
 
 	[Fact]
+	public void AnOpdsEntryWithNoTitleOfItsOwnTakesItsLinksTitleNotThePreviousEntrys()
+	{
+		Server.Routes["feed"] = (ctx, rest) => ctx.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes("<feed xmlns=\"http://www.w3.org/2005/Atom\"><title>Feed</title>" +
+			"<entry><title>Alpha</title><link type=\"application/epub+zip\" rel=\"http://opds-spec.org/acquisition\" href=\"/Shelf/one.epub\"/></entry>" +
+			"<entry><link type=\"application/epub+zip\" rel=\"http://opds-spec.org/acquisition\" href=\"/Shelf/two.epub\" title=\"Beta\"/></entry></feed>"));
+		var svm = AddAndShowSource("OpdsCatalog", Server.BaseUrl + "feed/titles.xml", Server.Password);
+		Assert.Equal(new[] { "Alpha", "Beta" }, Titles(svm));
+	}
+
+	[Fact]
 	public void ACalibreSourceBehindBasicReportsAWrongPasswordAndBrowsesWithTheRightOne()
 	{
 		var svm = AddAndShowSource("Calibre", Server.BaseUrl + "basic", "wrong");
