@@ -380,7 +380,7 @@ namespace Freda_Maui.Model
 
             // _lastEntryNavigated holds the folder shown before this call; it is null only on the
             // first navigation or right after "back" pops.
-            if (_lastEntryNavigated != null)
+            if (_lastEntryNavigated != null && _lastEntryNavigated.FullPath != _currentEntryPath)
             {
                 // only add this item to the backStack if we didn't just pop out of there:
                 if ( _backStack.Count == 0
@@ -501,9 +501,10 @@ namespace Freda_Maui.Model
                             _errorState = msg;
                             _entries.Clear();
                             _lastEntryNavigated = whereToDownload;
-                            // Unlike the other paths, onFailure runs here on the non-UI thread
-                            // rather than being queued on the UI.
-                            onFailure.Invoke(msg);
+                            DispatcherHelper.CheckBeginInvokeOnUI(
+                                delegate {
+                                    onFailure.Invoke(msg);
+                                });
                         }
                         else
                         {

@@ -77,6 +77,9 @@ public class CloudSourceTests
 		var vm = TestApp.VM;
 		TestApp.OnUI(() => vm.AddSourceCommand.Execute("Synology"));
 		string name = vm.SourcesList.Last().SourceName;
+		// the source tells its views of each change on the UI thread, a failed sign-in too
+		bool offUI = false;
+		vm.SourcesList.Last().PropertyChanged += (o, e) => offUI |= DeviceHost.Dispatcher.IsDispatchRequired;
 		var server = new Uri(DeviceHost.CloudServer.BaseUrl);
 		TestApp.OnUI(() => vm.EditSourceCommand.Execute(new List<object> { name, "host", server.Host, "port", server.Port.ToString(), "username", "reader", "password", "wrong" }));
 		Assert.Contains("(login)", TestApp.ShowSource(name).source.StatusMessage);
@@ -86,5 +89,6 @@ public class CloudSourceTests
 		TestApp.OnUI(() => SourceNavigatorContentView.EntryTapped(svm.Items.Single(e => e.Title == "nas")));
 		TestApp.WaitFor(() => !svm.IsBusy && svm.CurrentEntryLabel == "/nas");
 		BrowseDownloadAndOpen(svm, "Shelf", "Nas");
+		Assert.False(offUI);
 	}
 }
