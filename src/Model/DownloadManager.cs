@@ -317,8 +317,8 @@ namespace Freda_Maui.Model
             }
             else
             {
-                // delete by URI: a cancel followed by an immediate re-download must not lose the second download's file
-                URICache.DeleteLocalFile(task.uriString);
+                // delete this task's own file, not the URI's: a cancel followed by an immediate re-download must not lose the second download's file
+                FredaModel.FileDeleteIfExists(task.localPathPassedIntoCallback);
 
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {

@@ -235,6 +235,7 @@ public class DownloadBookCommand : FredaCommand
 			bvm.DownloadStarted -= this.Bvm_DownloadStarted;
 			bvm.DownloadProgress -= this.Bvm_DownloadProgress;
 			bvm.DownloadTerminated -= this.Bvm_DownloadTerminated;
+			bvm.DownloadStarted -= this.Bvm_ShowDownloadStartedMessage;
 			if (e.state == DownloadTask.State.Succeeded)
 			{
 				this.vm.AddToJournal(new FredaJournalEntry(
