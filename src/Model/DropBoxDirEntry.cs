@@ -62,9 +62,8 @@ namespace Freda_Maui.Model
             if (Path.ToLowerInvariant().EndsWith(".fb2") ||
                     Path.ToLowerInvariant().EndsWith(".fb2.zip"))                        
                 return "FB2";                        
-            // The "ml" test has no leading dot, so any path ending in those two letters reports
-            // HTML.
-            if (Path.ToLowerInvariant().EndsWith("ml") ||
+            if (Path.ToLowerInvariant().EndsWith(".html") ||
+                    Path.ToLowerInvariant().EndsWith(".xhtml") ||
                     Path.ToLowerInvariant().EndsWith(".htm"))                        
                 return "HTML";
             else

@@ -75,7 +75,8 @@ namespace Freda_Maui.Model
             if (Name.ToLowerInvariant().EndsWith(".fb2") ||
                     Name.ToLowerInvariant().EndsWith(".fb2.zip"))                        
                 return "FB2";                        
-            if (Name.ToLowerInvariant().EndsWith("ml") ||
+            if (Name.ToLowerInvariant().EndsWith(".html") ||
+                    Name.ToLowerInvariant().EndsWith(".xhtml") ||
                     Name.ToLowerInvariant().EndsWith(".htm"))                        
                 return "HTML";
             else
