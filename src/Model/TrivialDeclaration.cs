@@ -642,9 +642,9 @@ namespace Freda_Maui.Model
             if (tagAttribs.Count > 0)
             {
                 // The search runs from the newest entry backwards so that the most recently opened
-                // tag with this name is removed. The loop stops before index 0, so an entry at
-                // position 0 is never found, and the caller then gets an empty WordAttributes.
-                for (int i = tagAttribs.Count - 1; i != 0; i--)
+                // tag with this name is removed. With no entry of that name the caller gets an
+                // empty WordAttributes.
+                for (int i = tagAttribs.Count - 1; i >= 0; i--)
                 {
                     if (tagAttribs[i].tag == tagName)
                     {
@@ -811,13 +811,7 @@ namespace Freda_Maui.Model
                 // Actual number. Merge terms of '- 2' and '.4' into '-2.4';
 
                 var value = (dec.Expression.Terms[0].Value + dec.Expression.Terms[1].Value).Replace("--","-").Replace("..",".");
-                foreach (var singleTerm in dec.Expression.Terms)
-                {
-                    string v = singleTerm.Value;
-                    if (string.IsNullOrEmpty(v))
-                        v = "none";
-                    SetFromAttributeValue(attribute, v, singleTerm.Unit);
-                }
+                SetFromAttributeValue(attribute, value, dec.Expression.Terms[1].Unit);
             }
             else
             {

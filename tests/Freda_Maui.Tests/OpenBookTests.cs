@@ -73,11 +73,13 @@ public class OpenBookTests
 	[Fact]
 	public void HtmlIsOneChapterWithItsTitleAndLabels()
 	{
-		TestApp.Open("page.html", Encoding.UTF8.GetBytes("<html><head><title>Page &amp; Title</title></head><body><p id=\"top\">Plain <i>html</i> text</p></body></html>"));
+		TestApp.Open("page.html", Encoding.UTF8.GetBytes("<html><head><title>Page &amp; Title</title></head><body style=\"page-break-after: always\"><p id=\"top\">Plain <i>html</i> text</p></body></html>"));
 		var b = FredaModel.Book;
 		Assert.Single(b.chapters);
 		Assert.Equal("Plain html text", Text(b, 0));
 		Assert.True(Words(b, 0)[1].italic);
+		// The body's own style ends with it: its page break falls after the last word.
+		Assert.True(Words(b, 0).Last().pageBreakAfter);
 		Assert.Equal("Page & Title", b.chapters[0].tableOfSections.chapterLabel);
 		Assert.Equal(0, WordCache.GetCacheFile(b.loadedBookId, 0).GetLabelRowForId("top").word);
 	}
