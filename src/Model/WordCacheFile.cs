@@ -281,6 +281,7 @@ namespace Freda_Maui.Model
                 // A unique suffix per save lets parallel writers each build a complete file
                 // without touching anyone else's until the rename.
                 string guidSuffix = "-" + Guid.NewGuid().ToString("N");
+                bool failed = false;
 
                 try
                 {
@@ -322,6 +323,7 @@ namespace Freda_Maui.Model
                 catch (Exception ex)
                 {
                     App.LogMessage("DEBUG: WordCacheFile.SaveToDisc: exception:", ex);
+                    failed = true;
                 }
                 finally
                 {
@@ -341,6 +343,16 @@ namespace Freda_Maui.Model
                     {
                         wordLabelFileStream.Dispose();
                     }
+                }
+
+                // Files written only partway are not put in place: they are deleted, and nothing is
+                // recorded as on disc.
+                if (failed)
+                {
+                    FredaModel.FileDeleteIfExists(wordIndexFilename + guidSuffix);
+                    FredaModel.FileDeleteIfExists(wordStringFilename + guidSuffix);
+                    FredaModel.FileDeleteIfExists(wordLabelFilename + guidSuffix);
+                    return;
                 }
 
 
@@ -469,50 +481,54 @@ namespace Freda_Maui.Model
             String wordStringFilename = Path.Combine(App.BookTempFolder(_id), "WdCh5_" + _key + "_" + _chapter + "_S.dat");
             String wordLabelFilename = Path.Combine(App.BookTempFolder(_id), "WdCh5_" + _key + "_" + _chapter + "_L.dat");
 
-            try
+            // Under the lock, so that a save or lookup running meanwhile sees the files and the caches agree.
+            lock (_Lock)
             {
-                FredaModel.FileDeleteIfExists(wordIndexFilename);
-            }
-            catch { }
-            // The cache updates here run without taking _Lock.
-            if (!_DoesntExistList.Contains(wordIndexFilename))
-            {
-                _DoesntExistList.Add(wordIndexFilename);
-            }
-            if (_ExistsList.ContainsKey(wordIndexFilename))
-            {
-                _ExistsList.Remove(wordIndexFilename);
-            }
-            try
-            {
-                FredaModel.FileDeleteIfExists(wordStringFilename);
-            }
-            catch { }
-            if (!_DoesntExistList.Contains(wordStringFilename))
-            {
-                _DoesntExistList.Add(wordStringFilename);
-            }
-            if (_ExistsList.ContainsKey(wordStringFilename))
-            {
-                _ExistsList.Remove(wordStringFilename);
-            }
-            try
-            {
-                FredaModel.FileDeleteIfExists(wordLabelFilename);
-            }
-            catch { }
-            if (!_DoesntExistList.Contains(wordLabelFilename))
-            {
-                _DoesntExistList.Add(wordLabelFilename);
-            }
-            if (_ExistsList.ContainsKey(wordLabelFilename))
-            {
-                _ExistsList.Remove(wordLabelFilename);
+                try
+                {
+                    FredaModel.FileDeleteIfExists(wordIndexFilename);
+                }
+                catch { }
+                if (!_DoesntExistList.Contains(wordIndexFilename))
+                {
+                    _DoesntExistList.Add(wordIndexFilename);
+                }
+                if (_ExistsList.ContainsKey(wordIndexFilename))
+                {
+                    _ExistsList.Remove(wordIndexFilename);
+                }
+                try
+                {
+                    FredaModel.FileDeleteIfExists(wordStringFilename);
+                }
+                catch { }
+                if (!_DoesntExistList.Contains(wordStringFilename))
+                {
+                    _DoesntExistList.Add(wordStringFilename);
+                }
+                if (_ExistsList.ContainsKey(wordStringFilename))
+                {
+                    _ExistsList.Remove(wordStringFilename);
+                }
+                try
+                {
+                    FredaModel.FileDeleteIfExists(wordLabelFilename);
+                }
+                catch { }
+                if (!_DoesntExistList.Contains(wordLabelFilename))
+                {
+                    _DoesntExistList.Add(wordLabelFilename);
+                }
+                if (_ExistsList.ContainsKey(wordLabelFilename))
+                {
+                    _ExistsList.Remove(wordLabelFilename);
+                }
             }
 
             // whether or not we deleted the file, we want to empty out the rows even if exception is thrown...
             _wordRows = new List<WordRow>();
             _labelRows = new List<LabelRow>();
+            _existsOnDisc = false;
         }
         /// <summary>
         /// Throws if r is out of range.
@@ -728,8 +744,11 @@ namespace Freda_Maui.Model
         /// </summary>
         public static void ForgetCachedFileInfo()
         {
-            _ExistsList.Clear();
-            _DoesntExistList.Clear();
+            lock (_Lock)
+            {
+                _ExistsList.Clear();
+                _DoesntExistList.Clear();
+            }
         }
         /// <summary>
         /// Returns a real count only for files written in this process; a file only found on disc
