@@ -106,7 +106,7 @@ namespace Freda_Maui.Model
                 if (c >= 0x4E00 && c <= 0x9FFF)
                     return true;
 
-                if (c >= 0x3499 && c <= 0x4DBF)
+                if (c >= 0x3400 && c <= 0x4DBF)
                     return true;
 
                 if (c >= 0xF900 && c <= 0xFAFF)

@@ -1958,30 +1958,28 @@ namespace Freda_Maui.Model
             }
 
             // Fallback for anything not in the table. The reference is parsed as a number and
-            // turned into exactly one UTF-16 code unit. Any name not in the table ends up as an
-            // underscore.
+            // turned into its character, a surrogate pair above U+FFFF. Any name not in the table
+            // ends up as an underscore.
             string retString;
             // The "#x" test must come before the plain "#" test, because "#x41" also starts with
-            // "#". The decimal branch would then try to parse "x41", fail, and give "_". Only a
-            // lowercase x is recognised here; "#X41" goes to the decimal branch and also gives
-            // "_". StartsWith with a string argument compares using the current culture.
-            if (entity.ToString().StartsWith("#x"))
+            // "#". The decimal branch would then try to parse "x41", fail, and give "_". An
+            // uppercase X is recognised too, so "#X41" also gives "A".
+            if (entity.ToString().StartsWith("#x", StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
                     // Skips the two-character "#x" prefix and reads the rest as hexadecimal. For
                     // example "#x41" is 0x41 = 65, which gives "A", and "#x2014" gives the em
-                    // dash. HexNumber accepts no "0x" prefix and no sign. The cast to char keeps
-                    // only the low 16 bits, so 0x1F600 becomes 0xF600 rather than a surrogate
-                    // pair. Only one code unit is ever returned.
-                    retString = new string((char)int.Parse(entity.ToString().Substring(2), System.Globalization.NumberStyles.HexNumber), 1);
+                    // dash. HexNumber accepts no "0x" prefix and no sign. 0x1F600 gives the
+                    // surrogate pair of that emoji.
+                    retString = char.ConvertFromUtf32(int.Parse(entity.ToString().Substring(2), System.Globalization.NumberStyles.HexNumber));
                 }
                 catch (Exception)
                 {
                     // Catches both the FormatException from an empty or non-hex remainder (such as
-                    // "#x" alone or "#xZZ") and the OverflowException from more than eight hex
-                    // digits. Either way the result is an underscore, not an exception for the
-                    // caller.
+                    // "#x" alone or "#xZZ"), the OverflowException from more than eight hex
+                    // digits and the ArgumentOutOfRangeException for a value that is no code point.
+                    // Either way the result is an underscore, not an exception for the caller.
                     retString = "_";
                 }
 
@@ -1995,15 +1993,15 @@ namespace Freda_Maui.Model
                     // NumberStyles.Number also accepts surrounding whitespace, a leading or
                     // trailing sign, group separators and a decimal point whose digits after it
                     // are zero. All of these follow the current culture, so "#1,000" is read as
-                    // 1000 where a comma is the group separator. The cast to char keeps the low 16
-                    // bits, so 65601 (0x10041) also gives "A".
-                    retString = new string((char)int.Parse(entity.ToString().Substring(1), System.Globalization.NumberStyles.Number), 1);
+                    // 1000 where a comma is the group separator. 128512 (0x1F600) gives the
+                    // surrogate pair of that emoji.
+                    retString = char.ConvertFromUtf32(int.Parse(entity.ToString().Substring(1), System.Globalization.NumberStyles.Number));
                 }
                 catch (Exception)
                 {
                     // Catches a non-numeric remainder, an empty one ("#" alone), a fractional
-                    // value such as "#65.5", and values beyond the int range. All of these become
-                    // "_".
+                    // value such as "#65.5", and values beyond the int range or that are no code
+                    // point. All of these become "_".
                     retString = "_";
                 }
 
