@@ -96,13 +96,12 @@ namespace Freda_Maui.Services
                     }
 
                     //now cut Bitmap to minx/y and maxx/y
-                    int nwidth = maxx - minx;
-                    int nheight = maxy - miny;
+                    int nwidth = maxx - minx + 1;
+                    int nheight = maxy - miny + 1;
 
                     // Crops only when the box is non-empty and smaller than the page; otherwise
                     // the full page is kept.
-                    if (nwidth > 0 && nwidth < bitmapWidth
-                        && nheight > 0 && nheight < bitmapHeight)
+                    if (nwidth > 0 && nheight > 0 && (nwidth < bitmapWidth || nheight < bitmapHeight))
                     {
                         Bitmap newbitmap = Bitmap.CreateBitmap(bitmap, minx, miny, nwidth, nheight);
                         // The source is recycled at once because the finally block only recycles
