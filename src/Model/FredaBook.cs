@@ -601,9 +601,11 @@ namespace Freda_Maui.Model
                     // above 128, that is light text. Light text gets a dim olive backing and dark
                     // text a bright yellow one, so it stays readable either way.
                     if (_TxtColor.Red + _TxtColor.Green + _TxtColor.Blue > 384)
-                        ds.Canvas.DrawRect(word.rctRealText.x1 * md, word.rctRealText.y1 * md, word.rctRealText.w * md, word.rctRealText.h * md, new SKPaint { IsStroke = false, Color = new SKColor(128, 128, 0, 192) });
+                        using (var found = new SKPaint { IsStroke = false, Color = new SKColor(128, 128, 0, 192) })
+                            ds.Canvas.DrawRect(word.rctRealText.x1 * md, word.rctRealText.y1 * md, word.rctRealText.w * md, word.rctRealText.h * md, found);
                     else
-                        ds.Canvas.DrawRect(word.rctRealText.x1 * md, word.rctRealText.y1 * md, word.rctRealText.w * md, word.rctRealText.h * md, new SKPaint { IsStroke = false, Color = new SKColor(255, 255, 0, 192) });
+                        using (var found = new SKPaint { IsStroke = false, Color = new SKColor(255, 255, 0, 192) })
+                            ds.Canvas.DrawRect(word.rctRealText.x1 * md, word.rctRealText.y1 * md, word.rctRealText.w * md, word.rctRealText.h * md, found);
                 }
 
                 // Glyph fallback chain: the book's font, then Noto Sans, then the system font
@@ -815,21 +817,20 @@ namespace Freda_Maui.Model
                 SKPoint[] points = new SKPoint[]
                 {
                     new(wordX, wordY),
-                    new(wordX, wordY - wordHeight / 2),
-                    new(wordX - wordHeight / 2, wordY),
-                    new(wordX - wordHeight, wordY - wordHeight / 2),
-                    new(wordX - wordHeight, wordY + wordHeight / 2),
-                    new(wordX - wordHeight / 2, wordY + wordHeight),
+                    new(wordX - wordHeight, wordY),
+                    new(wordX - wordHeight / 2, wordY + wordHeight / 2),
+                    new(wordX - wordHeight, wordY + wordHeight),
                     new(wordX, wordY + wordHeight)
                 };
-                var bookmarkPath = new SKPath();
+                using var bookmarkPath = new SKPath();
                 bookmarkPath.AddPoly(points, true);
-                var paint = new SKPaint { IsStroke = false, Color = col };
+                using var paint = new SKPaint { IsStroke = false, Color = col };
                 surf.Canvas.DrawPath(bookmarkPath, paint);
 
             }
 
-            surf.Canvas.DrawRect(wordX, wordY, wordWidth, wordHeight, new SKPaint { IsStroke = false, Color = col });
+            using var bodyPaint = new SKPaint { IsStroke = false, Color = col };
+            surf.Canvas.DrawRect(wordX, wordY, wordWidth, wordHeight, bodyPaint);
 
             if (word.direction == WordRow.Direction.LTR & end)
             {
@@ -840,9 +841,9 @@ namespace Freda_Maui.Model
                     new(wordX + wordWidth + wordHeight / 2, wordY + wordHeight / 2),
                     new(wordX + wordWidth, wordY + wordHeight)
                 };
-                var bookmarkPath = new SKPath();
+                using var bookmarkPath = new SKPath();
                 bookmarkPath.AddPoly(points, true);
-                var paint = new SKPaint { IsStroke = false, Color = col };
+                using var paint = new SKPaint { IsStroke = false, Color = col };
                 surf.Canvas.DrawPath(bookmarkPath, paint);
 
             }
@@ -861,7 +862,8 @@ namespace Freda_Maui.Model
 
             var md = FredaView.Instance.MainDisplayDensity;
 
-            surf.Canvas.DrawRect(wordX * md, wordY * md, wordWidth * md, wordHeight * md, new SKPaint { IsStroke = false, Color = col });
+            using var paint = new SKPaint { IsStroke = false, Color = col };
+            surf.Canvas.DrawRect(wordX * md, wordY * md, wordWidth * md, wordHeight * md, paint);
         }
 
         /// <summary>
@@ -885,7 +887,8 @@ namespace Freda_Maui.Model
 
             var md = FredaView.Instance.MainDisplayDensity;
 
-            surf.Canvas.DrawRect(fill.rctRealFill.x1 * md, fill.rctRealFill.y1 * md, fill.rctRealFill.w * md, fill.rctRealFill.h * md, new SKPaint { IsStroke = false, Color = col });
+            using var paint = new SKPaint { IsStroke = false, Color = col };
+            surf.Canvas.DrawRect(fill.rctRealFill.x1 * md, fill.rctRealFill.y1 * md, fill.rctRealFill.w * md, fill.rctRealFill.h * md, paint);
         }
     }
 }
