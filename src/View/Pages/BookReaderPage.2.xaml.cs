@@ -31,12 +31,17 @@ public partial class BookReaderPage
                     try
                     {
                         // The stored arguments are taken and reset before the run, so that a
-                        // reinitialisation the run itself asks for keeps its own arguments.
+                        // reinitialisation the run itself asks for keeps its own arguments; a
+                        // failed run puts its own back for the next one.
                         bool blankScreen = _ThrottledReinitialiseBlankScreen;
                         WordRef? wordRef = _ThrottledReinitialiseWordRef;
                         _ThrottledReinitialiseBlankScreen = false;
                         _ThrottledReinitialiseWordRef = null;
-                        await Static.ReinitialiseAsync(blankScreen, wordRef);
+                        if (!await Static.ReinitialiseAsync(blankScreen, wordRef))
+                        {
+                            _ThrottledReinitialiseBlankScreen |= blankScreen;
+                            _ThrottledReinitialiseWordRef ??= wordRef;
+                        }
 
                         // The stamp is set again after completion, so the throttle interval counts
                         // from the end of the work.

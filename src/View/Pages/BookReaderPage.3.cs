@@ -82,7 +82,7 @@ public partial class BookReaderPage
             if (blankScreen)
             {
                 // Only a blanked reinitialisation sets this flag, and it is always cleared again
-                // below, once the ribbons are refreshed.
+                // below, once the ribbons are refreshed, or when a step throws.
                 reinitialising = true;
             }
             
@@ -186,6 +186,7 @@ public partial class BookReaderPage
         }
         catch (Exception ex)
         {
+            reinitialising = false;
             App.LogMessage("ERROR: BookReaderPage.Reinitialise: Exception: ", ex);
         }
 

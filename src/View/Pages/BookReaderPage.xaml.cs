@@ -25,16 +25,17 @@ public partial class BookReaderPage : ContentPage
 	/// </summary>
 	private void SkiaCanvasView_PaintSurface(object sender, SKPaintSurfaceEventArgs args)
 	{
+		// InCvaUpdate also blocks drawing, so nothing is painted while the update path holds
+		// the page state. Checked before the try, so a paint turned away here leaves the guard
+		// of the one still drawing alone.
+		if (InCvaDraw || InCvaUpdate)
+		{
+			// Already in this routine, II think because the frame rate fell behind the duration of a frame
+			return;
+		}
+
 		try
 		{
-			// InCvaUpdate also blocks drawing, so nothing is painted while the update path holds
-			// the page state.
-			if (InCvaDraw || InCvaUpdate)
-			{
-				// Already in this routine, II think because the frame rate fell behind the duration of a frame
-				return;
-			}
-
 			// Cleared only in the finally block, so every early return inside the try still
 			// releases the re-entry guard.
 			InCvaDraw = true;
@@ -752,8 +753,9 @@ public partial class BookReaderPage : ContentPage
 					}
 					catch (Exception) // Defensive programming, see issue 778
 					{
-						// The reference is dropped without Dispose, and a full reinitialise is
+						// The image is disposed and dropped, and a full reinitialise is
 						// queued so the next frames render again from scratch.
+						NextPageRenderTarget?.Dispose();
 						NextPageRenderTarget = null;
 
 						DispatcherHelper.RunAsyncOnUI(() =>
@@ -1138,6 +1140,7 @@ public partial class BookReaderPage : ContentPage
 				}
 				catch (Exception)  // Defensive programming, see issue 778
 				{
+					CurrentPageRenderTarget?.Dispose();
 					CurrentPageRenderTarget = null;
 
 					DispatcherHelper.RunAsyncOnUI(() =>
