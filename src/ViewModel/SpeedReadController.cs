@@ -236,9 +236,13 @@ namespace Freda_Maui.ViewModel
                         // the ribbon stays open and play can be pressed again.
                         if ((wrNext == null) || wrNext.isTBD || wrNext.isInvalid) { PauseCommand.Execute(null); return; }
 
-                        wdSpeedRead = MainViewModel.Instance.GetDetailsForNextBookmarkableWord(wrNext, bvm.BookId);
+                        // The word shown stays the current one until a next word is found, so the
+                        // skip buttons and play still work from it after this pause.
+                        WordDetails wdNext = MainViewModel.Instance.GetDetailsForNextBookmarkableWord(wrNext, bvm.BookId);
 
-                        if ((wdSpeedRead == null) || wdSpeedRead.wr.isTBD || wdSpeedRead.wr.isInvalid) { PauseCommand.Execute(null); return; }
+                        if ((wdNext == null) || wdNext.wr.isTBD || wdNext.wr.isInvalid) { PauseCommand.Execute(null); return; }
+
+                        wdSpeedRead = wdNext;
 
                         if (wdSpeedRead.isImage)
                         {
@@ -265,7 +269,7 @@ namespace Freda_Maui.ViewModel
 
                         // Uses the position of the word just shown so the visible page keeps up
                         // with the reader.
-                        page.AutoRead_ChangePageIfNecessary(wrNext);
+                        page.AutoRead_ChangePageIfNecessary(wdSpeedRead.wr);
                     }
                     catch (Exception _e)
                     {

@@ -85,6 +85,25 @@ public class ReadingModeTests
 	}
 
 	[Fact]
+	public void SpeedReadPausedWhereNoWordFollowsSkipsBackFromTheWordShown()
+	{
+		// Reading modes are premium features.
+		using var unlocked = TestApp.PremiumFeaturesUnlocked();
+		// The book ends with a line break, a word that is not read.
+		var page = TestApp.Open("brend.epub", Epub(Ch("<p>One two</p>"), Ch("<p>Three</p>"), Ch("<p>seven</p><p>eight nine<br/></p>")));
+		TestApp.OnUI(() => page.ObeyCommandText("gotochapter 3", null));
+		Expect(2, 0);
+		var ar = Start(page, "speedread");
+		var box = TestApp.OnUI(() => ((IVisualTreeElement)page).GetVisualTreeDescendants().OfType<Label>().Single(l => l.Parent is Border));
+		TestApp.OnUI(() => { ar.Speed = 600; ar.PlayCommand.Execute(null); });
+		TestApp.WaitFor(() => box.Text.Trim() == "nine", 10);
+		Thread.Sleep(500);
+		Do(() => ar.SkipBackwardCommand);
+		Assert.Equal("seven", box.Text.Trim());
+		Do(() => ar.StopCommand);
+	}
+
+	[Fact]
 	public void ReadAloudStartsAtTheSelectedWordTurnsThePageAsSpeechPassesItsEndAndStops()
 	{
 		const string id = "test:aloud.epub";
