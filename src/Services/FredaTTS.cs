@@ -113,6 +113,11 @@ namespace Freda_Maui.Services
                 catch(Exception ex)
                 {
                     App.LogMessage("ERROR: FredaTTS.FredaProgessListener.OnInit: Exception: ", ex);
+                    if (IsInitialising)
+                    {
+                        IsInitialising = false;
+                        onFailure("INITIALISATION FAILED " + ex.Message);
+                    }
                 }
             }
         }
@@ -148,6 +153,7 @@ namespace Freda_Maui.Services
 
                 if (TTS != null)
                 {
+                    TTS.Shutdown();
                     TTS.Dispose();
                     TTS = null;
                 }
@@ -372,6 +378,8 @@ namespace Freda_Maui.Services
                 catch (Exception ex)
                 {
                     App.LogMessage("ERROR: FredaTTS.Speak: Exception: ", ex);
+                    OnFinished = null;
+                    onFinished(SpeechCompletionStatus.Error);
                 }
             });
         }
