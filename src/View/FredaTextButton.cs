@@ -52,14 +52,16 @@ public bool secondaryActionButtonIsDown = false;
                     var pointerDownDateTime = new DateTime(pointerDownTicks);
                     var span = (DateTime.Now).Subtract(pointerDownDateTime).TotalMilliseconds;
                     pointerDownTicks = -1;
-                    // A release in the 500 ms window before the delayed check runs fires no
-                    // action, since the ticks are cleared here.
+                    // A release at 500 ms or later, before the delayed check runs, is a long
+                    // press: it fires the secondary action here, since the ticks are cleared.
                     if (span < 500) {
                         if (wasSecondaryActionButtonIsDown) {
                             FireEventsForSecondaryAction();
                         } else {
                             FireEventsForPrimaryAction();
                         }
+                    } else {
+                        FireEventsForSecondaryAction();
                     }
                 }
             };

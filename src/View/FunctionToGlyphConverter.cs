@@ -158,7 +158,7 @@ namespace Freda_Maui.View
         {
             if (value is double)
             {
-                return ((double)value).ToString("#", new CultureInfo("en-US"));
+                return ((double)value).ToString("0", new CultureInfo("en-US"));
             }
             return "???";
         }

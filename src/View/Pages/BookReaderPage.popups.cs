@@ -78,7 +78,8 @@ public partial class BookReaderPage
                 }
             };
             // Every keystroke that leaves a {0} in the text saves the setting at once, so edits
-            // take effect without pressing return.
+            // take effect without pressing return; a save whose text has been typed over since is
+            // dropped, so an older text never overwrites a newer one.
             entry.TextChanged += (sender, e) =>
             {
                 try
@@ -87,7 +88,11 @@ public partial class BookReaderPage
                     {
                         DispatcherHelper.RunOnNewThread(() =>
                         {
-                            MainViewModel.Instance.ApplySettingCommand.Execute(new Tuple<string, object>("dictionarysettings", e.NewTextValue));
+                            lock (entry)
+                            {
+                                if (entry.Text != e.NewTextValue) return;
+                                MainViewModel.Instance.ApplySettingCommand.Execute(new Tuple<string, object>("dictionarysettings", e.NewTextValue));
+                            }
 
                             DispatcherHelper.RunAsyncOnUI(() => { lookupButton.Text = GetDictionaryLabel(); });
                         });

@@ -220,9 +220,9 @@ namespace Freda_Maui.View.Pages
 						Static.svContentViews.ScrollToAsync(curHorzOffset, 0, true);
 						return;
 					}
-					// The offset adds up the widths of the earlier panels only, so the 4-unit
-					// stack spacing is not included.
-					curHorzOffset += oContentView.Width;
+					// The offset adds up the widths of the earlier panels and the stack spacing
+					// after each.
+					curHorzOffset += oContentView.Width + Static.hslContentViews.Spacing;
 				}
 			}
 		}
