@@ -102,10 +102,10 @@ namespace Freda_Maui.Model
 					throw new OneDriveAuthenticationException();
 				}
 				if (ct.IsCancellationRequested) return false;
+				// GetTempFileName creates an empty file; the finally block deletes it however the
+				// load ends.
+				string tempPath = System.IO.Path.GetTempFileName();
 				try {
-					// GetTempFileName creates an empty file; it is only deleted on the success
-					// path, so an early return or exception leaves it behind.
-					string tempPath = System.IO.Path.GetTempFileName();
 					string oneDrivePath = @"freda/save/bookmarks.xml";
 					// Progress is reported in whole kilobytes, e.g. 5120 of 20480 bytes shows as
 					// "5k/20k".
@@ -132,6 +132,10 @@ namespace Freda_Maui.Model
 					App.LogMessage("DEBUG: HighlightsAndBookmarksBackup.LoadFromOneDriveAsync: backup file could not be downloaded", e2);
 					return false; 
 				}
+				finally
+				{
+					FredaModel.FileDeleteIfExists(tempPath);
+				}
 			}
 			catch (OneDriveAuthenticationException)
 			{
@@ -140,20 +144,19 @@ namespace Freda_Maui.Model
 			catch (Exception e) { App.LogMessage("ERROR: HighlightsAndBookmarksBackup.LoadFromOneDriveAsync: exception ", e); return false; }
 		}
 		/// <summary>
-		/// Returns false only if opening the file throws; LoadFromStream logs its own errors
-		/// without throwing.
+		/// Returns false if opening the file throws or its content is no backup; LoadFromStream
+		/// logs its own errors without throwing.
 		/// </summary>
 		public async Task<bool> LoadFromFilePathAsync(string filePath)
 		{
 			try {
 				using Stream stream = await FredaModel.OpenFileForReadAsync(filePath); // no point doing this async- the next line won't run until it returns
-				LoadFromStream(stream);
-				return true;
+				return LoadFromStream(stream);
 			}
 			catch (Exception e) { App.LogMessage("ERROR: HighlightsAndBookmarksBackup.LoadFromFilePathAsync: exception ", e); return false; }
 		}
 
-		private void LoadFromStream(System.IO.Stream stream)
+		private bool LoadFromStream(System.IO.Stream stream)
 		{
 			// Lists are reset first so a failed read leaves empty lists, not entries from an
 			// earlier load.
@@ -193,8 +196,9 @@ namespace Freda_Maui.Model
                     BookmarkEntries = bookmarksBackup.BookmarkEntries;
                     HighlightEntries = bookmarksBackup.HighlightEntries;
                 }
+                return true;
             }
-            catch (Exception e) { App.LogMessage("ERROR: HighlightsAndBookmarksBackup.LoadFromStream: exception ", e);  }
+            catch (Exception e) { App.LogMessage("ERROR: HighlightsAndBookmarksBackup.LoadFromStream: exception ", e); return false; }
         }
     }
 

@@ -194,6 +194,17 @@ public class BackupTests
 		SettingsTests.Use("backup/legacy");
 		TestApp.WaitFor(() => BookmarksStore.GetHighlightRows(Id).Count() == 2);
 		Assert.Contains(BookmarksStore.GetBookmarkRows(Id), r => r.ChapterNumber == 1 && r.WordNumber == 7 && r.Annotation == "old note");
+
+		// a file that is no backup is reported as not restored
+		List<SyncLogEntry> Log() => TestApp.OnUI(() => Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<CollectionView>()
+			.SelectMany(v => v.ItemsSource.Cast<SyncLogEntry>()).ToList());
+		TestApp.WaitFor(() => Log().Any(e => e.message.EndsWith("restored")));
+		int lines = Log().Count;
+		File.WriteAllText(Path.Combine(folder, "notes.xml"), "not a backup");
+		SettingsTests.Use("backup/file", "notes.xml");
+		SettingsTests.Use("backup/legacy");
+		TestApp.WaitFor(() => Log().Count > lines);
+		Assert.Equal("ERROR", Log().Last().level);
 		TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
 		TestApp.WaitFor(() => Shell.Current.CurrentPage == before);
 		Cleanup();
