@@ -420,14 +420,15 @@ public class CreateBackupCommand : FredaCommand
 
                             parameters.logger("INFO", $"create backup command: uploading backup journal to OneDrive as {oneDrivePath}");
 
-                            // The staged file is deleted only after a successful, uncancelled
-                            // upload. A cancellation here leaves the temp file behind.
+                            // The staged file is deleted after the upload, and also when the
+                            // upload fails or is cancelled.
                             bool uploaded;
                             try { uploaded = await OneDriveConnector.UploadFileAsync(oneDrivePath, localWritePath, (l1, l2) => { }, parameters.cts.Token); }
                             catch (Exception ex) { App.LogMessage("ERROR: CreateBackupCommand: upload failed", ex); uploaded = false; }
                             if (!uploaded && !parameters.cts.IsCancellationRequested)
                             {
                                 parameters.logger("ERROR", $"*** create backup command: failed to upload the backup journal to OneDrive as {oneDrivePath}");
+                                await FredaModel.FileDeleteIfExistsAsync(localWritePath);
                                 parameters.OnCompleted?.Invoke(false);
                                 return;
                             }
@@ -435,6 +436,7 @@ public class CreateBackupCommand : FredaCommand
                             if (parameters.cts.IsCancellationRequested)
                             {
                                 parameters.logger("INFO", $"*** create backup command: cancelled.");
+                                await FredaModel.FileDeleteIfExistsAsync(localWritePath);
                                 parameters.OnCompleted?.Invoke(false);
                                 return;
                             }

@@ -172,6 +172,17 @@ public class BackupTests
 		TestApp.WaitFor(() => File.Exists(bvm.LocalFileName ?? ""));
 		Assert.Equal(epub, File.ReadAllBytes(bvm.LocalFileName));
 		Assert.Contains(JournalSyncAction.GetSafeFileName(Title, Author, true, ".png"), bvm.CoverImageString);
+
+		// an upload that fails on the network ends the backup as failed and leaves no staged journal behind
+		string graph = StorageHelper.GetSetting("onedrive_graph_url", "");
+		var staged = Directory.GetFiles(App.TempFolder, "*.jnl");
+		StorageHelper.StoreSetting("onedrive_graph_url", "http://127.0.0.1:1/graph/v1.0", true);
+		try
+		{
+			Assert.False(Run(vm.CreateBackupCommand, new BackupParameters { location = "test-backup.jnl", includeSources = false, includeSettings = false }, log));
+		}
+		finally { StorageHelper.StoreSetting("onedrive_graph_url", graph, true); }
+		Assert.Equal(staged, Directory.GetFiles(App.TempFolder, "*.jnl"));
 		Cleanup();
 	}
 
