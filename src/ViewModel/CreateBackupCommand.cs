@@ -36,9 +36,10 @@ public class CreateBackupCommand : FredaCommand
 
             try
             {
-                // The screen is kept on only while the synchronous part runs, because the finally
-                // block restores the setting as soon as the UI work has been queued. It does not
-                // wait for the upload or the replay to finish.
+                // The screen is kept on until the backup has ended: OnCompleted, called at each
+                // end, including those of the queued UI work, restores the setting first.
+                Action<bool> onCompleted = parameters.OnCompleted;
+                parameters.OnCompleted = ok => { App.ApplyKeepScreenOnSetting(); onCompleted?.Invoke(ok); };
                 App.SetScreenAlwaysOn();
 
                 // Later steps call logger and cts without checking them, so defaults are filled in
@@ -545,10 +546,6 @@ public class CreateBackupCommand : FredaCommand
                 parameters.logger("ERROR", $"*** create backup command - unexpected exception thrown.");
                 parameters.OnCompleted?.Invoke(false);
                 return;
-            }
-            finally
-            {
-                App.ApplyKeepScreenOnSetting();
             }
         }
         else { App.LogMessage("ERROR: CreateBackupCommand.Execute - invalid parameter"); }
