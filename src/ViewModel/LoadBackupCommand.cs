@@ -36,6 +36,7 @@ public class LoadBackupCommand : FredaCommand
             DispatcherHelper.RunAsyncOnUI(async () =>
             {
                 bool ownsJournalWork = false;
+                string localReadPath = null;
                 try
                 {
                     if (parameters.logger == null)
@@ -90,7 +91,7 @@ public class LoadBackupCommand : FredaCommand
                         // on Android, we download the file to the app's package storage folder
                         // (otherwise I get into problems at time of download)
 
-                        string localReadPath = System.IO.Path.Combine(App.TempFolder, $"{Guid.NewGuid():N}.jnl");
+                        localReadPath = System.IO.Path.Combine(App.TempFolder, $"{Guid.NewGuid():N}.jnl");
 
                         string oneDrivePath = "freda/save/" + parameters.location;
 
@@ -149,8 +150,8 @@ public class LoadBackupCommand : FredaCommand
                         }
                     }
 
-                    // The downloaded temp copy is deleted only after a full read. Cancelling
-                    // during the read, or an exception, leaves it in place.
+                    // The downloaded temp copy is deleted after a full read; the finally block
+                    // deletes it when the read is cancelled or fails.
                     if (fetchFromOneDrive)
                         await FredaModel.FileDeleteIfExistsAsync(filePath);
 
@@ -304,6 +305,8 @@ public class LoadBackupCommand : FredaCommand
                 {
                     if (ownsJournalWork)
                         FredaJournal.DoingJournalWork = false;
+                    if (localReadPath != null)
+                        FredaModel.FileDeleteIfExists(localReadPath);
                     App.ApplyKeepScreenOnSetting();
                 }
             });
