@@ -51,7 +51,7 @@ namespace Freda_Maui.Model {
 
                         // alert the fact that we are modifying a (possibly) unapplied sync action
                         if (journalSyncActionBook.needsToBeApplied) {
-                            logger("DEBUG", ":::: future sync action on book '" + journalSyncActionBook.title + " by " + journalSyncActionBook.author + "' of type " + journalSyncActionBook.GetType().ToString() + " timestamp " + journalSyncActionBook.timeStamp.ToString() + " from device " + this.deviceId + " has been amended to reflect change to book: '" + this.newTitle + " by " + this.newAuthor + "'");
+                            logger("DEBUG", ":::: future sync action on book '" + journalSyncActionBook.title + " by " + journalSyncActionBook.author + "' of type " + journalSyncActionBook.GetType().ToString() + " timestamp " + journalSyncActionBook.timeStamp.ToString() + " from device " + journalSyncActionBook.deviceId + " has been amended to reflect change to book: '" + this.newTitle + " by " + this.newAuthor + "'");
                         }
 
                         // modify it

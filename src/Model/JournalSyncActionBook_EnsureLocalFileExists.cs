@@ -195,9 +195,9 @@ namespace Freda_Maui.Model
                 {
                     DispatcherHelper.RunOnNewThread(async () =>
                     {
-                        using (new CancellationTokenSource())
+                        using (CancellationTokenSource newSrc = new CancellationTokenSource())
                         {
-                            string localBookPath = await FetchBookFile(bvm, cancellationSrc, logger);
+                            string localBookPath = await FetchBookFile(bvm, newSrc, logger);
                             if (!string.IsNullOrEmpty(localBookPath))
                             {
                                 FredaBook.ReadBookAttributesFromBookFile(bvm, localBookPath, false);
