@@ -36,9 +36,10 @@ public class CreateBackupCommand : FredaCommand
 
             try
             {
-                // The screen is kept on only while the synchronous part runs, because the finally
-                // block restores the setting as soon as the UI work has been queued. It does not
-                // wait for the upload or the replay to finish.
+                // The screen is kept on until the backup has ended: OnCompleted, called at each
+                // end, including those of the queued UI work, restores the setting first.
+                Action<bool> onCompleted = parameters.OnCompleted;
+                parameters.OnCompleted = ok => { App.ApplyKeepScreenOnSetting(); onCompleted?.Invoke(ok); };
                 App.SetScreenAlwaysOn();
 
                 // Later steps call logger and cts without checking them, so defaults are filled in
@@ -420,14 +421,15 @@ public class CreateBackupCommand : FredaCommand
 
                             parameters.logger("INFO", $"create backup command: uploading backup journal to OneDrive as {oneDrivePath}");
 
-                            // The staged file is deleted only after a successful, uncancelled
-                            // upload. A cancellation here leaves the temp file behind.
+                            // The staged file is deleted after the upload, and also when the
+                            // upload fails or is cancelled.
                             bool uploaded;
                             try { uploaded = await OneDriveConnector.UploadFileAsync(oneDrivePath, localWritePath, (l1, l2) => { }, parameters.cts.Token); }
                             catch (Exception ex) { App.LogMessage("ERROR: CreateBackupCommand: upload failed", ex); uploaded = false; }
                             if (!uploaded && !parameters.cts.IsCancellationRequested)
                             {
                                 parameters.logger("ERROR", $"*** create backup command: failed to upload the backup journal to OneDrive as {oneDrivePath}");
+                                await FredaModel.FileDeleteIfExistsAsync(localWritePath);
                                 parameters.OnCompleted?.Invoke(false);
                                 return;
                             }
@@ -435,6 +437,7 @@ public class CreateBackupCommand : FredaCommand
                             if (parameters.cts.IsCancellationRequested)
                             {
                                 parameters.logger("INFO", $"*** create backup command: cancelled.");
+                                await FredaModel.FileDeleteIfExistsAsync(localWritePath);
                                 parameters.OnCompleted?.Invoke(false);
                                 return;
                             }
@@ -543,10 +546,6 @@ public class CreateBackupCommand : FredaCommand
                 parameters.logger("ERROR", $"*** create backup command - unexpected exception thrown.");
                 parameters.OnCompleted?.Invoke(false);
                 return;
-            }
-            finally
-            {
-                App.ApplyKeepScreenOnSetting();
             }
         }
         else { App.LogMessage("ERROR: CreateBackupCommand.Execute - invalid parameter"); }

@@ -172,6 +172,17 @@ public class BackupTests
 		TestApp.WaitFor(() => File.Exists(bvm.LocalFileName ?? ""));
 		Assert.Equal(epub, File.ReadAllBytes(bvm.LocalFileName));
 		Assert.Contains(JournalSyncAction.GetSafeFileName(Title, Author, true, ".png"), bvm.CoverImageString);
+
+		// an upload that fails on the network ends the backup as failed and leaves no staged journal behind
+		string graph = StorageHelper.GetSetting("onedrive_graph_url", "");
+		var staged = Directory.GetFiles(App.TempFolder, "*.jnl");
+		StorageHelper.StoreSetting("onedrive_graph_url", "http://127.0.0.1:1/graph/v1.0", true);
+		try
+		{
+			Assert.False(Run(vm.CreateBackupCommand, new BackupParameters { location = "test-backup.jnl", includeSources = false, includeSettings = false }, log));
+		}
+		finally { StorageHelper.StoreSetting("onedrive_graph_url", graph, true); }
+		Assert.Equal(staged, Directory.GetFiles(App.TempFolder, "*.jnl"));
 		Cleanup();
 	}
 
@@ -194,6 +205,17 @@ public class BackupTests
 		SettingsTests.Use("backup/legacy");
 		TestApp.WaitFor(() => BookmarksStore.GetHighlightRows(Id).Count() == 2);
 		Assert.Contains(BookmarksStore.GetBookmarkRows(Id), r => r.ChapterNumber == 1 && r.WordNumber == 7 && r.Annotation == "old note");
+
+		// a file that is no backup is reported as not restored
+		List<SyncLogEntry> Log() => TestApp.OnUI(() => Shell.Current.CurrentPage.GetVisualTreeDescendants().OfType<CollectionView>()
+			.SelectMany(v => v.ItemsSource.Cast<SyncLogEntry>()).ToList());
+		TestApp.WaitFor(() => Log().Any(e => e.message.EndsWith("restored")));
+		int lines = Log().Count;
+		File.WriteAllText(Path.Combine(folder, "notes.xml"), "not a backup");
+		SettingsTests.Use("backup/file", "notes.xml");
+		SettingsTests.Use("backup/legacy");
+		TestApp.WaitFor(() => Log().Count > lines);
+		Assert.Equal("ERROR", Log().Last().level);
 		TestApp.OnUI(() => Shell.Current.SendBackButtonPressed());
 		TestApp.WaitFor(() => Shell.Current.CurrentPage == before);
 		Cleanup();
