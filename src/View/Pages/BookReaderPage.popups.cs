@@ -78,19 +78,21 @@ public partial class BookReaderPage
                 }
             };
             // Every keystroke that leaves a {0} in the text saves the setting at once, so edits
-            // take effect without pressing return; a save whose text has been typed over since is
+            // take effect without pressing return; a save that a newer one has followed is
             // dropped, so an older text never overwrites a newer one.
+            string newestTemplate = null;
             entry.TextChanged += (sender, e) =>
             {
                 try
                 {
                     if (e.NewTextValue.Contains("{0}"))
                     {
+                        newestTemplate = e.NewTextValue;
                         DispatcherHelper.RunOnNewThread(() =>
                         {
                             lock (entry)
                             {
-                                if (entry.Text != e.NewTextValue) return;
+                                if (newestTemplate != e.NewTextValue) return;
                                 MainViewModel.Instance.ApplySettingCommand.Execute(new Tuple<string, object>("dictionarysettings", e.NewTextValue));
                             }
 
