@@ -476,23 +476,25 @@ public partial class BookReaderPage : ContentPage
 
         // The foreground border is drawn first. The background-coloured one is drawn 4 pixels
         // inside it, giving a two-tone frame of about 6 pixels.
-        args.Surface.Canvas.DrawRect(
-            new SKRect(0, 0, destinationRectWidth, destinationRectHeight),
-            new SKPaint
+        using var fgPaint = new SKPaint
             {
                 IsStroke = true,
                 StrokeWidth = 4,
                 Color = fgCol
-            });
-
+            };
         args.Surface.Canvas.DrawRect(
-            new SKRect(4, 4, destinationRectWidth - 4, destinationRectHeight - 4),
-            new SKPaint
+            new SKRect(0, 0, destinationRectWidth, destinationRectHeight),
+            fgPaint);
+
+        using var bgPaint = new SKPaint
             {
                 IsStroke = true,
                 StrokeWidth = 4,
                 Color = bgCol
-            });
+            };
+        args.Surface.Canvas.DrawRect(
+            new SKRect(4, 4, destinationRectWidth - 4, destinationRectHeight - 4),
+            bgPaint);
     }
 
     void FetchScreenSizeSettingsSafely()
