@@ -73,7 +73,7 @@ namespace Freda_Maui.Model
                     else
                         _thumbnailImageSource = new Microsoft.Maui.Controls.FontImageSource()
                         {
-                            Glyph = GetFileType() == ".?." ? FredaView.GetMenuGlyph("document") : FredaView.GetMenuGlyph("book"),
+                            Glyph = FredaBook.FileTypeForPath(Path) == FileTypeForHref.Unknown ? FredaView.GetMenuGlyph("document") : FredaView.GetMenuGlyph("book"),
                             FontAutoScalingEnabled = false,
                             FontFamily = "FluentSystemIcons-Regular",
                             Size = 24,
