@@ -313,6 +313,7 @@ namespace Freda_Maui.Model
                 catch (Exception exc)
                 {
                     App.LogMessage("ERROR: DownloadManager.ReportSuccess: exception:", exc);
+                    ReportFailure(task);
                 }
             }
             else
