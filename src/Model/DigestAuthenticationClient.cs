@@ -193,6 +193,7 @@ namespace Freda_Maui.Model
 			}
 			catch (WebException webException)
 			{
+				using WebResponse? errorResponse = webException.Response;
 				if (webException.Status == WebExceptionStatus.RequestCanceled)
 				{
 					App.LogMessage("INFO: DigestAuthenticationClient.RequestCompleted: attempt to download URI '" + _uriString + "' was cancelled.");
