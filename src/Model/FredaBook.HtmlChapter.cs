@@ -1114,7 +1114,7 @@ namespace Freda_Maui.Model
                                     FredaCSSDocument fcd = null;
                                     //  CSS documents are potentially large, so we cache the processed result of reading and parsing
                                     if (_cssFileCache.ContainsKey(href)) {
-                                        fcd = (FredaCSSDocument) _cssFileCache[href];
+                                        fcd = _cssFileCache[href];
                                     } else {
                                         fcd = LoadCssFromUri(System.Uri.UnescapeDataString(href), book.BookId, chapterNumber,
                                             mediaTempDir,

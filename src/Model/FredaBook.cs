@@ -252,10 +252,10 @@ namespace Freda_Maui.Model
                                                         // Layout rectangles are in density-independent
                                                         // units. Multiplying by md gives surface pixels, so
                                                         // that touch positions match what was drawn.
-                                                        thisWord.x1 = word.rctRealText.x1 * (float)md;
-                                                        thisWord.y1 = word.rctRealFrame.y1 * (float)md;
-                                                        thisWord.x2 = word.rctRealFrame.x2 * (float)md;
-                                                        thisWord.y2 = word.rctRealFrame.y2 * (float)md;
+                                                        thisWord.x1 = word.rctRealText.x1 * md;
+                                                        thisWord.y1 = word.rctRealFrame.y1 * md;
+                                                        thisWord.x2 = word.rctRealFrame.x2 * md;
+                                                        thisWord.y2 = word.rctRealFrame.y2 * md;
 
                                                         bookmarksOnPage.Add(thisWord);
                                                     }
@@ -272,7 +272,7 @@ namespace Freda_Maui.Model
                                                     // a frame ending left of the text gives an empty
                                                     // rectangle rather than a negative width. Example:
                                                     // text x1 10 and frame x2 8 give width 0.
-                                                    wordLocationsOnPage.Add(new SKRect(word.rctRealText.x1 * (float)md, word.rctRealFrame.y1 * (float)md, (word.rctRealText.x1 + Math.Max(0f, word.rctRealFrame.x2 - word.rctRealText.x1)) * md, (word.rctRealFrame.y1 + word.rctRealFrame.h) * md));
+                                                    wordLocationsOnPage.Add(new SKRect(word.rctRealText.x1 * md, word.rctRealFrame.y1 * md, (word.rctRealText.x1 + Math.Max(0f, word.rctRealFrame.x2 - word.rctRealText.x1)) * md, (word.rctRealFrame.y1 + word.rctRealFrame.h) * md));
                                                 }
 
                                                 Boolean found = wrsFound.Contains(word.wordNumber);
@@ -402,16 +402,16 @@ namespace Freda_Maui.Model
                                         else
                                         if (pageNumberStyle == PageNumberStyle.ChapterAndPageFromTotal)
                                         {
-                                            var chText = chNum!.ToString() + "/" + chTot.ToString();
-                                            var pgText = pgNum!.ToString() + "/" + pgTot.ToString();
+                                            var chText = chNum.ToString() + "/" + chTot.ToString();
+                                            var pgText = pgNum.ToString() + "/" + pgTot.ToString();
 
                                             pageNoText = FredaView.GetLocalizedString("BookReaderPage_FooterChapterAbbreviation", false) + " " + chText + " " + FredaView.GetLocalizedString("BookReaderPage_FooterPageAbbreviation", false) + " " + pgText;
                                         }
                                         else
                                         if (pageNumberStyle == PageNumberStyle.ChapterAndPage)
                                         {
-                                            var chText = chNum!.ToString();
-                                            var pgText = pgNum!.ToString();
+                                            var chText = chNum.ToString();
+                                            var pgText = pgNum.ToString();
 
                                             pageNoText = FredaView.GetLocalizedString("BookReaderPage_FooterChapterAbbreviation", false) + " " + chText + " " + FredaView.GetLocalizedString("BookReaderPage_FooterPageAbbreviation", false) + " " + pgText;
                                         }
@@ -419,17 +419,17 @@ namespace Freda_Maui.Model
                                         // Screen sizes come in surface pixels and are divided by
                                         // md into the same units as the layout. Example: a width
                                         // of 1080 at md 2.7 gives 400.
-                                        float sw = screenWidthSkiaPixels / (float)md;
-                                        float sh = screenHeightSkiaPixels / (float)md;
+                                        float sw = screenWidthSkiaPixels / md;
+                                        float sh = screenHeightSkiaPixels / md;
 
-                                        var bottomPadding = pagepaddingBottomInSkiaPixels / (float)md;
+                                        var bottomPadding = pagepaddingBottomInSkiaPixels / md;
 
-                                        EpubElement.EpubMeasureText(pageNoText, fontName, (int)fontSize, null!, bookId, null, out Single w, out Single h, out Single b);
+                                        EpubElement.EpubMeasureText(pageNoText, fontName, fontSize, null!, bookId, null, out Single w, out Single h, out Single b);
                                         // Centred horizontally. Example: sw 400 and text width 60
                                         // give x = 200 - 30 = 170. The baseline sits half the text
                                         // height plus the bottom padding above the screen's bottom
                                         // edge.
-                                        DrawPlainText(ds, pageNoText, fontName, (int)fontSize, sw / 2f - w / 2f, sh - (h * 0.5f + bottomPadding), useBookColours ? SKColors.Black : fgColour, bookId);
+                                        DrawPlainText(ds, pageNoText, fontName, fontSize, sw / 2f - w / 2f, sh - (h * 0.5f + bottomPadding), useBookColours ? SKColors.Black : fgColour, bookId);
                                     }
 
                                     return true;
@@ -543,7 +543,7 @@ namespace Freda_Maui.Model
                         if (_TxtColourString != word.fontDetails.Item3.color)
                         {
                             _TxtColourString = word.fontDetails.Item3.color;
-                            var fc = new FColour(word.fontDetails.Item3.color, (Byte)127, (Byte)127, (Byte)127);
+                            var fc = new FColour(word.fontDetails.Item3.color, 127, 127, 127);
                             _TxtColor = new SKColor(fc.R, fc.G, fc.B, fc.A);
                         }
                     }
@@ -552,7 +552,7 @@ namespace Freda_Maui.Model
                         if (_TextColourBg != bgColour || _TextColourFg != fgColour || _TxtColourString != word.fontDetails.Item3.color)
                         {
                             _TxtColourString = word.fontDetails.Item3.color;
-                            var fc = new FColour(word.fontDetails.Item3.color, (Byte)127, (Byte)127, (Byte)127);
+                            var fc = new FColour(word.fontDetails.Item3.color, 127, 127, 127);
                             // Without book colours, the book's text colour is mapped into the
                             // reader's foreground and background scheme.
                             fc = fc.Monochrome(fgColour, bgColour);
@@ -675,7 +675,7 @@ namespace Freda_Maui.Model
                         // triggers a new lookup, and failures keep the default fraction.
                         if (_TxtFontName == _FontLookedUpForStrikeThrough)
                         {
-                            position = _FontStrikeThrough!;
+                            position = _FontStrikeThrough;
                         }
                         else
                         {
@@ -742,7 +742,7 @@ namespace Freda_Maui.Model
                     {
                         if (_TxtFontName == _FontLookedUpForUnderline)
                         {
-                            position = _FontUnderline!;
+                            position = _FontUnderline;
                         }
                         else
                         {

@@ -274,7 +274,7 @@ namespace Freda_Maui.Model
                         {
                             // The character is a digit here, so subtracting '0' gives its value
                             // from 0 to 9.
-                            int thisNumber = tuple.Item2[j] - (char)((int)'0');
+                            int thisNumber = tuple.Item2[j] - '0';
                             // only change the target number if hte target number is not higher (Knuth's rationale is long a joy to read)
                             if (thisNumber > hyphenationPoints[phi])
                             {
