@@ -20,7 +20,7 @@ public class BookListContentView : ContentView, IFredaContentView
 			b.SetBinding(Button.CommandProperty, nameof(MainViewModel.LibraryItemsCommand));
 			buttons.Children.Add(b);
 		}
-		var list = new CollectionView { ItemTemplate = new DataTemplateSelector(), SelectionMode = SelectionMode.None };
+		var list = new CollectionView { ItemTemplate = new LibraryItemTemplateSelector(), SelectionMode = SelectionMode.None };
 		list.SetBinding(ItemsView.ItemsSourceProperty, nameof(MainViewModel.LibraryFilteredList));
 		Content = new Grid
 		{
@@ -31,7 +31,7 @@ public class BookListContentView : ContentView, IFredaContentView
 	}
 
 	/// <summary>Header rows show their label; book rows their cover, title, author, tags and state.</summary>
-	private class DataTemplateSelector : Microsoft.Maui.Controls.DataTemplateSelector
+	private class LibraryItemTemplateSelector : DataTemplateSelector
 	{
 		private readonly DataTemplate header = new(() =>
 		{
