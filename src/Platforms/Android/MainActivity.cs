@@ -2,9 +2,7 @@ namespace Freda_Maui
 {
     /// <summary>
     /// The app's Android entry activity. The services reach the running activity through
-    /// <see cref="Instance"/> (window flags, orientation, package name, text-to-speech context). On this
-    /// host there is no Android: the device-host program constructs it, over the stand-in
-    /// Android.App.Activity of stubs/Android.
+    /// <see cref="Instance"/> (window flags, orientation, package name, text-to-speech context).
     /// </summary>
     public class MainActivity : Android.App.Activity
     {

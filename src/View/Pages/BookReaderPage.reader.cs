@@ -7,8 +7,7 @@ using static Freda_Maui.Model.Setting;
 namespace Freda_Maui.View.Pages;
 
 /// <summary>
-/// The reader page's construction, its state, the frame loop and the page movements: what the other
-/// pieces call and no piece defines.
+/// The reader page's construction, its state, the frame loop and the page movements.
 /// </summary>
 public partial class BookReaderPage
 {
