@@ -59,7 +59,7 @@ namespace Freda_Maui.View
             get { return _ParentMenu; }
             set
             {
-                if ((object)value != (object)_ParentMenu) { _ParentMenu = value; OnPropertyChanged("ParentMenu"); }
+                if (value != _ParentMenu) { _ParentMenu = value; OnPropertyChanged("ParentMenu"); }
             }
         }
 

@@ -34,7 +34,7 @@ namespace Freda_Maui.View
                 if (background is Color) {
                     BackgroundColor = background as Color;
                 } else if (background is Binding) {
-                    SetBinding(VisualElement.BackgroundColorProperty, (Binding)(background as Binding));
+                    SetBinding(VisualElement.BackgroundColorProperty, background as Binding);
                 } else if (background is string) {
                     this.Bind<FredaPopupBox>(
                         Border.BackgroundColorProperty,
@@ -43,7 +43,7 @@ namespace Freda_Maui.View
                         );
                 }
             }
-            this.StrokeThickness = (double)POPUP_BORDER_THICKNESS;
+            this.StrokeThickness = POPUP_BORDER_THICKNESS;
             this.StrokeShape = new Microsoft.Maui.Controls.Shapes.Rectangle();
             if (border == null) {
                 this.Stroke = Colors.Transparent;
@@ -51,7 +51,7 @@ namespace Freda_Maui.View
                 if (border is Color) {
                     this.Stroke = border as Color;
                 } else if (border is Binding) {
-                    this.SetBinding(Border.StrokeProperty, (Binding)(border as Binding));
+                    this.SetBinding(Border.StrokeProperty, border as Binding);
                 } else if (border is string) {
                     this.Bind<FredaPopupBox>(
                         Border.StrokeProperty,
@@ -138,7 +138,7 @@ namespace Freda_Maui.View
                     if (foreground is Color) {
                         affordanceText.TextColor = foreground as Color;
                     } else if (foreground is Binding) {
-                        affordanceText.SetBinding(Label.TextColorProperty, (Binding)(foreground as Binding));
+                        affordanceText.SetBinding(Label.TextColorProperty, foreground as Binding);
                     } else if (foreground is string) {
                         affordanceText.Bind<Label>(
                             Label.TextColorProperty,
@@ -150,7 +150,7 @@ namespace Freda_Maui.View
                 // All three children share one Grid cell and are separated only by their Start,
                 // Center and End options.
                 var gripAffordance = new Grid() {
-                    HeightRequest = (double)FredaView.Instance.RibbonAffordanceSize,
+                    HeightRequest = FredaView.Instance.RibbonAffordanceSize,
                     Padding = 1.0,
                     BackgroundColor = Colors.Transparent,
                     Children = {
@@ -188,7 +188,7 @@ namespace Freda_Maui.View
             if (this.Content is VerticalStackLayout) {
                 ((this.Content as VerticalStackLayout).Children[1] as Border).Content = v;
                 if (v.HeightRequest > 0) {
-                    HeightRequest = v.HeightRequest + (POPUP_BORDER_THICKNESS * 2) + (double)FredaView.Instance.RibbonAffordanceSize;
+                    HeightRequest = v.HeightRequest + (POPUP_BORDER_THICKNESS * 2) + FredaView.Instance.RibbonAffordanceSize;
                 }
                 if (v.WidthRequest > 0) {
                     WidthRequest = v.WidthRequest + (POPUP_BORDER_THICKNESS * 2) + 4;

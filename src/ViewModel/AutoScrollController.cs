@@ -107,7 +107,7 @@ public class AutoScrollController : AutoReadController
             }
             // Play applies the current slider speed, and a disabled play button afterwards marks
             // the controller as playing.
-            page.AutoRead_SetScrollSpeed((double)Speed);
+            page.AutoRead_SetScrollSpeed(Speed);
             playButton!.IsEnabled = false;
             pauseButton!.IsEnabled = true;
         });
@@ -160,7 +160,7 @@ public class AutoScrollController : AutoReadController
             // stored for the next play.
             if (!playButton!.IsEnabled)
             {
-                page.AutoRead_SetScrollSpeed((double)Speed);
+                page.AutoRead_SetScrollSpeed(Speed);
             }
             // Stored with a culture-fixed format, so a decimal comma cannot appear; "#" rounds to
             // a whole number, so 12.6 is stored as "13".

@@ -449,7 +449,7 @@ public partial class BookReaderPage : ContentPage
         }
         // Every row is one LayoutUnit high. For example, with all four rows shown, the height is 4
         // × LayoutUnit.
-        grid.HeightRequest = (double)currRow * FredaView.Instance.LayoutUnit;
+        grid.HeightRequest = currRow * FredaView.Instance.LayoutUnit;
         FredaView.ShowPopup(pop.WithContent(grid), showAt);
     }
 }

@@ -717,17 +717,17 @@ public partial class BookReaderPage : ContentPage
 						{
 							// Slide and Turn leave the next page still. Only the current page
 							// moves over it.
-							canvas.SetMatrix(SKMatrix.CreateTranslation((float)0, 0));
+							canvas.SetMatrix(SKMatrix.CreateTranslation(0, 0));
 						}
 						else if (CurrentDisplacement == DisplacementType.Turn)
 						{
 							// This one is handled separately
-							canvas.SetMatrix(SKMatrix.CreateTranslation((float)0, 0));
+							canvas.SetMatrix(SKMatrix.CreateTranslation(0, 0));
 						}
 						else // tumble
 						{
 							// Tumble: the next page rises from the bottom as YY grows.
-							canvas.SetMatrix(SKMatrix.CreateTranslation((float)0, (float)SkiaSharpScreenHeight - YY));
+							canvas.SetMatrix(SKMatrix.CreateTranslation(0, SkiaSharpScreenHeight - YY));
 						}
 
 						// Notice that following the advance of the page, the drawing source for the canvas
@@ -946,27 +946,27 @@ public partial class BookReaderPage : ContentPage
 					{
 						// Push and Slide both move the current page left by XX, so it is fully
 						// off-screen when XX equals the width.
-						canvas.SetMatrix(SKMatrix.CreateTranslation((float)(-XX), 0));
+						canvas.SetMatrix(SKMatrix.CreateTranslation(-XX, 0));
 					}
 					else if (CurrentDisplacement == DisplacementType.Slide)
 					{
-						canvas.SetMatrix(SKMatrix.CreateTranslation((float)(-XX), 0));
+						canvas.SetMatrix(SKMatrix.CreateTranslation(-XX, 0));
 					}
 					else if (CurrentDisplacement == DisplacementType.Turn)
 					{
 						// This one is handled separately
-						canvas.SetMatrix(SKMatrix.CreateTranslation((float)0, 0));
+						canvas.SetMatrix(SKMatrix.CreateTranslation(0, 0));
 					}
 					else // tumble
 					{
-						canvas.SetMatrix(SKMatrix.CreateTranslation((float)0, (float)-YY));
+						canvas.SetMatrix(SKMatrix.CreateTranslation(0, -YY));
 					}
 
 					// Notice that following the advance of the page, the drawing source for the canvas
 					// has changed to the former "current page"
 					if (CurrentDisplacement == DisplacementType.Turn)
 					{
-						canvas.SetMatrix(SKMatrix.CreateTranslation((float)0, 0));
+						canvas.SetMatrix(SKMatrix.CreateTranslation(0, 0));
 						canvas.Save();
 
 						// theta is the page-curl angle in radians. It is largest when XX is
@@ -1023,7 +1023,7 @@ public partial class BookReaderPage : ContentPage
 						// Note of warning: in this we do the operations in reverse order to how they appear
 						var mRotate = SKMatrix.CreateScale(-1, 1);;
 						mRotate = mRotate.PostConcat(SKMatrix.CreateTranslation(2 * (D - x2), 0));
-						mRotate = mRotate.PostConcat(SKMatrix.CreateRotation((float)2 * theta, D - x2, L));
+						mRotate = mRotate.PostConcat(SKMatrix.CreateRotation(2 * theta, D - x2, L));
 
 						canvas.SetMatrix(mRotate);
 
@@ -1083,7 +1083,7 @@ public partial class BookReaderPage : ContentPage
 
 						// When the page is unbent (no call to "Save") it needs this
 						// This draws the drop-shadow far side of the book page, to give it a bit of 3-Dness
-						canvas.SetMatrix(SKMatrix.CreateTranslation((float)0, 0));
+						canvas.SetMatrix(SKMatrix.CreateTranslation(0, 0));
 
 						SKPoint[] pointsShadow =
 						{
