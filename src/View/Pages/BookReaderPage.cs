@@ -149,10 +149,9 @@ public partial class BookReaderPage : ContentPage
 				new ColumnDefinition(new GridLength(FredaView.Instance.LayoutUnit))
 			}
         };
-        Grid g = grid;
         // currRow counts the rows added. It sets each row's position and the final grid height.
         int currRow = 0;
-        g.Children.Add(new FredaTextButton
+        grid.Children.Add(new FredaTextButton
         {
             Text = FredaView.GetLocalizedString("BookReaderPage_GoToPagePopupText")
         }.SetDefaultsForPage(this, 4).SetButtonOpacityEffects().Invoke(delegate (FredaTextButton b)
@@ -163,7 +162,7 @@ public partial class BookReaderPage : ContentPage
                 ShowGoToPagePopup(sender);
             };
         }).Column(0).Row(currRow));
-        g.Children.Add(new FredaImageButton().SetButtonGlyph("previous", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
+        grid.Children.Add(new FredaImageButton().SetButtonGlyph("previous", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
         {
             // The click handler is attached only when the move is possible. Otherwise the arrow is
             // shown disabled, so a tap never runs a no-op jump.
@@ -181,7 +180,7 @@ public partial class BookReaderPage : ContentPage
             }
         }).Column(1)
             .Row(currRow));
-        g.Children.Add(new FredaImageButton().SetButtonGlyph("next", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
+        grid.Children.Add(new FredaImageButton().SetButtonGlyph("next", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
         {
             if (CanPageForward())
             {
@@ -197,7 +196,7 @@ public partial class BookReaderPage : ContentPage
             }
         }).Column(2)
             .Row(currRow));
-        g.RowDefinitions.Add(new RowDefinition
+        grid.RowDefinitions.Add(new RowDefinition
         {
             Height = new GridLength(FredaView.Instance.LayoutUnit)
         });
@@ -301,7 +300,7 @@ public partial class BookReaderPage : ContentPage
                 }
             }).Column(2)
                 .Row(currRow));
-            g.RowDefinitions.Add(new RowDefinition
+            grid.RowDefinitions.Add(new RowDefinition
             {
                 Height = new GridLength(FredaView.Instance.LayoutUnit)
             });
@@ -322,7 +321,7 @@ public partial class BookReaderPage : ContentPage
             };
         }).Column(0)
             .Row(currRow));
-        g.Children.Add(new FredaImageButton().SetButtonGlyph("previous", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
+        grid.Children.Add(new FredaImageButton().SetButtonGlyph("previous", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
         {
             if (earlierChapterExists)
             {
@@ -339,7 +338,7 @@ public partial class BookReaderPage : ContentPage
             }
         }).Column(1)
             .Row(currRow));
-        g.Children.Add(new FredaImageButton().SetButtonGlyph("next", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
+        grid.Children.Add(new FredaImageButton().SetButtonGlyph("next", FgColour, FredaView.Instance.IconSize).SetDefaultsForPage(this).SetButtonOpacityEffects().Invoke(delegate (FredaImageButton b)
         {
             if (laterChapterExists)
             {
@@ -355,7 +354,7 @@ public partial class BookReaderPage : ContentPage
             }
         }).Column(2)
             .Row(currRow));
-        g.RowDefinitions.Add(new RowDefinition
+        grid.RowDefinitions.Add(new RowDefinition
         {
             Height = new GridLength(FredaView.Instance.LayoutUnit)
         });
@@ -441,7 +440,7 @@ public partial class BookReaderPage : ContentPage
                 }
             }).Column(2)
                 .Row(currRow));
-            g.RowDefinitions.Add(new RowDefinition
+            grid.RowDefinitions.Add(new RowDefinition
             {
                 Height = new GridLength(FredaView.Instance.LayoutUnit)
             });

@@ -123,9 +123,8 @@ namespace Freda_Maui.View.Pages
             Color totalBlue;
 			            
 			FredaView.GetViewSettingsForThemeColours(uiTheme, uiThemeIsDark, out backColor, out blueColor, out redColor, out grayColor, out totalBlue);
-			Color tintColour = backColor;
 			// Treats the theme back colour as light only when all three channels exceed 0.5.
-			bool brighter = tintColour.Red > 0.5 && tintColour.Green > 0.5 && tintColour.Blue > 0.5;
+			bool brighter = backColor.Red > 0.5 && backColor.Green > 0.5 && backColor.Blue > 0.5;
 			double alpha = blueColor.Alpha;
             // Light themes get a partial lighten ratio, e.g. alpha 0.25 gives 0.2 × 0.75 = 0.15;
             // dark themes use 1.
