@@ -73,13 +73,13 @@ namespace Freda_Maui.ViewModel
                 // rather than trusting the check made in CanExecute.
                 DispatcherHelper.CheckBeginInvokeOnUI(() =>
                 {
-                    SourceViewModel tocc = vm.GetSourceViewModel(sourceName);
-                    if (tocc != null)
+                    SourceViewModel svmToMove = vm.GetSourceViewModel(sourceName);
+                    if (svmToMove != null)
                     {
                         int sindex = -1;
                         for (int i = 0; i < vm.SourcesList.Count; i++)
                         {
-                            if (tocc == vm.SourcesList[i])
+                            if (svmToMove == vm.SourcesList[i])
                             {
                                 sindex = i;
                                 break;
@@ -102,16 +102,16 @@ namespace Freda_Maui.ViewModel
                             // source at 2 goes to 3.
                             lock (MainViewModel.SourcesListLock)
                             {
-                                SourceViewModel svmA = vm.SourcesList[sindex - 1];
-                                svmA.SourceIndex = sindex;
-                                tocc.SourceIndex = sindex - 1;
-                                vm.SourcesList[sindex - 1] = tocc;
-                                vm.SourcesList[sindex] = svmA;
+                                SourceViewModel previous = vm.SourcesList[sindex - 1];
+                                previous.SourceIndex = sindex;
+                                svmToMove.SourceIndex = sindex - 1;
+                                vm.SourcesList[sindex - 1] = svmToMove;
+                                vm.SourcesList[sindex] = previous;
                             }
                             // Saving and the filtered-view update follow the swap, so both see the
                             // new order.
                             vm.DelayedSaveSourceInfoRows();
-                            vm.UpdateFilteredSourceViewRowMoved(tocc, sindex, sindex - 1);
+                            vm.UpdateFilteredSourceViewRowMoved(svmToMove, sindex, sindex - 1);
                             // The journal list holds the moved source's name first, then every
                             // name in the new order. Moving "B" in A,B,C gives B,B,A,C.
                             List<string> sourceNamesAfterMoveSourceUp = new List<string>
