@@ -456,17 +456,17 @@ namespace Freda_Maui.Model
                                                 // A book counts as downloaded if a local file exists
                                                 // for its URI or the library already has a book with
                                                 // the same URI.
-                                                bool fileFileExistsForUri = URICache.LocalFileExistsForUri(bookUri);
+                                                bool fileExistsForUri = URICache.LocalFileExistsForUri(bookUri);
 
                                                 // even without a local file, a book with this URI in the library
                                                 // counts as downloaded:
-                                                if ( !fileFileExistsForUri
+                                                if ( !fileExistsForUri
                                                   && ViewModel.MainViewModel.Instance.LibraryList.Any( b => b.BookURI == bookUri ))
                                                 {
-                                                    fileFileExistsForUri = true;
+                                                    fileExistsForUri = true;
                                                 }
 
-                                                if ( !fileFileExistsForUri )
+                                                if ( !fileExistsForUri )
                                                 {
                                                     entry.IsDownloaded = false;
                                                 }
