@@ -41,7 +41,7 @@ namespace Freda_Maui.Model
         /// Returns true when the whole feed was read and false after any exception. Entries added
         /// before the failure stay in the list, so a partial catalog can remain.
         /// </summary>
-        private bool Load(string sourceName, string uriString)
+        private bool Load(string filePath, string uriString)
         {
             XmlReader reader = null;
             Stream fileStream = null;
@@ -49,7 +49,7 @@ namespace Freda_Maui.Model
             try
             {
 
-                fileStream = FredaModel.OpenFileForRead(sourceName);
+                fileStream = FredaModel.OpenFileForRead(filePath);
 
                 XmlReaderSettings readerSettings = new XmlReaderSettings();
                 // Ignore rather than Prohibit lets feeds that declare a DOCTYPE still load, while
@@ -758,7 +758,7 @@ namespace Freda_Maui.Model
             }
             catch(Exception ex)
             {
-                App.LogMessage("INFO: OPDSCatalog.Load failed to load file " + sourceName, ex);
+                App.LogMessage("INFO: OPDSCatalog.Load failed to load file " + filePath, ex);
                 if (reader != null) reader.Dispose();
                 if (fileStream != null) fileStream.Dispose();
                 return false;
